@@ -1,0 +1,7 @@
+using UnityEngine;
+namespace Lorrenix{
+/// <summary>
+/// Empty marker component; it carries no data or behaviour.
+/// </summary>
+public sealed class LorrenixLand : MonoBehaviour {}
+}

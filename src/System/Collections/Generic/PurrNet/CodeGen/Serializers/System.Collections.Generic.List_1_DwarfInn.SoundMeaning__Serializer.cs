@@ -1,0 +1,22 @@
+using System.Runtime.CompilerServices;
+using PurrNet.Logging;
+using PurrNet.Packing;
+using PurrNet.Pooling;
+
+namespace System.Collections.Generic.PurrNet.CodeGen.Serializers
+{
+    /// <summary>
+    /// Lets a List of SoundMeaning be sent as one value.
+    /// </summary>
+    [GeneratedByIL]
+    [UnityEngine.Scripting.PreserveAttribute]
+    public static class System_Collections_Generic_List_1_DwarfInn_SoundMeaning__Serializer
+    {
+        [RegisterPackers(-1)]
+        internal static void Register()
+        {
+            // Each element uses the SoundMeaning packers, including its per-field delta.
+            PackCollections.RegisterList<DwarfInn.SoundMeaning>();
+        }
+    }
+}
