@@ -138,7 +138,7 @@ namespace Actors
 			using var measure = InnProfiling.HitboxHistory.Auto();
 			// Server-side only, in two senses: it needs the network's tick, and only the server
 			// does hit resolution. A client having history would never be consulted.
-			var manager = PurrNet.NetworkManager.main;
+			var manager = global::PurrNet.NetworkManager.main;
 			if(!manager || !manager.isServer || manager.tickModule == null) return;
 			// One sample per frame on the server; 48 frames of history, the newest overwriting the
 			// oldest once full.

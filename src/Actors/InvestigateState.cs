@@ -34,7 +34,7 @@ namespace Actors
             if (task != ActorTaskType.GoTo) return;
             // A failed or cancelled walk clears the interest. Otherwise WantsControl would keep
             // selecting this state for a point it cannot reach.
-            if (result != ActorTaskResult.Completed)
+            if (result != ActorTaskResult.Succeeded)
             {
                 // Could not reach it - give up on this one rather than retrying every tick.
                 brain.Blackboard?.ClearInterest();
@@ -52,7 +52,7 @@ namespace Actors
                 brain.Actor?.ServerLookAt(focus, lookSeconds);
                 // The focus object outlives the look by one second, so for a 1.5 s look it is
                 // destroyed after 2.5 s.
-                PurrNet.UnityProxy.Destroy(focus.gameObject, lookSeconds + 1f);
+                global::PurrNet.UnityProxy.Destroy(focus.gameObject, lookSeconds + 1f);
             }
             // Clearing interest makes WantsControl false, so the brain can hand control to another
             // state.

@@ -18,7 +18,7 @@ namespace Actors
         {
             // A new trip starts only once the actor is idle, so a task that chains into another is
             // not interrupted.
-            if (brain.Actor && brain.Actor.CurrentTask == ActorTaskType.Idle) GoToPost(brain);
+            if (brain.Actor && brain.Actor.CurrentTask == ActorTaskType.None) GoToPost(brain);
         }
         void GoToPost(ActorBrain brain)
         {

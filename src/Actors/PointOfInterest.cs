@@ -13,16 +13,6 @@ namespace Actors
     public sealed class PointOfInterestType : ScriptableObject { }
 
     /// <summary>
-    /// The values are stored as a byte. Appending values is harmless, but reordering them changes
-    /// serialized data.
-    /// </summary>
-    public enum PointOfInterestPose : byte
-    {
-        Stand,
-        Sit,
-    }
-
-    /// <summary>
     /// Server-authoritative reservation/occupancy bookkeeping for one placed point of interest.
     /// It owns capacity, a pose, and reservation/occupancy, and nothing about what an Inn is.
     /// Slot poses are ordinary transforms. Counts are replicated so client presentation can read

@@ -44,7 +44,7 @@ namespace Actors
             // actor.
             if (!enabled || !isServer || result == ActorTaskResult.Cancelled) return;
             // A failed task picks a new destination immediately, with no wait.
-            if (result != ActorTaskResult.Completed) { ChooseNext(); return; }
+            if (result != ActorTaskResult.Succeeded) { ChooseNext(); return; }
 
             if (!waiting && task == ActorTaskType.GoTo)
             {

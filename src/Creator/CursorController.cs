@@ -25,6 +25,13 @@ namespace Creator
             internal readonly UnityEngine.Object Owner;
             internal readonly bool Pointer;
             public bool IsDisposed { get; private set; }
+            // Accessors that the generated serializer calls (the library's weaver would add them).
+            internal UnityEngine.Object Purrnet_Get_Owner() => Owner;
+            internal void Purrnet_Set_Owner(UnityEngine.Object value) => System.Runtime.CompilerServices.Unsafe.AsRef(in Owner) = value;
+            internal bool Purrnet_Get_Pointer() => Pointer;
+            internal void Purrnet_Set_Pointer(bool value) => System.Runtime.CompilerServices.Unsafe.AsRef(in Pointer) = value;
+            internal bool Purrnet_Get__IsDisposed_k__BackingField() => IsDisposed;
+            internal void Purrnet_Set__IsDisposed_k__BackingField(bool value) => IsDisposed = value;
 
             internal Lease(UnityEngine.Object owner, bool pointer)
             {

@@ -69,7 +69,7 @@ namespace Creator
 			// cannot grow it without bound.
 			if(samples.Count == 256) samples.RemoveAt(0);
 			samples.Add(new Sample(stage, seconds));
-			Debug.Log($"STARTUP_TIMING {stage}: {seconds * 1000:F1} ms");
+			UnityEngine.Debug.Log($"STARTUP_TIMING {stage}: {seconds * 1000:F1} ms");
 		}
 
 		[Conditional("UNITY_EDITOR"), Conditional("DEVELOPMENT_BUILD")]

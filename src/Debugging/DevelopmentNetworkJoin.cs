@@ -292,7 +292,7 @@ namespace Debugging
                             FindObjectsSortMode.None))
                         {
                             if (!candidate || candidate.name != "Rope" || candidate.IsShopLocked ||
-                                !candidate.Definition || candidate.State != ItemState.Pristine) { continue; }
+                                !candidate.Definition || candidate.State != PhysicalItemState.Free) { continue; }
                             Collider future = candidate.GetComponentInChildren<Collider>();
                             if (!future) { continue; }
                             Vector3 futurePoint = future.ClosestPoint(controller.InteractionOrigin);

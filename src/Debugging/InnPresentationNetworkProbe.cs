@@ -152,7 +152,7 @@ namespace Debugging
                     "PlaceMarkerServerRpc",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (rpc == null) throw new Exception("Missing ping RPC");
-                rpc.Invoke(local, new object[] { ray.origin, ray.direction, default(PurrNet.RPCInfo) });
+                rpc.Invoke(local, new object[] { ray.origin, ray.direction, default(global::PurrNet.RPCInfo) });
                 await UniTask.Delay(350);
                 var markers = FindObjectsByType<WorldMarkerView>(FindObjectsSortMode.None);
                 var names = FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)

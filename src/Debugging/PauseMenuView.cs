@@ -44,7 +44,7 @@ namespace Debugging
             if (!prefab) return;
             // The instance is moved into the scene that just loaded, so it unloads with that
             // scene.
-            SceneManager.MoveGameObjectToScene(PurrNet.UnityProxy.Instantiate(prefab).gameObject, scene);
+            SceneManager.MoveGameObjectToScene(global::PurrNet.UnityProxy.Instantiate(prefab).gameObject, scene);
         }
         [SerializeField] private GameObject popupRoot;
         [SerializeField] private Button resumeButton;
@@ -139,7 +139,7 @@ namespace Debugging
             // capturing its state at start.
             returnButton.onClick.AddListener(() =>
                 confirmation.Show(
-                    session && session.IsHost && session.Mode != SessionMode.Local
+                    session && session.IsHost && session.Mode != SessionMode.Solo
                         ? "Return to the main menu? This ends the session for everyone."
                         : "Return to the main menu?",
                     ReturnToMenu
@@ -148,7 +148,7 @@ namespace Debugging
             if (restartButton) restartButton.onClick.AddListener(ConfirmRestart);
             RefreshRestart();
             // The warning about ending the session is shown only to a host of a non-local session.
-            quitButton.onClick.AddListener(() => confirmation.Show(session && session.IsHost && session.Mode != SessionMode.Local ? "Quit Project S? This ends the session for everyone." : "Quit Project S?", () => Application.Quit()));
+            quitButton.onClick.AddListener(() => confirmation.Show(session && session.IsHost && session.Mode != SessionMode.Solo ? "Quit Project S? This ends the session for everyone." : "Quit Project S?", () => Application.Quit()));
         }
 
         private void Update()

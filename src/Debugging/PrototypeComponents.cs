@@ -219,7 +219,7 @@ namespace Debugging
             RunHudView template = Resources.Load<RunHudView>("RunHud");
             if (!template)
                 return;
-            RunHudView hud = PurrNet.UnityProxy.Instantiate(template);
+            RunHudView hud = global::PurrNet.UnityProxy.Instantiate(template);
             // The instance is moved into the loaded scene so that it is unloaded along with that
             // scene and does not outlive it.
             SceneManager.MoveGameObjectToScene(hud.gameObject, scene);
@@ -258,7 +258,7 @@ namespace Debugging
             string switchHint = canSwitchView ? "  •  F view" : string.Empty;
             // Free-fly view, or follow view with no named target, falls back to the movement help
             // text; the F hint is added only when the view can be switched.
-            if (view == Player.SpectatorView.FreeFly || string.IsNullOrEmpty(targetName))
+            if (view == Player.SpectatorView.Free || string.IsNullOrEmpty(targetName))
             {
                 return innMode
                     ? $"SPECTATING{switchHint}  •  Voice: {voiceMode}"

@@ -4,8 +4,8 @@ using Physical;
 using PurrNet;
 using UnityEngine;
 using UnityEngine.Scripting;
-using static DwarfInn.Interaction.InteractionChannel;
-using static DwarfInn.Interaction.InteractionMode;
+using static Interaction.InteractionChannel;
+using static Interaction.InteractionMode;
 
 namespace DwarfInn
 {

@@ -1,8 +1,8 @@
 using PurrNet;
 using UnityEngine;
 using UnityEngine.Scripting;
-using static DwarfInn.Interaction.InteractionChannel;
-using static DwarfInn.Interaction.InteractionMode;
+using static Interaction.InteractionChannel;
+using static Interaction.InteractionMode;
 
 namespace DwarfInn
 {

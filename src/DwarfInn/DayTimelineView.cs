@@ -159,7 +159,7 @@ namespace DwarfInn
             {
                 if (spawned[i])
                 {
-                    PurrNet.UnityProxy.Destroy(spawned[i].gameObject);
+                    global::PurrNet.UnityProxy.Destroy(spawned[i].gameObject);
                 }
             }
             spawned.Clear();
@@ -229,7 +229,7 @@ namespace DwarfInn
         /// </summary>
         RectTransform CreateTick(DwarfInnDayPlan plan, int minute, float x)
         {
-            RectTransform tick = PurrNet.UnityProxy.Instantiate(instantMarkerPrototype, strip);
+            RectTransform tick = global::PurrNet.UnityProxy.Instantiate(instantMarkerPrototype, strip);
             tick.name = string.Format("Hour {0}", minute / MinutesPerTick);
             tick.gameObject.SetActive(true);
             tick.anchoredPosition = new Vector2(x, MarkerCenterY);
@@ -272,7 +272,7 @@ namespace DwarfInn
             }
 
             plan.GetEventMinutes(entry, out int start, out int end);
-            RectTransform marker = PurrNet.UnityProxy.Instantiate(prototype, strip);
+            RectTransform marker = global::PurrNet.UnityProxy.Instantiate(prototype, strip);
             marker.gameObject.SetActive(true);
             marker.anchoredPosition = new Vector2(StripX(start, copy, ppm), MarkerCenterY);
             if (entry.kind == DayEventKind.Ranged)

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using DwarfInn.Actors;
-using DwarfInn.Physical;
+using Actors;
+using Physical;
 using PurrNet;
 using UnityEngine;
 using UnityEngine.Scripting;
@@ -130,8 +130,8 @@ namespace DwarfInn
         /// </summary>
         public static bool AcceptsTrash(DisposalKind kind, bool light, bool heavy)
         {
-            // Any kind other than Light counts as heavy.
-            return kind == DisposalKind.Light ? light : heavy;
+            // Any kind other than LightTrash counts as heavy.
+            return kind == DisposalKind.LightTrash ? light : heavy;
         }
 
         /// <summary>

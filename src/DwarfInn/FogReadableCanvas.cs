@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using DwarfInn.Physical;
-using DwarfInn.Player;
+using Physical;
+using Player;
 using PurrNet;
 using TMPro;
 using UnityEngine;

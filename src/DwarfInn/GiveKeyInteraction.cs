@@ -1,5 +1,5 @@
 using Interaction;
-using DwarfInn.Physical;
+using Physical;
 using UnityEngine;
 using UnityEngine.Scripting;
 

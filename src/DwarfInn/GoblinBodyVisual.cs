@@ -1,6 +1,6 @@
 using System;
 using Actors;
-using DwarfInn.Physical;
+using Physical;
 using UnityEngine;
 
 namespace DwarfInn

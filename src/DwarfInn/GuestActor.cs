@@ -22,7 +22,7 @@ namespace DwarfInn
         static readonly List<GuestActor> LiveGuests = new();
 
         [SerializeField] SyncVar<int> definitionIndex = new(-1);
-        [SerializeField] SyncVar<byte> stage = new((byte)GuestStage.Nominating);
+        [SerializeField] SyncVar<byte> stage = new((byte)GuestStage.Arriving);
         [SerializeField] SyncVar<int> agreedPrice = new(0);
         [SerializeField] SyncVar<bool> paid = new(false);
         [SerializeField] SyncVar<NetworkIdentity> room = new(null);
@@ -623,12 +623,12 @@ namespace DwarfInn
             var room = InnRoom.FindContaining(transform.position);
             foreach (var area in MessArea.Active)
             {
-                if (!area || area.Kind != MessKind.Blood || area.Room != room) continue;
+                if (!area || area.Kind != MessAreaKind.Room || area.Room != room) continue;
                 // The loop body is empty on purpose: the condition spawns the stain. It stops on
                 // the first failed spawn or when the shared budget is spent. The budget counts
                 // across all areas in the room, and is 1000 when there is no BloodSource.
                 for (int i = 0; i < area.Spots.Count && spawned < remaining
-                    && area.ServerTrySpawnDirt(burstFloorBlood, burstWallBlood); i++, spawned++)
+                    && area.ServerTrySpawnDirt(burstFloorBlood, burstWallBlood, this); i++, spawned++)
                 {
                 }
             }
@@ -1101,7 +1101,7 @@ namespace DwarfInn
 
         /// <summary>In-advance guests owe from the moment they stay, others from checkout.</summary>
         public static bool OwesPayment(PaymentMode payment, GuestStage stage, bool alreadyPaid) =>
-            !alreadyPaid && stage >= (payment == PaymentMode.InAdvance ? GuestStage.Staying : GuestStage.CheckingOut);
+            !alreadyPaid && stage >= (payment == PaymentMode.PayNow ? GuestStage.Staying : GuestStage.CheckingOut);
 
         /// <summary>Server: lie down for the night. Needs their own bed, night time, and a free lying spot.</summary>
         public bool ServerSleep()

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using DwarfInn.Actors;
-using DwarfInn.Perception;
+using Actors;
+using Perception;
 using PurrNet;
 using UnityEngine;
 
@@ -219,10 +219,10 @@ namespace DwarfInn
         // clip forever rather than ever asking whether anyone is looking.
         public static bool CanGlance(ActorTaskType task)
         {
-            // Relies on the enum order: every task at or below Seek may be interrupted, plus
+            // Relies on the enum order: every task at or below Wait may be interrupted, plus
             // LookAt itself, so a new glance can replace a running one. Reordering ActorTaskType
             // changes which tasks a glance may break.
-            return task <= ActorTaskType.Seek
+            return task <= ActorTaskType.Wait
                 || task == ActorTaskType.LookAt;
         }
 

@@ -92,7 +92,7 @@ namespace DwarfInn
 
             // A walk that completed on a partial path counts as not reaching it, which picks the
             // longer give-up time.
-            Settle(brain, reachedIt: result == Actors.ActorTaskResult.Completed && !approachOnly);
+            Settle(brain, reachedIt: result == Actors.ActorTaskResult.Succeeded && !approachOnly);
         }
 
         public override void OnTick(Actors.ActorBrain brain, float deltaTime)

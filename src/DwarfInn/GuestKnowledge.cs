@@ -7,16 +7,6 @@ using UnityEngine;
 namespace DwarfInn
 {
     /// <summary>
-    /// Stored as a byte in a synced value, so new members must fit a byte and keep their order.
-    /// </summary>
-    public enum KnowledgeState : byte
-    {
-        Calm,
-        Investigating,
-        ConfirmedCrime
-    }
-
-    /// <summary>
     /// The strongest evidence a guest has had from one source, and when they
     /// first had it.
     /// </summary>

@@ -1,6 +1,6 @@
 using UnityEngine;
 using PurrNet;
-using DwarfInn.Physical;
+using Physical;
 
 namespace DwarfInn
 {

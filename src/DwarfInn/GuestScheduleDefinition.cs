@@ -317,7 +317,7 @@ namespace DwarfInn
         {
             if (total <= 0) return 0;
 
-            if (quota.mode == QuotaMode.ExactCount)
+            if (quota.mode == QuotaMode.Count)
             {
                 // The count is drawn even when it will be clamped, so the generator always
                 // advances once per quota.
@@ -389,7 +389,7 @@ namespace DwarfInn
 
             // Without a plan the plain clock minute stands in.
             Func<GameClockTime, float> minutesFromDayStart =
-                plan != null ? plan.MinutesFromDayStart : new Func<GameClockTime, float>(t => t.ClockMinute);
+                plan != null ? t => plan.MinutesFromDayStart(t) : new Func<GameClockTime, float>(t => t.ClockMinute);
             DayPhaseWindow arrivalPhaseWindow = default;
             bool haveArrivalPhase = plan != null && plan.TryGetWindow(arrivalPhase, out arrivalPhaseWindow);
             int arrivalStart = 0, arrivalEnd = 0;
@@ -481,7 +481,7 @@ namespace DwarfInn
                             {
                                 problems.Add($"{name}: a quota has no guest.");
                             }
-                            else if (quota.mode == QuotaMode.ExactCount && Mathf.Min(quota.count.x, quota.count.y) > most)
+                            else if (quota.mode == QuotaMode.Count && Mathf.Min(quota.count.x, quota.count.y) > most)
                             {
                                 problems.Add($"{name}: at least {Mathf.Min(quota.count.x, quota.count.y)} {quota.guest.DisplayName} but the window brings at most {most}.");
                             }

@@ -322,7 +322,7 @@ namespace DwarfInn
             var previous = state;
             state = next;
 
-            if (next == KnowledgeState.Investigating && previous == KnowledgeState.Unaware)
+            if (next == KnowledgeState.Investigating && previous == KnowledgeState.Calm)
                 Say("Huh");
             else if (next == KnowledgeState.ConfirmedCrime)
                 Say("Gasp");
@@ -365,7 +365,7 @@ namespace DwarfInn
     /// everywhere through an observer RPC. Deep sleepers are left alone.
     /// </summary>
     [RequireComponent(typeof(GuestVocalAudio))]
-    public sealed class GuestWaking : PurrNet.NetworkBehaviour
+    public sealed class GuestWaking : global::PurrNet.NetworkBehaviour
     {
         [SerializeField] GuestActor guest;
         [SerializeField] GuestKnowledge knowledge;
@@ -528,7 +528,7 @@ namespace DwarfInn
             }
         }
 
-        [PurrNet.ObserversRpc(bufferLast: false)]
+        [global::PurrNet.ObserversRpc(bufferLast: false)]
         void ScreamObserversRpc()
         {
             // Random.Range with integers excludes the top value, so takes 1 to 3 are picked. Each
@@ -791,7 +791,7 @@ namespace DwarfInn
     /// Placed on the object, so a coin, a ladle and a mug all make their own
     /// sound. Server collisions drive it and an observer RPC plays it.
     /// </summary>
-    public sealed class ImpactSounds : PurrNet.NetworkBehaviour
+    public sealed class ImpactSounds : global::PurrNet.NetworkBehaviour
     {
         [Tooltip("Sound id prefix in Resources/Sounds; a take number is appended.")]
         [SerializeField] string clip = "CoinClink";
@@ -869,7 +869,7 @@ namespace DwarfInn
         internal static float DroppedImpactStrength(float impulse, float minimum, float loud) =>
             Mathf.Max(0.01f, Perception.CollisionStimulusEmitter.ImpactStrength(impulse, minimum, loud));
 
-        [PurrNet.ObserversRpc(bufferLast: false)]
+        [global::PurrNet.ObserversRpc(bufferLast: false)]
         void ImpactObserversRpc(float strength)
         {
             InnSounds.PlayAt(variants > 1 ? InnSounds.Variant(clip, variants) : clip,

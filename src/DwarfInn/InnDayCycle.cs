@@ -14,7 +14,7 @@ namespace DwarfInn
     /// collapses players who are still awake.  Once everyone is asleep, the clock
     /// skips ahead to the forced-sleep time.
     /// </summary>
-    public sealed class InnDayCycle : PurrNet.NetworkBehaviour
+    public sealed class InnDayCycle : global::PurrNet.NetworkBehaviour
     {
         [SerializeField] private RunController run;
         [SerializeField] private DwarfInnDayPlan plan;

@@ -130,7 +130,7 @@ namespace DwarfInn
                 if (!instance.gameObject.activeSelf) return instance;
             if (pool.Instances.Count < Capacity)
             {
-                var created = PurrNet.UnityProxy.Instantiate(prefab, Root());
+                var created = global::PurrNet.UnityProxy.Instantiate(prefab, Root());
                 // Only these two effect names are switched to world space and given collision
                 // helpers.
                 if (effect == "BloodSplash" || effect == "BloodMist")
@@ -164,7 +164,7 @@ namespace DwarfInn
             var holder = new GameObject("Inn Effects");
             // DontDestroyOnLoad is only valid in play mode, so in the editor the holder stays in
             // the scene.
-            if (Application.isPlaying) PurrNet.UnityProxy.DontDestroyOnLoad(holder);
+            if (Application.isPlaying) global::PurrNet.UnityProxy.DontDestroyOnLoad(holder);
             root = holder.transform;
             return root;
         }

@@ -83,7 +83,7 @@ namespace DwarfInn
         {
             if (!note || !note.isActiveAndEnabled || note.gameObject.scene != gameObject.scene) return false;
             var item = note.GetComponent<PhysicalItem>();
-            return item && item.State == PhysicalItemState.Loose
+            return item && item.State == PhysicalItemState.Free
                 && Eligible(Array.IndexOf(notes, note.Definition), completed.value, lobbyUnlocked.value, shop);
         }
 

@@ -6,11 +6,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Cysharp.Threading.Tasks;
-using DwarfInn.Actors;
-using DwarfInn.Interaction;
-using DwarfInn.Physical;
-using DwarfInn.Player;
-using DwarfInn.Session;
+using Actors;
+using Interaction;
+using Physical;
+using Player;
+using Session;
 using PurrNet;
 using Unity.Profiling;
 using UnityEngine;
@@ -334,7 +334,7 @@ namespace DwarfInn
             {
                 var session = FindFirstObjectByType<GameSession>();
                 if (session && SceneManager.GetActiveScene().name == "Menu" &&
-                    session.State == SessionState.Idle &&
+                    session.State == SessionState.Offline &&
                     (bool)typeof(GameSession).GetField("initialized", BindingFlags.Instance | BindingFlags.NonPublic)
                         .GetValue(session))
                     return session;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using DwarfInn.Actors;
-using DwarfInn.Gameplay;
-using DwarfInn.Physical;
+using Actors;
+using Gameplay;
+using Physical;
 using PurrNet;
 using UnityEngine;
 
@@ -148,7 +148,7 @@ namespace DwarfInn
                 return false;
             }
             assignedGuest.value = guest.GetComponent<NetworkIdentity>();
-            state.value = (byte)RoomState.Booked;
+            state.value = (byte)RoomState.Occupied;
             // Records whether the room was clean when booked, which later decides
             // IsCleanForReviewBy.
             cleanAtCheckIn = cleanliness == null || cleanliness.IsClean;
@@ -241,7 +241,7 @@ namespace DwarfInn
             if (key.Socket != keyHook)
             {
                 // The reach is 2.5 world units, measured between the key and the carrier.
-                if (key.State != PhysicalItemState.World
+                if (key.State != PhysicalItemState.Free
                     || Vector3.Distance(key.transform.position, guestCarrier.transform.position)
                        > 2.5f)
                 {
@@ -272,12 +272,12 @@ namespace DwarfInn
         private static bool ServerMoveKey(PhysicalItem key, ItemSocket target,
                                           bool lockTarget)
         {
-            // A key that is held, thrown or destroyed cannot be moved, and an occupied target is
+            // A key that is held or dragged cannot be moved, and an occupied target is
             // refused.
             if (key == null || target == null || target.Occupant
                 || !target.Accepts(key)
-                || key.State is PhysicalItemState.Held
-                    or PhysicalItemState.Thrown or PhysicalItemState.Destroyed)
+                || key.State is PhysicalItemState.Carried
+                    or PhysicalItemState.CoCarried or PhysicalItemState.Dragged)
             {
                 return false;
             }

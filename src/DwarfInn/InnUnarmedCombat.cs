@@ -143,7 +143,7 @@ namespace DwarfInn
         {
             get
             {
-                if (!_player || _player.CurrentEmote != EmoteType.None || _player.IsDead ||
+                if (!_player || _player.CurrentEmote != PlayerEmote.None || _player.IsDead ||
                     !_presentation || _presentation.IsRagdolled || !_interactions || !_interactions.HeldItem ||
                     !_interactions.HeldItem.GetComponent<BoxingGloveInteraction>()) return -1f;
                 if (!isOwner)
@@ -171,7 +171,7 @@ namespace DwarfInn
 
         private void LateUpdate()
         {
-            if (_player && _player.CurrentEmote != EmoteType.None)
+            if (_player && _player.CurrentEmote != PlayerEmote.None)
             {
                 // An emote takes over the arms: it drops anticipation and hand timers, and marks
                 // the current revision as seen so the action is not replayed after the emote.

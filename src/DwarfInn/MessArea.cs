@@ -141,9 +141,9 @@ namespace DwarfInn
             }
 
             // The lobby counts for any guest who is still present. A room counts only for its own
-            // guest, and only while that guest is at the housekeeping or unhandled stage.
+            // guest, and only while that guest is staying or sleeping.
             return kind == MessAreaKind.Lobby
-                || (isGuestsRoom && stage is GuestStage.Housekeeping or GuestStage.Unhandled);
+                || (isGuestsRoom && stage is GuestStage.Staying or GuestStage.Sleeping);
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace DwarfInn
         {
             // Without a network manager nothing can be spawned, so this returns false before
             // touching spots.
-            if (!PurrNet.NetworkManager.main)
+            if (!global::PurrNet.NetworkManager.main)
             {
                 return false;
             }
@@ -213,10 +213,10 @@ namespace DwarfInn
                     continue;
                 }
 
-                var prefabCleanable = PurrNet.UnityProxy.Instantiate(
+                var prefabCleanable = global::PurrNet.UnityProxy.Instantiate(
                     prefab, position, rotation);
                 prefabCleanable.ServerSetSource(source);
-                PurrNet.NetworkManager.main.Spawn(prefabCleanable.gameObject);
+                global::PurrNet.NetworkManager.main.Spawn(prefabCleanable.gameObject);
 
                 return true;
             }
@@ -226,7 +226,7 @@ namespace DwarfInn
 
         public bool ServerTrySpawnTrash(DisposalItem prefab, GuestActor source)
         {
-            if (!prefab || !PurrNet.NetworkManager.main)
+            if (!prefab || !global::PurrNet.NetworkManager.main)
             {
                 return false;
             }
@@ -252,11 +252,11 @@ namespace DwarfInn
 
                 // Raised 0.3 and given a random yaw, so the item drops onto the floor instead of
                 // starting inside it.
-                var trash = PurrNet.UnityProxy.Instantiate(prefab,
+                var trash = global::PurrNet.UnityProxy.Instantiate(prefab,
                     point.transform.position + Vector3.up * 0.3f,
                     Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
                 trash.ServerSetSource(source);
-                PurrNet.NetworkManager.main.Spawn(trash.gameObject);
+                global::PurrNet.NetworkManager.main.Spawn(trash.gameObject);
 
                 return true;
             }

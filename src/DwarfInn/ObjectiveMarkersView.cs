@@ -352,7 +352,7 @@ namespace DwarfInn
 
         private Alert AddPingMarker()
         {
-            RectTransform root = PurrNet.UnityProxy.Instantiate(alertPrototype, transform);
+            RectTransform root = global::PurrNet.UnityProxy.Instantiate(alertPrototype, transform);
             root.name = "Ping Objective";
             Alert created = new Alert { Root = root, Mark = root.Find("Mark")?.GetComponent<TMP_Text>() };
             GameObject nameObject = new GameObject("Player Name", typeof(RectTransform), typeof(TextMeshProUGUI));
@@ -456,7 +456,7 @@ namespace DwarfInn
 
         private Alert AddBadge()
         {
-            RectTransform root = PurrNet.UnityProxy.Instantiate(statusPrototype, transform);
+            RectTransform root = global::PurrNet.UnityProxy.Instantiate(statusPrototype, transform);
             root.name = "Status";
             Alert badge = new Alert { Root = root, Mark = root.Find("Mark") ? root.Find("Mark").GetComponent<TMP_Text>() : null };
 
@@ -543,7 +543,7 @@ namespace DwarfInn
             if (!tutorialMarker)
             {
                 if (!tutorialPrototype) return;
-                tutorialMarker = PurrNet.UnityProxy.Instantiate(tutorialPrototype, transform);
+                tutorialMarker = global::PurrNet.UnityProxy.Instantiate(tutorialPrototype, transform);
                 tutorialMarker.name = "Tutorial Note Marker";
                 Transform label = tutorialMarker.Find("Label");
                 tutorialTitle = label ? label.GetComponent<TMP_Text>() : null;
@@ -603,7 +603,7 @@ namespace DwarfInn
 
         private Alert AddAlert()
         {
-            RectTransform root = PurrNet.UnityProxy.Instantiate(alertPrototype, transform);
+            RectTransform root = global::PurrNet.UnityProxy.Instantiate(alertPrototype, transform);
             root.name = "Alert";
             Alert alert = new Alert { Root = root, Mark = root.Find("Mark") ? root.Find("Mark").GetComponent<TMP_Text>() : null };
             alerts.Add(alert);

@@ -55,8 +55,8 @@ namespace DwarfInn
         /// <summary>Dropped back to the floor after being carried, thrown, or released — not spawned.</summary>
         public static bool ArmsOn(PhysicalItemState from, PhysicalItemState to) =>
             to == PhysicalItemState.Free &&
-            (from == PhysicalItemState.Held || from == PhysicalItemState.Launched
-             || from == PhysicalItemState.Attached);
+            (from == PhysicalItemState.Carried || from == PhysicalItemState.CoCarried
+             || from == PhysicalItemState.Socketed);
 
         /// <summary>One stain per drop, so a rat that bumps what it holds does not decorate the floor.</summary>
         private void OnCollisionEnter(Collision collision)

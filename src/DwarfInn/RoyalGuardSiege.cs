@@ -79,7 +79,7 @@ namespace DwarfInn
             if (!isServer || State != SiegeState.Surrounding) return;
 
             // Set before failing the run so a re-entrant Update cannot arrest twice.
-            state.value = (byte)SiegeState.Arresting;
+            state.value = (byte)SiegeState.Arrested;
             IReadOnlyList<NetworkPlayer> players = NetworkPlayer.LivePlayers;
             for (int i = 0; i < players.Count; i++)
                 if (players[i] && players[i].IsPlayableRole)

@@ -23,7 +23,7 @@ namespace DwarfInn
         {
             get
             {
-                if (kind == ShopDeliveryKind.Money) return "Deliver purses";
+                if (kind == ShopDeliveryKind.CoinPurse) return "Deliver purses";
                 if (kind == ShopDeliveryKind.BodyParts) return "Deliver bones";
                 return "Selected item delivery";
             }
@@ -64,7 +64,7 @@ namespace DwarfInn
             int count = Collect(true);
             if (count <= 0) return;
             // Each purse is worth 100 coins, and each bone counts as one deposited body part.
-            if (kind == ShopDeliveryKind.Money) ledger.ServerDepositShopCoins(count * 100);
+            if (kind == ShopDeliveryKind.CoinPurse) ledger.ServerDepositShopCoins(count * 100);
             else ledger.ServerDepositBodyParts(count);
         }
 
@@ -74,12 +74,12 @@ namespace DwarfInn
             foreach (PhysicalItem item in PhysicalItem.LiveItems)
             {
                 // Items that are held, already consumed or outside the box are skipped.
-                if (!item || item.State != ItemState.Available || !Inside(item.transform.position)) continue;
+                if (!item || item.State != PhysicalItemState.Free || !Inside(item.transform.position)) continue;
                 bool purse = item.Definition && purseTag && item.Definition.HasTag(purseTag);
                 bool bone = item.GetComponent<Bone>();
                 // Money sections take only tagged purses and bone sections take only bones; with
                 // no purse tag set, a money section collects nothing.
-                if (kind == ShopDeliveryKind.Money ? purse : kind == ShopDeliveryKind.BodyParts && bone) items.Add(item);
+                if (kind == ShopDeliveryKind.CoinPurse ? purse : kind == ShopDeliveryKind.BodyParts && bone) items.Add(item);
             }
             if (!despawn) return items.Count;
             // Each item is prepared before it is despawned; the spawned check skips despawning

@@ -223,7 +223,7 @@ namespace DwarfInn
         {
             // Held and predicted items are excluded so a client-side guess is never counted or
             // banked.
-            if (!(item) || item.State != PhysicalItem.ItemState.Dropped || item.IsPredicting)
+            if (!(item) || item.State != PhysicalItemState.Free || item.IsPredicting)
                 return false;
 
             // Box size is in local units; world half extents follow the object's scale, e.g. size
@@ -260,7 +260,7 @@ namespace DwarfInn
             {
                 // Must apply the same filter as PlayersInside, or CanDepart would compare two
                 // different groups.
-                if (!player || player.Role != InnRole.Customer || player.IsDead)
+                if (!player || player.Role != Session.SessionRole.Player || player.IsDead)
                     continue;
                 living++;
             }
@@ -274,7 +274,7 @@ namespace DwarfInn
             gathered.Clear();
             foreach (NetworkPlayer player in NetworkPlayer.LivePlayers)
             {
-                if (!player || player.Role != InnRole.Customer || player.IsDead)
+                if (!player || player.Role != Session.SessionRole.Player || player.IsDead)
                     continue;
 
                 // The bottom of the body sits below the transform pivot, and a

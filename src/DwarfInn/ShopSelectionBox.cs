@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using DwarfInn.Gameplay;
-using DwarfInn.Interaction;
-using DwarfInn.Physical;
-using DwarfInn.Player;
+using Gameplay;
+using Interaction;
+using Physical;
+using Player;
 using PurrNet;
 using TMPro;
 using UnityEngine;
@@ -261,7 +261,7 @@ namespace DwarfInn
                 ShopMerchandise entry = merchandise[i];
                 PhysicalItem physical = entry != null ? entry.Item : null;
                 // Items already bought, held, or otherwise not Free never enter the order.
-                if (entry == null || physical == null || entry.Purchased || physical.State != ItemState.Free) continue;
+                if (entry == null || physical == null || entry.Purchased || physical.State != PhysicalItemState.Free) continue;
                 if (!area.IsInside(physical.transform.position)) continue;
                 selected.Add(entry);
                 coins += entry.CoinCost;

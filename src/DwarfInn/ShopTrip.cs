@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using DwarfInn.Gameplay;
-using DwarfInn.Physical;
-using DwarfInn.Player;
+using Gameplay;
+using Physical;
+using Player;
 using PurrNet;
 using UnityEngine;
 using UnityEngine.Scripting;

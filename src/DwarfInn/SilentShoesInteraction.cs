@@ -1,6 +1,6 @@
-using DwarfInn.Interaction;
-using DwarfInn.Physical;
-using DwarfInn.Player;
+using Interaction;
+using Physical;
+using Player;
 using PurrNet;
 using UnityEngine;
 using UnityEngine.Scripting;
@@ -41,9 +41,9 @@ namespace DwarfInn
     /// </summary>
     [DefaultExecutionOrder(1000)]
     [PreserveAttribute]
-    public sealed class SilentShoesState : PurrNet.NetworkBehaviour
+    public sealed class SilentShoesState : global::PurrNet.NetworkBehaviour
     {
-        [SerializeField] private DwarfInn.Perception.MovementStimulusEmitter footsteps;
+        [SerializeField] private Perception.MovementStimulusEmitter footsteps;
         [SerializeField] private GameObject[] equippedBoots;
         [SerializeField] private Renderer[] originalBoots;
         private Renderer firstPersonBoots;
@@ -56,7 +56,7 @@ namespace DwarfInn
         private void Awake()
         {
             if (footsteps == null)
-                footsteps = GetComponent<DwarfInn.Perception.MovementStimulusEmitter>();
+                footsteps = GetComponent<Perception.MovementStimulusEmitter>();
         }
 
         protected override void OnSpawned()

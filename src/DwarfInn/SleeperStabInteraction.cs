@@ -2,22 +2,22 @@ using PurrNet;
 using PurrNet.Packing;
 using UnityEngine;
 using UnityEngine.Scripting;
-using InteractionController                = DwarfInn.Interaction.InteractionController;
-using InteractionChannel                   = DwarfInn.Interaction.InteractionChannel;
-using InteractionMode                      = DwarfInn.Interaction.InteractionMode;
-using NetworkInteraction                   = DwarfInn.Interaction.NetworkInteraction;
-using MeleeInteraction                     = DwarfInn.Physical.MeleeInteraction;
-using PhysicalItem                         = DwarfInn.Physical.PhysicalItem;
-using NetworkHealth                        = DwarfInn.Physical.NetworkHealth;
-using NetworkDismemberment                 = DwarfInn.Physical.NetworkDismemberment;
-using NetworkRagdoll                       = DwarfInn.Physical.NetworkRagdoll;
-using DamageHit                            = DwarfInn.Physical.DamageHit;
-using DismembermentRegion                  = DwarfInn.Physical.DismembermentRegion;
-using ActorHitbox                          = DwarfInn.Actors.ActorHitbox;
-using ActorPresentation                    = DwarfInn.Actors.ActorPresentation;
-using NetworkPlayer                        = DwarfInn.Player.NetworkPlayer;
-using PlayerMotor                          = DwarfInn.Player.PlayerMotor;
-using PlayerPresentation                   = DwarfInn.Player.PlayerPresentation;
+using InteractionController                = Interaction.InteractionController;
+using InteractionChannel                   = Interaction.InteractionChannel;
+using InteractionMode                      = Interaction.InteractionMode;
+using NetworkInteraction                   = Interaction.NetworkInteraction;
+using MeleeInteraction                     = Physical.MeleeInteraction;
+using PhysicalItem                         = Physical.PhysicalItem;
+using NetworkHealth                        = Physical.NetworkHealth;
+using NetworkDismemberment                 = Physical.NetworkDismemberment;
+using NetworkRagdoll                       = Physical.NetworkRagdoll;
+using DamageHit                            = Physical.DamageHit;
+using DismembermentRegion                  = Physical.DismembermentRegion;
+using ActorHitbox                          = Actors.ActorHitbox;
+using ActorPresentation                    = Actors.ActorPresentation;
+using NetworkPlayer                        = Player.NetworkPlayer;
+using PlayerMotor                          = Player.PlayerMotor;
+using PlayerPresentation                   = Player.PlayerPresentation;
 
 namespace DwarfInn {
     /// <summary>An unconscious guest can be killed here.</summary>
@@ -697,7 +697,7 @@ namespace DwarfInn {
             if (mounted && localPresentation) localPresentation.SetMountedView(false);
             // Only the first Grip call is under the if; the rest always run.
             if (mounted) Grip(localBlade, false); mounted = false; Grip(shownBlade, false); shownBlade = null;
-            if (killTarget) PurrNet.UnityProxy.Destroy(killTarget.gameObject);
+            if (killTarget) global::PurrNet.UnityProxy.Destroy(killTarget.gameObject);
             killTarget = null;
         }
         private void Grip(PhysicalItem item, bool value) {
@@ -1156,6 +1156,9 @@ namespace DwarfInn {
         /// </summary>
         public struct MountedWearBudget : IPurrEquatable<SleeperStabInteraction.MountedWearBudget> {
             private bool used;
+            // Accessors that the generated serializer calls (the library's weaver would add them).
+            internal bool Purrnet_Get_used() => used;
+            internal void Purrnet_Set_used(bool value) => used = value;
             public void RecordDamage(float applied) { if (applied > 0f) used = true; }
             public float TakeCost() { float cost = used ? 1f : 0f; used = false; return cost; }
             public bool PurrEquals(MountedWearBudget other) { return other.used == used; }

@@ -102,7 +102,7 @@ namespace DwarfInn
                     && PotionCoverage.TryAffectedPoint(guest, point, radius, out var center)
                     && StainSurface.HasCoverage(point + normal.normalized * 0.025f, center, transform))
                 {
-                    if (effect == PotionEffect.SleepingDraught)
+                    if (effect == PotionEffect.DeepSleep)
                     {
                         guest.ServerBeginDeepSleep(deepSleepSeconds);
                     }

@@ -106,9 +106,9 @@ namespace DwarfInn
 
         internal bool ServerTryApplyThrown(Transform hit)
         {
-            // The thrown path runs only while the item is still Held and never for deep sleep.
+            // The thrown path runs only while the thrown item is still Free and never for deep sleep.
             // Further down it also requires a guest.
-            if (!isServer || consumed || !item || item.State != PhysicalState.Held || effect == VictimToolEffect.DeepSleep
+            if (!isServer || consumed || !item || item.State != PhysicalItemState.Free || effect == VictimToolEffect.DeepSleep
                 || !hit) return false;
             var victim = hit.GetComponentInParent<ActorRestraintTarget>();
             if (!victim || !victim.Guest || !Valid(victim)) return false;

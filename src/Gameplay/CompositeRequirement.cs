@@ -43,12 +43,12 @@ namespace Gameplay
                 {
                     anyPending = true;
                 }
-                else if (mode == CompositeRequirementMode.And)
+                else if (mode == CompositeRequirementMode.All)
                 {
                     return RequirementResult.Failed;
                 }
             }
-            if (mode == CompositeRequirementMode.And)
+            if (mode == CompositeRequirementMode.All)
             {
                 return anyPending ? RequirementResult.Pending : RequirementResult.Met;
             }
@@ -95,7 +95,7 @@ namespace Gameplay
                     }
                 }
                 // The sum is only used for And; Any already holds the largest child value.
-                return mode == CompositeRequirementMode.And ? Mathf.Clamp01(combined / children.Count) : combined;
+                return mode == CompositeRequirementMode.All ? Mathf.Clamp01(combined / children.Count) : combined;
             }
         }
 

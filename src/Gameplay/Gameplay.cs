@@ -10,7 +10,7 @@ using Player;
 namespace Gameplay
 {
     /// <summary>
-    /// Passes once the phase timer reaches a threshold: WaitAtLeast counts elapsed seconds into the
+    /// Passes once the phase timer reaches a threshold: ElapsedAtLeast counts elapsed seconds into the
     /// phase, the other mode waits until the remaining seconds drop to the threshold.
     /// </summary>
     public sealed class TimerRequirement : ObjectiveRequirement
@@ -21,14 +21,14 @@ namespace Gameplay
         /// <summary>
         /// Progress reads the run cached by the last Evaluate, so it stays 0 until Evaluate has run
         /// once. Example: a 120 s phase with 90 s left and seconds = 60 gives elapsed 30 and
-        /// progress 0.5 in WaitAtLeast; the other mode jumps straight from 0 to 1.
+        /// progress 0.5 in ElapsedAtLeast; the other mode jumps straight from 0 to 1.
         /// </summary>
-        public override float Progress { get { if (!lastRun || lastRun.CurrentPhase == null || seconds <= 0f) return 0f; float elapsed = Mathf.Max(0f, lastRun.CurrentPhaseDurationSeconds - lastRun.RemainingSeconds); return mode == TimerRequirementMode.WaitAtLeast ? Mathf.Clamp01(elapsed / seconds) : (lastRun.RemainingSeconds <= seconds ? 1f : 0f); } }
+        public override float Progress { get { if (!lastRun || lastRun.CurrentPhase == null || seconds <= 0f) return 0f; float elapsed = Mathf.Max(0f, lastRun.CurrentPhaseDurationSeconds - lastRun.RemainingSeconds); return mode == TimerRequirementMode.ElapsedAtLeast ? Mathf.Clamp01(elapsed / seconds) : (lastRun.RemainingSeconds <= seconds ? 1f : 0f); } }
         /// <summary>
         /// A missing run or phase is Pending, never Met, so the objective waits instead of passing
         /// early.
         /// </summary>
-        public override RequirementResult Evaluate(RunController run) { lastRun = run; if (!run || run.CurrentPhase == null) return RequirementResult.Pending; float elapsed = Mathf.Max(0f, run.CurrentPhaseDurationSeconds - run.RemainingSeconds); bool met = mode == TimerRequirementMode.WaitAtLeast ? elapsed >= seconds : run.RemainingSeconds <= seconds; return met ? RequirementResult.Met : RequirementResult.Pending; }
+        public override RequirementResult Evaluate(RunController run) { lastRun = run; if (!run || run.CurrentPhase == null) return RequirementResult.Pending; float elapsed = Mathf.Max(0f, run.CurrentPhaseDurationSeconds - run.RemainingSeconds); bool met = mode == TimerRequirementMode.ElapsedAtLeast ? elapsed >= seconds : run.RemainingSeconds <= seconds; return met ? RequirementResult.Met : RequirementResult.Pending; }
     }
 
     /// <summary>

@@ -414,19 +414,19 @@ namespace Gameplay
     }
 
     [Serializable]
-    public struct RunTransition : PurrNet.Packing.IPurrEquatable<RunTransition>
+    public struct RunTransition : global::PurrNet.Packing.IPurrEquatable<RunTransition>
     {
         public RunTransitionTrigger trigger;
         public RunTransitionOutcome outcome;
         [Min(0)] public int targetPhase;
         public bool advanceQuotaPeriod;
-        public bool PurrEquals(RunTransition other) => PurrNet.Packing.PurrEquality<RunTransitionTrigger>.Equals(other.trigger, trigger) &&
-                                                PurrNet.Packing.PurrEquality<RunTransitionOutcome>.Equals(other.outcome, outcome) &&
+        public bool PurrEquals(RunTransition other) => global::PurrNet.Packing.PurrEquality<RunTransitionTrigger>.Equals(other.trigger, trigger) &&
+                                                global::PurrNet.Packing.PurrEquality<RunTransitionOutcome>.Equals(other.outcome, outcome) &&
                                                 other.targetPhase == targetPhase && other.advanceQuotaPeriod == advanceQuotaPeriod;
     }
 
     [Serializable]
-    public sealed class RunPhaseDefinition : PurrNet.Packing.IPurrEquatable<RunPhaseDefinition>
+    public sealed class RunPhaseDefinition : global::PurrNet.Packing.IPurrEquatable<RunPhaseDefinition>
     {
         public string id = "phase", displayName = "Phase";
         [Tooltip("Real-time seconds used only when the Run Definition has no Timing asset for this phase."), Min(0f)] public float duration;
@@ -435,7 +435,7 @@ namespace Gameplay
         public List<RunTransition> transitions = new();
         public bool PurrEquals(RunPhaseDefinition other) => other.id == id && other.displayName == displayName && other.duration == duration &&
             other.advancesDayOnExit == advancesDayOnExit && other.objectiveGroup == objectiveGroup && other.allowsIncidents == allowsIncidents &&
-            PurrNet.Packing.PurrEquality<List<RunTransition>>.Equals(other.transitions, transitions);
+            global::PurrNet.Packing.PurrEquality<List<RunTransition>>.Equals(other.transitions, transitions);
     }
 
     [CreateAssetMenu(menuName = "Project S/Run/Run Definition")]

@@ -54,9 +54,9 @@ namespace Interaction
             // When ServerConsume returns false, nothing further happens and the item stays
             // spawned.
             if (!condition.ServerConsume(uses)) return;
-            // Only a Destroy break result removes the item; any other result leaves it in the
+            // Only a Break failure removes the item; any other result leaves it in the
             // world after the condition reaches zero.
-            if (condition.AtZero != ItemCondition.BreakResult.Destroy) return;
+            if (condition.AtZero != ConditionFailure.Break) return;
             if (!item || !item.isSpawned) return;
             if (item)
             {

@@ -142,7 +142,7 @@ namespace Interaction
         // Releasing a carried player takes two steps: the press records when the hold
         // began, the release clamps the client's hold time to what the server saw.
         [ServerRpc(requireOwnership: true)]
-        private void BeginCarriedReleaseServerRpc(RagdollHandle handle, PurrNet.RPCInfo info = default)
+        private void BeginCarriedReleaseServerRpc(RagdollHandle handle, global::PurrNet.RPCInfo info = default)
         {
             PlayerID sender = info.sender;
             if (sender != owner || !CanStartInteraction || !handle || !handle.IsPlayerCarry ||
@@ -152,7 +152,7 @@ namespace Interaction
         }
 
         [ServerRpc(requireOwnership: true)]
-        private void ReleaseCarriedPlayerServerRpc(RagdollHandle handle, float seconds, Vector3 origin, Vector3 direction, PurrNet.RPCInfo info = default)
+        private void ReleaseCarriedPlayerServerRpc(RagdollHandle handle, float seconds, Vector3 origin, Vector3 direction, global::PurrNet.RPCInfo info = default)
         {
             PlayerID sender = info.sender;
             if (sender != owner || !CanStartInteraction || !handle || !handle.IsPlayerCarry ||
@@ -497,7 +497,7 @@ namespace Interaction
 
         [ServerRpc(requireOwnership: true)]
         private void UpdateContinuousAimServerRpc(uint actionId, Vector3 requestedOrigin, Vector3 requestedDirection,
-            double inputTick, PurrNet.RPCInfo info = default)
+            double inputTick, global::PurrNet.RPCInfo info = default)
         {
             PlayerID sender = info.sender;
             // A sample for an action other than the one currently active on the server is ignored,
@@ -522,7 +522,7 @@ namespace Interaction
 
         [ServerRpc(requireOwnership: true)]
         private void UpdateMeleeAimServerRpc(Physical.MeleeInteraction weapon, uint actionId,
-            Vector3 requestedOrigin, Vector3 requestedDirection, double inputTick, PurrNet.RPCInfo info = default)
+            Vector3 requestedOrigin, Vector3 requestedDirection, double inputTick, global::PurrNet.RPCInfo info = default)
         {
             PlayerID sender = info.sender;
             if ((sender != this.owner || !weapon || !HeldItem || HeldItem.HeldInteraction != weapon
@@ -546,7 +546,7 @@ namespace Interaction
         }
 
         [ServerRpc(requireOwnership: true)]
-        private void RequestClockSampleServerRpc(double inputTick, PurrNet.RPCInfo info = default)
+        private void RequestClockSampleServerRpc(double inputTick, global::PurrNet.RPCInfo info = default)
         {
             PlayerID sender = info.sender;
             var tickModule = networkManager?.tickModule;

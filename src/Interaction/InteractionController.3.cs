@@ -51,10 +51,10 @@ namespace Interaction
 
         void PredictPickup(NetworkInteraction target)
         {
-            // Only clients predict a pickup, and only with empty hands. Items carried in one or
-            // two hands are left to the server's answer.
+            // Only clients predict a pickup, and only with empty hands. Two-player and drag-only
+            // items are left to the server's answer.
             if (isServer || HeldItem || target is not PhysicalItem item || !item.Definition ||
-                item.Definition.CarryMode is (CarryMode.OneHand or CarryMode.TwoHand)) return;
+                item.Definition.CarryMode is (CarryMode.TwoPlayer or CarryMode.DragOnly)) return;
 
             item.PredictCarriedBy(this, pickupPredictionSeconds, pendingActionId);
             // The -1 and -2 arguments are passed as they stand to PredictInventory.
@@ -145,9 +145,9 @@ namespace Interaction
         bool IsOwnHeldItem(NetworkInteraction target)
         {
             var held = HeldItem;
-            // Only a Held or Placed item that this controller holds counts. An item merely
+            // Only a Carried or CoCarried item that this controller holds counts. An item merely
             // referenced by HeldItem in another state stays targetable.
-            if (!held || held.State is not (PhysicalItemState.Held or PhysicalItemState.Placed))
+            if (!held || held.State is not (PhysicalItemState.Carried or PhysicalItemState.CoCarried))
                 return false;
             if (!held.IsHeldBy(this))
                 return false;

@@ -137,7 +137,7 @@ namespace Interaction
                     || !handle.TryResolveInteractionHit(subTargetId, localPoint, Vector3.zero, out worldPoint, out hitBody))
                     return;
             }
-            else if (identity is PhysicalItem tool && tool.State == PhysicalItemState.World && tool.Body)
+            else if (identity is PhysicalItem tool && tool.State == PhysicalItemState.Free && tool.Body)
             {
                 // The item may refuse this pusher, and then nothing is pushed.
                 if (!tool.ServerRegisterPusher(info.sender, Time.unscaledTime))
@@ -384,7 +384,7 @@ namespace Interaction
         internal bool ServerTakeSeveredPart(RagdollHandle handle, PhysicalItem part)
         {
             if (!isServer || !handle || activeTarget != handle || !part || !part.Definition
-                || part.Definition.CarryMode == CarryMode.DragOnly || part.State != PhysicalItemState.World
+                || part.Definition.CarryMode == CarryMode.DragOnly || part.State != PhysicalItemState.Free
                 || HeldItem || !CanStartInteraction || AvailableHands < part.RequiredHands)
                 return false;
             // Ending the drag first frees the hand state before the severed part is picked up.
@@ -536,7 +536,7 @@ namespace Interaction
                 slots[press.DrawFrom] = press.DrawFrom == press.StowInto ? held : null;
                 heldItem.value = stored; heldOriginSlot.value = (sbyte)press.DrawFrom;
                 inventoryCursor.value = (sbyte)press.DrawFrom;
-                stored.HandlingObserversRpc((byte)PhysicalHandlingSound.Draw);
+                stored.HandlingObserversRpc((byte)DwarfInn.ItemHandling.Draw);
             }
             if (press.Cursor >= 0) inventoryCursor.value = (sbyte)press.Cursor;
             RecalculateConstraints();

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using DwarfInn;
 using Physical;
 using PurrNet;
-using PurrNet.Transports;
-using RagdollSystem;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Physics = UnityEngine.Physics;
-using Body.Wardrobe;
 
 namespace Interaction
 {
@@ -193,99 +190,6 @@ namespace Interaction
                 CurrentStation?.ServerExit(this);
             }
             activeTarget = null;
-        }
-
-        [ServerRpc(Channel.ReliableSequenced)]
-        public void RequestDragAnchorServerRpc(uint actionId, Vector3 position, float yaw, Vector3 velocity, float yawRate, RPCInfo info = default)
-        {
-            if (activeTarget is not PlayerDragInteraction drag || drag.ServerSourceActionId != actionId)
-                return;
-            drag.AuthorServerPose(this, position, yaw, velocity, yawRate);
-        }
-
-        [ServerRpc]
-        public void RequestActionViewServerRpc(double viewTick, RPCInfo info = default)
-        {
-            serverActionViewTick = Math.Max(0d, Math.Min(viewTick, TickNetworking.NetworkTick + 1d));
-            serverActionViewAt = Time.time;
-        }
-
-        [ServerRpc]
-        public void BeginCarriedReleaseServerRpc(RagdollHandle handle, RPCInfo info = default)
-        {
-            if (NetworkPrediction.Instance.ShouldSuppressUnlessReplay(handle.predictionTick)) return;
-            HeldItem?.ServerDrop(this);
-            heldItem.value = null;
-            DraggedItem?.OriginatedFromHand(this);
-
-            var resolved = handle.Resolve();
-            var player = resolved.GetComponent<PhysicalItem>();
-            if (!player)
-            {
-                if (resolved) resolved.SetActive(true);
-                return;
-            }
-
-            var transferred = player.GetInteractionAsset()?.ServerForcePush(this, player, lastVelocity) ?? 0f;
-            player.ServerDrop(this, transferred > 0.01f);
-        }
-
-        [ServerRpc]
-        public void ReleaseCarriedPlayerServerRpc(RagdollHandle handle, float seconds, Vector3 origin, Vector3 direction, RPCInfo info = default)
-        {
-            if (NetworkPrediction.Instance.ShouldSuppressUnlessReplay(handle.predictionTick)) return;
-            var resolved = handle.Resolve();
-            if (resolved) resolved.SetActive(true);
-            StartCoroutine(ReleasePushedHumanRagdoll(handle, seconds, origin, direction));
-        }
-
-        [ServerRpc(Channel.ReliableSequenced)]
-        public void UpdateContinuousAimServerRpc(uint actionId, Vector3 requestedOrigin, Vector3 requestedDirection, double inputTick, RPCInfo info = default)
-        {
-            if (activeTarget is not IContinuousActionTarget target || serverActiveActionId != actionId || serverActiveActionId == 0)
-                return;
-            var timestamps = networkPlayer.ServerAimTimestamps;
-            bool ordered = inputTick <= 0d ||
-                inputTick > timestamps.serverReceiptTick + 1d + 1e-4d ||
-                inputTick >= timestamps.lastInputTick - 1e-4d;
-            if (ordered)
-            {
-                timestamps.lastInputTick = inputTick;
-                timestamps.serverReceiptTick = TickNetworking.NetworkTick;
-            }
-            target.UpdateAim(this, requestedOrigin, requestedDirection, inputTick, ordered);
-        }
-
-        [ServerRpc(Channel.ReliableSequenced)]
-        public void UpdateMeleeAimServerRpc(MeleeInteraction weapon, uint actionId, Vector3 requestedOrigin, Vector3 requestedDirection, double inputTick, RPCInfo info = default)
-        {
-            if (!weapon || weapon.HasActiveAttack || weapon.ServerTargetController != this) return;
-            var timestamps = networkPlayer.ServerAimTimestamps;
-            bool ordered = inputTick <= 0d ||
-                inputTick > timestamps.serverReceiptTick + 1d + 1e-4d ||
-                inputTick >= timestamps.lastInputTick - 1e-4d;
-            if (!ordered) return;
-            timestamps.lastInputTick = inputTick;
-            timestamps.serverReceiptTick = TickNetworking.NetworkTick;
-            weapon.UpdateServerAim(this, actionId, requestedOrigin, requestedDirection, inputTick, true);
-        }
-
-        [ServerRpc(Channel.ReliableSequenced)]
-        public void RequestClockSampleServerRpc(double inputTick, RPCInfo info = default)
-        {
-            if (!SampleRateLimit())
-                ReplyClockSampleClientRpc(inputTick, TickNetworking.NetworkTick);
-        }
-
-        /// <summary>
-        /// Explicit reload, as its own request rather than a side effect of pressing the fire key.
-        /// </summary>
-        [ServerRpc]
-        public void RequestReloadServerRpc(RPCInfo info = default)
-        {
-            if (!HeldItem || !HeldItem.TryGetComponent(out Props.PropAmmunition ammunition))
-                return;
-            ammunition.ServerReload(this);
         }
     }
 }

@@ -502,7 +502,7 @@ namespace Interaction
         public HeldItemStyle ItemStyle { get => heldItemStyle; set => heldItemStyle = value; }
 
         /// Whether the prop rides in the hand of a rig-driven body.
-        public bool HoldsInHand => heldItemStyle == HeldItemStyle.Hand && presentation
+        public bool HoldsInHand => heldItemStyle == HeldItemStyle.InHand && presentation
             && presentation.IsRigDriven;
 
         /// Where held items ride: <see cref="HandHoldInView"/> translated through

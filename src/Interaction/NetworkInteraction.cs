@@ -243,9 +243,9 @@ namespace Interaction
 
             elapsed[player] = 0f;
             OnInteractionStarted(player, hitPoint, hitBody);
-            // Press actions start and complete in one call; false with completed set tells the
+            // Instant actions start and complete in one call; false with completed set tells the
             // caller nothing keeps running.
-            if (Mode == InteractionMode.Press)
+            if (Mode == InteractionMode.Instant)
             {
                 OnInteractionCompleted(player);
                 Remove(player);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Authority;
 using Interaction;
 using Physical;
 using PurrNet;

@@ -119,7 +119,7 @@ namespace Lorrenix
 
     /// <summary>Deck animal cargo: drag anchor, agitation from sea and noise, and escape attempts.</summary>
     [UnityEngine.Scripting.Preserve]
-    public sealed class LorrenixOstrich : PurrNet.NetworkBehaviour, IPhysicalDragAnchorPolicy
+    public sealed class LorrenixOstrich : global::PurrNet.NetworkBehaviour, IPhysicalDragAnchorPolicy
     {
         LorrenixCargo cargo;
         PhysicalItem item;

@@ -25,7 +25,7 @@ namespace Lorrenix
         /// Snapshot of one staged item at prepare time. It keeps the original pose and lock state
         /// so Rollback can restore it, and the deck slot where Commit places it.
         /// </summary>
-        public sealed class Purchase : PurrNet.Packing.IPurrEquatable<Purchase>
+        public sealed class Purchase : global::PurrNet.Packing.IPurrEquatable<Purchase>
         {
             public LorrenixItem item; public Vector3 local, original; public Quaternion rotation, originalRotation; public int price; public bool wasLocked;
             public bool PurrEquals(Purchase other) =>

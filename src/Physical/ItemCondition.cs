@@ -137,7 +137,7 @@ namespace Physical
             // and preparation run before Despawn, while the object still exists on the network.
             if (SceneManager.GetActiveScene().name == "DwarfInn" && TryGetComponent(out PhysicalItem item) && item.isSpawned)
             {
-                item.HandlingObserversRpc(PresentationEventKind.Destroy);
+                item.HandlingObserversRpc((byte)DwarfInn.ItemHandling.BreakDrop);
                 item.ServerPrepareForDespawn();
                 item.Despawn();
             }

@@ -84,7 +84,7 @@ namespace Physical
             initialPlacementPending = false;
             // An item already held or socketed elsewhere is left where it is; only a refusal of a
             // free item logs a warning.
-            if (initialItem.State == ItemState.Free && !ServerPlace(initialItem))
+            if (initialItem.State == PhysicalItemState.Free && !ServerPlace(initialItem))
                 Debug.LogWarning($"Initial item does not fit socket '{name}'.", this);
         }
 

@@ -493,8 +493,8 @@ namespace Physical
                 DismembermentResult severResult = ragdoll.ServerTrySeverWithTool(targetBody, item,
                     NetworkHealth.CombatKnockback(direction * separationImpulse));
                 // A limb that was already cut still counts, so a repeat blow there lands.
-                cut = severResult == DismembermentResult.Mutilated ||
-                      severResult == DismembermentResult.AlreadyMutilated;
+                cut = severResult == DismembermentResult.Severed ||
+                      severResult == DismembermentResult.AlreadySevered;
             }
 
             return BlowLanded(hurtLiving, severedBefore,

@@ -19,14 +19,14 @@ namespace Physical
         /// Overwritten on spawn by the server from enabledByDefault, so the inspector value of the
         /// SyncVar itself is not what clients end up seeing.
         /// </summary>
-        [SerializeField] private PurrNet.SyncVar<bool> dismembermentEnabled = new(true);
+        [SerializeField] private global::PurrNet.SyncVar<bool> dismembermentEnabled = new(true);
         [SerializeField] private bool enabledByDefault = true;
         /// <summary>
         /// Bit set of DismembermentRegion values. Bits only ever get added here; nothing in this
         /// class clears one, so a severed part stays severed for the life of the object.
         /// </summary>
-        [SerializeField] private PurrNet.SyncVar<int> severedMask = new();
-        [SerializeField] private PurrNet.SyncVar<bool> fatal = new();
+        [SerializeField] private global::PurrNet.SyncVar<int> severedMask = new();
+        [SerializeField] private global::PurrNet.SyncVar<bool> fatal = new();
         [SerializeField] private Player.NetworkPlayer networkPlayer;
         [SerializeField] private RagdollHandle dragHandle;
         [SerializeField] private NetworkHealth health;

@@ -47,10 +47,10 @@ namespace Physical
         [SerializeField, Min(1f)] private float fatalRegionMultiplier = 2.5f;
 
         [SerializeField, Min(0f)] private float severImpulse = 2.5f;
-        [SerializeField] private PurrNet.SyncVar<bool> dead = new();
+        [SerializeField] private global::PurrNet.SyncVar<bool> dead = new();
         [SerializeField] private NetworkRagdoll ragdoll;
         [SerializeField] private NetworkDismemberment dismemberment;
-        [SerializeField] private PurrNet.SyncVar<float> health = new(100f);
+        [SerializeField] private global::PurrNet.SyncVar<float> health = new(100f);
 
         /// <summary>
         /// Head, torso, left arm, right arm, left leg, right leg — one slot per region bit.
@@ -60,7 +60,7 @@ namespace Physical
         /// One byte per region holds the damage taken, not the health left, so 255 is the largest
         /// limb maximum that fits. That is why limbHealth is capped at 255.
         /// </summary>
-        [SerializeField] private PurrNet.SyncArray<byte> parts = new(RegionCount);
+        [SerializeField] private global::PurrNet.SyncArray<byte> parts = new(RegionCount);
 
         /// <summary>
         /// Bleed builds up fractionally between frames and is only spent in whole points.
@@ -479,7 +479,7 @@ namespace Physical
     /// <summary>
     /// What a hit lands on, and which part of that body it landed on — which is what decides what it takes.
     /// </summary>
-    public readonly struct DamageHit : PurrNet.Packing.IPurrEquatable<DamageHit>
+    public readonly struct DamageHit : global::PurrNet.Packing.IPurrEquatable<DamageHit>
     {
         public float Amount { get; }
         public Vector3 Point { get; }
@@ -501,7 +501,7 @@ namespace Physical
             return other.Amount == Amount
                    && other.Point == Point
                    && other.Direction == Direction
-                   && PurrNet.Packing.PurrEquality<DismembermentRegion>.Equals(other.Region, Region);
+                   && global::PurrNet.Packing.PurrEquality<DismembermentRegion>.Equals(other.Region, Region);
         }
     }
 }

@@ -4,8 +4,8 @@ namespace Physical
     using System.Collections.Generic;
     using Actors;
     using Interaction;
-    using PurrNet;
-    using PurrNet.Packing;
+    using global::PurrNet;
+    using global::PurrNet.Packing;
     using Player;
     using UnityEngine;
     using UnityEngine.AI;

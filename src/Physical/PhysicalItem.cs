@@ -479,7 +479,7 @@ namespace Physical
                 : InteractionMode.Instant;
         public override int RequiredHands =>
             definition &&
-            (definition.CarryMode == CarryMode.TwoHanded || definition.CarryMode == CarryMode.TwoPlayer)
+            (definition.CarryMode == CarryMode.Heavy || definition.CarryMode == CarryMode.TwoPlayer)
                 ? 2
                 : 1;
 
@@ -773,7 +773,7 @@ namespace Physical
                     if (CarryPoseClear(socketSeat, socketRotation, player))
                         SnapTo(socketSeat, socketRotation, true);
                 }
-                HandlingObserversRpc((byte)DwarfInn.ItemHandling.Pickup);
+                HandlingObserversRpc((byte)DwarfInn.ItemHandling.PickUp);
                 var note = GetComponent<ReadableNote>();
                 if (note)
                     player.GetComponent<DwarfInn.InnNoteTutorial>()?.ServerRecordPickup(note.Definition);
@@ -786,7 +786,7 @@ namespace Physical
                 player.ServerAssignHeldItem(this);
                 ReplicatedState = PhysicalItemState.CoCarried;
                 SetKinematic(true);
-                HandlingObserversRpc((byte)DwarfInn.ItemHandling.Pickup);
+                HandlingObserversRpc((byte)DwarfInn.ItemHandling.PickUp);
                 return true;
             }
 
@@ -963,7 +963,7 @@ namespace Physical
         /// Unreliable and ordered by tick. Older or repeated ticks are dropped, and so are ticks
         /// from another action.
         /// </summary>
-        [TargetRpc(PurrNet.Transports.Channel.Unreliable)]
+        [TargetRpc(global::PurrNet.Transports.Channel.Unreliable)]
         private void ThrowSnapshotTargetRpc(PlayerID player, uint actionId, double tick,
             Vector3 position, Quaternion rotation, Vector3 velocity, Vector3 angularVelocity)
         {
@@ -1024,7 +1024,7 @@ namespace Physical
                 ForceMode.Acceleration);
         }
 
-        [TargetRpc(PurrNet.Transports.Channel.Unreliable)]
+        [TargetRpc(global::PurrNet.Transports.Channel.Unreliable)]
         private void DragSnapshotTargetRpc(PlayerID player, uint actionId, double tick,
             Vector3 position, Quaternion rotation, Vector3 velocity, Vector3 angularVelocity)
         {
@@ -1524,7 +1524,7 @@ namespace Physical
             if (!isServer || (impactSounds && impactSounds.isActiveAndEnabled)) return;
             if (!ServerTryConsumeDroppedSound(collision, out var shouldPlay) || !shouldPlay)
                 return;
-            HandlingObserversRpc((byte)DwarfInn.ItemHandling.Drop);
+            HandlingObserversRpc((byte)DwarfInn.ItemHandling.PutDown);
         }
 
         /// <summary>
@@ -1541,7 +1541,7 @@ namespace Physical
             SetKinematic(true);
             var pose = target.PlacementPose(this);
             SnapTo(pose.position, pose.rotation, true);
-            HandlingObserversRpc((byte)DwarfInn.ItemHandling.Drop);
+            HandlingObserversRpc((byte)DwarfInn.ItemHandling.PutDown);
             return true;
         }
 

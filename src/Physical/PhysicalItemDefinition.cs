@@ -45,7 +45,7 @@ namespace Physical
         [SerializeField] private CollisionDetectionMode freeCollisionDetection = CollisionDetectionMode.ContinuousSpeculative;
         [SerializeField, Min(1)] private int solverIterations = 10;
         [SerializeField, Min(1)] private int solverVelocityIterations = 4;
-        [SerializeField] private PurrNet.RigidbodyRotationCorrection receiverRotationCorrection = PurrNet.RigidbodyRotationCorrection.RequestOwner;
+        [SerializeField] private global::PurrNet.RigidbodyRotationCorrection receiverRotationCorrection = global::PurrNet.RigidbodyRotationCorrection.RequestOwner;
 
         /// <summary>
         /// Blank or whitespace names fall back to the asset name.
@@ -57,9 +57,9 @@ namespace Physical
         public PhysicalWeightProfile WeightProfile => weightProfile;
         public float MovementMultiplier => movementMultiplier;
         /// <summary>
-        /// Only grabbable items can be thrown, whatever the flag says.
+        /// Only light items can be thrown, whatever the flag says.
         /// </summary>
-        public bool CanThrow => carryMode == CarryMode.Grabbable && canThrow;
+        public bool CanThrow => carryMode == CarryMode.Light && canThrow;
         public float MinimumThrowImpulse => minimumThrowImpulse;
         /// <summary>
         /// An inverted pair collapses to the minimum instead of making the lerp run backwards.
@@ -82,7 +82,7 @@ namespace Physical
         public CollisionDetectionMode FreeCollisionDetection => freeCollisionDetection;
         public int SolverIterations => Mathf.Max(1, solverIterations);
         public int SolverVelocityIterations => Mathf.Max(1, solverVelocityIterations);
-        public PurrNet.RigidbodyRotationCorrection ReceiverRotationCorrection => receiverRotationCorrection;
+        public global::PurrNet.RigidbodyRotationCorrection ReceiverRotationCorrection => receiverRotationCorrection;
 
         /// <summary>
         /// A null or destroyed tag never matches, because of Unity's object truthiness check.

@@ -53,7 +53,7 @@ namespace Player
         private void OnDestroy()
         {
             // The generated material belongs to this platform and goes with it.
-            if (generatedGrip) PurrNet.UnityProxy.Destroy(generatedGrip);
+            if (generatedGrip) global::PurrNet.UnityProxy.Destroy(generatedGrip);
         }
 
         private void OnValidate()

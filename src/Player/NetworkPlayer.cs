@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using PurrNet;
+using PurrNet.Transports;
 using Mosaic.Feather.Runtime.DependencyInjection.Attributes.Injection;
 using Mosaic.Feather.Runtime.DependencyInjection.Extensions;
 using Creator;
@@ -32,7 +33,7 @@ namespace Player
         private bool hostResolved;
 
         [SerializeField] private SyncVar<string> username = new();
-        [SerializeField] private SyncVar<byte> colorId = new((byte)PlayerColorId.Gold);
+        [SerializeField] private SyncVar<byte> colorId = new((byte)PlayerColorId.Teal);
         [SerializeField] private SyncVar<bool> identityReady = new();
         [SerializeField] private SyncVar<bool> innArrivalReady = new();
         [SerializeField] private SyncVar<byte> role = new((byte)SessionRole.Player);
@@ -282,7 +283,7 @@ namespace Player
         /// Clamped into Gold..Violet so an out-of-range byte still maps to a palette entry.
         /// </summary>
         public PlayerColorId ColorId => (PlayerColorId)Mathf.Clamp(colorId.value,
-            (byte)PlayerColorId.Gold, (byte)PlayerColorId.Violet);
+            (byte)PlayerColorId.Teal, (byte)PlayerColorId.Violet);
         public Color PlayerColor => PlayerColorPalette.GetColor(ColorId);
 
         protected override void OnSpawned()
@@ -501,7 +502,7 @@ namespace Player
                 username.value = SessionRules.ResolveUniqueUsername(accepted, existing);
                 var requested = System.Enum.IsDefined(typeof(PlayerColorId), (PlayerColorId)requestedColor)
                     ? (PlayerColorId)requestedColor
-                    : PlayerColorId.Gold;
+                    : PlayerColorId.Teal;
                 // Only the Player role receives a colour. Spectators neither take one nor block
                 // one.
                 if (Role == SessionRole.Player)

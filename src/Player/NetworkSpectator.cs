@@ -467,7 +467,7 @@ namespace Player
             if (runtimeMap != null || !actions) return;
             // The copy lets enabling and disabling this map leave every other user of the asset
             // alone.
-            runtimeActions = PurrNet.UnityProxy.Instantiate(actions);
+            runtimeActions = global::PurrNet.UnityProxy.Instantiate(actions);
             runtimeActions.name = actions.name + " (Spectator Runtime)";
             runtimeMap = runtimeActions.FindActionMap("Spectator");
             if (runtimeMap == null)
@@ -498,7 +498,7 @@ namespace Player
             {
                 // Destroy is deferred and only valid in play mode; outside it the copy has to go
                 // immediately.
-                if (Application.isPlaying) PurrNet.UnityProxy.Destroy(runtimeActions);
+                if (Application.isPlaying) global::PurrNet.UnityProxy.Destroy(runtimeActions);
                 else DestroyImmediate(runtimeActions);
             }
             runtimeActions = null;

@@ -145,7 +145,7 @@ namespace Player
             // the view, so it is hidden.
             bool followed = NetworkSpectator.Local && NetworkSpectator.Local.FirstPersonTarget == player;
             bool visible = !player.IsLocalPlayer && player.IsGameplayPresentation &&
-                           player.Role == PlayerRole.Survivor && !followed;
+                           player.Role == Session.SessionRole.Player && !followed;
             if (label.gameObject.activeSelf != visible)
             {
                 label.gameObject.SetActive(visible);

@@ -550,7 +550,7 @@ namespace Player
 
         internal void PlayInteractionCompletion()
         {
-            PlayInteractionCompletion(Interaction.InteractionMode.Press);
+            PlayInteractionCompletion(Interaction.InteractionMode.Instant);
         }
 
         internal void PlayInteractionCompletion(Interaction.InteractionMode mode)

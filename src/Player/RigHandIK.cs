@@ -183,7 +183,7 @@ namespace Player
             PhysicalItem item = interactions.HeldItem;
             // During an emote the IK lets go at once rather than blending, and the arm keeps its
             // current stretch.
-            if (player && player.CurrentEmote != FeatherEmote.None)
+            if (player && player.CurrentEmote != PlayerEmote.None)
             {
                 weight = 0f;
                 return;
@@ -207,7 +207,7 @@ namespace Player
                 && item.State == PhysicalItemState.Carried
                 && interactions.HoldsInHand
                 && (!clips || !clips.IsPlayingAction)
-                && (!player || player.CurrentEmote == FeatherEmote.None)
+                && (!player || player.CurrentEmote == PlayerEmote.None)
                 && (!presentation || !presentation.IsRagdolled);
 
             // Moves the weight by deltaTime / blendSeconds per frame, so a full reach or release

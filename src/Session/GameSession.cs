@@ -9,9 +9,9 @@ namespace Session
     using Mosaic.Processing.Runtime;
     using Mosaic.Processing.Runtime.Abstractions;
     using Player;
-    using PurrNet;
-    using PurrNet.Modules;
-    using PurrNet.Transports;
+    using global::PurrNet;
+    using global::PurrNet.Modules;
+    using global::PurrNet.Transports;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -611,7 +611,7 @@ namespace Session
             await RecoverToMenuAsync(generation, FormatConnectionFailure(attemptedEndpoint, lastDisconnectReason, false), true, token);
         }
 
-        private void OnUdpDisconnected(PurrNet.Transports.Connection connection, DisconnectReason reason, bool asServer)
+        private void OnUdpDisconnected(global::PurrNet.Transports.Connection connection, DisconnectReason reason, bool asServer)
         {
             // Only client-side disconnects record a reason, and not while leaving or recovering.
             // The reason is later turned into the failure text, so a drop this side caused would
@@ -690,7 +690,7 @@ namespace Session
             scenes = null;
         }
 
-        private void OnNetworkSceneLoading(PurrNet.SceneID scene, bool asServer)
+        private void OnNetworkSceneLoading(global::PurrNet.SceneID scene, bool asServer)
         {
             bool host = asServer;
             bool spectator = Mode != SessionMode.LanClient;

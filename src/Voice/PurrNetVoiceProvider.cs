@@ -82,7 +82,7 @@ namespace Voice
             localPlayer = player == base.localPlayer;
             // Fallback payload size when the transport is local or the MTU query throws.
             int mtu = 1000;
-            if (localPlayer && networkManager.currentTransport is not PurrNet.Transports.LocalTransport)
+            if (localPlayer && networkManager.currentTransport is not global::PurrNet.Transports.LocalTransport)
             {
                 try
                 {
@@ -91,7 +91,7 @@ namespace Voice
                     mtu = Mathf.Max(
                         256,
                         networkManager.GetMTU(PlayerID.Server,
-                            PurrNet.Transports.Channel.Unreliable, false) - 128);
+                            global::PurrNet.Transports.Channel.Unreliable, false) - 128);
                 }
                 catch (Exception) { /* Use the safe production default. */ }
             }
@@ -152,7 +152,7 @@ namespace Voice
             => activityFilter?.Configure(gain, sensitivityDb);
         public void RelayFrame(int index, double timestamp, ReadOnlySpan<byte> data)
         {
-            if (networkManager.currentTransport is PurrNet.Transports.LocalTransport) return;
+            if (networkManager.currentTransport is global::PurrNet.Transports.LocalTransport) return;
             // Frame time is clamped to 0..0.25 s so a hitch cannot inflate the latency passed to
             // playback.
             float frameLatency = Mathf.Clamp(Time.deltaTime, 0f, 0.25f);

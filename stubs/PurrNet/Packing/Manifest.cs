@@ -1,0 +1,116 @@
+// Replacement for PurrNet: the RPC manifest table (Manifest) and RPC signatures (RPCSignature).
+using System;
+using System.Collections.Generic;
+using PurrNet.Transports;
+
+namespace PurrNet
+{
+    public enum RPCType
+    {
+        ServerRPC,
+        ObserversRPC,
+        TargetRPC,
+        ServerRpc = ServerRPC,
+        ObserversRpc = ObserversRPC,
+        TargetRpc = TargetRPC,
+    }
+
+    public enum CompressionLevel
+    {
+        None,
+    }
+
+    /// <summary>What the generator recorded about one RPC method.</summary>
+    public struct RPCSignature
+    {
+        public RPCType type;
+        public Channel channel;
+        public bool runLocally;
+        public bool requireOwnership;
+        public bool bufferLast;
+        public bool requireServer;
+        public bool excludeOwner;
+        public bool asyncRunImmediately;
+        public string rpcName;
+        public bool hasCancellationToken;
+        public float cancelAfterSeconds;
+        public CompressionLevel compressionLevel;
+        public bool gatherMetrics;
+        public bool debugInternals;
+        public MTUBehaviour mtuBehaviour;
+        public bool errorOnSkippingOptimization;
+        public bool containsCustomData;
+        public bool isStatic;
+        public bool containsSavedState;
+
+        public static RPCSignature Make(RPCType type, Channel channel, bool runLocally, bool requireOwnership, bool bufferLast,
+            bool requireServer, bool asyncRunImmediately, string name, bool hasCancellationToken, float cancelAfterSeconds,
+            CompressionLevel compression, bool gatherMetrics, bool debugInternals, MTUBehaviour mtuBehaviour,
+            bool errorOnSkippingOptimization) => new()
+        {
+            type = type, channel = channel, runLocally = runLocally, requireOwnership = requireOwnership,
+            bufferLast = bufferLast, requireServer = requireServer, asyncRunImmediately = asyncRunImmediately,
+            rpcName = name, hasCancellationToken = hasCancellationToken, cancelAfterSeconds = cancelAfterSeconds,
+            compressionLevel = compression, gatherMetrics = gatherMetrics, debugInternals = debugInternals,
+            mtuBehaviour = mtuBehaviour, errorOnSkippingOptimization = errorOnSkippingOptimization,
+        };
+
+        /// <summary>
+        /// The other generator form (Lorrenix manifest): its named arguments sit in other positions. The
+        /// trailing optional parameter only gives it a parameter list of its own; positional calls bind to
+        /// the overload above.
+        /// </summary>
+        public static RPCSignature Make(RPCType type, Channel channel, bool requireServer, bool bufferLast, bool excludeOwner,
+            bool requireOwner, bool asyncFunction, string name, bool runLocally, float cancelAfterSeconds,
+            CompressionLevel compression, bool containsCustomData, bool isStatic, MTUBehaviour mtuBehaviour,
+            bool containsSavedState, bool ownerNamedForm = true) => new()
+        {
+            type = type, channel = channel, requireServer = requireServer, bufferLast = bufferLast,
+            excludeOwner = excludeOwner, requireOwnership = requireOwner, asyncRunImmediately = asyncFunction,
+            rpcName = name, runLocally = runLocally, cancelAfterSeconds = cancelAfterSeconds,
+            compressionLevel = compression, containsCustomData = containsCustomData, isStatic = isStatic,
+            mtuBehaviour = mtuBehaviour, containsSavedState = containsSavedState,
+        };
+
+        public override string ToString() => $"{type} {rpcName} ({channel})";
+    }
+
+    /// <summary>The (type, rpc id) → signature table filled by the generated manifests.</summary>
+    public static class Manifest
+    {
+        private static readonly Dictionary<(Type, int), RPCSignature> Rpcs = new();
+
+        public static void RegisterRPC(Type type, int id, RPCSignature signature)
+        {
+            lock (Rpcs) Rpcs[(type, id)] = signature;
+        }
+
+        /// <summary>Looks a signature up by the declaring type (or a base type) and id.</summary>
+        public static bool TryGetRPC(Type type, int id, out RPCSignature signature)
+        {
+            lock (Rpcs)
+                for (var t = type; t != null; t = t.BaseType)
+                    if (Rpcs.TryGetValue((t, id), out signature)) return true;
+            signature = default;
+            return false;
+        }
+    }
+}
+
+namespace PurrNet.Transports
+{
+    public enum Channel
+    {
+        ReliableOrdered,
+        ReliableSequenced,
+        Unreliable,
+        UnreliableUnordered,
+    }
+
+    public enum MTUBehaviour
+    {
+        Kick,
+        Fragment,
+        None,
+    }
+}

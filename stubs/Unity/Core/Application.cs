@@ -1,0 +1,84 @@
+// Stand-in for the Unity engine (UnityEngine core): Application (quit, paths, frame rate, log events).
+using System;
+using System.IO;
+using System.Threading;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16, LinuxServer = 43 }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        internal static bool s_IsPlaying, s_QuitRequested, s_QuitDone;
+        internal static int s_ExitCode;
+
+        public static bool isPlaying => s_IsPlaying;
+        public static bool isEditor => false;
+        public static bool isBatchMode => false;
+        public static bool isFocused => true;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static string version => "1.0";
+        public static string unityVersion => "6000.2.0f1";
+        public static string productName => "ProjectS";
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; } = true;
+
+        public static string persistentDataPath
+        {
+            get
+            {
+                var env = Environment.GetEnvironmentVariable("PROJECTS_DATA_PATH");
+                var path = !string.IsNullOrEmpty(env) ? env
+                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "ProjectS");
+                try { Directory.CreateDirectory(path); } catch (Exception) { }
+                return path;
+            }
+        }
+        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "ProjectS_Data");
+
+        public static event Func<bool> wantsToQuit;
+        public static event Action quitting;
+        public static event LogCallback logMessageReceived;
+
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode)
+        {
+            if (s_QuitRequested) return;
+            s_QuitRequested = true;
+            s_ExitCode = exitCode;
+        }
+
+        internal static void RaiseLog(string condition, string stack, LogType type)
+        {
+            if (EngineHost.IsLoopThread)
+                try { logMessageReceived?.Invoke(condition, stack, type); } catch (Exception) { }
+        }
+
+        // The quit sequence, run by the loop after the frame in which Quit was called.
+        internal static void RunQuitSequence()
+        {
+            if (wantsToQuit is not null)
+                foreach (Func<bool> f in wantsToQuit.GetInvocationList())
+                {
+                    bool ok = true;
+                    try { ok = f(); } catch (Exception e) { Debug.LogException(e); }
+                    if (!ok) { s_QuitRequested = false; return; }
+                }
+            Engine.BroadcastAll(t => t.OnApplicationQuit);
+            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+            PlayerPrefs.SaveIfDirty();
+            SceneManagement.SceneRegistry.UnloadAllForQuit();
+            s_QuitDone = true;
+            s_IsPlaying = false;
+        }
+
+        internal static void Reset()
+        {
+            s_IsPlaying = false; s_QuitRequested = false; s_QuitDone = false; s_ExitCode = 0;
+            targetFrameRate = -1;
+            runInBackground = true;
+        }
+    }
+}

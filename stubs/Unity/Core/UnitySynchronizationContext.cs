@@ -1,0 +1,63 @@
+// Stand-in for the Unity engine (UnityEngine core): the loop thread's SynchronizationContext; posted work runs between frames.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace UnityEngine
+{
+    internal sealed class UnitySynchronizationContext : SynchronizationContext
+    {
+        // One instance for the process: libraries (UniTask) capture it once.
+        internal static readonly UnitySynchronizationContext Instance = new UnitySynchronizationContext();
+
+        readonly object m_Lock = new object();
+        List<(SendOrPostCallback cb, object state, ManualResetEventSlim done)> m_Queue = new();
+        List<(SendOrPostCallback cb, object state, ManualResetEventSlim done)> m_Running = new();
+        internal int m_ThreadId;
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            lock (m_Lock) m_Queue.Add((d, state, null));
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (Thread.CurrentThread.ManagedThreadId == m_ThreadId) { d(state); return; }
+            using var done = new ManualResetEventSlim(false);
+            lock (m_Lock) m_Queue.Add((d, state, done));
+            done.Wait();
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
+
+        internal int PendingCount { get { lock (m_Lock) return m_Queue.Count; } }
+
+        // Runs the work posted so far; work posted while running waits for the next call.
+        internal static void ExecuteTasks() => Instance.Exec();
+
+        void Exec()
+        {
+            lock (m_Lock)
+            {
+                if (m_Queue.Count == 0) return;
+                (m_Queue, m_Running) = (m_Running, m_Queue);
+            }
+            foreach (var (cb, state, done) in m_Running)
+            {
+                try { cb(state); }
+                catch (Exception e) { Debug.LogException(e); }
+                finally { done?.Set(); }
+            }
+            m_Running.Clear();
+        }
+
+        internal void Clear()
+        {
+            lock (m_Lock)
+            {
+                foreach (var q in m_Queue) q.done?.Set();
+                m_Queue.Clear();
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for the Unity engine (UnityEngine core): integer range/bounds values, named only by UniTask's equality comparers.
+namespace UnityEngine
+{
+    public struct RangeInt
+    {
+        public int start;
+        public int length;
+        public RangeInt(int start, int length) { this.start = start; this.length = length; }
+    }
+
+    public struct BoundsInt
+    {
+        public Vector3Int position { get; set; }
+        public Vector3Int size { get; set; }
+        public BoundsInt(Vector3Int position, Vector3Int size) { this.position = position; this.size = size; }
+    }
+}

@@ -1,0 +1,149 @@
+// Stand-in for the Unity engine (physics module): hit and contact records.
+using System;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public struct RaycastHit
+    {
+        private Vector3 m_Point;
+        private Vector3 m_Normal;
+        private float m_Distance;
+        private Collider m_Collider;
+
+        internal RaycastHit(Collider collider, Vector3 point, Vector3 normal, float distance)
+        {
+            m_Collider = collider;
+            m_Point = point;
+            m_Normal = normal;
+            m_Distance = distance;
+        }
+
+        public Vector3 point { get => m_Point; set => m_Point = value; }
+        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
+        public float distance { get => m_Distance; set => m_Distance = value; }
+        public Collider collider => m_Collider;
+        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
+
+        // The body's transform when the collider has one, else the collider's.
+        public Transform transform
+        {
+            get
+            {
+                Rigidbody body = rigidbody;
+                if (body) return body.transform;
+                return m_Collider ? m_Collider.transform : null;
+            }
+        }
+    }
+
+    public struct ContactPoint
+    {
+        private Vector3 m_Point;
+        private Vector3 m_Normal;
+        private float m_Separation;
+        private Collider m_ThisCollider;
+        private Collider m_OtherCollider;
+
+        public ContactPoint(Vector3 point, Vector3 normal, float separation, Collider thisCollider, Collider otherCollider)
+        {
+            m_Point = point;
+            m_Normal = normal;
+            m_Separation = separation;
+            m_ThisCollider = thisCollider;
+            m_OtherCollider = otherCollider;
+        }
+
+        public Vector3 point => m_Point;
+        public Vector3 normal => m_Normal;
+        public float separation => m_Separation;
+        public Collider thisCollider => m_ThisCollider;
+        public Collider otherCollider => m_OtherCollider;
+    }
+
+    // Nothing raises collision messages here; a Collision can still be built and handed to a handler.
+    public class Collision
+    {
+        private readonly ContactPoint[] m_Contacts;
+
+        public Collision() : this(null, Vector3.zero, Vector3.zero, null) { }
+
+        public Collision(Collider collider, Vector3 relativeVelocity, Vector3 impulse, ContactPoint[] contacts)
+        {
+            this.collider = collider;
+            this.relativeVelocity = relativeVelocity;
+            this.impulse = impulse;
+            m_Contacts = contacts ?? Array.Empty<ContactPoint>();
+        }
+
+        public Collider collider { get; }
+        public Vector3 relativeVelocity { get; }
+        public Vector3 impulse { get; }
+        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
+        public Transform transform => rigidbody ? rigidbody.transform : collider ? collider.transform : null;
+        public GameObject gameObject => rigidbody ? rigidbody.gameObject : collider ? collider.gameObject : null;
+        public int contactCount => m_Contacts.Length;
+        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
+
+        public ContactPoint GetContact(int index)
+        {
+            if ((uint)index >= (uint)m_Contacts.Length) throw new ArgumentOutOfRangeException(nameof(index));
+            return m_Contacts[index];
+        }
+    }
+
+    public class ControllerColliderHit
+    {
+        public ControllerColliderHit(CharacterController controller, Collider collider, Vector3 point, Vector3 normal, Vector3 moveDirection, float moveLength)
+        {
+            this.controller = controller;
+            this.collider = collider;
+            this.point = point;
+            this.normal = normal;
+            this.moveDirection = moveDirection;
+            this.moveLength = moveLength;
+        }
+
+        public CharacterController controller { get; }
+        public Collider collider { get; }
+        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
+        public GameObject gameObject => collider ? collider.gameObject : null;
+        public Transform transform => collider ? collider.transform : null;
+        public Vector3 point { get; }
+        public Vector3 normal { get; }
+        public Vector3 moveDirection { get; }
+        public float moveLength { get; }
+    }
+
+    public struct PhysicsScene : IEquatable<PhysicsScene>
+    {
+        private int m_Handle;
+        public bool IsValid() => true;
+        public bool Equals(PhysicsScene other) => m_Handle == other.m_Handle;
+        public override bool Equals(object obj) => obj is PhysicsScene s && Equals(s);
+        public override int GetHashCode() => m_Handle;
+    }
+
+    // Contact modification is never raised here (no solver); the pair type exists for the handlers' signatures.
+    public struct ModifiableContactPair
+    {
+        private EntityId m_Collider;
+        private EntityId m_OtherCollider;
+        private int m_ContactCount;
+        private bool[] m_Ignored;
+
+        public ModifiableContactPair(EntityId collider, EntityId otherCollider, int contactCount)
+        {
+            m_Collider = collider;
+            m_OtherCollider = otherCollider;
+            m_ContactCount = contactCount;
+            m_Ignored = new bool[contactCount];
+        }
+
+        public EntityId colliderEntityId => m_Collider;
+        public EntityId otherColliderEntityId => m_OtherCollider;
+        public int contactCount => m_ContactCount;
+        public void IgnoreContact(int i) { if (m_Ignored != null && (uint)i < (uint)m_Ignored.Length) m_Ignored[i] = true; }
+    }
+}
