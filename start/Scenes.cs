@@ -1,5 +1,19 @@
 // Compositions of what the game's scenes and prefabs would hold, in their plainest working form.
+using System.Collections.Generic;
+using Creator;
+using Mosaic.Processing.Runtime;
+using PurrNet;
+using PurrNet.Transports;
+using Session;
+using Settings;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem.UI;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Voice;
+using static Start.Compose;
 
 namespace Start
 {
@@ -7,9 +21,96 @@ namespace Start
     {
         public const string First = "SplashScreen";
 
+        // The gameplay scenes of Creator/PrototypeScenes, with the names the menu shows for them.
+        internal static readonly (string scene, string title)[] Games =
+        {
+            ("SharedPrototypeShowcase", "Shared Prototype"),
+            ("SharedPrototypeTest", "Prototype Test"),
+            ("DwarfInn", "Dwarf Inn"),
+            ("Lorrenix", "Lorrenix"),
+            ("LorrenixPhysicsTest", "Lorrenix Physics Test"),
+        };
+
         public static void Register()
         {
-            EngineHost.RegisterScene(First, _ => { });
+            EngineHost.RegisterScene(First, SplashScreen);
+            EngineHost.RegisterScene("Menu", Menu);
+            foreach (var (scene, _) in Games) EngineHost.RegisterScene(scene, Gameplay);
+            EngineHost.RegisterResource("PauseMenu", () => Prefabs.PauseMenu());
+            EngineHost.RegisterResource("RunHud", () => Prefabs.RunHud());
+            foreach (var effect in Prefabs.PotionEffects)
+                EngineHost.RegisterResource("Effects/" + effect, () => Prefabs.Effect(effect));
+        }
+
+        // The persistent services; each moves itself to DontDestroyOnLoad.
+        static void SplashScreen(Scene scene)
+        {
+            Go("Scene Bucket").Add<SceneBucketLifetime>();
+
+            var network = Go("Game Session");
+            var manager = network.Add<NetworkManager>();
+            var local = network.Add<LocalTransport>();
+            var udp = network.Add<UDPTransport>();
+            var authenticator = network.Add<SessionAuthenticator>();
+            manager.Set("_transport", local).Set("_authenticator", authenticator);
+            var session = network.Add<GameSession>()
+                .Set("networkManager", manager).Set("localTransport", local).Set("udpTransport", udp);
+            network.Add<StatisticsManager>();
+
+            var voice = Go("Voice Service").Add<VoiceService>().Set("actions", Actions());
+            Go("Player Settings").Add<PlayerSettingsService>();
+
+            var flow = Go("Scene Flow");
+            var canvas = Canvas("Loading Screen", 1000);
+            canvas.transform.SetParent(flow.transform, false);
+            var loading = canvas.Add<LoadingScreen>()
+                .Set("canvasGroup", canvas.Add<CanvasGroup>())
+                .Set("progress", Slider(canvas.transform, "Progress"))
+                .Set("stepLabel", Text(canvas.transform, "Loading"))
+                .Set("errorLabel", Text(canvas.transform, "Error"));
+            flow.Add<SceneFlow>().Set("loadingScreen", loading)
+                .Set("startupProcesses", Providers(session, voice))
+                .Set("transitionProcesses", Providers(session, voice));
+        }
+
+        static ProcessProviderGroup Providers(params MonoBehaviour[] providers)
+        {
+            var group = new ProcessProviderGroup();
+            group.Providers.AddRange(providers);
+            return group;
+        }
+
+        static void Menu(Scene scene)
+        {
+            Go("Scene Bucket").Add<SceneBucketLifetime>();
+            EventSystem();
+            Views.Menu();
+            Spawner();
+        }
+
+        // Content of the gameplay scenes comes with their own issues; each spawns the players.
+        static void Gameplay(Scene scene)
+        {
+            Go("Scene Bucket").Add<SceneBucketLifetime>();
+            EventSystem();
+            Spawner();
+        }
+
+        static void EventSystem()
+        {
+            var go = Go("EventSystem");
+            go.Add<EventSystem>();
+            go.Add<InputSystemUIInputModule>().actionsAsset = Actions();
+        }
+
+        static void Spawner()
+        {
+            var go = Go("Player Spawner");
+            var spawner = go.Add<PlayerSpawner>();
+            spawner.playerPrefab = Prefabs.Player();
+            var point = Go("Spawn Point", go.transform);
+            point.transform.position = new Vector3(0, 1, 0);
+            spawner.spawnPoints = new List<Transform> { point.transform };
         }
     }
 }

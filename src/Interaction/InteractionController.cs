@@ -798,8 +798,7 @@ namespace Interaction
                     cleaningPresentation.value = cleaning;
             }
             if (presentation)
-                presentation.SetConcealed(CurrentStation is Gameplay.OccupancyInteraction station
-                    && station.ConcealsOccupant);
+                presentation.SetConcealed(CurrentStation is { ConcealsOccupant: true });
 
             // Everything below this point drives the local player's own input and runs only on the
             // owner.

@@ -35,6 +35,10 @@ namespace Interaction
         /// <summary>Camera pivot while seated. Falls back to the seat.</summary>
         public virtual Transform CameraAnchor => cameraAnchor ? cameraAnchor : seatAnchor;
 
+        /// <summary>True for a hiding place rather than a seat: the occupant's body is hidden
+        /// while inside.</summary>
+        public bool ConcealsOccupant => concealsOccupant;
+
         [SerializeField]
         protected Transform seatAnchor;
         [SerializeField]
@@ -42,6 +46,9 @@ namespace Interaction
         [Tooltip("Where the player is placed when leaving. Keep it clear of the station collider.")]
         [SerializeField]
         protected Transform exitAnchor;
+        [Tooltip("Hide the occupant's body while inside, as in a wardrobe or a barrel.")]
+        [SerializeField]
+        protected bool concealsOccupant;
 
         /// <summary>
         /// Clients only read this; changes come from the station's server logic.

@@ -12,6 +12,8 @@ namespace Lorrenix
 {
     [Preserve] public sealed class LorrenixEnemyActor : NetworkBehaviour, IActorLocomotionPresentation, IActorActionPresentation
     {
+        /// <summary>Named codes of the replicated attack byte: a wind-up warns, then resolves into its recovery (wind-up + 2).</summary>
+        public enum AttackKind : byte { None = 0, Melee = 1, Shot = 2, MeleeRecovery = 3, ShotRecovery = 4 }
         public LorrenixShip SpawnVessel;
         public SyncVar<NetworkIdentity> vessel = new();
         public SyncVar<float> gait = new();

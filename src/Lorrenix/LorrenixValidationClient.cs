@@ -331,7 +331,7 @@ namespace Lorrenix
                 ScreenCapture.CaptureScreenshot(parts[2]);
             else if (parts[1] == "capture-warning" && parts.Length >= 3)
             {
-                // Waits up to 10 real seconds for a fire or airstrike attack that started at least
+                // Waits up to 10 real seconds for a shot wind-up (the ranged warning) that started at least
                 // 0.2 s ago and is within 25 of the camera. The delay gives the warning time to
                 // appear before the capture.
                 float deadline = Time.realtimeSinceStartup + 10;
@@ -339,7 +339,7 @@ namespace Lorrenix
                 while (!warned && Time.realtimeSinceStartup < deadline)
                 {
                     warned = UnityEngine.Object.FindObjectsByType<LorrenixEnemyActor>().FirstOrDefault(a =>
-                        a && a.attack.value is LorrenixEnemyAttack.Fire or LorrenixEnemyAttack.Airstrike &&
+                        a && a.attack.value == (byte)LorrenixEnemyActor.AttackKind.Shot &&
                         LorrenixWater.Seconds - a.attackStarted.value >= 0.2 &&
                         Vector3.Distance(a.transform.position, NetworkPlayer.LocalViewCamera.transform.position) < 25);
                     if (!warned) await UniTask.Delay(25);
@@ -461,11 +461,11 @@ namespace Lorrenix
             GameSession session = null;
             FieldInfo initialized = typeof(GameSession).GetField("initialized", BindingFlags.Instance | BindingFlags.NonPublic);
             // Waits up to about 30 seconds (300 × 100 ms) for an initialised session in the
-            // OfflineLan state.
+            // Offline state.
             for (int attempt = 0; attempt < 300; attempt++)
             {
                 session = UnityEngine.Object.FindFirstObjectByType<GameSession>();
-                if (session && (bool)initialized.GetValue(session) && session.State == SessionState.OfflineLan) break;
+                if (session && (bool)initialized.GetValue(session) && session.State == SessionState.Offline) break;
                 await UniTask.Delay(100);
             }
             if (!session || !(bool)initialized.GetValue(session))

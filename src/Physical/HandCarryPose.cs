@@ -11,6 +11,8 @@ namespace Physical
         /// </summary>
         Upright = 0,
         PointForward = 1,
-        HangDown = 2
+        HangDown = 2,
+        /// <summary>Held about the middle of its bounds, its visual up as the length.</summary>
+        Balanced = 3
     }
 }

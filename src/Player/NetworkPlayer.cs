@@ -280,7 +280,7 @@ namespace Player
             : Mathf.Clamp01((Time.time - emoteStartedAt) / EmoteDuration(CurrentEmote));
 
         /// <summary>
-        /// Clamped into Gold..Violet so an out-of-range byte still maps to a palette entry.
+        /// Clamped into Teal..Violet so an out-of-range byte still maps to a palette entry.
         /// </summary>
         public PlayerColorId ColorId => (PlayerColorId)Mathf.Clamp(colorId.value,
             (byte)PlayerColorId.Teal, (byte)PlayerColorId.Violet);

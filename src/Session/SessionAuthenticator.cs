@@ -46,7 +46,7 @@ namespace Session
                 return Deny(SessionJoinDenial.InvalidRequest);
             }
 
-            if (session.State is SessionState.Running or SessionState.Ended)
+            if (session.State is SessionState.Loading or SessionState.InGame)
                 return Deny(SessionJoinDenial.RunAlreadyStarted);
 
             int pendingPlayers = 0, pendingSpectators = 0;

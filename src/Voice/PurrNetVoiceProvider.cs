@@ -129,9 +129,9 @@ namespace Voice
             if (!localPlayer && remoteSpeaking && Time.unscaledTime > remoteSpeakingUntil)
                 remoteSpeaking = false;
             if (localPlayer || playbackSources == null) return;
-            // Ambient mode plays voices flat at any distance; otherwise they are fully 3D.
+            // Global mode plays voices flat at any distance; otherwise they are fully 3D.
             float spatial = NetworkSpectator.Local
-                && NetworkSpectator.Local.VoiceMode == VoiceRenderMode.Ambient ? 0f : 1f;
+                && NetworkSpectator.Local.VoiceMode == SpectatorVoiceMode.Global ? 0f : 1f;
             for (int index = 0; index < playbackSources.Length; index++)
             {
                 var source = playbackSources[index];

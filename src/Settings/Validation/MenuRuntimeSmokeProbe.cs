@@ -59,7 +59,7 @@ namespace Settings.Validation
                 while (Time.realtimeSinceStartup < deadline)
                 {
                     session = FindFirstObjectByType<Session.GameSession>();
-                    if (session && FindFirstObjectByType<MenuView>() && session.State == Session.SessionState.Menu)
+                    if (session && FindFirstObjectByType<MenuView>() && session.State == Session.SessionState.Offline)
                         break;
                     await UniTask.Yield();
                 }

@@ -1,6 +1,6 @@
 // Replacement for PurrNet: the authentication layer (join request from the client, accept or deny by the server).
 using System;
-using System.Text.Json;
+using PurrNet.Packing;
 using System.Threading.Tasks;
 using PurrNet.Transports;
 using UnityEngine;
@@ -38,9 +38,20 @@ namespace PurrNet.Authentication
         internal abstract byte[] EncodeDenial(object denial);
         internal abstract object DecodeDenial(byte[] data);
 
-        private static readonly JsonSerializerOptions Json = new() { IncludeFields = true };
-        protected static byte[] Encode<T>(T value) => JsonSerializer.SerializeToUtf8Bytes(value, Json);
-        protected static T Decode<T>(byte[] data) => JsonSerializer.Deserialize<T>(data, Json);
+        // The payloads travel packed by the packing layer (the registered serializers).
+        private protected static byte[] Encode<T>(T value)
+        {
+            var packer = new BitPacker();
+            Packer<T>.Write(packer, value);
+            return packer.ToArray();
+        }
+
+        private protected static T Decode<T>(byte[] data)
+        {
+            var packer = new BitPacker(data.Length);
+            packer.CopyFrom(data);
+            return Packer<T>.Read(packer);
+        }
     }
 
     public abstract class AuthenticationBehaviour<TRequest, TDenial> : AuthenticationLayer where TDenial : struct
