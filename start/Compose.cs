@@ -40,7 +40,7 @@ namespace Start
                     if (t.IsArray) info.SetValue(component, Array.CreateInstance(t.GetElementType(), 0));
                     else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) info.SetValue(component, Activator.CreateInstance(t));
                     else if (!t.IsAbstract && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsClass && t != typeof(string)
-                             && t.GetCustomAttribute<SerializableAttribute>() != null && t.GetConstructor(Type.EmptyTypes) != null)
+                             && t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null)
                         info.SetValue(component, Activator.CreateInstance(t));
                 }
             return component;
@@ -145,6 +145,7 @@ namespace Start
             player.AddAction("Reload", InputActionType.Button, "<Keyboard>/r");
             player.AddAction("SecureCargo", InputActionType.Button, "<Keyboard>/e");
             player.AddAction("SlotScroll", InputActionType.Value, "<Mouse>/scroll/y");
+            for (int i = 1; i <= 4; i++) player.AddAction("Slot" + i, InputActionType.Button, "<Keyboard>/" + i);
             var spectator = asset.AddActionMap("Spectator");
             Vector(spectator.AddAction("Move", InputActionType.Value), "w", "s", "a", "d");
             spectator.AddAction("Look", InputActionType.Value, "<Mouse>/delta");

@@ -140,6 +140,25 @@ namespace DwarfInn
             }
         }
 
+        /// <summary>
+        /// Server: somebody jumped, waved or barged into the guest at this position. Each kind spends
+        /// its own patience window; while it lasts, an investigating guest is held up looking
+        /// longer, and any other guest glances over.
+        /// </summary>
+        public void ServerNotice(AttentionKind kind, Vector3 position)
+        {
+            if (guest && (guest.IsDead || guest.IsUnconscious)) return;
+            float now = Time.time;
+            bool respond = kind == AttentionKind.Bump
+                ? ShouldRespond(ref bumps, now, maximumResponses, windowSeconds)
+                : ShouldRespond(ref jumps, now, maximumResponses, windowSeconds);
+            if (!respond) return;
+            lastNoticeAt = now;
+            // A distracted investigation re-issues its own look, at what it is investigating.
+            if (ServerDistractInvestigation()) return;
+            Look(position);
+        }
+
         private AttentionKind? KindOf(PerceptionEventType type)
         {
             if (!type)

@@ -317,7 +317,7 @@ namespace DwarfInn
             if (next == state)
                 return;
 
-            // The previous state is kept because "Huh" is only for a change from Unaware straight
+            // The previous state is kept because "Huh" is only for a change from Calm straight
             // to Investigating.
             var previous = state;
             state = next;
@@ -662,7 +662,7 @@ namespace DwarfInn
             foreach (var part in parts)
             {
                 if (part && (added & part.Region) != 0 && part.TryGetStump(out var stump, out var position, out var normal))
-                    BloodFountain.Spawn(stump, position, normal, StumpFountainSeconds);
+                    BloodFountain.Spawn(stump, position, normal, StumpFountainSeconds, 1f);
             }
         }
     }

@@ -146,6 +146,69 @@ namespace DwarfInn
                 for (int f = 0; f < fingers.Length; f++)
                     for (int i = 0; i < 3; i++) if (fingers[f][i]) fingers[f][i].localRotation = restFingers[f][i];
             }
+
+            /// <summary>
+            /// Poses the arm for a strike, blended over its current pose by weight. The hand travels
+            /// along the frame's forward from a guard before the shoulder (extension 0) to full reach
+            /// (1); below 0 it is drawn back for the wind-up. A punch crosses in toward the middle,
+            /// closes the fist and turns it from thumb-up to palm-down by contact, stretching the arm a
+            /// little past its length at full reach; a push keeps the hand open, palm forward. Fingers
+            /// are left alone when keepFingers is set. A hand that would come within 0.3 m of the
+            /// viewer's eye at lookTarget is held at that distance.
+            /// </summary>
+            public void Pose(Quaternion frame, float extension, float weight, bool push, bool keepFingers, Vector3? lookTarget, float age)
+            {
+                weight = Mathf.Clamp01(weight);
+                if (!Upper || !Lower || !Hand || weight <= 0f) return;
+                Vector3 shoulder = Upper.position;
+                float length = Vector3.Distance(shoulder, Lower.position) + Vector3.Distance(Lower.position, Hand.position);
+                // Offsets in the frame, side +1 for the right arm: inward is -side.
+                Vector3 guard = new Vector3(-side * 0.08f, -0.10f, 0.25f);
+                Vector3 reach = push
+                    ? new Vector3(-side * 0.04f, -0.12f, length * 0.9f)
+                    : new Vector3(-side * 0.12f, -0.02f, length * 1.05f);
+                Vector3 target = shoulder + frame * Vector3.LerpUnclamped(guard, reach, extension);
+                if (lookTarget.HasValue)
+                {
+                    Vector3 fromEye = target - lookTarget.Value;
+                    if (fromEye.magnitude < 0.3f)
+                        target = lookTarget.Value + (fromEye.sqrMagnitude > 1e-6f ? fromEye.normalized : frame * Vector3.forward) * 0.3f;
+                }
+
+                // Stretched before solving: the solver measures the bones as they are now.
+                float distance = Vector3.Distance(shoulder, target);
+                if (!push && length > 1e-4f && distance > length)
+                {
+                    float stretch = Mathf.Lerp(1f, Mathf.Min(distance / length, 1.15f), weight);
+                    Lower.localPosition = restLower * stretch;
+                    Hand.localPosition = restHand * stretch;
+                }
+                // The elbow bends out and down, away from the body.
+                Vector3 elbowHint = shoulder + frame * new Vector3(side * 0.45f, -0.35f, -0.10f);
+                Player.RigHandIKMath.Solve(Upper, Lower, Hand, target, elbowHint, weight);
+
+                Vector3 fingersTo = push ? frame * Vector3.up : frame * Vector3.forward;
+                Vector3 palmTo = push
+                    ? frame * Vector3.forward
+                    : Vector3.Slerp(frame * new Vector3(-side, 0f, 0f), frame * Vector3.down, Mathf.Clamp01(age / ContactTime));
+                if (fingerAxis.sqrMagnitude > 0f && palmAxis.sqrMagnitude > 0f)
+                    Hand.rotation = Quaternion.Slerp(Hand.rotation, Player.RigHandIKMath.AlignAxes(fingerAxis, palmAxis, fingersTo, palmTo), weight);
+                if (keepFingers) return;
+
+                // Each joint turns toward the palm about its own curl axis: a fist for a punch, the
+                // rest pose (open) for a push. The thumb folds half as far.
+                for (int f = 0; f < fingers.Length; f++)
+                {
+                    float curl = push ? 0f : f == 4 ? 40f : 85f;
+                    for (int i = 0; i < 3; i++)
+                    {
+                        Transform bone = fingers[f][i];
+                        if (!bone) continue;
+                        Quaternion posed = restFingers[f][i] * Quaternion.AngleAxis(curl, curlAxes[f][i]);
+                        bone.localRotation = Quaternion.Slerp(bone.localRotation, posed, weight);
+                    }
+                }
+            }
         }
     }
 }

@@ -18,6 +18,7 @@ namespace DwarfInn
         public bool IsRepeat{get;private set;}
         bool repeatLeft,repeatRight;EmptyHandAction lastRepeat,queued;
         float deadline,queuedUntil;bool chordLatched;
+        public bool PurrEquals(InnEmptyHandInput other)=>other!=null&&other.Pending==Pending&&other.IsRepeat==IsRepeat&&other.repeatLeft==repeatLeft&&other.repeatRight==repeatRight&&other.lastRepeat==lastRepeat&&other.queued==queued&&other.deadline==deadline&&other.queuedUntil==queuedUntil&&other.chordLatched==chordLatched;
         /// <summary>
         /// Latching the chord after a reset means no new action starts until both buttons have been
         /// released.

@@ -123,6 +123,26 @@ namespace DwarfInn
             return true;
         }
 
+        /// <summary>
+        /// Owner-side mirror of the server's timers: a hand is ready once its own punch cooldown
+        /// and the shared push cooldown have both run out.
+        /// </summary>
+        public bool LocalHandReady(bool right) =>
+            Time.time >= localReadyAt && Time.time >= localPunchReadyAt[right ? 1 : 0];
+
+        /// <summary>Owner: throw a punch with one hand, predicted at once and confirmed by the server.</summary>
+        public bool TryPunch(bool right = false)
+        {
+            if (!isOwner || !_interactions || !_interactions.HandsFree || _interactions.ActiveInteraction ||
+                !_interactions.CanStartInteraction || !LocalHandReady(right)) return false;
+            int hand = right ? 1 : 0;
+            localPunchReadyAt[hand] = Time.time + PunchCooldown;
+            PlayLocal(right ? PlayerVisualAction.PunchRight : PlayerVisualAction.PunchLeft); Ray aim = _interactions.AimRay;
+            // Wire encoding: 0 for a left punch, 1 for a right one.
+            StrikeServerRpc((byte)hand, aim.origin, aim.direction);
+            return true;
+        }
+
         public void PlayLocal(PlayerVisualAction action)
         {
             localAction = action; anticipation = EmptyHandAction.None; localActionAt = Time.time;

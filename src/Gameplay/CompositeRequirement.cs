@@ -5,12 +5,12 @@ using UnityEngine;
 namespace Gameplay
 {
     /// <summary>
-    /// Boolean combinator: all children true (And), any true (Any), or its single child
+    /// Boolean combinator: all children true (All), any true (Any), or its single child
     /// negated (Not). Children are serialized references to other objective assets.
     /// </summary>
     public sealed class CompositeRequirement : ObjectiveRequirement
     {
-        /// <summary>Truth of a composite over already-evaluated children. And fails as soon
+        /// <summary>Truth of a composite over already-evaluated children. All fails as soon
         /// as any child fails; Not swaps Met and Failed of its first child.</summary>
         public static RequirementResult Evaluate<T>(CompositeRequirementMode mode, IReadOnlyList<T> children,
             System.Func<T, RequirementResult> evaluate)
@@ -61,7 +61,7 @@ namespace Gameplay
         }
 
         /// <summary>Any reports the best child's progress since one child can satisfy it;
-        /// And reports the average over all children; Not inverts its first child.</summary>
+        /// All reports the average over all children; Not inverts its first child.</summary>
         public override float Progress
         {
             get
@@ -79,7 +79,7 @@ namespace Gameplay
                 var combined = 0f;
                 foreach (var child in children)
                 {
-                    // Null children add nothing but still count in the And divisor, lowering the
+                    // Null children add nothing but still count in the All divisor, lowering the
                     // average.
                     if (!child)
                     {
@@ -94,14 +94,14 @@ namespace Gameplay
                         combined += child.Progress;
                     }
                 }
-                // The sum is only used for And; Any already holds the largest child value.
+                // The sum is only used for All; Any already holds the largest child value.
                 return mode == CompositeRequirementMode.All ? Mathf.Clamp01(combined / children.Count) : combined;
             }
         }
 
         public override RequirementResult Evaluate(RunController run)
         {
-            // Unassigned children count as pending, so And cannot be met while one is missing.
+            // Unassigned children count as pending, so All cannot be met while one is missing.
             return Evaluate(mode, children, child => child ? child.Evaluate(run) : RequirementResult.Pending);
         }
 

@@ -69,10 +69,10 @@ namespace Gameplay
         /// Clients read this from replicated ticks, so the server-private time multiplier needs no
         /// replication. Zero means no timer, and the value stays at zero after the deadline passes.
         /// </summary>
-        public float RemainingSeconds => State != RunState.Running || phaseEndTick.value <= 0u || !networkManager || networkManager.tickModule == null ? 0f : Mathf.Max(0f, (phaseEndTick.value - networkManager.tickModule.syncedPreciseTick) * networkManager.tickModule.tickDelta);
+        public float RemainingSeconds => State != RunState.Running || phaseEndTick.value <= 0u || !networkManager || networkManager.tickModule == null ? 0f : Mathf.Max(0f, (float)(phaseEndTick.value - networkManager.tickModule.syncedPreciseTick) * networkManager.tickModule.tickDelta);
         public float PhaseElapsedSeconds => State != RunState.Running || phaseStartTick.value <= 0u || !networkManager || networkManager.tickModule == null
                                                 ? 0f
-                                                : Mathf.Max(0f, (networkManager.tickModule.syncedPreciseTick - phaseStartTick.value) * networkManager.tickModule.tickDelta) + phaseSkippedSeconds.value;
+                                                : Mathf.Max(0f, (float)(networkManager.tickModule.syncedPreciseTick - phaseStartTick.value) * networkManager.tickModule.tickDelta) + phaseSkippedSeconds.value;
         public float PhaseProgress
         {
             get

@@ -131,6 +131,6 @@ namespace Lorrenix
 
         [ObserversRpc(runLocally: true)]
         void ImpactObserversRpc(Vector3 point) =>
-            LorrenixProjectileEffects.Impact(point, Vector3.up, false);
+            LorrenixProjectileEffects.Impact(point, Vector3.up, false, 1f);
     }
 }

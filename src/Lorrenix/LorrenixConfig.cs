@@ -19,9 +19,9 @@ namespace Lorrenix
     {
         public static bool NeedsHubCrewRecovery(LorrenixPhase phase, int connected, int alive)
         {
-            // Recovery applies only up to the lobby phase, with someone connected but nobody
+            // Recovery applies only in the Nassau hub phases, with someone connected but nobody
             // alive.
-            return connected > 0 && alive == 0 && phase <= LorrenixPhase.Lobby;
+            return connected > 0 && alive == 0 && phase <= LorrenixPhase.Loading;
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace Lorrenix
             LorrenixShip ship = null;
             // Only resting items that are not posed and not a harpoon bolt in flight ride along
             // with a ship.
-            if (item.State == PhysicalItemState.Idle && !item.IsPoseDriven && GetComponent<LorrenixHarpoonBolt>()?.flying?.value != true)
+            if (item.State == PhysicalItemState.Free && !item.IsPoseDriven && GetComponent<LorrenixHarpoonBolt>()?.flying?.value != true)
                 if (CanUseFrame(networkBody.softParent as LorrenixShip, body.position, true)) ship = networkBody.softParent as LorrenixShip;
                 else foreach (LorrenixShip deck in LorrenixShip.Live) if (CanUseFrame(deck, body.position, false)) { ship = deck; break; }
             // Called only on change to avoid resetting the soft parent every physics step.

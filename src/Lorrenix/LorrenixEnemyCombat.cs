@@ -94,7 +94,7 @@ namespace Lorrenix
             LorrenixSessionState state = LorrenixSessionState.Current;
             if (!isServer || !isSpawned || !initialized || !state) return;
             bool inactive = health.IsDead || (ragdoll && (ragdoll.IsRagdolled || ragdoll.IsRecovering)) || state.IsTransitioning;
-            inactive |= state.phase.value != LorrenixPhase.Sailing && state.phase.value != LorrenixPhase.Boarding;
+            inactive |= state.phase.value != LorrenixPhase.Sailing && state.phase.value != LorrenixPhase.Delivering;
             LorrenixShip ship = vessel.value && vessel.value.TryGetComponent(out LorrenixShip parent) ? parent : null;
             if (inactive) { attack.value = 0; attackTarget = null; gait.value = 0; if (agent.enabled) agent.enabled = false; return; }
             if (attack.value != 0)

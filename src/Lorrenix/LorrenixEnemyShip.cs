@@ -42,9 +42,9 @@ namespace Lorrenix
         {
             var session = LorrenixSessionState.Current;
             if (!isServer || !isSpawned || !initialized || !hull.Initialized || !session) return;
-            // Ships hold still outside the Arriving and Finished phases and during transitions, so
+            // Ships hold still outside the Sailing and Delivering phases and during transitions, so
             // nothing drifts between scenes.
-            if (session.IsTransitioning || !(session.phase.value is LorrenixPhase.Arriving or LorrenixPhase.Finished)) { ship.Frozen = true; return; }
+            if (session.IsTransitioning || !(session.phase.value is LorrenixPhase.Sailing or LorrenixPhase.Delivering)) { ship.Frozen = true; return; }
             ship.Frozen = false;
             // Sinks 1.2 units per second and caps at 12, so Clear runs about 10 seconds after
             // sinking.

@@ -76,7 +76,7 @@ namespace Lorrenix { [Serializable] public sealed class LorrenixEquipmentSocket 
                 if (item.socket.value >= 0 && item.socket.value < sockets.Length && item.Physical.Socket == sockets[item.socket.value].socket) continue;
                 item.installed.value = false; item.socket.value = -1; item.installedRig.value = null;
             }
-            if (item.Physical.HolderCount > 0 || item.Physical.State != PhysicalItemState.Idle) continue;
+            if (item.Physical.HolderCount > 0 || item.Physical.State != PhysicalItemState.Free) continue;
             // A resting, unheld item within 0.7 units of a free socket of its kind snaps into that
             // socket.
             int snap = Array.FindIndex(sockets, s => s.kind == item.definition.kind && s.socket && !s.socket.Occupant && Vector3.Distance(item.transform.position, s.socket.transform.position) < .7f);

@@ -129,17 +129,17 @@ namespace Lorrenix
         /// <summary>
         /// Tying needs a loaded, unfitted gun; releasing needs a fitted line.
         /// </summary>
-        public override bool IsActionable=>gun&&(action==LorrenixHarpoonLineActionKind.Attach?gun.loaded.value&&!gun.lineFitted.value:gun.lineFitted.value);
-        public override string Prompt=>action==LorrenixHarpoonLineActionKind.Attach?"Tie recovery line · optional":"Release line · rope is lost";
+        public override bool IsActionable=>gun&&(action==LorrenixHarpoonLineActionKind.Tie?gun.loaded.value&&!gun.lineFitted.value:gun.lineFitted.value);
+        public override string Prompt=>action==LorrenixHarpoonLineActionKind.Tie?"Tie recovery line · optional":"Release line · rope is lost";
         protected override bool CanInteractWith(InteractionController player,out string reason)
         {reason="";if(!IsActionable||!player.HandsFree||LorrenixSessionState.Current==null||LorrenixSessionState.Current.IsTransitioning){reason="Free hands; idle mechanism required.";return false;}
-            if(action==LorrenixHarpoonLineActionKind.Attach&&LorrenixSessionState.Current.ropes.value<=0){reason="No rope; untethered firing remains available.";return false;}
+            if(action==LorrenixHarpoonLineActionKind.Tie&&LorrenixSessionState.Current.ropes.value<=0){reason="No rope; untethered firing remains available.";return false;}
             return true;}
         /// <summary>
         /// Rechecked on the server at completion because rope stock or gun state may have changed
         /// during the 0.75 second hold.
         /// </summary>
-        protected override void OnInteractionCompleted(InteractionController player){if(isServer&&CanInteractWith(player,out _)){if(action==LorrenixHarpoonLineActionKind.Attach)gun.TieLine();else gun.Release();}}
+        protected override void OnInteractionCompleted(InteractionController player){if(isServer&&CanInteractWith(player,out _)){if(action==LorrenixHarpoonLineActionKind.Tie)gun.TieLine();else gun.Release();}}
     }
 
     [Preserve]

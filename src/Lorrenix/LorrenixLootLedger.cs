@@ -5,6 +5,7 @@ public sealed class LorrenixLootLedger:IPurrEquatable<LorrenixLootLedger>{
  int penalty;
  public int Gross{get;private set;}
  public int Net=>Mathf.Max(0,Gross-penalty);
+ public bool PurrEquals(LorrenixLootLedger other)=>other!=null&&other.Gross==Gross&&other.penalty==penalty&&other.credited.SetEquals(credited);
  public void Reset(int unpaidPenalty){credited.Clear();Gross=0;penalty=Mathf.Max(0,unpaidPenalty);}
  /// <summary>
  /// Each id pays once; empty ids and negative values are refused. The payout is the change in Net,

@@ -2,6 +2,7 @@ using System;
 using Interaction;
 using Physical;
 using Player;
+using PurrNet;
 using UnityEngine;
 using UnityEngine.UI;
 

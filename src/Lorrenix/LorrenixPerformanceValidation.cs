@@ -86,7 +86,7 @@ namespace Lorrenix
                 }
                 if (!session || frames.Count == 0) return;
                 frames.Sort();
-                float duration = Time.realtimeSinceStartup - measurementStart;
+                float duration = (float)(Time.realtimeSinceStartup - measurementStart);
                 string weatherEnd = LorrenixWeather.Current ? LorrenixWeather.Current.kind.value.ToString() : "Unavailable";
                 unchecked {
                 Debug.LogFormat(LogType.Log, LogOption.NoStacktrace, null,

@@ -182,12 +182,12 @@ namespace Lorrenix
             guidance.text = s.manifestCount.value > 0
                 ? $"Cargo {s.delivered.value}/{s.manifestCount.value} delivered · {s.destroyed.value} lost · {s.deaths.value} crew deaths"
                 : "Choose a shipment at the dock.";
-            // In Harbor and Plugin the shop basket replaces the cargo text, and a pending treasury
-            // in Harbor replaces it again; later phases append to whichever text won.
-            if (s.Shop && (s.phase.value == LorrenixPhase.Harbor || s.phase.value == LorrenixPhase.Plugin))
+            // In AtNassau and Loading the shop basket replaces the cargo text, and a pending treasury
+            // in AtNassau replaces it again; later phases append to whichever text won.
+            if (s.Shop && (s.phase.value == LorrenixPhase.AtNassau || s.phase.value == LorrenixPhase.Loading))
                 guidance.text = s.Shop.basketSummary.value;
             var treasury = s.GetComponent<LorrenixTreasury>();
-            if (treasury && treasury.pending.value && s.phase.value == LorrenixPhase.Harbor)
+            if (treasury && treasury.pending.value && s.phase.value == LorrenixPhase.AtNassau)
                 guidance.text = $"Treasury · {treasury.remaining.value} loads to unload\nTreasure credited {treasury.lootPayment.value} coins";
 
             if (s.phase.value == LorrenixPhase.Loading)
@@ -196,7 +196,7 @@ namespace Lorrenix
                 guidance.text += "\n" + (ready ? "Ready · empty hands, then hold Depart at the wheel." : "Departure · " + readinessReason);
             }
 
-            if (s.phase.value == LorrenixPhase.Cruise || s.phase.value == LorrenixPhase.Departure)
+            if (s.phase.value == LorrenixPhase.Sailing || s.phase.value == LorrenixPhase.Delivering)
             {
                 var target = LorrenixNavigationRules.DeliveryTarget(s.config.destinationDistance, true);
                 float distance = Vector2.Distance(new Vector2(s.ship.transform.position.x, s.ship.transform.position.z), new Vector2(target.x, target.z));
@@ -226,7 +226,7 @@ namespace Lorrenix
             ((RectTransform)guidance.transform.parent).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, desired + 24);
 
             var hull = s.ship ? s.ship.GetComponent<LorrenixHull>() : null;
-            hud.shipPanel.SetActive(hull && (s.phase.value == LorrenixPhase.Departure || s.phase.value == LorrenixPhase.Cruise));
+            hud.shipPanel.SetActive(hull && (s.phase.value == LorrenixPhase.Sailing || s.phase.value == LorrenixPhase.Delivering));
             hud.shipStatus.text = hull ? $"SHIP · {hull.Leaks} leaks\nFlooding {hull.flooding.value:0}%" : "";
             hud.floodFill.fillAmount = hull ? Mathf.Clamp01(hull.flooding.value / 100) : 0;
             vitals.text = swim && swim.Incapacitated ? $"RESCUE NEEDED · {swim.rescue.value:0}s"

@@ -82,7 +82,7 @@ public sealed class LorrenixWater : MonoBehaviour
         presentationMaterial.SetFloat("_PhysicsTest", physicsTest ? 1 : 0);
         // This phase test matches the one in LorrenixWeather.Shelter, so the shader and the CPU
         // height agree on when mission waves apply.
-        presentationMaterial.SetFloat("_MissionActive", state && state.phase.value is not (LorrenixPhase.Port or LorrenixPhase.Recognition or LorrenixPhase.Returning) ? 1 : 0);
+        presentationMaterial.SetFloat("_MissionActive", state && state.phase.value is not (LorrenixPhase.AtNassau or LorrenixPhase.Loading or LorrenixPhase.Returning) ? 1 : 0);
     }
     void OnDestroy() { if (Current == this) Current = null; if (mesh) Destroy(mesh); if (presentationMaterial) Destroy(presentationMaterial); }
 }
@@ -112,13 +112,13 @@ public sealed class LorrenixWeather : NetworkBehaviour
     void Update()
     {
         var state = LorrenixSessionState.Current; if (!isSpawned || !isServer || !state || state.IsTransitioning) return;
-        // Only phase changes trigger this. Entering Port forces clear weather, and entering
+        // Only phase changes trigger this. Entering AtNassau forces clear weather, and entering
         // Sailing resets the sequence and waits 25 seconds before the first change.
-        if (priorPhase != state.phase.value) { priorPhase = state.phase.value; if (priorPhase == LorrenixPhase.Port) Change(LorrenixWeatherKind.Clear); if (priorPhase == LorrenixPhase.Sailing) { sequence = 0; nextChange = LorrenixWater.Seconds + 25; } }
+        if (priorPhase != state.phase.value) { priorPhase = state.phase.value; if (priorPhase == LorrenixPhase.AtNassau) Change(LorrenixWeatherKind.Clear); if (priorPhase == LorrenixPhase.Sailing) { sequence = 0; nextChange = LorrenixWater.Seconds + 25; } }
         // The seed is derived from the board seed plus 157 per step, so a voyage replays the same
         // weather order on the server. If there is no board, 731 is used.
         if (state.phase.value != LorrenixPhase.Sailing || LorrenixWater.Seconds < nextChange) return; var board = state.GetComponent<LorrenixMissionBoard>(); var random = new System.Random((board ? board.seed.value : 731) + sequence++ * 157);
-        Change(new[] { LorrenixWeatherKind.Clear, LorrenixWeatherKind.AdvisorySquall, LorrenixWeatherKind.StormLine, LorrenixWeatherKind.PatrolEvasion, LorrenixWeatherKind.RunningStorm }[random.Next(5)]);
+        Change(new[] { LorrenixWeatherKind.Clear, LorrenixWeatherKind.Rain, LorrenixWeatherKind.Storm, LorrenixWeatherKind.Mist, LorrenixWeatherKind.Hurricane }[random.Next(5)]);
         // After the first change, the weather changes every 65 seconds.
         nextChange = LorrenixWater.Seconds + 65;
     }
@@ -132,7 +132,7 @@ public sealed class LorrenixWeather : NetworkBehaviour
     /// at the edge.
     /// </summary>
     public static readonly Vector4 HurricaneArea = new(115, 430, 65, 0);
-    public static float Shelter(Vector3 point) => LorrenixSessionState.Current && LorrenixSessionState.Current.phase.value is not (LorrenixPhase.Port or LorrenixPhase.Recognition or LorrenixPhase.Returning) ? DockShelter(point) : 0;
+    public static float Shelter(Vector3 point) => LorrenixSessionState.Current && LorrenixSessionState.Current.phase.value is not (LorrenixPhase.AtNassau or LorrenixPhase.Loading or LorrenixPhase.Returning) ? DockShelter(point) : 0;
     public static float DockShelter(Vector3 point) => Mathf.Clamp01((point.z - ShelterBounds.x) / ShelterBounds.y) * Mathf.Clamp01((ShelterBounds.z - point.z) / ShelterBounds.w);
     public float HurricaneWeight(Vector3 point)
     {
@@ -177,7 +177,7 @@ public sealed class LorrenixVoyageWorld : NetworkBehaviour
             PopulateEncounters(state); return;
         }
         // Port restock is checked at most once per second.
-        if (!isServer || !isSpawned || !state || state.phase.value != LorrenixPhase.Port || state.IsTransitioning || Time.time < nextStarterToolCheck) return;
+        if (!isServer || !isSpawned || !state || state.phase.value != LorrenixPhase.AtNassau || state.IsTransitioning || Time.time < nextStarterToolCheck) return;
         nextStarterToolCheck = Time.time + 1;
         if (navigationPrefabs == null) return;
         for (int index = 0; index < navigationPrefabs.Length; index++)
@@ -194,12 +194,12 @@ public sealed class LorrenixVoyageWorld : NetworkBehaviour
         // The seed is XORed so the encounter stream differs from the treasure stream, which uses
         // the same board seed.
         var rng = new System.Random((state.Board ? state.Board.seed.value : populatedTransition) ^ 0x6FA9);
-        // Only the first mission in the first period gets a single Raiders ship. Otherwise there
+        // Only the first mission in the first period gets a single British ship. Otherwise there
         // are two ships with random factions.
         var baseline = state.Board && state.Board.selected.value == 0 && state.Run && state.Run.period.value == 0;
         for (int i = 0, count = baseline ? 1 : 2; i < count; i++)
         {
-            var ship = Instantiate(enemyShipPrefab, new(i == 0 ? -145 : 140, 0, i == 0 ? 330 : 600), Quaternion.Euler(0, i == 0 ? 40 : -40, 0)); SceneManager.MoveGameObjectToScene(ship, gameObject.scene); var enemy = ship.GetComponent<LorrenixEnemyShip>(); enemy.SetFaction(baseline ? LorrenixEnemyFaction.Raiders : (LorrenixEnemyFaction)rng.Next(4)); networkManager.Spawn(ship); enemies.Add(enemy); var vessel = ship.GetComponent<LorrenixShip>();
+            var ship = Instantiate(enemyShipPrefab, new(i == 0 ? -145 : 140, 0, i == 0 ? 330 : 600), Quaternion.Euler(0, i == 0 ? 40 : -40, 0)); SceneManager.MoveGameObjectToScene(ship, gameObject.scene); var enemy = ship.GetComponent<LorrenixEnemyShip>(); enemy.SetFaction(baseline ? LorrenixEnemyFaction.British : (LorrenixEnemyFaction)rng.Next(4)); networkManager.Spawn(ship); enemies.Add(enemy); var vessel = ship.GetComponent<LorrenixShip>();
 
             for (int crew = 0; crew < 3; crew++)
             {

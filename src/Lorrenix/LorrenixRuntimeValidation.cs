@@ -142,7 +142,7 @@ namespace Lorrenix
                     state.AcceptJob(int.Parse(command[2]));
                     break;
                 case "heavy-offers":
-                    if (state.phase.value != LorrenixPhase.Mission || !state.Board || !state.Run ||
+                    if (state.phase.value != LorrenixPhase.AtNassau || !state.Board || !state.Run ||
                         NetworkPlayer.LivePlayers.Count(p => p && p.IsPlayableRole) < 2)
                         throw new InvalidOperationException("Heavy offer fixture requires a cooperative Nassau session");
                     // Put the run in period 1 before picking the seed, which RefreshOffers then
@@ -565,10 +565,10 @@ namespace Lorrenix
                 case "sea-test":
                 case "berth":
                 {
-                    // Placement needs a voyage scene, Sailing or Delivered, and no transition in
+                    // Placement needs a voyage scene, Sailing or Delivering, and no transition in
                     // progress.
                     if (state.IsTransitioning ||
-                        state.phase.value is not (LorrenixPhase.Sailing or LorrenixPhase.Delivered))
+                        state.phase.value is not (LorrenixPhase.Sailing or LorrenixPhase.Delivering))
                         throw new InvalidOperationException("Sea/berth placement requires an active voyage environment");
                     // Anchor the ship with the sail down so it holds still after it is moved.
                     state.ship.anchor.value = true;

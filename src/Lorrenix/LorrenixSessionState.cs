@@ -34,7 +34,7 @@ namespace Lorrenix {
         return true;
     }
 
-    public SyncVar<LorrenixPhase> phase = new(LorrenixPhase.Nassau);
+    public SyncVar<LorrenixPhase> phase = new(LorrenixPhase.AtNassau);
     public SyncVar<int> wallet = new();
     public SyncVar<int> ropes = new(6);
     public SyncVar<int> delivered = new();
@@ -120,14 +120,14 @@ namespace Lorrenix {
         // during transitions, after settlement and once the run has failed.
         if (!isServer || IsTransitioning || settled || (Run && Run.failed.value)) return;
 
-        if (phase.value is LorrenixPhase.Underway or LorrenixPhase.Delivering) {
+        if (phase.value is LorrenixPhase.Sailing or LorrenixPhase.Delivering) {
             if (ship.transform.position.z > config.destinationDistance - 14f)
                 phase.value = LorrenixPhase.Delivering;
             // A box counts as delivered only when it is free, not held, not tied to a cleat,
             // intact, off the ship and inside the receiving area. The loop iterates a copy because
             // Deliver despawns boxes.
             foreach (LorrenixCargo box in cargo.ToArray())
-                if (box && !box.Delivered && box.GetComponent<PhysicalItem>().State == PhysicalItemState.Available
+                if (box && !box.Delivered && box.GetComponent<PhysicalItem>().State == PhysicalItemState.Free
                     && box.GetComponent<PhysicalItem>().HolderCount == 0 && box.cleat.value < 0
                     && !ship.Contains(box.transform.position) && box.integrity.value > 0 && InDeliveryArea(box.transform.position))
                     Deliver(box);
@@ -140,14 +140,14 @@ namespace Lorrenix {
             ropes.value = 0;
             LorrenixItemLifecycle.LoseLooseShipItems(this);
             deadPlayers.Clear(); deaths.value = 0;
-            TransitionAsync("LorrenixNassau").Forget();
+            TransitionAsync("LorrenixNassau", false).Forget();
             return;
         }
         foreach (NetworkPlayer player in players)
             if (player.IsDead) RecordDeath(player.owner);
         // When every playable crew member is dead underway, the voyage settles as a wipe with no
         // pay, and the crew return after a 4 s delay.
-        if (phase.value is LorrenixPhase.Underway or LorrenixPhase.Delivering && players.Length > 0 && players.All(p => p.IsDead))
+        if (phase.value is LorrenixPhase.Sailing or LorrenixPhase.Delivering && players.Length > 0 && players.All(p => p.IsDead))
             { Settle(true); ReturnAsync(true).Forget(); }
     }
 
@@ -160,7 +160,7 @@ namespace Lorrenix {
     }
 
     public void AcceptJob(int offerIndex = 0) {
-        if (!isServer || phase.value != LorrenixPhase.Nassau || IsTransitioning || (Run && Run.failed.value)) return;
+        if (!isServer || phase.value != LorrenixPhase.AtNassau || IsTransitioning || (Run && Run.failed.value)) return;
         LorrenixTreasury treasury = GetComponent<LorrenixTreasury>();
         if (treasury != null && treasury.pending.value) {
             notice.value = "Unload recovered treasure at Nassau, or finish cashout with the treasury clerk.";
@@ -209,7 +209,7 @@ namespace Lorrenix {
         cargo.Clear();
     }
 
-    public void RefreshOffers() { if (isServer && phase.value == LorrenixPhase.Nassau) CreateShipment(); }
+    public void RefreshOffers() { if (isServer && phase.value == LorrenixPhase.AtNassau) CreateShipment(); }
 
     public bool CanDepart(bool returning, out string reason) {
         reason = "";
@@ -245,7 +245,7 @@ namespace Lorrenix {
 
     public void FinishDelivery() { if (isServer && phase.value == LorrenixPhase.Delivering && !settled) Settle(false); }
     public void FailVoyage(bool crewWipe) {
-        if (!isServer || settled || IsTransitioning || phase.value is not (LorrenixPhase.Underway or LorrenixPhase.Delivering)) return;
+        if (!isServer || settled || IsTransitioning || phase.value is not (LorrenixPhase.Sailing or LorrenixPhase.Delivering)) return;
         Settle(true, crewWipe);
         if (!crewWipe) notice.value = "The ship sank. Loose supplies and cargo were lost. Installed equipment will be restored at Nassau.";
         ReturnAsync(crewWipe).Forget();
@@ -291,7 +291,7 @@ namespace Lorrenix {
     }
 
     public void BuyRope() {
-        if (!isServer || phase.value is not (LorrenixPhase.Nassau or LorrenixPhase.Loading)) return;
+        if (!isServer || phase.value is not (LorrenixPhase.AtNassau or LorrenixPhase.Loading)) return;
         if (!LorrenixRules.BuyRope(wallet.value, ropes.value, config.ropePrice, out int walletValue, out int ropeValue)) { notice.value = "A rope costs 2 coins."; return; }
         wallet.value = walletValue; ropes.value = ropeValue;
     }
@@ -367,7 +367,7 @@ namespace Lorrenix {
             // The ship is moved to the origin before anything is placed, so the relative poses
             // saved earlier map onto the new deck. For example, a box 2 m off the hull centre
             // lands 2 m from the centre again.
-            ship.Place(Vector3.zero);
+            ship.Place(Vector3.zero, Quaternion.identity);
             if (!ship.GetComponentInChildren<LorrenixHandControl>()) { ship.anchor.value = true; ship.sail.value = 0; ship.Steering = 0; }
             foreach (KeyValuePair<LorrenixCargo, (Vector3, Quaternion, bool)> pose in positions) if (pose.Key) {
                 Rigidbody body = pose.Key.GetComponent<Rigidbody>();
@@ -376,7 +376,7 @@ namespace Lorrenix {
                 // Velocity is cleared only on non-kinematic bodies, so momentum left over from the
                 // old scene can't throw a box off the deck.
                 if (!body.isKinematic) { body.linearVelocity = Vector3.zero; body.angularVelocity = Vector3.zero; }
-                pose.Key.SuppressImpacts();
+                pose.Key.SuppressImpacts(1f);
             }
             foreach (KeyValuePair<LorrenixItem, (Vector3, Quaternion, bool)> pose in itemPositions)
                 if (pose.Key) {
@@ -385,7 +385,7 @@ namespace Lorrenix {
                     body.rotation = ship.transform.rotation * pose.Value.Item2;
                     SetNetworkKinematic(body, pose.Value.Item3);
                     if (!body.isKinematic) { body.linearVelocity = Vector3.zero; body.angularVelocity = Vector3.zero; }
-                    pose.Key.GetComponent<LorrenixLoot>()?.SuppressImpacts();
+                    pose.Key.GetComponent<LorrenixLoot>()?.SuppressImpacts(1f);
                 }
             foreach (NetworkPlayer p in NetworkPlayer.LivePlayers) if (p && p.IsPlayableRole) {
                 if (!voyageTarget) { p.ServerRevive(); p.GetComponent<LorrenixSwimmer>().ServerReset(); }
@@ -409,13 +409,13 @@ namespace Lorrenix {
                 // are made. AcceptJob stays blocked until the cashout is finished.
                 if (deliverRecovery) DiscardMissionCargo(); else CreateShipment();
                 if (Shop) { if (!Run || !Run.failed.value) Shop.Restock(this); }
-                phase.value = LorrenixPhase.Nassau; settled = false;
+                phase.value = LorrenixPhase.AtNassau; settled = false;
                 notice.value = deliverRecovery
                     ? "Nassau: unload recovered treasure in the marked treasury receiving area. Finish cashout there before taking a new job."
                     : "Nassau: choose a contract and stage supplies at the dock.";
             } else {
                 if (Shop) Shop.FinishDeparture();
-                phase.value = LorrenixPhase.Underway;
+                phase.value = LorrenixPhase.Sailing;
                 notice.value = "Untie the sail rope to deploy canvas. Grip the wheel and sail north to delivery.";
             }
         } catch (Exception e) {

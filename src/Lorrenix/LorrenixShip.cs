@@ -160,7 +160,7 @@ public sealed class LorrenixShip : NetworkBehaviour, Player.IMovingSurface, Play
         if (isServer)
         {
             var session = LorrenixSessionState.Current;
-            bool seaplay = session && (session.physicsTest || session.phase.value is LorrenixPhase.Departing or LorrenixPhase.Voyage);
+            bool seaplay = session && (session.physicsTest || session.phase.value is LorrenixPhase.Sailing or LorrenixPhase.Delivering);
             var equipment = GetComponent<LorrenixEquipmentRig>();
             float sailSpeed = equipment ? equipment.SailSpeed : config.shipSpeed;
             float sailAcceleration = equipment ? equipment.SailAcceleration : config.acceleration;

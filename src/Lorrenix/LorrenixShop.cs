@@ -50,9 +50,9 @@ namespace Lorrenix
             {
                 if (!definition || !definition.prefab) throw new InvalidOperationException("Shop item definition/prefab is missing.");
                 if (state.Run && state.Run.period.value < definition.unlockPeriod) continue;
-                // Cannons get four copies, couplings and paint two, and everything else one.
+                // Cannons get four copies and everything else one.
                 int stock = definition.kind == LorrenixItemKind.Cannon ? 4
-                    : definition.kind is LorrenixItemKind.Coupling or LorrenixItemKind.Paint ? 2 : 1;
+                    : 1;
                 for (int i = 0; i < stock; i++)
                 {
                     // Lays out displays in rows of five, 1.2 apart. For example, slot 7 lands at x
@@ -212,7 +212,7 @@ namespace Lorrenix
         internal override void ServerExit(Interaction.InteractionController player)
         {
             // Zeroes the helm on exit so the ship does not keep turning.
-            if (isServer && player && occupant.value == player.OwnerId) { occupant.value = null; player.ServerSetStation(null); if (control == ShipControl.Ship) ship.Steering = 0f; }
+            if (isServer && player && occupant.value == player.OwnerId) { occupant.value = null; player.ServerSetStation(null); if (control == ShipControl.Helm) ship.Steering = 0f; }
         }
         private void Update()
         {
@@ -227,12 +227,12 @@ namespace Lorrenix
             var motor = controller.GetComponent<Player.PlayerMotor>();
             // Sends one zero-steer input when controls are paused, so the helm does not hold its
             // last value.
-            if (!motor || !motor.InputActive || Debugging.PauseMenuView.IsOpen || Settings.OptionsView.Active) { if (!controlsSuspended && control == ShipControl.Ship) InputServerRpc(0f); controlsSuspended = true; return; }
+            if (!motor || !motor.InputActive || Debugging.PauseMenuView.IsOpen || Settings.OptionsView.Active) { if (!controlsSuspended && control == ShipControl.Helm) InputServerRpc(0f); controlsSuspended = true; return; }
             controlsSuspended = false;
             // An anchor press skips the 0.05 second input throttle so a tap is never lost.
             bool anchorPress = control == ShipControl.Anchor && motor.GetAction("MainInteract").WasPressedThisFrame();
             if (!anchorPress && Time.unscaledTime < nextInputAt) return; nextInputAt = Time.unscaledTime + .05f;
-            float axis = 0f; var move = motor.GetAction("Move").ReadValue<Vector2>(); axis = control == ShipControl.Ship ? move.x : move.y;
+            float axis = 0f; var move = motor.GetAction("Move").ReadValue<Vector2>(); axis = control == ShipControl.Helm ? move.x : move.y;
             // The press toggles the anchor: -1 lowers it and +1 raises it.
             if (anchorPress) axis = ship.anchor.value ? 1 : -1;
             InputServerRpc(Mathf.Clamp(axis, -1f, 1f));
@@ -242,7 +242,7 @@ namespace Lorrenix
             // Only the current occupant is accepted, and non-finite values are rejected so NaN
             // cannot corrupt ship state.
             if (!float.IsFinite(axis) || info.sender != occupant.value || LorrenixSessionState.Current.IsTransitioning) return;
-            if (control == ShipControl.Ship) ship.Steering = Mathf.Clamp(axis, -1f, 1f);
+            if (control == ShipControl.Helm) ship.Steering = Mathf.Clamp(axis, -1f, 1f);
             // Each accepted input nudges the sail by up to 0.04 within 0 to 1. At the 0.05 second
             // throttle that is about 0.8 per second.
             if (control == ShipControl.Sail) ship.sail.value = Mathf.Clamp01(ship.sail.value + axis * .04f);

@@ -34,9 +34,9 @@ namespace Lorrenix
         public override Interaction.InteractionMode Mode => Interaction.InteractionMode.Hold;
         public override float Duration => .8f;
         /// <summary>
-        /// Consumable supplies are rope; every other kind gets the rum prompt and heals 25.
+        /// Rope supplies add rope; every other kind gets the rum prompt and heals 25.
         /// </summary>
-        public override string Prompt => supply && supply.definition && supply.definition.kind == LorrenixItemKind.Consumable ? "Add rope to crew supplies" : "Drink rum · heal 25";
+        public override string Prompt => supply && supply.definition && supply.definition.kind == LorrenixItemKind.Rope ? "Add rope to crew supplies" : "Drink rum · heal 25";
         protected override bool CanInteractWith(Interaction.InteractionController player, out string reason)
         {
             if (!base.CanInteractWith(player, out reason)) return false;
@@ -47,7 +47,7 @@ namespace Lorrenix
         {
             // Re-checks on the server, since client state may be stale when the hold finishes.
             if (!isServer || !CanInteractWith(player, out _) || !supply.Consume(1)) return;
-            if (supply.definition.kind == LorrenixItemKind.Consumable) LorrenixSessionState.Current.ropes.value++;
+            if (supply.definition.kind == LorrenixItemKind.Rope) LorrenixSessionState.Current.ropes.value++;
             else player.GetComponent<Physical.NetworkHealth>().ServerHeal(25f);
             // An emptied supply is destroyed once its last unit is used.
             if (supply.units.value == 0) supply.DestroyItem();

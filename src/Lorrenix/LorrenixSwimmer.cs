@@ -63,7 +63,7 @@ namespace Lorrenix
             if(!item || item.Unpaid || !item.definition)return false;
             // An anchor load only fits the drop whose rope it is bound to.
             if(target is LorrenixAnchorDrop drop){var load=item.GetComponent<LorrenixAnchorLoad>();return load is not null && load.Bound && load.Rope==drop.rope;}
-            if((target is LorrenixCannon && (item.definition.kind==LorrenixItemKind.CannonBore || item.definition.kind==LorrenixItemKind.LoadedBomb))||(target is LorrenixHarpoon && item.definition.kind==LorrenixItemKind.HarpoonBolt)||(target is LorrenixHullWork && item.definition.kind==LorrenixItemKind.Hammer))return true;
+            if((target is LorrenixCannon && (item.definition.kind==LorrenixItemKind.PowderCharge || item.definition.kind==LorrenixItemKind.Cannonball))||(target is LorrenixHarpoon && item.definition.kind==LorrenixItemKind.HarpoonBolt)||(target is LorrenixHullWork && item.definition.kind==LorrenixItemKind.Hammer))return true;
             return false;
         }
         public bool ShouldOffer(NetworkInteraction target)

@@ -65,10 +65,10 @@ namespace Lorrenix
         void Update()
         {
             var state = LorrenixSessionState.Current;
-            // Payout runs only on the server, after arrival, and during Setup when no transition
+            // Payout runs only on the server, after arrival, and at Nassau when no transition
             // is in progress.
             if (!isServer || !isSpawned || !pending.value || !arrived || !state || state.IsTransitioning ||
-                state.phase.value != LorrenixPhase.Setup) return;
+                state.phase.value != LorrenixPhase.AtNassau) return;
             resolved.Clear();
             foreach (var item in LorrenixItem.Live)
             {
@@ -118,7 +118,7 @@ namespace Lorrenix
             // base payment plus the credited treasure.
             if (!state.physicsTest && state.Run)
                 state.Run.CompleteVoyage(voyageId, basePayment + lootPayment.value);
-            if (state.phase.value == LorrenixPhase.Setup)
+            if (state.phase.value == LorrenixPhase.AtNassau)
             {
                 state.RefreshOffers();
                 state.notice.value = $"Voyage paid {basePayment + lootPayment.value} coins, including {lootPayment.value} treasure. Choose the next contract.";
@@ -135,7 +135,7 @@ namespace Lorrenix
         protected override bool CanInteractWith(InteractionController player, out string reason)
         {
             var state = LorrenixSessionState.Current;
-            var pending = state && state.phase.value == LorrenixPhase.Setup && !state.IsTransitioning &&
+            var pending = state && state.phase.value == LorrenixPhase.AtNassau && !state.IsTransitioning &&
                 state.GetComponent<LorrenixTreasury>() is { } treasury && treasury.pending.value;
             reason = pending ? "" : "No treasure cashout pending.";
             return pending;

@@ -236,9 +236,9 @@ namespace Lorrenix
                 // earlier look command.
                 typeof(InteractionController).GetMethod("RefreshOptions", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(interaction, null);
-                // Using SecondaryAction while at a station means leaving the station. This path
+                // Using Secondary while at a station means leaving the station. This path
                 // logs and returns early, skipping the completion log at the end.
-                if (channel == InteractionChannel.SecondaryAction && interaction.CurrentStation)
+                if (channel == InteractionChannel.Secondary && interaction.CurrentStation)
                 {
                     MethodInfo leave = typeof(InteractionController)
                         .GetMethod("RequestExitStationServerRpc", BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);

@@ -14,3 +14,6 @@ namespace Mosaic.Input
     {
     }
 }
+
+// Replacement for the package container namespace that SceneFlow imports without using a member of it.
+namespace DotNetPackageContainer { internal static class NamespaceAnchor { } }

@@ -163,6 +163,7 @@ namespace UnityEngine
             [typeof(PL.Update.ScriptRunDelayedDynamicFrameRate)] = Coroutines.RunDelayed,
             [typeof(PL.Update.ScriptRunDelayedTasks)] = UnitySynchronizationContext.ExecuteTasks,
             [typeof(PL.PreLateUpdate.ScriptRunBehaviourLateUpdate)] = () => Engine.RunMessage(t => t.LateUpdate),
+            [typeof(PL.PostLateUpdate.UpdateAllRenderers)] = Rendering.RenderPipelineManager.RenderFrame,
             [typeof(PL.PostLateUpdate.FinishFrameRendering)] = Coroutines.RunEndOfFrame,
             [typeof(PL.PostLateUpdate.TriggerEndOfFrameCallbacks)] = Engine.ProcessDestroyQueue,
         };

@@ -1,0 +1,111 @@
+// Compositions of the prefabs: the player object the spawners create, and the Resources prefabs code loads by name.
+using Debugging;
+using DwarfInn;
+using Interaction;
+using Physical;
+using Player;
+using UnityEngine;
+using UnityEngine.UI;
+using static Start.Compose;
+
+namespace Start
+{
+    static class Prefabs
+    {
+        static GameObject s_Player;
+
+        // One player prefab per run (assets die with EngineHost.Shutdown); the spawners instantiate it per joined player.
+        public static GameObject Player()
+        {
+            if (s_Player) return s_Player;
+            return s_Player = EngineHost.ComposePrefab(() =>
+            {
+                var go = Go("Player");
+                var actions = Actions();
+                var character = go.Add<CharacterController>();
+                var pivot = Go("Camera Pivot", go.transform).transform;
+                pivot.localPosition = new Vector3(0, 1.6f, 0);
+                var motion = Go("Camera Motion", pivot).transform;
+                var camera = Go("Player Camera", motion).Add<Camera>();
+                var hud = Go("Interaction HUD", camera.transform);
+                var carry = Go("Carry Anchor", camera.transform).transform;
+                carry.localPosition = new Vector3(0, -0.3f, 0.8f);
+
+                var motor = go.Add<PlayerMotor>().Set("actions", actions).Set("cameraPivot", pivot);
+                var presentation = go.Add<PlayerPresentation>().Set("cameraMotion", motion).Set("cameraPivot", pivot);
+                var interactions = go.Add<InteractionController>().Set("aim", camera.transform).Set("carryAnchor", carry);
+                var ragdoll = go.Add<NetworkRagdoll>();
+                var dismemberment = go.Add<NetworkDismemberment>();
+                var handle = go.Add<RagdollHandle>();
+                var health = go.Add<NetworkHealth>();
+                var spectator = go.Add<NetworkSpectator>().Set("viewCamera", camera).Set("actions", actions);
+                go.Add<NetworkPlayer>().Set("motor", motor).Set("playerCamera", camera).Set("interactionHud", hud)
+                    .Set("presentation", presentation).Set("interactions", interactions).Set("spectator", spectator)
+                    .Set("characterController", character).Set("ragdoll", ragdoll).Set("dismemberment", dismemberment)
+                    .Set("ragdollHandle", handle).Set("health", health);
+                return go;
+            });
+        }
+
+        public static GameObject PauseMenu()
+        {
+            return EngineHost.ComposePrefab(() =>
+            {
+                var go = Canvas("PauseMenu", 100);
+                var popup = Ui("Pause", go.transform).transform;
+                Text(popup, "Title", "Paused");
+                var details = Text(popup, "Session");
+                var resume = Button(popup, "Resume");
+                var options = Button(popup, "Options");
+                var restart = Button(popup, "Restart");
+                var back = Button(popup, "Return", "Return to main menu");
+                var quit = Button(popup, "Quit");
+                var confirmation = Views.Confirmation(go.transform);
+                go.Add<PauseMenuView>().Set("popupRoot", popup.gameObject).Set("resumeButton", resume)
+                    .Set("optionsButton", options).Set("returnButton", back).Set("quitButton", quit)
+                    .Set("restartButton", restart).Set("sessionDetails", details)
+                    .Set("options", Views.Options(go.transform, confirmation)).Set("confirmation", confirmation);
+                return go;
+            });
+        }
+
+        public static GameObject RunHud()
+        {
+            return EngineHost.ComposePrefab(() =>
+            {
+                var go = Canvas("RunHud", 10);
+                var root = go.transform;
+                GameObject Panel(string name) => Ui(name, root, false);
+                var objectives = Panel("Objectives");
+                var quota = Panel("Quota");
+                var warning = Panel("Warning");
+                var roster = Panel("Roster");
+                var spectator = Panel("Spectator");
+                go.Add<RunHudView>().Set("phaseLabel", Text(root, "Phase")).Set("timerLabel", Text(root, "Timer"))
+                    .Set("objectivesLabel", Text(objectives.transform, "Objectives"))
+                    .Set("quotaLabel", Text(quota.transform, "Quota"))
+                    .Set("warningLabel", Text(warning.transform, "Warning"))
+                    .Set("rosterLabel", Text(roster.transform, "Roster"))
+                    .Set("spectatorLabel", Text(spectator.transform, "Spectator"))
+                    .Set("spectatorVoiceButton", Button(spectator.transform, "Spectator voice", "Voice mode"))
+                    .Set("objectivesPanel", objectives).Set("quotaPanel", quota).Set("warningPanel", warning)
+                    .Set("rosterPanel", roster).Set("spectatorPanel", spectator);
+                return go;
+            });
+        }
+
+        // The potion effects InnEffects.PreparePotions readies at start-up: a particle system with its impact area.
+        public static readonly string[] PotionEffects = { "SleepPotionSplash", "GenerousPotionSplash", "ExplosivePotionSplash", "CleanBurst" };
+
+        public static GameObject Effect(string name)
+        {
+            return EngineHost.ComposePrefab(() =>
+            {
+                var go = Go(name);
+                go.Add<ParticleSystem>();
+                go.Add<PotionImpactArea>();
+                return go;
+            });
+        }
+    }
+}

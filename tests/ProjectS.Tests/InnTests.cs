@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using DwarfInn;
+using Interaction;
+using Perception;
+using Player;
+using PurrNet;
+using PurrNet.Transports;
+using UnityEngine;
+using Xunit;
+
+namespace ProjectS.Tests
+{
+    public class InnTests : IDisposable
+    {
+        const string SceneName = "InnTests";
+
+        public void Dispose() => EngineHost.Shutdown();
+
+        // Boots a scene holding a started host (server, plus its own client when a player prefab is given).
+        static NetworkManager BootHost(GameObject playerPrefab = null)
+        {
+            NetworkManager manager = null;
+            EngineHost.RegisterScene(SceneName, _ =>
+            {
+                var network = new GameObject("Network");
+                network.AddComponent<LocalTransport>();
+                manager = network.AddComponent<NetworkManager>();
+                if (playerPrefab) network.AddComponent<PlayerSpawner>().playerPrefab = playerPrefab;
+            });
+            EngineHost.Boot(Array.Empty<string>(), SceneName);
+            manager.StartServer();
+            if (playerPrefab) manager.StartClient();
+            return manager;
+        }
+
+        static T Set<T>(T target, string field, object value)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (info == null) continue;
+                info.SetValue(target, value);
+                return target;
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        [Fact]
+        public void AnOpenOfferExpiresOnItsTickAndRaisesExpired()
+        {
+            var manager = BootHost();
+            var guest = new GameObject("Guest");
+            var offer = guest.AddComponent<GuestOffer>();
+            manager.Spawn(guest);
+            int expired = 0;
+            offer.Expired += () => expired++;
+
+            uint opened = manager.tickModule.localTick;
+            offer.ServerOpen(12, 0.2f);
+            uint deadline = opened + (uint)Mathf.CeilToInt(0.2f / manager.tickModule.tickDelta);
+            Assert.True(offer.IsWaiting);
+            Assert.True(EngineHost.RunUntil(() => expired > 0, 5f));
+
+            Assert.Equal(1, expired);
+            Assert.Equal(OfferState.Expired, offer.State);
+            Assert.True(manager.tickModule.localTick >= deadline);
+            Assert.Equal(1, offer.OffersMade);
+            Assert.Equal(12, offer.Price);
+        }
+
+        [Fact]
+        public void AnAcceptedOfferDoesNotExpire()
+        {
+            var manager = BootHost();
+            var guest = new GameObject("Guest");
+            var offer = guest.AddComponent<GuestOffer>();
+            manager.Spawn(guest);
+            int expired = 0;
+            offer.Expired += () => expired++;
+
+            uint past = manager.tickModule.localTick + (uint)Mathf.CeilToInt(0.2f / manager.tickModule.tickDelta) + 2;
+            offer.ServerOpen(12, 0.2f);
+            offer.ServerAccept();
+            Assert.True(EngineHost.RunUntil(() => manager.tickModule.localTick > past, 5f));
+
+            Assert.Equal(0, expired);
+            Assert.Equal(OfferState.Accepted, offer.State);
+            Assert.False(offer.IsWaiting);
+        }
+
+        [Fact]
+        public void ASightingOfActiveEvidenceGivesItsSeverityAndTheVerdict()
+        {
+            EngineHost.RegisterScene(SceneName, _ => { });
+            EngineHost.Boot(Array.Empty<string>(), SceneName);
+            var stainType = ScriptableObject.CreateInstance<PerceptionEventType>();
+            var heavyBlood = Set(ScriptableObject.CreateInstance<EvidenceDefinition>(), "eventType", stainType);
+            Set(heavyBlood, "severity", EvidenceSeverity.Confirmed);
+            var catalog = ScriptableObject.CreateInstance<EvidenceCatalog>();
+            var stain = new GameObject("Stain");
+            var evidence = Set(stain.AddComponent<Evidence>(), "definition", heavyBlood);
+
+            var sighting = new PerceptionObservation(stainType, stain, stain.transform.position, 3f, 0.5f, PerceptionSense.Sight);
+            Assert.True(EvidenceClassifier.TryClassify(sighting, catalog, out EvidenceSeverity severity, out Evidence source));
+            Assert.Same(evidence, source);
+            Assert.Equal(EvidenceSeverity.Confirmed, severity);
+            Assert.Equal(EvidenceVerdict.Confirm, EvidenceClassifier.Verdict(severity, KnowledgeState.Calm));
+            // Less certain evidence only sends a calm guest to look.
+            Assert.Equal(EvidenceVerdict.Investigate, EvidenceClassifier.Verdict(EvidenceSeverity.Minor, KnowledgeState.Calm));
+        }
+
+        [Fact]
+        public void OrdinaryNoiseIsNotEvidence()
+        {
+            EngineHost.RegisterScene(SceneName, _ => { });
+            EngineHost.Boot(Array.Empty<string>(), SceneName);
+            var footsteps = ScriptableObject.CreateInstance<PerceptionEventType>();
+            var catalog = ScriptableObject.CreateInstance<EvidenceCatalog>();
+            Set(catalog, "ordinaryNoises", new List<PerceptionEventType> { footsteps });
+            Set(catalog, "soundMeanings", new List<SoundMeaning> { new SoundMeaning { type = footsteps, severity = EvidenceSeverity.Strong } });
+            var walker = new GameObject("Walker");
+
+            var heard = new PerceptionObservation(footsteps, walker, Vector3.zero, 4f, 0.5f, PerceptionSense.Hearing, 2f);
+            Assert.True(catalog.IsOrdinaryNoise(footsteps));
+            Assert.False(EvidenceClassifier.TryClassify(heard, catalog, out _, out Evidence source));
+            Assert.Null(source);
+        }
+
+        [Fact]
+        public void APunchIsRefusedWhileTheHandIsNotReady()
+        {
+            var prefab = EngineHost.ComposePrefab(() =>
+            {
+                var go = new GameObject("Player");
+                go.AddComponent<InteractionController>();
+                go.AddComponent<NetworkPlayer>();
+                go.AddComponent<InnUnarmedCombat>();
+                return go;
+            });
+            BootHost(prefab);
+            InnUnarmedCombat combat = null;
+            Assert.True(EngineHost.RunUntil(() =>
+            {
+                combat = UnityEngine.Object.FindFirstObjectByType<InnUnarmedCombat>();
+                return combat && combat.isOwner;
+            }, 5f));
+
+            Assert.True(combat.TryPunch());
+            // Same instant: the left hand is still cooling down, the right one is free.
+            Assert.False(combat.LocalHandReady(false));
+            Assert.False(combat.TryPunch(false));
+            Assert.True(combat.TryPunch(true));
+            Assert.True(EngineHost.RunUntil(() => combat.LocalHandReady(false), 2f));
+            Assert.True(combat.TryPunch(false));
+        }
+    }
+}
