@@ -18,8 +18,9 @@ namespace ProjectS.Tests
 
         public void Dispose() => EngineHost.Shutdown();
 
-        // Boots a scene holding a started host (server, plus its own client when a player prefab is given).
-        static NetworkManager BootHost(GameObject playerPrefab = null)
+        // Boots a scene holding a started host: the server, plus its own client and a spawner of the
+        // composed player when one is given. Prefabs are composed after boot, which clears all objects.
+        static NetworkManager BootHost(Func<GameObject> composePlayer = null)
         {
             NetworkManager manager = null;
             EngineHost.RegisterScene(SceneName, _ =>
@@ -27,11 +28,11 @@ namespace ProjectS.Tests
                 var network = new GameObject("Network");
                 network.AddComponent<LocalTransport>();
                 manager = network.AddComponent<NetworkManager>();
-                if (playerPrefab) network.AddComponent<PlayerSpawner>().playerPrefab = playerPrefab;
+                if (composePlayer != null) network.AddComponent<PlayerSpawner>().playerPrefab = EngineHost.ComposePrefab(composePlayer);
             });
             EngineHost.Boot(Array.Empty<string>(), SceneName);
             manager.StartServer();
-            if (playerPrefab) manager.StartClient();
+            if (composePlayer != null) manager.StartClient();
             return manager;
         }
 
@@ -131,15 +132,16 @@ namespace ProjectS.Tests
         [Fact]
         public void APunchIsRefusedWhileTheHandIsNotReady()
         {
-            var prefab = EngineHost.ComposePrefab(() =>
+            BootHost(() =>
             {
                 var go = new GameObject("Player");
+                go.AddComponent<CharacterController>();
+                var motor = go.AddComponent<PlayerMotor>();
                 go.AddComponent<InteractionController>();
-                go.AddComponent<NetworkPlayer>();
+                Set(go.AddComponent<NetworkPlayer>(), "motor", motor);
                 go.AddComponent<InnUnarmedCombat>();
                 return go;
             });
-            BootHost(prefab);
             InnUnarmedCombat combat = null;
             Assert.True(EngineHost.RunUntil(() =>
             {

@@ -30,8 +30,9 @@ namespace Mosaic.Processor.Runtime
     {
         public ProcessProgress Progress { get; } = new();
 
-        // Progress goes 0 → 1 in equal steps, one per finished processable. Cancellation is checked before each step;
-        // an exception stops the run and propagates.
+        // Progress goes 0 → 1 in equal steps, one per finished processable, each step taking at least one frame (so
+        // what a step shows is on screen for a frame). Cancellation is checked before each step; an exception stops
+        // the run and propagates.
         public async UniTask ProcessAsync(List<IProcessable> processables, CancellationToken cancellationToken)
         {
             var steps = processables?.ToArray() ?? Array.Empty<IProcessable>();
@@ -41,6 +42,7 @@ namespace Mosaic.Processor.Runtime
                 cancellationToken.ThrowIfCancellationRequested();
                 if (steps[i] != null) await steps[i].ProcessAsync(cancellationToken);
                 Progress.Value = (i + 1) / (float)steps.Length;
+                await UniTask.Yield(PlayerLoopTiming.Update, cancellationToken);
             }
             Progress.Value = 1f;
         }
