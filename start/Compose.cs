@@ -1,6 +1,5 @@
 // Helpers for the compositions: objects, plain UI controls, serialized fields set as Unity's serializer would.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
@@ -30,7 +29,8 @@ namespace Start
         // Adds a component whose serialized arrays, lists and [Serializable] objects are never null, as after deserialization.
         public static T Add<T>(this GameObject go) where T : Component
         {
-            var component = go.GetComponent<T>() ?? go.AddComponent<T>();
+            var component = go.GetComponent<T>();
+            if (!component) component = go.AddComponent<T>();
             for (var type = component.GetType(); type != null && type.Assembly != typeof(Component).Assembly; type = type.BaseType)
                 foreach (var info in type.GetFields(Fields | BindingFlags.DeclaredOnly))
                 {
@@ -40,7 +40,7 @@ namespace Start
                     if (t.IsArray) info.SetValue(component, Array.CreateInstance(t.GetElementType(), 0));
                     else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) info.SetValue(component, Activator.CreateInstance(t));
                     else if (!t.IsAbstract && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsClass && t != typeof(string)
-                             && t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null)
+                             && (t.Attributes & TypeAttributes.Serializable) != 0 && t.GetConstructor(Type.EmptyTypes) != null)
                         info.SetValue(component, Activator.CreateInstance(t));
                 }
             return component;

@@ -6,12 +6,10 @@ using PurrNet;
 using PurrNet.Transports;
 using Session;
 using Settings;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Voice;
 using static Start.Compose;
 
