@@ -2,10 +2,13 @@
 using Debugging;
 using DwarfInn;
 using Interaction;
+using MetaVoiceChat;
+using MetaVoiceChat.Input.Mic;
 using Physical;
 using Player;
 using UnityEngine;
 using UnityEngine.UI;
+using Voice;
 using static Start.Compose;
 
 namespace Start
@@ -39,6 +42,12 @@ namespace Start
                 var handle = go.Add<RagdollHandle>();
                 var health = go.Add<NetworkHealth>();
                 var spectator = go.Add<NetworkSpectator>().Set("viewCamera", camera).Set("actions", actions);
+                // Voice: capture, the activity gate and the network relay, with the playback source beside them.
+                var voice = Go("Voice", go.transform);
+                var metaVc = voice.Add<MetaVc>();
+                voice.Add<VcMicAudioInput>();
+                voice.Add<AudioSource>().playOnAwake = false;
+                voice.Add<PurrNetVoiceProvider>().Set("activityFilter", voice.Add<VoiceActivityInputFilter>().Set("metaVc", metaVc));
                 go.Add<NetworkPlayer>().Set("motor", motor).Set("playerCamera", camera).Set("interactionHud", hud)
                     .Set("presentation", presentation).Set("interactions", interactions).Set("spectator", spectator)
                     .Set("characterController", character).Set("ragdoll", ragdoll).Set("dismemberment", dismemberment)

@@ -9,6 +9,8 @@ using Settings;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using Voice;
 using static Start.Compose;
@@ -56,6 +58,7 @@ namespace Start
             network.Add<StatisticsManager>();
 
             var voice = Go("Voice Service").Add<VoiceService>().Set("actions", Actions());
+            GraphicsSettings.defaultRenderPipeline = Pipeline();
             Go("Player Settings").Add<PlayerSettingsService>();
 
             var flow = Go("Scene Flow");
@@ -69,6 +72,18 @@ namespace Start
             flow.Add<SceneFlow>().Set("loadingScreen", loading)
                 .Set("startupProcesses", Providers(session, voice))
                 .Set("transitionProcesses", Providers(session, voice));
+        }
+
+        // The project's URP asset, as PlayerSettingsService clones it: one renderer with screen-space ambient occlusion.
+        static UniversalRenderPipelineAsset Pipeline()
+        {
+            var renderer = ScriptableObject.CreateInstance<UniversalRendererData>();
+            renderer.name = "PC Renderer";
+            renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<ScreenSpaceAmbientOcclusion>());
+            var pipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            pipeline.name = "PC Pipeline";
+            pipeline.msaaSampleCount = 4;
+            return pipeline.Set("m_RendererDataList", new ScriptableRendererData[] { renderer });
         }
 
         static ProcessProviderGroup Providers(params MonoBehaviour[] providers)

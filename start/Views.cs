@@ -72,6 +72,7 @@ namespace Start
             var start = Button(lobby, "Start");
             var leave = Button(lobby, "Leave");
             var copy = Button(lobby, "Copy");
+            Text(root, "Clipboard").gameObject.Add<ClipboardLine>();
             var dismiss = Button(root, "Dismiss");
 
             var confirmation = Confirmation(root);
@@ -95,6 +96,19 @@ namespace Start
         }
 
         static Button SessionButton() => EngineHost.ComposePrefab(() => Button(null, "Session", "").gameObject).GetComponent<Button>();
+
+        // The clipboard has no screen: this line shows what Copy put on it (GUIUtility.systemCopyBuffer).
+        sealed class ClipboardLine : MonoBehaviour
+        {
+            string shown = "";
+
+            void LateUpdate()
+            {
+                if (GUIUtility.systemCopyBuffer == shown) return;
+                shown = GUIUtility.systemCopyBuffer;
+                GetComponent<TMP_Text>().text = "Copied " + shown;
+            }
+        }
 
         public static ConfirmationView Confirmation(Transform parent)
         {
@@ -149,14 +163,14 @@ namespace Start
                 var type = typeof(PlayerPreferences).GetField(r.key).FieldType;
                 if (r.choices != null)
                 {
-                    row.dropdown = Dropdown(row.transform, "Dropdown", r.choices);
+                    row.dropdown = Dropdown(row.transform, r.label, r.choices);
                     row.values = r.values;
                 }
-                else if (type == typeof(bool)) row.toggle = Toggle(row.transform, "Toggle", r.label);
+                else if (type == typeof(bool)) row.toggle = Toggle(row.transform, r.label);
                 else
                 {
-                    row.slider = Slider(row.transform, "Slider", r.values?[0] ?? 0, r.values?[1] ?? 1);
-                    row.valueLabel = Text(row.transform, "Value");
+                    row.slider = Slider(row.transform, r.label, r.values?[0] ?? 0, r.values?[1] ?? 1);
+                    row.valueLabel = Text(row.transform, r.label);
                 }
                 row.hint = Text(row.transform, "Hint");
                 return row;

@@ -1,13 +1,15 @@
-// Stand-in for MetaVoiceChat: the MetaVc component that captures (silent) 20 ms frames, runs them through the
+// Stand-in for MetaVoiceChat: the MetaVc component that captures 20 ms frames (silence, or samples fed to the mic input), runs them through the
 // VcInputFilter components beside it and hands them to the network provider; received frames are accepted and not played.
 //
 // The provider contract, MetaVoiceChat.NetProviders.INetProvider, is the project's own file (src/), and this assembly
 // cannot see src/ without a reference cycle. So StartClient takes the provider as an object and binds its two
 // INetProvider members (IsLocalPlayerDeafened, RelayFrame(int, double, ReadOnlySpan<byte>)) by name into delegates.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using MetaVoiceChat.Input;
+using MetaVoiceChat.Input.Mic;
 using MetaVoiceChat.Utils;
 using UnityEngine;
 
@@ -96,7 +98,8 @@ namespace MetaVoiceChat
         {
             int index = nextIndex++;
             double timestamp = startTime + index * FrameSeconds;
-            float[] samples = new float[SamplesPerFrame]; // the microphone is silent
+            var mic = GetComponent<VcMicAudioInput>();
+            float[] samples = mic ? mic.Capture(SamplesPerFrame) : new float[SamplesPerFrame];
             foreach (var filter in GetComponents<VcInputFilter>())
                 if (filter && filter.enabled && samples != null) filter.Run(index, ref samples);
             // A muted input or a filter that dropped the samples sends an empty frame.
@@ -144,11 +147,26 @@ namespace MetaVoiceChat.Input
 
 namespace MetaVoiceChat.Input.Mic
 {
-    // Microphone input; the stand-in microphone is silent, so only the chosen device is kept.
+    // Microphone input: the chosen device is kept; the stand-in microphone captures silence, or the samples handed to Feed (a test's voice).
     public sealed class VcMicAudioInput : MonoBehaviour
     {
+        readonly Queue<float> fed = new();
+
         public string SelectedDevice { get; private set; }
 
         public void SetSelectedDevice(string device) => SelectedDevice = device;
+
+        public void Feed(float[] samples)
+        {
+            foreach (var sample in samples) fed.Enqueue(sample);
+        }
+
+        // One frame of samples: what was fed first, then silence.
+        internal float[] Capture(int count)
+        {
+            var samples = new float[count];
+            for (int i = 0; i < count && fed.Count > 0; i++) samples[i] = fed.Dequeue();
+            return samples;
+        }
     }
 }

@@ -555,8 +555,9 @@ namespace PurrNet
             localPlayer = default;
             var t = _activeTransport;
             if (!isServer) _activeTransport = null;
-            SetClientState(ConnectionState.Disconnected);
+            // The transport tells why before the state turns Disconnected, so state handlers can read the reason.
             if (remote && t) t.RaiseDisconnected(new Connection(0), reason, false);
+            SetClientState(ConnectionState.Disconnected);
         }
 
         private void ClientUpdate()

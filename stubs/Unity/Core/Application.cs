@@ -9,7 +9,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         internal static bool s_IsPlaying, s_QuitRequested, s_QuitDone;
         internal static int s_ExitCode;
@@ -38,9 +37,6 @@ namespace UnityEngine
         }
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "ProjectS_Data");
 
-        public static event Func<bool> wantsToQuit;
-        public static event Action quitting;
-        public static event LogCallback logMessageReceived;
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -50,24 +46,10 @@ namespace UnityEngine
             s_ExitCode = exitCode;
         }
 
-        internal static void RaiseLog(string condition, string stack, LogType type)
-        {
-            if (EngineHost.IsLoopThread)
-                try { logMessageReceived?.Invoke(condition, stack, type); } catch (Exception) { }
-        }
-
         // The quit sequence, run by the loop after the frame in which Quit was called.
         internal static void RunQuitSequence()
         {
-            if (wantsToQuit is not null)
-                foreach (Func<bool> f in wantsToQuit.GetInvocationList())
-                {
-                    bool ok = true;
-                    try { ok = f(); } catch (Exception e) { Debug.LogException(e); }
-                    if (!ok) { s_QuitRequested = false; return; }
-                }
             Engine.BroadcastAll(t => t.OnApplicationQuit);
-            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
             PlayerPrefs.SaveIfDirty();
             SceneManagement.SceneRegistry.UnloadAllForQuit();
             s_QuitDone = true;

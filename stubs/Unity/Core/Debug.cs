@@ -57,7 +57,6 @@ namespace UnityEngine
                 if (type == LogType.Exception) Console.Error.WriteLine(prefix + stack);
                 else Console.Error.WriteLine(prefix + text);
             }
-            Application.RaiseLog(text, stack, type);
         }
     }
 }

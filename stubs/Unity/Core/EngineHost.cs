@@ -25,7 +25,6 @@ namespace UnityEngine
         // For stand-in modules of this assembly (physics) that step with the fixed update.
         internal static event Action PhysicsStep;
 
-        internal static bool IsLoopThread => Thread.CurrentThread.ManagedThreadId == s_LoopThread;
         internal static void RaiseFrameStarted() => FrameStarted?.Invoke();
         internal static void RaisePhysicsStep() => PhysicsStep?.Invoke();
 

@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Session;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ProjectS.Tests
+{
+    // LAN sessions between programs on this machine: the host runs in this test process on the real start
+    // composition, each joining program is a child process of the start program driven through its console.
+    public sealed class LanTests : IDisposable
+    {
+        readonly string data = Path.Combine(Path.GetTempPath(), "projects-lan-" + Guid.NewGuid().ToString("N"));
+        readonly List<Program> programs = new();
+
+        public LanTests()
+        {
+            Directory.CreateDirectory(data);
+            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", Path.Combine(data, "host"));
+        }
+
+        public void Dispose()
+        {
+            foreach (var program in programs) program.Dispose();
+            EngineHost.Shutdown();
+            ConsoleScreen.Detach();
+            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
+            try { Directory.Delete(data, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void DiscoveryOnLoopbackFindsAHostsAdvertisement()
+        {
+            // The receive loops must not post to a frame loop that is not running here.
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            using var host = new LanDiscovery();
+            using var scanner = new LanDiscovery();
+            try
+            {
+                host.StartAdvertising(new LanSessionInfo("", 5000, "Thorin", 1, 4, 2, 4, true, "DwarfInn"));
+                scanner.StartScanning();
+                var clock = Stopwatch.StartNew();
+                while (scanner.Sessions.Count == 0 && clock.Elapsed.TotalSeconds < 5)
+                {
+                    scanner.Tick((float)clock.Elapsed.TotalSeconds);
+                    Thread.Sleep(20);
+                }
+                var found = Assert.Single(scanner.Sessions);
+                Assert.Equal("127.0.0.1:5000", found.Endpoint);
+                Assert.Equal("Thorin", found.HostUsername);
+                Assert.Equal((1, 4, 2, 4), (found.PlayerCount, found.MaxPlayers, found.SpectatorCount, found.MaxSpectators));
+                Assert.True(found.IsJoinable);
+                Assert.Equal("DwarfInn", found.GameScene);
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(context); }
+        }
+
+        [Fact]
+        public void AClientBrowsesJoinsOverUdpAndAppearsInTheHostsRoster()
+        {
+            var session = HostLobby();
+            var client = Launch("client");
+            client.Send("type Username Gimli", "click Browse");
+            Assert.True(Run(() => client.Saw("Thorin · Shared Prototype / Players 1/4 · Spectators 0/4 · Open · 127.0.0.1:5000"), 10),
+                "the browser did not list the host's session:\n" + client.Output);
+            client.Send("click Thorin", "click Join");
+            Assert.True(Run(() => session.Roster.Any(p => p.Username == "Gimli") && client.Saw("[Status] Connected to LAN host"), 15),
+                "the client did not join:\n" + client.Output);
+
+            var gimli = session.Roster.Single(p => p.Username == "Gimli");
+            Assert.False(gimli.IsHost);
+            Assert.Equal(SessionRole.Player, gimli.Role);
+            Assert.NotEqual(session.LocalPlayer?.ColorId, gimli.ColorId);
+            Assert.True(session.Roster.Single(p => p.Username == "Thorin").IsHost);
+            var names = Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).Where(t => t.name == "Name" && t.isActiveAndEnabled).Select(t => t.text).ToArray();
+            Assert.Contains("Thorin  [Host]", names);
+            Assert.Contains("Gimli", names);
+
+            // The client leaves: its player goes from the host's roster.
+            client.Send("click Leave", "click Confirm");
+            Assert.True(Run(() => session.Roster.Count == 1 && client.Saw("[Status] Offline"), 15), "the client did not leave:\n" + client.Output);
+        }
+
+        [Fact]
+        public void AFifthSpectatorIsDeniedWithTheAuthenticatorsReason()
+        {
+            var session = HostLobby();
+            var watchers = Enumerable.Range(1, 5).Select(i => Launch("watcher" + i, wait: false)).ToArray();
+            for (int i = 0; i < watchers.Length; i++)
+            {
+                var watcher = watchers[i];
+                Assert.True(Run(() => watcher.Saw("[Status] Offline"), 20), "the program did not reach its menu:\n" + watcher.Output);
+                watcher.Send($"type Username Watcher{i + 1}", "click Spectator", "click Direct", "type Address 127.0.0.1:5000");
+            }
+            foreach (var watcher in watchers.Take(4)) watcher.Send("click Join");
+            Assert.True(Run(() => session.Spectators.Count == 4, 15), "four spectators did not join");
+
+            watchers[4].Send("click Join");
+            Assert.True(Run(() => watchers[4].Saw("[Status] The lobby has no spectator slots."), 10),
+                "the fifth spectator did not get the denial:\n" + watchers[4].Output);
+            Run(() => false, 0.5f);
+            Assert.Equal(4, session.Spectators.Count);
+            Assert.Single(session.ActivePlayers);
+            Assert.DoesNotContain(session.Roster, p => p.Username == "Watcher5");
+        }
+
+        // ---- the host (this process) ----
+
+        GameSession HostLobby()
+        {
+            Start.Scenes.Register();
+            EngineHost.Boot(Array.Empty<string>(), Start.Scenes.First);
+            Assert.True(Run(() => SceneManager.GetActiveScene().name == "Menu" && Object.FindFirstObjectByType<Menu.MenuView>(), 20), "no menu");
+            var session = Object.FindFirstObjectByType<GameSession>();
+            Assert.True(ConsoleScreen.Execute("type Username Thorin"));
+            Assert.True(ConsoleScreen.Execute("click Host"));
+            Assert.True(Run(() => session.State == SessionState.Lobby, 10), "the host did not open a lobby (are UDP 5000 and 47777 free?)");
+            return session;
+        }
+
+        static bool Run(Func<bool> condition, float seconds) => EngineHost.RunUntil(condition, seconds);
+
+        // ---- the other programs ----
+
+        Program Launch(string name, bool wait = true)
+        {
+            var program = new Program(Path.Combine(data, name));
+            programs.Add(program);
+            if (wait) Assert.True(Run(() => program.Saw("[Status] Offline"), 20), "the program did not reach its menu:\n" + program.Output);
+            return program;
+        }
+
+        sealed class Program : IDisposable
+        {
+            readonly Process process;
+            readonly ConcurrentQueue<string> lines = new();
+
+            public Program(string dataPath)
+            {
+                Directory.CreateDirectory(dataPath);
+                string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+                var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
+                {
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                };
+                info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
+                info.Environment["PROJECTS_DATA_PATH"] = dataPath;
+                process = new Process { StartInfo = info };
+                process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+                process.ErrorDataReceived += (_, _) => { };
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
+
+            public string Output => string.Join("\n", lines.Where(l => !l.StartsWith("[Session(Clone)")).TakeLast(40));
+
+            public bool Saw(string text) => lines.Any(l => l.Contains(text, StringComparison.Ordinal));
+
+            public void Send(params string[] commands)
+            {
+                foreach (var command in commands) process.StandardInput.WriteLine(command);
+                process.StandardInput.Flush();
+            }
+
+            public void Dispose()
+            {
+                try
+                {
+                    if (!process.HasExited) process.Kill(true);
+                    process.WaitForExit(5000);
+                }
+                catch (InvalidOperationException) { }
+                process.Dispose();
+            }
+        }
+    }
+}
