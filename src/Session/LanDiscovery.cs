@@ -200,10 +200,10 @@ namespace Session
             try
             {
                 byte[] request = LanDiscoveryProtocol.CreateRequest();
-                // Errors from the broadcast are swallowed; the next interval tries again. The request
-                // goes to the loopback broadcast: it reaches every program on this machine and never
-                // leaves it (255.255.255.255 would go out on the network, or fail without a route).
-                socket?.Send(request, request.Length, new IPEndPoint(IPAddress.Parse("127.255.255.255"), DiscoveryPort));
+                // Errors from the broadcast are swallowed; the next interval tries again. The setting
+                // PROJECTS_LAN_BROADCAST points the broadcast elsewhere (127.255.255.255: this machine only).
+                IPAddress target = IPAddress.TryParse(Environment.GetEnvironmentVariable("PROJECTS_LAN_BROADCAST"), out IPAddress set) ? set : IPAddress.Broadcast;
+                socket?.Send(request, request.Length, new IPEndPoint(target, DiscoveryPort));
             }
             catch (SocketException) { }
         }

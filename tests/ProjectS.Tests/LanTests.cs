@@ -25,6 +25,8 @@ namespace ProjectS.Tests
         {
             Directory.CreateDirectory(data);
             Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", Path.Combine(data, "host"));
+            // Discovery stays on this machine; the child programs inherit the setting.
+            Environment.SetEnvironmentVariable("PROJECTS_LAN_BROADCAST", "127.255.255.255");
         }
 
         public void Dispose()
@@ -33,6 +35,7 @@ namespace ProjectS.Tests
             EngineHost.Shutdown();
             ConsoleScreen.Detach();
             Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
+            Environment.SetEnvironmentVariable("PROJECTS_LAN_BROADCAST", null);
             try { Directory.Delete(data, true); } catch (IOException) { }
         }
 

@@ -29,8 +29,6 @@ namespace PurrNet.Packing
         /// <summary>Bytes that hold data: up to the write position, or the loaded data while reading.</summary>
         public int length => ((isReading ? _readLimit : _position) + 7) >> 3;
 
-        public void ResetPosition() => _position = 0;
-
         public void ResetMode(bool readMode)
         {
             if (readMode && !isReading) _readLimit = _position;

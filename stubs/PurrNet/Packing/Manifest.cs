@@ -84,16 +84,6 @@ namespace PurrNet
         {
             lock (Rpcs) Rpcs[(type, id)] = signature;
         }
-
-        /// <summary>Looks a signature up by the declaring type (or a base type) and id.</summary>
-        public static bool TryGetRPC(Type type, int id, out RPCSignature signature)
-        {
-            lock (Rpcs)
-                for (var t = type; t != null; t = t.BaseType)
-                    if (Rpcs.TryGetValue((t, id), out signature)) return true;
-            signature = default;
-            return false;
-        }
     }
 }
 

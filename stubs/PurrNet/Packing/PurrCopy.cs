@@ -66,7 +66,5 @@ namespace PurrNet.Packing
             PurrCopy<T>.overridden = true;
             PurrCopy<T>.Reset();
         }
-
-        public static T Duplicate<T>(ref T value) => PurrCopy<T>.Duplicate(ref value);
     }
 }

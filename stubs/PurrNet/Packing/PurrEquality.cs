@@ -113,7 +113,5 @@ namespace PurrNet.Packing
             PurrEquality<T>.overridden = true;
             PurrEquality<T>.Reset();
         }
-
-        public static bool Equals<T>(T a, T b) => PurrEquality<T>.Equals(a, b);
     }
 }

@@ -1,16 +1,7 @@
-// Replacement for PurrNet: the RPC packet carrying packed arguments (RPCPacket, BitData).
+// Replacement for PurrNet: the RPC packet type (RPCPacket).
 namespace PurrNet
 {
     public struct RPCPacket
     {
-        public Packing.BitData data;
-    }
-}
-
-namespace PurrNet.Packing
-{
-    public struct BitData
-    {
-        public BitPacker packer;
     }
 }

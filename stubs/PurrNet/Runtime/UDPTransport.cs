@@ -68,6 +68,9 @@ namespace PurrNet.Transports
         private int _nextConnectionId = 1;
         private Link _serverLink;
         private double _connectStarted, _lastConnectSent;
+        // A close that came right behind a delivered message is handled on the next poll.
+        private DisconnectReason? _closeNextPoll;
+        private bool _deliveredThisPoll;
 
         // ---------------------------------------------------------------- server
 
@@ -138,6 +141,7 @@ namespace PurrNet.Transports
             }
             _manager = manager;
             _clientConnected = false;
+            _closeNextPoll = null;
             _serverLink = new Link
             {
                 endPoint = new IPEndPoint(ip, _serverPort),
@@ -171,6 +175,9 @@ namespace PurrNet.Transports
         internal override void Poll()
         {
             if (_socket == null) return;
+            if (_closeNextPoll is { } close && _serverLink != null) ClientLost(close);
+            if (_socket == null) return;
+            _deliveredThisPoll = false;
             Receive();
             if (_socket == null) return;
             double now = Now;
@@ -232,6 +239,7 @@ namespace PurrNet.Transports
 
         private void ClientLost(DisconnectReason reason)
         {
+            _closeNextPoll = null;
             _serverLink = null;
             _clientConnected = false;
             _client = null;
@@ -333,12 +341,15 @@ namespace PurrNet.Transports
                     return;
                 case Packet.Disconnect:
                     if (!_clientConnected) return;
-                    ClientLost((DisconnectReason)r.ReadByte());
+                    // So the game shows what a message just did (a denial) for a frame before the close.
+                    var reason = (DisconnectReason)r.ReadByte();
+                    if (_deliveredThisPoll) _closeNextPoll ??= reason;
+                    else ClientLost(reason);
                     return;
             }
             if (!_clientConnected) return;
             link.lastHeard = Now;
-            Common(link, type, r, data, msg => _manager.TransportClientData(msg));
+            Common(link, type, r, data, msg => { _deliveredThisPoll = true; _manager.TransportClientData(msg); });
         }
 
         private void Common(Link link, Packet type, BinaryReader r, byte[] data, Action<byte[]> deliver)

@@ -5,8 +5,6 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16, LinuxServer = 43 }
-
     public static class Application
     {
 
@@ -14,13 +12,8 @@ namespace UnityEngine
         internal static int s_ExitCode;
 
         public static bool isPlaying => s_IsPlaying;
-        public static bool isEditor => false;
-        public static bool isBatchMode => false;
         public static bool isFocused => true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string version => "1.0";
         public static string unityVersion => "6000.2.0f1";
-        public static string productName => "ProjectS";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; } = true;
 

@@ -12,7 +12,6 @@ namespace UnityEngine
 
         public bool isDone => m_IsDone;
         public float progress => m_IsDone ? 1f : m_Progress;
-        public bool allowSceneActivation { get => m_AllowSceneActivation; set => m_AllowSceneActivation = value; }
 
         public event Action<AsyncOperation> completed
         {

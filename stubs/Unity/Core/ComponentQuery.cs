@@ -14,13 +14,6 @@ namespace UnityEngine
             return null;
         }
 
-        internal static Component ByName(GameObject go, string typeName)
-        {
-            foreach (var c in go.m_Components)
-                if (c.GetType().Name == typeName || c.GetType().FullName == typeName) return c;
-            return null;
-        }
-
         static IEnumerable<GameObject> Walk(GameObject go, bool children, bool parents, bool includeInactive)
         {
             if (children)
@@ -75,16 +68,6 @@ namespace UnityEngine
             foreach (var g in Walk(go, children, parents, includeInactive || (!children && !parents)))
                 foreach (var c in g.m_Components)
                     if (!c.m_Destroyed && c is T t) results.Add(t);
-        }
-
-        internal static Component[] AllOf(GameObject go, Type type, bool children, bool parents, bool includeInactive)
-        {
-            var list = new List<Component>();
-            if (go is null || go.m_Destroyed) return list.ToArray();
-            foreach (var g in Walk(go, children, parents, includeInactive || (!children && !parents)))
-                foreach (var c in g.m_Components)
-                    if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
         }
     }
 }

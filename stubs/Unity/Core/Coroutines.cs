@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -39,20 +38,6 @@ namespace UnityEngine
             }
         }
         public override void Reset() { m_WaitUntil = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -89,17 +74,6 @@ namespace UnityEngine
             s_All.Add(c);
             Step(c);
             return c;
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var c in s_All.ToArray())
-                if (ReferenceEquals(c.m_Owner, owner) && ReferenceEquals(c.m_Root, routine)) Finish(c);
-        }
-
-        internal static void Stop(MonoBehaviour owner, Coroutine routine)
-        {
-            if (routine is not null && !routine.m_Done) Finish(routine);
         }
 
         internal static void StopAll(MonoBehaviour owner)

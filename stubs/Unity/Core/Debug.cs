@@ -14,16 +14,12 @@ namespace UnityEngine
         public static bool developerConsoleVisible { get; set; }
 
         public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), context);
         public static void LogFormat(LogType logType, LogOption logOptions, Object context, string format, params object[] args) => Write(logType, string.Format(format, args), context);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
         public static void LogError(object message) => Write(LogType.Error, message, null);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
         public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
-        public static void LogAssertion(object message, Object context) => Write(LogType.Assert, message, context);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {

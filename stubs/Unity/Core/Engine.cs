@@ -132,7 +132,6 @@ namespace UnityEngine
 
         internal static void AddRoot(GameObject go) => go.m_Scene?.roots.Add(go);
         internal static void RemoveRoot(GameObject go) => go.m_Scene?.roots.Remove(go);
-        internal static int RootSiblingIndex(GameObject go) => go.m_Scene?.roots.IndexOf(go) ?? 0;
         internal static void SetRootSiblingIndex(GameObject go, int index)
         {
             var roots = go.m_Scene?.roots;
@@ -539,14 +538,6 @@ namespace UnityEngine
                 if (!go.m_Destroyed) comps.AddRange(go.m_Components);
             comps.Sort((a, b) => a.m_Seq.CompareTo(b.m_Seq));
             ActivateBatch(comps);
-        }
-
-        // All messages to every live component, used by Application.Quit.
-        internal static IEnumerable<Component> AllComponents()
-        {
-            foreach (var go in LiveGameObjects().ToArray())
-                if (!go.m_IsAsset)
-                    foreach (var c in go.m_Components.ToArray()) yield return c;
         }
     }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
         static int s_LoopThread = -1;
 
         public static string[] CommandLine { get; private set; } = Array.Empty<string>();
-        public static bool IsBooted => s_Booted;
         public static bool QuitRequested => Application.s_QuitRequested || Application.s_QuitDone;
         public static int ExitCode => Application.s_ExitCode;
 

@@ -30,7 +30,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
         {
@@ -43,7 +42,6 @@ namespace UnityEngine
             }
         }
         public int layer { get => m_Layer; set => m_Layer = value; }
-        public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
         public bool CompareTag(string tag) => m_Tag == tag;
         public Scene scene => m_Scene is null ? default : new Scene(m_Scene.handle);
 
@@ -64,7 +62,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => (Component)ComponentQuery.First(this, type);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (object)component is not Object { m_Destroyed: true }; }
         public T[] GetComponents<T>() => ComponentQuery.All<T>(this, false, false, true);
-        public void GetComponents<T>(List<T> results) => ComponentQuery.Fill(this, results, false, false, true);
 
         public T GetComponentInChildren<T>() => ComponentQuery.FirstIn<T>(this, true, false, false);
         public T GetComponentInChildren<T>(bool includeInactive) => ComponentQuery.FirstIn<T>(this, true, false, includeInactive);
@@ -72,35 +69,12 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => ComponentQuery.FirstIn<T>(this, false, true, includeInactive);
         public T[] GetComponentsInChildren<T>() => ComponentQuery.All<T>(this, true, false, false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ComponentQuery.All<T>(this, true, false, includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => ComponentQuery.Fill(this, results, true, false, false);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => ComponentQuery.Fill(this, results, true, false, includeInactive);
         public T[] GetComponentsInParent<T>() => ComponentQuery.All<T>(this, false, true, false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => ComponentQuery.All<T>(this, false, true, includeInactive);
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => ComponentQuery.Fill(this, results, false, true, includeInactive);
 
         // ---- statics ----
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Engine.LiveGameObjects())
-            {
-                if (go.m_IsAsset || !go.activeInHierarchy) continue;
-                if (name.Contains('/'))
-                {
-                    string path = name.TrimStart('/');
-                    if (go.transform.parent is null)
-                    {
-                        int slash = path.IndexOf('/');
-                        if (slash > 0 && go.name == path[..slash])
-                        {
-                            var t = go.transform.Find(path[(slash + 1)..]);
-                            if (t is not null && t.gameObject.activeInHierarchy) return t.gameObject;
-                        }
-                    }
-                }
-                else if (go.name == name) return go;
-            }
-            return null;
-        }
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());

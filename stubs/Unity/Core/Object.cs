@@ -18,17 +18,11 @@ namespace UnityEngine
     {
         readonly int m_Id;
         internal EntityId(int id) { m_Id = id; }
-        public static EntityId None => default;
-        public bool IsValid() => m_Id != 0;
         public static ulong ToULong(EntityId id) => unchecked((ulong)(uint)id.m_Id);
-        public static implicit operator int(EntityId id) => id.m_Id;
-        public static implicit operator EntityId(int id) => new EntityId(id);
         public bool Equals(EntityId other) => m_Id == other.m_Id;
         public override bool Equals(object obj) => obj is EntityId e && e.m_Id == m_Id;
         public override int GetHashCode() => m_Id;
         public int CompareTo(EntityId other) => m_Id.CompareTo(other.m_Id);
-        public static bool operator ==(EntityId a, EntityId b) => a.m_Id == b.m_Id;
-        public static bool operator !=(EntityId a, EntityId b) => a.m_Id != b.m_Id;
         public override string ToString() => m_Id.ToString();
     }
 
@@ -71,11 +65,6 @@ namespace UnityEngine
         public override string ToString() => m_Destroyed ? "null" : $"{name} ({GetType().FullName})";
 
         // ---- Instantiate ----
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Instantiate(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Instantiate(original, parent, worldPositionStays, null, null);
@@ -112,7 +101,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => (T)Engine.FindFirst(typeof(T), false);
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)Engine.FindFirst(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
         public static T FindAnyObjectByType<T>() where T : Object => (T)Engine.FindFirst(typeof(T), false);
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)Engine.FindFirst(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
 
         public static T[] FindObjectsByType<T>() where T : Object => Engine.FindAll<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.FindAll<T>(false);

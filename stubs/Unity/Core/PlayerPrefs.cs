@@ -52,13 +52,11 @@ namespace UnityEngine
         public static void SetString(string key, string value) { lock (s_Lock) { var d = Data; RemoveOthers(d, key, 2); d.strings[key] = value ?? ""; s_Dirty = true; } }
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) { lock (s_Lock) return Data.ints.TryGetValue(key, out var v) ? v : defaultValue; }
-        public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue) { lock (s_Lock) return Data.floats.TryGetValue(key, out var v) ? v : defaultValue; }
         public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) { lock (s_Lock) return Data.strings.TryGetValue(key, out var v) ? v : defaultValue; }
         public static bool HasKey(string key) { lock (s_Lock) { var d = Data; return d.ints.ContainsKey(key) || d.floats.ContainsKey(key) || d.strings.ContainsKey(key); } }
         public static void DeleteKey(string key) { lock (s_Lock) { RemoveOthers(Data, key, -1); s_Dirty = true; } }
-        public static void DeleteAll() { lock (s_Lock) { s_Store = new Store(); s_Path ??= FilePath; s_Dirty = true; } }
 
         public static void Save()
         {

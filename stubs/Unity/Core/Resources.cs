@@ -34,24 +34,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static Object Load(string path) => Get(path);
-        public static Object Load(string path, Type systemTypeInstance) => As(Get(path), systemTypeInstance);
         public static T Load<T>(string path) where T : Object => (T)As(Get(path), typeof(T));
-
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-        public static ResourceRequest LoadAsync(string path, Type type)
-        {
-            var r = new ResourceRequest { m_Asset = As(Get(path), type) };
-            r.Complete();
-            return r;
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
-        }
     }
 }

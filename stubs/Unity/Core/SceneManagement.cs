@@ -8,12 +8,6 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
 
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
-    }
-
     internal sealed class SceneData
     {
         public int handle;
@@ -32,8 +26,6 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Handle;
         public string name => Data?.name;
-        public string path => Data?.path ?? "";
-        public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data?.isLoaded ?? false;
         public int rootCount => Data is { } d ? d.roots.Count(g => !g.m_Destroyed) : 0;
         public bool IsValid() => Data is { } d && (d.isLoaded || SceneRegistry.IsLoading(d));
@@ -41,11 +33,6 @@ namespace UnityEngine.SceneManagement
         {
             if (!IsValid()) throw new ArgumentException("The scene is invalid.");
             return Data.roots.Where(g => !g.m_Destroyed).ToArray();
-        }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
         }
 
         public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
@@ -232,7 +219,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         public static int sceneCount => SceneRegistry.s_Loaded.Count;
-        public static int sceneCountInBuildSettings => SceneRegistry.s_Registered.Count;
 
         public static Scene GetActiveScene() => SceneRegistry.s_Active is { } a ? new Scene(a.handle) : default;
         public static bool SetActiveScene(Scene scene)
@@ -255,18 +241,9 @@ namespace UnityEngine.SceneManagement
             foreach (var d in SceneRegistry.s_Loaded) if (d.name == name || d.path == name) return new Scene(d.handle);
             return default;
         }
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => SceneRegistry.Enqueue(sceneName, SceneRegistry.IndexOf(sceneName), mode);
-        public static void LoadScene(string sceneName, LoadSceneParameters parameters) => LoadScene(sceneName, parameters.loadSceneMode);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => SceneRegistry.Enqueue(null, sceneBuildIndex, mode);
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => SceneRegistry.Enqueue(sceneName, SceneRegistry.IndexOf(sceneName), mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => SceneRegistry.Enqueue(null, sceneBuildIndex, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneParameters parameters) => LoadSceneAsync(sceneBuildIndex, parameters.loadSceneMode);
 
         public static AsyncOperation UnloadSceneAsync(Scene scene) => SceneRegistry.EnqueueUnload(scene.Data);
         public static AsyncOperation UnloadSceneAsync(string sceneName) => SceneRegistry.EnqueueUnload(GetSceneByName(sceneName).Data);
@@ -296,7 +273,5 @@ namespace UnityEngine.SceneManagement
     public static class SceneUtility
     {
         public static int GetBuildIndexByScenePath(string scenePath) => SceneRegistry.IndexOf(scenePath);
-        public static string GetScenePathByBuildIndex(int buildIndex) =>
-            buildIndex >= 0 && buildIndex < SceneRegistry.s_Registered.Count ? SceneRegistry.PathOf(SceneRegistry.s_Registered[buildIndex].name) : "";
     }
 }

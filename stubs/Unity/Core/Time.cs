@@ -21,7 +21,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => timeScale > 0f ? fixedDeltaTime / timeScale : fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float smoothDeltaTime => s_SmoothDeltaTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_FrameCount;
         public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);

@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public override SynchronizationContext CreateCopy() => this;
 
-        internal int PendingCount { get { lock (m_Lock) return m_Queue.Count; } }
-
         // Runs the work posted so far; work posted while running waits for the next call.
         internal static void ExecuteTasks() => Instance.Exec();
 

@@ -5,13 +5,11 @@ namespace UnityEngine
     {
         public int start;
         public int length;
-        public RangeInt(int start, int length) { this.start = start; this.length = length; }
     }
 
     public struct BoundsInt
     {
         public Vector3Int position { get; set; }
         public Vector3Int size { get; set; }
-        public BoundsInt(Vector3Int position, Vector3Int size) { this.position = position; this.size = size; }
     }
 }

@@ -16,35 +16,10 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new(1f, 1f, 1f, 1f);
-        public static Color black => new(0f, 0f, 0f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
         public static Color red => new(1f, 0f, 0f, 1f);
-        public static Color green => new(0f, 1f, 0f, 1f);
-        public static Color blue => new(0f, 0f, 1f, 1f);
-        public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
         public static Color cyan => new(0f, 1f, 1f, 1f);
-        public static Color magenta => new(1f, 0f, 1f, 1f);
-        public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
 
-        public float this[int index]
-        {
-            get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index!") };
-            set
-            {
-                switch (index)
-                {
-                    case 0: r = value; break;
-                    case 1: g = value; break;
-                    case 2: b = value; break;
-                    case 3: a = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Color index!");
-                }
-            }
-        }
-
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
         public Color linear => new(ToLinear(r), ToLinear(g), ToLinear(b), a);
         public Color gamma => new(ToGamma(r), ToGamma(g), ToGamma(b), a);
 
@@ -58,17 +33,11 @@ namespace UnityEngine
         public static Color LerpUnclamped(Color a, Color b, float t) =>
             new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
-        public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float k) => new(a.r * k, a.g * k, a.b * k, a.a * k);
-        public static Color operator *(float k, Color a) => a * k;
-        public static Color operator /(Color a, float k) => new(a.r / k, a.g / k, a.b / k, a.a / k);
         public static bool operator ==(Color a, Color b) => (Vector4)a == (Vector4)b;
         public static bool operator !=(Color a, Color b) => !(a == b);
 
         public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override bool Equals(object other) => other is Color c && Equals(c);
@@ -109,12 +78,6 @@ namespace UnityEngine
         {
             Color32 c = color;
             return $"{c.r:X2}{c.g:X2}{c.b:X2}";
-        }
-
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
         }
     }
 }

@@ -24,28 +24,13 @@ namespace UnityEngine
 
         private int m_Mask;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new() { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer is >= 0 and < 32 ? layerNames[layer] ?? "" : "";
 
         public static int NameToLayer(string layerName)
         {
             if (string.IsNullOrEmpty(layerName)) return -1;
             return Array.IndexOf(layerNames, layerName);
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer != -1) mask |= 1 << layer;
-            }
-            return mask;
         }
 
         public override string ToString() => m_Mask.ToString();

@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public const float PI = MathF.PI;
         public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI * 2f / 360f;
         public const float Rad2Deg = 1f / Deg2Rad;
         public static readonly float Epsilon = float.Epsilon;
@@ -16,16 +15,11 @@ namespace UnityEngine
         public static float Cos(float f) => MathF.Cos(f);
         public static float Tan(float f) => MathF.Tan(f);
         public static float Asin(float f) => MathF.Asin(f);
-        public static float Acos(float f) => MathF.Acos(f);
-        public static float Atan(float f) => MathF.Atan(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Abs(float f) => MathF.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Exp(float power) => MathF.Exp(power);
-        public static float Log(float f) => MathF.Log(f);
-        public static float Log(float f, float p) => MathF.Log(f, p);
         public static float Log10(float f) => MathF.Log10(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
         public static float Floor(float f) => MathF.Floor(f);
@@ -44,13 +38,6 @@ namespace UnityEngine
             for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
             return m;
         }
-        public static int Min(params int[] values)
-        {
-            if (values.Length == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
 
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
@@ -58,13 +45,6 @@ namespace UnityEngine
         {
             if (values.Length == 0) return 0f;
             float m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
-        public static int Max(params int[] values)
-        {
-            if (values.Length == 0) return 0;
-            int m = values[0];
             for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
             return m;
         }
@@ -76,26 +56,12 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
-        public static float LerpAngle(float a, float b, float t)
-        {
-            float delta = Repeat(b - a, 360f);
-            if (delta > 180f) delta -= 360f;
-            return a + delta * Clamp01(t);
-        }
-
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
         public static float MoveTowards(float current, float target, float maxDelta)
         {
             if (MathF.Abs(target - current) <= maxDelta) return target;
             return current + Sign(target - current) * maxDelta;
-        }
-
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta) return target;
-            return MoveTowards(current, current + delta, maxDelta);
         }
 
         public static float SmoothStep(float from, float to, float t)
@@ -109,12 +75,6 @@ namespace UnityEngine
             MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
 
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - MathF.Abs(t - length);
-        }
 
         public static float DeltaAngle(float current, float target)
         {
@@ -144,20 +104,6 @@ namespace UnityEngine
                 currentVelocity = deltaTime > 0f ? (output - originalTo) / deltaTime : 0f;
             }
             return output;
-        }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            target = current + DeltaAngle(current, target);
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime);
-        }
-
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-        public static int NextPowerOfTwo(int value)
-        {
-            int p = 1;
-            while (p < value) p <<= 1;
-            return p;
         }
 
         // 2D gradient noise on the integer lattice, mapped to about [0, 1].

@@ -20,7 +20,6 @@ namespace UnityEngine
             m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
         }
 
-        public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new(new Vector4(1, 0, 0, 0), new Vector4(0, 1, 0, 0), new Vector4(0, 0, 1, 0), new Vector4(0, 0, 0, 1));
 
         public float this[int row, int column]
@@ -53,156 +52,11 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int index) => new(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public Vector3 GetPosition() => new(m03, m13, m23);
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
-        }
-
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 v)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = v.x; m.m11 = v.y; m.m22 = v.z;
-            return m;
-        }
-
-        public static Matrix4x4 Rotate(Quaternion q)
-        {
-            float x = q.x, y = q.y, z = q.z, w = q.w;
-            Matrix4x4 m = identity;
-            m.m00 = 1f - 2f * (y * y + z * z); m.m01 = 2f * (x * y - w * z); m.m02 = 2f * (x * z + w * y);
-            m.m10 = 2f * (x * y + w * z); m.m11 = 1f - 2f * (x * x + z * z); m.m12 = 2f * (y * z - w * x);
-            m.m20 = 2f * (x * z - w * y); m.m21 = 2f * (y * z + w * x); m.m22 = 1f - 2f * (x * x + y * y);
-            return m;
-        }
-
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-        {
-            Matrix4x4 m = Rotate(q);
-            m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x;
-            m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
-            m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
-            m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
-            return m;
-        }
-
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
-
-        public Vector3 lossyScale
-        {
-            get
-            {
-                var s = new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-                if (Determinant3x3() < 0f) s.x = -s.x;
-                return s;
-            }
-        }
-
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 c0 = ((Vector3)GetColumn(0)).normalized, c1 = ((Vector3)GetColumn(1)).normalized, c2 = ((Vector3)GetColumn(2)).normalized;
-                if (Determinant3x3() < 0f) c0 = -c0;
-                if (c0 == Vector3.zero || c1 == Vector3.zero || c2 == Vector3.zero) return Quaternion.identity;
-                return Quaternion.FromAxes(c0, c1, c2);
-            }
-        }
-
-        public bool isIdentity => this == identity;
-
-        private float Determinant3x3() =>
-            m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
-
-        public float determinant
-        {
-            get
-            {
-                float s0 = m00 * m11 - m10 * m01, s1 = m00 * m12 - m10 * m02, s2 = m00 * m13 - m10 * m03;
-                float s3 = m01 * m12 - m11 * m02, s4 = m01 * m13 - m11 * m03, s5 = m02 * m13 - m12 * m03;
-                float c5 = m22 * m33 - m32 * m23, c4 = m21 * m33 - m31 * m23, c3 = m21 * m32 - m31 * m22;
-                float c2 = m20 * m33 - m30 * m23, c1 = m20 * m32 - m30 * m22, c0 = m20 * m31 - m30 * m21;
-                return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-            }
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r = default;
-                for (int i = 0; i < 4; i++)
-                    for (int j = 0; j < 4; j++)
-                        r[i, j] = this[j, i];
-                return r;
-            }
-        }
-
-        public Matrix4x4 inverse => Inverse(this);
-
-        public static Matrix4x4 Inverse(Matrix4x4 m)
-        {
-            // Laplace expansion by 2x2 minors.
-            float s0 = m.m00 * m.m11 - m.m10 * m.m01, s1 = m.m00 * m.m12 - m.m10 * m.m02, s2 = m.m00 * m.m13 - m.m10 * m.m03;
-            float s3 = m.m01 * m.m12 - m.m11 * m.m02, s4 = m.m01 * m.m13 - m.m11 * m.m03, s5 = m.m02 * m.m13 - m.m12 * m.m03;
-            float c5 = m.m22 * m.m33 - m.m32 * m.m23, c4 = m.m21 * m.m33 - m.m31 * m.m23, c3 = m.m21 * m.m32 - m.m31 * m.m22;
-            float c2 = m.m20 * m.m33 - m.m30 * m.m23, c1 = m.m20 * m.m32 - m.m30 * m.m22, c0 = m.m20 * m.m31 - m.m30 * m.m21;
-            float det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-            if (MathF.Abs(det) < 1e-30f) return zero;
-            float inv = 1f / det;
-            Matrix4x4 r;
-            r.m00 = (m.m11 * c5 - m.m12 * c4 + m.m13 * c3) * inv;
-            r.m01 = (-m.m01 * c5 + m.m02 * c4 - m.m03 * c3) * inv;
-            r.m02 = (m.m31 * s5 - m.m32 * s4 + m.m33 * s3) * inv;
-            r.m03 = (-m.m21 * s5 + m.m22 * s4 - m.m23 * s3) * inv;
-            r.m10 = (-m.m10 * c5 + m.m12 * c2 - m.m13 * c1) * inv;
-            r.m11 = (m.m00 * c5 - m.m02 * c2 + m.m03 * c1) * inv;
-            r.m12 = (-m.m30 * s5 + m.m32 * s2 - m.m33 * s1) * inv;
-            r.m13 = (m.m20 * s5 - m.m22 * s2 + m.m23 * s1) * inv;
-            r.m20 = (m.m10 * c4 - m.m11 * c2 + m.m13 * c0) * inv;
-            r.m21 = (-m.m00 * c4 + m.m01 * c2 - m.m03 * c0) * inv;
-            r.m22 = (m.m30 * s4 - m.m31 * s2 + m.m33 * s0) * inv;
-            r.m23 = (-m.m20 * s4 + m.m21 * s2 - m.m23 * s0) * inv;
-            r.m30 = (-m.m10 * c3 + m.m11 * c1 - m.m12 * c0) * inv;
-            r.m31 = (m.m00 * c3 - m.m01 * c1 + m.m02 * c0) * inv;
-            r.m32 = (-m.m30 * s3 + m.m31 * s1 - m.m32 * s0) * inv;
-            r.m33 = (m.m20 * s3 - m.m21 * s1 + m.m22 * s0) * inv;
-            return r;
-        }
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            w = 1f / w;
-            return new Vector3(x * w, y * w, z * w);
-        }
 
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -212,15 +66,6 @@ namespace UnityEngine
                     r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
             return r;
         }
-
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
 
         public bool Equals(Matrix4x4 other)
         {

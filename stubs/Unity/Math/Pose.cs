@@ -11,16 +11,6 @@ namespace UnityEngine
 
         public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
-        public static Pose identity => new(Vector3.zero, Quaternion.identity);
-
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-
-        public Pose GetTransformedBy(Pose lhs) => new(lhs.position + lhs.rotation * position, lhs.rotation * rotation);
-
-        public static bool operator ==(Pose a, Pose b) => a.position == b.position && a.rotation == b.rotation;
-        public static bool operator !=(Pose a, Pose b) => !(a == b);
         public bool Equals(Pose other) => position.Equals(other.position) && rotation.Equals(other.rotation);
         public override bool Equals(object obj) => obj is Pose p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(position, rotation);

@@ -14,22 +14,10 @@ namespace UnityEngine
 
         public Vector2(float x, float y) { this.x = x; this.y = y; }
 
-        public float this[int index]
-        {
-            get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("Invalid Vector2 index!") };
-            set
-            {
-                if (index == 0) x = value;
-                else if (index == 1) y = value;
-                else throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            }
-        }
-
         public static Vector2 zero => new(0f, 0f);
         public static Vector2 one => new(1f, 1f);
         public static Vector2 up => new(0f, 1f);
         public static Vector2 down => new(0f, -1f);
-        public static Vector2 left => new(-1f, 0f);
         public static Vector2 right => new(1f, 0f);
 
         public float magnitude => MathF.Sqrt(x * x + y * y);
@@ -43,14 +31,9 @@ namespace UnityEngine
             }
         }
 
-        public void Set(float newX, float newY) { x = newX; y = newY; }
-        public void Normalize() => this = normalized;
-
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
 
@@ -60,29 +43,10 @@ namespace UnityEngine
             return sq > maxLength * maxLength ? vector / MathF.Sqrt(sq) * maxLength : vector;
         }
 
-        public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-        {
-            Vector2 d = target - current;
-            float sq = d.sqrMagnitude;
-            if (sq == 0f || (maxDistanceDelta >= 0f && sq <= maxDistanceDelta * maxDistanceDelta)) return target;
-            return current + d / MathF.Sqrt(sq) * maxDistanceDelta;
-        }
-
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-
-        public static bool operator ==(Vector2 a, Vector2 b)
-        {
-            float dx = a.x - b.x, dy = a.y - b.y;
-            return dx * dx + dy * dy < kEpsilon * kEpsilon;
-        }
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
@@ -92,7 +56,6 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";

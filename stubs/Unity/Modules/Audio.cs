@@ -45,8 +45,6 @@ namespace UnityEngine
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public float dopplerLevel = 1f;
-        public float spread;
-        public int priority = 128;
         public AudioRolloffMode rolloffMode;
         readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new();
 
@@ -57,17 +55,6 @@ namespace UnityEngine
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
 
         float Elapsed => paused ? offset : offset + (Time.unscaledTime - startedAt) * Mathf.Abs(pitch);
-
-        public bool isPlaying
-        {
-            get
-            {
-                if (!playing || paused) return false;
-                if (!clip) return false;
-                if (loop) return true;
-                return Elapsed < clip.length;
-            }
-        }
 
         public float time
         {
@@ -90,7 +77,6 @@ namespace UnityEngine
     public class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     // No capture device.

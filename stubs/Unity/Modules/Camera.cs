@@ -48,8 +48,6 @@ namespace UnityEngine
             }
         }
 
-        public void Render() => UnityEngine.Rendering.RenderPipelineManager.RenderCamera(this);
-
         // Camera space: x right, y up, z forward (distance in front of the camera).
         Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
         Vector3 ToWorld(Vector3 local) => transform.position + transform.rotation * local;

@@ -11,13 +11,10 @@ namespace Unity.Collections
     {
         T[] items;
 
-        public NativeArray(int length, Allocator allocator) { items = new T[length]; }
         public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
 
         public int Length => items?.Length ?? 0;
-        public bool IsCreated => items != null;
         public T this[int index] { get => items[index]; set => items[index] = value; }
-        public T[] ToArray() => items == null ? new T[0] : (T[])items.Clone();
         public void Dispose() { items = null; }
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(items ?? new T[0])).GetEnumerator();

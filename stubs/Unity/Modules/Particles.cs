@@ -30,7 +30,6 @@ namespace UnityEngine
         bool emissionEnabled = true;
         MinMaxCurve rateOverTime_ = 10f;
         [SerializeField] Burst[] bursts = new Burst[0];
-        bool shapeEnabled = true;
         ParticleSystemShapeType shapeType_ = ParticleSystemShapeType.Cone;
         Vector3 shapeScale = Vector3.one;
         float shapeRadius = 1f, shapeAngle = 25f;
@@ -193,7 +192,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal ShapeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.shapeEnabled; set => s.shapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => s.shapeType_; set => s.shapeType_ = value; }
             public Vector3 scale { get => s.shapeScale; set => s.shapeScale = value; }
             public float radius { get => s.shapeRadius; set => s.shapeRadius = value; }
@@ -245,7 +243,6 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 1f; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = multiplier; curveMultiplier = multiplier; this.curve = curve; }
 
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             internal float Mean => (constantMin + constantMax) * 0.5f;
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -265,7 +262,6 @@ namespace UnityEngine
             public float time;
             public MinMaxCurve count;
             public Burst(float time, short count) { this.time = time; this.count = count; }
-            public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; }
         }
 
         public struct EmitParams

@@ -8,7 +8,6 @@ namespace UnityEngine.Playables
 
     public interface IPlayable
     {
-        bool IsValid();
     }
 
     internal sealed class GraphState
@@ -142,7 +141,6 @@ namespace UnityEngine.Animations
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) =>
             new AnimationMixerPlayable { state = graph.Add(inputCount) };
 
-        public bool IsValid() => state != null && state.Valid;
         public void SetInputWeight(int inputIndex, float weight) => state.weights[inputIndex] = weight;
     }
 

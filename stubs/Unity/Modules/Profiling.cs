@@ -7,7 +7,6 @@ namespace Unity.Profiling
     {
         readonly string name;
         public ProfilerCategory(string name) { this.name = name; }
-        public string Name => name;
         public static ProfilerCategory Render => new("Render");
         public static ProfilerCategory Scripts => new("Scripts");
         public static ProfilerCategory Physics => new("Physics");

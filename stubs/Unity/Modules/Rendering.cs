@@ -62,7 +62,6 @@ namespace UnityEngine.Rendering
     public class Volume : MonoBehaviour
     {
         public bool isGlobal = true;
-        public float priority;
         public float weight = 1f;
         public VolumeProfile sharedProfile;
         VolumeProfile instance;

@@ -46,7 +46,6 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRendererFeature : ScriptableObject
     {
         [SerializeField] bool m_Active = true;
-        public bool isActive => m_Active;
         public void SetActive(bool active) => m_Active = active;
     }
 
@@ -54,8 +53,6 @@ namespace UnityEngine.Rendering.Universal
     internal class ScreenSpaceAmbientOcclusionSettings
     {
         [SerializeField] internal bool Downsample;
-        [SerializeField] internal float Intensity = 3f;
-        [SerializeField] internal float Radius = 0.035f;
     }
 
     public class ScreenSpaceAmbientOcclusion : ScriptableRendererFeature

@@ -42,24 +42,9 @@ namespace UnityEngine
     {
         private Vector3 m_Point;
         private Vector3 m_Normal;
-        private float m_Separation;
-        private Collider m_ThisCollider;
-        private Collider m_OtherCollider;
-
-        public ContactPoint(Vector3 point, Vector3 normal, float separation, Collider thisCollider, Collider otherCollider)
-        {
-            m_Point = point;
-            m_Normal = normal;
-            m_Separation = separation;
-            m_ThisCollider = thisCollider;
-            m_OtherCollider = otherCollider;
-        }
 
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public float separation => m_Separation;
-        public Collider thisCollider => m_ThisCollider;
-        public Collider otherCollider => m_OtherCollider;
     }
 
     // Nothing raises collision messages here; a Collision can still be built and handed to a handler.
@@ -81,10 +66,7 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; }
         public Vector3 impulse { get; }
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public Transform transform => rigidbody ? rigidbody.transform : collider ? collider.transform : null;
-        public GameObject gameObject => rigidbody ? rigidbody.gameObject : collider ? collider.gameObject : null;
         public int contactCount => m_Contacts.Length;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
 
         public ContactPoint GetContact(int index)
         {
@@ -95,31 +77,15 @@ namespace UnityEngine
 
     public class ControllerColliderHit
     {
-        public ControllerColliderHit(CharacterController controller, Collider collider, Vector3 point, Vector3 normal, Vector3 moveDirection, float moveLength)
-        {
-            this.controller = controller;
-            this.collider = collider;
-            this.point = point;
-            this.normal = normal;
-            this.moveDirection = moveDirection;
-            this.moveLength = moveLength;
-        }
-
-        public CharacterController controller { get; }
         public Collider collider { get; }
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
         public Vector3 point { get; }
         public Vector3 normal { get; }
         public Vector3 moveDirection { get; }
-        public float moveLength { get; }
     }
 
     public struct PhysicsScene : IEquatable<PhysicsScene>
     {
         private int m_Handle;
-        public bool IsValid() => true;
         public bool Equals(PhysicsScene other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is PhysicsScene s && Equals(s);
         public override int GetHashCode() => m_Handle;
@@ -132,14 +98,6 @@ namespace UnityEngine
         private EntityId m_OtherCollider;
         private int m_ContactCount;
         private bool[] m_Ignored;
-
-        public ModifiableContactPair(EntityId collider, EntityId otherCollider, int contactCount)
-        {
-            m_Collider = collider;
-            m_OtherCollider = otherCollider;
-            m_ContactCount = contactCount;
-            m_Ignored = new bool[contactCount];
-        }
 
         public EntityId colliderEntityId => m_Collider;
         public EntityId otherColliderEntityId => m_OtherCollider;

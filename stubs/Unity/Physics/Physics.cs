@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
 
         public static event Action<PhysicsScene, NativeArray<ModifiableContactPair>> ContactModifyEvent;
         public static event Action<PhysicsScene, NativeArray<ModifiableContactPair>> ContactModifyEventCCD;
@@ -29,10 +28,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -63,17 +58,9 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQuery.First(PhysicsQuery.Sweep(origin, new Vector3(radius, radius, radius), direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
 
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQuery.Sweep(origin, new Vector3(radius, radius, radius), direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -82,11 +69,6 @@ namespace UnityEngine
         public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQuery.First(PhysicsQuery.Sweep((point1 + point2) * 0.5f, PhysicsQuery.CapsuleExtents(point1, point2, radius), direction, maxDistance,
-                layerMask, queryTriggerInteraction, false), out hitInfo);
 
         public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -97,15 +79,6 @@ namespace UnityEngine
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             PhysicsQuery.Fill(PhysicsQuery.Sweep((point1 + point2) * 0.5f, PhysicsQuery.CapsuleExtents(point1, point2, radius), direction, maxDistance,
                 layerMask, queryTriggerInteraction, true), results);
-
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQuery.First(PhysicsQuery.Sweep(center, PhysicsQuery.RotatedExtents(halfExtents, orientation), direction, maxDistance,
-                layerMask, queryTriggerInteraction, false), out hitInfo);
-
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            PhysicsQuery.Sweep(center, PhysicsQuery.RotatedExtents(halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
 
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -178,21 +151,6 @@ namespace UnityEngine
         {
             int x = a.GetInstanceID(), y = b.GetInstanceID();
             return x < y ? (x, y) : (y, x);
-        }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if ((uint)layer1 >= 32 || (uint)layer2 >= 32) return;
-            if (ignore)
-            {
-                ignoredLayers[layer1] |= 1u << layer2;
-                ignoredLayers[layer2] |= 1u << layer1;
-            }
-            else
-            {
-                ignoredLayers[layer1] &= ~(1u << layer2);
-                ignoredLayers[layer2] &= ~(1u << layer1);
-            }
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>

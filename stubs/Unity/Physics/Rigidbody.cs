@@ -81,7 +81,6 @@ namespace UnityEngine
         public void MovePosition(Vector3 position) { transform.position = position; m_Sleeping = false; }
         public void MoveRotation(Quaternion rot) { transform.rotation = rot; m_Sleeping = false; }
 
-        public void Sleep() { m_Sleeping = true; m_LinearVelocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
         public void WakeUp() => m_Sleeping = false;
         public bool IsSleeping() => m_Sleeping;
 
@@ -102,8 +101,6 @@ namespace UnityEngine
             if (isKinematic) return;
             linearVelocity = m_LinearVelocity + DeltaV(force, mode);
         }
-
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
 
         // Inertia is taken as the mass about every axis.
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)

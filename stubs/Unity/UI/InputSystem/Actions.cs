@@ -62,7 +62,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
-        public bool enabled => m_Enabled;
         public ReadOnlyArray<InputBinding> bindings => new(m_Bindings.ToArray());
 
         public void Enable() => m_Enabled = true;
@@ -83,7 +82,6 @@ namespace UnityEngine.InputSystem
         public bool IsPressed() => m_Enabled && Evaluate(false).magnitude >= Controls.ButtonControl.PressPoint;
         public bool WasPressedThisFrame() => m_Enabled && Pressed(false) && !Pressed(true);
         public bool WasReleasedThisFrame() => m_Enabled && !Pressed(false) && Pressed(true);
-        public bool triggered => WasPressedThisFrame();
 
         bool Pressed(bool previous) => Evaluate(previous).magnitude >= Controls.ButtonControl.PressPoint;
 
@@ -243,8 +241,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public InputActionAsset asset { get; internal set; }
-        public ReadOnlyArray<InputAction> actions => new(m_Actions.ToArray());
-        public bool enabled => m_Actions.Exists(a => a.enabled);
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -294,22 +290,6 @@ namespace UnityEngine.InputSystem
             if (throwIfNotFound) throw new ArgumentException($"Cannot find action map '{nameOrId}' in '{name}'", nameof(nameOrId));
             return null;
         }
-
-        // "Map/Action" or a plain action name searched in every map.
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            int slash = actionNameOrId.IndexOf('/');
-            InputAction found = null;
-            if (slash >= 0) found = FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1));
-            else
-                foreach (var m in Maps())
-                    if ((found = m.FindAction(actionNameOrId)) != null) break;
-            if (found == null && throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in '{name}'", nameof(actionNameOrId));
-            return found;
-        }
-
-        public void Enable() { foreach (var m in Maps()) m.Enable(); }
-        public void Disable() { foreach (var m in Maps()) m.Disable(); }
 
         internal void AddMap(InputActionMap map)
         {
@@ -362,14 +342,6 @@ namespace UnityEngine.InputSystem
             readonly InputAction m_Action;
             readonly int m_Index;
             internal BindingSyntax(InputAction action, int index) { m_Action = action; m_Index = index; }
-
-            public BindingSyntax WithGroup(string group)
-            {
-                var b = m_Action.m_Bindings[m_Index];
-                b.groups = string.IsNullOrEmpty(b.groups) ? group : b.groups + ";" + group;
-                m_Action.m_Bindings[m_Index] = b;
-                return this;
-            }
         }
 
         public readonly struct CompositeSyntax

@@ -100,7 +100,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => Get(false) >= PressPoint;
         public bool wasPressedThisFrame => Get(false) >= PressPoint && Get(true) < PressPoint;
-        public bool wasReleasedThisFrame => Get(false) < PressPoint && Get(true) >= PressPoint;
     }
 
     public class KeyControl : ButtonControl

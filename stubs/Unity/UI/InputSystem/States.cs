@@ -36,9 +36,6 @@ namespace UnityEngine.InputSystem.LowLevel
             else high = state ? high | mask : high & ~mask;
         }
 
-        public void Press(Key key) => Set(key, true);
-        public void Release(Key key) => Set(key, false);
-
         internal bool Get(Key key)
         {
             int bit = (int)key;

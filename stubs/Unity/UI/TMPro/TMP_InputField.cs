@@ -21,7 +21,6 @@ namespace TMPro
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public TMP_Text textComponent { get; set; }
@@ -48,9 +47,6 @@ namespace TMPro
             if (textComponent) textComponent.text = value;
             if (sendCallback) m_OnValueChanged.Invoke(value);
         }
-
-        public void ActivateInputField() { isFocused = true; Select(); }
-        public void DeactivateInputField() => isFocused = false;
 
         // What typing a line and pressing Enter does: the text changes, editing ends, and it is submitted.
         internal void Type(string value)

@@ -67,30 +67,6 @@ namespace TMPro
             set => m_text = value ?? string.Empty;
         }
 
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0, 0, 0);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1, 0);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
-        public void SetText(System.Text.StringBuilder sourceText) => text = sourceText?.ToString();
-
-        static readonly Regex s_Placeholder = new(@"\{([0-9])(?::([^}]*))?\}", RegexOptions.Compiled);
-
-        // "{0}" prints the number as is, "{0:2}" with 2 decimals, "{0:00.0}" with a numeric pattern.
-        static string Format(string source, float a0, float a1, float a2)
-        {
-            if (source == null) return string.Empty;
-            return s_Placeholder.Replace(source, m =>
-            {
-                int index = m.Groups[1].Value[0] - '0';
-                float v = index == 0 ? a0 : index == 1 ? a1 : index == 2 ? a2 : 0f;
-                string spec = m.Groups[2].Success ? m.Groups[2].Value : null;
-                if (string.IsNullOrEmpty(spec)) return v.ToString(CultureInfo.InvariantCulture);
-                if (spec.Trim('0').Length > 0 && int.TryParse(spec, out int decimals))
-                    return v.ToString("F" + decimals, CultureInfo.InvariantCulture);
-                return v.ToString(spec, CultureInfo.InvariantCulture);
-            });
-        }
-
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public float fontSize { get => m_FontSize; set => m_FontSize = value; }
         public float fontSizeMin { get; set; } = 18f;

@@ -48,7 +48,5 @@ namespace UnityEngine
             bounds.Encapsulate(max);
             return bounds;
         }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
     }
 }

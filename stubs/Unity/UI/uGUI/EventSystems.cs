@@ -88,9 +88,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool IsPointerOverGameObject() => false;
-        public bool IsPointerOverGameObject(int pointerId) => false;
-
         protected override void OnEnable()
         {
             base.OnEnable();

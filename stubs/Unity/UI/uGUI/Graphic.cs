@@ -10,11 +10,9 @@ namespace UnityEngine.UI
     {
         [SerializeField] protected Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
-        [SerializeField] protected Material m_Material;
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Material material { get => m_Material; set => m_Material = value; }
         public RectTransform rectTransform => transform as RectTransform;
 
         // The mesh is never built: dirty marks are accepted and dropped.
@@ -50,7 +48,6 @@ namespace UnityEngine.UI
         readonly List<int> m_Indices = new();
 
         public int currentVertCount => m_Positions.Count;
-        public int currentIndexCount => m_Indices.Count;
 
         public void Clear()
         {
@@ -72,15 +69,12 @@ namespace UnityEngine.UI
 
     public abstract class BaseMeshEffect : UIBehaviour
     {
-        public abstract void ModifyMesh(VertexHelper vh);
     }
 
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-
-        public override void ModifyMesh(VertexHelper vh) { }
     }
 
     public class Outline : Shadow { }
