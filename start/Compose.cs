@@ -46,17 +46,13 @@ namespace Start
             return component;
         }
 
-        public static GameObject Go(string name, Transform parent = null, bool active = true)
-        {
-            var go = new GameObject(name);
-            if (parent) go.transform.SetParent(parent, false);
-            if (!active) go.SetActive(false);
-            return go;
-        }
+        public static GameObject Go(string name, Transform parent = null, bool active = true) => Place(new GameObject(name), parent, active);
 
-        public static GameObject Ui(string name, Transform parent = null, bool active = true)
+        public static GameObject Ui(string name, Transform parent = null, bool active = true) =>
+            Place(new GameObject(name, typeof(RectTransform)), parent, active);
+
+        static GameObject Place(GameObject go, Transform parent, bool active)
         {
-            var go = new GameObject(name, typeof(RectTransform));
             if (parent) go.transform.SetParent(parent, false);
             if (!active) go.SetActive(false);
             return go;

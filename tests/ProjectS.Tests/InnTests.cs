@@ -1,52 +1,32 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using DwarfInn;
 using Interaction;
 using Perception;
 using Player;
 using PurrNet;
-using PurrNet.Transports;
 using UnityEngine;
 using Xunit;
 
 namespace ProjectS.Tests
 {
-    public class InnTests : IDisposable
+    public class InnTests : EngineTest
     {
         const string SceneName = "InnTests";
-
-        public void Dispose() => EngineHost.Shutdown();
 
         // Boots a scene holding a started host: the server, plus its own client and a spawner of the
         // composed player when one is given. Prefabs are composed after boot, which clears all objects.
         static NetworkManager BootHost(Func<GameObject> composePlayer = null)
         {
-            NetworkManager manager = null;
-            EngineHost.RegisterScene(SceneName, _ =>
+            NetworkManager manager = BootServer(SceneName, network =>
             {
-                var network = new GameObject("Network");
-                network.AddComponent<LocalTransport>();
-                manager = network.AddComponent<NetworkManager>();
                 if (composePlayer != null) network.AddComponent<PlayerSpawner>().playerPrefab = EngineHost.ComposePrefab(composePlayer);
             });
-            EngineHost.Boot(Array.Empty<string>(), SceneName);
-            manager.StartServer();
             if (composePlayer != null) manager.StartClient();
             return manager;
         }
 
-        static T Set<T>(T target, string field, object value)
-        {
-            for (var type = target.GetType(); type != null; type = type.BaseType)
-            {
-                var info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (info == null) continue;
-                info.SetValue(target, value);
-                return target;
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
+        static T Set<T>(T target, string field, object value) where T : class => Start.Compose.Set(target, field, value);
 
         [Fact]
         public void AnOpenOfferExpiresOnItsTickAndRaisesExpired()

@@ -16,27 +16,22 @@ namespace ProjectS.Tests
 {
     // LAN sessions between programs on this machine: the host runs in this test process on the real start
     // composition, each joining program is a child process of the start program driven through its console.
-    public sealed class LanTests : IDisposable
+    public sealed class LanTests : EngineTest
     {
-        readonly string data = Path.Combine(Path.GetTempPath(), "projects-lan-" + Guid.NewGuid().ToString("N"));
         readonly List<Program> programs = new();
 
         public LanTests()
         {
-            Directory.CreateDirectory(data);
             Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", Path.Combine(data, "host"));
             // Discovery stays on this machine; the child programs inherit the setting.
             Environment.SetEnvironmentVariable("PROJECTS_LAN_BROADCAST", "127.255.255.255");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             foreach (var program in programs) program.Dispose();
-            EngineHost.Shutdown();
-            ConsoleScreen.Detach();
-            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
             Environment.SetEnvironmentVariable("PROJECTS_LAN_BROADCAST", null);
-            try { Directory.Delete(data, true); } catch (IOException) { }
+            base.Dispose();
         }
 
         [Fact]
@@ -120,9 +115,7 @@ namespace ProjectS.Tests
 
         GameSession HostLobby()
         {
-            Start.Scenes.Register();
-            EngineHost.Boot(Array.Empty<string>(), Start.Scenes.First);
-            Assert.True(Run(() => SceneManager.GetActiveScene().name == "Menu" && Object.FindFirstObjectByType<Menu.MenuView>(), 20), "no menu");
+            BootStart(() => SceneManager.GetActiveScene().name == "Menu" && Object.FindFirstObjectByType<Menu.MenuView>(), "no menu");
             var session = Object.FindFirstObjectByType<GameSession>();
             Assert.True(ConsoleScreen.Execute("type Username Thorin"));
             Assert.True(ConsoleScreen.Execute("click Host"));

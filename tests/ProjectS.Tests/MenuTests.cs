@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Creator;
 using Debugging;
@@ -16,29 +15,11 @@ using Object = UnityEngine.Object;
 namespace ProjectS.Tests
 {
     // Each test starts the real start composition on the engine stand-in and presses things as a person would.
-    public sealed class MenuTests : IDisposable
+    public sealed class MenuTests : EngineTest
     {
-        readonly string data = Path.Combine(Path.GetTempPath(), "projects-menu-" + Guid.NewGuid().ToString("N"));
-
-        public MenuTests()
-        {
-            Directory.CreateDirectory(data);
-            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", data);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            ConsoleScreen.Detach();
-            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
-            try { Directory.Delete(data, true); } catch (IOException) { }
-        }
-
         static GameSession Boot()
         {
-            Start.Scenes.Register();
-            EngineHost.Boot(Array.Empty<string>(), Start.Scenes.First);
-            Assert.True(EngineHost.RunUntil(CleanMenu, 20), "the menu did not appear");
+            BootStart(CleanMenu, "the menu did not appear");
             return Object.FindFirstObjectByType<GameSession>();
         }
 
@@ -47,12 +28,6 @@ namespace ProjectS.Tests
             && NetworkPlayer.LivePlayers.Count == 0 && Text("Status") == "Offline";
 
         static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
-
-        static void Press(string command)
-        {
-            Assert.True(ConsoleScreen.Execute(command), command);
-            EngineHost.Frame();
-        }
 
         static void PlaySolo(GameSession session)
         {

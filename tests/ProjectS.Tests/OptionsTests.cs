@@ -18,37 +18,13 @@ using Object = UnityEngine.Object;
 namespace ProjectS.Tests
 {
     // Options and voice, driven through the start composition as a person at the console would.
-    public sealed class OptionsTests : IDisposable
+    public sealed class OptionsTests : EngineTest
     {
-        readonly string data = Path.Combine(Path.GetTempPath(), "projects-options-" + Guid.NewGuid().ToString("N"));
-
-        public OptionsTests()
-        {
-            Directory.CreateDirectory(data);
-            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", data);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            ConsoleScreen.Detach();
-            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
-            try { Directory.Delete(data, true); } catch (IOException) { }
-        }
-
         static PlayerSettingsService BootMenu()
         {
-            Start.Scenes.Register();
-            EngineHost.Boot(Array.Empty<string>(), Start.Scenes.First);
-            Assert.True(EngineHost.RunUntil(() => SceneManager.GetActiveScene().name == "Menu"
-                && Object.FindFirstObjectByType<SceneFlow>() is { IsLoading: false }, 20), "the menu did not appear");
+            BootStart(() => SceneManager.GetActiveScene().name == "Menu"
+                && Object.FindFirstObjectByType<SceneFlow>() is { IsLoading: false }, "the menu did not appear");
             return PlayerSettingsService.Instance;
-        }
-
-        static void Press(string command)
-        {
-            Assert.True(ConsoleScreen.Execute(command), command);
-            EngineHost.Frame();
         }
 
         static Slider Slider(string name) => Object.FindObjectsByType<Slider>(FindObjectsSortMode.None).Single(s => s.name == name);

@@ -1,35 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using Debugging;
 using Gameplay;
 using Physical;
 using PurrNet;
-using PurrNet.Transports;
 using UnityEngine;
 using Xunit;
 
 namespace ProjectS.Tests
 {
-    public class RunTests : IDisposable
+    public class RunTests : EngineTest
     {
         private const string Scene = "RunTestScene";
-        private readonly string data = Path.Combine(Path.GetTempPath(), "projects-run-" + Guid.NewGuid().ToString("N"));
-
-        public RunTests()
-        {
-            Directory.CreateDirectory(data);
-            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", data);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
-            try { Directory.Delete(data, true); } catch (IOException) { }
-        }
 
         [Fact]
         public void CounterMeetingThePhaseGroupMovesTheRunToItsNextPhase()
@@ -166,18 +149,7 @@ namespace ProjectS.Tests
 
         // ---- composition helpers: what the scene and its serialized fields would hold ----
 
-        private static void Boot(Action compose)
-        {
-            EngineHost.RegisterScene(Scene, _ =>
-            {
-                var network = new GameObject("Network");
-                network.AddComponent<LocalTransport>();
-                network.AddComponent<NetworkManager>();
-                compose();
-            });
-            EngineHost.Boot(Array.Empty<string>(), Scene);
-            UnityEngine.Object.FindFirstObjectByType<NetworkManager>().StartServer();
-        }
+        private static void Boot(Action compose) => BootServer(Scene, _ => compose());
 
         private static T Add<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
 
@@ -206,16 +178,6 @@ namespace ProjectS.Tests
             return definition;
         }
 
-        private static void Set(object target, string field, object value)
-        {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (info == null) continue;
-                info.SetValue(target, value);
-                return;
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
+        private static void Set(object target, string field, object value) => Start.Compose.Set(target, field, value);
     }
 }
