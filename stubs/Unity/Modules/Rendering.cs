@@ -80,23 +80,40 @@ namespace UnityEngine.Rendering
         }
     }
 
+    // A baked probe-volume set: its scenarios, and those the bake produced data for (as the asset holds them).
     public class ProbeVolumeBakingSet : ScriptableObject
     {
         public List<string> lightingScenarios = new();
-        readonly HashSet<string> baked = new();
-        public bool HasBakedData(string scenario) => baked.Contains(scenario);
+        [SerializeField] List<string> m_BakedScenarios = new();
+        public bool HasBakedData(string scenario) => m_BakedScenarios.Contains(scenario);
     }
 
-    // No adaptive probe volumes are loaded: never initialized and no baking set.
+    // A scene's reference to its baked probe data: while it is enabled, its set is the probe volume's current one.
+    public class ProbeVolumePerSceneData : MonoBehaviour
+    {
+        public ProbeVolumeBakingSet bakingSet;
+
+        void OnEnable() => ProbeReferenceVolume.instance.currentBakingSet = bakingSet;
+
+        void OnDisable()
+        {
+            var probes = ProbeReferenceVolume.instance;
+            if (probes.currentBakingSet == bakingSet) probes.currentBakingSet = null;
+        }
+    }
+
+    // The adaptive probe volume: ready once a render pipeline is in use; the current set comes from the loaded scene.
+    // The active scenario is kept; nothing is lit, so a blend has nothing to do.
     public sealed class ProbeReferenceVolume
     {
         public static ProbeReferenceVolume instance { get; } = new ProbeReferenceVolume();
-        public bool isInitialized => false;
-        public ProbeVolumeBakingSet currentBakingSet { get; set; }
+        public bool isInitialized => GraphicsSettings.currentRenderPipeline;
+        public ProbeVolumeBakingSet currentBakingSet { get; internal set; }
         public string lightingScenario { get; set; }
         public bool loadMaxCellsPerFrame { get; set; }
         public void EnableMaxCellStreaming(bool value) => loadMaxCellsPerFrame = value;
         public void PerformPendingOperations() { }
+
         public void BlendLightingScenario(string otherScenario, float blendingFactor) { }
     }
 }
