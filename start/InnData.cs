@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using DwarfInn;
 using Gameplay;
 using Notes;
+using Physical;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -77,5 +78,52 @@ namespace Start
             }
             return s_Notes;
         }
+    
+        static RoomType[] s_Rooms;
+
+        // The two room types the inn lets: the rooms, the rate boards and the guests' wishes share them.
+        public static RoomType[] Rooms
+        {
+            get
+            {
+                if (s_Rooms != null && s_Rooms[0]) return s_Rooms;
+                s_Rooms = new[] { ScriptableObject.CreateInstance<RoomType>(), ScriptableObject.CreateInstance<RoomType>() };
+                s_Rooms[0].name = "Standard Room";
+                s_Rooms[1].Set("displayName", "Suite").Set("nightlyPrice", 180).name = "Suite";
+                return s_Rooms;
+            }
+        }
+
+        // Reception is open while the run is in its reception phase; each guest wants one of the two room types.
+        public static GuestScheduleDefinition Schedule(GameObject guestPrefab)
+        {
+            var traveller = ScriptableObject.CreateInstance<GuestDefinition>()
+                .Set("actorPrefab", guestPrefab).Set("displayName", "Traveller").Set("wantedRoom", Rooms[0]);
+            var noble = ScriptableObject.CreateInstance<GuestDefinition>()
+                .Set("actorPrefab", guestPrefab).Set("displayName", "Noble").Set("wantedRoom", Rooms[1]).Set("fallbackPrice", 180);
+            traveller.name = "Traveller";
+            noble.name = "Noble";
+            var guests = new List<GuestDefinition> { traveller, noble };
+            var schedule = ScriptableObject.CreateInstance<GuestScheduleDefinition>();
+            schedule.name = "Dwarf Inn Guests";
+            return schedule.Set("pool", guests).Set("ordinaryGuests", new List<GuestDefinition>(guests))
+                .Set("arrivalPhaseIds", new List<string> { Reception });
+        }
+
+        public static ItemTag Tag(string name)
+        {
+            var tag = ScriptableObject.CreateInstance<ItemTag>();
+            tag.name = name;
+            return tag;
+        }
+
+        public static PhysicalItemDefinition Item(string name, params ItemTag[] tags)
+        {
+            var item = ScriptableObject.CreateInstance<PhysicalItemDefinition>();
+            item.name = name;
+            return item.Set("displayName", name).Set("tags", new List<ItemTag>(tags));
+        }
+
+        public static InnCleaningConfig Cleaning() => ScriptableObject.CreateInstance<InnCleaningConfig>();
     }
 }
