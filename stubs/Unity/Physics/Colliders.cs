@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (physics module): colliders as shapes for queries (box and sphere exact, others by bounds); no contacts are generated.
+// Stand-in for the Unity engine (physics module): colliders as shapes for queries (box and sphere exact, others by bounds); contacts by bounds come from the step in Simulation.cs.
 using System;
 
 namespace UnityEngine
@@ -10,6 +10,8 @@ namespace UnityEngine
         public float contactOffset { get; set; } = 0.01f;
         public bool hasModifiableContacts { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
+
+        public Collider() { Simulation.Hook(); }
 
         public Rigidbody attachedRigidbody => gameObject ? GetComponentInParent<Rigidbody>(true) : null;
 

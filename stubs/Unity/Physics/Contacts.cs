@@ -43,11 +43,13 @@ namespace UnityEngine
         private Vector3 m_Point;
         private Vector3 m_Normal;
 
+        internal ContactPoint(Vector3 point, Vector3 normal) { m_Point = point; m_Normal = normal; }
+
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
     }
 
-    // Nothing raises collision messages here; a Collision can still be built and handed to a handler.
+    // What the physics step (Simulation) hands to OnCollisionEnter/Stay; a handler can also be given one built by hand.
     public class Collision
     {
         private readonly ContactPoint[] m_Contacts;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (physics module): Physics queries against collider shapes and bounds; settings are kept.
+// Stand-in for the Unity engine (physics module): Physics queries against collider shapes and bounds; settings are kept; the fixed step is in Simulation.cs.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -132,7 +132,7 @@ namespace UnityEngine
             return true;
         }
 
-        // ---- collision filtering (kept for queries by the game; no contacts are generated) ----
+        // ---- collision filtering (read by queries and by the step in Simulation.cs) ----
         private static readonly HashSet<(int, int)> ignoredPairs = new();
         private static readonly uint[] ignoredLayers = new uint[32];
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (physics module): Rigidbody keeps what is set on it; no simulation step moves it.
+// Stand-in for the Unity engine (physics module): Rigidbody keeps what is set on it; the step in Simulation.cs moves it by velocity and gravity.
 using System;
 
 namespace UnityEngine
@@ -30,6 +30,8 @@ namespace UnityEngine
         private Vector3 m_AngularVelocity;
         private float m_Mass = 1f;
         private bool m_Sleeping;
+
+        public Rigidbody() { Simulation.Hook(); }
 
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;

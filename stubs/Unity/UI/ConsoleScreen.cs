@@ -9,6 +9,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using TMPro;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UI;
 
 namespace UnityEngine
@@ -18,7 +20,10 @@ namespace UnityEngine
         static readonly ConcurrentQueue<string> s_Commands = new();
         static readonly Dictionary<object, Shown> s_Shown = new();
         static int s_Frame;
-        static readonly List<(Keyboard keyboard, Key key)> s_HeldKeys = new();
+        // Keys and mouse buttons down until the given unscaled time (or, for a press, the frame after it reached the device).
+        static readonly List<(Keyboard keyboard, Key key, float until)> s_HeldKeys = new();
+        static readonly List<(Mouse mouse, MouseButton button, float until)> s_HeldButtons = new();
+        static readonly List<(Keyboard keyboard, Key key, float until)> s_Releasing = new();
         static TextWriter s_Out;
         static int s_Generation;
 
@@ -66,6 +71,7 @@ namespace UnityEngine
         static void OnFrameStarted()
         {
             ReleaseKeys();
+            ReleaseButtons();
             while (s_Commands.TryDequeue(out var line)) Execute(line);
         }
 
@@ -88,6 +94,7 @@ namespace UnityEngine
                     case "type": return Type(rest);
                     case "select": return Select(rest);
                     case "key": return PressKey(rest);
+                    case "mouse": return MouseInput(rest);
                     case "quit": Application.Quit(); return true;
                     case "help": case "ls": List(); return true;
                     default: return Fail($"unknown command '{verb}' (try help)");
@@ -162,26 +169,43 @@ namespace UnityEngine
             return Fail(args.Length == 0 ? "usage: select <control> <option>" : $"no visible dropdown, slider or toggle in '{args}'");
         }
 
-        static bool PressKey(string name)
+        // "key <name>" presses for one frame; "key <name> <seconds>" holds it that long.
+        static bool PressKey(string args)
         {
-            name = name.Trim();
+            var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return Fail("usage: key <name> [seconds]");
+            float seconds = 0f;
+            if (words.Length > 1 && !TrySeconds(words[^1], out seconds)) return Fail($"'{words[^1]}' is not a number of seconds");
+            string name = words[0];
             string alias = name.ToLowerInvariant() switch { "esc" => "Escape", "return" => "Enter", "ctrl" => "LeftCtrl", "shift" => "LeftShift", "alt" => "LeftAlt", _ => name.Length == 1 && char.IsDigit(name[0]) ? "Digit" + name : name };
             if (!Enum.TryParse(alias, true, out Key key) || key == Key.None || int.TryParse(alias, out _))
                 return Fail($"unknown key '{name}'");
             var keyboard = Keyboard.current;
             if (keyboard == null) return Fail("no keyboard");
-            var state = keyboard.CurrentState();
-            foreach (var held in s_HeldKeys) if (held.keyboard == keyboard) state.Set(held.key, true);
-            state.Set(key, true);
-            InputSystem.InputSystem.QueueStateEvent(keyboard, state);
-            s_HeldKeys.Add((keyboard, key));
+            s_HeldKeys.RemoveAll(h => h.keyboard == keyboard && h.key == key);
+            s_HeldKeys.Add((keyboard, key, seconds > 0f ? Time.unscaledTime + seconds : -1f));
+            QueueKeys(keyboard);
             return true;
         }
 
-        // A pressed key is released on the frame after the press reached the keyboard's state.
+        static bool TrySeconds(string word, out float seconds) =>
+            float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) && seconds >= 0f;
+
+        // The keyboard's state with exactly the keys held here down (as far as they are known to this console).
+        static void QueueKeys(Keyboard keyboard)
+        {
+            var state = keyboard.CurrentState();
+            foreach (var h in s_Releasing) if (h.keyboard == keyboard) state.Set(h.key, false);
+            foreach (var held in s_HeldKeys) if (held.keyboard == keyboard) state.Set(held.key, true);
+            InputSystem.InputSystem.QueueStateEvent(keyboard, state);
+        }
+
+        // A pressed key is released on the frame after the press reached the keyboard's state; a held one once its time is up.
         static void ReleaseKeys()
         {
-            var release = s_HeldKeys.Where(h => h.keyboard[h.key].isPressed || !h.keyboard.added).ToList();
+            var release = s_HeldKeys.Where(h => !h.keyboard.added || h.keyboard[h.key].isPressed && Time.unscaledTime >= h.until).ToList();
+            s_Releasing.Clear();
+            s_Releasing.AddRange(release);
             if (release.Count == 0) return;
             foreach (var group in release.GroupBy(h => h.keyboard))
             {
@@ -194,10 +218,59 @@ namespace UnityEngine
             }
         }
 
+        // "mouse <dx> <dy>" moves the mouse by that many pixels in one frame; "mouse left|right|middle [seconds]" presses a button.
+        static bool MouseInput(string args)
+        {
+            var words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var mouse = Mouse.current;
+            if (mouse == null) return Fail("no mouse");
+            if (words.Length == 2 && TryNumber(words[0], out float dx) && TryNumber(words[1], out float dy))
+            {
+                var moved = MouseStateNow(mouse);
+                moved.delta = new Vector2(dx, dy);
+                moved.position += moved.delta;
+                InputSystem.InputSystem.QueueStateEvent(mouse, moved);
+                return true;
+            }
+            if (words.Length is < 1 or > 2 || !Enum.TryParse(words[0], true, out MouseButton button) || int.TryParse(words[0], out _))
+                return Fail("usage: mouse <dx> <dy> | mouse left|right|middle [seconds]");
+            float seconds = 0f;
+            if (words.Length == 2 && !TrySeconds(words[1], out seconds)) return Fail($"'{words[1]}' is not a number of seconds");
+            s_HeldButtons.RemoveAll(h => h.mouse == mouse && h.button == button);
+            s_HeldButtons.Add((mouse, button, seconds > 0f ? Time.unscaledTime + seconds : -1f));
+            InputSystem.InputSystem.QueueStateEvent(mouse, MouseStateNow(mouse));
+            return true;
+        }
+
+        static bool TryNumber(string word, out float value) => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+
+        // The mouse where it is, with the buttons held here down and no motion.
+        static MouseState MouseStateNow(Mouse mouse)
+        {
+            var state = new MouseState { position = mouse.position.ReadValue() };
+            foreach (var held in s_HeldButtons) if (held.mouse == mouse) state.WithButton(held.button);
+            return state;
+        }
+
+        static ButtonControl ButtonOf(Mouse mouse, MouseButton button) => button switch
+        {
+            MouseButton.Left => mouse.leftButton, MouseButton.Right => mouse.rightButton, MouseButton.Middle => mouse.middleButton,
+            MouseButton.Forward => mouse.forwardButton, _ => mouse.backButton,
+        };
+
+        static void ReleaseButtons()
+        {
+            var release = s_HeldButtons.Where(h => !h.mouse.added || ButtonOf(h.mouse, h.button).isPressed && Time.unscaledTime >= h.until).ToList();
+            if (release.Count == 0) return;
+            foreach (var h in release) s_HeldButtons.Remove(h);
+            foreach (var mouse in release.Select(h => h.mouse).Distinct())
+                if (mouse.added) InputSystem.InputSystem.QueueStateEvent(mouse, MouseStateNow(mouse));
+        }
+
         static void List()
         {
             var o = Out;
-            o.WriteLine("commands: click <label> | type <field> <text> | select <control> <option> | key <name> | quit | ls");
+            o.WriteLine("commands: click <label> | type <field> <text> | select <control> <option> | key <name> [seconds] | mouse <dx> <dy> | mouse left|right|middle [seconds] | quit | ls");
             foreach (var s in Visible<Selectable>())
             {
                 string state = s.IsInteractable() ? "" : " (disabled)";

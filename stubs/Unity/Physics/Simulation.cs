@@ -1,0 +1,193 @@
+// Stand-in for the Unity engine (physics module): the plain step run at each fixed update. Non-kinematic bodies move by
+// velocity and gravity and stop on the colliders under them; collision and trigger messages follow collider bounds contact.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    internal static class Simulation
+    {
+        static readonly Dictionary<(Collider, Collider), bool> s_Touching = new();
+        static readonly Dictionary<(Type, string, Type), MethodInfo> s_Messages = new();
+
+        // Colliders and bodies hook the step as they are made (EngineHost.Shutdown drops every listener).
+        internal static void Hook()
+        {
+            EngineHost.PhysicsStep -= Step;
+            EngineHost.PhysicsStep += Step;
+        }
+
+        internal static void Step()
+        {
+            float dt = Time.fixedDeltaTime;
+            var colliders = new List<Collider>();
+            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+                if (c.IsQueryable) colliders.Add(c);
+            var before = new Dictionary<Rigidbody, Vector3>();
+            foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+            {
+                before[body] = body.linearVelocity;
+                if (!body.isKinematic) Move(body, colliders, dt);
+            }
+            Contacts(colliders, before);
+        }
+
+        static void Move(Rigidbody body, List<Collider> colliders, float dt)
+        {
+            Vector3 v = body.linearVelocity;
+            if (body.useGravity) v += Physics.gravity * dt;
+            if (body.linearDamping > 0f) v *= 1f / (1f + body.linearDamping * dt);
+            var frozen = body.constraints;
+            if ((frozen & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
+            if ((frozen & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
+            if ((frozen & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
+            Vector3 step = v * dt;
+            bool any = false;
+            Bounds own = default;
+            foreach (var c in colliders)
+            {
+                if (c.isTrigger || c.attachedRigidbody != body) continue;
+                if (!any) { own = c.bounds; any = true; }
+                else own.Encapsulate(c.bounds);
+            }
+            if (any && step.y <= 0f)
+            {
+                // The highest top under the body's footprint (moved sideways) that the fall reaches.
+                Vector3 min = own.min + new Vector3(step.x, 0f, step.z), max = own.max + new Vector3(step.x, 0f, step.z);
+                float floor = float.NegativeInfinity;
+                foreach (var c in colliders)
+                {
+                    if (c.isTrigger || c.attachedRigidbody == body || Ignored(c, body)) continue;
+                    Bounds b = c.bounds;
+                    if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z) continue;
+                    float top = b.max.y;
+                    if (top <= own.min.y + 1e-4f && top >= own.min.y + step.y - 1e-4f && top > floor) floor = top;
+                }
+                if (floor > float.NegativeInfinity)
+                {
+                    step.y = floor - own.min.y;
+                    v = Vector3.zero;
+                    body.angularVelocity = Vector3.zero;
+                }
+            }
+            body.transform.position += step;
+            body.linearVelocity = v;
+        }
+
+        static bool Ignored(Collider other, Rigidbody body)
+        {
+            int layer = body.gameObject.layer;
+            if (Physics.GetIgnoreLayerCollision(layer, other.gameObject.layer)) return true;
+            foreach (var own in body.GetComponentsInChildren<Collider>())
+                if (Physics.GetIgnoreCollision(own, other)) return true;
+            return false;
+        }
+
+        // Pairs whose bounds touch, with at least one moving part (a body or a character controller).
+        static void Contacts(List<Collider> colliders, Dictionary<Rigidbody, Vector3> velocities)
+        {
+            var bounds = new Bounds[colliders.Count];
+            for (int i = 0; i < colliders.Count; i++) bounds[i] = colliders[i].bounds;
+            var now = new Dictionary<(Collider, Collider), bool>();
+            for (int i = 0; i < colliders.Count; i++)
+            {
+                Collider a = colliders[i];
+                Rigidbody ra = a.attachedRigidbody;
+                bool movesA = ra || a is CharacterController;
+                for (int j = i + 1; j < colliders.Count; j++)
+                {
+                    Collider b = colliders[j];
+                    Rigidbody rb = b.attachedRigidbody;
+                    if (!movesA && !rb && b is not CharacterController) continue;
+                    if (ra && ra == rb) continue;
+                    if (!bounds[i].Intersects(bounds[j])) continue;
+                    if (Physics.GetIgnoreCollision(a, b) || Physics.GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) continue;
+                    bool trigger = a.isTrigger || b.isTrigger;
+                    // Solid contact needs a non-kinematic body; a character controller meets solids through its own Move.
+                    if (!trigger && !(ra && !ra.isKinematic) && !(rb && !rb.isKinematic)) continue;
+                    now[(a, b)] = trigger;
+                }
+            }
+            foreach (var (pair, trigger) in now)
+            {
+                bool stay = s_Touching.ContainsKey(pair);
+                var (a, b) = pair;
+                if (trigger)
+                {
+                    string message = stay ? "OnTriggerStay" : "OnTriggerEnter";
+                    Send(a, message, b);
+                    Send(b, message, a);
+                }
+                else
+                {
+                    string message = stay ? "OnCollisionStay" : "OnCollisionEnter";
+                    Send(a, message, Hit(a, b, velocities));
+                    Send(b, message, Hit(b, a, velocities));
+                }
+            }
+            foreach (var (pair, trigger) in s_Touching)
+            {
+                if (!trigger || now.ContainsKey(pair)) continue;
+                var (a, b) = pair;
+                if (a) Send(a, "OnTriggerExit", b ? b : null);
+                if (b) Send(b, "OnTriggerExit", a ? a : null);
+            }
+            s_Touching.Clear();
+            foreach (var (pair, trigger) in now) s_Touching[pair] = trigger;
+        }
+
+        // What self's side is told about touching other: the contact on other's bounds, the normal pushing self out of it.
+        static Collision Hit(Collider self, Collider other, Dictionary<Rigidbody, Vector3> velocities)
+        {
+            Bounds a = self.bounds, b = other.bounds;
+            Vector3 normal = Vector3.up;
+            float best = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                float up = b.max[i] - a.min[i], down = a.max[i] - b.min[i];
+                if (up < best) { best = up; normal = Vector3.zero; normal[i] = 1f; }
+                if (down < best) { best = down; normal = Vector3.zero; normal[i] = -1f; }
+            }
+            Vector3 Velocity(Collider c) => c.attachedRigidbody is { } r && r ? (velocities.TryGetValue(r, out var v) ? v : r.linearVelocity) : Vector3.zero;
+            Vector3 relative = Velocity(self) - Velocity(other);
+            Rigidbody body = self.attachedRigidbody;
+            float mass = body ? body.mass : 1f;
+            Vector3 impulse = normal * (Mathf.Abs(Vector3.Dot(relative, normal)) * mass);
+            var contact = new ContactPoint(b.ClosestPoint(a.center), normal);
+            return new Collision(other, relative, impulse, new[] { contact });
+        }
+
+        // Unity sends contact messages to every script on the collider's object and on its body's object, enabled or not.
+        static void Send(Collider target, string message, object arg)
+        {
+            if (!target) return;
+            var objects = new List<GameObject> { target.gameObject };
+            Rigidbody body = target.attachedRigidbody;
+            if (body && body.gameObject != target.gameObject) objects.Add(body.gameObject);
+            Type argType = arg is Collision ? typeof(Collision) : typeof(Collider);
+            foreach (var go in objects)
+                foreach (var script in go.GetComponents<MonoBehaviour>())
+                {
+                    if (!script) continue;
+                    var m = Find(script.GetType(), message, argType);
+                    if (m != null) Engine.Invoke(script, m, arg, true);
+                }
+        }
+
+        static MethodInfo Find(Type type, string name, Type arg)
+        {
+            lock (s_Messages)
+            {
+                if (s_Messages.TryGetValue((type, name, arg), out var found)) return found;
+                for (var t = type; found == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        var ps = m.GetParameters();
+                        if (m.Name == name && ps.Length == 1 && ps[0].ParameterType == arg) { found = m; break; }
+                    }
+                return s_Messages[(type, name, arg)] = found;
+            }
+        }
+    }
+}
