@@ -30,7 +30,8 @@ namespace Start
                 pivot.localPosition = new Vector3(0, 1.6f, 0);
                 var motion = Go("Camera Motion", pivot).transform;
                 var camera = Go("Player Camera", motion).Add<Camera>();
-                var hud = Go("Interaction HUD", camera.transform);
+                var hud = Canvas("Interaction HUD", 20);
+                hud.transform.SetParent(camera.transform, false);
                 var carry = Go("Carry Anchor", camera.transform).transform;
                 carry.localPosition = new Vector3(0, -0.3f, 0.8f);
 
@@ -48,12 +49,74 @@ namespace Start
                 voice.Add<VcMicAudioInput>();
                 voice.Add<AudioSource>().playOnAwake = false;
                 voice.Add<PurrNetVoiceProvider>().Set("activityFilter", voice.Add<VoiceActivityInputFilter>().Set("metaVc", metaVc));
+                Hud(hud.transform, actions, motor, interactions);
+                var nameplate = Ui("Nameplate", go.transform);
+                nameplate.transform.localPosition = new Vector3(0, 2.2f, 0);
+                nameplate.Add<Canvas>().renderMode = RenderMode.WorldSpace;
+                Ui("Backplate", nameplate.transform).Add<Image>();
+                Text(nameplate.transform, "Name");
+                nameplate.Add<PlayerNameplateView>();
                 go.Add<NetworkPlayer>().Set("motor", motor).Set("playerCamera", camera).Set("interactionHud", hud)
                     .Set("presentation", presentation).Set("interactions", interactions).Set("spectator", spectator)
                     .Set("characterController", character).Set("ragdoll", ragdoll).Set("dismemberment", dismemberment)
                     .Set("ragdollHandle", handle).Set("health", health);
                 return go;
             });
+        }
+
+        // The views under the player's camera: the prompt at the crosshair, the inventory bar, the throw charge,
+        // the emote wheel and the F3 metrics overlay.
+        static void Hud(Transform hud, UnityEngine.InputSystem.InputActionAsset actions, PlayerMotor motor, InteractionController interactions)
+        {
+            var prompt = Ui("Prompt", hud);
+            var container = Ui("Prompt container", prompt.transform);
+            var fill = Ui("Fill", Ui("Progress bar", prompt.transform).transform).Add<Image>();
+            prompt.Add<InteractionPromptView>().Set("controller", interactions).Set("actions", actions)
+                .Set("promptGroup", prompt.Add<CanvasGroup>()).Set("promptContainer", container.GetComponent<RectTransform>())
+                .Set("promptLabel", Text(container.transform, "Prompt")).Set("contextLabel", Text(container.transform, "Context"))
+                .Set("progressFill", fill).Set("reticle", Ui("Reticle", hud).Add<Image>());
+
+            var inventory = Ui("Inventory", hud);
+            inventory.Add<InventoryHudView>().Set("controller", interactions)
+                .Set("bar", Ui("Bar", inventory.transform).GetComponent<RectTransform>()).Set("barGroup", inventory.Add<CanvasGroup>());
+
+            var arc = Ui("Throw charge", hud);
+            arc.Add<CanvasGroup>();
+            Text(arc.transform, "Throw hint");
+            arc.Add<ThrowChargeArc>().controller = interactions;
+
+            var wheel = Ui("Emote wheel", hud);
+            var sectors = new Image[6];
+            var labels = new TMPro.TMP_Text[6];
+            var icons = new Image[6];
+            for (int i = 0; i < 6; i++)
+            {
+                var sector = Ui("Sector " + (i + 1), wheel.transform);
+                sectors[i] = sector.Add<Image>();
+                labels[i] = Text(sector.transform, "Emote");
+                icons[i] = Ui("Icon", sector.transform).Add<Image>();
+            }
+            wheel.Add<EmoteWheelView>().Set("motor", motor).Set("group", wheel.Add<CanvasGroup>())
+                .Set("selector", Ui("Selector", wheel.transform).GetComponent<RectTransform>())
+                .Set("sectors", sectors).Set("labels", labels).Set("icons", icons);
+
+            var metrics = Ui("Network metrics", hud);
+            metrics.Add<NetworkMetricsView>().Set("label", Text(metrics.transform, "Metrics"));
+        }
+
+        // What WorldMarkerView loads for a ping: the chalk and glow materials and the pointing hand (blank placeholders).
+        public static void RegisterPingResources()
+        {
+            EngineHost.RegisterResource("DwarfInn/PingChalk", () => new Material(Shader.Find("Ping Chalk")) { name = "PingChalk" });
+            EngineHost.RegisterResource("DwarfInn/PingHandGlow", () => new Material(Shader.Find("Ping Hand Glow")) { name = "PingHandGlow" });
+            EngineHost.RegisterResource("DwarfInn/PingVisual", () => EngineHost.ComposePrefab(() =>
+            {
+                var hand = Go("PingVisual");
+                var knuckle = Go("Bone.010", hand.transform);
+                Go("Bone.011", knuckle.transform).transform.localPosition = new Vector3(0, 0, 0.05f);
+                hand.Add<SkinnedMeshRenderer>();
+                return hand;
+            }));
         }
 
         public static GameObject PauseMenu()
