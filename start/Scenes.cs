@@ -36,6 +36,7 @@ namespace Start
             EngineHost.RegisterScene(First, SplashScreen);
             EngineHost.RegisterScene("Menu", Menu);
             foreach (var (scene, _) in Games) EngineHost.RegisterScene(scene, Gameplay);
+            LorrenixScenes.Register();
             EngineHost.RegisterResource("PauseMenu", () => Prefabs.PauseMenu());
             EngineHost.RegisterResource("RunHud", () => Prefabs.RunHud());
             foreach (var effect in Prefabs.PotionEffects)
