@@ -38,6 +38,7 @@ namespace Start
             foreach (var (scene, _) in Games) EngineHost.RegisterScene(scene, Gameplay);
             Prototype.Register(Gameplay);
             LorrenixScenes.Register();
+            EngineHost.RegisterScene("DwarfInn", scene => { Gameplay(scene); InnScene.Compose(scene); });
             EngineHost.RegisterResource("PauseMenu", () => Prefabs.PauseMenu());
             EngineHost.RegisterResource("RunHud", () => Prefabs.RunHud());
             foreach (var effect in Prefabs.PotionEffects)
