@@ -40,6 +40,7 @@ namespace Start
             inn.Rooms();
             inn.Money();
             inn.Cleaning();
+            inn.Dark();
         }
 
         // The run with its day plan and clock, the sun and the baked day and night probe data.

@@ -1,3 +1,5 @@
+using Gameplay;
+using TMPro;
 using UnityEngine;
 
 namespace DwarfInn
@@ -6,6 +8,22 @@ namespace DwarfInn
     public sealed class DwarfInnGameOverView : MonoBehaviour
     {
         const string NoReason = "Something went wrong at the inn, and Grandma has closed it for the night.";
+
+        [SerializeField] RunController run;
+        [SerializeField] GameObject panel;
+        [SerializeField] TMP_Text titleLabel;
+        [SerializeField] TMP_Text bodyLabel;
+
+        void Update()
+        {
+            bool failed = run && run.State == RunState.Failed;
+            if (panel.activeSelf == failed) return;
+            panel.SetActive(failed);
+            if (!failed) return;
+            var message = GameOverCopy.Get(run.FailureCategory, run.FailureVariant, run.FailureReason);
+            titleLabel.text = message.Title;
+            bodyLabel.text = message.Body;
+        }
 
         /// <summary>
         /// The failure's diagnostic as the body of the screen: its first line, trimmed and ending as a
