@@ -90,13 +90,15 @@ namespace Start
                 .Set("timeline", panel.transform);
         }
 
-        // The ten notes lie about the lobby (the last one in the shop); a trigger can put one up for everybody.
+        // The ten notes lie in the lobby behind the spawn point; a trigger can put one up for everybody.
         void Notes()
         {
             var notes = InnData.Notes();
             for (int i = 0; i < notes.Length; i++)
             {
-                var item = Item(notes[i].name + " Note", new Vector3(-4.5f + i, 0.05f, -4f), InnData.Item("Note"), new Vector3(0.2f, 0.02f, 0.3f));
+                float angle = (110f + i * 140f / (notes.Length - 1)) * Mathf.Deg2Rad;
+                var at = new Vector3(Mathf.Sin(angle) * 1.5f, 0.05f, Mathf.Cos(angle) * 1.5f);
+                var item = Item(notes[i].name + " Note", at, InnData.Item("Note"), new Vector3(0.2f, 0.02f, 0.3f));
                 item.gameObject.Add<ReadableNote>().Set("definition", notes[i])
                     .Set("titleLabel", Text(item.transform, "Title")).Set("bodyLabel", Text(item.transform, "Body"));
             }
@@ -277,7 +279,7 @@ namespace Start
             Item("Towel", new Vector3(2.2f, 0.5f, 0), InnData.Item("Towel"), new Vector3(0.3f, 0.05f, 0.3f))
                 .gameObject.Add<CleaningToolInteraction>().Set("config", config).Set("surfaces", CleanSurface.Wall);
             var stain = Go("Stain");
-            stain.transform.position = new Vector3(0, 0.01f, -2);
+            stain.transform.position = new Vector3(2.5f, 0.01f, 1.5f);
             stain.Add<BoxCollider>().size = new Vector3(1, 0.02f, 1);
             stain.Add<Cleanable>().Set("kind", CleanableKind.Dirt);
             var mess = Go("Lobby Mess");

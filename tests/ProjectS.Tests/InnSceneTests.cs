@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Cysharp.Threading.Tasks;
 using DwarfInn;
 using Gameplay;
 using Player;
@@ -28,19 +29,85 @@ namespace ProjectS.Tests
                 && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
             var cycle = Object.FindFirstObjectByType<InnDayCycle>();
             Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
+            EngineHost.RunUntil(() => false, 0.5f);
             return cycle;
         }
 
         static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
 
+        // Turns the local player and its camera until the view points at a point, as the mouse would.
+        static void Look(Vector3 target)
+        {
+            var player = NetworkPlayer.Local;
+            var motor = player.GetComponent<PlayerMotor>();
+            var view = NetworkPlayer.LocalViewCamera.transform;
+            for (int i = 0; i < 5; i++)
+            {
+                var direction = target - view.position;
+                player.transform.rotation = Quaternion.Euler(0, Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg, 0);
+                float wanted = -Mathf.Atan2(direction.y, new Vector2(direction.x, direction.z).magnitude) * Mathf.Rad2Deg;
+                float seen = -Mathf.Asin(Mathf.Clamp(view.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
+                motor.SetLookPitch(motor.LookPitch + wanted - seen);
+                EngineHost.Frame();
+            }
+        }
+
+        static Interaction.InteractionController Hands => NetworkPlayer.Local.GetComponent<Interaction.InteractionController>();
+
+        static void Wait(float seconds) => EngineHost.RunUntil(() => false, seconds);
+
         [Fact]
-        public void Probe()
+        public void TheDayStartsAtTwoAndTheClockRunsAtThePlansPace()
         {
             var cycle = EnterInn();
-            EngineHost.RunUntil(() => false, 20);
-            foreach (var guest in GuestActor.Live)
-                output.WriteLine($"{guest.name} {guest.Stage} at {guest.transform.position} offer={guest.Offer?.State} task={guest.GetComponent<Actors.BasicActor>().CurrentTask}");
-            output.WriteLine(cycle.ClockText + " " + Text("Messages") + " price=" + Text("Price"));
+            Assert.Equal(1, cycle.Run.DayIndex);
+            Assert.Equal("reception", cycle.Run.CurrentPhase.id);
+            float first = cycle.MinutesFromDayStart;
+            Assert.InRange(cycle.ClockMinute, 14 * 60, 14 * 60 + 10);
+            float started = Time.realtimeSinceStartup;
+            Wait(2f);
+            float minutes = cycle.MinutesFromDayStart - first;
+            float expected = (Time.realtimeSinceStartup - started) / cycle.Plan.RealSecondsPerGameMinute;
+            Assert.InRange(minutes, expected - 2f, expected + 1f);
+            Assert.Equal(cycle.ClockText, Text("Clock"));
+            // The sun follows the clock, and the baked day scenario is the one blended towards night.
+            Assert.Equal("Day", UnityEngine.Rendering.ProbeReferenceVolume.instance.lightingScenario);
+            Assert.True(Object.FindFirstObjectByType<DayNightLight>().GetComponent<Light>().intensity > 1f, "no daylight at two in the afternoon");
+        }
+
+        [Fact]
+        public void ABakingSetWithoutNightFailsTheLightingWait()
+        {
+            EnterInn();
+            var data = Object.FindFirstObjectByType<UnityEngine.Rendering.ProbeVolumePerSceneData>();
+            data.enabled = false;
+            data.bakingSet = Start.InnData.BakingSet("Day");
+            data.enabled = true;
+            var wait = InnLightingReadiness.WaitUntilReadyAsync(NetworkPlayer.LocalViewCamera, default).AsTask();
+            EngineHost.RunUntil(() => wait.IsCompleted, 5);
+            var failure = Assert.IsType<InvalidOperationException>(wait.Exception?.InnerException);
+            Assert.Equal("Dwarf Inn Day/Night probe data is missing.", failure.Message);
+        }
+
+        [Fact]
+        public void PickingUpAllTenNotesCompletesTheTutorial()
+        {
+            EnterInn();
+            var tutorial = NetworkPlayer.Local.GetComponent<InnNoteTutorial>();
+            var notes = Object.FindObjectsByType<Notes.ReadableNote>(FindObjectsSortMode.None).OrderBy(n => n.transform.position.x).ToArray();
+            Assert.Equal(InnNoteTutorial.NoteCount, notes.Length);
+            foreach (var note in notes)
+            {
+                Assert.Equal(0, PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0));
+                Look(note.transform.position);
+                Press("mouse left");
+                Assert.True(EngineHost.RunUntil(() => Hands.HeldItem, 2), "no pickup of " + note.name + ": " + Text("Prompt") + " " + Text("Context"));
+                Press("key F");
+                Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2), "no drop of " + note.name);
+            }
+            Assert.Equal(InnNoteTutorial.CompleteMask, tutorial.CompletedMask);
+            Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 2));
+            Assert.False(Settings.PlayerSettingsService.Instance.Current.markTutorialNotes);
         }
     }
 }
