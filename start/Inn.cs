@@ -157,7 +157,7 @@ namespace Start
             return EngineHost.ComposePrefab(() =>
             {
                 var go = Go("Guest");
-                go.Add<BoxCollider>().size = new Vector3(0.6f, 1.8f, 0.6f);
+                Body(go, 0.6f);
                 var agent = go.Add<NavMeshAgent>();
                 var actor = go.Add<BasicActor>().Set("agent", agent);
                 go.Add<ActorBlackboard>();
@@ -169,11 +169,9 @@ namespace Start
                 go.Add<GuestAttention>();
                 service.Set("guest", guest);
                 var key = Go("Key Handoff", go.transform);
-                key.Add<BoxCollider>().size = new Vector3(0.8f, 1.8f, 0.8f);
-                key.Add<GiveKeyInteraction>().Set("guest", guest).Set("reach", key.GetComponent<BoxCollider>());
+                key.Add<GiveKeyInteraction>().Set("guest", guest).Set("reach", Body(key, 0.8f));
                 var pay = Go("Payment", go.transform);
-                pay.Add<BoxCollider>().size = new Vector3(0.8f, 1.8f, 0.8f);
-                pay.Add<GuestPaymentInteraction>().Set("guest", guest).Set("reach", pay.GetComponent<BoxCollider>());
+                pay.Add<GuestPaymentInteraction>().Set("guest", guest).Set("reach", Body(pay, 0.8f));
 
                 var sign = Canvas("Offer Sign");
                 sign.transform.SetParent(go.transform, false);
@@ -187,6 +185,15 @@ namespace Start
                     .Set("intentLabel", Text(bubble.transform, "Intent")).Set("responseLabel", Text(bubble.transform, "Response"));
                 return go;
             });
+        }
+
+        // A guest-sized box standing on the object's feet.
+        static BoxCollider Body(GameObject go, float width)
+        {
+            var box = go.Add<BoxCollider>();
+            box.center = new Vector3(0, 0.9f, 0);
+            box.size = new Vector3(width, 1.8f, width);
+            return box;
         }
 
         static PhysicalItem s_Purse;

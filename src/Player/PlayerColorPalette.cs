@@ -57,7 +57,7 @@ namespace Player
         public const PlayerEmote Highest = PlayerEmote.Dislike;
 
         public static bool IsDirected(PlayerEmote emote)
-            => emote is PlayerEmote.Dance or PlayerEmote.Dislike;
+            => emote is PlayerEmote.Like or PlayerEmote.Dislike;
 
         public static bool IsAttentionGesture(PlayerEmote emote)
             => emote is PlayerEmote.Wave or PlayerEmote.Point;

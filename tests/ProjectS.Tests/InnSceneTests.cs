@@ -109,5 +109,43 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 2));
             Assert.False(Settings.PlayerSettingsService.Instance.Current.markTutorialNotes);
         }
+
+        // The first guest to reach the counter with an open offer, watched from its arrival message on.
+        static GuestActor WaitingGuest(out string arrival)
+        {
+            string seen = null;
+            GuestActor guest = null;
+            Assert.True(EngineHost.RunUntil(() =>
+            {
+                seen ??= Text("Messages")?.Split('\n').FirstOrDefault(line => line.EndsWith(" arrives"));
+                guest = GuestActor.Live.FirstOrDefault(g => g && g.Stage == GuestStage.Waiting && g.Offer.IsWaiting);
+                return guest;
+            }, 30), "no guest came to the counter");
+            arrival = seen;
+            return guest;
+        }
+
+        // The emote wheel: held open, steered by the mouse towards an emote, committed on release at what the view points at.
+        static void Emote(GuestActor guest, PlayerEmote emote)
+        {
+            Look(guest.transform.position + Vector3.up * 1.2f);
+            float angle = (int)(emote - 1) * 360f / 6 * Mathf.Deg2Rad;
+            Press("key G 0.3");
+            Press($"mouse {Mathf.Sin(angle) * 40:0} {Mathf.Cos(angle) * 40:0}");
+            Wait(0.5f);
+        }
+
+        [Fact]
+        public void AGuestArrivesAndALikeAcceptsTheOffer()
+        {
+            EnterInn();
+            var guest = WaitingGuest(out var arrival);
+            Assert.Equal(guest.Definition.DisplayName + " arrives", arrival);
+            Assert.Equal(guest.OpeningOfferPrice, guest.Offer.Price);
+            Emote(guest, PlayerEmote.Like);
+            Assert.Equal(GuestStage.Following, guest.Stage);
+            Assert.Equal(Hands, guest.Following);
+            Assert.Equal(guest.Offer.Price, guest.AgreedPrice);
+        }
     }
 }
