@@ -91,13 +91,15 @@ namespace Start
                 .Set("timeline", panel.transform);
         }
 
-        // The ten notes lie about the lobby (the last one in the shop); a trigger can put one up for everybody.
+        // The ten notes lie in the lobby behind the spawn point; a trigger can put one up for everybody.
         void Notes()
         {
             var notes = InnData.Notes();
             for (int i = 0; i < notes.Length; i++)
             {
-                var item = Item(notes[i].name + " Note", new Vector3(-4.5f + i, 0.05f, -4f), InnData.Item("Note"), new Vector3(0.2f, 0.02f, 0.3f));
+                float angle = (110f + i * 140f / (notes.Length - 1)) * Mathf.Deg2Rad;
+                var at = new Vector3(Mathf.Sin(angle) * 1.5f, 0.05f, Mathf.Cos(angle) * 1.5f);
+                var item = Item(notes[i].name + " Note", at, InnData.Item("Note"), new Vector3(0.2f, 0.02f, 0.3f));
                 item.gameObject.Add<ReadableNote>().Set("definition", notes[i])
                     .Set("titleLabel", Text(item.transform, "Title")).Set("bodyLabel", Text(item.transform, "Body"));
             }
@@ -156,7 +158,7 @@ namespace Start
             return EngineHost.ComposePrefab(() =>
             {
                 var go = Go("Guest");
-                go.Add<BoxCollider>().size = new Vector3(0.6f, 1.8f, 0.6f);
+                Body(go, 0.6f);
                 var agent = go.Add<NavMeshAgent>();
                 var actor = go.Add<BasicActor>().Set("agent", agent);
                 go.Add<ActorBlackboard>();
@@ -168,11 +170,9 @@ namespace Start
                 go.Add<GuestAttention>();
                 service.Set("guest", guest);
                 var key = Go("Key Handoff", go.transform);
-                key.Add<BoxCollider>().size = new Vector3(0.8f, 1.8f, 0.8f);
-                key.Add<GiveKeyInteraction>().Set("guest", guest).Set("reach", key.GetComponent<BoxCollider>());
+                key.Add<GiveKeyInteraction>().Set("guest", guest).Set("reach", Body(key, 0.8f));
                 var pay = Go("Payment", go.transform);
-                pay.Add<BoxCollider>().size = new Vector3(0.8f, 1.8f, 0.8f);
-                pay.Add<GuestPaymentInteraction>().Set("guest", guest).Set("reach", pay.GetComponent<BoxCollider>());
+                pay.Add<GuestPaymentInteraction>().Set("guest", guest).Set("reach", Body(pay, 0.8f));
 
                 var sign = Canvas("Offer Sign");
                 sign.transform.SetParent(go.transform, false);
@@ -186,6 +186,15 @@ namespace Start
                     .Set("intentLabel", Text(bubble.transform, "Intent")).Set("responseLabel", Text(bubble.transform, "Response"));
                 return go;
             });
+        }
+
+        // A guest-sized box standing on the object's feet.
+        static BoxCollider Body(GameObject go, float width)
+        {
+            var box = go.Add<BoxCollider>();
+            box.center = new Vector3(0, 0.9f, 0);
+            box.size = new Vector3(width, 1.8f, width);
+            return box;
         }
 
         static PhysicalItem s_Purse;
@@ -278,7 +287,7 @@ namespace Start
             Item("Towel", new Vector3(2.2f, 0.5f, 0), InnData.Item("Towel"), new Vector3(0.3f, 0.05f, 0.3f))
                 .gameObject.Add<CleaningToolInteraction>().Set("config", config).Set("surfaces", CleanSurface.Wall);
             var stain = Go("Stain");
-            stain.transform.position = new Vector3(0, 0.01f, -2);
+            stain.transform.position = new Vector3(2.5f, 0.01f, 1.5f);
             stain.Add<BoxCollider>().size = new Vector3(1, 0.02f, 1);
             stain.Add<Cleanable>().Set("kind", CleanableKind.Dirt);
             var mess = Go("Lobby Mess");
