@@ -44,29 +44,31 @@ namespace Start
             var health = go.GetComponent<NetworkHealth>();
             var guest = go.GetComponent<GuestActor>();
             var brain = go.GetComponent<ActorBrain>();
-            var ragdoll = go.Add<NetworkRagdoll>();
-            var handle = go.Add<RagdollHandle>().Set("ragdoll", ragdoll).Set("body", go.Add<Rigidbody>());
-            go.GetComponent<Rigidbody>().isKinematic = true;
             var regions = new[]
             {
-                (DismembermentRegion.Head, new Vector3(0, 1.7f, 0)), (DismembermentRegion.LeftArm, new Vector3(-0.35f, 1.2f, 0)),
+                (DismembermentRegion.Torso, new Vector3(0, 1.1f, 0)), (DismembermentRegion.Head, new Vector3(0, 1.7f, 0)), (DismembermentRegion.LeftArm, new Vector3(-0.35f, 1.2f, 0)),
                 (DismembermentRegion.RightArm, new Vector3(0.35f, 1.2f, 0)), (DismembermentRegion.LeftLeg, new Vector3(-0.15f, 0.45f, 0)),
                 (DismembermentRegion.RightLeg, new Vector3(0.15f, 0.45f, 0)),
             };
-            var parts = new DismembermentPart[regions.Length];
+            var parts = new DismembermentPart[regions.Length - 1];
+            var bodies = new Rigidbody[regions.Length];
             for (int i = 0; i < regions.Length; i++)
             {
                 var bodyPart = Go(regions[i].Item1.ToString(), go.transform);
                 bodyPart.transform.localPosition = regions[i].Item2;
                 var box = bodyPart.Add<BoxCollider>();
-                box.size = new Vector3(0.2f, 0.3f, 0.2f);
+                box.size = new Vector3(i == 0 ? 0.4f : 0.2f, i == 0 ? 0.6f : 0.3f, 0.7f);
                 var body = bodyPart.Add<Rigidbody>();
                 body.isKinematic = true;
                 bodyPart.Add<ActorHitbox>().Set("region", regions[i].Item1).Set("health", health);
-                parts[i] = bodyPart.Add<DismembermentPart>().Set("partId", (ushort)(i + 1)).Set("region", regions[i].Item1)
-                    .Set("fatal", i == 0).Set("sourceBodies", new[] { body }).Set("sourceColliders", new Collider[] { box })
+                bodies[i] = body;
+                if (i == 0) continue;
+                parts[i - 1] = bodyPart.Add<DismembermentPart>().Set("partId", (ushort)i).Set("region", regions[i].Item1)
+                    .Set("fatal", i == 1).Set("sourceBodies", new[] { body }).Set("sourceColliders", new Collider[] { box })
                     .Set("acceptedToolTags", new List<ItemTag> { blade }).Set("detachedPrefab", limb.GetComponent<DetachedBodyPart>());
             }
+            var ragdoll = go.Add<NetworkRagdoll>().Set("pelvis", bodies[0].transform).Set("bodies", bodies);
+            var handle = go.Add<RagdollHandle>().Set("ragdoll", ragdoll).Set("body", bodies[0]);
             var dismemberment = go.Add<NetworkDismemberment>().Set("parts", parts).Set("health", health).Set("dragHandle", handle);
             handle.Set("dismemberment", dismemberment);
             health.Set("ragdoll", ragdoll).Set("dismemberment", dismemberment);
@@ -155,8 +157,8 @@ namespace Start
             Item("Boxing Glove", At(), InnData.Item("Boxing Glove"), new Vector3(0.15f, 0.15f, 0.2f)).gameObject.Add<BoxingGloveInteraction>();
             Item("Silent Shoes", At(), InnData.Item("Silent Shoes"), new Vector3(0.2f, 0.1f, 0.3f)).gameObject.Add<SilentShoesInteraction>();
             var wall = Go("Tool Wall");
-            wall.transform.position = new Vector3(0, 1.5f, -7.5f);
-            wall.Add<BoxCollider>().size = new Vector3(10, 3, 0.2f);
+            wall.transform.position = new Vector3(-6, 1.5f, -6);
+            wall.Add<BoxCollider>().size = new Vector3(0.2f, 3, 3);
             wall.Add<WeaponEmbeddingSurface>().Set("receivers", new Collider[] { wall.GetComponent<BoxCollider>() });
 
             var limbs = Ui("Limb Health", hud);

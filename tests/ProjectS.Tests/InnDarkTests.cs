@@ -9,7 +9,6 @@ using Session;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
 namespace ProjectS.Tests
@@ -17,8 +16,6 @@ namespace ProjectS.Tests
     // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs part 2's jobs there.
     public sealed class InnDarkTests : EngineTest
     {
-        readonly ITestOutputHelper output;
-        public InnDarkTests(ITestOutputHelper output) => this.output = output;
 
         static InnDayCycle EnterInn()
         {
@@ -29,6 +26,11 @@ namespace ProjectS.Tests
                 && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
             var cycle = Object.FindFirstObjectByType<InnDayCycle>();
             Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
+            // Only the guests a test brings in stand in the inn: the schedule's arrivals stay away.
+            var director = Object.FindFirstObjectByType<GuestDirector>();
+            director.enabled = false;
+            foreach (var guest in director.Live.ToArray()) guest.Despawn();
+            EngineHost.Frame();
             return cycle;
         }
 
@@ -50,17 +52,21 @@ namespace ProjectS.Tests
         static void Run(float seconds) => EngineHost.RunUntil(() => false, seconds);
 
         // Walks the keeper next to a point and picks up what lies there.
-        static PhysicalItem PickUp(string name)
+        static PhysicalItem PickUp(string name) => PickUp(Find<PhysicalItem>(name));
+
+        static PhysicalItem PickUp(PhysicalItem item)
         {
-            var item = Find<PhysicalItem>(name);
+            var name = item.name;
             var player = NetworkPlayer.Local;
             player.GetComponent<CharacterController>().enabled = false;
             player.transform.position = item.transform.position + new Vector3(0, 0, 1.2f) - Vector3.up * item.transform.position.y;
             player.GetComponent<CharacterController>().enabled = true;
             Look(item.transform.position);
-            Run(0.2f);
+            var hands = player.GetComponent<InteractionController>();
+            EngineHost.RunUntil(() => Text("Prompt").Contains("Pick up"), 3);
             Press("mouse left");
-            Run(0.5f);
+            Assert.True(EngineHost.RunUntil(() => hands.HeldItem == item, 2), "no pickup of " + name + " at " + item.transform.position + ": " + Text("Prompt") + " " + hands.HeldItem
+                + string.Join(",", Physics.RaycastAll(hands.AimRay, 5).Select(h => h.collider.name + "@" + h.point)) + " from " + hands.AimRay.origin + " blocked=" + hands.BlockedReason + " can=" + item.CanInteractAt(hands, item.transform.position, out var why) + why);
             return item;
         }
 
@@ -78,9 +84,20 @@ namespace ProjectS.Tests
         {
             var guest = director.ServerSpawnGuest();
             EngineHost.Frame();
-            guest.GetComponent<UnityEngine.AI.NavMeshAgent>().isStopped = true;
+            var agent = guest.GetComponent<UnityEngine.AI.NavMeshAgent>();
+            agent.Warp(at);
+            agent.speed = 0;
             guest.transform.SetPositionAndRotation(at, Quaternion.Euler(0, yaw, 0));
             return guest;
+        }
+
+        // Presses the mouse button the prompt names for an action, once the prompt offers it.
+        static void Use(string action, string hold = "")
+        {
+            System.Text.RegularExpressions.Match match = null;
+            Assert.True(EngineHost.RunUntil(() => (match = System.Text.RegularExpressions.Regex.Match(Text("Prompt") + " " + Text("Context"),
+                @"\[(Left|Right) Click\]</color></b> - " + action)).Success, 2), action + " is not offered: " + Text("Prompt") + " / " + Text("Context"));
+            Press("mouse " + match.Groups[1].Value.ToLowerInvariant() + hold);
         }
 
         static bool Logged(string text, float seconds) => EngineHost.RunUntil(() => (Text("Messages") ?? "").Contains(text), seconds);
@@ -105,7 +122,7 @@ namespace ProjectS.Tests
             var body = guest.GetComponent<NetworkDismemberment>();
             PickUp("Axe");
             Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("LeftArm").position);
-            Assert.Contains("Swing", Text("Prompt"));
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Swing"), 1), Text("Prompt"));
 
             Press("mouse left");
             Run(0.8f);
@@ -132,7 +149,7 @@ namespace ProjectS.Tests
             Swing(victim, "LeftArm", () => victim.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
             var knowledge = witness.GetComponent<GuestKnowledge>();
             Assert.True(EngineHost.RunUntil(() => knowledge.HasConfirmedCrime, 5), "the witness saw nothing: " + knowledge.State);
-            witness.GetComponent<UnityEngine.AI.NavMeshAgent>().isStopped = false;
+            witness.GetComponent<UnityEngine.AI.NavMeshAgent>().speed = 3.5f;
 
             Assert.True(Logged($"{witness.Definition.DisplayName} escaped. Royal guards surround the inn.", 40), "no escape: " + witness.transform.position);
             Assert.True(Logged("The royal guards arrest everyone in the inn.", 5));
@@ -140,6 +157,38 @@ namespace ProjectS.Tests
             Assert.Equal(RunFailureCategory.GuestEscape, cycle.Run.FailureCategory);
             Run(0.2f);
             Assert.Equal(GameOverCopy.Get(RunFailureCategory.GuestEscape, cycle.Run.FailureVariant).Title, Text("Game Over Title"));
+        }
+
+        [Fact]
+        public void BodiesGoInTheDitchAndPartsBoilIntoBones()
+        {
+            EnterInn();
+            var victim = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(6, 0, -5.5f), 0);
+            var health = victim.GetComponent<NetworkHealth>();
+            PickUp("Axe");
+            Swing(victim, "LeftArm", () => victim.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
+            Swing(victim, "Head", () => health.IsDead);
+            Assert.True(health.IsDead, "the victim lives");
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => !NetworkPlayer.Local.GetComponent<InteractionController>().HeldItem, 2), "the axe stays in hand");
+            var pelvis = victim.transform.Find("Torso");
+            Stand(new Vector3(6, 0, -7.3f), pelvis.position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Drag body"), 1), Text("Prompt"));
+            Press("mouse left 3");
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Dragging body"), 1), Text("Prompt"));
+            Press("key S 1.5");
+            Assert.True(EngineHost.RunUntil(() => !victim, 3), "the body stayed at " + pelvis.position);
+
+            Run(3f);
+            var limb = Object.FindFirstObjectByType<DetachedBodyPart>();
+            PickUp(limb.GetComponent<PhysicalItem>());
+            var cauldron = Object.FindFirstObjectByType<Cauldron>();
+            Stand(cauldron.transform.position + new Vector3(0, -0.5f, 1.4f), cauldron.transform.position);
+            Use("Add to cauldron");
+            Assert.True(EngineHost.RunUntil(() => cauldron.Parts == 1, 1), "the part stayed out of the pot");
+            Use("Boil 1 part");
+            Assert.True(Logged("The cauldron gave up 1 bone", cauldron.BoilSeconds + 2), Text("Messages"));
+            Assert.Single(Object.FindObjectsByType<Bone>(FindObjectsSortMode.None));
         }
     }
 }
