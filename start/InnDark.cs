@@ -238,13 +238,16 @@ namespace Start
             var pivot = Go("Shop Wall");
             pivot.transform.position = new Vector3(0, 0, -12);
             var panel = Go("Panel", pivot.transform);
-            panel.Add<BoxCollider>().size = new Vector3(4, 3, 0.2f);
+            var face = panel.Add<BoxCollider>();
+            face.center = new Vector3(0, 1.5f, 0);
+            face.size = new Vector3(4, 3, 0.2f);
             var wall = pivot.Add<RotatingShopWall>().Set("panel", panel.transform).Set("rails", Go("Rails", pivot.transform));
-            var inn = Area("Deposit Area", new Vector3(0, 1.5f, -10), trip);
+            Area("Deposit Area", new Vector3(0, 1.5f, -10), trip);
             var back = Area("Shop Area", new Vector3(0, 1.5f, -14), trip);
             back.Set("bankOnDrop", true);
-            ShopButton("Deposit Button", new Vector3(2.2f, 1.2f, -11), trip, false, wall);
-            ShopButton("Return Button", new Vector3(2.2f, 1.2f, -13), trip, true, wall);
+            // The bottle buttons ride the wall: the one facing the inn enters, and after the turn it faces the shop.
+            ShopButton("Deposit Button", panel.transform, new Vector3(1.5f, 1.2f, 0.25f), trip, false, wall);
+            ShopButton("Return Button", panel.transform, new Vector3(1.5f, 1.2f, -0.25f), trip, true, wall);
 
             var box = Go("Selection Box");
             box.transform.position = new Vector3(-2, 1, -15);
@@ -260,7 +263,7 @@ namespace Start
             box.Add<ShopSelectionBox>().Set("area", back).Set("ledger", ledger).Set("trip", trip).Set("merchandise", stock)
                 .Set("purchaseDropPoint", drop).Set("costLabel", Text(box.transform, "Order Cost"));
             var till = Go("Till");
-            till.transform.position = new Vector3(2, 1, -16);
+            till.transform.position = new Vector3(1.5f, 1, -15.5f);
             till.Add<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
             till.Add<ShopPurchaseInteraction>().Set("ledger", ledger).Set("trip", trip).Set("product", Product("Mop Head")).Set("coinCost", 10);
             var section = Go("Delivery Section");
@@ -281,16 +284,16 @@ namespace Start
         {
             var go = Go(name);
             go.transform.position = at;
-            var area = go.Add<ShopDepartureArea>().Set("size", new Vector3(4, 3, 3)).Set("ledger", ledger)
+            var area = go.Add<ShopDepartureArea>().Set("size", new Vector3(4, 4, 3)).Set("ledger", ledger)
                 .Set("totalLabel", Text(go.transform, name + " Total"));
             trip.Set(name == "Deposit Area" ? "area" : "shopArea", area);
             return area;
         }
 
-        static void ShopButton(string name, Vector3 at, ShopTrip trip, bool shopSide, RotatingShopWall wall)
+        static void ShopButton(string name, Transform panel, Vector3 at, ShopTrip trip, bool shopSide, RotatingShopWall wall)
         {
-            var go = Go(name);
-            go.transform.position = at;
+            var go = Go(name, panel);
+            go.transform.localPosition = at;
             go.Add<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             go.Add<ShopDoorButton>().Set("trip", trip).Set("shopSide", shopSide).Set("mountedWall", wall);
         }

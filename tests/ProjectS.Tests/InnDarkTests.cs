@@ -190,5 +190,72 @@ namespace ProjectS.Tests
             Assert.True(Logged("The cauldron gave up 1 bone", cauldron.BoilSeconds + 2), Text("Messages"));
             Assert.Single(Object.FindObjectsByType<Bone>(FindObjectsSortMode.None));
         }
+
+        // The run at its money delivery, as the host's regression fixture sets it.
+        static ShopTrip Delivery(InnDayCycle cycle)
+        {
+            var phases = cycle.Run.Definition.Phases;
+            Assert.True(cycle.Run.ServerSetPhase(Enumerable.Range(0, phases.Count).First(i => phases[i].id == ShopTrip.DeliveryPhaseId)));
+            var trip = Object.FindFirstObjectByType<ShopTrip>();
+            Assert.True(trip.IsDeliveryPhase);
+            Stand(new Vector3(0.5f, 0, -10), Find<Transform>("Deposit Button").position);
+            return trip;
+        }
+
+        [Fact]
+        public void RentPaidOpensTheShopAndLeavingStartsTheNextDay()
+        {
+            var cycle = EnterInn();
+            var ledger = Object.FindFirstObjectByType<InnLedger>();
+            var trip = Delivery(cycle);
+            var quota = Object.FindFirstObjectByType<QuotaRequirement>();
+            ledger.ServerEarn(Mathf.RoundToInt(quota.CurrentPeriod.targetAmount) + 15);
+            int day = cycle.Run.DayIndex;
+
+            Use("Deposit and enter shop");
+            Assert.True(Logged("Shop purchases are open", 2), Text("Messages"));
+            Assert.True(EngineHost.RunUntil(() => trip.IsAtShop && !trip.Wall.IsMoving, trip.Wall.HalfTurnSeconds + 2));
+            Assert.True(trip.ShopArea.IsInside(NetworkPlayer.Local.transform.position), "the wall left the keeper at " + NetworkPlayer.Local.transform.position);
+
+            int coins = ledger.TotalCoins;
+            var lantern = Object.FindObjectsByType<ShopMerchandise>(FindObjectsSortMode.None).Select(m => m.Item).First(i => i && i.name.StartsWith("Lantern"));
+            PickUp(lantern);
+            Stand(new Vector3(-1, 0, -13.5f), new Vector3(-1, 0.5f, -15));
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => trip.ShopArea.IsInside(lantern.transform.position) && lantern.State == PhysicalItemState.Free, 2), "the lantern lies at " + lantern.transform.position);
+            Stand(new Vector3(-0.5f, 0, -13.5f), Find<Transform>("Deposit Button").position);
+            Use("Buy and return to inn");
+            Assert.True(Logged("Bought 1 item(s) for 20 coins and 0 bones", 2), Text("Messages"));
+            Assert.True(Logged("Shop closed — next day", 2), Text("Messages"));
+            Assert.Equal(coins - 20, ledger.TotalCoins);
+            Assert.Equal(day + 1, cycle.Run.DayIndex);
+            Assert.Equal(cycle.Run.Definition.Phases[0].id, cycle.Run.CurrentPhase.id);
+        }
+
+        [Fact]
+        public void RentMissedEndsTheRunAndRestartGivesAFreshOne()
+        {
+            var cycle = EnterInn();
+            var ledger = Object.FindFirstObjectByType<InnLedger>();
+            var quota = Object.FindFirstObjectByType<QuotaRequirement>();
+            Delivery(cycle);
+            Use("Deposit and enter shop");
+            string text = ShopTrip.QuotaFailureText(ledger.TodayIncome, Mathf.RoundToInt(quota.CurrentPeriod.targetAmount));
+            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Failed, 5), "the run goes on");
+            Assert.Equal(RunFailureCategory.UnpaidRent, cycle.Run.FailureCategory);
+            Assert.Equal(text, cycle.Run.FailureReason);
+            Run(0.2f);
+            var copy = GameOverCopy.Get(RunFailureCategory.UnpaidRent, cycle.Run.FailureVariant, text);
+            Assert.Equal(copy.Title, Text("Game Over Title"));
+            Assert.Equal(copy.Body, Text("Game Over Body"));
+
+            Press("key Escape");
+            Press("click Restart");
+            EngineHost.RunUntil(() => false, 0.2f);
+            if (Text("Question") == Debugging.PauseMenuView.RestartConfirmation) Press("click Confirm");
+            Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<InnDayCycle>() is { } fresh && fresh != cycle
+                && fresh.Run.State == RunState.Running, 30), "no fresh run");
+            Assert.Equal(cycle.Run.Definition.StartingDay, Object.FindFirstObjectByType<InnDayCycle>().Run.DayIndex);
+        }
     }
 }
