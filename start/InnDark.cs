@@ -38,7 +38,7 @@ namespace Start
             ((GuestScheduleDefinition)typeof(GuestDirector).GetField("schedule", BindingFlags.Instance | BindingFlags.NonPublic)
                 .GetValue(director)).Pool[0].ActorPrefab;
 
-        // The guest's body: a hitbox per limb that a blade takes off, pain, blood, senses, knowledge, bonds and the sleeper's stab.
+        // The guest's body: a hitbox per limb (blank placeholder art) that a blade takes off, pain, blood, senses, knowledge, bonds and the sleeper's stab.
         void DarkGuest(GameObject go)
         {
             var health = go.GetComponent<NetworkHealth>();
@@ -58,6 +58,7 @@ namespace Start
                 bodyPart.transform.localPosition = regions[i].Item2;
                 var box = bodyPart.Add<BoxCollider>();
                 box.size = new Vector3(i == 0 ? 0.4f : 0.2f, i == 0 ? 0.6f : 0.3f, 0.7f);
+                bodyPart.Add<MeshRenderer>();
                 var body = bodyPart.Add<Rigidbody>();
                 body.isKinematic = true;
                 bodyPart.Add<ActorHitbox>().Set("region", regions[i].Item1).Set("health", health);

@@ -53,11 +53,6 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public static class ScreenCapture
-    {
-        public static void CaptureScreenshot(string filename) { }
-    }
-
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Profiling and UnityEngine.Profiling: markers and recorders that measure nothing.
+// Stand-in for Unity.Profiling and UnityEngine.Profiling: markers that measure nothing, recorders of the frame's counts.
 using System;
 
 namespace Unity.Profiling
@@ -35,14 +35,18 @@ namespace Unity.Profiling
         }
     }
 
-    // No profiler: a recorder is valid until disposed and every sample reads 0.
+    // A recorder reads the frame's count of its statistic (FrameStats), valid until disposed; what is not counted reads 0.
     public struct ProfilerRecorder : IDisposable
     {
         bool valid;
-        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) =>
-            new ProfilerRecorder { valid = true };
+        string statName;
+        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default)
+        {
+            UnityEngine.FrameStats.Listen();
+            return new ProfilerRecorder { valid = true, statName = statName };
+        }
         public bool Valid => valid;
-        public long LastValue => 0;
+        public long LastValue => valid ? UnityEngine.FrameStats.Read(statName) : 0;
         public void Dispose() { valid = false; }
     }
 }
