@@ -459,14 +459,6 @@ namespace Player
                     inventory.Observe(playerRole && alive ? interactions : null,
                         !playerRole || !alive);
             }
-            // No RPC crosses between programs here (PurrNet replacement), so the server settles a
-            // remote owner's identity itself; the admitted join request decides it as before.
-            if (asServer && !localOwner && player.HasValue && !usernameSent && isSpawned)
-            {
-                usernameSent = true;
-                SetIdentityServerRpc("Player", 0, new RPCInfo { sender = player.Value });
-                return;
-            }
             // Identity is requested only once per instance, by the owner, and only after spawning.
             if (!localOwner || usernameSent || !isSpawned) return;
             usernameSent = true;

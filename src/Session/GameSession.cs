@@ -658,12 +658,7 @@ namespace Session
 
         internal bool TryGetJoinRequest(PlayerID player, out SessionJoinRequest request)
         {
-            if (assignments.TryGetValue(player, out request)) return true;
-            // A LAN client holds no assignments, but its own player was admitted with the request
-            // it sent; the role decided there is not replicated to it by the PurrNet replacement.
-            if (Mode != SessionMode.LanClient || networkManager.localPlayer != player) return false;
-            request = new SessionJoinRequest(Username, PreferredColor, PendingJoinRole);
-            return true;
+            return assignments.TryGetValue(player, out request);
         }
 
         internal void HandleJoinDenied(SessionJoinDenial? denial)

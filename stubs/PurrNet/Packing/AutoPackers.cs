@@ -105,8 +105,9 @@ namespace PurrNet.Packing
     }
 
     /// <summary>
-    /// Object references packed as handles that are valid inside this process: presence bit, then a 32-bit
-    /// handle. In one process both ends resolve the same handle to the same object.
+    /// Object references: presence bit, then a bit for a spawned network object, which travels as its
+    /// network id (every program resolves it to its own copy); anything else travels as a 32-bit handle
+    /// valid inside this process (in one process both ends resolve it to the same object).
     /// </summary>
     internal static class ObjectHandles
     {
@@ -122,6 +123,13 @@ namespace PurrNet.Packing
                 return;
             }
             packer.WriteBit(true);
+            if (value is NetworkIdentity { isSpawned: true } identity && identity.id is { } id)
+            {
+                packer.WriteBit(true);
+                packer.WriteBits(id.id, 64);
+                return;
+            }
+            packer.WriteBit(false);
             packer.WriteBits((uint)IdOf(value), 32);
         }
 
@@ -132,13 +140,20 @@ namespace PurrNet.Packing
                 value = default;
                 return;
             }
-            int id = (int)(uint)packer.ReadBits(32);
+            if (packer.ReadBit())
+            {
+                var manager = NetworkManager.main;
+                value = manager && manager.TryGetSpawned(new NetworkID(packer.ReadBits(64)), out var identity) && identity is T found
+                    ? found
+                    : default;
+                return;
+            }
+            int handle = (int)(uint)packer.ReadBits(32);
             lock (Objects)
-                value = Objects.TryGetValue(id, out var reference) && reference.TryGetTarget(out var target) && target is T typed
+                value = Objects.TryGetValue(handle, out var reference) && reference.TryGetTarget(out var target) && target is T typed
                     ? typed
                     : default;
         }
-
         private static int IdOf(object value)
         {
             lock (Objects)

@@ -30,6 +30,8 @@ namespace PurrNet
         public bool bufferLast;
         public bool requireServer;
         public bool excludeOwner;
+        // Not in the generator's forms: taken from the attribute (see RpcMethod).
+        public bool excludeServer;
         public bool asyncRunImmediately;
         public string rpcName;
         public bool hasCancellationToken;
@@ -83,6 +85,21 @@ namespace PurrNet
         public static void RegisterRPC(Type type, int id, RPCSignature signature)
         {
             lock (Rpcs) Rpcs[(type, id)] = signature;
+        }
+
+        internal static bool TryFind(Type type, string rpcName, out int id, out RPCSignature signature)
+        {
+            lock (Rpcs)
+                foreach (var pair in Rpcs)
+                    if (pair.Key.Item1 == type && pair.Value.rpcName == rpcName)
+                    {
+                        id = pair.Key.Item2;
+                        signature = pair.Value;
+                        return true;
+                    }
+            id = -1;
+            signature = default;
+            return false;
         }
     }
 }

@@ -91,6 +91,7 @@ namespace PurrNet
             if (old == owner) return;
             identity._owner = owner;
             if (!identity._spawned) return;
+            if (isServer) SendOwner(identity);
             if (isServer) identity.InvokeOwnerChanged(old, owner, true);
             if (isClient) identity.InvokeOwnerChanged(old, owner, false);
         }
@@ -105,18 +106,28 @@ namespace PurrNet
                 if (!identity || identity._spawned) continue;
                 if (sceneObjects && identity._replicationKey != null) continue;
                 NetworkID id;
-                if (rootId.HasValue && batch.Count == 0) id = rootId.Value;
+                if (rootId.HasValue)
+                {
+                    // The objects of one replicated tree take consecutive ids from its root's, in every program.
+                    id = new NetworkID(rootId.Value.id + (ulong)batch.Count);
+                    if (isServer) _nextObjectId = Math.Max(_nextObjectId, id.id + 1);
+                }
+                else if (sceneObjects) id = SceneObjectId(identity);
                 else if (isServer) id = new NetworkID(_nextObjectId++);
                 else id = new NetworkID(_nextClientObjectId++);
                 identity._manager = this;
                 identity._id = id;
                 identity._owner = owner;
                 identity._spawned = true;
+                identity.BindSyncs();
                 _spawned[id] = identity;
                 batch.Add(identity);
             }
             foreach (var identity in batch)
                 if (identity && identity._spawned) identity.InvokeSpawned();
+            if (isServer)
+                foreach (var identity in batch)
+                    if (identity && identity._spawned) SendSnapshot(null, identity);
         }
 
         private void DespawnIdentity(NetworkIdentity identity)

@@ -278,6 +278,7 @@ namespace PurrNet
                     if (_authenticator && length > 0) request = _authenticator.DecodeRequest(payload);
                     ServerAuthenticate(peer, request);
                 }
+                else if (type == Msg.Rpc) ServerReceiveRpc(peer, reader);
             }
             catch (Exception e)
             {
@@ -325,6 +326,7 @@ namespace PurrNet
                 foreach (var scene in sceneModule.networkScenes) Send(peer, Msg.SceneLoad, w => WriteScene(w, scene));
                 foreach (var other in others) Send(peer, Msg.PlayerJoined, w => w.Write(other.id));
                 foreach (var spawn in _replicated.Values) SendSpawn(peer, spawn);
+                foreach (var identity in _spawned.Values) if (identity) SendSnapshot(peer, identity);
             }
 
             RaisePlayerJoined(player, true);
@@ -425,7 +427,7 @@ namespace PurrNet
             w.Write((byte)scene.mode);
         }
 
-        private void Send(Peer peer, Msg type, Action<BinaryWriter> body)
+        private void Send(Peer peer, Msg type, Action<BinaryWriter> body, bool reliable = true)
         {
             if (!_activeTransport) return;
             var stream = new MemoryStream();
@@ -433,7 +435,7 @@ namespace PurrNet
             writer.Write((byte)type);
             body(writer);
             writer.Flush();
-            _activeTransport.ServerSend(peer.connection, stream.ToArray());
+            _activeTransport.ServerSend(peer.connection, stream.ToArray(), reliable);
         }
 
         // ---------------------------------------------------------------- client side
@@ -461,7 +463,7 @@ namespace PurrNet
             writer.Write(bytes.Length);
             writer.Write(bytes);
             writer.Flush();
-            _activeTransport?.ClientSend(stream.ToArray());
+            _activeTransport?.ClientSend(stream.ToArray(), true);
         }
 
         internal void TransportClientConnected() => ClientBeginAuthentication();
@@ -473,8 +475,14 @@ namespace PurrNet
             try
             {
                 var r = new BinaryReader(new MemoryStream(data));
-                switch ((Msg)r.ReadByte())
+                var type = (Msg)r.ReadByte();
+                switch (type)
                 {
+                    case Msg.Rpc:
+                    case Msg.Sync:
+                    case Msg.Owner:
+                        ClientReceiveObjectMessage(type, data, r);
+                        break;
                     case Msg.Accept:
                         ClientAccepted(new PlayerID(r.ReadUInt64(), false), r.ReadUInt32());
                         break;
@@ -545,6 +553,7 @@ namespace PurrNet
         {
             if (clientState == ConnectionState.Disconnected) return;
             _pendingSpawns.Clear();
+            _waiting.Clear();
             if (remote)
             {
                 foreach (var player in new List<PlayerID>(playerModule._players)) RaisePlayerLeft(player, false);
@@ -563,12 +572,14 @@ namespace PurrNet
         private void ClientUpdate()
         {
             if (_pendingSpawns.Count > 0) ClientProcessSpawns();
+            ClientRetryWaiting();
         }
 
         private enum Msg : byte
         {
             Accept = 10, Deny, PlayerJoined, PlayerLeft, Spawn, Despawn, SceneLoad, SceneUnload, Tick,
             Auth = 20,
+            Rpc = 30, Sync, Owner,
         }
     }
 }

@@ -1,4 +1,4 @@
-// Replacement for PurrNet: RPC attributes (plain markers: the method body runs where it is called) and RPCInfo.
+// Replacement for PurrNet: RPC attributes (the weaver routes each marked method through RpcRouter) and RPCInfo.
 using System;
 using PurrNet.Transports;
 
@@ -63,9 +63,9 @@ namespace PurrNet
     }
 
     /// <summary>
-    /// Describes an RPC call. RPC bodies run where they are called, so a default RPCInfo (the
-    /// trailing `RPCInfo info = default` parameter) reports the local player of the calling
-    /// process as its sender: in one process the caller is that player.
+    /// Describes an RPC call. A call received from another program carries its sender; a call whose
+    /// body runs where it is made keeps the default RPCInfo (the trailing `RPCInfo info = default`
+    /// parameter), which reports the local player of this process as its sender.
     /// </summary>
     public struct RPCInfo
     {

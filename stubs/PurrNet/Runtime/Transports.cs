@@ -12,9 +12,9 @@ namespace PurrNet.Transports
         internal abstract void StopServerInternal();
         internal abstract bool StartClientInternal(NetworkManager manager);
         internal abstract void StopClientInternal();
-        internal abstract void ServerSend(Connection connection, byte[] data);
+        internal abstract void ServerSend(Connection connection, byte[] data, bool reliable);
         internal abstract void ServerDisconnect(Connection connection, DisconnectReason reason);
-        internal abstract void ClientSend(byte[] data);
+        internal abstract void ClientSend(byte[] data, bool reliable);
         internal virtual void Poll() { }
 
         internal void RaiseDisconnected(Connection connection, DisconnectReason reason, bool asServer)
@@ -37,9 +37,9 @@ namespace PurrNet.Transports
         }
 
         internal override void StopClientInternal() { }
-        internal override void ServerSend(Connection connection, byte[] data) { }
+        internal override void ServerSend(Connection connection, byte[] data, bool reliable) { }
         internal override void ServerDisconnect(Connection connection, DisconnectReason reason) { }
-        internal override void ClientSend(byte[] data) { }
+        internal override void ClientSend(byte[] data, bool reliable) { }
     }
 
     /// <summary>Latency (ms) and packet loss (percent) applied to the packets this process sends.</summary>

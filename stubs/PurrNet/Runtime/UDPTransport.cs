@@ -14,7 +14,7 @@ namespace PurrNet.Transports
     /// <summary>
     /// Packets: CONNECT/ACCEPT/REFUSE open a connection, DATA carries one message with a sequence
     /// number and is resent until ACKed and delivered in order, PING/PONG keep it alive and measure
-    /// the round trip, DISCONNECT closes it with a reason. A peer silent for TimeoutSeconds times out.
+    /// the round trip, DISCONNECT closes it with a reason. UNRELIABLE carries one message once, unordered. A peer silent for TimeoutSeconds times out.
     /// </summary>
     public sealed class UDPTransport : GenericTransport
     {
@@ -38,7 +38,7 @@ namespace PurrNet.Transports
         // Diagnostics read by reflection (round trip of the first peer).
         private LiteNetLib.LiteNetManager _server, _client;
 
-        private enum Packet : byte { Connect = 1, Accept, Refuse, Disconnect, Ping, Pong, Data, Ack }
+        private enum Packet : byte { Connect = 1, Accept, Refuse, Disconnect, Ping, Pong, Data, Ack, Unreliable }
 
         private sealed class Link
         {
@@ -105,9 +105,9 @@ namespace PurrNet.Transports
             CloseSocket();
         }
 
-        internal override void ServerSend(Connection connection, byte[] data)
+        internal override void ServerSend(Connection connection, byte[] data, bool reliable)
         {
-            if (_byConnection.TryGetValue(connection.connectionId, out var link) && !link.closing) SendReliable(link, data);
+            if (_byConnection.TryGetValue(connection.connectionId, out var link) && !link.closing) Send(link, data, reliable);
         }
 
         internal override void ServerDisconnect(Connection connection, DisconnectReason reason)
@@ -165,9 +165,9 @@ namespace PurrNet.Transports
             if (!_isServer) CloseSocket();
         }
 
-        internal override void ClientSend(byte[] data)
+        internal override void ClientSend(byte[] data, bool reliable)
         {
-            if (_serverLink != null && _clientConnected) SendReliable(_serverLink, data);
+            if (_serverLink != null && _clientConnected) Send(_serverLink, data, reliable);
         }
 
         // ---------------------------------------------------------------- loop
@@ -371,6 +371,13 @@ namespace PurrNet.Transports
                 case Packet.Ack:
                     link.unacked.Remove(r.ReadUInt32());
                     break;
+                case Packet.Unreliable:
+                {
+                    byte[] message = new byte[data.Length - 1];
+                    Buffer.BlockCopy(data, 1, message, 0, message.Length);
+                    deliver(message);
+                    break;
+                }
                 case Packet.Data:
                 {
                     uint seq = r.ReadUInt32();
@@ -396,6 +403,19 @@ namespace PurrNet.Transports
         }
 
         // ---------------------------------------------------------------- sending
+
+        private void Send(Link link, byte[] message, bool reliable)
+        {
+            if (reliable)
+            {
+                SendReliable(link, message);
+                return;
+            }
+            byte[] packet = new byte[message.Length + 1];
+            packet[0] = (byte)Packet.Unreliable;
+            Buffer.BlockCopy(message, 0, packet, 1, message.Length);
+            Transmit(link.endPoint, packet);
+        }
 
         private void SendReliable(Link link, byte[] message)
         {
