@@ -135,6 +135,7 @@ namespace PurrNet
             ulong id = r.ReadUInt64();
             if (!_spawned.TryGetValue(new NetworkID(id), out var identity) || !identity)
             {
+                if (type == Msg.Transform) return;
                 if (_waiting.Count >= WaitLimit) _waiting.RemoveAt(0);
                 _waiting.Add((id, data, Time.unscaledTime));
                 return;
@@ -161,6 +162,9 @@ namespace PurrNet
                     identity._syncs[index].ReadState(packer);
                     break;
                 }
+                case Msg.Transform:
+                    ReceiveTransform(identity, r, null);
+                    break;
                 case Msg.Owner:
                 {
                     bool has = r.ReadBoolean();
@@ -186,6 +190,79 @@ namespace PurrNet
             }
         }
 
+        // ---------------------------------------------------------------- transforms
+
+        private const float TransformInterval = 0.05f;
+        private float _transformTimer;
+        private readonly Dictionary<NetworkID, (Vector3 position, Quaternion rotation)> _sentTransforms = new();
+
+        /// <summary>
+        /// NetworkTransform and NetworkRigidbody objects follow their controller (the owner where there is
+        /// one, else the server): the controller sends position, rotation and velocity when they change.
+        /// </summary>
+        private void SendTransforms()
+        {
+            _transformTimer += Time.unscaledDeltaTime;
+            if (_transformTimer < TransformInterval || !_activeTransport) return;
+            _transformTimer = 0;
+            foreach (var pair in _spawned)
+            {
+                var identity = pair.Value;
+                if (identity is not (NetworkTransform or NetworkRigidbody) || !identity) continue;
+                bool control = identity._owner.HasValue ? identity.isOwner : isServer;
+                if (!control) continue;
+                var t = identity.transform;
+                var state = (t.position, t.rotation);
+                if (_sentTransforms.TryGetValue(pair.Key, out var sent) && sent.position == state.position && sent.rotation.Equals(state.rotation)) continue;
+                _sentTransforms[pair.Key] = state;
+                var body = identity.GetComponent<Rigidbody>();
+                Action<BinaryWriter> write = w =>
+                {
+                    w.Write(pair.Key.id);
+                    WriteTransform(w, state.position, state.rotation, body ? body.linearVelocity : Vector3.zero);
+                };
+                if (isServer) SendTransform(write, identity._owner);
+                else ClientSendMessage(Msg.Transform, write, false);
+            }
+        }
+
+        private void SendTransform(Action<BinaryWriter> write, PlayerID? except)
+        {
+            foreach (var peer in _peers.Values)
+                if (!peer.local && peer.player.HasValue && peer.player != except) Send(peer, Msg.Transform, write, false);
+        }
+
+        private static void WriteTransform(BinaryWriter w, Vector3 p, Quaternion r, Vector3 v)
+        {
+            w.Write(p.x); w.Write(p.y); w.Write(p.z);
+            w.Write(r.x); w.Write(r.y); w.Write(r.z); w.Write(r.w);
+            w.Write(v.x); w.Write(v.y); w.Write(v.z);
+        }
+
+        /// <summary>A controller's transform: applied here unless this program controls the object; the server passes an owner's on.</summary>
+        private void ReceiveTransform(NetworkIdentity identity, BinaryReader r, PlayerID? sender)
+        {
+            var p = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            var q = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            var v = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            if (identity is not (NetworkTransform or NetworkRigidbody)) return;
+            if (sender.HasValue && identity._owner != sender) return;
+            if (identity._owner.HasValue ? identity.isOwner : isServer) return;
+            identity.transform.SetPositionAndRotation(p, q);
+            var body = identity.GetComponent<Rigidbody>();
+            if (body)
+            {
+                body.position = p;
+                body.rotation = q;
+                if (!body.isKinematic) body.linearVelocity = v;
+            }
+            if (sender.HasValue && identity._id is { } id)
+            {
+                _sentTransforms[id] = (p, q);
+                SendTransform(w => { w.Write(id.id); WriteTransform(w, p, q, v); }, sender);
+            }
+        }
+
         // ---------------------------------------------------------------- scene objects
 
         /// <summary>
@@ -195,9 +272,15 @@ namespace PurrNet
         /// </summary>
         private static NetworkID SceneObjectId(NetworkIdentity identity)
         {
-            var path = new StringBuilder(identity.gameObject.scene.name);
+            var all = identity.GetComponents<NetworkIdentity>();
+            return new NetworkID(Hash(ScenePath(identity.transform) + "#" + Array.IndexOf(all, identity)) | (1UL << 63));
+        }
+
+        private static string ScenePath(Transform transform)
+        {
+            var path = new StringBuilder(transform.gameObject.scene.name);
             var chain = new List<Transform>();
-            for (var t = identity.transform; t; t = t.parent) chain.Insert(0, t);
+            for (var t = transform; t; t = t.parent) chain.Insert(0, t);
             foreach (var t in chain)
             {
                 int same = 0;
@@ -220,15 +303,69 @@ namespace PurrNet
                 }
                 path.Append('/').Append(t.name).Append(':').Append(same);
             }
-            var all = identity.GetComponents<NetworkIdentity>();
-            path.Append('#').Append(Array.IndexOf(all, identity));
+            return path.ToString();
+        }
+
+        private static ulong Hash(string text)
+        {
             ulong hash = 14695981039346656037UL;
-            foreach (char c in path.ToString())
+            foreach (char c in text)
             {
                 hash ^= c;
                 hash *= 1099511628211UL;
             }
-            return new NetworkID(hash | (1UL << 63));
+            return hash;
+        }
+
+        // ---------------------------------------------------------------- spawn sources
+
+        /// <summary>
+        /// What a client makes a spawned object from: "#" and the shape of the prefab it was instantiated
+        /// from (names and component types of its tree: the same prefab in every program), or "@" and the
+        /// scene path of the scene object it copies. Null for an object built in code.
+        /// </summary>
+        private static string SourceKey(GameObject instance)
+        {
+            var source = instance.m_Source;
+            if (source is null) return null;
+            return source.m_IsAsset ? "#" + Shape(source).ToString("x16") : "@" + ScenePath(source.transform);
+        }
+
+        private static ulong Shape(GameObject prefab)
+        {
+            var text = new StringBuilder();
+            void Walk(Transform t)
+            {
+                text.Append(t.name).Append('[');
+                foreach (var component in t.GetComponents<Component>()) text.Append(component.GetType().FullName).Append(',');
+                for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
+                text.Append(']');
+            }
+            Walk(prefab.transform);
+            return Hash(text.ToString());
+        }
+
+        private static GameObject FindSource(string key)
+        {
+            if (string.IsNullOrEmpty(key)) return null;
+            if (key[0] == '#')
+            {
+                List<GameObject> prefabs;
+                lock (EngineHost.Prefabs) prefabs = new List<GameObject>(EngineHost.Prefabs);
+                foreach (var prefab in prefabs)
+                    if (prefab && "#" + Shape(prefab).ToString("x16") == key) return prefab;
+                return null;
+            }
+            if (key[0] != '@') return null;
+            for (int i = 0; i < UnityEngine.SceneManagement.SceneManager.sceneCount; i++)
+            {
+                var scene = UnityEngine.SceneManagement.SceneManager.GetSceneAt(i);
+                if (!scene.isLoaded || !key.StartsWith("@" + scene.name + "/", StringComparison.Ordinal)) continue;
+                foreach (var root in scene.GetRootGameObjects())
+                foreach (var t in root.GetComponentsInChildren<Transform>(true))
+                    if ("@" + ScenePath(t) == key) return t.gameObject;
+            }
+            return null;
         }
     }
 }

@@ -73,7 +73,9 @@ namespace PurrNet
                 identity._sceneObject = false;
                 identity._replicationKey = null;
             }
-            SpawnTree(instance, null, null, false);
+            // The server's objects made from a prefab (or a copy of a scene object) travel to its clients.
+            if (isServer && SourceKey(instance) is { } key) SpawnReplicated(instance, key, null);
+            else SpawnTree(instance, null, null, false);
         }
 
         /// <summary>Despawns every network object under the GameObject and destroys it.</summary>
@@ -137,6 +139,7 @@ namespace PurrNet
             if (identity._id is { } id)
             {
                 _spawned.Remove(id);
+                _sentTransforms.Remove(id);
                 if (_replicated.Remove(id))
                     foreach (var peer in _peers.Values)
                         if (!peer.local && peer.player.HasValue) Send(peer, Msg.Despawn, w => w.Write(id.id));
@@ -201,9 +204,9 @@ namespace PurrNet
             sceneModule.OnUnitySceneUnloaded(scene);
         }
 
-        // ---- objects created by a PlayerSpawner: these travel to remote clients ----
+        // ---- objects created by a PlayerSpawner or spawned from a prefab: these travel to remote clients ----
 
-        internal void SpawnReplicated(GameObject instance, string prefabKey, PlayerID owner)
+        internal void SpawnReplicated(GameObject instance, string prefabKey, PlayerID? owner)
         {
             var identities = instance.GetComponentsInChildren<NetworkIdentity>(true);
             foreach (var identity in identities) identity._replicationKey = prefabKey;
@@ -224,7 +227,7 @@ namespace PurrNet
             Send(peer, Msg.Spawn, current.Write);
         }
 
-        /// <summary>Creates the pending player objects whose prefab is known here and whose scene is loaded.</summary>
+        /// <summary>Creates the pending objects whose prefab is known here and whose scene is loaded.</summary>
         private void ClientProcessSpawns()
         {
             if (_pendingSpawns.Count == 0) return;
@@ -234,10 +237,13 @@ namespace PurrNet
                 var info = _pendingSpawns[i];
                 var scene = SceneManager.GetSceneByName(info.scene);
                 if (!scene.IsValid() || !scene.isLoaded) continue;
-                spawners ??= FindObjectsByType<PlayerSpawner>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-                GameObject prefab = null;
-                foreach (var spawner in spawners)
-                    if (spawner.playerPrefab && spawner.playerPrefab.name == info.prefab) { prefab = spawner.playerPrefab; break; }
+                GameObject prefab = FindSource(info.prefab);
+                if (!prefab && info.prefab.Length > 0 && info.prefab[0] is not ('#' or '@'))
+                {
+                    spawners ??= FindObjectsByType<PlayerSpawner>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+                    foreach (var spawner in spawners)
+                        if (spawner.playerPrefab && spawner.playerPrefab.name == info.prefab) { prefab = spawner.playerPrefab; break; }
+                }
                 if (!prefab) continue;
                 _pendingSpawns.RemoveAt(i--);
                 if (_spawned.ContainsKey(info.id)) continue;

@@ -116,6 +116,7 @@ namespace PurrNet
             tickModule.Advance(Time.unscaledDeltaTime);
             if (isServer) ServerUpdate();
             if (isClientOnly) ClientUpdate();
+            SendTransforms();
             SweepDestroyed();
         }
 
@@ -279,6 +280,9 @@ namespace PurrNet
                     ServerAuthenticate(peer, request);
                 }
                 else if (type == Msg.Rpc) ServerReceiveRpc(peer, reader);
+                else if (type == Msg.Transform && peer.player.HasValue &&
+                         _spawned.TryGetValue(new NetworkID(reader.ReadUInt64()), out var moved) && moved)
+                    ReceiveTransform(moved, reader, peer.player);
             }
             catch (Exception e)
             {
@@ -481,6 +485,7 @@ namespace PurrNet
                     case Msg.Rpc:
                     case Msg.Sync:
                     case Msg.Owner:
+                    case Msg.Transform:
                         ClientReceiveObjectMessage(type, data, r);
                         break;
                     case Msg.Accept:
@@ -579,7 +584,7 @@ namespace PurrNet
         {
             Accept = 10, Deny, PlayerJoined, PlayerLeft, Spawn, Despawn, SceneLoad, SceneUnload, Tick,
             Auth = 20,
-            Rpc = 30, Sync, Owner,
+            Rpc = 30, Sync, Owner, Transform,
         }
     }
 }

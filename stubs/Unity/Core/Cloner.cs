@@ -53,6 +53,7 @@ namespace UnityEngine
             try { root = CloneTree(srcGo, null, map, pairs, created); }
             finally { Engine.PopContext(); }
             root.name = srcGo.name + "(Clone)";
+            root.m_Source = srcGo.m_IsAsset ? srcGo : srcGo.m_Source ?? srcGo;
             foreach (var (s, d) in pairs) CopyFields(s, d, d.GetType(), map, 0);
 
             // Placement: where Unity would put the instance.

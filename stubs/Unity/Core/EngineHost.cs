@@ -35,10 +35,18 @@ namespace UnityEngine
         }
 
         // Builds a prefab asset: no messages run and the objects belong to no scene.
+        // Every composed prefab, kept across boots (the start caches them), for a network spawn to find by its shape.
+        internal static readonly List<GameObject> Prefabs = new List<GameObject>();
+
         public static GameObject ComposePrefab(Func<GameObject> build)
         {
             Engine.PushContext(new Engine.ComposeContext { Prefab = true });
-            try { return build(); }
+            try
+            {
+                var prefab = build();
+                lock (Prefabs) Prefabs.Add(prefab);
+                return prefab;
+            }
             finally { Engine.PopContext(); }
         }
 

@@ -18,6 +18,7 @@ namespace UnityEngine
         internal bool m_IsAsset;         // built by EngineHost.ComposePrefab: no messages, no scene
         internal bool m_Deferred;        // created while a scene composes: messages wait until it returns
         internal long m_Seq;             // creation order
+        internal GameObject m_Source;    // an Instantiate copy: the prefab (or scene object) it was copied from
 
         public GameObject() : this(null) { }
         public GameObject(string name) : this(name, null) { }
