@@ -26,6 +26,7 @@ namespace Start
                 var go = Go("Player");
                 var actions = Actions();
                 var character = go.Add<CharacterController>();
+                go.Add<PurrNet.NetworkTransform>();
                 var pivot = Go("Camera Pivot", go.transform).transform;
                 pivot.localPosition = new Vector3(0, 1.6f, 0);
                 var motion = Go("Camera Motion", pivot).transform;
