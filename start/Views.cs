@@ -28,15 +28,17 @@ namespace Start
             var playerRole = Button(offline, "Player");
             var spectatorRole = Button(offline, "Spectator");
             var roleValue = Text(offline, "Role");
+            // The colour choice stays on screen in the lobby too, where a change goes to the host.
+            var colorPanel = Ui("Colors", root).transform;
             var colors = Enumerable.Range(0, PlayerColorPalette.Count).Select(i =>
             {
-                var button = Button(offline, PlayerColorPalette.GetName((PlayerColorId)i));
+                var button = Button(colorPanel, PlayerColorPalette.GetName((PlayerColorId)i));
                 Ui("Check", button.transform, false);
                 Ui("Lock", button.transform, false);
                 return button;
             }).ToArray();
-            var colorName = Text(offline, "Color");
-            var colorValidation = Text(offline, "Color message");
+            var colorName = Text(colorPanel, "Color");
+            var colorValidation = Text(colorPanel, "Color message");
             var choice = typeof(MenuView).GetNestedType("GameChoice", System.Reflection.BindingFlags.NonPublic);
             var games = Array.CreateInstance(choice, Scenes.Games.Length);
             for (int i = 0; i < games.Length; i++)

@@ -83,9 +83,44 @@ namespace ProjectS.Tests
             Assert.Contains("Thorin  [Host]", names);
             Assert.Contains("Gimli", names);
 
+            // The client sees the host's name and game, sent as the host player's sync values.
+            Assert.True(Run(() => client.Saw("[Name] Thorin") && client.Saw("[Lobby] Shared Prototype · Players 2/4"), 10),
+                "the client did not see the host's name and game:\n" + client.Output);
+
+            // A colour change of the client reaches the host; one that the host took while the request was
+            // on its way is refused there.
+            PlayerColorId ColorOf(string name) => session.Roster.Single(p => p.Username == name).ColorId;
+            client.Send("click Violet");
+            Assert.True(Run(() => ColorOf("Gimli") == PlayerColorId.Violet, 10), "the host did not see the colour change:\n" + client.Output);
+            client.Send("click Coral");
+            Thread.Sleep(1500);
+            Assert.True(session.SetPreferredColor(PlayerColorId.Coral, out _));
+            Assert.True(Run(() => client.Saw("Color already in use."), 10), "the client was not refused:\n" + client.Output);
+            Assert.Equal((PlayerColorId.Coral, PlayerColorId.Violet), (ColorOf("Thorin"), ColorOf("Gimli")));
+
             // The client leaves: its player goes from the host's roster.
             client.Send("click Leave", "click Confirm");
             Assert.True(Run(() => session.Roster.Count == 1 && client.Saw("[Status] Offline"), 15), "the client did not leave:\n" + client.Output);
+        }
+
+        [Fact]
+        public void TheHostsVoiceFramesReachTheClientsProvider()
+        {
+            var session = HostLobby();
+            var client = Launch("client");
+            client.Send("type Username Gimli", "click Direct", "type Address 127.0.0.1:5000", "click Join");
+            Assert.True(Run(() => session.Roster.Any(p => p.Username == "Gimli"), 15), "the client did not join:\n" + client.Output);
+            Assert.True(ConsoleScreen.Execute("click Start"));
+            Assert.True(Run(() => session.State == SessionState.InGame && client.Saw("[Roster] ○ Thorin / ○ Gimli"), 30),
+                "the game did not start on both:\n" + client.Output);
+
+            // The host speaks (push to talk held): its frames go out as observers calls, and the client's
+            // provider for the host takes them, which the client's roster shows.
+            Assert.True(ConsoleScreen.Execute("key V 3"));
+            var local = Object.FindObjectsByType<Voice.PurrNetVoiceProvider>(FindObjectsSortMode.None).Single(v => v.IsPlaybackLocal);
+            local.GetComponent<MetaVoiceChat.Input.Mic.VcMicAudioInput>()
+                .Feed(Enumerable.Range(0, 48000).Select(i => 0.5f * Mathf.Sin(i * 0.1f)).ToArray());
+            Assert.True(Run(() => client.Saw("[Roster] ● Thorin / ○ Gimli"), 5), "the client did not hear the host:\n" + client.Output);
         }
 
         [Fact]
