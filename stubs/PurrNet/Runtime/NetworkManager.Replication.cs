@@ -15,6 +15,8 @@ namespace PurrNet
         private readonly List<(ulong id, byte[] data, float at)> _waiting = new();
         private const float WaitSeconds = 30;
         private const int WaitLimit = 4096;
+        private bool _spawnedSinceRetry, _retrying;
+        private readonly Dictionary<(NetworkID, byte, ushort), (Action<BinaryWriter> body, bool reliable)> _buffered = new();
 
         internal bool TryGetSpawned(NetworkID id, out NetworkIdentity identity) =>
             _spawned.TryGetValue(id, out identity) && identity;
@@ -40,6 +42,8 @@ namespace PurrNet
                 ClientSendMessage(Msg.Rpc, body, reliable);
                 return;
             }
+            // The last bufferLast call of each object's RPC also goes to the clients that join later.
+            if (!target.HasValue && rpc.signature.bufferLast) _buffered[(id, rpc.level, rpc.id)] = (body, reliable);
             foreach (var peer in _peers.Values)
             {
                 if (peer.local || !peer.player.HasValue) continue;
@@ -178,7 +182,9 @@ namespace PurrNet
         /// <summary>Hands the waiting messages whose objects now exist to the client side, in their order.</summary>
         private void ClientRetryWaiting()
         {
-            if (_waiting.Count == 0) return;
+            if (_waiting.Count == 0 || !_spawnedSinceRetry || _retrying) return;
+            _spawnedSinceRetry = false;
+            _retrying = true;
             var waiting = new List<(ulong id, byte[] data, float at)>(_waiting);
             _waiting.Clear();
             float now = Time.unscaledTime;
@@ -188,6 +194,7 @@ namespace PurrNet
                 if (_spawned.ContainsKey(new NetworkID(entry.id))) TransportClientData(entry.data);
                 else _waiting.Add(entry);
             }
+            _retrying = false;
         }
 
         // ---------------------------------------------------------------- transforms

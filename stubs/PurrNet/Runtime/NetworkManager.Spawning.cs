@@ -123,6 +123,7 @@ namespace PurrNet
                 identity._spawned = true;
                 identity.BindSyncs();
                 _spawned[id] = identity;
+                _spawnedSinceRetry = true;
                 batch.Add(identity);
             }
             foreach (var identity in batch)
@@ -130,6 +131,8 @@ namespace PurrNet
             if (isServer)
                 foreach (var identity in batch)
                     if (identity && identity._spawned) SendSnapshot(null, identity);
+            // Messages that waited for these objects come before any later one.
+            else ClientRetryWaiting();
         }
 
         private void DespawnIdentity(NetworkIdentity identity)
@@ -140,6 +143,8 @@ namespace PurrNet
             {
                 _spawned.Remove(id);
                 _sentTransforms.Remove(id);
+                foreach (var key in new List<(NetworkID, byte, ushort)>(_buffered.Keys))
+                    if (key.Item1 == id) _buffered.Remove(key);
                 if (_replicated.Remove(id))
                     foreach (var peer in _peers.Values)
                         if (!peer.local && peer.player.HasValue) Send(peer, Msg.Despawn, w => w.Write(id.id));
@@ -171,6 +176,7 @@ namespace PurrNet
             }
             _spawned.Clear();
             _replicated.Clear();
+            _buffered.Clear();
         }
 
         private void SpawnSceneObjects()

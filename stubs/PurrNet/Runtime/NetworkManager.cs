@@ -331,6 +331,7 @@ namespace PurrNet
                 foreach (var other in others) Send(peer, Msg.PlayerJoined, w => w.Write(other.id));
                 foreach (var spawn in _replicated.Values) SendSpawn(peer, spawn);
                 foreach (var identity in _spawned.Values) if (identity) SendSnapshot(peer, identity);
+                foreach (var buffered in _buffered.Values) Send(peer, Msg.Rpc, buffered.body, buffered.reliable);
             }
 
             RaisePlayerJoined(player, true);
