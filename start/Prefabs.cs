@@ -114,7 +114,7 @@ namespace Start
                 var hand = Go("PingVisual");
                 var knuckle = Go("Bone.010", hand.transform);
                 Go("Bone.011", knuckle.transform).transform.localPosition = new Vector3(0, 0, 0.05f);
-                hand.Add<SkinnedMeshRenderer>();
+                hand.Add<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "Ping hand" };
                 return hand;
             }));
         }

@@ -193,7 +193,9 @@ namespace Start
             var frame = Place(slot, "Door");
             var leaf = Go("Leaf", frame.transform);
             leaf.Add<BoxCollider>().size = new Vector3(0.9f, 2f, 0.08f);
-            frame.Add<Door>().Set("leaf", leaf.transform).Set("initiallyLocked", true).Set("keyTags", new List<ItemTag> { key });
+            var door = frame.Add<Door>().Set("leaf", leaf.transform).Set("initiallyLocked", true).Set("keyTags", new List<ItemTag> { key });
+            // A key in hand starts a door only when a room claims its tag (InteractionController.HandlePrimary).
+            frame.Add<DwarfInn.InnRoom>().Set("keyTag", key).Set("door", door);
         }
 
         static GameObject s_Pulse;
