@@ -37,6 +37,8 @@ namespace Start
             EngineHost.RegisterScene("Menu", Menu);
             foreach (var (scene, _) in Games) EngineHost.RegisterScene(scene, Gameplay);
             Prototype.Register(Gameplay);
+            LorrenixScenes.Register();
+            EngineHost.RegisterScene("DwarfInn", scene => { Gameplay(scene); InnScene.Compose(scene); });
             EngineHost.RegisterResource("PauseMenu", () => Prefabs.PauseMenu());
             EngineHost.RegisterResource("RunHud", () => Prefabs.RunHud());
             foreach (var effect in Prefabs.PotionEffects)
