@@ -1,0 +1,148 @@
+using System.Linq;
+using Creator;
+using Cysharp.Threading.Tasks;
+using Lorrenix;
+using Player;
+using Session;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ProjectS.Tests
+{
+    // The ship game from the start: Solo into Lorrenix (or its physics test), then the game's own driver commands
+    // (jobs.md §3.5) on the host's session, as `--lorrenix-host --lorrenix-control` runs them.
+    public sealed class LorrenixTests : EngineTest
+    {
+        static LorrenixSessionState Solo(string game)
+        {
+            BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && SceneManager.GetActiveScene().name == "Menu"
+                && Object.FindFirstObjectByType<SceneFlow>() is { IsLoading: false }, "the menu did not appear");
+            Press("click " + game);
+            Press("click Solo");
+            Assert.True(EngineHost.RunUntil(() => LorrenixSessionState.Current is { } s && !s.IsTransitioning
+                && SceneManager.GetSceneByName("LorrenixNassau").isLoaded && NetworkPlayer.Local, 30), "Nassau did not load");
+            return LorrenixSessionState.Current;
+        }
+
+        // One driver line, "<n> <command> <args>", through the host's command handler; its exceptions fail the test.
+        static void Driver(string line)
+        {
+            var handler = typeof(LorrenixSessionState).Assembly.GetType("Lorrenix.LorrenixRuntimeValidation");
+            var task = (UniTask)handler.GetMethod("Command").Invoke(null, new object[] { ("0 " + line).Split(' ') });
+            Assert.True(EngineHost.RunUntil(() => task.Status != UniTaskStatus.Pending, 40), line + " did not finish");
+            task.GetAwaiter().GetResult();
+        }
+
+        static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
+
+        static LorrenixCargo[] Offer(int index) =>
+            Object.FindObjectsByType<LorrenixCargo>(FindObjectsSortMode.None).Where(c => c.offerIndex.value == index && !c.accepted.value).ToArray();
+
+        [Fact]
+        public void AContractIsTakenAtNassau()
+        {
+            var state = Solo("Lorrenix");
+            Assert.Equal(LorrenixPhase.AtNassau, state.phase.value);
+            Assert.True(EngineHost.RunUntil(() => Text("Objective") == "Nassau: choose a contract and stage supplies at the dock.", 2),
+                "the HUD did not show the phase");
+            Assert.All(Enumerable.Range(0, 3), i => Assert.NotEmpty(Offer(i)));
+            Driver("funds 5");
+            int ropes = state.ropes.value;
+            Driver("buy");
+            Assert.Equal(5 - state.config.ropePrice, state.wallet.value);
+            Assert.Equal(ropes + 1, state.ropes.value);
+
+            int loads = Offer(1).Length;
+            Driver("accept 1");
+            Assert.Equal(LorrenixPhase.Loading, state.phase.value);
+            Assert.Equal($"Load all {loads} loads. Tie-downs are optional. Gather aboard to depart.", state.notice.value);
+            Assert.True(EngineHost.RunUntil(() => Text("Objective") == state.notice.value, 2), "the HUD did not show the notice");
+            Assert.All(state.Cargo, c => Assert.Equal(1, c.offerIndex.value));
+            Assert.Empty(Offer(0));
+        }
+
+        [Fact]
+        public void AnOutOfRopeCrewGetsAnEmergencyRope()
+        {
+            var state = Solo("Lorrenix");
+            state.ropes.value = 0;
+            Driver("accept 0");
+            Assert.Equal(LorrenixPhase.Loading, state.phase.value);
+            Assert.Equal(1, state.ropes.value);
+        }
+
+        [Fact]
+        public void StagedGoodsArePaidAtDepartureAndInstalled()
+        {
+            var state = Solo("Lorrenix");
+            Driver("funds 30");
+            Driver("stage cannon");
+            Assert.True(EngineHost.RunUntil(() => state.Shop.basketCount.value == 1, 2), "the basket did not count the cannon");
+            int price = state.Shop.basketCost.value;
+            Assert.Equal(30, state.wallet.value);
+            Driver("load");
+            Driver("depart");
+            Assert.Equal(30 - price, state.wallet.value);
+            Driver("install cannon 2");
+            var rig = state.ship.GetComponent<LorrenixEquipmentRig>();
+            Assert.Equal("cannon", rig.sockets[2].socket.Occupant.GetComponent<LorrenixItem>().definition.itemKey);
+            Assert.Contains(LorrenixItem.Live, i => i.definition.itemKey == "cannon" && i.installed.value && i.purchased.value);
+        }
+
+        [Fact]
+        public void AFailedCheckoutRollsMoneyAndOwnershipBack()
+        {
+            var state = Solo("Lorrenix");
+            Driver("funds 30");
+            Driver("stage harpoon");
+            Driver("checkout-rollback");
+            Assert.Equal(30, state.wallet.value);
+            Assert.Contains(LorrenixItem.Live, i => i.definition.itemKey == "harpoon" && i.Unpaid);
+        }
+
+        [Fact]
+        public void CargoIsSecuredToTheShipsCleats()
+        {
+            var state = Solo("Lorrenix");
+            int ropes = state.ropes.value;
+            Driver("load 0");
+            Assert.Equal(ropes - state.Cargo.Count, state.ropes.value);
+            Assert.Equal(state.Cargo.Count, state.Cargo.Select(c => c.cleat.value).Distinct().Count(i => i >= 0));
+            Assert.All(state.Cargo, c => Assert.True(state.ship.Contains(c.transform.position)));
+        }
+
+        [Fact]
+        public void DepartingSailsIntoTheVoyage()
+        {
+            var state = Solo("Lorrenix");
+            Driver("load");
+            Driver("depart");
+            Assert.Equal(LorrenixPhase.Sailing, state.phase.value);
+            Assert.True(SceneManager.GetSceneByName("LorrenixVoyage").isLoaded);
+            Assert.False(SceneManager.GetSceneByName("LorrenixNassau").isLoaded);
+            var start = state.ship.transform.position;
+            Driver("sail");
+            Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > start.z + 3, 10), "the ship did not sail north");
+            Driver("anchor");
+            Assert.Equal(0f, state.ship.sail.value);
+        }
+
+        [Fact]
+        public void ThePhysicsTestTakesAJobByItself()
+        {
+            var state = Solo("Lorrenix Physics Test");
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Loading, 5), "no job was accepted");
+            Assert.NotEmpty(state.Cargo);
+            Assert.All(state.Cargo, c => Assert.True(c.accepted.value));
+            var water = LorrenixWater.Current;
+            Assert.Equal(Mathf.Lerp(state.config.calmAmplitude, state.config.roughAmplitude * LorrenixWeather.Current.State.waves, .65f),
+                water.Amplitude(state.ship.transform.position), 3);
+            var start = state.ship.transform.position.z;
+            Driver("sail");
+            Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > start + 2, 10), "the ship did not move at Nassau");
+        }
+    }
+}
