@@ -14,7 +14,7 @@ using static Start.Compose;
 
 namespace Start
 {
-    static class LorrenixScenes
+    static partial class LorrenixScenes
     {
         static GameObject s_Player, s_Hud;
 
@@ -65,6 +65,7 @@ namespace Start
             var point = Go("Spawn Point", spawner.transform);
             point.transform.position = new Vector3(0, 1.1f, 0);
             spawner.spawnPoints = new System.Collections.Generic.List<Transform> { point.transform };
+            Fights(data, state);
         }
 
         // The ship at the origin, bow north: deck, helm, sail, anchor, lookout, equipment rig, cleats and the depart action.
@@ -181,6 +182,7 @@ namespace Start
             Sign(rope.transform, "Rope · 2 coins");
             Sign(Place(Go("Staging Zone"), new Vector3(6, 2.5f, 5)).transform, "Dock buy zone · paid at departure");
             Sign(Place(Go("Shop"), new Vector3(14, 2.5f, 7)).transform, "Chandler");
+            Treasury();
         }
 
         // The open sea: the receiving dock at the destination and the weather's presentation.
@@ -193,6 +195,7 @@ namespace Start
             dock.Add<LorrenixLand>();
             Sign(dock.transform, "Receiving area");
             Go("Weather Presentation").Add<LorrenixWeatherPresentation>();
+            Delivery(dock.transform);
         }
 
         static void Sign(Transform parent, string text)

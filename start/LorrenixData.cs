@@ -8,7 +8,7 @@ using static Start.Compose;
 
 namespace Start
 {
-    sealed class LorrenixData
+    sealed partial class LorrenixData
     {
         static LorrenixData s_Data;
 
