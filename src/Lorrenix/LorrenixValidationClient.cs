@@ -461,11 +461,12 @@ namespace Lorrenix
             GameSession session = null;
             FieldInfo initialized = typeof(GameSession).GetField("initialized", BindingFlags.Instance | BindingFlags.NonPublic);
             // Waits up to about 30 seconds (300 × 100 ms) for an initialised session in the
-            // Offline state.
+            // Offline state, on the menu, where a session can start.
             for (int attempt = 0; attempt < 300; attempt++)
             {
                 session = UnityEngine.Object.FindFirstObjectByType<GameSession>();
-                if (session && (bool)initialized.GetValue(session) && session.State == SessionState.Offline) break;
+                if (session && (bool)initialized.GetValue(session) && session.State == SessionState.Offline
+                    && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu") break;
                 await UniTask.Delay(100);
             }
             if (!session || !(bool)initialized.GetValue(session))
