@@ -165,7 +165,11 @@ namespace Start
                 var service = go.Add<GuestServiceState>().Set("receptionType", receptionType).Set("exitType", exitType);
                 go.Add<ActorBrain>().Set("actor", actor).Set("health", health).Set("states", new ActorState[] { service });
                 var offer = go.Add<GuestOffer>();
-                var guest = go.Add<GuestActor>().Set("actor", actor).Set("offer", offer).Set("paymentPursePrefab", Purse());
+                var carry = Go("Key Carry", go.transform);
+                carry.transform.localPosition = new Vector3(0.3f, 1f, 0);
+                var pocket = carry.Add<ItemSocket>().Set("snapPoint", carry.transform).Set("acceptedTags", new List<ItemTag> { InnData.RoomKey });
+                var guest = go.Add<GuestActor>().Set("actor", actor).Set("offer", offer).Set("keyCarrySocket", pocket)
+                    .Set("paymentPursePrefab", Purse());
                 go.Add<GuestAttention>();
                 service.Set("guest", guest);
                 var key = Go("Key Handoff", go.transform);
@@ -250,7 +254,7 @@ namespace Start
             var room = go.Add<InnRoom>().Set("roomId", id).Set("roomType", type).Set("keyTag", tag).Set("door", doorway)
                 .Set("bed", bed).Set("sleepAnchor", sleepAnchor).Set("keyHook", socket).Set("cleanliness", zone);
             rooms.Add(room);
-            var key = Item("Key " + id, new Vector3(side * 0.5f, 1f, 1.2f), InnData.Item("Key " + id, tag), new Vector3(0.1f, 0.05f, 0.2f));
+            var key = Item("Key " + id, new Vector3(side * 0.5f, 1f, 1.2f), InnData.Item("Key " + id, tag, InnData.RoomKey), new Vector3(0.1f, 0.05f, 0.2f));
             _ = key;
             var mess = Go("Mess " + id, go.transform);
             mess.Add<MessArea>().Set("kind", MessAreaKind.Room).Set("room", room);

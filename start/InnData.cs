@@ -110,6 +110,11 @@ namespace Start
                 .Set("arrivalPhaseIds", new List<string> { Reception });
         }
 
+        static ItemTag s_RoomKey;
+
+        // What every room key is, beside its own room's tag: what a guest's pocket takes.
+        public static ItemTag RoomKey => s_RoomKey ? s_RoomKey : s_RoomKey = Tag("Room Key");
+
         public static ItemTag Tag(string name)
         {
             var tag = ScriptableObject.CreateInstance<ItemTag>();

@@ -147,5 +147,38 @@ namespace ProjectS.Tests
             Assert.Equal(Hands, guest.Following);
             Assert.Equal(guest.Offer.Price, guest.AgreedPrice);
         }
+
+        // Picks up the key of the room the guest asked for, then hands it over at the guest.
+        static InnRoom GiveKey(GuestActor guest)
+        {
+            var room = InnRoom.Rooms.First(r => r.Type == guest.Definition.WantedRoom);
+            var key = Object.FindObjectsByType<Physical.PhysicalItem>(FindObjectsSortMode.None)
+                .First(item => item.Definition && item.Definition.HasTag(room.KeyTag));
+            Look(key.transform.position);
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 2), "the key was not picked up");
+            Look(guest.transform.position + Vector3.up);
+            Assert.Contains("Give key", Text("Prompt"));
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 2), "the key was not taken: " + Hands.BlockedReason);
+            return room;
+        }
+
+        [Fact]
+        public void TheAcceptedGuestIsRoomedWithTheKeyOfTheRoomItWanted()
+        {
+            EnterInn();
+            var guest = WaitingGuest(out _);
+            Emote(guest, PlayerEmote.Like);
+            var room = GiveKey(guest);
+            Assert.Equal(room, guest.Room);
+            Assert.Equal(RoomState.Occupied, room.State);
+            Assert.Equal(guest, room.AssignedGuest);
+            var roomed = $"{room.DisplayName} room to {guest.Definition.DisplayName}";
+            Assert.True(EngineHost.RunUntil(() => Text("Messages").Contains(roomed), 1), "no message: " + roomed);
+            // The guest walks to the room and its bed.
+            Assert.True(EngineHost.RunUntil(() => guest.AtBed, 20), "the guest did not reach the bed, at " + guest.transform.position);
+            Assert.Equal(room, InnRoom.FindContaining(guest.transform.position));
+        }
     }
 }
