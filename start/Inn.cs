@@ -116,19 +116,19 @@ namespace Start
             receptionType.name = "Reception";
             exitType = ScriptableObject.CreateInstance<PointOfInterestType>();
             exitType.name = "Exit";
-            var desk = Point("Reception Point", receptionType, new Vector3(0, 0, 3), 3);
+            var desk = Point("Reception Point", receptionType, new Vector3(0, 0, 2.2f), 3);
             Point("Exit Point", exitType, new Vector3(0, 0, 14), 4);
             var lobby = Go("Lobby");
             lobby.transform.position = new Vector3(0, 1.5f, 4);
             lobby.Add<InnArea>().Set("size", new Vector3(8, 3, 8));
 
             var bell = Go("Reception Bell");
-            bell.transform.position = new Vector3(1.2f, 1f, 1.8f);
+            bell.transform.position = new Vector3(2f, 1f, 1.5f);
             bell.Add<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             bell.Add<ReceptionBell>().Set("plunger", Go("Plunger", bell.transform).transform);
             bell.Add<ReceptionBellInteraction>();
             var boundary = Go("Counter Boundary");
-            boundary.transform.position = new Vector3(0, 1, 2);
+            boundary.transform.position = new Vector3(0, 1, 1.5f);
             boundary.Add<GuestFollowBoundary>().Set("size", new Vector3(6, 2, 1)).Set("waitingLocal", new Vector3(0, 0, 1));
 
             var entrance = Go("Guest Entrance");

@@ -180,5 +180,52 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => guest.AtBed, 20), "the guest did not reach the bed, at " + guest.transform.position);
             Assert.Equal(room, InnRoom.FindContaining(guest.transform.position));
         }
+
+        // The host skips the run's clock ahead to a time of the inn day, phase by phase (the clock otherwise runs in real time).
+        static void SkipTo(InnDayCycle cycle, int hour, int minute = 0)
+        {
+            var time = new GameClockTime(hour, minute);
+            float target = cycle.Plan.MinutesFromDayStart(time);
+            while (cycle.MinutesFromDayStart < target - 0.5f)
+            {
+                var run = cycle.Run;
+                var phase = run.CurrentPhase;
+                cycle.Plan.TryGetWindow(phase.id, out var window);
+                cycle.Plan.GetWindowMinutes(window, out _, out int end);
+                if (target <= end)
+                {
+                    run.ServerSkipAhead(cycle.Plan.SecondsFromPhaseStart(phase.id, time) - run.PhaseElapsedSeconds);
+                    EngineHost.Frame();
+                    return;
+                }
+                run.ServerSkipAhead(run.RemainingSeconds);
+                Assert.True(EngineHost.RunUntil(() => run.CurrentPhase != phase, 2), "the phase did not end");
+            }
+        }
+
+        [Fact]
+        public void AtCheckoutCollectingPaymentDropsThePurseAndTheReviewIsShown()
+        {
+            var cycle = EnterInn();
+            var guest = WaitingGuest(out _);
+            Emote(guest, PlayerEmote.Like);
+            var room = GiveKey(guest);
+            int price = guest.AgreedPrice;
+            SkipTo(cycle, 9);
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.AwaitingPayment, 30), "the guest did not come to pay: " + guest.Stage);
+            Look(guest.transform.position + Vector3.up);
+            Assert.Contains("Collect payment", Text("Prompt"));
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 2), $"the payment was not collected: paid={guest.HasPaid} key={guest.RoomKey} at {guest.RoomKey?.transform.position} held={Hands.HeldItem} player={NetworkPlayer.Local.transform.position} blocked={Hands.BlockedReason} prompt={Text("Prompt")}");
+            var dropped = $"{guest.Definition.DisplayName} dropped a {price}-coin purse";
+            Assert.True(EngineHost.RunUntil(() => Text("Messages")?.Contains(dropped) == true, 2), "no purse message: " + Text("Messages"));
+            Assert.Contains($"{guest.Definition.DisplayName}: positive review", Text("Messages"));
+            var purse = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("Coin Purse"));
+            Assert.Equal(price, purse.Value);
+            // The room key came back to the keeper's hand.
+            Assert.Equal(room, InnRoom.FindByKeyItem(Hands.HeldItem));
+            Assert.Equal(RoomState.Available, room.State);
+            Assert.Equal(GuestReview.Positive, guest.Review);
+        }
     }
 }
