@@ -281,7 +281,7 @@ namespace Start
                 .Set("roomAccent", Ui("Accent", card).Add<Image>());
         }
 
-        // A mop for floors, a towel for walls, a stain in the lobby and the lobby's own mess.
+        // A mop for floors, a towel for walls, two stains in the lobby and the lobby's own mess.
         void Cleaning()
         {
             var config = InnData.Cleaning();
@@ -289,10 +289,13 @@ namespace Start
                 .gameObject.Add<CleaningToolInteraction>().Set("config", config);
             Item("Towel", new Vector3(2.2f, 0.5f, 0), InnData.Item("Towel"), new Vector3(0.3f, 0.05f, 0.3f))
                 .gameObject.Add<CleaningToolInteraction>().Set("config", config).Set("surfaces", CleanSurface.Wall);
-            var stain = Go("Stain");
-            stain.transform.position = new Vector3(2.5f, 0.01f, 1.5f);
-            stain.Add<BoxCollider>().size = new Vector3(1, 0.02f, 1);
-            stain.Add<Cleanable>().Set("kind", CleanableKind.Dirt);
+            foreach (var at in new[] { new Vector3(2f, 0.01f, 1.2f), new Vector3(-2f, 0.01f, -1f) })
+            {
+                var stain = Go("Stain");
+                stain.transform.position = at;
+                stain.Add<BoxCollider>().size = new Vector3(0.8f, 0.02f, 0.8f);
+                stain.Add<Cleanable>().Set("kind", CleanableKind.Dirt);
+            }
             var mess = Go("Lobby Mess");
             mess.transform.position = new Vector3(0, 1.5f, 4);
             mess.Add<MessArea>();

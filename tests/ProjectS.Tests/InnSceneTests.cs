@@ -186,6 +186,7 @@ namespace ProjectS.Tests
         {
             var time = new GameClockTime(hour, minute);
             float target = cycle.Plan.MinutesFromDayStart(time);
+            if (target <= cycle.MinutesFromDayStart) target += DwarfInnDayPlan.MinutesPerDay;
             while (cycle.MinutesFromDayStart < target - 0.5f)
             {
                 var run = cycle.Run;
@@ -226,6 +227,29 @@ namespace ProjectS.Tests
             Assert.Equal(room, InnRoom.FindByKeyItem(Hands.HeldItem));
             Assert.Equal(RoomState.Available, room.State);
             Assert.Equal(GuestReview.Positive, guest.Review);
+        }
+
+        [Fact]
+        public void TheMopCleansAStainUntilTheDaysCleanupIsOver()
+        {
+            var cycle = EnterInn();
+            var stains = Object.FindObjectsByType<Cleanable>(FindObjectsSortMode.None).OrderByDescending(c => c.transform.position.x).ToArray();
+            var mop = Object.FindObjectsByType<Physical.PhysicalItem>(FindObjectsSortMode.None).Single(i => i.name == "Mop");
+            Look(mop.transform.position);
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == mop, 2), "the mop was not picked up");
+            Look(stains[0].transform.position);
+            Assert.Contains("Clean", Text("Prompt"));
+            Press("mouse left 2");
+            Assert.True(EngineHost.RunUntil(() => !stains[0].IsDirty, 3), "the stain is still dirty: " + stains[0].Dirt);
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2));
+
+            SkipTo(cycle, 12);
+            Assert.True(cycle.IsPastCleanupDeadline);
+            Look(stains[1].transform.position);
+            Assert.True(EngineHost.RunUntil(() => Hands.BlockedReason == InnDayCycle.CleanupLockedText, 2), "no cleanup lock: " + Hands.BlockedReason);
+            Assert.True(stains[1].IsDirty);
         }
     }
 }
