@@ -117,19 +117,19 @@ namespace Start
             receptionType.name = "Reception";
             exitType = ScriptableObject.CreateInstance<PointOfInterestType>();
             exitType.name = "Exit";
-            var desk = Point("Reception Point", receptionType, new Vector3(0, 0, 3), 3);
+            var desk = Point("Reception Point", receptionType, new Vector3(0, 0, 2.2f), 3);
             Point("Exit Point", exitType, new Vector3(0, 0, 14), 4);
             var lobby = Go("Lobby");
             lobby.transform.position = new Vector3(0, 1.5f, 4);
             lobby.Add<InnArea>().Set("size", new Vector3(8, 3, 8));
 
             var bell = Go("Reception Bell");
-            bell.transform.position = new Vector3(1.2f, 1f, 1.8f);
+            bell.transform.position = new Vector3(2f, 1f, 1.5f);
             bell.Add<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             bell.Add<ReceptionBell>().Set("plunger", Go("Plunger", bell.transform).transform);
             bell.Add<ReceptionBellInteraction>();
             var boundary = Go("Counter Boundary");
-            boundary.transform.position = new Vector3(0, 1, 2);
+            boundary.transform.position = new Vector3(0, 1, 1.5f);
             boundary.Add<GuestFollowBoundary>().Set("size", new Vector3(6, 2, 1)).Set("waitingLocal", new Vector3(0, 0, 1));
 
             var entrance = Go("Guest Entrance");
@@ -166,7 +166,11 @@ namespace Start
                 var service = go.Add<GuestServiceState>().Set("receptionType", receptionType).Set("exitType", exitType);
                 go.Add<ActorBrain>().Set("actor", actor).Set("health", health).Set("states", new ActorState[] { service });
                 var offer = go.Add<GuestOffer>();
-                var guest = go.Add<GuestActor>().Set("actor", actor).Set("offer", offer).Set("paymentPursePrefab", Purse());
+                var carry = Go("Key Carry", go.transform);
+                carry.transform.localPosition = new Vector3(0.3f, 1f, 0);
+                var pocket = carry.Add<ItemSocket>().Set("snapPoint", carry.transform).Set("acceptedTags", new List<ItemTag> { InnData.RoomKey });
+                var guest = go.Add<GuestActor>().Set("actor", actor).Set("offer", offer).Set("keyCarrySocket", pocket)
+                    .Set("paymentPursePrefab", Purse());
                 go.Add<GuestAttention>();
                 service.Set("guest", guest);
                 var key = Go("Key Handoff", go.transform);
@@ -251,7 +255,7 @@ namespace Start
             var room = go.Add<InnRoom>().Set("roomId", id).Set("roomType", type).Set("keyTag", tag).Set("door", doorway)
                 .Set("bed", bed).Set("sleepAnchor", sleepAnchor).Set("keyHook", socket).Set("cleanliness", zone);
             rooms.Add(room);
-            var key = Item("Key " + id, new Vector3(side * 0.5f, 1f, 1.2f), InnData.Item("Key " + id, tag), new Vector3(0.1f, 0.05f, 0.2f));
+            var key = Item("Key " + id, new Vector3(side * 0.5f, 1f, 1.2f), InnData.Item("Key " + id, tag, InnData.RoomKey), new Vector3(0.1f, 0.05f, 0.2f));
             _ = key;
             var mess = Go("Mess " + id, go.transform);
             mess.Add<MessArea>().Set("kind", MessAreaKind.Room).Set("room", room);
@@ -278,7 +282,7 @@ namespace Start
                 .Set("roomAccent", Ui("Accent", card).Add<Image>());
         }
 
-        // A mop for floors, a towel for walls, a stain in the lobby and the lobby's own mess.
+        // A mop for floors, a towel for walls, two stains in the lobby and the lobby's own mess.
         void Cleaning()
         {
             var config = InnData.Cleaning();
@@ -286,10 +290,13 @@ namespace Start
                 .gameObject.Add<CleaningToolInteraction>().Set("config", config);
             Item("Towel", new Vector3(2.2f, 0.5f, 0), InnData.Item("Towel"), new Vector3(0.3f, 0.05f, 0.3f))
                 .gameObject.Add<CleaningToolInteraction>().Set("config", config).Set("surfaces", CleanSurface.Wall);
-            var stain = Go("Stain");
-            stain.transform.position = new Vector3(2.5f, 0.01f, 1.5f);
-            stain.Add<BoxCollider>().size = new Vector3(1, 0.02f, 1);
-            stain.Add<Cleanable>().Set("kind", CleanableKind.Dirt);
+            foreach (var at in new[] { new Vector3(2f, 0.01f, 1.2f), new Vector3(-2f, 0.01f, -1f) })
+            {
+                var stain = Go("Stain");
+                stain.transform.position = at;
+                stain.Add<BoxCollider>().size = new Vector3(0.8f, 0.02f, 0.8f);
+                stain.Add<Cleanable>().Set("kind", CleanableKind.Dirt);
+            }
             var mess = Go("Lobby Mess");
             mess.transform.position = new Vector3(0, 1.5f, 4);
             mess.Add<MessArea>();
