@@ -81,7 +81,7 @@ namespace Start
             for (int i = 0; i < ship.cleats.Length; i++)
             {
                 var cleat = Go("Cleat " + i, go.transform).transform;
-                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1f, -4.2f);
+                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1.2f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1.2f, -4.2f);
                 ship.cleats[i] = cleat;
             }
             ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(-2.6f, .9f, -1)).transform;

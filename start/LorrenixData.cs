@@ -112,6 +112,7 @@ namespace Start
             return EngineHost.ComposePrefab(() =>
             {
                 var go = Physical(name, new Vector3(.8f, .8f, .8f));
+                go.GetComponent<Rigidbody>().mass = 20;
                 var cargo = go.Add<LorrenixCargo>();
                 cargo.config = config;
                 cargo.kind = kind;

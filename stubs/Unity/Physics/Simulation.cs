@@ -10,6 +10,8 @@ namespace UnityEngine
     {
         static readonly Dictionary<(Collider, Collider), bool> s_Touching = new();
         static readonly Dictionary<(Type, string, Type), MethodInfo> s_Messages = new();
+        // Where each kinematic body was at the last step: a body resting on one is carried by its move, as by friction.
+        static Dictionary<Rigidbody, Vector3> s_Kinematic = new();
 
         // Colliders and bodies hook the step as they are made (EngineHost.Shutdown drops every listener).
         internal static void Hook()
@@ -25,15 +27,25 @@ namespace UnityEngine
             foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
                 if (c.IsQueryable) colliders.Add(c);
             var before = new Dictionary<Rigidbody, Vector3>();
-            foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+            var bodies = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None);
+            var kinematic = new Dictionary<Rigidbody, Vector3>();
+            var moved = new Dictionary<Rigidbody, Vector3>();
+            foreach (var body in bodies)
+                if (body.isKinematic)
+                {
+                    kinematic[body] = body.position;
+                    if (s_Kinematic.TryGetValue(body, out var last)) moved[body] = body.position - last;
+                }
+            s_Kinematic = kinematic;
+            foreach (var body in bodies)
             {
                 before[body] = body.linearVelocity;
-                if (!body.isKinematic) Move(body, colliders, dt);
+                if (!body.isKinematic) Move(body, colliders, moved, dt);
             }
             Contacts(colliders, before);
         }
 
-        static void Move(Rigidbody body, List<Collider> colliders, float dt)
+        static void Move(Rigidbody body, List<Collider> colliders, Dictionary<Rigidbody, Vector3> moved, float dt)
         {
             Vector3 v = body.linearVelocity;
             if (body.useGravity) v += Physics.gravity * dt;
@@ -56,18 +68,32 @@ namespace UnityEngine
                 // The highest top under the body's footprint (moved sideways) that the fall reaches.
                 Vector3 min = own.min + new Vector3(step.x, 0f, step.z), max = own.max + new Vector3(step.x, 0f, step.z);
                 float floor = float.NegativeInfinity;
+                Vector3? carry = null;
                 foreach (var c in colliders)
                 {
                     if (c.isTrigger || c.attachedRigidbody == body || Ignored(c, body)) continue;
                     Bounds b = c.bounds;
                     if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z) continue;
                     float top = b.max.y;
-                    if (top <= own.min.y + 1e-4f && top >= own.min.y + step.y - 1e-4f && top > floor) floor = top;
+                    // A kinematic body's collider (a moving deck) also holds what its last move lifted a little into it.
+                    var platform = c.attachedRigidbody;
+                    float reach = platform && platform.isKinematic ? .1f : 1e-4f;
+                    if (top <= own.min.y + reach && top >= own.min.y + step.y - 1e-4f && top > floor)
+                    {
+                        floor = top;
+                        carry = platform && moved.TryGetValue(platform, out var d) ? new Vector3(d.x, 0f, d.z) : null;
+                    }
                 }
                 if (floor > float.NegativeInfinity)
                 {
                     step.y = floor - own.min.y;
                     v = Vector3.zero;
+                    if (carry is { } ride)
+                    {
+                        step.x = ride.x;
+                        step.z = ride.z;
+                        v = ride / dt;
+                    }
                     body.angularVelocity = Vector3.zero;
                 }
             }
