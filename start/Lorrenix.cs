@@ -163,7 +163,7 @@ namespace Start
             var dock = Place(Go("Nassau Dock"), new Vector3(15, .25f, 3));
             dock.Add<BoxCollider>().size = new Vector3(24, .5f, 24);
             dock.Add<LorrenixLand>();
-            var board = Place(Go("Mission Board"), new Vector3(4.5f, 1.5f, -5));
+            var board = Place(Go("Mission Board"), new Vector3(3.3f, 2.2f, -2.2f));
             Sign(board.transform, "Contracts");
             for (int i = 0; i < 3; i++)
             {
@@ -175,7 +175,7 @@ namespace Start
                 var marker = offer.Add<LorrenixMissionMarker>();
                 marker.offerIndex = i;
             }
-            var rope = Place(Go("Rope Seller"), new Vector3(4.5f, 1.2f, 0));
+            var rope = Place(Go("Rope Seller"), new Vector3(3.3f, 2.2f, 1.6f));
             rope.Add<BoxCollider>().size = new Vector3(.6f, .6f, .6f);
             rope.Add<LorrenixAction>().action = LorrenixActionKind.BuyRope;
             Sign(rope.transform, "Rope · 2 coins");

@@ -104,7 +104,7 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void CargoIsSecuredToTheShipsCleats()
+        public void SecuredCargoRidesTheShip()
         {
             var state = Solo("Lorrenix");
             int ropes = state.ropes.value;
@@ -112,6 +112,10 @@ namespace ProjectS.Tests
             Assert.Equal(ropes - state.Cargo.Count, state.ropes.value);
             Assert.Equal(state.Cargo.Count, state.Cargo.Select(c => c.cleat.value).Distinct().Count(i => i >= 0));
             Assert.All(state.Cargo, c => Assert.True(state.ship.Contains(c.transform.position)));
+            Driver("depart");
+            Driver("sail");
+            Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > 8, 10), "the ship did not sail");
+            Assert.All(state.Cargo, c => Assert.True(c.cleat.value >= 0 && state.ship.Contains(c.transform.position), c.cargoId.value + " was left behind"));
         }
 
         [Fact]
