@@ -82,7 +82,7 @@ namespace Start
             for (int i = 0; i < ship.cleats.Length; i++)
             {
                 var cleat = Go("Cleat " + i, go.transform).transform;
-                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1f, -4.2f);
+                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1.2f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1.2f, -4.2f);
                 ship.cleats[i] = cleat;
             }
             ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(-2.6f, .9f, -1)).transform;
@@ -164,7 +164,7 @@ namespace Start
             var dock = Place(Go("Nassau Dock"), new Vector3(15, .25f, 3));
             dock.Add<BoxCollider>().size = new Vector3(24, .5f, 24);
             dock.Add<LorrenixLand>();
-            var board = Place(Go("Mission Board"), new Vector3(4.5f, 1.5f, -5));
+            var board = Place(Go("Mission Board"), new Vector3(3.3f, 2.2f, -2.2f));
             Sign(board.transform, "Contracts");
             for (int i = 0; i < 3; i++)
             {
@@ -176,7 +176,7 @@ namespace Start
                 var marker = offer.Add<LorrenixMissionMarker>();
                 marker.offerIndex = i;
             }
-            var rope = Place(Go("Rope Seller"), new Vector3(4.5f, 1.2f, 0));
+            var rope = Place(Go("Rope Seller"), new Vector3(3.3f, 2.2f, 1.6f));
             rope.Add<BoxCollider>().size = new Vector3(.6f, .6f, .6f);
             rope.Add<LorrenixAction>().action = LorrenixActionKind.BuyRope;
             Sign(rope.transform, "Rope · 2 coins");
