@@ -159,7 +159,11 @@ namespace Start
                 go.Add<MeleeInteraction>();
                 go.Add<LorrenixCrewMeleePolicy>();
             });
-            rum = Item("rum", "Rum", LorrenixItemKind.Rum, 3, go => go.Add<LorrenixSupplyUse>());
+            rum = Item("rum", "Rum", LorrenixItemKind.Rum, 3, go =>
+            {
+                go.Add<LorrenixSupplyUse>();
+                go.Add<LorrenixRum>();
+            });
             rum.units = 2;
             wood = Item("wood", "Wood bundle", LorrenixItemKind.Wood, 3);
             wood.units = 3;
