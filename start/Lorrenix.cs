@@ -14,7 +14,7 @@ using static Start.Compose;
 
 namespace Start
 {
-    static class LorrenixScenes
+    static partial class LorrenixScenes
     {
         static GameObject s_Player, s_Hud;
 
@@ -65,6 +65,7 @@ namespace Start
             var point = Go("Spawn Point", spawner.transform);
             point.transform.position = new Vector3(0, 1.1f, 0);
             spawner.spawnPoints = new System.Collections.Generic.List<Transform> { point.transform };
+            Fights(data, state);
         }
 
         // The ship at the origin, bow north: deck, helm, sail, anchor, lookout, equipment rig, cleats and the depart action.
@@ -81,7 +82,7 @@ namespace Start
             for (int i = 0; i < ship.cleats.Length; i++)
             {
                 var cleat = Go("Cleat " + i, go.transform).transform;
-                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1f, -4.2f);
+                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1.2f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1.2f, -4.2f);
                 ship.cleats[i] = cleat;
             }
             ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(-2.6f, .9f, -1)).transform;
@@ -163,7 +164,7 @@ namespace Start
             var dock = Place(Go("Nassau Dock"), new Vector3(15, .25f, 3));
             dock.Add<BoxCollider>().size = new Vector3(24, .5f, 24);
             dock.Add<LorrenixLand>();
-            var board = Place(Go("Mission Board"), new Vector3(4.5f, 1.5f, -5));
+            var board = Place(Go("Mission Board"), new Vector3(3.3f, 2.2f, -2.2f));
             Sign(board.transform, "Contracts");
             for (int i = 0; i < 3; i++)
             {
@@ -175,12 +176,13 @@ namespace Start
                 var marker = offer.Add<LorrenixMissionMarker>();
                 marker.offerIndex = i;
             }
-            var rope = Place(Go("Rope Seller"), new Vector3(4.5f, 1.2f, 0));
+            var rope = Place(Go("Rope Seller"), new Vector3(3.3f, 2.2f, 1.6f));
             rope.Add<BoxCollider>().size = new Vector3(.6f, .6f, .6f);
             rope.Add<LorrenixAction>().action = LorrenixActionKind.BuyRope;
             Sign(rope.transform, "Rope · 2 coins");
             Sign(Place(Go("Staging Zone"), new Vector3(6, 2.5f, 5)).transform, "Dock buy zone · paid at departure");
             Sign(Place(Go("Shop"), new Vector3(14, 2.5f, 7)).transform, "Chandler");
+            Treasury();
         }
 
         // The open sea: the receiving dock at the destination and the weather's presentation.
@@ -193,6 +195,7 @@ namespace Start
             dock.Add<LorrenixLand>();
             Sign(dock.transform, "Receiving area");
             Go("Weather Presentation").Add<LorrenixWeatherPresentation>();
+            Delivery(dock.transform);
         }
 
         static void Sign(Transform parent, string text)
