@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Debugging;
 using Gameplay;
@@ -129,6 +132,77 @@ namespace ProjectS.Tests
             var body = key.GetComponent<Rigidbody>();
             Assert.True(Wait(() => body.linearVelocity == Vector3.zero && key.transform.position.y < 0.2f), "the key did not land");
             Assert.True(Vector3.Distance(from, key.transform.position) > 1f);
+        }
+
+        // The host watches from this process as a spectator; the player it watches joins from a second program.
+        [Fact]
+        public void AHostingSpectatorWatchesAJoinedPlayerAndSwitchesView()
+        {
+            Environment.SetEnvironmentVariable("PROJECTS_LAN_BROADCAST", "127.255.255.255");
+            BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && Text("Status") == "Offline", "the menu did not appear");
+            var session = Object.FindFirstObjectByType<GameSession>();
+            Press("type Username Thorin");
+            Press("click Spectator");
+            Press("click Host");
+            Assert.True(Wait(() => session.State == SessionState.Lobby), "the host did not open a lobby (is UDP 5000 free?)");
+            using var player = new Child(Path.Combine(data, "player"));
+            Assert.True(Wait(() => player.Saw("[Status] Offline"), 20), player.Output);
+            player.Send("type Username Gimli", "click Direct", "type Address 127.0.0.1:5000", "click Join");
+            Assert.True(Wait(() => session.ActivePlayers.Count == 1, 15), player.Output);
+
+            Press("click Start");
+            Assert.True(Wait(() => session.State == SessionState.InGame && NetworkSpectator.Local && Text("Spectator") != null, 30),
+                "the spectator did not land in the showcase");
+            Assert.StartsWith("SPECTATOR  •  WASD + Mouse", Text("Spectator"));
+            Press("key f");
+            Assert.True(Wait(() => Text("Spectator").StartsWith("WATCHING GIMLI  •  THIRD PERSON")), Text("Spectator"));
+            Press("mouse left");
+            Press("key f");
+            Assert.True(Wait(() => Text("Spectator").StartsWith("WATCHING GIMLI  •  FIRST PERSON")), Text("Spectator"));
+            Press("key f");
+            Assert.True(Wait(() => Text("Spectator").StartsWith("SPECTATOR")), Text("Spectator"));
+        }
+
+        public override void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PROJECTS_LAN_BROADCAST", null);
+            base.Dispose();
+        }
+
+        // A second start program, driven through its console.
+        sealed class Child : IDisposable
+        {
+            readonly Process process;
+            readonly ConcurrentQueue<string> lines = new();
+
+            public Child(string dataPath)
+            {
+                Directory.CreateDirectory(dataPath);
+                string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+                var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
+                    { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+                info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
+                info.Environment["PROJECTS_DATA_PATH"] = dataPath;
+                process = Process.Start(info);
+                process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+                process.BeginOutputReadLine();
+            }
+
+            public string Output => string.Join("\n", lines.TakeLast(30));
+            public bool Saw(string text) => lines.Any(l => l.Contains(text, StringComparison.Ordinal));
+
+            public void Send(params string[] commands)
+            {
+                foreach (var command in commands) process.StandardInput.WriteLine(command);
+                process.StandardInput.Flush();
+            }
+
+            public void Dispose()
+            {
+                if (!process.HasExited) process.Kill(true);
+                process.WaitForExit(5000);
+                process.Dispose();
+            }
         }
 
         [Fact]
