@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Debugging;
 using Gameplay;
+using Interaction;
 using Physical;
 using Player;
 using PurrNet;
@@ -46,7 +47,7 @@ namespace Start
             var quota = Requirement<QuotaRequirement>(systems, "Rent quota").Set("counter", rent);
             var settled = Requirement<TimerRequirement>(systems, "Settled").Set("mode", TimerRequirementMode.ElapsedAtLeast).Set("seconds", 10f);
             var ring = Station(6, "Socket");   // built below, read here by the socket requirement
-            var socket = ring.Add<ItemSocket>();
+            var socket = Main(ring.Add<ItemSocket>());
             var socketed = Requirement<SocketRequirement>(systems, "Socketed").Set("socket", socket);
             var closing = Requirement<CompositeRequirement>(systems, "Close up").Set("mode", CompositeRequirementMode.Any)
                 .Set("children", new List<ObjectiveRequirement> { socketed, settled });
@@ -84,11 +85,11 @@ namespace Start
                 .Set("objectives", objectives).Set("incidents", incidents);
 
             // Host stations, clockwise from straight ahead of the spawn point.
-            Station(0, "Start run").Add<PrototypeRunControlInteraction>().Set("action", PrototypeRunControlAction.Start).Set("run", run);
-            Station(1, "Reset run").Add<PrototypeRunControlInteraction>().Set("action", PrototypeRunControlAction.Reset).Set("run", run);
-            Station(2, "Advance phase").Add<PrototypeRunControlInteraction>().Set("action", PrototypeRunControlAction.AdvancePhase).Set("run", run);
+            Main(Station(0, "Start run").Add<PrototypeRunControlInteraction>()).Set("action", PrototypeRunControlAction.Start).Set("run", run);
+            Main(Station(1, "Reset run").Add<PrototypeRunControlInteraction>()).Set("action", PrototypeRunControlAction.Reset).Set("run", run);
+            Main(Station(2, "Advance phase").Add<PrototypeRunControlInteraction>()).Set("action", PrototypeRunControlAction.AdvancePhase).Set("run", run);
             var workBench = Station(3, "Work bench");
-            var work = workBench.Add<Workable>().Set("run", run).Set("visual", workBench.transform);
+            var work = Main(workBench.Add<Workable>()).Set("run", run).Set("visual", workBench.transform);
             var workReset = workBench.Add<WorkableDemoReset>().Set("workable", work);
             var benchContribution = workBench.Add<ObjectiveCounterContribution>().Set("counter", bench).Set("amount", 1f);
             var completed = new UnityEngine.Events.UnityEvent();
@@ -96,10 +97,10 @@ namespace Start
             completed.AddListener(workReset.ScheduleReset);
             work.Set("completedOnServer", completed);
             var station = Station(4, "Workstation");
-            station.Add<Workstation>().Set("seatAnchor", station.transform).Set("exitAnchor", Go("Exit", station.transform).transform);
-            Station(5, "Safety switch").Add<PrototypeStateToggleInteraction>().Set("state", safety);
+            Main(station.Add<Workstation>()).Set("seatAnchor", station.transform).Set("exitAnchor", Go("Exit", station.transform).transform);
+            Main(Station(5, "Safety switch").Add<PrototypeStateToggleInteraction>()).Set("state", safety);
             // Station 6 is the socket (above); the door and the items stand on the other side.
-            Station(7, "Ragdoll pad").Add<RagdollTrigger>();
+            Main(Station(7, "Ragdoll pad").Add<RagdollTrigger>());
 
             socket.Set("snapPoint", Go("Snap", ring.transform).transform).Set("acceptedTags", new List<ItemTag> { Tag("Fits socket") });
             ring.GetComponent<BoxCollider>().isTrigger = true;
@@ -154,6 +155,9 @@ namespace Start
             return go;
         }
 
+        // Everything here is used with the main interact (left click), as the driver's "use Main" expects.
+        static T Main<T>(T interaction) where T : Interaction.NetworkInteraction => interaction.Set("channel", InteractionChannel.Main);
+
         static T Requirement<T>(Transform parent, string name) where T : ObjectiveRequirement => Go(name, parent).Add<T>();
 
         static Objective Objective(Transform parent, string id, string title, string group, ObjectiveRequirement requirement) =>
@@ -177,7 +181,7 @@ namespace Start
             pedestal.GetComponent<BoxCollider>().size = new Vector3(0.5f, 0.9f, 0.5f);
             var definition = ScriptableObject.CreateInstance<PhysicalItemDefinition>();
             definition.name = name;
-            definition.Set("displayName", name).Set("carryMode", carry).Set("tags", tags.ToList());
+            definition.Set("displayName", name).Set("carryMode", carry).Set("pickupChannel", InteractionChannel.Main).Set("tags", tags.ToList());
             var go = Go(name);
             go.transform.position = pedestal.transform.position + new Vector3(0, 0.6f, 0);
             go.Add<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
@@ -193,7 +197,7 @@ namespace Start
             var frame = Place(slot, "Door");
             var leaf = Go("Leaf", frame.transform);
             leaf.Add<BoxCollider>().size = new Vector3(0.9f, 2f, 0.08f);
-            var door = frame.Add<Door>().Set("leaf", leaf.transform).Set("initiallyLocked", true).Set("keyTags", new List<ItemTag> { key });
+            var door = Main(frame.Add<Door>()).Set("leaf", leaf.transform).Set("initiallyLocked", true).Set("keyTags", new List<ItemTag> { key });
             // A key in hand starts a door only when a room claims its tag (InteractionController.HandlePrimary).
             frame.Add<DwarfInn.InnRoom>().Set("keyTag", key).Set("door", door);
         }
