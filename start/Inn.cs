@@ -225,12 +225,11 @@ namespace Start
                 board.transform.position = new Vector3(i == 0 ? -2 : 2, 2, 4.5f);
                 board.Add<RoomRateBoard>().Set("roomType", InnData.Rooms[i]).Set("label", Text(board.transform, "Rate"));
             }
-            var bed = rooms[0].Bed.transform;
             var sleeper = Go("Keeper's Bed");
-            sleeper.transform.position = bed.position + new Vector3(0, 0.5f, -2);
+            sleeper.transform.position = new Vector3(2.2f, 0.25f, -1.2f);
             sleeper.Add<BoxCollider>().size = new Vector3(1, 0.5f, 2);
             var anchor = Go("Sleep Anchor", sleeper.transform).transform;
-            anchor.localPosition = new Vector3(0, 0.6f, 0);
+            anchor.localPosition = new Vector3(0, 0.35f, 0);
             sleeper.Add<PlayerBedInteraction>().Set("cycle", cycle).Set("sleepAnchor", anchor);
         }
 

@@ -251,5 +251,26 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => Hands.BlockedReason == InnDayCycle.CleanupLockedText, 2), "no cleanup lock: " + Hands.BlockedReason);
             Assert.True(stains[1].IsDirty);
         }
+
+        [Fact]
+        public void SleepingInBedAfterMidnightFadesAndWakesAtEight()
+        {
+            var cycle = EnterInn();
+            var me = NetworkPlayer.Local;
+            var bed = Object.FindFirstObjectByType<PlayerBedInteraction>();
+            SkipTo(cycle, 0, 5);
+            Look(bed.transform.position + Vector3.up * 0.25f);
+            Assert.Contains("Sleep until morning", Text("Prompt"));
+            Press("mouse left 1.5");
+            Assert.True(EngineHost.RunUntil(() => me.IsSleeping, 3), "the keeper did not go to bed: " + Hands.BlockedReason);
+            var blackout = Object.FindFirstObjectByType<SleepTransitionView>().GetComponent<CanvasGroup>();
+            Assert.True(EngineHost.RunUntil(() => blackout.alpha > 0.99f, 5), "no fade to black");
+            // Everyone is asleep: the night skips to three, runs to the wake at eight, and the keeper gets up.
+            Assert.True(EngineHost.RunUntil(() => cycle.ClockMinute >= 3 * 60 && cycle.ClockMinute < 8 * 60, 5), "no skip to the night: " + cycle.ClockText);
+            Assert.False(me.IsCollapseSleeping);
+            Assert.True(EngineHost.RunUntil(() => me.IsWakingFromBed, 20), "the keeper did not wake: " + cycle.ClockText);
+            Assert.InRange(cycle.ClockMinute, 8 * 60, 8 * 60 + 5);
+            Assert.True(EngineHost.RunUntil(() => !me.IsSleeping, 10), "the keeper did not get up");
+        }
     }
 }
