@@ -272,5 +272,17 @@ namespace ProjectS.Tests
             Assert.InRange(cycle.ClockMinute, 8 * 60, 8 * 60 + 5);
             Assert.True(EngineHost.RunUntil(() => !me.IsSleeping, 10), "the keeper did not get up");
         }
+
+        [Fact]
+        public void AKeeperStillAwakeAtThreeCollapses()
+        {
+            var cycle = EnterInn();
+            var me = NetworkPlayer.Local;
+            SkipTo(cycle, 2, 58);
+            Assert.False(me.IsSleeping);
+            Assert.True(EngineHost.RunUntil(() => me.IsCollapseSleeping, 3), "no collapse at " + cycle.ClockText);
+            Assert.True(me.IsSleeping);
+            Assert.Equal(3 * 60, cycle.ClockMinute);
+        }
     }
 }
