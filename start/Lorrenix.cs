@@ -86,14 +86,14 @@ namespace Start
             }
             ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(-2.6f, .9f, -1)).transform;
 
-            var wheel = Station<LorrenixWheel>("Wheel", go, ship, new Vector3(0, 1.4f, -4));
+            var wheel = Station<LorrenixWheel>("Wheel", go, ship, new Vector3(0, 1.9f, -4));
             wheel.wheel = wheel.transform;
             wheel.rudder = Go("Rudder", go.transform).transform;
-            var sail = Station<LorrenixSailRope>("Sail Rope", go, ship, new Vector3(1.8f, 1.4f, 0));
+            var sail = Station<LorrenixSailRope>("Sail Rope", go, ship, new Vector3(1.8f, 1.9f, 0));
             sail.canvas = Go("Canvas", go.transform).transform;
             sail.gathered = Go("Gathered Canvas", go.transform).transform;
             sail.runningRope = sail.gameObject.Add<LineRenderer>();
-            var rope = Station<LorrenixAnchorRope>("Anchor Winch", go, ship, new Vector3(-1.8f, 1.4f, 3.5f));
+            var rope = Station<LorrenixAnchorRope>("Anchor Winch", go, ship, new Vector3(-1.8f, 1.9f, 3.5f));
             rope.port = Place(Go("Port Fairlead", go.transform), new Vector3(-2.5f, 1.2f, 4)).transform;
             rope.starboard = Place(Go("Starboard Fairlead", go.transform), new Vector3(2.5f, 1.2f, 4)).transform;
             rope.drum = Go("Drum", rope.transform).transform;
@@ -109,10 +109,10 @@ namespace Start
             Station<LorrenixLookoutLadder>("Mast Ladder", go, ship, new Vector3(0, 1.8f, 1.5f));
             foreach (var (name, control, z) in new[] { ("Helm", ShipControl.Helm, -4.6f), ("Sail Station", ShipControl.Sail, -.6f), ("Anchor Station", ShipControl.Anchor, 3f) })
             {
-                var station = Station<LorrenixStation>(name, go, ship, new Vector3(-.8f, 1.4f, z));
+                var station = Station<LorrenixStation>(name, go, ship, new Vector3(-.8f, 1.9f, z));
                 station.control = control;
             }
-            var depart = Deck<LorrenixAction>("Depart", go, new Vector3(.8f, 1.4f, -4.4f));
+            var depart = Deck<LorrenixAction>("Depart", go, new Vector3(.8f, 1.9f, -4.4f));
             depart.action = LorrenixActionKind.Depart;
             depart.gameObject.Add<LorrenixMissionMarker>().departure = true;
 
