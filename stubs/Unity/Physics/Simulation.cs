@@ -75,9 +75,9 @@ namespace UnityEngine
                     Bounds b = c.bounds;
                     if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z) continue;
                     float top = b.max.y;
-                    // A kinematic body's collider (a moving deck) also holds what its last move lifted a little into it.
+                    // A kinematic body's collider (a moving, tilting deck) also holds what its motion sank a little into its bounds.
                     var platform = c.attachedRigidbody;
-                    float reach = platform && platform.isKinematic ? .1f : 1e-4f;
+                    float reach = platform && platform.isKinematic ? .35f : 1e-4f;
                     if (top <= own.min.y + reach && top >= own.min.y + step.y - 1e-4f && top > floor)
                     {
                         floor = top;
