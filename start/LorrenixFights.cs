@@ -85,6 +85,8 @@ namespace Start
                 ship.config = data.config;
                 ship.cleats = new Transform[0];
                 Place(Go("Deck", go.transform), new Vector3(0, .44f, 0)).Add<BoxCollider>().size = new Vector3(5, .88f, 10);
+                foreach (var x in new[] { -2.4f, 2.4f })
+                    Place(Go("Bulwark", go.transform), new Vector3(x, 1.3f, 0)).Add<BoxCollider>().size = new Vector3(.2f, .9f, 10);
                 ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(-2.6f, .9f, -1)).transform;
                 Station<LorrenixStation>("Helm", go, ship, new Vector3(0, 1.4f, -4.4f)).control = ShipControl.Helm;
                 Hull(go);

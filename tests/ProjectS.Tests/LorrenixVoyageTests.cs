@@ -49,8 +49,12 @@ namespace ProjectS.Tests
         static void Sail(LorrenixSessionState state)
         {
             Host("load");
-            state.Depart();
-            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Sailing, 40), "the voyage did not begin");
+            // Departs as soon as the crew and cargo are aboard (the hold on "Depart Nassau" completing).
+            Assert.True(EngineHost.RunUntil(() =>
+            {
+                if (state.phase.value == LorrenixPhase.Loading) state.Depart();
+                return state.phase.value == LorrenixPhase.Sailing;
+            }, 40), "the voyage did not begin: " + state.notice.value + string.Join(" ", state.Cargo.Select(b => state.ship.transform.InverseTransformPoint(b.transform.position))));
         }
 
         static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
@@ -97,6 +101,87 @@ namespace ProjectS.Tests
             Assert.Equal(before - 60, hull.sections.ToArray().Sum(), 2);
             Host("enemy-sink");
             Assert.True(enemy.sunk.value);
+        }
+        [Fact]
+        public void TheCrewBailsRepairsClimbsBackAboardAndAWipeSettlesWithNoPay()
+        {
+            var state = Solo();
+            Sail(state);
+            var hull = state.ship.GetComponent<LorrenixHull>();
+            Host("hull-damage -1 -2 30");
+            Assert.Equal(1, hull.Leaks);
+            Assert.True(EngineHost.RunUntil(() => hull.flooding.value > 0, 5), "the leak did not flood");
+            Host("flood 40");
+            Host("crew 0 0 1.1 -1.6");
+            Use("0 1.1 -2.6", () => hull.flooding.value < 40 - 10, "bailing did not lower the flooding");
+            Host("give 0 wood 0");
+            Host("give 0 hammer");
+            Host("crew 0 -1 1.1 -1");
+            Use("-1.6 1.1 -2", () => hull.sections[0] == 95, "the repair did not mend section 1 by 25");
+            Assert.Equal(0, hull.Leaks);
+            Assert.DoesNotContain(LorrenixItem.Live, i => i.definition.itemKey == "wood" && i.units.value == 3);
+
+            var swimmer = NetworkPlayer.Local.GetComponent<LorrenixSwimmer>();
+            Host("crew 0 -3.3 -.9 -1");
+            Assert.True(EngineHost.RunUntil(() => swimmer.swimming.value, 5), "overboard, the player did not swim");
+            Host("placecrew");
+
+            Host("damage 0 150");
+            Assert.True(swimmer.Incapacitated);
+            Host("revive 0");
+            Assert.False(swimmer.Incapacitated);
+
+            Host("kill");
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Settled, 5), "the wipe did not settle");
+            Assert.Equal(0, state.payment.value);
+            Assert.StartsWith("Crew lost:", state.notice.value);
+            Assert.EndsWith("Paid 0 coins.", state.notice.value);
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.AtNassau, 15), "the crew did not return to Nassau");
+            Assert.False(NetworkPlayer.Local.IsDead);
+        }
+
+        [Fact]
+        public void ADeliveryIsSettledPaidAndCashedOutAndTheTributeDecidesTheRun()
+        {
+            var state = Solo();
+            Sail(state);
+            Host("lootload 1");
+            var treasure = LorrenixItem.Live.Single(i => i.GetComponent<LorrenixLoot>() && state.ship.Contains(i.transform.position)).GetComponent<LorrenixLoot>();
+            int value = treasure.value.value, cargo = state.Cargo.Sum(b => b.value.value), boxes = state.Cargo.Count;
+            Host("berth");
+            Host("deliver");
+            Assert.True(EngineHost.RunUntil(() => state.delivered.value == boxes && state.phase.value == LorrenixPhase.Delivering, 5), "the boxes were not delivered");
+            Host("finish");
+            Assert.Equal($"Shipment settled: {boxes} delivered, 0 destroyed, 0 missing. Deaths 0. Paid {cargo} coins.", state.notice.value);
+            Assert.Equal(cargo, state.wallet.value);
+            Host("return");
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.AtNassau, 15), "the ship did not return");
+            var treasury = state.GetComponent<LorrenixTreasury>();
+            Assert.True(treasury.pending.value);
+            Host("lootcash 1");
+            Assert.True(EngineHost.RunUntil(() => !treasury.pending.value, 10), "the treasure was not cashed out");
+            Assert.Equal(cargo + value, state.wallet.value);
+            Assert.Equal(cargo + value, state.Run.earnings.value);
+            Assert.Equal(2, state.Run.day.value);
+
+            int target = state.Run.Target;
+            Host("tribute-credit day2 0");
+            Host($"tribute-credit day3 {target - cargo - value}");
+            Assert.Equal($"Tribute met: {target}/{target}. A new three-day period begins.", state.Run.result.value);
+            Assert.Equal(1, state.Run.period.value);
+            Host("tribute-credit day4 5");
+            Host("tribute-credit day5 5");
+            Host("tribute-credit day6 5");
+            Host("expect failed 1");
+            Assert.True(EngineHost.RunUntil(() => Text("Result") is { } text && text.Contains($"Blackbeard's Tribute missed: 15/{state.Run.Target} coins earned in three days."), 2),
+                "the failure overlay did not show");
+            Press("click Restart run");
+            Assert.True(EngineHost.RunUntil(() => LorrenixSessionState.Current is { } s && s != state && !s.IsTransitioning
+                && s.phase.value == LorrenixPhase.AtNassau, 30), "the host's restart gave no fresh run");
+            var fresh = LorrenixSessionState.Current;
+            Assert.Equal(1, fresh.Run.day.value);
+            Assert.False(fresh.Run.failed.value);
+            Assert.Equal(0, fresh.Run.earnings.value);
         }
     }
 }
