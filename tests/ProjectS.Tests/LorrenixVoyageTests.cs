@@ -145,15 +145,16 @@ namespace ProjectS.Tests
         {
             var state = Solo();
             Sail(state);
-            Host("lootload 1");
-            var treasure = LorrenixItem.Live.Single(i => i.GetComponent<LorrenixLoot>() && state.ship.Contains(i.transform.position)).GetComponent<LorrenixLoot>();
-            int value = treasure.value.value, cargo = state.Cargo.Sum(b => b.value.value), boxes = state.Cargo.Count;
+            int cargo = state.Cargo.Sum(b => b.value.value), boxes = state.Cargo.Count;
             Host("berth");
             Host("deliver");
             Assert.True(EngineHost.RunUntil(() => state.delivered.value == boxes && state.phase.value == LorrenixPhase.Delivering, 5), "the boxes were not delivered");
             Host("finish");
             Assert.Equal($"Shipment settled: {boxes} delivered, 0 destroyed, 0 missing. Deaths 0. Paid {cargo} coins.", state.notice.value);
             Assert.Equal(cargo, state.wallet.value);
+            Host("lootload 1");
+            var treasure = LorrenixItem.Live.Single(i => i.GetComponent<LorrenixLoot>() && state.ship.Contains(i.transform.position)).GetComponent<LorrenixLoot>();
+            int value = treasure.value.value;
             Host("return");
             Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.AtNassau, 15), "the ship did not return");
             var treasury = state.GetComponent<LorrenixTreasury>();
