@@ -97,7 +97,12 @@ namespace Start
             completed.AddListener(workReset.ScheduleReset);
             work.Set("completedOnServer", completed);
             var station = Station(4, "Workstation");
-            Main(station.Add<Workstation>()).Set("seatAnchor", station.transform).Set("exitAnchor", Go("Exit", station.transform).transform);
+            // Seated on the floor just before the desk, facing it; leaving puts you back in the middle of the ring.
+            var seat = Go("Seat", station.transform).transform;
+            seat.SetLocalPositionAndRotation(new Vector3(0, -1.4f, 0.6f), Quaternion.Euler(0, 180, 0));
+            var exit = Go("Exit", station.transform).transform;
+            exit.SetLocalPositionAndRotation(new Vector3(0, -1.4f, Ring), Quaternion.Euler(0, 180, 0));
+            Main(station.Add<Workstation>()).Set("seatAnchor", seat).Set("exitAnchor", exit);
             Main(Station(5, "Safety switch").Add<PrototypeStateToggleInteraction>()).Set("state", safety);
             // Station 6 is the socket (above); the door and the items stand on the other side.
             Main(Station(7, "Ragdoll pad").Add<RagdollTrigger>());
