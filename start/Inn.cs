@@ -42,7 +42,7 @@ namespace Start
             inn.Cleaning();
         }
 
-        // The run with its day plan and clock, the sun and the baked day and night probe data.
+        // The run with its day plan, clock and rent, the sun and the baked day and night probe data.
         void Day()
         {
             plan = InnData.DayPlan();
@@ -50,6 +50,13 @@ namespace Start
             ledger = go.Add<InnLedger>();
             run = go.Add<RunController>().Set("definition", InnData.Run(plan)).Set("startWhenPlayersReady", true);
             cycle = go.Add<InnDayCycle>().Set("run", run).Set("plan", plan).Set("ledger", ledger);
+            // The rent: the ledger's takings of the day against the quota, the money delivery's objective.
+            var takings = go.Add<ObjectiveCounter>();
+            ledger.Set("quotaCounter", takings);
+            var rent = Go("Rent", go.transform);
+            var objective = rent.Add<Objective>().Set("id", "rent").Set("displayName", "Rent")
+                .Set("group", ShopTrip.DeliveryPhaseId).Set("requirement", rent.Add<QuotaRequirement>().Set("counter", takings));
+            run.Set("objectives", go.Add<ObjectiveController>().Set("objectives", new List<Objective> { objective }));
 
             var sun = Go("Sun");
             sun.Add<Light>().type = LightType.Directional;

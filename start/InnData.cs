@@ -37,6 +37,7 @@ namespace Start
             run.name = "Dwarf Inn Run";
             var delivery = Phase(ShopTrip.DeliveryPhaseId, "Money delivery");
             delivery.advancesDayOnExit = true;
+            delivery.objectiveGroup = ShopTrip.DeliveryPhaseId;
             delivery.transitions.Add(new RunTransition { trigger = RunTransitionTrigger.Manual, targetPhase = 0, advanceQuotaPeriod = true });
             return run.Set("timing", plan).Set("phases", new List<RunPhaseDefinition>
             {
