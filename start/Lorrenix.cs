@@ -14,7 +14,7 @@ using static Start.Compose;
 
 namespace Start
 {
-    static class LorrenixScenes
+    static partial class LorrenixScenes
     {
         static GameObject s_Player, s_Hud;
 
@@ -65,6 +65,7 @@ namespace Start
             var point = Go("Spawn Point", spawner.transform);
             point.transform.position = new Vector3(0, 1.1f, 0);
             spawner.spawnPoints = new System.Collections.Generic.List<Transform> { point.transform };
+            Fights(data, state);
         }
 
         // The ship at the origin, bow north: deck, helm, sail, anchor, lookout, equipment rig, cleats and the depart action.
@@ -81,19 +82,19 @@ namespace Start
             for (int i = 0; i < ship.cleats.Length; i++)
             {
                 var cleat = Go("Cleat " + i, go.transform).transform;
-                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1f, -4.2f);
+                cleat.localPosition = i < 4 ? new Vector3(i % 2 == 0 ? -2.1f : 2.1f, 1.2f, i < 2 ? -2.5f : 1.5f) : new Vector3(0, 1.2f, -4.2f);
                 ship.cleats[i] = cleat;
             }
             ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(-2.6f, .9f, -1)).transform;
 
-            var wheel = Station<LorrenixWheel>("Wheel", go, ship, new Vector3(0, 1.4f, -4));
+            var wheel = Station<LorrenixWheel>("Wheel", go, ship, new Vector3(0, 1.9f, -4));
             wheel.wheel = wheel.transform;
             wheel.rudder = Go("Rudder", go.transform).transform;
-            var sail = Station<LorrenixSailRope>("Sail Rope", go, ship, new Vector3(1.8f, 1.4f, 0));
+            var sail = Station<LorrenixSailRope>("Sail Rope", go, ship, new Vector3(1.8f, 1.9f, 0));
             sail.canvas = Go("Canvas", go.transform).transform;
             sail.gathered = Go("Gathered Canvas", go.transform).transform;
             sail.runningRope = sail.gameObject.Add<LineRenderer>();
-            var rope = Station<LorrenixAnchorRope>("Anchor Winch", go, ship, new Vector3(-1.8f, 1.4f, 3.5f));
+            var rope = Station<LorrenixAnchorRope>("Anchor Winch", go, ship, new Vector3(-1.8f, 1.9f, 3.5f));
             rope.port = Place(Go("Port Fairlead", go.transform), new Vector3(-2.5f, 1.2f, 4)).transform;
             rope.starboard = Place(Go("Starboard Fairlead", go.transform), new Vector3(2.5f, 1.2f, 4)).transform;
             rope.drum = Go("Drum", rope.transform).transform;
@@ -109,10 +110,10 @@ namespace Start
             Station<LorrenixLookoutLadder>("Mast Ladder", go, ship, new Vector3(0, 1.8f, 1.5f));
             foreach (var (name, control, z) in new[] { ("Helm", ShipControl.Helm, -4.6f), ("Sail Station", ShipControl.Sail, -.6f), ("Anchor Station", ShipControl.Anchor, 3f) })
             {
-                var station = Station<LorrenixStation>(name, go, ship, new Vector3(-.8f, 1.4f, z));
+                var station = Station<LorrenixStation>(name, go, ship, new Vector3(-.8f, 1.9f, z));
                 station.control = control;
             }
-            var depart = Deck<LorrenixAction>("Depart", go, new Vector3(.8f, 1.4f, -4.4f));
+            var depart = Deck<LorrenixAction>("Depart", go, new Vector3(.8f, 1.9f, -4.4f));
             depart.action = LorrenixActionKind.Depart;
             depart.gameObject.Add<LorrenixMissionMarker>().departure = true;
 
@@ -163,7 +164,7 @@ namespace Start
             var dock = Place(Go("Nassau Dock"), new Vector3(15, .25f, 3));
             dock.Add<BoxCollider>().size = new Vector3(24, .5f, 24);
             dock.Add<LorrenixLand>();
-            var board = Place(Go("Mission Board"), new Vector3(4.5f, 1.5f, -5));
+            var board = Place(Go("Mission Board"), new Vector3(3.3f, 2.2f, -2.2f));
             Sign(board.transform, "Contracts");
             for (int i = 0; i < 3; i++)
             {
@@ -175,12 +176,13 @@ namespace Start
                 var marker = offer.Add<LorrenixMissionMarker>();
                 marker.offerIndex = i;
             }
-            var rope = Place(Go("Rope Seller"), new Vector3(4.5f, 1.2f, 0));
+            var rope = Place(Go("Rope Seller"), new Vector3(3.3f, 2.2f, 1.6f));
             rope.Add<BoxCollider>().size = new Vector3(.6f, .6f, .6f);
             rope.Add<LorrenixAction>().action = LorrenixActionKind.BuyRope;
             Sign(rope.transform, "Rope · 2 coins");
             Sign(Place(Go("Staging Zone"), new Vector3(6, 2.5f, 5)).transform, "Dock buy zone · paid at departure");
             Sign(Place(Go("Shop"), new Vector3(14, 2.5f, 7)).transform, "Chandler");
+            Treasury();
         }
 
         // The open sea: the receiving dock at the destination and the weather's presentation.
@@ -193,6 +195,7 @@ namespace Start
             dock.Add<LorrenixLand>();
             Sign(dock.transform, "Receiving area");
             Go("Weather Presentation").Add<LorrenixWeatherPresentation>();
+            Delivery(dock.transform);
         }
 
         static void Sign(Transform parent, string text)

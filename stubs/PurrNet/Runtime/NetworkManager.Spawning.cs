@@ -73,7 +73,9 @@ namespace PurrNet
                 identity._sceneObject = false;
                 identity._replicationKey = null;
             }
-            SpawnTree(instance, null, null, false);
+            // The server's objects made from a prefab (or a copy of a scene object) travel to its clients.
+            if (isServer && SourceKey(instance) is { } key) SpawnReplicated(instance, key, null);
+            else SpawnTree(instance, null, null, false);
         }
 
         /// <summary>Despawns every network object under the GameObject and destroys it.</summary>
@@ -91,6 +93,7 @@ namespace PurrNet
             if (old == owner) return;
             identity._owner = owner;
             if (!identity._spawned) return;
+            if (isServer) SendOwner(identity);
             if (isServer) identity.InvokeOwnerChanged(old, owner, true);
             if (isClient) identity.InvokeOwnerChanged(old, owner, false);
         }
@@ -105,18 +108,31 @@ namespace PurrNet
                 if (!identity || identity._spawned) continue;
                 if (sceneObjects && identity._replicationKey != null) continue;
                 NetworkID id;
-                if (rootId.HasValue && batch.Count == 0) id = rootId.Value;
+                if (rootId.HasValue)
+                {
+                    // The objects of one replicated tree take consecutive ids from its root's, in every program.
+                    id = new NetworkID(rootId.Value.id + (ulong)batch.Count);
+                    if (isServer) _nextObjectId = Math.Max(_nextObjectId, id.id + 1);
+                }
+                else if (sceneObjects) id = SceneObjectId(identity);
                 else if (isServer) id = new NetworkID(_nextObjectId++);
                 else id = new NetworkID(_nextClientObjectId++);
                 identity._manager = this;
                 identity._id = id;
                 identity._owner = owner;
                 identity._spawned = true;
+                identity.BindSyncs();
                 _spawned[id] = identity;
+                _spawnedSinceRetry = true;
                 batch.Add(identity);
             }
             foreach (var identity in batch)
                 if (identity && identity._spawned) identity.InvokeSpawned();
+            if (isServer)
+                foreach (var identity in batch)
+                    if (identity && identity._spawned) SendSnapshot(null, identity);
+            // Messages that waited for these objects come before any later one.
+            else ClientRetryWaiting();
         }
 
         private void DespawnIdentity(NetworkIdentity identity)
@@ -126,6 +142,9 @@ namespace PurrNet
             if (identity._id is { } id)
             {
                 _spawned.Remove(id);
+                _sentTransforms.Remove(id);
+                foreach (var key in new List<(NetworkID, byte, ushort)>(_buffered.Keys))
+                    if (key.Item1 == id) _buffered.Remove(key);
                 if (_replicated.Remove(id))
                     foreach (var peer in _peers.Values)
                         if (!peer.local && peer.player.HasValue) Send(peer, Msg.Despawn, w => w.Write(id.id));
@@ -157,6 +176,7 @@ namespace PurrNet
             }
             _spawned.Clear();
             _replicated.Clear();
+            _buffered.Clear();
         }
 
         private void SpawnSceneObjects()
@@ -190,9 +210,9 @@ namespace PurrNet
             sceneModule.OnUnitySceneUnloaded(scene);
         }
 
-        // ---- objects created by a PlayerSpawner: these travel to remote clients ----
+        // ---- objects created by a PlayerSpawner or spawned from a prefab: these travel to remote clients ----
 
-        internal void SpawnReplicated(GameObject instance, string prefabKey, PlayerID owner)
+        internal void SpawnReplicated(GameObject instance, string prefabKey, PlayerID? owner)
         {
             var identities = instance.GetComponentsInChildren<NetworkIdentity>(true);
             foreach (var identity in identities) identity._replicationKey = prefabKey;
@@ -213,7 +233,7 @@ namespace PurrNet
             Send(peer, Msg.Spawn, current.Write);
         }
 
-        /// <summary>Creates the pending player objects whose prefab is known here and whose scene is loaded.</summary>
+        /// <summary>Creates the pending objects whose prefab is known here and whose scene is loaded.</summary>
         private void ClientProcessSpawns()
         {
             if (_pendingSpawns.Count == 0) return;
@@ -223,10 +243,13 @@ namespace PurrNet
                 var info = _pendingSpawns[i];
                 var scene = SceneManager.GetSceneByName(info.scene);
                 if (!scene.IsValid() || !scene.isLoaded) continue;
-                spawners ??= FindObjectsByType<PlayerSpawner>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-                GameObject prefab = null;
-                foreach (var spawner in spawners)
-                    if (spawner.playerPrefab && spawner.playerPrefab.name == info.prefab) { prefab = spawner.playerPrefab; break; }
+                GameObject prefab = FindSource(info.prefab);
+                if (!prefab && info.prefab.Length > 0 && info.prefab[0] is not ('#' or '@'))
+                {
+                    spawners ??= FindObjectsByType<PlayerSpawner>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+                    foreach (var spawner in spawners)
+                        if (spawner.playerPrefab && spawner.playerPrefab.name == info.prefab) { prefab = spawner.playerPrefab; break; }
+                }
                 if (!prefab) continue;
                 _pendingSpawns.RemoveAt(i--);
                 if (_spawned.ContainsKey(info.id)) continue;
