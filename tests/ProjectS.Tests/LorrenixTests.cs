@@ -1,5 +1,6 @@
 using System.Linq;
 using Creator;
+using Interaction;
 using Cysharp.Threading.Tasks;
 using Lorrenix;
 using Player;
@@ -55,8 +56,17 @@ namespace ProjectS.Tests
             Assert.Equal(5 - state.config.ropePrice, state.wallet.value);
             Assert.Equal(ropes + 1, state.ropes.value);
 
+            // The player steps to the dock's edge, looks at the second offer (as the driver's `look` does) and clicks.
             int loads = Offer(1).Length;
-            Driver("accept 1");
+            var player = NetworkPlayer.Local;
+            player.GetComponent<InteractionController>().ServerPlaceAt(state.ship.transform.TransformPoint(new Vector3(1.5f, 1.1f, -1f)), Quaternion.identity, false);
+            var offer = Object.FindObjectsByType<LorrenixAction>(FindObjectsSortMode.None).Single(a => a.action == LorrenixActionKind.Accept && a.offerIndex == 1);
+            var look = offer.transform.position - NetworkPlayer.LocalViewCamera.transform.position;
+            player.transform.rotation = Quaternion.Euler(0, Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg, 0);
+            player.GetComponent<PlayerMotor>().SetLookPitch(-Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Accept " + state.Board.Description(1)) == true, 2), "no offer prompt");
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Loading, 2), "the click did not take the contract");
             Assert.Equal(LorrenixPhase.Loading, state.phase.value);
             Assert.Equal($"Load all {loads} loads. Tie-downs are optional. Gather aboard to depart.", state.notice.value);
             Assert.True(EngineHost.RunUntil(() => Text("Objective") == state.notice.value, 2), "the HUD did not show the notice");
