@@ -37,6 +37,15 @@ namespace ProjectS.Tests
             task.GetAwaiter().GetResult();
         }
 
+        // Turns the local player toward a point, as the driver's `look` command does.
+        static void Look(Vector3 point)
+        {
+            var player = NetworkPlayer.Local;
+            var look = point - NetworkPlayer.LocalViewCamera.transform.position;
+            player.transform.rotation = Quaternion.Euler(0, Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg, 0);
+            player.GetComponent<PlayerMotor>().SetLookPitch(-Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg);
+        }
+
         static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
 
         static LorrenixCargo[] Offer(int index) =>
@@ -61,9 +70,7 @@ namespace ProjectS.Tests
             var player = NetworkPlayer.Local;
             player.GetComponent<InteractionController>().ServerPlaceAt(state.ship.transform.TransformPoint(new Vector3(1.5f, 1.1f, -1f)), Quaternion.identity, false);
             var offer = Object.FindObjectsByType<LorrenixAction>(FindObjectsSortMode.None).Single(a => a.action == LorrenixActionKind.Accept && a.offerIndex == 1);
-            var look = offer.transform.position - NetworkPlayer.LocalViewCamera.transform.position;
-            player.transform.rotation = Quaternion.Euler(0, Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg, 0);
-            player.GetComponent<PlayerMotor>().SetLookPitch(-Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg);
+            Look(offer.transform.position);
             Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Accept " + state.Board.Description(1)) == true, 2), "no offer prompt");
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Loading, 2), "the click did not take the contract");
@@ -137,6 +144,10 @@ namespace ProjectS.Tests
             Assert.Equal(LorrenixPhase.Sailing, state.phase.value);
             Assert.True(SceneManager.GetSceneByName("LorrenixVoyage").isLoaded);
             Assert.False(SceneManager.GetSceneByName("LorrenixNassau").isLoaded);
+            var helm = NetworkPlayer.Local.GetComponent<InteractionController>();
+            Look(Object.FindFirstObjectByType<LorrenixWheel>().transform.position);
+            Press("mouse left 1.5");
+            Assert.True(EngineHost.RunUntil(() => helm.CurrentStation is LorrenixWheel, 3), "the wheel was not gripped");
             var start = state.ship.transform.position;
             Driver("sail");
             Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > start.z + 3, 10), "the ship did not sail north");
