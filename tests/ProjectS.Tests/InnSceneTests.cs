@@ -1,0 +1,288 @@
+using System;
+using System.Linq;
+using Cysharp.Threading.Tasks;
+using DwarfInn;
+using Gameplay;
+using Player;
+using Session;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Xunit.Abstractions;
+using Object = UnityEngine.Object;
+
+namespace ProjectS.Tests
+{
+    // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs the inn's jobs there.
+    public sealed class InnSceneTests : EngineTest
+    {
+        readonly ITestOutputHelper output;
+        public InnSceneTests(ITestOutputHelper output) => this.output = output;
+
+        static InnDayCycle EnterInn()
+        {
+            BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && Text("Status") == "Offline", "the menu did not appear");
+            Press("click Dwarf Inn");
+            Press("click Solo");
+            Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.InGame
+                && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
+            var cycle = Object.FindFirstObjectByType<InnDayCycle>();
+            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
+            EngineHost.RunUntil(() => false, 0.5f);
+            return cycle;
+        }
+
+        static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
+
+        // Turns the local player and its camera until the view points at a point, as the mouse would.
+        static void Look(Vector3 target)
+        {
+            var player = NetworkPlayer.Local;
+            var motor = player.GetComponent<PlayerMotor>();
+            var view = NetworkPlayer.LocalViewCamera.transform;
+            for (int i = 0; i < 5; i++)
+            {
+                var direction = target - view.position;
+                player.transform.rotation = Quaternion.Euler(0, Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg, 0);
+                float wanted = -Mathf.Atan2(direction.y, new Vector2(direction.x, direction.z).magnitude) * Mathf.Rad2Deg;
+                float seen = -Mathf.Asin(Mathf.Clamp(view.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
+                motor.SetLookPitch(motor.LookPitch + wanted - seen);
+                EngineHost.Frame();
+            }
+        }
+
+        static Interaction.InteractionController Hands => NetworkPlayer.Local.GetComponent<Interaction.InteractionController>();
+
+        static void Wait(float seconds) => EngineHost.RunUntil(() => false, seconds);
+
+        [Fact]
+        public void TheDayStartsAtTwoAndTheClockRunsAtThePlansPace()
+        {
+            var cycle = EnterInn();
+            Assert.Equal(1, cycle.Run.DayIndex);
+            Assert.Equal("reception", cycle.Run.CurrentPhase.id);
+            float first = cycle.MinutesFromDayStart;
+            Assert.InRange(cycle.ClockMinute, 14 * 60, 14 * 60 + 10);
+            float started = Time.realtimeSinceStartup;
+            Wait(2f);
+            float minutes = cycle.MinutesFromDayStart - first;
+            float expected = (Time.realtimeSinceStartup - started) / cycle.Plan.RealSecondsPerGameMinute;
+            Assert.InRange(minutes, expected - 2f, expected + 1f);
+            Assert.Equal(cycle.ClockText, Text("Clock"));
+            // The sun follows the clock, and the baked day scenario is the one blended towards night.
+            Assert.Equal("Day", UnityEngine.Rendering.ProbeReferenceVolume.instance.lightingScenario);
+            Assert.True(Object.FindFirstObjectByType<DayNightLight>().GetComponent<Light>().intensity > 1f, "no daylight at two in the afternoon");
+        }
+
+        [Fact]
+        public void ABakingSetWithoutNightFailsTheLightingWait()
+        {
+            EnterInn();
+            var data = Object.FindFirstObjectByType<UnityEngine.Rendering.ProbeVolumePerSceneData>();
+            data.enabled = false;
+            data.bakingSet = Start.InnData.BakingSet("Day");
+            data.enabled = true;
+            var wait = InnLightingReadiness.WaitUntilReadyAsync(NetworkPlayer.LocalViewCamera, default).AsTask();
+            EngineHost.RunUntil(() => wait.IsCompleted, 5);
+            var failure = Assert.IsType<InvalidOperationException>(wait.Exception?.InnerException);
+            Assert.Equal("Dwarf Inn Day/Night probe data is missing.", failure.Message);
+        }
+
+        [Fact]
+        public void PickingUpAllTenNotesCompletesTheTutorial()
+        {
+            EnterInn();
+            var tutorial = NetworkPlayer.Local.GetComponent<InnNoteTutorial>();
+            var notes = Object.FindObjectsByType<Notes.ReadableNote>(FindObjectsSortMode.None).OrderBy(n => n.transform.position.x).ToArray();
+            Assert.Equal(InnNoteTutorial.NoteCount, notes.Length);
+            foreach (var note in notes)
+            {
+                Assert.Equal(0, PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0));
+                Look(note.transform.position);
+                Press("mouse left");
+                Assert.True(EngineHost.RunUntil(() => Hands.HeldItem, 2), "no pickup of " + note.name + ": " + Text("Prompt") + " " + Text("Context"));
+                Press("key F");
+                Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2), "no drop of " + note.name);
+            }
+            Assert.Equal(InnNoteTutorial.CompleteMask, tutorial.CompletedMask);
+            Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 2));
+            Assert.False(Settings.PlayerSettingsService.Instance.Current.markTutorialNotes);
+        }
+
+        // The first guest to reach the counter with an open offer, watched from its arrival message on.
+        static GuestActor WaitingGuest(out string arrival)
+        {
+            string seen = null;
+            GuestActor guest = null;
+            Assert.True(EngineHost.RunUntil(() =>
+            {
+                seen ??= Text("Messages")?.Split('\n').FirstOrDefault(line => line.EndsWith(" arrives"));
+                guest = GuestActor.Live.FirstOrDefault(g => g && g.Stage == GuestStage.Waiting && g.Offer.IsWaiting);
+                return guest;
+            }, 30), "no guest came to the counter");
+            arrival = seen;
+            return guest;
+        }
+
+        // The emote wheel: held open, steered by the mouse towards an emote, committed on release at what the view points at.
+        static void Emote(GuestActor guest, PlayerEmote emote)
+        {
+            Look(guest.transform.position + Vector3.up * 1.2f);
+            float angle = (int)(emote - 1) * 360f / 6 * Mathf.Deg2Rad;
+            Press("key G 0.3");
+            Press($"mouse {Mathf.Sin(angle) * 40:0} {Mathf.Cos(angle) * 40:0}");
+            Wait(0.5f);
+        }
+
+        [Fact]
+        public void AGuestArrivesAndALikeAcceptsTheOffer()
+        {
+            EnterInn();
+            var guest = WaitingGuest(out var arrival);
+            Assert.Equal(guest.Definition.DisplayName + " arrives", arrival);
+            Assert.Equal(guest.OpeningOfferPrice, guest.Offer.Price);
+            Emote(guest, PlayerEmote.Like);
+            Assert.Equal(GuestStage.Following, guest.Stage);
+            Assert.Equal(Hands, guest.Following);
+            Assert.Equal(guest.Offer.Price, guest.AgreedPrice);
+        }
+
+        // Picks up the key of the room the guest asked for, then hands it over at the guest.
+        static InnRoom GiveKey(GuestActor guest)
+        {
+            var room = InnRoom.Rooms.First(r => r.Type == guest.Definition.WantedRoom);
+            var key = Object.FindObjectsByType<Physical.PhysicalItem>(FindObjectsSortMode.None)
+                .First(item => item.Definition && item.Definition.HasTag(room.KeyTag));
+            Look(key.transform.position);
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 2), "the key was not picked up");
+            Look(guest.transform.position + Vector3.up);
+            Assert.Contains("Give key", Text("Prompt"));
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 2), "the key was not taken: " + Hands.BlockedReason);
+            return room;
+        }
+
+        [Fact]
+        public void TheAcceptedGuestIsRoomedWithTheKeyOfTheRoomItWanted()
+        {
+            EnterInn();
+            var guest = WaitingGuest(out _);
+            Emote(guest, PlayerEmote.Like);
+            var room = GiveKey(guest);
+            Assert.Equal(room, guest.Room);
+            Assert.Equal(RoomState.Occupied, room.State);
+            Assert.Equal(guest, room.AssignedGuest);
+            var roomed = $"{room.DisplayName} room to {guest.Definition.DisplayName}";
+            Assert.True(EngineHost.RunUntil(() => Text("Messages").Contains(roomed), 1), "no message: " + roomed);
+            // The guest walks to the room and its bed.
+            Assert.True(EngineHost.RunUntil(() => guest.AtBed, 20), "the guest did not reach the bed, at " + guest.transform.position);
+            Assert.Equal(room, InnRoom.FindContaining(guest.transform.position));
+        }
+
+        // The host skips the run's clock ahead to a time of the inn day, phase by phase (the clock otherwise runs in real time).
+        static void SkipTo(InnDayCycle cycle, int hour, int minute = 0)
+        {
+            var time = new GameClockTime(hour, minute);
+            float target = cycle.Plan.MinutesFromDayStart(time);
+            if (target <= cycle.MinutesFromDayStart) target += DwarfInnDayPlan.MinutesPerDay;
+            while (cycle.MinutesFromDayStart < target - 0.5f)
+            {
+                var run = cycle.Run;
+                var phase = run.CurrentPhase;
+                cycle.Plan.TryGetWindow(phase.id, out var window);
+                cycle.Plan.GetWindowMinutes(window, out _, out int end);
+                if (target <= end)
+                {
+                    run.ServerSkipAhead(cycle.Plan.SecondsFromPhaseStart(phase.id, time) - run.PhaseElapsedSeconds);
+                    EngineHost.Frame();
+                    return;
+                }
+                run.ServerSkipAhead(run.RemainingSeconds);
+                Assert.True(EngineHost.RunUntil(() => run.CurrentPhase != phase, 2), "the phase did not end");
+            }
+        }
+
+        [Fact]
+        public void AtCheckoutCollectingPaymentDropsThePurseAndTheReviewIsShown()
+        {
+            var cycle = EnterInn();
+            var guest = WaitingGuest(out _);
+            Emote(guest, PlayerEmote.Like);
+            var room = GiveKey(guest);
+            int price = guest.AgreedPrice;
+            SkipTo(cycle, 9);
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.AwaitingPayment, 30), "the guest did not come to pay: " + guest.Stage);
+            Look(guest.transform.position + Vector3.up);
+            Assert.Contains("Collect payment", Text("Prompt"));
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 2), $"the payment was not collected: paid={guest.HasPaid} key={guest.RoomKey} at {guest.RoomKey?.transform.position} held={Hands.HeldItem} player={NetworkPlayer.Local.transform.position} blocked={Hands.BlockedReason} prompt={Text("Prompt")}");
+            var dropped = $"{guest.Definition.DisplayName} dropped a {price}-coin purse";
+            Assert.True(EngineHost.RunUntil(() => Text("Messages")?.Contains(dropped) == true, 2), "no purse message: " + Text("Messages"));
+            Assert.Contains($"{guest.Definition.DisplayName}: positive review", Text("Messages"));
+            var purse = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("Coin Purse"));
+            Assert.Equal(price, purse.Value);
+            // The room key came back to the keeper's hand.
+            Assert.Equal(room, InnRoom.FindByKeyItem(Hands.HeldItem));
+            Assert.Equal(RoomState.Available, room.State);
+            Assert.Equal(GuestReview.Positive, guest.Review);
+        }
+
+        [Fact]
+        public void TheMopCleansAStainUntilTheDaysCleanupIsOver()
+        {
+            var cycle = EnterInn();
+            var stains = Object.FindObjectsByType<Cleanable>(FindObjectsSortMode.None).OrderByDescending(c => c.transform.position.x).ToArray();
+            var mop = Object.FindObjectsByType<Physical.PhysicalItem>(FindObjectsSortMode.None).Single(i => i.name == "Mop");
+            Look(mop.transform.position);
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == mop, 2), "the mop was not picked up");
+            Look(stains[0].transform.position);
+            Assert.Contains("Clean", Text("Prompt"));
+            Press("mouse left 2");
+            Assert.True(EngineHost.RunUntil(() => !stains[0].IsDirty, 3), "the stain is still dirty: " + stains[0].Dirt);
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2));
+
+            SkipTo(cycle, 12);
+            Assert.True(cycle.IsPastCleanupDeadline);
+            Look(stains[1].transform.position);
+            Assert.True(EngineHost.RunUntil(() => Hands.BlockedReason == InnDayCycle.CleanupLockedText, 2), "no cleanup lock: " + Hands.BlockedReason);
+            Assert.True(stains[1].IsDirty);
+        }
+
+        [Fact]
+        public void SleepingInBedAfterMidnightFadesAndWakesAtEight()
+        {
+            var cycle = EnterInn();
+            var me = NetworkPlayer.Local;
+            var bed = Object.FindFirstObjectByType<PlayerBedInteraction>();
+            SkipTo(cycle, 0, 5);
+            Look(bed.transform.position + Vector3.up * 0.25f);
+            Assert.Contains("Sleep until morning", Text("Prompt"));
+            Press("mouse left 1.5");
+            Assert.True(EngineHost.RunUntil(() => me.IsSleeping, 3), "the keeper did not go to bed: " + Hands.BlockedReason);
+            var blackout = Object.FindFirstObjectByType<SleepTransitionView>().GetComponent<CanvasGroup>();
+            Assert.True(EngineHost.RunUntil(() => blackout.alpha > 0.99f, 5), "no fade to black");
+            // Everyone is asleep: the night skips to three, runs to the wake at eight, and the keeper gets up.
+            Assert.True(EngineHost.RunUntil(() => cycle.ClockMinute >= 3 * 60 && cycle.ClockMinute < 8 * 60, 5), "no skip to the night: " + cycle.ClockText);
+            Assert.False(me.IsCollapseSleeping);
+            Assert.True(EngineHost.RunUntil(() => me.IsWakingFromBed, 20), "the keeper did not wake: " + cycle.ClockText);
+            Assert.InRange(cycle.ClockMinute, 8 * 60, 8 * 60 + 5);
+            Assert.True(EngineHost.RunUntil(() => !me.IsSleeping, 10), "the keeper did not get up");
+        }
+
+        [Fact]
+        public void AKeeperStillAwakeAtThreeCollapses()
+        {
+            var cycle = EnterInn();
+            var me = NetworkPlayer.Local;
+            SkipTo(cycle, 2, 58);
+            Assert.False(me.IsSleeping);
+            Assert.True(EngineHost.RunUntil(() => me.IsCollapseSleeping, 3), "no collapse at " + cycle.ClockText);
+            Assert.True(me.IsSleeping);
+            Assert.Equal(3 * 60, cycle.ClockMinute);
+        }
+    }
+}
