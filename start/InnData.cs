@@ -37,6 +37,7 @@ namespace Start
             run.name = "Dwarf Inn Run";
             var delivery = Phase(ShopTrip.DeliveryPhaseId, "Money delivery");
             delivery.advancesDayOnExit = true;
+            delivery.objectiveGroup = ShopTrip.DeliveryPhaseId;
             delivery.transitions.Add(new RunTransition { trigger = RunTransitionTrigger.Manual, targetPhase = 0, advanceQuotaPeriod = true });
             return run.Set("timing", plan).Set("phases", new List<RunPhaseDefinition>
             {
@@ -109,6 +110,11 @@ namespace Start
             return schedule.Set("pool", guests).Set("ordinaryGuests", new List<GuestDefinition>(guests))
                 .Set("arrivalPhaseIds", new List<string> { Reception });
         }
+
+        static ItemTag s_RoomKey;
+
+        // What every room key is, beside its own room's tag: what a guest's pocket takes.
+        public static ItemTag RoomKey => s_RoomKey ? s_RoomKey : s_RoomKey = Tag("Room Key");
 
         public static ItemTag Tag(string name)
         {

@@ -26,6 +26,7 @@ namespace Start
                 var go = Go("Player");
                 var actions = Actions();
                 var character = go.Add<CharacterController>();
+                go.Add<PurrNet.NetworkTransform>();
                 var pivot = Go("Camera Pivot", go.transform).transform;
                 pivot.localPosition = new Vector3(0, 1.6f, 0);
                 var motion = Go("Camera Motion", pivot).transform;
@@ -114,7 +115,7 @@ namespace Start
                 var hand = Go("PingVisual");
                 var knuckle = Go("Bone.010", hand.transform);
                 Go("Bone.011", knuckle.transform).transform.localPosition = new Vector3(0, 0, 0.05f);
-                hand.Add<SkinnedMeshRenderer>();
+                hand.Add<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "Ping hand" };
                 return hand;
             }));
         }
