@@ -257,5 +257,41 @@ namespace ProjectS.Tests
                 && fresh.Run.State == RunState.Running, 30), "no fresh run");
             Assert.Equal(cycle.Run.Definition.StartingDay, Object.FindFirstObjectByType<InnDayCycle>().Run.DayIndex);
         }
+
+        // Starts the program with the game's flags, as an operator would, and returns it once it has ended.
+        System.Diagnostics.Process Program(int seconds, params string[] args)
+        {
+            string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+            var info = new System.Diagnostics.ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            info.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
+            foreach (var arg in args) info.ArgumentList.Add(arg);
+            info.Environment["PROJECTS_DATA_PATH"] = data;
+            var process = System.Diagnostics.Process.Start(info);
+            process.StandardOutput.ReadToEndAsync();
+            process.StandardError.ReadToEndAsync();
+            if (!process.WaitForExit(seconds * 1000)) process.Kill(true);
+            process.WaitForExit();
+            return process;
+        }
+
+        [Fact]
+        public void BenchmarkMeasuresTheInnAndWritesItsResults()
+        {
+            string output = System.IO.Path.Combine(data, "bench");
+            using var program = Program(90, "-innBenchmark", "-innSeconds", "2", "-innWarmup", "1", "-innOutput", output);
+            Assert.Equal(0, program.ExitCode);
+            string name = System.IO.Path.Combine(output, "baseline-day-reception-0");
+            var result = JsonUtility.FromJson<InnPerformanceBenchmark.Result>(System.IO.File.ReadAllText(name + ".json"));
+            Assert.Equal("complete", result.status);
+            Assert.Equal(7, result.guests);
+            Assert.True(result.means[Array.IndexOf(result.counters, "Standard Draw Calls Count")] >= 10);
+            Assert.Equal(result.frames + 1, System.IO.File.ReadAllLines(name + ".csv").Length);
+            var png = System.IO.File.ReadAllBytes(name + ".png");
+            Assert.Equal(result.width, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
+            Assert.Equal(result.height, png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]);
+        }
     }
 }
