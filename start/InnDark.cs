@@ -139,7 +139,7 @@ namespace Start
         void Tools()
         {
             int slot = 0;
-            Vector3 At() => new Vector3(-4.5f + slot++ * 0.9f, 0.05f, -6f);
+            Vector3 At() => new Vector3(-4.5f + slot++ * 0.9f, 0.45f, -6f);
             var axe = Item("Axe", At(), InnData.Item("Axe", blade), new Vector3(0.1f, 0.8f, 0.1f)).gameObject;
             axe.Add<MeleeInteraction>().Set("damage", 40f);
             axe.Add<SeveringToolInteraction>();

@@ -11,7 +11,11 @@ namespace UnityEngine
         public bool hasModifiableContacts { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
 
-        public Collider() { Simulation.Hook(); }
+        public Collider()
+        {
+            Simulation.Hook();
+            PhysicsQuery.Made.Add(this);
+        }
 
         public Rigidbody attachedRigidbody => gameObject ? GetComponentInParent<Rigidbody>(true) : null;
 

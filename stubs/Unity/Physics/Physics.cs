@@ -162,13 +162,17 @@ namespace UnityEngine
         private static readonly Comparison<RaycastHit> byDistance = (a, b) => a.distance.CompareTo(b.distance);
 
         // Enabled colliders on active objects of loaded scenes that pass the layer mask and trigger rule.
+        // Every collider made, in the order made (the scene's colliders are those on live objects in a scene).
+        internal static readonly List<Collider> Made = new();
+
         internal static List<Collider> Candidates(int layerMask, QueryTriggerInteraction qti)
         {
             bool triggers = qti == QueryTriggerInteraction.Collide || (qti == QueryTriggerInteraction.UseGlobal && Physics.queriesHitTriggers);
             var list = new List<Collider>();
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            Made.RemoveAll(c => !c);
+            foreach (var c in Made)
             {
-                if (!c.IsQueryable) continue;
+                if (!c.IsQueryable || c.gameObject.m_IsAsset || c.gameObject.m_Scene is null) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && !triggers) continue;
                 list.Add(c);
