@@ -105,14 +105,15 @@ namespace PurrNet.Packing
     }
 
     /// <summary>
-    /// Object references: presence bit, then a bit for a spawned network object, which travels as its
-    /// network id (every program resolves it to its own copy); anything else travels as a 32-bit handle
-    /// valid inside this process (in one process both ends resolve it to the same object).
+    /// Object references: presence bit, then a 32-bit handle valid inside this process with this process's
+    /// token (in one process both ends resolve it to the same object), then for a spawned network object
+    /// its network id, which another program resolves to its own copy.
     /// </summary>
     internal static class ObjectHandles
     {
         private static readonly ConditionalWeakTable<object, object> Ids = new();
         private static readonly Dictionary<int, WeakReference<object>> Objects = new();
+        private static readonly uint Process = (uint)System.Environment.ProcessId ^ (uint)System.Environment.TickCount;
         private static int _next;
 
         public static void Write<T>(BitPacker packer, T value)
@@ -123,14 +124,11 @@ namespace PurrNet.Packing
                 return;
             }
             packer.WriteBit(true);
-            if (value is NetworkIdentity { isSpawned: true } identity && identity.id is { } id)
-            {
-                packer.WriteBit(true);
-                packer.WriteBits(id.id, 64);
-                return;
-            }
-            packer.WriteBit(false);
+            packer.WriteBits(Process, 32);
             packer.WriteBits((uint)IdOf(value), 32);
+            bool network = value is NetworkIdentity { isSpawned: true } identity && identity.id.HasValue;
+            packer.WriteBit(network);
+            if (network) packer.WriteBits(((NetworkIdentity)(object)value).id.Value.id, 64);
         }
 
         public static void Read<T>(BitPacker packer, ref T value)
@@ -140,20 +138,22 @@ namespace PurrNet.Packing
                 value = default;
                 return;
             }
-            if (packer.ReadBit())
+            uint process = (uint)packer.ReadBits(32);
+            int handle = (int)(uint)packer.ReadBits(32);
+            ulong networkId = packer.ReadBit() ? packer.ReadBits(64) : 0;
+            value = default;
+            if (process == Process)
             {
-                var manager = NetworkManager.main;
-                value = manager && manager.TryGetSpawned(new NetworkID(packer.ReadBits(64)), out var identity) && identity is T found
-                    ? found
-                    : default;
+                lock (Objects)
+                    if (Objects.TryGetValue(handle, out var reference) && reference.TryGetTarget(out var target) && target is T typed)
+                        value = typed;
                 return;
             }
-            int handle = (int)(uint)packer.ReadBits(32);
-            lock (Objects)
-                value = Objects.TryGetValue(handle, out var reference) && reference.TryGetTarget(out var target) && target is T typed
-                    ? typed
-                    : default;
+            var manager = NetworkManager.main;
+            if (networkId != 0 && manager && manager.TryGetSpawned(new NetworkID(networkId), out var identity) && identity is T found)
+                value = found;
         }
+
         private static int IdOf(object value)
         {
             lock (Objects)

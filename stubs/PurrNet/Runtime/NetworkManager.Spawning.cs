@@ -139,7 +139,7 @@ namespace PurrNet
         {
             if (!identity._spawned) return;
             identity._spawned = false;
-            if (identity._id is { } id)
+            if (identity._id is { } id && _spawned.TryGetValue(id, out var current) && ReferenceEquals(current, identity))
             {
                 _spawned.Remove(id);
                 _sentTransforms.Remove(id);
