@@ -104,7 +104,7 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void TheHostsVoiceFramesReachTheClientsProvider()
+        public void InTheGameTheClientsWalkAndTheHostsVoiceReachTheOtherProgram()
         {
             var session = HostLobby();
             var client = Launch("client");
@@ -113,6 +113,12 @@ namespace ProjectS.Tests
             Assert.True(ConsoleScreen.Execute("click Start"));
             Assert.True(Run(() => session.State == SessionState.InGame && client.Saw("[Roster] ○ Thorin / ○ Gimli"), 30),
                 "the game did not start on both:\n" + client.Output);
+
+            // The client walks: its player's transform follows on the host (the owner controls it).
+            var gimli = Object.FindObjectsByType<Player.NetworkPlayer>(FindObjectsSortMode.None).Single(p => p.Username == "Gimli");
+            var start = gimli.transform.position;
+            client.Send("key W 1.5");
+            Assert.True(Run(() => Vector3.Distance(gimli.transform.position, start) > 1f, 10), "the client's walk did not reach the host");
 
             // The host speaks (push to talk held): its frames go out as observers calls, and the client's
             // provider for the host takes them, which the client's roster shows.
