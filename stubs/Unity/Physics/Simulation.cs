@@ -22,18 +22,19 @@ namespace UnityEngine
         {
             float dt = Time.fixedDeltaTime;
             var colliders = new List<Collider>();
+            var bodies = new List<Rigidbody>();
             foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c.IsQueryable) colliders.Add(c);
+                if (c.IsQueryable) { colliders.Add(c); bodies.Add(c.attachedRigidbody); }
             var before = new Dictionary<Rigidbody, Vector3>();
             foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
             {
                 before[body] = body.linearVelocity;
-                if (!body.isKinematic) Move(body, colliders, dt);
+                if (!body.isKinematic) Move(body, colliders, bodies, dt);
             }
-            Contacts(colliders, before);
+            Contacts(colliders, bodies, before);
         }
 
-        static void Move(Rigidbody body, List<Collider> colliders, float dt)
+        static void Move(Rigidbody body, List<Collider> colliders, List<Rigidbody> bodies, float dt)
         {
             Vector3 v = body.linearVelocity;
             if (body.useGravity) v += Physics.gravity * dt;
@@ -45,9 +46,10 @@ namespace UnityEngine
             Vector3 step = v * dt;
             bool any = false;
             Bounds own = default;
-            foreach (var c in colliders)
+            for (int i = 0; i < colliders.Count; i++)
             {
-                if (c.isTrigger || c.attachedRigidbody != body) continue;
+                var c = colliders[i];
+                if (c.isTrigger || bodies[i] != body) continue;
                 if (!any) { own = c.bounds; any = true; }
                 else own.Encapsulate(c.bounds);
             }
@@ -56,11 +58,12 @@ namespace UnityEngine
                 // The highest top under the body's footprint (moved sideways) that the fall reaches.
                 Vector3 min = own.min + new Vector3(step.x, 0f, step.z), max = own.max + new Vector3(step.x, 0f, step.z);
                 float floor = float.NegativeInfinity;
-                foreach (var c in colliders)
+                for (int i = 0; i < colliders.Count; i++)
                 {
-                    if (c.isTrigger || c.attachedRigidbody == body || Ignored(c, body)) continue;
+                    var c = colliders[i];
+                    if (c.isTrigger || bodies[i] == body) continue;
                     Bounds b = c.bounds;
-                    if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z) continue;
+                    if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z || Ignored(c, body)) continue;
                     float top = b.max.y;
                     if (top <= own.min.y + 1e-4f && top >= own.min.y + step.y - 1e-4f && top > floor) floor = top;
                 }
@@ -85,7 +88,7 @@ namespace UnityEngine
         }
 
         // Pairs whose bounds touch, with at least one moving part (a body or a character controller).
-        static void Contacts(List<Collider> colliders, Dictionary<Rigidbody, Vector3> velocities)
+        static void Contacts(List<Collider> colliders, List<Rigidbody> bodies, Dictionary<Rigidbody, Vector3> velocities)
         {
             var bounds = new Bounds[colliders.Count];
             for (int i = 0; i < colliders.Count; i++) bounds[i] = colliders[i].bounds;
@@ -93,12 +96,12 @@ namespace UnityEngine
             for (int i = 0; i < colliders.Count; i++)
             {
                 Collider a = colliders[i];
-                Rigidbody ra = a.attachedRigidbody;
+                Rigidbody ra = bodies[i];
                 bool movesA = ra || a is CharacterController;
                 for (int j = i + 1; j < colliders.Count; j++)
                 {
                     Collider b = colliders[j];
-                    Rigidbody rb = b.attachedRigidbody;
+                    Rigidbody rb = bodies[j];
                     if (!movesA && !rb && b is not CharacterController) continue;
                     if (ra && ra == rb) continue;
                     if (!bounds[i].Intersects(bounds[j])) continue;
