@@ -1,0 +1,261 @@
+using System;
+using System.Linq;
+using DwarfInn;
+using Gameplay;
+using Interaction;
+using Physical;
+using Player;
+using Session;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ProjectS.Tests
+{
+    // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs part 2's jobs there.
+    public sealed class InnDarkTests : EngineTest
+    {
+
+        static InnDayCycle EnterInn()
+        {
+            BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && Text("Status") == "Offline", "the menu did not appear");
+            Press("click Dwarf Inn");
+            Press("click Solo");
+            Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.InGame
+                && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
+            var cycle = Object.FindFirstObjectByType<InnDayCycle>();
+            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
+            // Only the guests a test brings in stand in the inn: the schedule's arrivals stay away.
+            var director = Object.FindFirstObjectByType<GuestDirector>();
+            director.enabled = false;
+            foreach (var guest in director.Live.ToArray()) guest.Despawn();
+            EngineHost.Frame();
+            return cycle;
+        }
+
+        static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
+
+        static T Find<T>(string name) where T : Component =>
+            Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(c => c.name == name);
+
+        // Turns the local player and its camera to face a point, as the mouse would.
+        static void Look(Vector3 target)
+        {
+            var player = NetworkPlayer.Local;
+            var direction = target - NetworkPlayer.LocalViewCamera.transform.position;
+            player.transform.rotation = Quaternion.Euler(0, Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg, 0);
+            player.GetComponent<PlayerMotor>().SetLookPitch(-Mathf.Atan2(direction.y, new Vector2(direction.x, direction.z).magnitude) * Mathf.Rad2Deg);
+            EngineHost.Frame();
+        }
+
+        static void Run(float seconds) => EngineHost.RunUntil(() => false, seconds);
+
+        // Walks the keeper next to a point and picks up what lies there.
+        static PhysicalItem PickUp(string name) => PickUp(Find<PhysicalItem>(name));
+
+        static PhysicalItem PickUp(PhysicalItem item)
+        {
+            var name = item.name;
+            var player = NetworkPlayer.Local;
+            player.GetComponent<CharacterController>().enabled = false;
+            player.transform.position = item.transform.position + new Vector3(0, 0, 1.2f) - Vector3.up * item.transform.position.y;
+            player.GetComponent<CharacterController>().enabled = true;
+            Look(item.transform.position);
+            var hands = player.GetComponent<InteractionController>();
+            EngineHost.RunUntil(() => Text("Prompt").Contains("Pick up"), 3);
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => hands.HeldItem == item, 2), "no pickup of " + name + " at " + item.transform.position + ": " + Text("Prompt") + " " + hands.HeldItem
+                + string.Join(",", Physics.RaycastAll(hands.AimRay, 5).Select(h => h.collider.name + "@" + h.point)) + " from " + hands.AimRay.origin + " blocked=" + hands.BlockedReason + " can=" + item.CanInteractAt(hands, item.transform.position, out var why) + why);
+            return item;
+        }
+
+        // Puts the keeper at a point, facing another, as walking there and turning would.
+        static void Stand(Vector3 at, Vector3 facing)
+        {
+            var player = NetworkPlayer.Local;
+            player.GetComponent<CharacterController>().enabled = false;
+            player.transform.position = at;
+            player.GetComponent<CharacterController>().enabled = true;
+            Look(facing);
+        }
+
+        static GuestActor Guest(GuestDirector director, Vector3 at, float yaw)
+        {
+            var guest = director.ServerSpawnGuest();
+            EngineHost.Frame();
+            var agent = guest.GetComponent<UnityEngine.AI.NavMeshAgent>();
+            agent.Warp(at);
+            agent.speed = 0;
+            guest.transform.SetPositionAndRotation(at, Quaternion.Euler(0, yaw, 0));
+            return guest;
+        }
+
+        // Presses the mouse button the prompt names for an action, once the prompt offers it.
+        static void Use(string action, string hold = "")
+        {
+            System.Text.RegularExpressions.Match match = null;
+            Assert.True(EngineHost.RunUntil(() => (match = System.Text.RegularExpressions.Regex.Match(Text("Prompt") + " " + Text("Context"),
+                @"\[(Left|Right) Click\]</color></b> - " + action)).Success, 2), action + " is not offered: " + Text("Prompt") + " / " + Text("Context"));
+            Press("mouse " + match.Groups[1].Value.ToLowerInvariant() + hold);
+        }
+
+        static bool Logged(string text, float seconds) => EngineHost.RunUntil(() => (Text("Messages") ?? "").Contains(text), seconds);
+
+        // Swings at a body part until the blow lands or the tries run out.
+        static void Swing(GuestActor guest, string part, Func<bool> done)
+        {
+            for (int i = 0; i < 4 && !done(); i++)
+            {
+                Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find(part).position);
+                Press("mouse left");
+                Run(0.8f);
+            }
+        }
+
+        [Fact]
+        public void AxeTakesLimbsAndTheDeadDropTheirPurse()
+        {
+            EnterInn();
+            var guest = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(0, 0, -2), 0);
+            var health = guest.GetComponent<NetworkHealth>();
+            var body = guest.GetComponent<NetworkDismemberment>();
+            PickUp("Axe");
+            Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("LeftArm").position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Swing"), 1), Text("Prompt"));
+
+            Press("mouse left");
+            Run(0.8f);
+            Assert.InRange(health.PartHealth(DismembermentRegion.LeftArm), 1f, health.MaximumLimbHealth - 1f);
+            Swing(guest, "LeftArm", () => body.IsSevered(DismembermentRegion.LeftArm));
+            Assert.Equal(0f, health.PartHealth(DismembermentRegion.LeftArm));
+            Assert.Single(Object.FindObjectsByType<DetachedBodyPart>(FindObjectsSortMode.None));
+
+            var purses = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None);
+            Swing(guest, "Head", () => health.IsDead);
+            Assert.True(health.IsDead);
+            var purse = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None).Except(purses).Single();
+            Assert.True(Logged($"{guest.Definition.DisplayName} dropped {purse.Value} coins", 1), Text("Messages"));
+        }
+
+        [Fact]
+        public void AWitnessOfABodyFleesAndTheGuardsEndTheRun()
+        {
+            var cycle = EnterInn();
+            var director = Object.FindFirstObjectByType<GuestDirector>();
+            var witness = Guest(director, new Vector3(0, 0, 2), 180);
+            var victim = Guest(director, new Vector3(0, 0, -1), 0);
+            PickUp("Axe");
+            Swing(victim, "LeftArm", () => victim.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
+            var knowledge = witness.GetComponent<GuestKnowledge>();
+            Assert.True(EngineHost.RunUntil(() => knowledge.HasConfirmedCrime, 5), "the witness saw nothing: " + knowledge.State);
+            witness.GetComponent<UnityEngine.AI.NavMeshAgent>().speed = 3.5f;
+
+            Assert.True(Logged($"{witness.Definition.DisplayName} escaped. Royal guards surround the inn.", 40), "no escape: " + witness.transform.position);
+            Assert.True(Logged("The royal guards arrest everyone in the inn.", 5));
+            Assert.Equal(RunState.Failed, cycle.Run.State);
+            Assert.Equal(RunFailureCategory.GuestEscape, cycle.Run.FailureCategory);
+            Run(0.2f);
+            Assert.Equal(GameOverCopy.Get(RunFailureCategory.GuestEscape, cycle.Run.FailureVariant).Title, Text("Game Over Title"));
+        }
+
+        [Fact]
+        public void BodiesGoInTheDitchAndPartsBoilIntoBones()
+        {
+            EnterInn();
+            var victim = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(6, 0, -5.5f), 0);
+            var health = victim.GetComponent<NetworkHealth>();
+            PickUp("Axe");
+            Swing(victim, "LeftArm", () => victim.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
+            Swing(victim, "Head", () => health.IsDead);
+            Assert.True(health.IsDead, "the victim lives");
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => !NetworkPlayer.Local.GetComponent<InteractionController>().HeldItem, 2), "the axe stays in hand");
+            var pelvis = victim.transform.Find("Torso");
+            Stand(new Vector3(6, 0, -7.3f), pelvis.position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Drag body"), 1), Text("Prompt"));
+            Press("mouse left 3");
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Dragging body"), 1), Text("Prompt"));
+            Press("key S 1.5");
+            Assert.True(EngineHost.RunUntil(() => !victim, 3), "the body stayed at " + pelvis.position);
+
+            Run(3f);
+            var limb = Object.FindFirstObjectByType<DetachedBodyPart>();
+            PickUp(limb.GetComponent<PhysicalItem>());
+            var cauldron = Object.FindFirstObjectByType<Cauldron>();
+            Stand(cauldron.transform.position + new Vector3(0, -0.5f, 1.4f), cauldron.transform.position);
+            Use("Add to cauldron");
+            Assert.True(EngineHost.RunUntil(() => cauldron.Parts == 1, 1), "the part stayed out of the pot");
+            Use("Boil 1 part");
+            Assert.True(Logged("The cauldron gave up 1 bone", cauldron.BoilSeconds + 2), Text("Messages"));
+            Assert.Single(Object.FindObjectsByType<Bone>(FindObjectsSortMode.None));
+        }
+
+        // The run at its money delivery, as the host's regression fixture sets it.
+        static ShopTrip Delivery(InnDayCycle cycle)
+        {
+            var phases = cycle.Run.Definition.Phases;
+            Assert.True(cycle.Run.ServerSetPhase(Enumerable.Range(0, phases.Count).First(i => phases[i].id == ShopTrip.DeliveryPhaseId)));
+            var trip = Object.FindFirstObjectByType<ShopTrip>();
+            Assert.True(trip.IsDeliveryPhase);
+            Stand(new Vector3(0.5f, 0, -10), Find<Transform>("Deposit Button").position);
+            return trip;
+        }
+
+        [Fact]
+        public void RentPaidOpensTheShopAndLeavingStartsTheNextDay()
+        {
+            var cycle = EnterInn();
+            var ledger = Object.FindFirstObjectByType<InnLedger>();
+            var trip = Delivery(cycle);
+            var quota = Object.FindFirstObjectByType<QuotaRequirement>();
+            ledger.ServerEarn(Mathf.RoundToInt(quota.CurrentPeriod.targetAmount) + 15);
+            int day = cycle.Run.DayIndex;
+
+            Use("Deposit and enter shop");
+            Assert.True(Logged("Shop purchases are open", 2), Text("Messages"));
+            Assert.True(EngineHost.RunUntil(() => trip.IsAtShop && !trip.Wall.IsMoving, trip.Wall.HalfTurnSeconds + 2));
+            Assert.True(trip.ShopArea.IsInside(NetworkPlayer.Local.transform.position), "the wall left the keeper at " + NetworkPlayer.Local.transform.position);
+
+            int coins = ledger.TotalCoins;
+            var lantern = Object.FindObjectsByType<ShopMerchandise>(FindObjectsSortMode.None).Select(m => m.Item).First(i => i && i.name.StartsWith("Lantern"));
+            PickUp(lantern);
+            Stand(new Vector3(-1, 0, -13.5f), new Vector3(-1, 0.5f, -15));
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => trip.ShopArea.IsInside(lantern.transform.position) && lantern.State == PhysicalItemState.Free, 2), "the lantern lies at " + lantern.transform.position);
+            Stand(new Vector3(-0.5f, 0, -13.5f), Find<Transform>("Deposit Button").position);
+            Use("Buy and return to inn");
+            Assert.True(Logged("Bought 1 item(s) for 20 coins and 0 bones", 2), Text("Messages"));
+            Assert.True(Logged("Shop closed — next day", 2), Text("Messages"));
+            Assert.Equal(coins - 20, ledger.TotalCoins);
+            Assert.Equal(day + 1, cycle.Run.DayIndex);
+            Assert.Equal(cycle.Run.Definition.Phases[0].id, cycle.Run.CurrentPhase.id);
+        }
+
+        [Fact]
+        public void RentMissedEndsTheRunAndRestartGivesAFreshOne()
+        {
+            var cycle = EnterInn();
+            var ledger = Object.FindFirstObjectByType<InnLedger>();
+            var quota = Object.FindFirstObjectByType<QuotaRequirement>();
+            Delivery(cycle);
+            Use("Deposit and enter shop");
+            string text = ShopTrip.QuotaFailureText(ledger.TodayIncome, Mathf.RoundToInt(quota.CurrentPeriod.targetAmount));
+            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Failed, 5), "the run goes on");
+            Assert.Equal(RunFailureCategory.UnpaidRent, cycle.Run.FailureCategory);
+            Assert.Equal(text, cycle.Run.FailureReason);
+            Run(0.2f);
+            var copy = GameOverCopy.Get(RunFailureCategory.UnpaidRent, cycle.Run.FailureVariant, text);
+            Assert.Equal(copy.Title, Text("Game Over Title"));
+            Assert.Equal(copy.Body, Text("Game Over Body"));
+
+            Press("key Escape");
+            Press("click Restart");
+            EngineHost.RunUntil(() => false, 0.2f);
+            if (Text("Question") == Debugging.PauseMenuView.RestartConfirmation) Press("click Confirm");
+            Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<InnDayCycle>() is { } fresh && fresh != cycle
+                && fresh.Run.State == RunState.Running, 30), "no fresh run");
+            Assert.Equal(cycle.Run.Definition.StartingDay, Object.FindFirstObjectByType<InnDayCycle>().Run.DayIndex);
+        }
+    }
+}
