@@ -24,8 +24,9 @@ namespace UnityEngine
         {
             float dt = Time.fixedDeltaTime;
             var colliders = new List<Collider>();
+            var owners = new List<Rigidbody>();
             foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c.IsQueryable) colliders.Add(c);
+                if (c.IsQueryable) { colliders.Add(c); owners.Add(c.attachedRigidbody); }
             var before = new Dictionary<Rigidbody, Vector3>();
             var bodies = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None);
             var kinematic = new Dictionary<Rigidbody, Vector3>();
@@ -40,12 +41,12 @@ namespace UnityEngine
             foreach (var body in bodies)
             {
                 before[body] = body.linearVelocity;
-                if (!body.isKinematic) Move(body, colliders, moved, dt);
+                if (!body.isKinematic) Move(body, colliders, owners, moved, dt);
             }
-            Contacts(colliders, before);
+            Contacts(colliders, owners, before);
         }
 
-        static void Move(Rigidbody body, List<Collider> colliders, Dictionary<Rigidbody, Vector3> moved, float dt)
+        static void Move(Rigidbody body, List<Collider> colliders, List<Rigidbody> owners, Dictionary<Rigidbody, Vector3> moved, float dt)
         {
             Vector3 v = body.linearVelocity;
             if (body.useGravity) v += Physics.gravity * dt;
@@ -57,9 +58,10 @@ namespace UnityEngine
             Vector3 step = v * dt;
             bool any = false;
             Bounds own = default;
-            foreach (var c in colliders)
+            for (int i = 0; i < colliders.Count; i++)
             {
-                if (c.isTrigger || c.attachedRigidbody != body) continue;
+                var c = colliders[i];
+                if (c.isTrigger || owners[i] != body) continue;
                 if (!any) { own = c.bounds; any = true; }
                 else own.Encapsulate(c.bounds);
             }
@@ -69,14 +71,15 @@ namespace UnityEngine
                 Vector3 min = own.min + new Vector3(step.x, 0f, step.z), max = own.max + new Vector3(step.x, 0f, step.z);
                 float floor = float.NegativeInfinity;
                 Vector3? carry = null;
-                foreach (var c in colliders)
+                for (int i = 0; i < colliders.Count; i++)
                 {
-                    if (c.isTrigger || c.attachedRigidbody == body || Ignored(c, body)) continue;
+                    var c = colliders[i];
+                    if (c.isTrigger || owners[i] == body) continue;
                     Bounds b = c.bounds;
-                    if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z) continue;
+                    if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z || Ignored(c, body)) continue;
                     float top = b.max.y;
                     // A kinematic body's collider (a moving, tilting deck) also holds what its motion sank a little into its bounds.
-                    var platform = c.attachedRigidbody;
+                    var platform = owners[i];
                     float reach = platform && platform.isKinematic ? .35f : 1e-4f;
                     if (top <= own.min.y + reach && top >= own.min.y + step.y - 1e-4f && top > floor)
                     {
@@ -111,7 +114,7 @@ namespace UnityEngine
         }
 
         // Pairs whose bounds touch, with at least one moving part (a body or a character controller).
-        static void Contacts(List<Collider> colliders, Dictionary<Rigidbody, Vector3> velocities)
+        static void Contacts(List<Collider> colliders, List<Rigidbody> owners, Dictionary<Rigidbody, Vector3> velocities)
         {
             var bounds = new Bounds[colliders.Count];
             for (int i = 0; i < colliders.Count; i++) bounds[i] = colliders[i].bounds;
@@ -119,12 +122,12 @@ namespace UnityEngine
             for (int i = 0; i < colliders.Count; i++)
             {
                 Collider a = colliders[i];
-                Rigidbody ra = a.attachedRigidbody;
+                Rigidbody ra = owners[i];
                 bool movesA = ra || a is CharacterController;
                 for (int j = i + 1; j < colliders.Count; j++)
                 {
                     Collider b = colliders[j];
-                    Rigidbody rb = b.attachedRigidbody;
+                    Rigidbody rb = owners[j];
                     if (!movesA && !rb && b is not CharacterController) continue;
                     if (ra && ra == rb) continue;
                     if (!bounds[i].Intersects(bounds[j])) continue;
