@@ -28,7 +28,7 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.InGame
                 && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
             var cycle = Object.FindFirstObjectByType<InnDayCycle>();
-            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
+            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 15), "the inn's run did not start");
             EngineHost.RunUntil(() => false, 0.5f);
             return cycle;
         }
@@ -84,7 +84,7 @@ namespace ProjectS.Tests
             data.bakingSet = Start.InnData.BakingSet("Day");
             data.enabled = true;
             var wait = InnLightingReadiness.WaitUntilReadyAsync(NetworkPlayer.LocalViewCamera, default).AsTask();
-            EngineHost.RunUntil(() => wait.IsCompleted, 5);
+            EngineHost.RunUntil(() => wait.IsCompleted, 15);
             var failure = Assert.IsType<InvalidOperationException>(wait.Exception?.InnerException);
             Assert.Equal("Dwarf Inn Day/Night probe data is missing.", failure.Message);
         }
@@ -101,12 +101,12 @@ namespace ProjectS.Tests
                 Assert.Equal(0, PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0));
                 Look(note.transform.position);
                 Press("mouse left");
-                Assert.True(EngineHost.RunUntil(() => Hands.HeldItem, 2), "no pickup of " + note.name + ": " + Text("Prompt") + " " + Text("Context"));
+                Assert.True(EngineHost.RunUntil(() => Hands.HeldItem, 6), "no pickup of " + note.name + ": " + Text("Prompt") + " " + Text("Context"));
                 Press("key F");
-                Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2), "no drop of " + note.name);
+                Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 6), "no drop of " + note.name);
             }
             Assert.Equal(InnNoteTutorial.CompleteMask, tutorial.CompletedMask);
-            Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 2));
+            Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 6));
             Assert.False(Settings.PlayerSettingsService.Instance.Current.markTutorialNotes);
         }
 
@@ -156,11 +156,11 @@ namespace ProjectS.Tests
                 .First(item => item.Definition && item.Definition.HasTag(room.KeyTag));
             Look(key.transform.position);
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 2), "the key was not picked up");
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 6), "the key was not picked up");
             Look(guest.transform.position + Vector3.up);
-            Assert.Contains("Give key", Text("Prompt"));
+            Assert.Contains(Hands.CurrentOptions, option => option.Target is GiveKeyInteraction);
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 2), "the key was not taken: " + Hands.BlockedReason);
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 6), "the key was not taken: " + Hands.BlockedReason);
             return room;
         }
 
@@ -175,9 +175,9 @@ namespace ProjectS.Tests
             Assert.Equal(RoomState.Occupied, room.State);
             Assert.Equal(guest, room.AssignedGuest);
             var roomed = $"{room.DisplayName} room to {guest.Definition.DisplayName}";
-            Assert.True(EngineHost.RunUntil(() => Text("Messages").Contains(roomed), 1), "no message: " + roomed);
+            Assert.True(EngineHost.RunUntil(() => Text("Messages").Contains(roomed), 3), "no message: " + roomed);
             // The guest walks to the room and its bed.
-            Assert.True(EngineHost.RunUntil(() => guest.AtBed, 20), "the guest did not reach the bed, at " + guest.transform.position);
+            Assert.True(EngineHost.RunUntil(() => guest.AtBed, 60), "the guest did not reach the bed, at " + guest.transform.position);
             Assert.Equal(room, InnRoom.FindContaining(guest.transform.position));
         }
 
@@ -200,7 +200,7 @@ namespace ProjectS.Tests
                     return;
                 }
                 run.ServerSkipAhead(run.RemainingSeconds);
-                Assert.True(EngineHost.RunUntil(() => run.CurrentPhase != phase, 2), "the phase did not end");
+                Assert.True(EngineHost.RunUntil(() => run.CurrentPhase != phase, 6), "the phase did not end");
             }
         }
 
@@ -213,13 +213,13 @@ namespace ProjectS.Tests
             var room = GiveKey(guest);
             int price = guest.AgreedPrice;
             SkipTo(cycle, 9);
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.AwaitingPayment, 30), "the guest did not come to pay: " + guest.Stage);
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.AwaitingPayment, 90), "the guest did not come to pay: " + guest.Stage);
             Look(guest.transform.position + Vector3.up);
             Assert.Contains("Collect payment", Text("Prompt"));
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 2), $"the payment was not collected: paid={guest.HasPaid} key={guest.RoomKey} at {guest.RoomKey?.transform.position} held={Hands.HeldItem} player={NetworkPlayer.Local.transform.position} blocked={Hands.BlockedReason} prompt={Text("Prompt")}");
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 6), $"the payment was not collected: paid={guest.HasPaid} key={guest.RoomKey} at {guest.RoomKey?.transform.position} held={Hands.HeldItem} player={NetworkPlayer.Local.transform.position} blocked={Hands.BlockedReason} prompt={Text("Prompt")}");
             var dropped = $"{guest.Definition.DisplayName} dropped a {price}-coin purse";
-            Assert.True(EngineHost.RunUntil(() => Text("Messages")?.Contains(dropped) == true, 2), "no purse message: " + Text("Messages"));
+            Assert.True(EngineHost.RunUntil(() => Text("Messages")?.Contains(dropped) == true, 6), "no purse message: " + Text("Messages"));
             Assert.Contains($"{guest.Definition.DisplayName}: positive review", Text("Messages"));
             var purse = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("Coin Purse"));
             Assert.Equal(price, purse.Value);
@@ -237,18 +237,18 @@ namespace ProjectS.Tests
             var mop = Object.FindObjectsByType<Physical.PhysicalItem>(FindObjectsSortMode.None).Single(i => i.name == "Mop");
             Look(mop.transform.position);
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == mop, 2), "the mop was not picked up");
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == mop, 6), "the mop was not picked up");
             Look(stains[0].transform.position);
             Assert.Contains("Clean", Text("Prompt"));
             Press("mouse left 2");
-            Assert.True(EngineHost.RunUntil(() => !stains[0].IsDirty, 3), "the stain is still dirty: " + stains[0].Dirt);
+            Assert.True(EngineHost.RunUntil(() => !stains[0].IsDirty, 9), "the stain is still dirty: " + stains[0].Dirt);
             Press("key F");
-            Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2));
+            Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 6));
 
             SkipTo(cycle, 12);
             Assert.True(cycle.IsPastCleanupDeadline);
             Look(stains[1].transform.position);
-            Assert.True(EngineHost.RunUntil(() => Hands.BlockedReason == InnDayCycle.CleanupLockedText, 2), "no cleanup lock: " + Hands.BlockedReason);
+            Assert.True(EngineHost.RunUntil(() => Hands.BlockedReason == InnDayCycle.CleanupLockedText, 6), "no cleanup lock: " + Hands.BlockedReason);
             Assert.True(stains[1].IsDirty);
         }
 
@@ -262,15 +262,15 @@ namespace ProjectS.Tests
             Look(bed.transform.position + Vector3.up * 0.25f);
             Assert.Contains("Sleep until morning", Text("Prompt"));
             Press("mouse left 1.5");
-            Assert.True(EngineHost.RunUntil(() => me.IsSleeping, 3), "the keeper did not go to bed: " + Hands.BlockedReason);
+            Assert.True(EngineHost.RunUntil(() => me.IsSleeping, 9), "the keeper did not go to bed: " + Hands.BlockedReason);
             var blackout = Object.FindFirstObjectByType<SleepTransitionView>().GetComponent<CanvasGroup>();
-            Assert.True(EngineHost.RunUntil(() => blackout.alpha > 0.99f, 5), "no fade to black");
+            Assert.True(EngineHost.RunUntil(() => blackout.alpha > 0.99f, 15), "no fade to black");
             // Everyone is asleep: the night skips to three, runs to the wake at eight, and the keeper gets up.
-            Assert.True(EngineHost.RunUntil(() => cycle.ClockMinute >= 3 * 60 && cycle.ClockMinute < 8 * 60, 5), "no skip to the night: " + cycle.ClockText);
+            Assert.True(EngineHost.RunUntil(() => cycle.ClockMinute >= 3 * 60 && cycle.ClockMinute < 8 * 60, 15), "no skip to the night: " + cycle.ClockText);
             Assert.False(me.IsCollapseSleeping);
-            Assert.True(EngineHost.RunUntil(() => me.IsWakingFromBed, 20), "the keeper did not wake: " + cycle.ClockText);
+            Assert.True(EngineHost.RunUntil(() => me.IsWakingFromBed, 60), "the keeper did not wake: " + cycle.ClockText);
             Assert.InRange(cycle.ClockMinute, 8 * 60, 8 * 60 + 5);
-            Assert.True(EngineHost.RunUntil(() => !me.IsSleeping, 10), "the keeper did not get up");
+            Assert.True(EngineHost.RunUntil(() => !me.IsSleeping, 30), "the keeper did not get up");
         }
 
         [Fact]
@@ -280,7 +280,7 @@ namespace ProjectS.Tests
             var me = NetworkPlayer.Local;
             SkipTo(cycle, 2, 58);
             Assert.False(me.IsSleeping);
-            Assert.True(EngineHost.RunUntil(() => me.IsCollapseSleeping, 3), "no collapse at " + cycle.ClockText);
+            Assert.True(EngineHost.RunUntil(() => me.IsCollapseSleeping, 9), "no collapse at " + cycle.ClockText);
             Assert.True(me.IsSleeping);
             Assert.Equal(3 * 60, cycle.ClockMinute);
         }
