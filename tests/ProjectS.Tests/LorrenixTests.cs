@@ -129,6 +129,22 @@ namespace ProjectS.Tests
             Assert.Equal(ropes - state.Cargo.Count, state.ropes.value);
             Assert.Equal(state.Cargo.Count, state.Cargo.Select(c => c.cleat.value).Distinct().Count(i => i >= 0));
             Assert.All(state.Cargo, c => Assert.True(state.ship.Contains(c.transform.position)));
+
+            // The player unties a box; a loose box is offered for securing only while SecureCargo (E) is held.
+            var box = state.Cargo[0];
+            var player = NetworkPlayer.Local.GetComponent<InteractionController>();
+            Look(box.transform.position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Untie rope") == true, 2), "no untie prompt");
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => box.cleat.value < 0, 2), "the box was not untied");
+            Assert.Equal(ropes - state.Cargo.Count + 1, state.ropes.value);
+            EngineHost.RunUntil(() => false, .3f);
+            Assert.DoesNotContain(player.CurrentOptions, o => o.Target == box);
+            Press("key e 2");
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Secure box to nearest cleat") == true, 2), "no secure prompt");
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => box.cleat.value >= 0, 2), "the box was not secured");
+            Assert.Equal(ropes - state.Cargo.Count, state.ropes.value);
             Driver("depart");
             Driver("sail");
             Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > 8, 10), "the ship did not sail");
