@@ -31,7 +31,9 @@ namespace Start
             Hull(ship);
             Broadside(ship.GetComponent<LorrenixEquipmentRig>());
             Deck<LorrenixAction>("Return", ship, new Vector3(-.8f, 1.4f, -4.4f)).action = LorrenixActionKind.Return;
-            Deck<LorrenixAction>("Boarding Ladder", ship, state.ship.boardingPoint.localPosition).action = LorrenixActionKind.Board;
+            // Swimmers climb aboard at the open stern (LorrenixSwimmer.BoardingCandidate: behind the stern, near the centreline).
+            state.ship.boardingPoint.localPosition = new Vector3(0, .9f, -4.85f);
+            Deck<LorrenixAction>("Stern Ladder", ship, new Vector3(0, .9f, -5.2f)).action = LorrenixActionKind.Board;
 
             var world = Object.FindObjectsByType<LorrenixVoyageWorld>(FindObjectsInactive.Include).First(w => w.gameObject.scene == session.scene);
             world.treasurePrefab = data.treasure.prefab;
@@ -87,7 +89,8 @@ namespace Start
                 Place(Go("Deck", go.transform), new Vector3(0, .44f, 0)).Add<BoxCollider>().size = new Vector3(5, .88f, 10);
                 foreach (var x in new[] { -2.4f, 2.4f })
                     Place(Go("Bulwark", go.transform), new Vector3(x, 1.3f, 0)).Add<BoxCollider>().size = new Vector3(.2f, .9f, 10);
-                ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(-2.6f, .9f, -1)).transform;
+                ship.boardingPoint = Place(Go("Boarding Point", go.transform), new Vector3(0, .9f, -4.85f)).transform;
+                Deck<LorrenixAction>("Stern Ladder", go, new Vector3(0, .9f, -5.2f)).action = LorrenixActionKind.Board;
                 Station<LorrenixStation>("Helm", go, ship, new Vector3(0, 1.4f, -4.4f)).control = ShipControl.Helm;
                 Hull(go);
                 var enemy = go.Add<LorrenixEnemyShip>();

@@ -127,9 +127,13 @@ namespace ProjectS.Tests
             Assert.DoesNotContain(LorrenixItem.Live, i => i.definition.itemKey == "wood" && i.units.value == 3);
 
             var swimmer = NetworkPlayer.Local.GetComponent<LorrenixSwimmer>();
-            Host("crew 0 -3.3 -.9 -1");
+            Host("water 0");
             Assert.True(EngineHost.RunUntil(() => swimmer.swimming.value, 5), "overboard, the player did not swim");
-            Host("placecrew");
+            Host("water 0");
+            Player("look-local 0 .9 -5.2");
+            Player("use Secondary");
+            Assert.True(EngineHost.RunUntil(() => !swimmer.swimming.value && state.ship.Contains(swimmer.transform.position), 10),
+                "the swimmer did not climb aboard: " + state.notice.value);
 
             Host("damage 0 150");
             Assert.True(swimmer.Incapacitated);
