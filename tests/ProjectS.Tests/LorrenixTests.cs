@@ -1,5 +1,6 @@
 using System.Linq;
 using Creator;
+using Interaction;
 using Cysharp.Threading.Tasks;
 using Lorrenix;
 using Player;
@@ -36,6 +37,15 @@ namespace ProjectS.Tests
             task.GetAwaiter().GetResult();
         }
 
+        // Turns the local player toward a point, as the driver's `look` command does.
+        static void Look(Vector3 point)
+        {
+            var player = NetworkPlayer.Local;
+            var look = point - NetworkPlayer.LocalViewCamera.transform.position;
+            player.transform.rotation = Quaternion.Euler(0, Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg, 0);
+            player.GetComponent<PlayerMotor>().SetLookPitch(-Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg);
+        }
+
         static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
 
         static LorrenixCargo[] Offer(int index) =>
@@ -55,8 +65,15 @@ namespace ProjectS.Tests
             Assert.Equal(5 - state.config.ropePrice, state.wallet.value);
             Assert.Equal(ropes + 1, state.ropes.value);
 
+            // The player steps to the dock's edge, looks at the second offer (as the driver's `look` does) and clicks.
             int loads = Offer(1).Length;
-            Driver("accept 1");
+            var player = NetworkPlayer.Local;
+            player.GetComponent<InteractionController>().ServerPlaceAt(state.ship.transform.TransformPoint(new Vector3(1.5f, 1.1f, -1f)), Quaternion.identity, false);
+            var offer = Object.FindObjectsByType<LorrenixAction>(FindObjectsSortMode.None).Single(a => a.action == LorrenixActionKind.Accept && a.offerIndex == 1);
+            Look(offer.transform.position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Accept " + state.Board.Description(1)) == true, 2), "no offer prompt");
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Loading, 2), "the click did not take the contract");
             Assert.Equal(LorrenixPhase.Loading, state.phase.value);
             Assert.Equal($"Load all {loads} loads. Tie-downs are optional. Gather aboard to depart.", state.notice.value);
             Assert.True(EngineHost.RunUntil(() => Text("Objective") == state.notice.value, 2), "the HUD did not show the notice");
@@ -112,6 +129,22 @@ namespace ProjectS.Tests
             Assert.Equal(ropes - state.Cargo.Count, state.ropes.value);
             Assert.Equal(state.Cargo.Count, state.Cargo.Select(c => c.cleat.value).Distinct().Count(i => i >= 0));
             Assert.All(state.Cargo, c => Assert.True(state.ship.Contains(c.transform.position)));
+
+            // The player unties a box; a loose box is offered for securing only while SecureCargo (E) is held.
+            var box = state.Cargo[0];
+            var player = NetworkPlayer.Local.GetComponent<InteractionController>();
+            Look(box.transform.position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Untie rope") == true, 2), "no untie prompt");
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => box.cleat.value < 0, 2), "the box was not untied");
+            Assert.Equal(ropes - state.Cargo.Count + 1, state.ropes.value);
+            EngineHost.RunUntil(() => false, .3f);
+            Assert.DoesNotContain(player.CurrentOptions, o => o.Target == box);
+            Press("key e 2");
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Secure box to nearest cleat") == true, 2), "no secure prompt");
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => box.cleat.value >= 0, 2), "the box was not secured");
+            Assert.Equal(ropes - state.Cargo.Count, state.ropes.value);
             Driver("depart");
             Driver("sail");
             Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > 8, 10), "the ship did not sail");
@@ -127,6 +160,10 @@ namespace ProjectS.Tests
             Assert.Equal(LorrenixPhase.Sailing, state.phase.value);
             Assert.True(SceneManager.GetSceneByName("LorrenixVoyage").isLoaded);
             Assert.False(SceneManager.GetSceneByName("LorrenixNassau").isLoaded);
+            var helm = NetworkPlayer.Local.GetComponent<InteractionController>();
+            Look(Object.FindFirstObjectByType<LorrenixWheel>().transform.position);
+            Press("mouse left 1.5");
+            Assert.True(EngineHost.RunUntil(() => helm.CurrentStation is LorrenixWheel, 3), "the wheel was not gripped");
             var start = state.ship.transform.position;
             Driver("sail");
             Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > start.z + 3, 10), "the ship did not sail north");

@@ -1,5 +1,10 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Creator;
 using Cysharp.Threading.Tasks;
 using Lorrenix;
@@ -49,8 +54,12 @@ namespace ProjectS.Tests
         static void Sail(LorrenixSessionState state)
         {
             Host("load");
-            state.Depart();
-            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Sailing, 40), "the voyage did not begin");
+            // Departs as soon as the crew and cargo are aboard (the hold on "Depart Nassau" completing).
+            Assert.True(EngineHost.RunUntil(() =>
+            {
+                if (state.phase.value == LorrenixPhase.Loading) state.Depart();
+                return state.phase.value == LorrenixPhase.Sailing;
+            }, 40), "the voyage did not begin: " + state.notice.value + string.Join(" ", state.Cargo.Select(b => state.ship.transform.InverseTransformPoint(b.transform.position))));
         }
 
         static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
@@ -97,6 +106,167 @@ namespace ProjectS.Tests
             Assert.Equal(before - 60, hull.sections.ToArray().Sum(), 2);
             Host("enemy-sink");
             Assert.True(enemy.sunk.value);
+        }
+        [Fact]
+        public void TheCrewBailsRepairsClimbsBackAboardAndAWipeSettlesWithNoPay()
+        {
+            var state = Solo();
+            Sail(state);
+            var hull = state.ship.GetComponent<LorrenixHull>();
+            Host("hull-damage -1 -2 30");
+            Assert.Equal(1, hull.Leaks);
+            Assert.True(EngineHost.RunUntil(() => hull.flooding.value > 0, 5), "the leak did not flood");
+            Host("flood 40");
+            Host("crew 0 0 1.1 -1.6");
+            Use("0 1.1 -2.6", () => hull.flooding.value < 40 - 10, "bailing did not lower the flooding");
+            Host("give 0 wood 0");
+            Host("give 0 hammer");
+            Host("crew 0 -1 1.1 -1");
+            Use("-1.6 1.1 -2", () => hull.sections[0] == 95, "the repair did not mend section 1 by 25");
+            Assert.Equal(0, hull.Leaks);
+            Assert.DoesNotContain(LorrenixItem.Live, i => i.definition.itemKey == "wood" && i.units.value == 3);
+
+            var swimmer = NetworkPlayer.Local.GetComponent<LorrenixSwimmer>();
+            Host("water 0");
+            Assert.True(EngineHost.RunUntil(() => swimmer.swimming.value, 5), "overboard, the player did not swim");
+            Host("water 0");
+            Player("look-local 0 .9 -5.2");
+            Player("use Secondary");
+            Assert.True(EngineHost.RunUntil(() => !swimmer.swimming.value && state.ship.Contains(swimmer.transform.position), 10),
+                "the swimmer did not climb aboard: " + state.notice.value);
+
+            Host("damage 0 150");
+            Assert.True(swimmer.Incapacitated);
+            Host("revive 0");
+            Assert.False(swimmer.Incapacitated);
+
+            Host("kill");
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.Settled, 5), "the wipe did not settle");
+            Assert.Equal(0, state.payment.value);
+            Assert.StartsWith("Crew lost:", state.notice.value);
+            Assert.EndsWith("Paid 0 coins.", state.notice.value);
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.AtNassau, 15), "the crew did not return to Nassau");
+            Assert.False(NetworkPlayer.Local.IsDead);
+        }
+
+        [Fact]
+        public void ADeliveryIsSettledPaidAndCashedOutAndTheTributeDecidesTheRun()
+        {
+            var state = Solo();
+            Sail(state);
+            int cargo = state.Cargo.Sum(b => b.value.value), boxes = state.Cargo.Count;
+            Host("berth");
+            Host("deliver");
+            Assert.True(EngineHost.RunUntil(() => state.delivered.value == boxes && state.phase.value == LorrenixPhase.Delivering, 5), "the boxes were not delivered");
+            Host("finish");
+            Assert.Equal($"Shipment settled: {boxes} delivered, 0 destroyed, 0 missing. Deaths 0. Paid {cargo} coins.", state.notice.value);
+            Assert.Equal(cargo, state.wallet.value);
+            Host("lootload 1");
+            var treasure = LorrenixItem.Live.Single(i => i.GetComponent<LorrenixLoot>() && state.ship.Contains(i.transform.position)).GetComponent<LorrenixLoot>();
+            int value = treasure.value.value;
+            Host("return");
+            Assert.True(EngineHost.RunUntil(() => state.phase.value == LorrenixPhase.AtNassau, 15), "the ship did not return");
+            var treasury = state.GetComponent<LorrenixTreasury>();
+            Assert.True(treasury.pending.value);
+            Host("lootcash 1");
+            Assert.True(EngineHost.RunUntil(() => !treasury.pending.value, 10), "the treasure was not cashed out");
+            Assert.Equal(cargo + value, state.wallet.value);
+            Assert.Equal(cargo + value, state.Run.earnings.value);
+            Assert.Equal(2, state.Run.day.value);
+
+            int target = state.Run.Target;
+            Host("tribute-credit day2 0");
+            Host($"tribute-credit day3 {target - cargo - value}");
+            Assert.Equal($"Tribute met: {target}/{target}. A new three-day period begins.", state.Run.result.value);
+            Assert.Equal(1, state.Run.period.value);
+            Host("tribute-credit day4 5");
+            Host("tribute-credit day5 5");
+            Host("tribute-credit day6 5");
+            Host("expect failed 1");
+            Assert.True(EngineHost.RunUntil(() => Text("Result") is { } text && text.Contains($"Blackbeard's Tribute missed: 15/{state.Run.Target} coins earned in three days."), 2),
+                "the failure overlay did not show");
+            Press("click Restart run");
+            Assert.True(EngineHost.RunUntil(() => LorrenixSessionState.Current is { } s && s != state && !s.IsTransitioning
+                && s.phase.value == LorrenixPhase.AtNassau, 30), "the host's restart gave no fresh run");
+            var fresh = LorrenixSessionState.Current;
+            Assert.Equal(1, fresh.Run.day.value);
+            Assert.False(fresh.Run.failed.value);
+            Assert.Equal(0, fresh.Run.earnings.value);
+        }
+        // The validation driver as an operator runs it: the start program with `--lorrenix-host --lorrenix-peers 1
+        // --lorrenix-control <file>`, one command written into the file at a time, its log lines read back.
+        [Fact]
+        public void TheDriversHostCommandsSailSettleAndFailTheRun()
+        {
+            var control = Path.Combine(data, "host.txt");
+            var lines = new ConcurrentQueue<string>();
+            string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+            var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
+                { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
+            foreach (var arg in new[] { "--lorrenix-host", "--lorrenix-peers", "1", "--lorrenix-control", control }) info.ArgumentList.Add(arg);
+            info.Environment["PROJECTS_DATA_PATH"] = Path.Combine(data, "host");
+            using var program = new Process { StartInfo = info };
+            program.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+            program.ErrorDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+            program.Start();
+            program.BeginOutputReadLine();
+            program.BeginErrorReadLine();
+            try
+            {
+                string Seen(string pattern, int seconds = 60)
+                {
+                    var until = DateTime.UtcNow.AddSeconds(seconds);
+                    while (DateTime.UtcNow < until)
+                    {
+                        var line = lines.LastOrDefault(l => Regex.IsMatch(l, pattern));
+                        if (line != null) return line;
+                        if (lines.Any(l => l.StartsWith("[exception]"))) break;
+                        System.Threading.Thread.Sleep(100);
+                    }
+                    Assert.Fail($"no line like '{pattern}':\n" + string.Join("\n", lines.Where(l => !l.StartsWith("[") || l.StartsWith("[error]") || l.StartsWith("[Status]")).TakeLast(30)));
+                    return null;
+                }
+                int n = 0;
+                void Command(string command)
+                {
+                    File.WriteAllText(control, $"{++n} {command}");
+                    Seen(Regex.Escape($"LORRENIX CLIENT command={n} {command}"));
+                }
+                Seen("^LORRENIX CLIENT joined=InGame peer=0");
+                Seen(@"^\[Objective\] Nassau: choose a contract");
+                Command("load");
+                Command("depart");
+                Command("hull-damage -1 -2 30");
+                Assert.Contains("leaks=1", Seen("^LORRENIX RECEIPT phase=Sailing"));
+                Command("berth");
+                Command("deliver");
+                Command("expect payment 0");
+                Command("finish");
+                var settled = Regex.Match(Seen(@"Shipment settled: \d+ delivered"), @"Shipment settled: (\d+) delivered, 0 destroyed, 0 missing\. Deaths 0\. Paid (\d+) coins\.");
+                Assert.True(settled.Success);
+                var paid = settled.Groups[2].Value;
+                Command("expect delivered " + settled.Groups[1].Value);
+                Command("expect payment " + paid);
+                Command("expect wallet " + paid);
+                Assert.Contains($"LORRENIX ASSERT wallet={paid} passed", lines);
+                Command("return");
+                Seen(@"Day 2 · 2 days left / Tribute " + paid + " / 120");
+                Command("expect day 2");
+                Command("tribute-credit second 0");
+                Command("tribute-credit third 0");
+                Command("expect failed 1");
+                Seen($"Blackbeard's Tribute missed: {paid}/120 coins earned in three days");
+                Command("restart");
+                Seen(@"Day 1 · 3 days left / Tribute 0 / 120");
+                Command("expect day 1");
+                Command("expect failed 0");
+            }
+            finally
+            {
+                if (!program.HasExited) program.Kill(true);
+                program.WaitForExit(5000);
+            }
         }
     }
 }
