@@ -31,7 +31,8 @@ namespace PurrNet
                 case RPCType.ObserversRPC:
                     if (!manager.isServer) return sig.runLocally;
                     manager.SendRpc(identity, rpc, args, null, toServer: false);
-                    if (!manager.isClient) return sig.runLocally;
+                    // excludeServer leaves out a server without a client of its own; a host's client is an observer.
+                    if (!manager.isClient) return sig.runLocally && !sig.excludeServer;
                     return !(sig.excludeOwner && identity.owner == manager.localPlayer);
                 default:
                     if (!manager.isServer) return sig.runLocally;
