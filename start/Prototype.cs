@@ -10,7 +10,6 @@ using Interaction;
 using Physical;
 using Player;
 using PurrNet;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -46,8 +45,8 @@ namespace Start
             var benchDone = Requirement<CounterRequirement>(systems, "Bench done").Set("counter", bench).Set("target", 1f);
             var quota = Requirement<QuotaRequirement>(systems, "Rent quota").Set("counter", rent);
             var settled = Requirement<TimerRequirement>(systems, "Settled").Set("mode", TimerRequirementMode.ElapsedAtLeast).Set("seconds", 10f);
-            var ring = Station(6, "Socket");   // built below, read here by the socket requirement
-            var socket = Main(ring.Add<ItemSocket>());
+            var socketStand = Station(6, "Socket");   // behind the spawn point; the socket requirement reads it
+            var socket = Main(socketStand.Add<ItemSocket>());
             var socketed = Requirement<SocketRequirement>(systems, "Socketed").Set("socket", socket);
             var closing = Requirement<CompositeRequirement>(systems, "Close up").Set("mode", CompositeRequirementMode.Any)
                 .Set("children", new List<ObjectiveRequirement> { socketed, settled });
@@ -104,11 +103,11 @@ namespace Start
             exit.SetLocalPositionAndRotation(new Vector3(0, -1.4f, Ring), Quaternion.Euler(0, 180, 0));
             Main(station.Add<Workstation>()).Set("seatAnchor", seat).Set("exitAnchor", exit);
             Main(Station(5, "Safety switch").Add<PrototypeStateToggleInteraction>()).Set("state", safety);
-            // Station 6 is the socket (above); the door and the items stand on the other side.
+            // Slot 6 is the socket (above); the door and the items stand on the other side.
             Main(Station(7, "Ragdoll pad").Add<RagdollTrigger>());
 
-            socket.Set("snapPoint", Go("Snap", ring.transform).transform).Set("acceptedTags", new List<ItemTag> { Tag("Fits socket") });
-            ring.GetComponent<BoxCollider>().isTrigger = true;
+            socket.Set("snapPoint", Go("Snap", socketStand.transform).transform).Set("acceptedTags", new List<ItemTag> { Tag("Fits socket") });
+            socketStand.GetComponent<BoxCollider>().isTrigger = true;
 
             var key = Tag("Door key");
             Item(-1, "Crate", CarryMode.Light, 2f, Tag("Fits socket"));
