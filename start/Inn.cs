@@ -93,7 +93,7 @@ namespace Start
             log.Add<HudMessageLog>().Set("label", Text(log.transform, "Messages"));
             Ui("Objective Markers", hud).Add<ObjectiveMarkersView>();
             var sleep = Ui("Sleep", hud);
-            var ring = Ui("Countdown", sleep.transform).Add<SleepCountdownRing>();
+            Ui("Countdown", sleep.transform).Add<SleepCountdownRing>();
             sleep.Add<SleepTransitionView>().Set("cycle", cycle).Set("blackout", sleep.Add<CanvasGroup>())
                 .Set("timeline", panel.transform);
         }
@@ -124,7 +124,7 @@ namespace Start
             receptionType.name = "Reception";
             exitType = ScriptableObject.CreateInstance<PointOfInterestType>();
             exitType.name = "Exit";
-            var desk = Point("Reception Point", receptionType, new Vector3(0, 0, 2.2f), 3);
+            Point("Reception Point", receptionType, new Vector3(0, 0, 2.2f), 3);
             Point("Exit Point", exitType, new Vector3(0, 0, 14), 4);
             var lobby = Go("Lobby");
             lobby.transform.position = new Vector3(0, 1.5f, 4);
@@ -143,7 +143,6 @@ namespace Start
             entrance.transform.position = new Vector3(0, 0, 12);
             Go("Guest Director").Add<GuestDirector>().Set("run", run).Set("schedule", InnData.Schedule(GuestPrefab()))
                 .Set("spawnPoint", entrance.transform);
-            _ = desk;
         }
 
         static PointOfInterest Point(string name, PointOfInterestType type, Vector3 at, int slots)
@@ -261,8 +260,7 @@ namespace Start
             var room = go.Add<InnRoom>().Set("roomId", id).Set("roomType", type).Set("keyTag", tag).Set("door", doorway)
                 .Set("bed", bed).Set("sleepAnchor", sleepAnchor).Set("keyHook", socket).Set("cleanliness", zone);
             rooms.Add(room);
-            var key = Item("Key " + id, new Vector3(side * 0.5f, 1f, 1.2f), InnData.Item("Key " + id, tag, InnData.RoomKey), new Vector3(0.1f, 0.05f, 0.2f));
-            _ = key;
+            Item("Key " + id, new Vector3(-1f, 0.05f, side < 0 ? 0.4f : 0.9f), InnData.Item("Key " + id, tag, InnData.RoomKey), new Vector3(0.1f, 0.05f, 0.2f));
             var mess = Go("Mess " + id, go.transform);
             mess.Add<MessArea>().Set("kind", MessAreaKind.Room).Set("room", room);
             var dirt = Go("Dirt Spot " + id, go.transform);
