@@ -4,7 +4,6 @@ using Interaction;
 using Cysharp.Threading.Tasks;
 using Lorrenix;
 using Player;
-using Session;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -13,8 +12,8 @@ using Object = UnityEngine.Object;
 
 namespace ProjectS.Tests
 {
-    // The ship game from the start: Solo into Lorrenix (or its physics test), then the game's own driver commands
-    // (jobs.md §3.5) on the host's session, as `--lorrenix-host --lorrenix-control` runs them.
+    // The ship game from the start: Solo into Lorrenix (or its physics test), then the player's look and clicks at the
+    // console, and the game's own driver commands (jobs.md §3.5) on the host's session as `--lorrenix-control` runs them.
     public sealed class LorrenixTests : EngineTest
     {
         static LorrenixSessionState Solo(string game)
@@ -28,7 +27,7 @@ namespace ProjectS.Tests
             return LorrenixSessionState.Current;
         }
 
-        // One driver line, "<n> <command> <args>", through the host's command handler; its exceptions fail the test.
+        // One driver line (`<command> <args>`) through the host's command handler; its exceptions fail the test.
         static void Driver(string line)
         {
             var handler = typeof(LorrenixSessionState).Assembly.GetType("Lorrenix.LorrenixRuntimeValidation");
@@ -61,14 +60,18 @@ namespace ProjectS.Tests
             Assert.All(Enumerable.Range(0, 3), i => Assert.NotEmpty(Offer(i)));
             Driver("funds 5");
             int ropes = state.ropes.value;
-            Driver("buy");
-            Assert.Equal(5 - state.config.ropePrice, state.wallet.value);
-            Assert.Equal(ropes + 1, state.ropes.value);
-
-            // The player steps to the dock's edge, looks at the second offer (as the driver's `look` does) and clicks.
-            int loads = Offer(1).Length;
+            // The player steps to the dock's edge, looks at the rope seller (as the driver's `look` does) and clicks,
+            // then at the second offer.
             var player = NetworkPlayer.Local;
-            player.GetComponent<InteractionController>().ServerPlaceAt(state.ship.transform.TransformPoint(new Vector3(1.5f, 1.1f, -1f)), Quaternion.identity, false);
+            player.GetComponent<InteractionController>().ServerPlaceAt(state.ship.transform.TransformPoint(new Vector3(1.5f, 1.1f, .3f)), Quaternion.identity, false);
+            EngineHost.RunUntil(() => false, .5f);
+            Look(Object.FindObjectsByType<LorrenixAction>(FindObjectsSortMode.None).Single(a => a.action == LorrenixActionKind.BuyRope).transform.position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Buy rope · 2 coins") == true, 2), "no rope prompt");
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => state.ropes.value == ropes + 1, 5), "no rope was bought");
+            Assert.Equal(5 - state.config.ropePrice, state.wallet.value);
+
+            int loads = Offer(1).Length;
             var offer = Object.FindObjectsByType<LorrenixAction>(FindObjectsSortMode.None).Single(a => a.action == LorrenixActionKind.Accept && a.offerIndex == 1);
             Look(offer.transform.position);
             Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Accept " + state.Board.Description(1)) == true, 2), "no offer prompt");
