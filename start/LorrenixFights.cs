@@ -98,7 +98,7 @@ namespace Start
                 enemy.profiles = data.encounters;
                 var rig = go.Add<LorrenixEquipmentRig>();
                 (LorrenixItemKind kind, Vector3 at)[] sockets =
-                    { (LorrenixItemKind.Cannon, new Vector3(-2, 1.2f, 0)), (LorrenixItemKind.Cannon, new Vector3(2, 1.2f, 0)), (LorrenixItemKind.Sail, new Vector3(0, 1.2f, .8f)) };
+                    { (LorrenixItemKind.Cannon, new Vector3(-2, 1.2f, 2.5f)), (LorrenixItemKind.Cannon, new Vector3(2, 1.2f, 2.5f)), (LorrenixItemKind.Sail, new Vector3(0, 1.2f, .8f)) };
                 rig.sockets = System.Array.ConvertAll(sockets, s => new LorrenixEquipmentSocket
                 {
                     socket = Place(Go(s.kind + " Socket", go.transform), s.at).Add<ItemSocket>(), kind = s.kind,

@@ -198,6 +198,10 @@ namespace ProjectS.Tests
         [Fact]
         public void TheDriversHostCommandsSailSettleAndFailTheRun()
         {
+            // One host fits on this machine (UDP 5000): wait while another program holds the port.
+            for (var until = DateTime.UtcNow.AddSeconds(90); ; System.Threading.Thread.Sleep(500))
+                try { new System.Net.Sockets.UdpClient(5000).Dispose(); break; }
+                catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < until) { }
             var control = Path.Combine(data, "host.txt");
             var lines = new ConcurrentQueue<string>();
             string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
