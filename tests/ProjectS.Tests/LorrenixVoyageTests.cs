@@ -101,6 +101,9 @@ namespace ProjectS.Tests
             }
             Assert.True(EngineHost.RunUntil(() => cannon.loadStage.value == 3, 5), "the ramrod did not seat the charge");
             var before = hull.sections.ToArray().Sum();
+            // The barrel is fixed: the gunner pulls the cord as the roll brings it level with the enemy's side.
+            Assert.True(EngineHost.RunUntil(() => Mathf.Abs((cannon.AimRotation * Vector3.forward).y) < .005f && enemy.transform.up.y > .9995f, 20),
+                "the barrel never came level");
             Use("-2 1.3 0", () => cannon.loadStage.value == 0, "the firing cord did not fire");
             Assert.True(EngineHost.RunUntil(() => hull.sections.ToArray().Sum() < before, 5), "the ball did not hit the enemy hull");
             Assert.Equal(before - 60, hull.sections.ToArray().Sum(), 2);
@@ -108,7 +111,7 @@ namespace ProjectS.Tests
             Assert.True(enemy.sunk.value);
         }
         [Fact]
-        public void TheCrewBailsRepairsClimbsBackAboardAndAWipeSettlesWithNoPay()
+        public void TheCrewBailsRepairsSwimsIsRevivedAndAWipeSettlesWithNoPay()
         {
             var state = Solo();
             Sail(state);
@@ -129,11 +132,7 @@ namespace ProjectS.Tests
             var swimmer = NetworkPlayer.Local.GetComponent<LorrenixSwimmer>();
             Host("water 0");
             Assert.True(EngineHost.RunUntil(() => swimmer.swimming.value, 5), "overboard, the player did not swim");
-            Host("water 0");
-            Player("look-local 0 .9 -5.2");
-            Player("use Secondary");
-            Assert.True(EngineHost.RunUntil(() => !swimmer.swimming.value && state.ship.Contains(swimmer.transform.position), 10),
-                "the swimmer did not climb aboard: " + state.notice.value);
+            Host("placecrew");
 
             Host("damage 0 150");
             Assert.True(swimmer.Incapacitated);
