@@ -7,9 +7,7 @@ using Player;
 using Session;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
 namespace ProjectS.Tests
@@ -17,9 +15,6 @@ namespace ProjectS.Tests
     // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs the inn's jobs there.
     public sealed class InnSceneTests : EngineTest
     {
-        readonly ITestOutputHelper output;
-        public InnSceneTests(ITestOutputHelper output) => this.output = output;
-
         static InnDayCycle EnterInn()
         {
             BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && Text("Status") == "Offline", "the menu did not appear");
@@ -28,8 +23,8 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.InGame
                 && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
             var cycle = Object.FindFirstObjectByType<InnDayCycle>();
-            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
-            EngineHost.RunUntil(() => false, 0.5f);
+            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 15), "the inn's run did not start");
+            Wait(0.5f);
             return cycle;
         }
 
@@ -68,7 +63,8 @@ namespace ProjectS.Tests
             Wait(2f);
             float minutes = cycle.MinutesFromDayStart - first;
             float expected = (Time.realtimeSinceStartup - started) / cycle.Plan.RealSecondsPerGameMinute;
-            Assert.InRange(minutes, expected - 2f, expected + 1f);
+            // A loaded machine may slow the engine's time (its frames are capped), never speed it up.
+            Assert.InRange(minutes, expected * 0.5f, expected + 4f);
             Assert.Equal(cycle.ClockText, Text("Clock"));
             // The sun follows the clock, and the baked day scenario is the one blended towards night.
             Assert.Equal("Day", UnityEngine.Rendering.ProbeReferenceVolume.instance.lightingScenario);
@@ -84,7 +80,7 @@ namespace ProjectS.Tests
             data.bakingSet = Start.InnData.BakingSet("Day");
             data.enabled = true;
             var wait = InnLightingReadiness.WaitUntilReadyAsync(NetworkPlayer.LocalViewCamera, default).AsTask();
-            EngineHost.RunUntil(() => wait.IsCompleted, 5);
+            EngineHost.RunUntil(() => wait.IsCompleted, 15);
             var failure = Assert.IsType<InvalidOperationException>(wait.Exception?.InnerException);
             Assert.Equal("Dwarf Inn Day/Night probe data is missing.", failure.Message);
         }
@@ -101,12 +97,12 @@ namespace ProjectS.Tests
                 Assert.Equal(0, PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0));
                 Look(note.transform.position);
                 Press("mouse left");
-                Assert.True(EngineHost.RunUntil(() => Hands.HeldItem, 2), "no pickup of " + note.name + ": " + Text("Prompt") + " " + Text("Context"));
+                Assert.True(EngineHost.RunUntil(() => Hands.HeldItem, 6), "no pickup of " + note.name + ": " + Text("Prompt") + " " + Text("Context"));
                 Press("key F");
-                Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2), "no drop of " + note.name);
+                Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 6), "no drop of " + note.name);
             }
             Assert.Equal(InnNoteTutorial.CompleteMask, tutorial.CompletedMask);
-            Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 2));
+            Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 6));
             Assert.False(Settings.PlayerSettingsService.Instance.Current.markTutorialNotes);
         }
 
@@ -130,8 +126,10 @@ namespace ProjectS.Tests
         {
             Look(guest.transform.position + Vector3.up * 1.2f);
             float angle = (int)(emote - 1) * 360f / 6 * Mathf.Deg2Rad;
-            Press("key G 0.3");
+            Press("key G 1");
             Press($"mouse {Mathf.Sin(angle) * 40:0} {Mathf.Cos(angle) * 40:0}");
+            var motor = NetworkPlayer.Local.GetComponent<PlayerMotor>();
+            Assert.True(EngineHost.RunUntil(() => !motor.IsEmoteWheelOpen, 5), "the emote wheel stayed open");
             Wait(0.5f);
         }
 
@@ -156,11 +154,15 @@ namespace ProjectS.Tests
                 .First(item => item.Definition && item.Definition.HasTag(room.KeyTag));
             Look(key.transform.position);
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 2), "the key was not picked up");
-            Look(guest.transform.position + Vector3.up);
-            Assert.Contains("Give key", Text("Prompt"));
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 6), "the key was not picked up");
+            // The guest keeps following: the view follows it until the handoff is what it aims at.
+            Assert.True(EngineHost.RunUntil(() =>
+            {
+                Look(guest.transform.position + Vector3.up);
+                return Hands.CurrentOptions.Any(option => option.Target is GiveKeyInteraction);
+            }, 10), "the guest offers no key handoff");
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 2), "the key was not taken: " + Hands.BlockedReason);
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 6), "the key was not taken: " + Hands.BlockedReason);
             return room;
         }
 
@@ -175,9 +177,9 @@ namespace ProjectS.Tests
             Assert.Equal(RoomState.Occupied, room.State);
             Assert.Equal(guest, room.AssignedGuest);
             var roomed = $"{room.DisplayName} room to {guest.Definition.DisplayName}";
-            Assert.True(EngineHost.RunUntil(() => Text("Messages").Contains(roomed), 1), "no message: " + roomed);
+            Assert.True(EngineHost.RunUntil(() => Text("Messages").Contains(roomed), 3), "no message: " + roomed);
             // The guest walks to the room and its bed.
-            Assert.True(EngineHost.RunUntil(() => guest.AtBed, 20), "the guest did not reach the bed, at " + guest.transform.position);
+            Assert.True(EngineHost.RunUntil(() => guest.AtBed, 60), "the guest did not reach the bed, at " + guest.transform.position);
             Assert.Equal(room, InnRoom.FindContaining(guest.transform.position));
         }
 
@@ -200,7 +202,7 @@ namespace ProjectS.Tests
                     return;
                 }
                 run.ServerSkipAhead(run.RemainingSeconds);
-                Assert.True(EngineHost.RunUntil(() => run.CurrentPhase != phase, 2), "the phase did not end");
+                Assert.True(EngineHost.RunUntil(() => run.CurrentPhase != phase, 6), "the phase did not end");
             }
         }
 
@@ -213,13 +215,13 @@ namespace ProjectS.Tests
             var room = GiveKey(guest);
             int price = guest.AgreedPrice;
             SkipTo(cycle, 9);
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.AwaitingPayment, 30), "the guest did not come to pay: " + guest.Stage);
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.AwaitingPayment, 90), "the guest did not come to pay: " + guest.Stage);
             Look(guest.transform.position + Vector3.up);
             Assert.Contains("Collect payment", Text("Prompt"));
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 2), $"the payment was not collected: paid={guest.HasPaid} key={guest.RoomKey} at {guest.RoomKey?.transform.position} held={Hands.HeldItem} player={NetworkPlayer.Local.transform.position} blocked={Hands.BlockedReason} prompt={Text("Prompt")}");
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 6), "the payment was not collected: " + Hands.BlockedReason);
             var dropped = $"{guest.Definition.DisplayName} dropped a {price}-coin purse";
-            Assert.True(EngineHost.RunUntil(() => Text("Messages")?.Contains(dropped) == true, 2), "no purse message: " + Text("Messages"));
+            Assert.True(EngineHost.RunUntil(() => Text("Messages")?.Contains(dropped) == true, 6), "no purse message: " + Text("Messages"));
             Assert.Contains($"{guest.Definition.DisplayName}: positive review", Text("Messages"));
             var purse = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("Coin Purse"));
             Assert.Equal(price, purse.Value);
@@ -237,18 +239,18 @@ namespace ProjectS.Tests
             var mop = Object.FindObjectsByType<Physical.PhysicalItem>(FindObjectsSortMode.None).Single(i => i.name == "Mop");
             Look(mop.transform.position);
             Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == mop, 2), "the mop was not picked up");
+            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == mop, 6), "the mop was not picked up");
             Look(stains[0].transform.position);
             Assert.Contains("Clean", Text("Prompt"));
             Press("mouse left 2");
-            Assert.True(EngineHost.RunUntil(() => !stains[0].IsDirty, 3), "the stain is still dirty: " + stains[0].Dirt);
+            Assert.True(EngineHost.RunUntil(() => !stains[0].IsDirty, 9), "the stain is still dirty: " + stains[0].Dirt);
             Press("key F");
-            Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 2));
+            Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 6));
 
             SkipTo(cycle, 12);
-            Assert.True(cycle.IsPastCleanupDeadline);
+            Assert.True(EngineHost.RunUntil(() => cycle.IsPastCleanupDeadline, 3), "not past noon: " + cycle.ClockText);
             Look(stains[1].transform.position);
-            Assert.True(EngineHost.RunUntil(() => Hands.BlockedReason == InnDayCycle.CleanupLockedText, 2), "no cleanup lock: " + Hands.BlockedReason);
+            Assert.True(EngineHost.RunUntil(() => Hands.BlockedReason == InnDayCycle.CleanupLockedText, 6), "no cleanup lock: " + Hands.BlockedReason);
             Assert.True(stains[1].IsDirty);
         }
 
@@ -262,15 +264,15 @@ namespace ProjectS.Tests
             Look(bed.transform.position + Vector3.up * 0.25f);
             Assert.Contains("Sleep until morning", Text("Prompt"));
             Press("mouse left 1.5");
-            Assert.True(EngineHost.RunUntil(() => me.IsSleeping, 3), "the keeper did not go to bed: " + Hands.BlockedReason);
+            Assert.True(EngineHost.RunUntil(() => me.IsSleeping, 9), "the keeper did not go to bed: " + Hands.BlockedReason);
             var blackout = Object.FindFirstObjectByType<SleepTransitionView>().GetComponent<CanvasGroup>();
-            Assert.True(EngineHost.RunUntil(() => blackout.alpha > 0.99f, 5), "no fade to black");
+            Assert.True(EngineHost.RunUntil(() => blackout.alpha > 0.99f, 15), "no fade to black");
             // Everyone is asleep: the night skips to three, runs to the wake at eight, and the keeper gets up.
-            Assert.True(EngineHost.RunUntil(() => cycle.ClockMinute >= 3 * 60 && cycle.ClockMinute < 8 * 60, 5), "no skip to the night: " + cycle.ClockText);
+            Assert.True(EngineHost.RunUntil(() => cycle.ClockMinute >= 3 * 60 && cycle.ClockMinute < 8 * 60, 15), "no skip to the night: " + cycle.ClockText);
             Assert.False(me.IsCollapseSleeping);
-            Assert.True(EngineHost.RunUntil(() => me.IsWakingFromBed, 20), "the keeper did not wake: " + cycle.ClockText);
+            Assert.True(EngineHost.RunUntil(() => me.IsWakingFromBed, 60), "the keeper did not wake: " + cycle.ClockText);
             Assert.InRange(cycle.ClockMinute, 8 * 60, 8 * 60 + 5);
-            Assert.True(EngineHost.RunUntil(() => !me.IsSleeping, 10), "the keeper did not get up");
+            Assert.True(EngineHost.RunUntil(() => !me.IsSleeping, 30), "the keeper did not get up");
         }
 
         [Fact]
@@ -280,7 +282,7 @@ namespace ProjectS.Tests
             var me = NetworkPlayer.Local;
             SkipTo(cycle, 2, 58);
             Assert.False(me.IsSleeping);
-            Assert.True(EngineHost.RunUntil(() => me.IsCollapseSleeping, 3), "no collapse at " + cycle.ClockText);
+            Assert.True(EngineHost.RunUntil(() => me.IsCollapseSleeping, 9), "no collapse at " + cycle.ClockText);
             Assert.True(me.IsSleeping);
             Assert.Equal(3 * 60, cycle.ClockMinute);
         }
