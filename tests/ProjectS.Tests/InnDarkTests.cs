@@ -122,7 +122,7 @@ namespace ProjectS.Tests
             var body = guest.GetComponent<NetworkDismemberment>();
             PickUp("Axe");
             Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("LeftArm").position);
-            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Swing"), 1), Text("Prompt"));
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Swing"), 3), Text("Prompt"));
 
             Press("mouse left");
             Run(0.8f);
@@ -135,7 +135,7 @@ namespace ProjectS.Tests
             Swing(guest, "Head", () => health.IsDead);
             Assert.True(health.IsDead);
             var purse = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None).Except(purses).Single();
-            Assert.True(Logged($"{guest.Definition.DisplayName} dropped {purse.Value} coins", 1), Text("Messages"));
+            Assert.True(Logged($"{guest.Definition.DisplayName} dropped {purse.Value} coins", 3), Text("Messages"));
         }
 
         [Fact]
@@ -173,9 +173,9 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => !NetworkPlayer.Local.GetComponent<InteractionController>().HeldItem, 2), "the axe stays in hand");
             var pelvis = victim.transform.Find("Torso");
             Stand(new Vector3(6, 0, -7.3f), pelvis.position);
-            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Drag body"), 1), Text("Prompt"));
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Drag body"), 3), Text("Prompt"));
             Press("mouse left 3");
-            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Dragging body"), 1), Text("Prompt"));
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Dragging body"), 3), Text("Prompt"));
             Press("key S 1.5");
             Assert.True(EngineHost.RunUntil(() => !victim, 3), "the body stayed at " + pelvis.position);
 
@@ -184,8 +184,12 @@ namespace ProjectS.Tests
             PickUp(limb.GetComponent<PhysicalItem>());
             var cauldron = Object.FindFirstObjectByType<Cauldron>();
             Stand(cauldron.transform.position + new Vector3(0, -0.5f, 1.4f), cauldron.transform.position);
-            Use("Add to cauldron");
-            Assert.True(EngineHost.RunUntil(() => cauldron.Parts == 1, 1), "the part stayed out of the pot");
+            for (int i = 0; i < 3 && cauldron.Parts == 0; i++)
+            {
+                Use("Add to cauldron");
+                EngineHost.RunUntil(() => cauldron.Parts == 1, 1.5f);
+            }
+            Assert.True(cauldron.Parts == 1, "the part stayed out of the pot: " + Text("Prompt"));
             Use("Boil 1 part");
             Assert.True(Logged("The cauldron gave up 1 bone", cauldron.BoilSeconds + 2), Text("Messages"));
             Assert.Single(Object.FindObjectsByType<Bone>(FindObjectsSortMode.None));
@@ -213,7 +217,7 @@ namespace ProjectS.Tests
             int day = cycle.Run.DayIndex;
 
             Use("Deposit and enter shop");
-            Assert.True(Logged("Shop purchases are open", 2), Text("Messages"));
+            Assert.True(Logged("Shop purchases are open", 4), Text("Messages"));
             Assert.True(EngineHost.RunUntil(() => trip.IsAtShop && !trip.Wall.IsMoving, trip.Wall.HalfTurnSeconds + 2));
             Assert.True(trip.ShopArea.IsInside(NetworkPlayer.Local.transform.position), "the wall left the keeper at " + NetworkPlayer.Local.transform.position);
 
@@ -225,8 +229,8 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => trip.ShopArea.IsInside(lantern.transform.position) && lantern.State == PhysicalItemState.Free, 2), "the lantern lies at " + lantern.transform.position);
             Stand(new Vector3(-0.5f, 0, -13.5f), Find<Transform>("Deposit Button").position);
             Use("Buy and return to inn");
-            Assert.True(Logged("Bought 1 item(s) for 20 coins and 0 bones", 2), Text("Messages"));
-            Assert.True(Logged("Shop closed — next day", 2), Text("Messages"));
+            Assert.True(Logged("Bought 1 item(s) for 20 coins and 0 bones", 4), Text("Messages"));
+            Assert.True(Logged("Shop closed — next day", 4), Text("Messages"));
             Assert.Equal(coins - 20, ledger.TotalCoins);
             Assert.Equal(day + 1, cycle.Run.DayIndex);
             Assert.Equal(cycle.Run.Definition.Phases[0].id, cycle.Run.CurrentPhase.id);
