@@ -61,9 +61,12 @@ namespace ProjectS.Tests
             player.GetComponent<CharacterController>().enabled = false;
             player.transform.position = item.transform.position + new Vector3(0, 0, 1.2f) - Vector3.up * item.transform.position.y;
             player.GetComponent<CharacterController>().enabled = true;
-            Look(item.transform.position);
             var hands = player.GetComponent<InteractionController>();
-            EngineHost.RunUntil(() => Text("Prompt").Contains("Pick up"), 3);
+            for (int i = 0; i < 15 && !Text("Prompt").Contains("Pick up"); i++)
+            {
+                Look(item.transform.position);
+                Run(0.2f);
+            }
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => hands.HeldItem == item, 2), "no pickup of " + name + " at " + item.transform.position + ": " + Text("Prompt") + " " + hands.HeldItem
                 + string.Join(",", Physics.RaycastAll(hands.AimRay, 5).Select(h => h.collider.name + "@" + h.point)) + " from " + hands.AimRay.origin + " blocked=" + hands.BlockedReason + " can=" + item.CanInteractAt(hands, item.transform.position, out var why) + why);
@@ -124,8 +127,7 @@ namespace ProjectS.Tests
             Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("LeftArm").position);
             Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Swing"), 3), Text("Prompt"));
 
-            Press("mouse left");
-            Run(0.8f);
+            Swing(guest, "LeftArm", () => health.PartHealth(DismembermentRegion.LeftArm) < health.MaximumLimbHealth);
             Assert.InRange(health.PartHealth(DismembermentRegion.LeftArm), 1f, health.MaximumLimbHealth - 1f);
             Swing(guest, "LeftArm", () => body.IsSevered(DismembermentRegion.LeftArm));
             Assert.Equal(0f, health.PartHealth(DismembermentRegion.LeftArm));
