@@ -215,14 +215,20 @@ namespace ProjectS.Tests
             var room = GiveKey(guest);
             int price = guest.AgreedPrice;
             SkipTo(cycle, 9);
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.AwaitingPayment, 90), "the guest did not come to pay: " + guest.Stage);
+            // The HUD's lines last two seconds: each is watched for while the checkout goes on.
+            var review = $"{guest.Definition.DisplayName}: positive review";
+            bool reviewed = false;
+            bool Shows(string line) => Text("Messages")?.Contains(line) == true;
+            bool Watching(bool done) { reviewed |= Shows(review); return done; }
+            Assert.True(EngineHost.RunUntil(() => Watching(guest.Stage == GuestStage.AwaitingPayment), 90),
+                "the guest did not come to pay: " + guest.Stage);
             Look(guest.transform.position + Vector3.up);
             Assert.Contains("Collect payment", Text("Prompt"));
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 6), "the payment was not collected: " + Hands.BlockedReason);
             var dropped = $"{guest.Definition.DisplayName} dropped a {price}-coin purse";
-            Assert.True(EngineHost.RunUntil(() => Text("Messages")?.Contains(dropped) == true, 6), "no purse message: " + Text("Messages"));
-            Assert.Contains($"{guest.Definition.DisplayName}: positive review", Text("Messages"));
+            Assert.True(EngineHost.RunUntil(() => Watching(Shows(dropped)), 6), "no purse message: " + Text("Messages"));
+            Assert.True(reviewed, "no review");
             var purse = Object.FindObjectsByType<CurrencyItem>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("Coin Purse"));
             Assert.Equal(price, purse.Value);
             // The room key came back to the keeper's hand.

@@ -113,7 +113,6 @@ namespace UnityEngine.Rendering
         public bool loadMaxCellsPerFrame { get; set; }
         public void EnableMaxCellStreaming(bool value) => loadMaxCellsPerFrame = value;
         public void PerformPendingOperations() { }
-
         public void BlendLightingScenario(string otherScenario, float blendingFactor) { }
     }
 }
