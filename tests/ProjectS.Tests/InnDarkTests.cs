@@ -9,7 +9,6 @@ using Session;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
 namespace ProjectS.Tests
@@ -17,8 +16,6 @@ namespace ProjectS.Tests
     // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs part 2's jobs there.
     public sealed class InnDarkTests : EngineTest
     {
-        readonly ITestOutputHelper output;
-        public InnDarkTests(ITestOutputHelper output) => this.output = output;
 
         static InnDayCycle EnterInn()
         {
@@ -29,6 +26,11 @@ namespace ProjectS.Tests
                 && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
             var cycle = Object.FindFirstObjectByType<InnDayCycle>();
             Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
+            // Only the guests a test brings in stand in the inn: the schedule's arrivals stay away.
+            var director = Object.FindFirstObjectByType<GuestDirector>();
+            director.enabled = false;
+            foreach (var guest in director.Live.ToArray()) guest.Despawn();
+            EngineHost.Frame();
             return cycle;
         }
 
@@ -50,17 +52,21 @@ namespace ProjectS.Tests
         static void Run(float seconds) => EngineHost.RunUntil(() => false, seconds);
 
         // Walks the keeper next to a point and picks up what lies there.
-        static PhysicalItem PickUp(string name)
+        static PhysicalItem PickUp(string name) => PickUp(Find<PhysicalItem>(name));
+
+        static PhysicalItem PickUp(PhysicalItem item)
         {
-            var item = Find<PhysicalItem>(name);
+            var name = item.name;
             var player = NetworkPlayer.Local;
             player.GetComponent<CharacterController>().enabled = false;
             player.transform.position = item.transform.position + new Vector3(0, 0, 1.2f) - Vector3.up * item.transform.position.y;
             player.GetComponent<CharacterController>().enabled = true;
             Look(item.transform.position);
-            Run(0.2f);
+            var hands = player.GetComponent<InteractionController>();
+            EngineHost.RunUntil(() => Text("Prompt").Contains("Pick up"), 3);
             Press("mouse left");
-            Run(0.5f);
+            Assert.True(EngineHost.RunUntil(() => hands.HeldItem == item, 2), "no pickup of " + name + " at " + item.transform.position + ": " + Text("Prompt") + " " + hands.HeldItem
+                + string.Join(",", Physics.RaycastAll(hands.AimRay, 5).Select(h => h.collider.name + "@" + h.point)) + " from " + hands.AimRay.origin + " blocked=" + hands.BlockedReason + " can=" + item.CanInteractAt(hands, item.transform.position, out var why) + why);
             return item;
         }
 
@@ -78,9 +84,20 @@ namespace ProjectS.Tests
         {
             var guest = director.ServerSpawnGuest();
             EngineHost.Frame();
-            guest.GetComponent<UnityEngine.AI.NavMeshAgent>().isStopped = true;
+            var agent = guest.GetComponent<UnityEngine.AI.NavMeshAgent>();
+            agent.Warp(at);
+            agent.speed = 0;
             guest.transform.SetPositionAndRotation(at, Quaternion.Euler(0, yaw, 0));
             return guest;
+        }
+
+        // Presses the mouse button the prompt names for an action, once the prompt offers it.
+        static void Use(string action, string hold = "")
+        {
+            System.Text.RegularExpressions.Match match = null;
+            Assert.True(EngineHost.RunUntil(() => (match = System.Text.RegularExpressions.Regex.Match(Text("Prompt") + " " + Text("Context"),
+                @"\[(Left|Right) Click\]</color></b> - " + action)).Success, 2), action + " is not offered: " + Text("Prompt") + " / " + Text("Context"));
+            Press("mouse " + match.Groups[1].Value.ToLowerInvariant() + hold);
         }
 
         static bool Logged(string text, float seconds) => EngineHost.RunUntil(() => (Text("Messages") ?? "").Contains(text), seconds);
@@ -105,7 +122,7 @@ namespace ProjectS.Tests
             var body = guest.GetComponent<NetworkDismemberment>();
             PickUp("Axe");
             Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("LeftArm").position);
-            Assert.Contains("Swing", Text("Prompt"));
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Swing"), 1), Text("Prompt"));
 
             Press("mouse left");
             Run(0.8f);
@@ -132,7 +149,7 @@ namespace ProjectS.Tests
             Swing(victim, "LeftArm", () => victim.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
             var knowledge = witness.GetComponent<GuestKnowledge>();
             Assert.True(EngineHost.RunUntil(() => knowledge.HasConfirmedCrime, 5), "the witness saw nothing: " + knowledge.State);
-            witness.GetComponent<UnityEngine.AI.NavMeshAgent>().isStopped = false;
+            witness.GetComponent<UnityEngine.AI.NavMeshAgent>().speed = 3.5f;
 
             Assert.True(Logged($"{witness.Definition.DisplayName} escaped. Royal guards surround the inn.", 40), "no escape: " + witness.transform.position);
             Assert.True(Logged("The royal guards arrest everyone in the inn.", 5));
@@ -140,6 +157,141 @@ namespace ProjectS.Tests
             Assert.Equal(RunFailureCategory.GuestEscape, cycle.Run.FailureCategory);
             Run(0.2f);
             Assert.Equal(GameOverCopy.Get(RunFailureCategory.GuestEscape, cycle.Run.FailureVariant).Title, Text("Game Over Title"));
+        }
+
+        [Fact]
+        public void BodiesGoInTheDitchAndPartsBoilIntoBones()
+        {
+            EnterInn();
+            var victim = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(6, 0, -5.5f), 0);
+            var health = victim.GetComponent<NetworkHealth>();
+            PickUp("Axe");
+            Swing(victim, "LeftArm", () => victim.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
+            Swing(victim, "Head", () => health.IsDead);
+            Assert.True(health.IsDead, "the victim lives");
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => !NetworkPlayer.Local.GetComponent<InteractionController>().HeldItem, 2), "the axe stays in hand");
+            var pelvis = victim.transform.Find("Torso");
+            Stand(new Vector3(6, 0, -7.3f), pelvis.position);
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Drag body"), 1), Text("Prompt"));
+            Press("mouse left 3");
+            Assert.True(EngineHost.RunUntil(() => Text("Prompt").Contains("Dragging body"), 1), Text("Prompt"));
+            Press("key S 1.5");
+            Assert.True(EngineHost.RunUntil(() => !victim, 3), "the body stayed at " + pelvis.position);
+
+            Run(3f);
+            var limb = Object.FindFirstObjectByType<DetachedBodyPart>();
+            PickUp(limb.GetComponent<PhysicalItem>());
+            var cauldron = Object.FindFirstObjectByType<Cauldron>();
+            Stand(cauldron.transform.position + new Vector3(0, -0.5f, 1.4f), cauldron.transform.position);
+            Use("Add to cauldron");
+            Assert.True(EngineHost.RunUntil(() => cauldron.Parts == 1, 1), "the part stayed out of the pot");
+            Use("Boil 1 part");
+            Assert.True(Logged("The cauldron gave up 1 bone", cauldron.BoilSeconds + 2), Text("Messages"));
+            Assert.Single(Object.FindObjectsByType<Bone>(FindObjectsSortMode.None));
+        }
+
+        // The run at its money delivery, as the host's regression fixture sets it.
+        static ShopTrip Delivery(InnDayCycle cycle)
+        {
+            var phases = cycle.Run.Definition.Phases;
+            Assert.True(cycle.Run.ServerSetPhase(Enumerable.Range(0, phases.Count).First(i => phases[i].id == ShopTrip.DeliveryPhaseId)));
+            var trip = Object.FindFirstObjectByType<ShopTrip>();
+            Assert.True(trip.IsDeliveryPhase);
+            Stand(new Vector3(0.5f, 0, -10), Find<Transform>("Deposit Button").position);
+            return trip;
+        }
+
+        [Fact]
+        public void RentPaidOpensTheShopAndLeavingStartsTheNextDay()
+        {
+            var cycle = EnterInn();
+            var ledger = Object.FindFirstObjectByType<InnLedger>();
+            var trip = Delivery(cycle);
+            var quota = Object.FindFirstObjectByType<QuotaRequirement>();
+            ledger.ServerEarn(Mathf.RoundToInt(quota.CurrentPeriod.targetAmount) + 15);
+            int day = cycle.Run.DayIndex;
+
+            Use("Deposit and enter shop");
+            Assert.True(Logged("Shop purchases are open", 2), Text("Messages"));
+            Assert.True(EngineHost.RunUntil(() => trip.IsAtShop && !trip.Wall.IsMoving, trip.Wall.HalfTurnSeconds + 2));
+            Assert.True(trip.ShopArea.IsInside(NetworkPlayer.Local.transform.position), "the wall left the keeper at " + NetworkPlayer.Local.transform.position);
+
+            int coins = ledger.TotalCoins;
+            var lantern = Object.FindObjectsByType<ShopMerchandise>(FindObjectsSortMode.None).Select(m => m.Item).First(i => i && i.name.StartsWith("Lantern"));
+            PickUp(lantern);
+            Stand(new Vector3(-1, 0, -13.5f), new Vector3(-1, 0.5f, -15));
+            Press("key F");
+            Assert.True(EngineHost.RunUntil(() => trip.ShopArea.IsInside(lantern.transform.position) && lantern.State == PhysicalItemState.Free, 2), "the lantern lies at " + lantern.transform.position);
+            Stand(new Vector3(-0.5f, 0, -13.5f), Find<Transform>("Deposit Button").position);
+            Use("Buy and return to inn");
+            Assert.True(Logged("Bought 1 item(s) for 20 coins and 0 bones", 2), Text("Messages"));
+            Assert.True(Logged("Shop closed — next day", 2), Text("Messages"));
+            Assert.Equal(coins - 20, ledger.TotalCoins);
+            Assert.Equal(day + 1, cycle.Run.DayIndex);
+            Assert.Equal(cycle.Run.Definition.Phases[0].id, cycle.Run.CurrentPhase.id);
+        }
+
+        [Fact]
+        public void RentMissedEndsTheRunAndRestartGivesAFreshOne()
+        {
+            var cycle = EnterInn();
+            var ledger = Object.FindFirstObjectByType<InnLedger>();
+            var quota = Object.FindFirstObjectByType<QuotaRequirement>();
+            Delivery(cycle);
+            Use("Deposit and enter shop");
+            string text = ShopTrip.QuotaFailureText(ledger.TodayIncome, Mathf.RoundToInt(quota.CurrentPeriod.targetAmount));
+            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Failed, 5), "the run goes on");
+            Assert.Equal(RunFailureCategory.UnpaidRent, cycle.Run.FailureCategory);
+            Assert.Equal(text, cycle.Run.FailureReason);
+            Run(0.2f);
+            var copy = GameOverCopy.Get(RunFailureCategory.UnpaidRent, cycle.Run.FailureVariant, text);
+            Assert.Equal(copy.Title, Text("Game Over Title"));
+            Assert.Equal(copy.Body, Text("Game Over Body"));
+
+            Press("key Escape");
+            Press("click Restart");
+            EngineHost.RunUntil(() => false, 0.2f);
+            if (Text("Question") == Debugging.PauseMenuView.RestartConfirmation) Press("click Confirm");
+            Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<InnDayCycle>() is { } fresh && fresh != cycle
+                && fresh.Run.State == RunState.Running, 30), "no fresh run");
+            Assert.Equal(cycle.Run.Definition.StartingDay, Object.FindFirstObjectByType<InnDayCycle>().Run.DayIndex);
+        }
+
+        // Starts the program with the game's flags, as an operator would, and returns it once it has ended.
+        System.Diagnostics.Process Program(int seconds, params string[] args)
+        {
+            string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+            var info = new System.Diagnostics.ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            info.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
+            foreach (var arg in args) info.ArgumentList.Add(arg);
+            info.Environment["PROJECTS_DATA_PATH"] = data;
+            var process = System.Diagnostics.Process.Start(info);
+            process.StandardOutput.ReadToEndAsync();
+            process.StandardError.ReadToEndAsync();
+            if (!process.WaitForExit(seconds * 1000)) process.Kill(true);
+            process.WaitForExit();
+            return process;
+        }
+
+        [Fact]
+        public void BenchmarkMeasuresTheInnAndWritesItsResults()
+        {
+            string output = System.IO.Path.Combine(data, "bench");
+            using var program = Program(90, "-innBenchmark", "-innSeconds", "2", "-innWarmup", "1", "-innOutput", output);
+            Assert.Equal(0, program.ExitCode);
+            string name = System.IO.Path.Combine(output, "baseline-day-reception-0");
+            var result = JsonUtility.FromJson<InnPerformanceBenchmark.Result>(System.IO.File.ReadAllText(name + ".json"));
+            Assert.Equal("complete", result.status);
+            Assert.Equal(7, result.guests);
+            Assert.True(result.means[Array.IndexOf(result.counters, "Standard Draw Calls Count")] >= 10);
+            Assert.Equal(result.frames + 1, System.IO.File.ReadAllLines(name + ".csv").Length);
+            var png = System.IO.File.ReadAllBytes(name + ".png");
+            Assert.Equal(result.width, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
+            Assert.Equal(result.height, png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]);
         }
     }
 }
