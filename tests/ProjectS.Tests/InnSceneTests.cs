@@ -155,12 +155,16 @@ namespace ProjectS.Tests
             Look(key.transform.position);
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 6), "the key was not picked up");
-            // The guest keeps following: the view follows it until the handoff is what it aims at.
+            // The guest follows up to the counter's boundary in front of the keeper; the view follows it until the
+            // handoff is what it aims at.
+            Assert.True(EngineHost.RunUntil(() => Vector3.Distance(guest.transform.position, NetworkPlayer.Local.transform.position) < 2.8f, 20),
+                "the guest did not follow: " + guest.Stage + " at " + guest.transform.position);
             Assert.True(EngineHost.RunUntil(() =>
             {
                 Look(guest.transform.position + Vector3.up);
                 return Hands.CurrentOptions.Any(option => option.Target is GiveKeyInteraction);
-            }, 10), "the guest offers no key handoff");
+            }, 20), $"the guest offers no key handoff: {guest.Stage} at {guest.transform.position}, options "
+                + string.Join(", ", Hands.CurrentOptions.Select(option => option.Target)));
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 6), "the key was not taken: " + Hands.BlockedReason);
             return room;
