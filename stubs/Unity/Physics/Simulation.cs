@@ -78,9 +78,10 @@ namespace UnityEngine
                     Bounds b = c.bounds;
                     if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z || Ignored(c, body)) continue;
                     float top = b.max.y;
-                    // A kinematic body's collider (a moving, tilting deck) also holds what its motion sank a little into its bounds.
+                    // A kinematic body's collider (a moving, tilting deck) also holds a slow body its motion sank a little
+                    // into its bounds; a fast one (a shot) still meets its side.
                     var platform = owners[i];
-                    float reach = platform && platform.isKinematic ? .35f : 1e-4f;
+                    float reach = platform && platform.isKinematic && v.sqrMagnitude < 9f ? .35f : 1e-4f;
                     if (top <= own.min.y + reach && top >= own.min.y + step.y - 1e-4f && top > floor)
                     {
                         floor = top;
