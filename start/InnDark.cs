@@ -139,7 +139,7 @@ namespace Start
         void Tools()
         {
             int slot = 0;
-            Vector3 At() => new Vector3(-4.5f + slot++ * 0.9f, 0.05f, -6f);
+            Vector3 At() => new Vector3(-4.5f + slot++ * 0.9f, 0.45f, -6f);
             var axe = Item("Axe", At(), InnData.Item("Axe", blade), new Vector3(0.1f, 0.8f, 0.1f)).gameObject;
             axe.Add<MeleeInteraction>().Set("damage", 40f);
             axe.Add<SeveringToolInteraction>();
@@ -148,8 +148,10 @@ namespace Start
             knife.Add<MeleeInteraction>().Set("damage", 25f);
             knife.Add<EmbeddedWeapon>();
             Item("Pistol", At(), InnData.Item("Pistol"), new Vector3(0.05f, 0.15f, 0.25f)).gameObject.Add<FirearmInteraction>();
+            // The rope lies within reach of where the keepers come in, by the counter.
             foreach (var (name, effect) in new[] { ("Rope", VictimToolEffect.Bind), ("Gag", VictimToolEffect.Silence), ("Sleep Potion", VictimToolEffect.DeepSleep) })
-                Item(name, At(), InnData.Item(name), new Vector3(0.2f, 0.1f, 0.2f)).gameObject.Add<VictimToolInteraction>().Set("effect", effect);
+                Item(name, name == "Rope" ? new Vector3(0.6f, 0.1f, 0.9f) : At(), InnData.Item(name), new Vector3(0.2f, 0.1f, 0.2f)).gameObject
+                    .Add<VictimToolInteraction>().Set("effect", effect);
             foreach (PotionEffect effect in System.Enum.GetValues(typeof(PotionEffect)))
             {
                 var potion = Item(effect + " Potion", At(), InnData.Item(effect + " Potion"), new Vector3(0.1f, 0.2f, 0.1f));
