@@ -46,7 +46,7 @@ namespace Start
             session.Add<LorrenixShop>().stock = new[] { data.cannon, data.betterSail, data.harpoon, data.cargoExpansion };
             session.Add<LorrenixPresentation>().hudPrefab = Hud();
 
-            // The sea, its weather and the voyage's world follow the ship through both environments.
+            // The sea and the voyage's world follow the ship through both environments.
             var sea = Go("Sea");
             sea.Add<MeshFilter>();
             sea.Add<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Lorrenix/Sea")) { name = "Sea" };
@@ -54,8 +54,10 @@ namespace Start
             water.config = data.config;
             water.physicsTest = physicsTest;
             sea.Add<LorrenixSeaEffects>();
-            var weather = Go("Weather").Add<LorrenixWeather>();
+            // The weather and its presentation sit on the session, where the driver and the presentation look them up.
+            var weather = session.Add<LorrenixWeather>();
             weather.profiles = data.weather;
+            session.Add<LorrenixWeatherPresentation>();
             Go("Voyage World").Add<LorrenixVoyageWorld>().navigationPrefabs =
                 new[] { data.compass.prefab, data.map.prefab, data.spyglass.prefab };
 
@@ -194,7 +196,6 @@ namespace Start
             dock.Add<BoxCollider>().size = new Vector3(12, 1, 12);
             dock.Add<LorrenixLand>();
             Sign(dock.transform, "Receiving area");
-            Go("Weather Presentation").Add<LorrenixWeatherPresentation>();
             Delivery(dock.transform);
         }
 
