@@ -16,16 +16,9 @@ namespace ProjectS.Tests
     // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs part 2's jobs there.
     public sealed class InnDarkTests : EngineTest
     {
-
         static InnDayCycle EnterInn()
         {
-            BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && Text("Status") == "Offline", "the menu did not appear");
-            Press("click Dwarf Inn");
-            Press("click Solo");
-            Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.InGame
-                && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
-            var cycle = Object.FindFirstObjectByType<InnDayCycle>();
-            Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 5), "the inn's run did not start");
+            var cycle = InnSceneTests.EnterInn();
             // Only the guests a test brings in stand in the inn: the schedule's arrivals stay away.
             var director = Object.FindFirstObjectByType<GuestDirector>();
             director.enabled = false;
@@ -34,7 +27,7 @@ namespace ProjectS.Tests
             return cycle;
         }
 
-        static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
+        static string Text(string name) => InnSceneTests.Text(name);
 
         static T Find<T>(string name) where T : Component =>
             Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(c => c.name == name);

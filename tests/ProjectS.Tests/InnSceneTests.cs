@@ -15,7 +15,7 @@ namespace ProjectS.Tests
     // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs the inn's jobs there.
     public sealed class InnSceneTests : EngineTest
     {
-        static InnDayCycle EnterInn()
+        internal static InnDayCycle EnterInn()
         {
             BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && Text("Status") == "Offline", "the menu did not appear");
             Press("click Dwarf Inn");
@@ -28,7 +28,7 @@ namespace ProjectS.Tests
             return cycle;
         }
 
-        static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
+        internal static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
 
         // Turns the local player and its camera until the view points at a point, as the mouse would.
         static void Look(Vector3 target)
