@@ -103,13 +103,7 @@ namespace PurrNet
 
         private void ClientSendMessage(Msg type, Action<BinaryWriter> body, bool reliable = true)
         {
-            if (!_activeTransport) return;
-            var stream = new MemoryStream();
-            var writer = new BinaryWriter(stream);
-            writer.Write((byte)type);
-            body(writer);
-            writer.Flush();
-            _activeTransport.ClientSend(stream.ToArray(), reliable);
+            if (_activeTransport) _activeTransport.ClientSend(Message(type, body), reliable);
         }
 
         // ---------------------------------------------------------------- receiving

@@ -434,13 +434,18 @@ namespace PurrNet
 
         private void Send(Peer peer, Msg type, Action<BinaryWriter> body, bool reliable = true)
         {
-            if (!_activeTransport) return;
+            if (_activeTransport) _activeTransport.ServerSend(peer.connection, Message(type, body), reliable);
+        }
+
+        // One message: its type byte, then what body writes.
+        private static byte[] Message(Msg type, Action<BinaryWriter> body)
+        {
             var stream = new MemoryStream();
             var writer = new BinaryWriter(stream);
             writer.Write((byte)type);
             body(writer);
             writer.Flush();
-            _activeTransport.ServerSend(peer.connection, stream.ToArray(), reliable);
+            return stream.ToArray();
         }
 
         // ---------------------------------------------------------------- client side
