@@ -257,31 +257,12 @@ namespace ProjectS.Tests
             Assert.Equal(cycle.Run.Definition.StartingDay, Object.FindFirstObjectByType<InnDayCycle>().Run.DayIndex);
         }
 
-        // Starts the program with the game's flags, as an operator would, and returns it once it has ended.
-        System.Diagnostics.Process Program(int seconds, params string[] args)
-        {
-            string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
-            var info = new System.Diagnostics.ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-            };
-            info.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
-            foreach (var arg in args) info.ArgumentList.Add(arg);
-            info.Environment["PROJECTS_DATA_PATH"] = data;
-            var process = System.Diagnostics.Process.Start(info);
-            process.StandardOutput.ReadToEndAsync();
-            process.StandardError.ReadToEndAsync();
-            if (!process.WaitForExit(seconds * 1000)) process.Kill(true);
-            process.WaitForExit();
-            return process;
-        }
-
         [Fact]
         public void BenchmarkMeasuresTheInnAndWritesItsResults()
         {
             string output = System.IO.Path.Combine(data, "bench");
-            using var program = Program(90, "-innBenchmark", "-innSeconds", "2", "-innWarmup", "1", "-innOutput", output);
-            Assert.Equal(0, program.ExitCode);
+            using var program = new StartProgram(data, "-innBenchmark", "-innSeconds", "2", "-innWarmup", "1", "-innOutput", output);
+            Assert.Equal(0, program.WaitForExit(90));
             string name = System.IO.Path.Combine(output, "baseline-day-reception-0");
             var result = JsonUtility.FromJson<InnPerformanceBenchmark.Result>(System.IO.File.ReadAllText(name + ".json"));
             Assert.Equal("complete", result.status);

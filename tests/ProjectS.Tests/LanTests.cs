@@ -18,7 +18,7 @@ namespace ProjectS.Tests
     // composition, each joining program is a child process of the start program driven through its console.
     public sealed class LanTests : EngineTest
     {
-        readonly List<Program> programs = new();
+        readonly List<StartProgram> programs = new();
 
         public LanTests()
         {
@@ -168,60 +168,12 @@ namespace ProjectS.Tests
 
         // ---- the other programs ----
 
-        Program Launch(string name, bool wait = true)
+        StartProgram Launch(string name, bool wait = true)
         {
-            var program = new Program(Path.Combine(data, name));
+            var program = new StartProgram(Path.Combine(data, name));
             programs.Add(program);
             if (wait) Assert.True(Run(() => program.Saw("[Status] Offline"), 20), "the program did not reach its menu:\n" + program.Output);
             return program;
-        }
-
-        sealed class Program : IDisposable
-        {
-            readonly Process process;
-            readonly ConcurrentQueue<string> lines = new();
-
-            public Program(string dataPath)
-            {
-                Directory.CreateDirectory(dataPath);
-                string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
-                var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
-                {
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false,
-                };
-                info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
-                info.Environment["PROJECTS_DATA_PATH"] = dataPath;
-                process = new Process { StartInfo = info };
-                process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
-                process.ErrorDataReceived += (_, _) => { };
-                process.Start();
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-            }
-
-            public string Output => string.Join("\n", lines.Where(l => !l.StartsWith("[Session(Clone)")).TakeLast(40));
-
-            public bool Saw(string text) => lines.Any(l => l.Contains(text, StringComparison.Ordinal));
-
-            public void Send(params string[] commands)
-            {
-                foreach (var command in commands) process.StandardInput.WriteLine(command);
-                process.StandardInput.Flush();
-            }
-
-            public void Dispose()
-            {
-                try
-                {
-                    if (!process.HasExited) process.Kill(true);
-                    process.WaitForExit(5000);
-                }
-                catch (InvalidOperationException) { }
-                process.Dispose();
-            }
         }
     }
 }

@@ -202,74 +202,55 @@ namespace ProjectS.Tests
                 try { new System.Net.Sockets.UdpClient(5000).Dispose(); break; }
                 catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < until) { }
             var control = Path.Combine(data, "host.txt");
-            var lines = new ConcurrentQueue<string>();
-            string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
-            var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
-                { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
-            foreach (var arg in new[] { "--lorrenix-host", "--lorrenix-peers", "1", "--lorrenix-control", control }) info.ArgumentList.Add(arg);
-            info.Environment["PROJECTS_DATA_PATH"] = Path.Combine(data, "host");
-            using var program = new Process { StartInfo = info };
-            program.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
-            program.ErrorDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
-            program.Start();
-            program.BeginOutputReadLine();
-            program.BeginErrorReadLine();
-            try
+            using var program = new StartProgram(Path.Combine(data, "host"), "--lorrenix-host", "--lorrenix-peers", "1", "--lorrenix-control", control);
+            var lines = program.Lines;
+            string Seen(string pattern, int seconds = 60)
             {
-                string Seen(string pattern, int seconds = 60)
+                var until = DateTime.UtcNow.AddSeconds(seconds);
+                while (DateTime.UtcNow < until)
                 {
-                    var until = DateTime.UtcNow.AddSeconds(seconds);
-                    while (DateTime.UtcNow < until)
-                    {
-                        var line = lines.LastOrDefault(l => Regex.IsMatch(l, pattern));
-                        if (line != null) return line;
-                        if (lines.Any(l => l.StartsWith("[exception]"))) break;
-                        System.Threading.Thread.Sleep(100);
-                    }
-                    Assert.Fail($"no line like '{pattern}':\n" + string.Join("\n", lines.Where(l => !l.StartsWith("[") || l.StartsWith("[error]") || l.StartsWith("[Status]")).TakeLast(30)));
-                    return null;
+                    var line = lines.LastOrDefault(l => Regex.IsMatch(l, pattern));
+                    if (line != null) return line;
+                    if (lines.Any(l => l.StartsWith("[exception]"))) break;
+                    System.Threading.Thread.Sleep(100);
                 }
-                int n = 0;
-                void Command(string command)
-                {
-                    File.WriteAllText(control, $"{++n} {command}");
-                    Seen(Regex.Escape($"LORRENIX CLIENT command={n} {command}"));
-                }
-                Seen("^LORRENIX CLIENT joined=InGame peer=0");
-                Seen(@"^\[Objective\] Nassau: choose a contract");
-                Command("load");
-                Command("depart");
-                Command("hull-damage -1 -2 30");
-                Assert.Contains("leaks=1", Seen("^LORRENIX RECEIPT phase=Sailing"));
-                Command("berth");
-                Command("deliver");
-                Command("expect payment 0");
-                Command("finish");
-                var settled = Regex.Match(Seen(@"Shipment settled: \d+ delivered"), @"Shipment settled: (\d+) delivered, 0 destroyed, 0 missing\. Deaths 0\. Paid (\d+) coins\.");
-                Assert.True(settled.Success);
-                var paid = settled.Groups[2].Value;
-                Command("expect delivered " + settled.Groups[1].Value);
-                Command("expect payment " + paid);
-                Command("expect wallet " + paid);
-                Assert.Contains($"LORRENIX ASSERT wallet={paid} passed", lines);
-                Command("return");
-                Seen(@"Day 2 · 2 days left / Tribute " + paid + " / 120");
-                Command("expect day 2");
-                Command("tribute-credit second 0");
-                Command("tribute-credit third 0");
-                Command("expect failed 1");
-                Seen($"Blackbeard's Tribute missed: {paid}/120 coins earned in three days");
-                Command("restart");
-                Seen(@"Day 1 · 3 days left / Tribute 0 / 120");
-                Command("expect day 1");
-                Command("expect failed 0");
+                Assert.Fail($"no line like '{pattern}':\n" + string.Join("\n", lines.Where(l => !l.StartsWith("[") || l.StartsWith("[error]") || l.StartsWith("[Status]")).TakeLast(30)));
+                return null;
             }
-            finally
+            int n = 0;
+            void Command(string command)
             {
-                if (!program.HasExited) program.Kill(true);
-                program.WaitForExit(5000);
+                File.WriteAllText(control, $"{++n} {command}");
+                Seen(Regex.Escape($"LORRENIX CLIENT command={n} {command}"));
             }
+            Seen("^LORRENIX CLIENT joined=InGame peer=0");
+            Seen(@"^\[Objective\] Nassau: choose a contract");
+            Command("load");
+            Command("depart");
+            Command("hull-damage -1 -2 30");
+            Assert.Contains("leaks=1", Seen("^LORRENIX RECEIPT phase=Sailing"));
+            Command("berth");
+            Command("deliver");
+            Command("expect payment 0");
+            Command("finish");
+            var settled = Regex.Match(Seen(@"Shipment settled: \d+ delivered"), @"Shipment settled: (\d+) delivered, 0 destroyed, 0 missing\. Deaths 0\. Paid (\d+) coins\.");
+            Assert.True(settled.Success);
+            var paid = settled.Groups[2].Value;
+            Command("expect delivered " + settled.Groups[1].Value);
+            Command("expect payment " + paid);
+            Command("expect wallet " + paid);
+            Assert.Contains($"LORRENIX ASSERT wallet={paid} passed", lines);
+            Command("return");
+            Seen(@"Day 2 · 2 days left / Tribute " + paid + " / 120");
+            Command("expect day 2");
+            Command("tribute-credit second 0");
+            Command("tribute-credit third 0");
+            Command("expect failed 1");
+            Seen($"Blackbeard's Tribute missed: {paid}/120 coins earned in three days");
+            Command("restart");
+            Seen(@"Day 1 · 3 days left / Tribute 0 / 120");
+            Command("expect day 1");
+            Command("expect failed 0");
         }
     }
 }

@@ -145,7 +145,7 @@ namespace ProjectS.Tests
             Press("click Spectator");
             Press("click Host");
             Assert.True(Wait(() => session.State == SessionState.Lobby), "the host did not open a lobby (is UDP 5000 free?)");
-            using var player = new Child(Path.Combine(data, "player"));
+            using var player = new StartProgram(Path.Combine(data, "player"));
             Assert.True(Wait(() => player.Saw("[Status] Offline"), 20), player.Output);
             player.Send("type Username Gimli", "click Direct", "type Address 127.0.0.1:5000", "click Join");
             Assert.True(Wait(() => session.ActivePlayers.Count == 1, 15), player.Output);
@@ -167,42 +167,6 @@ namespace ProjectS.Tests
         {
             Environment.SetEnvironmentVariable("PROJECTS_LAN_BROADCAST", null);
             base.Dispose();
-        }
-
-        // A second start program, driven through its console.
-        sealed class Child : IDisposable
-        {
-            readonly Process process;
-            readonly ConcurrentQueue<string> lines = new();
-
-            public Child(string dataPath)
-            {
-                Directory.CreateDirectory(dataPath);
-                string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
-                var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
-                    { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-                info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ProjectS.Start.dll"));
-                info.Environment["PROJECTS_DATA_PATH"] = dataPath;
-                process = Process.Start(info);
-                process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
-                process.BeginOutputReadLine();
-            }
-
-            public string Output => string.Join("\n", lines.TakeLast(30));
-            public bool Saw(string text) => lines.Any(l => l.Contains(text, StringComparison.Ordinal));
-
-            public void Send(params string[] commands)
-            {
-                foreach (var command in commands) process.StandardInput.WriteLine(command);
-                process.StandardInput.Flush();
-            }
-
-            public void Dispose()
-            {
-                if (!process.HasExited) process.Kill(true);
-                process.WaitForExit(5000);
-                process.Dispose();
-            }
         }
 
         [Fact]
