@@ -130,13 +130,13 @@ namespace Start
             player.AddAction("Jump", InputActionType.Button, "<Keyboard>/space");
             player.AddAction("Sprint", InputActionType.Button, "<Keyboard>/leftShift");
             player.AddAction("Crouch", InputActionType.Button, "<Keyboard>/leftCtrl");
-            player.AddAction("EmoteWheel", InputActionType.Button, "<Keyboard>/g");
+            player.AddAction("EmoteWheel", InputActionType.Button, "<Keyboard>/e");
             player.AddAction("Mark", InputActionType.Button, "<Mouse>/middleButton");
             player.AddAction("PushToTalk", InputActionType.Button, "<Keyboard>/v");
             player.AddAction("MainInteract", InputActionType.Button, "<Mouse>/leftButton");
             player.AddAction("SecondaryInteract", InputActionType.Button, "<Mouse>/rightButton");
             player.AddAction("DropItem", InputActionType.Button, "<Keyboard>/q");
-            player.AddAction("ReleaseItem", InputActionType.Button, "<Keyboard>/f");
+            player.AddAction("ReleaseItem", InputActionType.Button, "<Keyboard>/f").AddBinding("<Keyboard>/g");
             player.AddAction("Holster", InputActionType.Button, "<Keyboard>/h");
             player.AddAction("Reload", InputActionType.Button, "<Keyboard>/r");
             player.AddAction("SecureCargo", InputActionType.Button, "<Keyboard>/e");

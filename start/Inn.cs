@@ -91,7 +91,17 @@ namespace Start
                 .Set("instantMarkerPrototype", instant).Set("rangedMarkerPrototype", ranged);
             var log = Ui("Messages", hud);
             log.Add<HudMessageLog>().Set("label", Text(log.transform, "Messages"));
-            Ui("Objective Markers", hud).Add<ObjectiveMarkersView>();
+            var markers = Ui("Objective Markers", hud).transform;
+            RectTransform Disc(string name, params string[] parts)
+            {
+                var disc = (RectTransform)Ui(name, markers).transform;
+                Ui("Backing", disc).Add<Image>();
+                foreach (var part in parts) Text(disc, part, part == "Mark" ? "!" : "");
+                return disc;
+            }
+            markers.gameObject.Add<ObjectiveMarkersView>().Set("markerPrototype", Disc("Marker", "Label", "Distance"))
+                .Set("tutorialPrototype", Disc("Tutorial Marker", "Label")).Set("alertPrototype", Disc("Alert", "Mark"))
+                .Set("statusPrototype", Disc("Status", "Mark"));
             var sleep = Ui("Sleep", hud);
             Ui("Countdown", sleep.transform).Add<SleepCountdownRing>();
             sleep.Add<SleepTransitionView>().Set("cycle", cycle).Set("blackout", sleep.Add<CanvasGroup>())

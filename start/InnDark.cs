@@ -148,9 +148,9 @@ namespace Start
             knife.Add<MeleeInteraction>().Set("damage", 25f);
             knife.Add<EmbeddedWeapon>();
             Item("Pistol", At(), InnData.Item("Pistol"), new Vector3(0.05f, 0.15f, 0.25f)).gameObject.Add<FirearmInteraction>();
-            // The rope lies within reach of where the keepers come in, by the counter.
+            // The rope lies by the counter, within reach of where the second keeper comes in.
             foreach (var (name, effect) in new[] { ("Rope", VictimToolEffect.Bind), ("Gag", VictimToolEffect.Silence), ("Sleep Potion", VictimToolEffect.DeepSleep) })
-                Item(name, name == "Rope" ? new Vector3(0.6f, 0.1f, 0.9f) : At(), InnData.Item(name), new Vector3(0.2f, 0.1f, 0.2f)).gameObject
+                Item(name, name == "Rope" ? new Vector3(1.2f, 0.1f, 1.25f) : At(), InnData.Item(name), new Vector3(0.2f, 0.1f, 0.2f)).gameObject
                     .Add<VictimToolInteraction>().Set("effect", effect);
             foreach (PotionEffect effect in System.Enum.GetValues(typeof(PotionEffect)))
             {

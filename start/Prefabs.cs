@@ -39,7 +39,20 @@ namespace Start
                 var motor = go.Add<PlayerMotor>().Set("actions", actions).Set("cameraPivot", pivot);
                 var presentation = go.Add<PlayerPresentation>().Set("cameraMotion", motion).Set("cameraPivot", pivot);
                 var interactions = go.Add<InteractionController>().Set("aim", camera.transform).Set("carryAnchor", carry);
-                var ragdoll = go.Add<NetworkRagdoll>();
+                // The ragdoll: a pelvis and a chest body under a physics root that is active only while down.
+                var physics = Go("Ragdoll", go.transform, false);
+                Rigidbody Body(string name, float height)
+                {
+                    var part = Go(name, physics.transform);
+                    part.transform.localPosition = new Vector3(0, height, 0);
+                    var body = part.Add<Rigidbody>();
+                    body.isKinematic = true;
+                    part.Add<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.3f);
+                    return body;
+                }
+                var bodies = new[] { Body("Pelvis", 0.9f), Body("Chest", 1.3f) };
+                var ragdoll = go.Add<NetworkRagdoll>().Set("physicsRoot", physics).Set("pelvis", bodies[0].transform)
+                    .Set("bodies", bodies).Set("bodyColliders", new Collider[] { bodies[0].GetComponent<Collider>(), bodies[1].GetComponent<Collider>() });
                 var dismemberment = go.Add<NetworkDismemberment>();
                 var handle = go.Add<RagdollHandle>();
                 var health = go.Add<NetworkHealth>();

@@ -124,9 +124,13 @@ namespace Start
             var go = Go("Player Spawner");
             var spawner = go.Add<PlayerSpawner>();
             spawner.playerPrefab = Prefabs.Player();
-            var point = Go("Spawn Point", go.transform);
-            point.transform.position = new Vector3(0, 1, 0);
-            spawner.spawnPoints = new List<Transform> { point.transform };
+            // One point a player, side by side: 0, 1.2 m right, 1.2 m left, 2.4 m right.
+            for (int i = 0; i < 4; i++)
+            {
+                var point = Go("Spawn Point " + i, go.transform);
+                point.transform.position = new Vector3((i % 2 == 0 ? -1.2f : 1.2f) * ((i + 1) / 2), 1, 0);
+                spawner.spawnPoints.Add(point.transform);
+            }
         }
     }
 }

@@ -126,7 +126,7 @@ namespace ProjectS.Tests
         {
             Look(guest.transform.position + Vector3.up * 1.2f);
             float angle = (int)(emote - 1) * 360f / 6 * Mathf.Deg2Rad;
-            Press("key G 1");
+            Press("key E 1");
             Press($"mouse {Mathf.Sin(angle) * 40:0} {Mathf.Cos(angle) * 40:0}");
             var motor = NetworkPlayer.Local.GetComponent<PlayerMotor>();
             Assert.True(EngineHost.RunUntil(() => !motor.IsEmoteWheelOpen, 5), "the emote wheel stayed open");

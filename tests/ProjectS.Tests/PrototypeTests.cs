@@ -175,7 +175,7 @@ namespace ProjectS.Tests
             PlaySolo();
             var local = NetworkPlayer.Local;
 
-            Press("key g 1");
+            Press("key e 1");
             Press("mouse 0 80");
             Assert.True(Wait(() => local.CurrentEmote == PlayerEmote.Wave), $"the wheel gave {local.CurrentEmote}");
 
