@@ -250,7 +250,8 @@ namespace Start
             door.transform.localPosition = new Vector3(-side * 3, 0, 0);
             var leaf = Go("Leaf", door.transform);
             leaf.Add<BoxCollider>().size = new Vector3(0.1f, 2, 1);
-            var doorway = door.Add<Door>().Set("leaf", leaf.transform).Set("keyTags", new List<ItemTag> { tag });
+            var doorway = door.Add<Door>().Set("leaf", leaf.transform).Set("keyTags", new List<ItemTag> { tag })
+                .Set("channel", Interaction.InteractionChannel.Main);
             var bed = Point("Bed " + id, ScriptableObject.CreateInstance<PointOfInterestType>(), go.transform.position + new Vector3(side, 0, 0), 1);
             var hook = Go("Key Hook " + id, go.transform);
             hook.transform.localPosition = new Vector3(-side * 2.5f, 1.5f, 1);
