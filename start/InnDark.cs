@@ -81,6 +81,11 @@ namespace Start
             go.Add<PainStimulusEmitter>().Set("stimulus", scream).Set("health", health).Set("dismemberment", dismemberment)
                 .Set("restraint", go.Add<ActorRestraint>());
             go.Add<ActorRestraintTarget>();
+            // The bonds as they show: a rope at the left wrist and the left ankle, the plunger in the mouth.
+            RestraintPresentation.Anchor Bond(RestraintFlags flag, int region) => new RestraintPresentation.Anchor
+                { region = regions[region].Item1, flag = flag, animated = bodies[region].transform, physical = bodies[region].transform };
+            go.Add<RestraintPresentation>().Set("anchors", new[] { Bond(RestraintFlags.Hands, 2), Bond(RestraintFlags.Feet, 4), Bond(RestraintFlags.Silenced, 1) })
+                .Set("plungerVisual", EngineHost.ComposePrefab(() => Go("Plunger Visual")));
             go.Add<GuestVocalAudio>();
             var waking = go.Add<GuestWaking>().Set("guest", guest).Set("knowledge", knowledge).Set("sensor", sensor)
                 .Set("health", health).Set("scream", scream);
@@ -101,6 +106,9 @@ namespace Start
         {
             var part = Item("Severed Limb", Vector3.zero, InnData.Item("Severed Limb"), new Vector3(0.15f, 0.5f, 0.15f));
             part.gameObject.Add<DetachedBodyPart>().Set("bodies", new[] { part.GetComponent<Rigidbody>() });
+            // A limb off a bound body keeps its rope.
+            part.gameObject.Add<RestraintPresentation>().Set("anchors", new[] { new RestraintPresentation.Anchor
+                { flag = RestraintFlags.Hands | RestraintFlags.Feet, animated = part.transform, physical = part.transform } });
             part.gameObject.Add<Evidence>().Set("definition", InnDarkData.Body());
             return part.gameObject;
         }).GetComponent<PhysicalItem>();

@@ -16,9 +16,17 @@ namespace ProjectS.Tests
     // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs part 2's jobs there.
     public sealed class InnDarkTests : EngineTest
     {
-        static InnDayCycle EnterInn()
+        StartProgram probe;
+
+        public override void Dispose()
         {
-            var cycle = InnSceneTests.EnterInn();
+            probe?.Dispose();
+            base.Dispose();
+        }
+
+        static InnDayCycle EnterInn(Action inLobby = null)
+        {
+            var cycle = InnSceneTests.EnterInn(inLobby);
             // Only the guests a test brings in stand in the inn: the schedule's arrivals stay away.
             var director = Object.FindFirstObjectByType<GuestDirector>();
             director.enabled = false;
@@ -63,6 +71,8 @@ namespace ProjectS.Tests
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => hands.HeldItem == item, 2), "no pickup of " + name + " at " + item.transform.position + ": " + Text("Prompt") + " " + hands.HeldItem
                 + string.Join(",", Physics.RaycastAll(hands.AimRay, 5).Select(h => h.collider.name + "@" + h.point)) + " from " + hands.AimRay.origin + " blocked=" + hands.BlockedReason + " can=" + item.CanInteractAt(hands, item.transform.position, out var why) + why);
+            // The pickup ends before the next press: one while it still runs would cancel it.
+            EngineHost.RunUntil(() => !hands.ActiveInteraction, 2);
             return item;
         }
 
@@ -74,6 +84,8 @@ namespace ProjectS.Tests
             player.transform.position = at;
             player.GetComponent<CharacterController>().enabled = true;
             Look(facing);
+            // The server checks an action's aim against where it saw the keeper at that tick: a few ticks there first.
+            Run(0.25f);
         }
 
         static GuestActor Guest(GuestDirector director, Vector3 at, float yaw)
@@ -255,6 +267,54 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<InnDayCycle>() is { } fresh && fresh != cycle
                 && fresh.Run.State == RunState.Running, 30), "no fresh run");
             Assert.Equal(cycle.Run.Definition.StartingDay, Object.FindFirstObjectByType<InnDayCycle>().Run.DayIndex);
+        }
+
+        // Hosts the inn on the LAN for a `--dwarf-network-client` start program with these probe flags, joined before the start.
+        void HostForProbe(params string[] flags) => EnterInn(() =>
+        {
+            probe = new StartProgram(System.IO.Path.Combine(data, "probe"), flags.Prepend("--dwarf-network-client").ToArray());
+            Assert.True(EngineHost.RunUntil(() => probe.Saw("Network validation client state: Lobby"), 40), "the probe did not join:\n" + probe.Output);
+        });
+
+        // Runs the host's frames until the probe has printed a line that starts so, and gives the rest of it.
+        string Probed(string start, float seconds = 40)
+        {
+            string line = null;
+            Assert.True(EngineHost.RunUntil(() => (line = probe.Lines.FirstOrDefault(l => l.StartsWith(start, StringComparison.Ordinal))) != null
+                || probe.Saw("[error]"), seconds) && line != null, "no '" + start + "' from the probe:\n" + probe.Output);
+            return line.Substring(start.Length);
+        }
+
+        [Fact]
+        public void AProbeClientThrowsTheRopeAndSeesTheGuestTheHostBindsAndSevers()
+        {
+            HostForProbe("--dwarf-network-probe", "--dwarf-network-restraint-probe");
+            var rope = Find<PhysicalItem>("Rope");
+            var lying = rope.transform.position;
+            Assert.Equal("Rope", Probed("Network pickup probe held: "));
+            Assert.Equal("Free held=none", Probed("Network throw probe state: "));
+            Assert.True(Vector3.Distance(rope.transform.position, lying) > 0.5f, "the throw did not reach the host: " + rope.transform.position);
+
+            // The host binds and silences a guest, then takes its arm and its head off; the probe sees the bonds as they show here.
+            var guest = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(0, 0, -2), 0);
+            var restraint = guest.GetComponent<Actors.ActorRestraint>();
+            PickUp(rope);
+            Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("Torso").position);
+            Use("Bind", " 2");
+            Assert.True(EngineHost.RunUntil(() => restraint.HandsBound && restraint.FeetBound, 3), "not bound: " + Text("Prompt"));
+            Run(2);
+            PickUp("Gag");
+            Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("Torso").position);
+            Use("Silence", " 2");
+            Assert.True(EngineHost.RunUntil(() => restraint.Silenced, 3), "not silenced: " + Text("Prompt"));
+            Run(2);
+            Assert.Equal($"flags={restraint.Flags} ropes={guest.GetComponentsInChildren<LineRenderer>().Length} plunger=True", Probed("RESTRAINT REMOTE "));
+            PickUp("Axe");
+            Swing(guest, "LeftArm", () => guest.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
+            var limb = Object.FindObjectsByType<DetachedBodyPart>(FindObjectsSortMode.None).Single();
+            Assert.Equal(limb.GetComponentsInChildren<LineRenderer>().Length.ToString(), Probed("RESTRAINT REMOTE detachedRopes="));
+            Swing(guest, "Head", () => guest.GetComponent<NetworkHealth>().IsDead);
+            Assert.Equal("True", Probed("RESTRAINT REMOTE deathCleanup="));
         }
 
         [Fact]

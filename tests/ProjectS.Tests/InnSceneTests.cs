@@ -15,11 +15,19 @@ namespace ProjectS.Tests
     // Each test plays Solo into the composed Dwarf Inn from the start's menu and runs the inn's jobs there.
     public sealed class InnSceneTests : EngineTest
     {
-        internal static InnDayCycle EnterInn()
+        // Plays Solo into the inn, or hosts it on the LAN and starts once inLobby (which brings in the other programs) returns.
+        internal static InnDayCycle EnterInn(Action inLobby = null)
         {
             BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && Text("Status") == "Offline", "the menu did not appear");
             Press("click Dwarf Inn");
-            Press("click Solo");
+            if (inLobby == null) Press("click Solo");
+            else
+            {
+                Press("click Host");
+                Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.Lobby, 10), "no lobby: " + Text("Status"));
+                inLobby();
+                Press("click Start");
+            }
             Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.InGame
                 && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
             var cycle = Object.FindFirstObjectByType<InnDayCycle>();
