@@ -235,11 +235,12 @@ namespace Debugging
                 {
                     await UniTask.Delay(200);
                     // The arguments are passed in the order the reflected RPC expects: target, the
-                    // pending action id, the current input tick, a flag set to true, and an empty
-                    // RPCInfo. If that method's signature changes, this call fails at runtime.
+                    // pending action id, the current input tick, a flag set to true, an empty
+                    // release origin and direction, and an empty RPCInfo. If that method's
+                    // signature changes, this call fails at runtime.
                     cancel.Invoke(player, new object[] {
                         door, (uint)action.GetValue(player),
-                        (double)tick.Invoke(player, null), true, default(RPCInfo)
+                        (double)tick.Invoke(player, null), true, default(Vector3), default(Vector3), default(RPCInfo)
                     });
                     await UniTask.Delay(1500);
                 }

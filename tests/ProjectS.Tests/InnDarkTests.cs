@@ -318,6 +318,52 @@ namespace ProjectS.Tests
         }
 
         [Fact]
+        public void APresentationProbePunchesPushesPingsAndDragsTheHostsBody()
+        {
+            HostForProbe("--inn-presentation-probe", "--dwarf-network-drag-probe");
+            var host = NetworkPlayer.Local;
+            var health = host.GetComponent<NetworkHealth>();
+            // Keepers take no damage in the inn: the punches land and the host's health stays where it is.
+            Assert.Equal($"accepted=True earlyUnchanged=True damage={health.MaximumHealth - health.Health}", Probed("INN TWO PEER punch "));
+            Assert.Equal("True", Probed("INN TWO PEER push ragdolled="));
+            Assert.Equal(host.name, Probed("Network drag probe target: "));
+            var keeper = NetworkPlayer.LivePlayers.Single(p => p != host);
+            Assert.Equal("count=1 names=" + keeper.Username, Probed("INN TWO PEER ping "));
+            Assert.Equal("True", Probed("INN TWO PEER pingExpired="));
+            Assert.True(probe.Saw("INN TWO PEER probe completed"), probe.Output);
+        }
+
+        [Fact]
+        public void ADoorProbeWithTheRoomKeyInHandWorksTheDoorOnTheHost()
+        {
+            HostForProbe("--dwarf-network-door-probe");
+            NetworkPlayer keeper = null;
+            Assert.True(EngineHost.RunUntil(() => (keeper = NetworkPlayer.LivePlayers.FirstOrDefault(p => p != NetworkPlayer.Local)) && keeper.InnArrivalReady, 20), "the probe's keeper did not arrive");
+            Stand(new Vector3(0, 0, -2), new Vector3(0, 1.6f, -4));
+            Run(1);
+            // With the host out of the way, the probe's player turns to the nearest room key at its feet and picks it up, as its mouse would (0.12° a pixel).
+            var eye = keeper.transform.position + Vector3.up * 1.6f;
+            var key = Object.FindObjectsByType<PhysicalItem>(FindObjectsSortMode.None).Where(i => i.name.StartsWith("Key "))
+                .OrderBy(i => Vector3.Distance(i.transform.position, eye)).First();
+            var to = key.transform.position - eye;
+            probe.Send($"mouse {Mathf.RoundToInt(Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg / 0.12f)} 0",
+                $"mouse 0 {Mathf.RoundToInt(Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg / 0.12f)}", "mouse left");
+            var hands = keeper.GetComponent<InteractionController>();
+            Assert.True(EngineHost.RunUntil(() => hands.HeldItem == key, 10), "the probe's keeper did not pick up " + key.name + ":\n" + probe.Output);
+            var door = Object.FindObjectsByType<Gameplay.Door>(FindObjectsSortMode.None).Single(d => d.HasMatchingKey(hands));
+
+            Assert.Equal("storage=0 occupied=0", Probed("INN REMOTE "));
+            var states = new string[3];
+            for (int stage = 0; stage < 3; stage++)
+            {
+                states[stage] = Probed($"DOOR REMOTE stage={stage} ");
+                Assert.Equal($"open={door.IsOpen} locked={door.IsLocked} held={hands.HeldItem}", states[stage]);
+            }
+            // The tap opens the door, the first full use shuts and locks it, the second unlocks it.
+            Assert.Equal(3, states.Distinct().Count());
+        }
+
+        [Fact]
         public void BenchmarkMeasuresTheInnAndWritesItsResults()
         {
             string output = System.IO.Path.Combine(data, "bench");
