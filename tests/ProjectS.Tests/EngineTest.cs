@@ -23,6 +23,7 @@ namespace ProjectS.Tests
         {
             EngineHost.Shutdown();
             ConsoleScreen.Detach();
+            ProjectStatics.Reset();
             Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
             try { Directory.Delete(data, true); } catch (IOException) { }
         }

@@ -146,6 +146,17 @@ namespace UnityEngine
             Application.Reset();
             PlayerPrefs.Reset();
             Resources.ResetCache();
+            // What a new player process starts without: input devices and held keys, collision settings, contacts,
+            // render listeners and global shader values, the UI registries (every object died with the run).
+            InputSystem.InputSystem.Reset();
+            ConsoleScreen.Reset();
+            Physics.Reset();
+            Simulation.Reset();
+            Rendering.RenderPipelineManager.Reset();
+            FrameStats.Reset();
+            Shader.globals.Clear();
+            UI.Selectable.Reset();
+            TMPro.TMP_Text.Reset();
             UnitySynchronizationContext.Instance.Clear();
             CommandLine = Array.Empty<string>();
         }

@@ -16,6 +16,13 @@ namespace UnityEngine
         static long s_Allocated;
         static bool s_Listening;
 
+        internal static void Reset()
+        {
+            s_Listening = false;
+            s_Frame = -1;
+            s_Values.Clear();
+        }
+
         // The counters start with the first recorder: from then on each camera render adds to the frame's counts.
         internal static void Listen()
         {

@@ -25,6 +25,8 @@ namespace UnityEngine.Rendering
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
 
+        internal static void Reset() { beginCameraRendering = null; endCameraRendering = null; }
+
         // One "render" of a camera: only the begin/end events are raised.
         internal static void RenderCamera(Camera camera)
         {

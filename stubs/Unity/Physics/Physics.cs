@@ -153,6 +153,15 @@ namespace UnityEngine
             return x < y ? (x, y) : (y, x);
         }
 
+        internal static void Reset()
+        {
+            ignoredPairs.Clear();
+            System.Array.Clear(ignoredLayers);
+            ContactModifyEvent = null;
+            ContactModifyEventCCD = null;
+            queriesHitTriggers = true;
+        }
+
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>
             (uint)layer1 < 32 && (uint)layer2 < 32 && (ignoredLayers[layer1] & (1u << layer2)) != 0;
     }

@@ -13,6 +13,13 @@ namespace UnityEngine
         // Where each kinematic body was at the last step: a body resting on one is carried by its move, as by friction.
         static Dictionary<Rigidbody, Vector3> s_Kinematic = new();
 
+        internal static void Reset()
+        {
+            s_Touching.Clear();
+            s_Kinematic = new Dictionary<Rigidbody, Vector3>();
+            PhysicsQuery.Made.RemoveAll(c => !c);
+        }
+
         // Colliders and bodies hook the step as they are made (EngineHost.Shutdown drops every listener).
         internal static void Hook()
         {

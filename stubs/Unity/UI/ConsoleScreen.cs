@@ -56,6 +56,14 @@ namespace UnityEngine
             s_Shown.Clear();
         }
 
+        // Keys and buttons held at the end of a run are not held in the next one.
+        internal static void Reset()
+        {
+            s_HeldKeys.Clear();
+            s_HeldButtons.Clear();
+            s_Releasing.Clear();
+        }
+
         // Idempotent: EngineHost.Shutdown drops every frame listener, so each Attach or command renews the hooks.
         static void Hook()
         {

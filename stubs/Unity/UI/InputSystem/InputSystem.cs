@@ -93,6 +93,20 @@ namespace UnityEngine.InputSystem
             }
         }
 
+        // A new run starts with no devices; the first use adds the desktop's keyboard and mouse again.
+        internal static void Reset()
+        {
+            foreach (var device in DevicesSnapshotUnlocked()) RemoveDevice(device);
+            lock (s_Lock) s_Queue.Clear();
+            s_Initialized = false;
+            s_HookedFrame = int.MinValue;
+        }
+
+        static List<InputDevice> DevicesSnapshotUnlocked()
+        {
+            lock (s_Lock) return new List<InputDevice>(s_Devices);
+        }
+
         internal static List<InputDevice> DevicesSnapshot()
         {
             EnsureInitialized();

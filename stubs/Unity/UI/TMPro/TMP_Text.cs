@@ -48,6 +48,8 @@ namespace TMPro
 
         protected TMP_Text() { Register(); }
 
+        internal static void Reset() { lock (s_All) s_All.RemoveAll(t => t.m_Destroyed); }
+
         internal void Register()
         {
             if (m_Registered) return;

@@ -28,6 +28,8 @@ namespace UnityEngine.UI
         bool m_Registered;
 
         protected Selectable() { Register(); }
+
+        internal static void Reset() { lock (s_All) s_All.RemoveAll(s => s.m_Destroyed); }
         protected override void Awake() { base.Awake(); Register(); }
 
         void Register()
