@@ -54,6 +54,10 @@ namespace ProjectS.Tests
 
         public static void Reset()
         {
+            // UniTask sets up its player loop runners once per process; a new process starts without the ended
+            // run's waiting continuations, so the next run's start sets them up afresh.
+            foreach (var name in new[] { "runners", "yielders" })
+                typeof(Cysharp.Threading.Tasks.PlayerLoopHelper).GetField(name, BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
             foreach (var initial in s_Initial)
             {
                 if (!initial.Field.IsInitOnly) initial.Field.SetValue(null, initial.Value);

@@ -129,11 +129,11 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); }
             }
             s_Booted = false;
+            if (SynchronizationContext.Current == UnitySynchronizationContext.Instance) SynchronizationContext.SetSynchronizationContext(null);
             ResetStatics();
             FrameStarted = null;
             FrameEnded = null;
             PhysicsStep = null;
-            if (SynchronizationContext.Current == UnitySynchronizationContext.Instance) SynchronizationContext.SetSynchronizationContext(null);
         }
 
         static void ResetStatics()
@@ -157,7 +157,7 @@ namespace UnityEngine
             Shader.globals.Clear();
             UI.Selectable.Reset();
             TMPro.TMP_Text.Reset();
-            UnitySynchronizationContext.Instance.Clear();
+            UnitySynchronizationContext.Renew();
             CommandLine = Array.Empty<string>();
         }
 

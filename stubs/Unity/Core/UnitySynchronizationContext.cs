@@ -7,8 +7,10 @@ namespace UnityEngine
 {
     internal sealed class UnitySynchronizationContext : SynchronizationContext
     {
-        // One instance for the process: libraries (UniTask) capture it once.
-        internal static readonly UnitySynchronizationContext Instance = new UnitySynchronizationContext();
+        // One instance per run: libraries (UniTask) capture it as the run starts. Work posted to the context of a run
+        // that has ended is dropped, as it would be with the process of that run gone.
+        internal static UnitySynchronizationContext Instance { get; private set; } = new UnitySynchronizationContext();
+        bool m_Closed;
 
         readonly object m_Lock = new object();
         List<(SendOrPostCallback cb, object state, ManualResetEventSlim done)> m_Queue = new();
@@ -17,14 +19,18 @@ namespace UnityEngine
 
         public override void Post(SendOrPostCallback d, object state)
         {
-            lock (m_Lock) m_Queue.Add((d, state, null));
+            lock (m_Lock) if (!m_Closed) m_Queue.Add((d, state, null));
         }
 
         public override void Send(SendOrPostCallback d, object state)
         {
             if (Thread.CurrentThread.ManagedThreadId == m_ThreadId) { d(state); return; }
             using var done = new ManualResetEventSlim(false);
-            lock (m_Lock) m_Queue.Add((d, state, done));
+            lock (m_Lock)
+            {
+                if (m_Closed) return;
+                m_Queue.Add((d, state, done));
+            }
             done.Wait();
         }
 
@@ -49,12 +55,16 @@ namespace UnityEngine
             m_Running.Clear();
         }
 
-        internal void Clear()
+        // The next run gets a context of its own; the ended run's waiting work is let go.
+        internal static void Renew()
         {
-            lock (m_Lock)
+            var old = Instance;
+            Instance = new UnitySynchronizationContext();
+            lock (old.m_Lock)
             {
-                foreach (var q in m_Queue) q.done?.Set();
-                m_Queue.Clear();
+                old.m_Closed = true;
+                foreach (var q in old.m_Queue) q.done?.Set();
+                old.m_Queue.Clear();
             }
         }
     }
