@@ -129,11 +129,11 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); }
             }
             s_Booted = false;
+            if (SynchronizationContext.Current == UnitySynchronizationContext.Instance) SynchronizationContext.SetSynchronizationContext(null);
             ResetStatics();
             FrameStarted = null;
             FrameEnded = null;
             PhysicsStep = null;
-            if (SynchronizationContext.Current == UnitySynchronizationContext.Instance) SynchronizationContext.SetSynchronizationContext(null);
         }
 
         static void ResetStatics()
@@ -146,7 +146,18 @@ namespace UnityEngine
             Application.Reset();
             PlayerPrefs.Reset();
             Resources.ResetCache();
-            UnitySynchronizationContext.Instance.Clear();
+            // What a new player process starts without: input devices and held keys, collision settings, contacts,
+            // render listeners and global shader values, the UI registries (every object died with the run).
+            InputSystem.InputSystem.Reset();
+            ConsoleScreen.Reset();
+            Physics.Reset();
+            Simulation.Reset();
+            Rendering.RenderPipelineManager.Reset();
+            FrameStats.Reset();
+            Shader.globals.Clear();
+            UI.Selectable.Reset();
+            TMPro.TMP_Text.Reset();
+            UnitySynchronizationContext.Renew();
             CommandLine = Array.Empty<string>();
         }
 
