@@ -136,10 +136,10 @@ namespace Start
             player.AddAction("MainInteract", InputActionType.Button, "<Mouse>/leftButton");
             player.AddAction("SecondaryInteract", InputActionType.Button, "<Mouse>/rightButton");
             player.AddAction("DropItem", InputActionType.Button, "<Keyboard>/q");
-            player.AddAction("ReleaseItem", InputActionType.Button, "<Keyboard>/f").AddBinding("<Keyboard>/g");
+            player.AddAction("ReleaseItem", InputActionType.Button, "<Keyboard>/g");
             player.AddAction("Holster", InputActionType.Button, "<Keyboard>/h");
             player.AddAction("Reload", InputActionType.Button, "<Keyboard>/r");
-            player.AddAction("SecureCargo", InputActionType.Button, "<Keyboard>/e");
+            player.AddAction("SecureCargo", InputActionType.Button, "<Keyboard>/f");
             player.AddAction("SlotScroll", InputActionType.Value, "<Mouse>/scroll/y");
             for (int i = 1; i <= 4; i++) player.AddAction("Slot" + i, InputActionType.Button, "<Keyboard>/" + i);
             var spectator = asset.AddActionMap("Spectator");

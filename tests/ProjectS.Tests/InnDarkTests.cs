@@ -84,8 +84,6 @@ namespace ProjectS.Tests
             player.transform.position = at;
             player.GetComponent<CharacterController>().enabled = true;
             Look(facing);
-            // The server checks an action's aim against where it saw the keeper at that tick: a few ticks there first.
-            Run(0.25f);
         }
 
         static GuestActor Guest(GuestDirector director, Vector3 at, float yaw)
@@ -176,7 +174,7 @@ namespace ProjectS.Tests
             Swing(victim, "LeftArm", () => victim.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
             Swing(victim, "Head", () => health.IsDead);
             Assert.True(health.IsDead, "the victim lives");
-            Press("key F");
+            Press("key G");
             Assert.True(EngineHost.RunUntil(() => !NetworkPlayer.Local.GetComponent<InteractionController>().HeldItem, 2), "the axe stays in hand");
             var pelvis = victim.transform.Find("Torso");
             Stand(new Vector3(6, 0, -7.3f), pelvis.position);
@@ -232,7 +230,7 @@ namespace ProjectS.Tests
             var lantern = Object.FindObjectsByType<ShopMerchandise>(FindObjectsSortMode.None).Select(m => m.Item).First(i => i && i.name.StartsWith("Lantern"));
             PickUp(lantern);
             Stand(new Vector3(-1, 0, -13.5f), new Vector3(-1, 0.5f, -15));
-            Press("key F");
+            Press("key G");
             Assert.True(EngineHost.RunUntil(() => trip.ShopArea.IsInside(lantern.transform.position) && lantern.State == PhysicalItemState.Free, 2), "the lantern lies at " + lantern.transform.position);
             Stand(new Vector3(-0.5f, 0, -13.5f), Find<Transform>("Deposit Button").position);
             Use("Buy and return to inn");
@@ -300,11 +298,14 @@ namespace ProjectS.Tests
             var restraint = guest.GetComponent<Actors.ActorRestraint>();
             PickUp(rope);
             Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("Torso").position);
+            // The server checks an action's aim against where it saw the keeper at that tick: a few ticks there first.
+            Run(0.25f);
             Use("Bind", " 2");
             Assert.True(EngineHost.RunUntil(() => restraint.HandsBound && restraint.FeetBound, 3), "not bound: " + Text("Prompt"));
             Run(2);
             PickUp("Gag");
             Stand(guest.transform.position + new Vector3(0, 0, -1.2f), guest.transform.Find("Torso").position);
+            Run(0.25f);
             Use("Silence", " 2");
             Assert.True(EngineHost.RunUntil(() => restraint.Silenced, 3), "not silenced: " + Text("Prompt"));
             Run(2);

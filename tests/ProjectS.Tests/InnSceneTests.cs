@@ -106,7 +106,7 @@ namespace ProjectS.Tests
                 Look(note.transform.position);
                 Press("mouse left");
                 Assert.True(EngineHost.RunUntil(() => Hands.HeldItem, 6), "no pickup of " + note.name + ": " + Text("Prompt") + " " + Text("Context"));
-                Press("key F");
+                Press("key G");
                 Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 6), "no drop of " + note.name);
             }
             Assert.Equal(InnNoteTutorial.CompleteMask, tutorial.CompletedMask);
@@ -262,7 +262,7 @@ namespace ProjectS.Tests
             Assert.Contains("Clean", Text("Prompt"));
             Press("mouse left 2");
             Assert.True(EngineHost.RunUntil(() => !stains[0].IsDirty, 9), "the stain is still dirty: " + stains[0].Dirt);
-            Press("key F");
+            Press("key G");
             Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 6));
 
             SkipTo(cycle, 12);

@@ -143,7 +143,7 @@ namespace ProjectS.Tests
             Assert.Equal(ropes - state.Cargo.Count + 1, state.ropes.value);
             EngineHost.RunUntil(() => false, .3f);
             Assert.DoesNotContain(player.CurrentOptions, o => o.Target == box);
-            Press("key e 2");
+            Press("key f 2");
             Assert.True(EngineHost.RunUntil(() => Text("Prompt")?.EndsWith("- Secure box to nearest cleat") == true, 2), "no secure prompt");
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => box.cleat.value >= 0, 2), "the box was not secured");

@@ -127,7 +127,7 @@ namespace ProjectS.Tests
             Assert.True(Wait(() => door.IsOpen), "the door did not open");
 
             Vector3 from = key.transform.position;
-            Press("key f 1");
+            Press("key g 1");
             Assert.True(Wait(() => key.State == PhysicalItemState.Free && !hands.HeldItem), "the key was not thrown");
             var body = key.GetComponent<Rigidbody>();
             Assert.True(Wait(() => body.linearVelocity == Vector3.zero && key.transform.position.y < 0.2f), "the key did not land");
