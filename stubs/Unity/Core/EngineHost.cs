@@ -155,6 +155,9 @@ namespace UnityEngine
             Rendering.RenderPipelineManager.Reset();
             FrameStats.Reset();
             Shader.globals.Clear();
+            QualitySettings.Reset();
+            Screen.Reset();
+            AudioListener.volume = 1f;
             UI.Selectable.Reset();
             TMPro.TMP_Text.Reset();
             UnitySynchronizationContext.Renew();

@@ -45,6 +45,13 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) =>
             SetResolution(width, height, fullscreenMode, current.refreshRateRatio);
 
+        internal static void Reset()
+        {
+            SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, new RefreshRate { numerator = 60, denominator = 1 });
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
+        }
+
     }
 
     public static class Cursor

@@ -13,6 +13,12 @@ namespace UnityEngine
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static int globalTextureMipmapLimit { get; set; }
         public static RenderPipelineAsset renderPipeline { get; set; }
+
+        internal static void Reset()
+        {
+            vSyncCount = 1; lodBias = 1f; anisotropicFiltering = AnisotropicFiltering.Enable;
+            globalTextureMipmapLimit = 0; renderPipeline = null;
+        }
     }
 
     public static class SystemInfo
