@@ -93,11 +93,14 @@ namespace Start
             go.Add<BloodSource>().Set("config", InnData.Cleaning()).Set("health", health).Set("dismemberment", dismemberment)
                 .Set("ragdoll", ragdoll).Set("dragHandle", handle).Set("lightStainPrefab", Stain());
             go.Add<SleeperStabInteraction>().Set("guest", guest).Set("health", health).Set("waking", waking).Set("noise", scream);
-            var flee = go.Add<GuestFleeState>().Set("knowledge", knowledge).Set("guest", guest).Set("exitType", exitType);
-            var investigate = go.Add<GuestInvestigateState>().Set("knowledge", knowledge).Set("guest", guest);
+            // Above the service floor: investigating, then fleeing, then a sleeping draught's drowsiness, then a body that is down.
+            var investigate = go.Add<GuestInvestigateState>().Set("knowledge", knowledge).Set("guest", guest).Set("priority", 1);
+            var flee = go.Add<GuestFleeState>().Set("knowledge", knowledge).Set("guest", guest).Set("exitType", exitType).Set("priority", 2);
             var states = new List<ActorState>((ActorState[])typeof(ActorBrain).GetField("states", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(brain));
-            states.Add(flee);
             states.Add(investigate);
+            states.Add(flee);
+            states.Add(go.Add<GuestDrowsyState>().Set("priority", 3));
+            states.Add(go.Add<UnableState>().Set("priority", 4));
             brain.Set("sensor", sensor).Set("states", states.ToArray());
         }
 

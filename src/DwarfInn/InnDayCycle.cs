@@ -187,8 +187,9 @@ namespace DwarfInn
             }
 
             // First frame after the forced-sleep window ends: everyone is woken and sleep
-            // maintenance waits until the next frame.
-            if (forcedSleepActive)
+            // maintenance waits until the next frame. A skip that lands a tick short of the window
+            // is still before it, not after.
+            if (forcedSleepActive && !plan.CanSleepVoluntarily(MinutesFromDayStart))
             {
                 forcedSleepActive = false;
                 WakeForcedSleepers();

@@ -365,6 +365,19 @@ namespace ProjectS.Tests
         }
 
         [Fact]
+        public void ASleepPotionThrownAtAGuestPutsItToSleep()
+        {
+            EnterInn();
+            var guest = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(0, 0, -3), 180);
+            PickUp("DeepSleep Potion");
+            Stand(guest.transform.position + new Vector3(0, 0, 2.5f), guest.transform.Find("Torso").position + Vector3.up * 0.3f);
+            Press("key g 0.6");
+            // The splash makes it drowsy; half an hour of the clock later it goes under where it stands.
+            Assert.True(EngineHost.RunUntil(() => guest.IsDrowsy, 2), "the potion missed");
+            Assert.True(EngineHost.RunUntil(() => guest.IsDeepAsleep, 20), "the guest stayed awake: " + guest.Stage);
+        }
+
+        [Fact]
         public void BenchmarkMeasuresTheInnAndWritesItsResults()
         {
             string output = System.IO.Path.Combine(data, "bench");
