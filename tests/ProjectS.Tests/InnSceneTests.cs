@@ -122,7 +122,9 @@ namespace ProjectS.Tests
             Assert.True(EngineHost.RunUntil(() =>
             {
                 seen ??= Text("Messages")?.Split('\n').FirstOrDefault(line => line.EndsWith(" arrives"));
-                guest = GuestActor.Live.FirstOrDefault(g => g && g.Stage == GuestStage.Waiting && g.Offer.IsWaiting);
+                // The one nearest the keeper: nobody stands between them.
+                guest = GuestActor.Live.Where(g => g && g.Stage == GuestStage.Waiting && g.Offer.IsWaiting)
+                    .OrderBy(g => Vector3.Distance(g.transform.position, NetworkPlayer.Local.transform.position)).FirstOrDefault();
                 return guest;
             }, 30), "no guest came to the counter");
             arrival = seen;
