@@ -162,9 +162,14 @@ namespace ProjectS.Tests
             var room = InnRoom.Rooms.First(r => r.Type == guest.Definition.WantedRoom);
             var key = Object.FindObjectsByType<Physical.PhysicalItem>(FindObjectsSortMode.None)
                 .First(item => item.Definition && item.Definition.HasTag(room.KeyTag));
-            Look(key.transform.position);
-            Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => Hands.HeldItem == key, 6), "the key was not picked up");
+            // The following guest may step into the view for a moment: the keeper looks again.
+            for (int i = 0; i < 3 && Hands.HeldItem != key; i++)
+            {
+                Look(key.transform.position);
+                Press("mouse left");
+                EngineHost.RunUntil(() => Hands.HeldItem == key, 2);
+            }
+            Assert.True(Hands.HeldItem == key, "the key was not picked up");
             // The guest follows up to the counter's boundary in front of the keeper; the view follows it until the
             // handoff is what it aims at.
             Assert.True(EngineHost.RunUntil(() => Vector3.Distance(guest.transform.position, NetworkPlayer.Local.transform.position) < 2.8f, 20),
