@@ -129,8 +129,10 @@ namespace PurrNet
             foreach (var identity in batch)
                 if (identity && identity._spawned) identity.InvokeSpawned();
             if (isServer)
+            {
                 foreach (var identity in batch)
                     if (identity && identity._spawned) SendSnapshot(null, identity);
+            }
             // Messages that waited for these objects come before any later one.
             else ClientRetryWaiting();
         }
