@@ -157,6 +157,7 @@ namespace UnityEngine
             Shader.globals.Clear();
             QualitySettings.Reset();
             Screen.Reset();
+            Cursor.Reset();
             AudioListener.volume = 1f;
             UI.Selectable.Reset();
             TMPro.TMP_Text.Reset();

@@ -22,8 +22,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        static Resolution current = new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
-        static int width_ = 1920, height_ = 1080;
+        static Resolution current;
+        static int width_, height_;
 
         public static int width => width_;
         public static int height => height_;
@@ -33,7 +33,9 @@ namespace UnityEngine
             new Resolution { width = 1280, height = 720, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
             new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
         };
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static FullScreenMode fullScreenMode { get; set; }
+
+        static Screen() => Reset();
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate)
         {
@@ -45,19 +47,24 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) =>
             SetResolution(width, height, fullscreenMode, current.refreshRateRatio);
 
-        internal static void Reset()
-        {
+        // The screen a player starts on.
+        internal static void Reset() =>
             SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, new RefreshRate { numerator = 60, denominator = 1 });
-            Cursor.lockState = CursorLockMode.None;
-            Cursor.visible = true;
-        }
 
     }
 
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; } = true;
+        public static bool visible { get; set; }
+
+        static Cursor() => Reset();
+
+        internal static void Reset()
+        {
+            lockState = CursorLockMode.None;
+            visible = true;
+        }
     }
 
     public static class GUIUtility

@@ -8,12 +8,15 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        public static int vSyncCount { get; set; } = 1;
-        public static float lodBias { get; set; } = 1f;
-        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
+        public static int vSyncCount { get; set; }
+        public static float lodBias { get; set; }
+        public static AnisotropicFiltering anisotropicFiltering { get; set; }
         public static int globalTextureMipmapLimit { get; set; }
         public static RenderPipelineAsset renderPipeline { get; set; }
 
+        static QualitySettings() => Reset();
+
+        // The defaults a player starts with.
         internal static void Reset()
         {
             vSyncCount = 1; lodBias = 1f; anisotropicFiltering = AnisotropicFiltering.Enable;
