@@ -22,10 +22,6 @@ namespace ProjectS.Tests
         [Fact]
         public void FourPeersTakeTheShopTripAndAClientOpensTheDoor()
         {
-            // One host fits on this machine (UDP 5000): wait while another program holds the port.
-            for (var until = DateTime.UtcNow.AddSeconds(120); ; System.Threading.Thread.Sleep(500))
-                try { new System.Net.Sockets.UdpClient(5000).Dispose(); break; }
-                catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < until) { }
             StartProgram Launch(string name, params string[] args) =>
                 new(Path.Combine(data, name), args.Append("--lorrenix-control").Append(Path.Combine(data, name + ".txt")).ToArray());
             using var host = Launch("h", "--lorrenix-host", "--lorrenix-scene", "DwarfInn", "--lorrenix-peers", "4");
