@@ -189,10 +189,11 @@ namespace Start
                     .Set("paymentPursePrefab", Purse());
                 go.Add<GuestAttention>();
                 service.Set("guest", guest);
+                // The two reaches enclose the body's limb hitboxes (the arms stand out to 0.45 m), so the ray meets them first.
                 var key = Go("Key Handoff", go.transform);
-                key.Add<GiveKeyInteraction>().Set("guest", guest).Set("reach", Body(key, 0.8f));
+                key.Add<GiveKeyInteraction>().Set("guest", guest).Set("reach", Body(key, 1f));
                 var pay = Go("Payment", go.transform);
-                pay.Add<GuestPaymentInteraction>().Set("guest", guest).Set("reach", Body(pay, 0.8f));
+                pay.Add<GuestPaymentInteraction>().Set("guest", guest).Set("reach", Body(pay, 1f));
 
                 var sign = Canvas("Offer Sign");
                 sign.transform.SetParent(go.transform, false);
