@@ -136,9 +136,10 @@ namespace Start
             exitType.name = "Exit";
             Point("Reception Point", receptionType, new Vector3(0, 0, 2.2f), 3);
             Point("Exit Point", exitType, new Vector3(0, 0, 14), 4);
+            // The lobby is the guests' side of the counter, from its boundary on: the keeper's side (z < 1) is none of it.
             var lobby = Go("Lobby");
-            lobby.transform.position = new Vector3(0, 1.5f, 4);
-            lobby.Add<InnArea>().Set("size", new Vector3(8, 3, 8));
+            lobby.transform.position = new Vector3(0, 1.5f, 4.5f);
+            lobby.Add<InnArea>().Set("size", new Vector3(8, 3, 7));
 
             var bell = Go("Reception Bell");
             bell.transform.position = new Vector3(2f, 1f, 1.5f);
