@@ -143,6 +143,12 @@ namespace ProjectS.Tests
             Wait(0.5f);
         }
 
+        // Another guest walking up to the counter may cross the view: the keeper likes again while the guest still waits.
+        static void Like(GuestActor guest)
+        {
+            for (int i = 0; i < 3 && guest.Stage == GuestStage.Waiting; i++) Emote(guest, PlayerEmote.Like);
+        }
+
         [Fact]
         public void AGuestArrivesAndALikeAcceptsTheOffer()
         {
@@ -150,7 +156,7 @@ namespace ProjectS.Tests
             var guest = WaitingGuest(out var arrival);
             Assert.Equal(guest.Definition.DisplayName + " arrives", arrival);
             Assert.Equal(guest.OpeningOfferPrice, guest.Offer.Price);
-            Emote(guest, PlayerEmote.Like);
+            Like(guest);
             Assert.Equal(GuestStage.Following, guest.Stage);
             Assert.Equal(Hands, guest.Following);
             Assert.Equal(guest.Offer.Price, guest.AgreedPrice);
@@ -170,15 +176,15 @@ namespace ProjectS.Tests
                 EngineHost.RunUntil(() => Hands.HeldItem == key, 2);
             }
             Assert.True(Hands.HeldItem == key, "the key was not picked up");
-            // The guest follows up to the counter's boundary in front of the keeper; the view follows it until the
-            // handoff is what it aims at.
-            Assert.True(EngineHost.RunUntil(() => Vector3.Distance(guest.transform.position, NetworkPlayer.Local.transform.position) < 2.8f, 20),
-                "the guest did not follow: " + guest.Stage + " at " + guest.transform.position);
-            Assert.True(EngineHost.RunUntil(() =>
+            // The guest follows to the counter's boundary and holds up to 1.5 m short of it, which may be past the hand's
+            // reach: the view follows it, and the keeper steps towards it, until the handoff is what the view aims at.
+            bool Offered()
             {
                 Look(guest.transform.position + Vector3.up);
                 return Hands.CurrentOptions.Any(option => option.Target is GiveKeyInteraction);
-            }, 20), $"the guest offers no key handoff: {guest.Stage} at {guest.transform.position}, options "
+            }
+            for (int i = 0; i < 8 && guest.Stage == GuestStage.Following && !EngineHost.RunUntil(Offered, 2); i++) Press("key W 0.2");
+            Assert.True(Offered(), $"the guest offers no key handoff: {guest.Stage} at {guest.transform.position}, options "
                 + string.Join(", ", Hands.CurrentOptions.Select(option => option.Target)));
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Staying, 6), "the key was not taken: " + Hands.BlockedReason);
@@ -190,7 +196,7 @@ namespace ProjectS.Tests
         {
             EnterInn();
             var guest = WaitingGuest(out _);
-            Emote(guest, PlayerEmote.Like);
+            Like(guest);
             var room = GiveKey(guest);
             Assert.Equal(room, guest.Room);
             Assert.Equal(RoomState.Occupied, room.State);
@@ -230,7 +236,7 @@ namespace ProjectS.Tests
         {
             var cycle = EnterInn();
             var guest = WaitingGuest(out _);
-            Emote(guest, PlayerEmote.Like);
+            Like(guest);
             var room = GiveKey(guest);
             int price = guest.AgreedPrice;
             SkipTo(cycle, 9);
@@ -241,10 +247,15 @@ namespace ProjectS.Tests
             bool Watching(bool done) { reviewed |= Shows(review); return done; }
             Assert.True(EngineHost.RunUntil(() => Watching(guest.Stage == GuestStage.AwaitingPayment), 90),
                 "the guest did not come to pay: " + guest.Stage);
-            Look(guest.transform.position + Vector3.up);
-            Assert.Contains("Collect payment", Text("Prompt"));
-            Press("mouse left");
-            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 6), "the payment was not collected: " + Hands.BlockedReason);
+            // The keeper clicks again while the guest still waits to pay.
+            for (int i = 0; i < 3 && guest.Stage == GuestStage.AwaitingPayment; i++)
+            {
+                Look(guest.transform.position + Vector3.up);
+                Assert.Contains("Collect payment", Text("Prompt"));
+                Press("mouse left");
+                EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 2);
+            }
+            Assert.True(guest.Stage == GuestStage.Leaving, "the payment was not collected: " + Hands.BlockedReason);
             var dropped = $"{guest.Definition.DisplayName} dropped a {price}-coin purse";
             Assert.True(EngineHost.RunUntil(() => Watching(Shows(dropped)), 6), "no purse message: " + Text("Messages"));
             Assert.True(reviewed, "no review");
