@@ -247,15 +247,11 @@ namespace ProjectS.Tests
             bool Watching(bool done) { reviewed |= Shows(review); return done; }
             Assert.True(EngineHost.RunUntil(() => Watching(guest.Stage == GuestStage.AwaitingPayment), 90),
                 "the guest did not come to pay: " + guest.Stage);
-            // The keeper clicks again while the guest still waits to pay.
-            for (int i = 0; i < 3 && guest.Stage == GuestStage.AwaitingPayment; i++)
-            {
-                Look(guest.transform.position + Vector3.up);
-                Assert.Contains("Collect payment", Text("Prompt"));
-                Press("mouse left");
-                EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 2);
-            }
-            Assert.True(guest.Stage == GuestStage.Leaving, "the payment was not collected: " + Hands.BlockedReason);
+            // The view aims at the chest: the room key the guest carries at its side, a click's pickup first, stays out of it.
+            Look(guest.transform.position + Vector3.up * 1.4f);
+            Assert.Contains("Collect payment", Text("Prompt"));
+            Press("mouse left");
+            Assert.True(EngineHost.RunUntil(() => guest.Stage == GuestStage.Leaving, 6), "the payment was not collected: " + Hands.BlockedReason);
             var dropped = $"{guest.Definition.DisplayName} dropped a {price}-coin purse";
             Assert.True(EngineHost.RunUntil(() => Watching(Shows(dropped)), 6), "no purse message: " + Text("Messages"));
             Assert.True(reviewed, "no review");
