@@ -29,7 +29,7 @@ namespace ProjectS.Tests
                 Press("click Start");
             }
             Assert.True(EngineHost.RunUntil(() => Object.FindFirstObjectByType<GameSession>().State == SessionState.InGame
-                && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "solo did not reach the inn: " + Text("Status"));
+                && NetworkPlayer.Local && NetworkPlayer.Local.InnArrivalReady, 30), "the keeper did not reach the inn: " + Text("Status"));
             var cycle = Object.FindFirstObjectByType<InnDayCycle>();
             Assert.True(EngineHost.RunUntil(() => cycle.Run.State == RunState.Running, 15), "the inn's run did not start");
             Wait(0.5f);
