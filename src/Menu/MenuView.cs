@@ -604,8 +604,9 @@ namespace Menu
 
         private void RefreshGames()
         {
-            // A client shows the host's game rather than its own local selection.
-            string current = session.Mode == SessionMode.LanClient ? connectedGame : session.SelectedScene;
+            // A client shows the host's game rather than its own local selection; offline, its own.
+            bool client = session.Mode == SessionMode.LanClient && session.State != SessionState.Offline;
+            string current = client ? connectedGame : session.SelectedScene;
             // The game can be changed while offline, or by the host in the lobby; never by a
             // client.
             bool editable = session.State == SessionState.Offline || session.State == SessionState.Lobby && session.IsHost;
@@ -620,7 +621,7 @@ namespace Menu
                     if (label && !string.IsNullOrEmpty(game.displayName)) label.text = game.displayName;
                 }
             if (gameValue)
-                gameValue.text = DescribeGame(session.Mode == SessionMode.LanClient
+                gameValue.text = DescribeGame(client
                     ? connectedGame ?? "Game unknown" : session.SelectedScene);
         }
 
@@ -680,8 +681,9 @@ namespace Menu
                 if (!button) continue;
                 var color = (PlayerColorId)i;
                 // The local player is excluded so their own color is never shown as taken and
-                // stays selectable.
-                bool taken = session.Roster.Any(player => !player.IsLocal && player.ColorId == color);
+                // stays selectable; spectators hold no color.
+                bool taken = session.Roster.Any(player => !player.IsLocal && player.Role == SessionRole.Player &&
+                                                          player.ColorId == color);
                 button.interactable = canSelect && !taken;
                 button.image.color = PlayerColorPalette.GetColor(color);
                 SetChildActive(button.transform, "Check", color == selected);

@@ -280,10 +280,10 @@ namespace Player
             : Mathf.Clamp01((Time.time - emoteStartedAt) / EmoteDuration(CurrentEmote));
 
         /// <summary>
-        /// Clamped into Teal..Violet so an out-of-range byte still maps to a palette entry.
+        /// Clamped into Teal..Rose so an out-of-range byte still maps to a palette entry.
         /// </summary>
         public PlayerColorId ColorId => (PlayerColorId)Mathf.Clamp(colorId.value,
-            (byte)PlayerColorId.Teal, (byte)PlayerColorId.Violet);
+            (byte)PlayerColorId.Teal, (byte)PlayerColorId.Rose);
         public Color PlayerColor => PlayerColorPalette.GetColor(ColorId);
 
         protected override void OnSpawned()
@@ -464,7 +464,7 @@ namespace Player
             usernameSent = true;
             var request = session ? session.Username : "Player";
             // Without a session this sends the default colour byte. The server replaces invalid
-            // ids with Gold.
+            // ids with Teal.
             var requestedColor = session ? (byte)session.PreferredColor : (byte)default;
             SetIdentityServerRpc(request, requestedColor);
         }

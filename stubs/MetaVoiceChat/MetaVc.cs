@@ -1,13 +1,14 @@
-// Stand-in for MetaVoiceChat: the MetaVc component that captures 20 ms frames (silence, or samples fed to the mic input), runs them through the
+// Stand-in for MetaVoiceChat: the MetaVc component that captures 20 ms frames (the mic input's file, else silence), runs them through the
 // VcInputFilter components beside it and hands them to the network provider; received frames are accepted and not played.
 //
 // The provider contract, MetaVoiceChat.NetProviders.INetProvider, is the project's own file (src/), and this assembly
 // cannot see src/ without a reference cycle. So StartClient takes the provider as an object and binds its two
 // INetProvider members (IsLocalPlayerDeafened, RelayFrame(int, double, ReadOnlySpan<byte>)) by name into delegates.
 using System;
-using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using MetaVoiceChat.Input;
 using MetaVoiceChat.Input.Mic;
 using MetaVoiceChat.Utils;
@@ -99,7 +100,7 @@ namespace MetaVoiceChat
             int index = nextIndex++;
             double timestamp = startTime + index * FrameSeconds;
             var mic = GetComponent<VcMicAudioInput>();
-            float[] samples = mic ? mic.Capture(SamplesPerFrame) : new float[SamplesPerFrame];
+            float[] samples = mic ? mic.Capture(SamplesPerFrame, SamplesPerSecond) : new float[SamplesPerFrame];
             foreach (var filter in GetComponents<VcInputFilter>())
                 if (filter && filter.enabled && samples != null) filter.Run(index, ref samples);
             // A muted input or a filter that dropped the samples sends an empty frame.
@@ -147,26 +148,51 @@ namespace MetaVoiceChat.Input
 
 namespace MetaVoiceChat.Input.Mic
 {
-    // Microphone input: the chosen device is kept; the stand-in microphone captures silence, or the samples handed to Feed (a test's voice).
+    // Microphone input: the chosen device is kept; the stand-in microphone is the 16-bit mono PCM WAV file that the setting
+    // PROJECTS_MICROPHONE names, played in a loop at its own rate (without it, silence).
     public sealed class VcMicAudioInput : MonoBehaviour
     {
-        readonly Queue<float> fed = new();
+        short[] wav;
+        int wavRate;
+        double position;
 
         public string SelectedDevice { get; private set; }
 
         public void SetSelectedDevice(string device) => SelectedDevice = device;
 
-        public void Feed(float[] samples)
-        {
-            foreach (var sample in samples) fed.Enqueue(sample);
-        }
-
-        // One frame of samples: what was fed first, then silence.
-        internal float[] Capture(int count)
+        // One frame of samples at the given rate, read on from where the last frame ended.
+        internal float[] Capture(int count, int rate)
         {
             var samples = new float[count];
-            for (int i = 0; i < count && fed.Count > 0; i++) samples[i] = fed.Dequeue();
+            wav ??= Load(Environment.GetEnvironmentVariable("PROJECTS_MICROPHONE"), out wavRate);
+            for (int i = 0; i < count && wav.Length > 0; i++)
+            {
+                samples[i] = wav[(int)position] / 32768f;
+                position = (position + (double)wavRate / rate) % wav.Length;
+            }
             return samples;
+        }
+
+        // The file's chunks after its 12-byte RIFF header: "fmt " holds the rate, "data" the samples.
+        static short[] Load(string file, out int rate)
+        {
+            rate = 0;
+            if (!File.Exists(file)) return Array.Empty<short>();
+            var bytes = File.ReadAllBytes(file);
+            for (int at = 12; at + 8 <= bytes.Length;)
+            {
+                string id = Encoding.ASCII.GetString(bytes, at, 4);
+                int size = Math.Min(BitConverter.ToInt32(bytes, at + 4), bytes.Length - at - 8);
+                if (id == "fmt ") rate = BitConverter.ToInt32(bytes, at + 12);
+                if (id == "data")
+                {
+                    var samples = new short[size / 2];
+                    Buffer.BlockCopy(bytes, at + 8, samples, 0, samples.Length * 2);
+                    return samples;
+                }
+                at += 8 + size + (size & 1);
+            }
+            return Array.Empty<short>();
         }
     }
 }

@@ -25,6 +25,7 @@ namespace ProjectS.Tests
             ConsoleScreen.Detach();
             ProjectStatics.Reset();
             Environment.SetEnvironmentVariable("PROJECTS_DATA_PATH", null);
+            Environment.SetEnvironmentVariable("PROJECTS_MICROPHONE", null);
             try { Directory.Delete(data, true); } catch (IOException) { }
         }
 
@@ -50,6 +51,20 @@ namespace ProjectS.Tests
             EngineHost.Boot(Array.Empty<string>(), scene);
             manager.StartServer();
             return manager;
+        }
+
+        // Points the stand-in microphone (the setting PROJECTS_MICROPHONE) at a 16-bit mono WAV file of these samples at 8 kHz.
+        protected void Microphone(float[] samples)
+        {
+            string file = Path.Combine(data, "microphone.wav");
+            using (var writer = new BinaryWriter(File.Create(file)))
+            {
+                writer.Write("RIFF"u8); writer.Write(36 + samples.Length * 2); writer.Write("WAVEfmt "u8);
+                writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(8000); writer.Write(16000);
+                writer.Write((short)2); writer.Write((short)16); writer.Write("data"u8); writer.Write(samples.Length * 2);
+                foreach (var sample in samples) writer.Write((short)(sample * short.MaxValue));
+            }
+            Environment.SetEnvironmentVariable("PROJECTS_MICROPHONE", file);
         }
 
         protected static void Press(string command)

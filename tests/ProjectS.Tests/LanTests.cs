@@ -67,7 +67,7 @@ namespace ProjectS.Tests
         {
             var session = HostLobby();
             var client = Launch("client");
-            client.Send("type Username Gimli", "click Browse");
+            client.Send("type Username Gimli", "click Dwarf Inn", "click Browse", "select Filter All games");
             Assert.True(Run(() => client.Saw("Thorin · Shared Prototype / Players 1/4 · Spectators 0/4 · Open · 127.0.0.1:5000"), 10),
                 "the browser did not list the host's session:\n" + client.Output);
             client.Send("click Thorin", "click Join");
@@ -90,22 +90,26 @@ namespace ProjectS.Tests
             // A colour change of the client reaches the host; one that the host took while the request was
             // on its way is refused there.
             PlayerColorId ColorOf(string name) => session.Roster.Single(p => p.Username == name).ColorId;
-            client.Send("click Violet");
-            Assert.True(Run(() => ColorOf("Gimli") == PlayerColorId.Violet, 10), "the host did not see the colour change:\n" + client.Output);
+            client.Send("click Moss");
+            Assert.True(Run(() => ColorOf("Gimli") == PlayerColorId.Moss, 10), "the host did not see the colour change:\n" + client.Output);
             client.Send("click Coral");
             Thread.Sleep(1500);
             Assert.True(session.SetPreferredColor(PlayerColorId.Coral, out _));
             Assert.True(Run(() => client.Saw("Color already in use."), 10), "the client was not refused:\n" + client.Output);
-            Assert.Equal((PlayerColorId.Coral, PlayerColorId.Violet), (ColorOf("Thorin"), ColorOf("Gimli")));
+            Assert.Equal((PlayerColorId.Coral, PlayerColorId.Moss), (ColorOf("Thorin"), ColorOf("Gimli")));
 
-            // The client leaves: its player goes from the host's roster.
+            // The client leaves: its player goes from the host's roster, and its menu shows its own game again.
             client.Send("click Leave", "click Confirm");
             Assert.True(Run(() => session.Roster.Count == 1 && client.Saw("[Status] Offline"), 15), "the client did not leave:\n" + client.Output);
+            client.Send("click Back");
+            Run(() => false, 1);
+            Assert.True(client.Lines.Last(l => l.StartsWith("[Game]")).StartsWith("[Game] Dwarf Inn"), client.Output);
         }
 
         [Fact]
         public void InTheGameTheClientsWalkAndTheHostsVoiceReachTheOtherProgram()
         {
+            Microphone(Enumerable.Range(0, 8000).Select(i => 0.5f * Mathf.Sin(i * 0.2f)).ToArray());
             var session = HostLobby();
             var client = Launch("client");
             client.Send("type Username Gimli", "click Direct", "type Address 127.0.0.1:5000", "click Join");
@@ -120,12 +124,9 @@ namespace ProjectS.Tests
             client.Send("key W 1.5");
             Assert.True(Run(() => Vector3.Distance(gimli.transform.position, start) > 1f, 10), "the client's walk did not reach the host");
 
-            // The host speaks (push to talk held): its frames go out as observers calls, and the client's
-            // provider for the host takes them, which the client's roster shows.
+            // The host speaks into its microphone (push to talk held): its frames go out as observers calls, and the
+            // client's provider for the host takes them, which the client's roster shows.
             Assert.True(ConsoleScreen.Execute("key V 3"));
-            var local = Object.FindObjectsByType<Voice.PurrNetVoiceProvider>(FindObjectsSortMode.None).Single(v => v.IsPlaybackLocal);
-            local.GetComponent<MetaVoiceChat.Input.Mic.VcMicAudioInput>()
-                .Feed(Enumerable.Range(0, 48000).Select(i => 0.5f * Mathf.Sin(i * 0.1f)).ToArray());
             Assert.True(Run(() => client.Saw("[Roster] ● Thorin / ○ Gimli"), 5), "the client did not hear the host:\n" + client.Output);
         }
 
@@ -133,6 +134,7 @@ namespace ProjectS.Tests
         public void AFifthSpectatorIsDeniedWithTheAuthenticatorsReason()
         {
             var session = HostLobby();
+            Assert.True(ConsoleScreen.Execute("click Coral"));
             var watchers = Enumerable.Range(1, 5).Select(i => Launch("watcher" + i, wait: false)).ToArray();
             for (int i = 0; i < watchers.Length; i++)
             {
@@ -142,6 +144,8 @@ namespace ProjectS.Tests
             }
             foreach (var watcher in watchers.Take(4)) watcher.Send("click Join");
             Assert.True(Run(() => session.Spectators.Count == 4, 15), "four spectators did not join");
+            // Spectators hold no colour, so the host may still take Teal.
+            Assert.True(Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None).Single(b => b.name == "Teal").interactable);
 
             watchers[4].Send("click Join");
             Assert.True(Run(() => watchers[4].Saw("[Status] The lobby has no spectator slots."), 10),

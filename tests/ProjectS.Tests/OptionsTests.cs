@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Creator;
-using MetaVoiceChat.Input.Mic;
 using Session;
 using Settings;
 using UnityEngine;
@@ -76,22 +75,20 @@ namespace ProjectS.Tests
         [Fact]
         public void TheVoiceActivityFilterOpensAboveItsThresholdAndClosesBelowIt()
         {
+            // The microphone says a steady signal above, then below the sensitivity threshold.
+            const float loudDb = -35, quietDb = -55;
+            float Level(float db) => Mathf.Pow(10f, db / 20f);
+            Microphone(Enumerable.Repeat(Level(loudDb), 8000).Concat(Enumerable.Repeat(Level(quietDb), 16000)).ToArray());
             BootMenu();
             var session = Object.FindFirstObjectByType<GameSession>();
             Press("click Solo");
             Assert.True(EngineHost.RunUntil(() => session.State == SessionState.InGame, 30), "solo did not reach the game");
             var voice = Object.FindFirstObjectByType<VoiceService>();
-            var provider = Object.FindObjectsByType<PurrNetVoiceProvider>(FindObjectsSortMode.None).Single(p => p.IsPlaybackLocal);
-            var mic = provider.GetComponent<VcMicAudioInput>();
+            Assert.InRange(voice.SensitivityDb, quietDb, loudDb);
             voice.TransmissionMode = VoiceTransmissionMode.OpenMic;
-
-            // A steady signal 10 dB above, then 10 dB below the sensitivity threshold.
-            float Level(float db) => Mathf.Pow(10f, db / 20f);
-            mic.Feed(Enumerable.Repeat(Level(voice.SensitivityDb + 10), 16000).ToArray());
             Assert.True(EngineHost.RunUntil(() => voice.IsLocalSpeaking, 2), "the filter did not open");
             Assert.True(voice.InputLevelDb >= voice.SensitivityDb);
 
-            mic.Feed(Enumerable.Repeat(Level(voice.SensitivityDb - 10), 32000).ToArray());
             Assert.True(EngineHost.RunUntil(() => !voice.IsLocalSpeaking, 3), "the filter did not close");
             Assert.True(voice.InputLevelDb < voice.SensitivityDb);
         }

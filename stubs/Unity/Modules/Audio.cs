@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (Audio module): sources, clips, listener and microphone keep their state; nothing is heard (the microphone records silence).
+// Stand-in for the Unity engine (Audio module): sources, clips, listener and microphone keep their state; nothing is heard (the microphone is the WAV file that PROJECTS_MICROPHONE names, else none).
 using System;
 using System.Collections.Generic;
 
@@ -79,9 +79,12 @@ namespace UnityEngine
         public static float volume { get; set; } = 1f;
     }
 
-    // No capture device.
+    // The one capture device is the WAV file that the setting PROJECTS_MICROPHONE names (the voice chat's mic input reads it);
+    // without it there is none.
     public static class Microphone
     {
-        public static string[] devices => new string[0];
+        public static string[] devices => System.IO.File.Exists(Environment.GetEnvironmentVariable("PROJECTS_MICROPHONE"))
+            ? new[] { System.IO.Path.GetFileName(Environment.GetEnvironmentVariable("PROJECTS_MICROPHONE")) }
+            : new string[0];
     }
 }
