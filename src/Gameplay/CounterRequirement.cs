@@ -32,5 +32,10 @@ namespace Gameplay
         /// value 3 of target 4 gives 0.75.
         /// </summary>
         public override float Progress => counter && target > 0f ? Mathf.Clamp01(counter.Value / target) : 0f;
+
+        public override void ServerResetRequirement(RunController run)
+        {
+            if (isServer && counter) counter.ServerSet(0f);
+        }
     }
 }

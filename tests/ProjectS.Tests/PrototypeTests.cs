@@ -47,7 +47,7 @@ namespace ProjectS.Tests
             Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         [Fact]
-        public void TheRunStartsAtItsStationMovesOnWorkAndRentShowsAnIncidentAndSucceeds()
+        public void TheRunStartsAtItsStationMovesOnWorkAndRentShowsAnIncidentAndSucceedsThenResets()
         {
             PlaySolo();
             var run = Object.FindFirstObjectByType<RunController>();
@@ -74,6 +74,17 @@ namespace ProjectS.Tests
 
             Assert.True(Wait(() => run.State == RunState.Succeeded && Text("Run status").EndsWith("RESULT SUCCEEDED"), 15),
                 "the close-up phase did not end in success");
+
+            // A reset run starts with the bench's counter back at zero.
+            Turn(-60, "Reset run");
+            Press("mouse left");
+            Assert.True(Wait(() => run.State == RunState.Idle && Text("Requirements")?.Contains("□ Counter") == true),
+                "the reset left the bench's objective met");
+            Assert.Equal(0f, Named<ObjectiveCounter>("Bench counter").Value);
+            Turn(-30, "Start run");
+            Press("mouse left");
+            Assert.True(Wait(() => run.State == RunState.Running && Text("Objectives")?.StartsWith("□ Work the bench  0%") == true),
+                Text("Objectives"));
         }
 
         [Fact]
