@@ -51,7 +51,7 @@ namespace Start
                     return body;
                 }
                 var bodies = new[] { Body("Pelvis", 0.9f), Body("Chest", 1.3f) };
-                var ragdoll = go.Add<NetworkRagdoll>().Set("physicsRoot", physics).Set("pelvis", bodies[0].transform)
+                var ragdoll = go.Add<NetworkRagdoll>().Set("physicsRoot", physics).Set("pelvis", bodies[0].transform).Set("autoRecoverSeconds", 2f)
                     .Set("bodies", bodies).Set("bodyColliders", new Collider[] { bodies[0].GetComponent<Collider>(), bodies[1].GetComponent<Collider>() });
                 var dismemberment = go.Add<NetworkDismemberment>();
                 var handle = go.Add<RagdollHandle>();

@@ -145,6 +145,27 @@ namespace ProjectS.Tests
             Assert.True(Vector3.Distance(from, key.transform.position) > 1f);
         }
 
+        [Fact]
+        public void TheTestRagdollKnocksThePlayerDownAndItGetsUpToInteractAndWalk()
+        {
+            PlaySolo();
+            var local = NetworkPlayer.Local;
+            var ragdoll = local.GetComponent<NetworkRagdoll>();
+            Turn(-150, "Test ragdoll");
+            Press("mouse left");
+            Assert.True(Wait(() => ragdoll.IsRagdolled), "the player was not ragdolled");
+            // Up again, it is offered the station it faces.
+            Assert.True(Wait(() => !ragdoll.IsRagdolled && Text("Prompt")?.EndsWith("Test ragdoll") == true, 6), "the player did not get up");
+
+            Turn(120, "Pick up");
+            Press("mouse left");
+            Assert.True(Wait(() => local.GetComponent<InteractionController>().HeldItem == Named<PhysicalItem>("Crate")),
+                "the player could not pick up the crate");
+            Vector3 from = local.transform.position;
+            Press("key s 0.5");
+            Assert.True(Wait(() => Vector3.Distance(from, local.transform.position) > 0.3f), "the player did not walk");
+        }
+
         // The host watches from this process as a spectator; the player it watches joins from a second program.
         [Fact]
         public void AHostingSpectatorWatchesAJoinedPlayerAndSwitchesView()
