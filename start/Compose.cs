@@ -126,43 +126,46 @@ namespace Start
             asset.name = "ProjectS Input";
             var player = asset.AddActionMap("Player");
             Vector(player.AddAction("Move", InputActionType.Value), "w", "s", "a", "d");
-            player.AddAction("Look", InputActionType.Value, "<Mouse>/delta");
-            player.AddAction("Jump", InputActionType.Button, "<Keyboard>/space");
-            player.AddAction("Sprint", InputActionType.Button, "<Keyboard>/leftShift");
-            player.AddAction("Crouch", InputActionType.Button, "<Keyboard>/leftCtrl");
-            player.AddAction("EmoteWheel", InputActionType.Button, "<Keyboard>/e");
-            player.AddAction("Mark", InputActionType.Button, "<Mouse>/middleButton");
-            player.AddAction("PushToTalk", InputActionType.Button, "<Keyboard>/v");
-            player.AddAction("MainInteract", InputActionType.Button, "<Mouse>/leftButton");
-            player.AddAction("SecondaryInteract", InputActionType.Button, "<Mouse>/rightButton");
-            player.AddAction("DropItem", InputActionType.Button, "<Keyboard>/q");
-            player.AddAction("ReleaseItem", InputActionType.Button, "<Keyboard>/g");
-            player.AddAction("Holster", InputActionType.Button, "<Keyboard>/h");
-            player.AddAction("Reload", InputActionType.Button, "<Keyboard>/r");
-            player.AddAction("SecureCargo", InputActionType.Button, "<Keyboard>/f");
-            player.AddAction("SlotScroll", InputActionType.Value, "<Mouse>/scroll/y");
-            for (int i = 1; i <= 4; i++) player.AddAction("Slot" + i, InputActionType.Button, "<Keyboard>/" + i);
+            player.AddAction("Look", InputActionType.Value, "<Mouse>/delta", groups: KM);
+            player.AddAction("Jump", InputActionType.Button, "<Keyboard>/space", groups: KM);
+            player.AddAction("Sprint", InputActionType.Button, "<Keyboard>/leftShift", groups: KM);
+            player.AddAction("Crouch", InputActionType.Button, "<Keyboard>/leftCtrl", groups: KM);
+            player.AddAction("EmoteWheel", InputActionType.Button, "<Keyboard>/e", groups: KM);
+            player.AddAction("Mark", InputActionType.Button, "<Mouse>/middleButton", groups: KM);
+            player.AddAction("PushToTalk", InputActionType.Button, "<Keyboard>/v", groups: KM);
+            player.AddAction("MainInteract", InputActionType.Button, "<Mouse>/leftButton", groups: KM);
+            player.AddAction("SecondaryInteract", InputActionType.Button, "<Mouse>/rightButton", groups: KM);
+            player.AddAction("DropItem", InputActionType.Button, "<Keyboard>/q", groups: KM);
+            player.AddAction("ReleaseItem", InputActionType.Button, "<Keyboard>/g", groups: KM);
+            player.AddAction("Holster", InputActionType.Button, "<Keyboard>/h", groups: KM);
+            player.AddAction("Reload", InputActionType.Button, "<Keyboard>/r", groups: KM);
+            player.AddAction("SecureCargo", InputActionType.Button, "<Keyboard>/f", groups: KM);
+            player.AddAction("SlotScroll", InputActionType.Value, "<Mouse>/scroll/y", groups: KM);
+            for (int i = 1; i <= 4; i++) player.AddAction("Slot" + i, InputActionType.Button, "<Keyboard>/" + i, groups: KM);
             var spectator = asset.AddActionMap("Spectator");
             Vector(spectator.AddAction("Move", InputActionType.Value), "w", "s", "a", "d");
-            spectator.AddAction("Look", InputActionType.Value, "<Mouse>/delta");
-            spectator.AddAction("Ascend", InputActionType.Button, "<Keyboard>/e");
-            spectator.AddAction("Descend", InputActionType.Button, "<Keyboard>/q");
-            spectator.AddAction("Boost", InputActionType.Button, "<Keyboard>/leftShift");
-            spectator.AddAction("Speed", InputActionType.Value, "<Mouse>/scroll/y");
-            spectator.AddAction("CycleTarget", InputActionType.Button, "<Mouse>/leftButton");
-            spectator.AddAction("PreviousTarget", InputActionType.Button, "<Mouse>/rightButton");
-            spectator.AddAction("SwitchView", InputActionType.Button, "<Keyboard>/f");
+            spectator.AddAction("Look", InputActionType.Value, "<Mouse>/delta", groups: KM);
+            spectator.AddAction("Ascend", InputActionType.Button, "<Keyboard>/e", groups: KM);
+            spectator.AddAction("Descend", InputActionType.Button, "<Keyboard>/q", groups: KM);
+            spectator.AddAction("Boost", InputActionType.Button, "<Keyboard>/leftShift", groups: KM);
+            spectator.AddAction("Speed", InputActionType.Value, "<Mouse>/scroll/y", groups: KM);
+            spectator.AddAction("CycleTarget", InputActionType.Button, "<Mouse>/leftButton", groups: KM);
+            spectator.AddAction("PreviousTarget", InputActionType.Button, "<Mouse>/rightButton", groups: KM);
+            spectator.AddAction("SwitchView", InputActionType.Button, "<Keyboard>/f", groups: KM);
             var ui = asset.AddActionMap("UI");
             Vector(ui.AddAction("Navigate", InputActionType.PassThrough), "upArrow", "downArrow", "leftArrow", "rightArrow");
-            ui.AddAction("Submit", InputActionType.Button, "<Keyboard>/enter");
-            ui.AddAction("Cancel", InputActionType.Button, "<Keyboard>/escape");
-            ui.AddAction("Point", InputActionType.PassThrough, "<Mouse>/position");
-            ui.AddAction("Click", InputActionType.PassThrough, "<Mouse>/leftButton");
+            ui.AddAction("Submit", InputActionType.Button, "<Keyboard>/enter", groups: KM);
+            ui.AddAction("Cancel", InputActionType.Button, "<Keyboard>/escape", groups: KM);
+            ui.AddAction("Point", InputActionType.PassThrough, "<Mouse>/position", groups: KM);
+            ui.AddAction("Click", InputActionType.PassThrough, "<Mouse>/leftButton", groups: KM);
             return asset;
         }
 
         static void Vector(InputAction action, string up, string down, string left, string right) =>
-            action.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/" + up).With("Down", "<Keyboard>/" + down)
-                .With("Left", "<Keyboard>/" + left).With("Right", "<Keyboard>/" + right);
+            action.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/" + up, KM).With("Down", "<Keyboard>/" + down, KM)
+                .With("Left", "<Keyboard>/" + left, KM).With("Right", "<Keyboard>/" + right, KM);
+
+        // The control scheme group that the prompts look a key's label up by.
+        const string KM = "Keyboard&Mouse";
     }
 }

@@ -116,6 +116,8 @@ namespace ProjectS.Tests
             Turn(-30, "Pick up");
             Press("mouse left");
             Assert.True(Wait(() => hands.HeldItem == crate), "the crate was not picked up");
+            // The prompt names the bound release key, G.
+            Assert.True(Wait(() => Text("Prompt")?.Contains("[G]</color></b> to drop · Hold to throw") == true), Text("Prompt"));
             Press("key h");
             Assert.True(Wait(() => !hands.HeldItem && hands.SlotItem(0) == crate), "the crate was not stowed");
             Press("key 1");
