@@ -47,7 +47,7 @@ namespace ProjectS.Tests
             Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         [Fact]
-        public void TheRunStartsAtItsStationMovesOnWorkAndRentShowsAnIncidentAndSucceeds()
+        public void TheRunStartsAtItsStationMovesOnWorkAndRentShowsAnIncidentAndSucceedsThenResets()
         {
             PlaySolo();
             var run = Object.FindFirstObjectByType<RunController>();
@@ -74,6 +74,17 @@ namespace ProjectS.Tests
 
             Assert.True(Wait(() => run.State == RunState.Succeeded && Text("Run status").EndsWith("RESULT SUCCEEDED"), 15),
                 "the close-up phase did not end in success");
+
+            // A reset run starts with the bench's counter back at zero.
+            Turn(-60, "Reset run");
+            Press("mouse left");
+            Assert.True(Wait(() => run.State == RunState.Idle && Text("Requirements")?.Contains("□ Counter") == true),
+                "the reset left the bench's objective met");
+            Assert.Equal(0f, Named<ObjectiveCounter>("Bench counter").Value);
+            Turn(-30, "Start run");
+            Press("mouse left");
+            Assert.True(Wait(() => run.State == RunState.Running && Text("Objectives")?.StartsWith("□ Work the bench  0%") == true),
+                Text("Objectives"));
         }
 
         [Fact]
@@ -105,6 +116,8 @@ namespace ProjectS.Tests
             Turn(-30, "Pick up");
             Press("mouse left");
             Assert.True(Wait(() => hands.HeldItem == crate), "the crate was not picked up");
+            // The prompt names the bound release key, G.
+            Assert.True(Wait(() => Text("Prompt")?.Contains("[G]</color></b> to drop · Hold to throw") == true), Text("Prompt"));
             Press("key h");
             Assert.True(Wait(() => !hands.HeldItem && hands.SlotItem(0) == crate), "the crate was not stowed");
             Press("key 1");
@@ -132,6 +145,27 @@ namespace ProjectS.Tests
             var body = key.GetComponent<Rigidbody>();
             Assert.True(Wait(() => body.linearVelocity == Vector3.zero && key.transform.position.y < 0.2f), "the key did not land");
             Assert.True(Vector3.Distance(from, key.transform.position) > 1f);
+        }
+
+        [Fact]
+        public void TheTestRagdollKnocksThePlayerDownAndItGetsUpToInteractAndWalk()
+        {
+            PlaySolo();
+            var local = NetworkPlayer.Local;
+            var ragdoll = local.GetComponent<NetworkRagdoll>();
+            Turn(-150, "Test ragdoll");
+            Press("mouse left");
+            Assert.True(Wait(() => ragdoll.IsRagdolled), "the player was not ragdolled");
+            // Up again, it is offered the station it faces.
+            Assert.True(Wait(() => !ragdoll.IsRagdolled && Text("Prompt")?.EndsWith("Test ragdoll") == true, 6), "the player did not get up");
+
+            Turn(120, "Pick up");
+            Press("mouse left");
+            Assert.True(Wait(() => local.GetComponent<InteractionController>().HeldItem == Named<PhysicalItem>("Crate")),
+                "the player could not pick up the crate");
+            Vector3 from = local.transform.position;
+            Press("key s 0.5");
+            Assert.True(Wait(() => Vector3.Distance(from, local.transform.position) > 0.3f), "the player did not walk");
         }
 
         // The host watches from this process as a spectator; the player it watches joins from a second program.
