@@ -151,7 +151,9 @@ namespace Start
         {
             int slot = 0;
             Vector3 At() => new Vector3(-4.5f + slot++ * 0.9f, 0.45f, -6f);
-            var axe = Item("Axe", At(), InnData.Item("Axe", blade), new Vector3(0.1f, 0.8f, 0.1f)).gameObject;
+            // The axe's edge goes in along its forward and lies along its handle; the knife is a point (both zero).
+            var axe = Item("Axe", At(), InnData.Item("Axe", blade), new Vector3(0.1f, 0.8f, 0.1f))
+                .Set("stabStrikeAxis", Vector3.forward).Set("stabAlongAxis", Vector3.up).gameObject;
             axe.Add<MeleeInteraction>().Set("damage", 40f);
             axe.Add<SeveringToolInteraction>();
             axe.Add<EmbeddedWeapon>();

@@ -392,6 +392,15 @@ namespace ProjectS.Tests
             var png = System.IO.File.ReadAllBytes(name + ".png");
             Assert.Equal(result.width, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
             Assert.Equal(result.height, png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]);
+            // The combat scenario picks up the axe by its edge and swings it at a bound guest.
+            using var combat = new StartProgram(data, "-innBenchmark", "-innScenario", "combat", "-innSeconds", "2", "-innWarmup", "1", "-innOutput", output);
+            Assert.True(combat.WaitForExit(90) == 0, combat.Output);
+            name = System.IO.Path.Combine(output, "baseline-day-combat-0");
+            result = JsonUtility.FromJson<InnPerformanceBenchmark.Result>(System.IO.File.ReadAllText(name + ".json"));
+            Assert.Equal("complete", result.status);
+            Assert.True(result.strikes > 0);
+            Assert.Equal(result.frames + 1, System.IO.File.ReadAllLines(name + ".csv").Length);
+            Assert.True(System.IO.File.Exists(name + ".png"));
         }
     }
 }
