@@ -148,7 +148,7 @@ namespace Start
             bell.Add<ReceptionBellInteraction>();
             var boundary = Go("Counter Boundary");
             boundary.transform.position = new Vector3(0, 1, 1.5f);
-            boundary.Add<GuestFollowBoundary>().Set("size", new Vector3(6, 2, 1)).Set("waitingLocal", new Vector3(0, 0, 1));
+            boundary.Add<GuestFollowBoundary>().Set("size", new Vector3(6, 2, 1)).Set("waitingLocal", new Vector3(0, -1, 1));
 
             var entrance = Go("Guest Entrance");
             entrance.transform.position = new Vector3(0, 0, 12);

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.AI: the nav mesh is everywhere; agents walk straight to their destination, paths are straight lines.
+// Stand-in for UnityEngine.AI: the nav mesh is the tops of the static colliders (those a bake would see: no body, no
+// character, no agent); agents walk straight to their destination, paths are straight lines.
 using System;
 
 namespace UnityEngine.AI
@@ -31,11 +32,21 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        // Every point is on the nav mesh, so the nearest point is the point itself.
+        // The nearest point on the nav mesh: the walkable floor below the point (a few cm of slack above), within maxDistance.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = areaMask, hit = true };
-            return maxDistance >= 0f;
+            hit = default;
+            if (maxDistance < 0f) return false;
+            foreach (var floor in PhysicsQuery.Raycast(new Ray(sourcePosition + Vector3.up * .05f, Vector3.down), maxDistance + .05f,
+                Physics.AllLayers, QueryTriggerInteraction.Ignore))
+            {
+                var c = floor.collider;
+                if (c.attachedRigidbody || c is CharacterController || c.GetComponentInParent<NavMeshAgent>()) continue;
+                hit = new NavMeshHit { position = floor.point, normal = Vector3.up, distance = Vector3.Distance(sourcePosition, floor.point),
+                    mask = areaMask, hit = true };
+                return true;
+            }
+            return false;
         }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) =>
