@@ -196,8 +196,11 @@ namespace Start
                 var pay = Go("Payment", go.transform);
                 pay.Add<GuestPaymentInteraction>().Set("guest", guest).Set("reach", Body(pay, 1f));
 
+                // A world-space card 0.5 m wide (100 units at 0.005 m each), as the view places it over the guest's head.
                 var sign = Canvas("Offer Sign");
+                sign.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
                 sign.transform.SetParent(go.transform, false);
+                sign.transform.localScale = Vector3.one * 0.005f;
                 var bubble = Ui("Bubble", sign.transform);
                 sign.Add<GuestOfferView>().Set("offer", offer).Set("guest", guest).Set("root", bubble)
                     .Set("visibility", bubble.Add<CanvasGroup>()).Set("priceLabel", Text(bubble.transform, "Price"))

@@ -156,6 +156,13 @@ namespace ProjectS.Tests
             var guest = WaitingGuest(out var arrival);
             Assert.Equal(guest.Definition.DisplayName + " arrives", arrival);
             Assert.Equal(guest.OpeningOfferPrice, guest.Offer.Price);
+            // The keeper looking at the waiting guest reads its offer badge on the screen.
+            var screen = new System.IO.StringWriter();
+            ConsoleScreen.Attach(null, screen);
+            Look(guest.transform.position + Vector3.up * 1.2f);
+            Wait(0.5f);
+            foreach (var line in new[] { $"[Price] {guest.Offer.Price} COINS", $"[Intent] {guest.Definition.DisplayName.ToUpperInvariant()}", "[Response] HOLD [E] TO ANSWER" })
+                Assert.Contains(line + Environment.NewLine, screen.ToString());
             Like(guest);
             Assert.Equal(GuestStage.Following, guest.Stage);
             Assert.Equal(Hands, guest.Following);
