@@ -144,6 +144,24 @@ namespace ProjectS.Tests
         }
 
         [Fact]
+        public void AGuestGoesToLookWhereAScreamCameFromOnTheFloor()
+        {
+            EnterInn();
+            var guest = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(0, 0, 4), 0);
+            guest.GetComponent<UnityEngine.AI.NavMeshAgent>().speed = 3.5f;
+            // The scream came from a mouth at eye height; the guest walks below it and no higher than the floor.
+            var scream = new Vector3(2.5f, 1.7f, 6.5f);
+            guest.GetComponent<GuestKnowledge>().ServerAlert(scream);
+            float highest = 0f;
+            Assert.True(EngineHost.RunUntil(() =>
+            {
+                highest = Mathf.Max(highest, guest.transform.position.y);
+                return new Vector2(guest.transform.position.x - scream.x, guest.transform.position.z - scream.z).magnitude < 0.5f;
+            }, 10), "the guest did not go to look: " + guest.transform.position);
+            Assert.InRange(highest, 0f, 0.05f);
+        }
+
+        [Fact]
         public void AWitnessOfABodyFleesAndTheGuardsEndTheRun()
         {
             var cycle = EnterInn();
@@ -392,6 +410,15 @@ namespace ProjectS.Tests
             var png = System.IO.File.ReadAllBytes(name + ".png");
             Assert.Equal(result.width, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
             Assert.Equal(result.height, png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]);
+            // The combat scenario picks up the axe by its edge and swings it at a bound guest.
+            using var combat = new StartProgram(data, "-innBenchmark", "-innScenario", "combat", "-innSeconds", "2", "-innWarmup", "1", "-innOutput", output);
+            Assert.True(combat.WaitForExit(90) == 0, combat.Output);
+            name = System.IO.Path.Combine(output, "baseline-day-combat-0");
+            result = JsonUtility.FromJson<InnPerformanceBenchmark.Result>(System.IO.File.ReadAllText(name + ".json"));
+            Assert.Equal("complete", result.status);
+            Assert.True(result.strikes > 0);
+            Assert.Equal(result.frames + 1, System.IO.File.ReadAllLines(name + ".csv").Length);
+            Assert.True(System.IO.File.Exists(name + ".png"));
         }
     }
 }
