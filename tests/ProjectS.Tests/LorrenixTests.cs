@@ -148,10 +148,16 @@ namespace ProjectS.Tests
             Press("mouse left");
             Assert.True(EngineHost.RunUntil(() => box.cleat.value >= 0, 2), "the box was not secured");
             Assert.Equal(ropes - state.Cargo.Count, state.ropes.value);
+            var whole = state.Cargo.Select(c => c.integrity.value).ToArray();
             Driver("depart");
             Driver("sail");
-            Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > 8, 10), "the ship did not sail");
+            // On to full speed, and a few metres more there.
+            float full = state.ship.GetComponent<LorrenixEquipmentRig>().SailSpeed * state.ship.sail.value;
+            Assert.True(full > 3 && EngineHost.RunUntil(() => state.ship.snapshot.value.speed >= full, 20), "the ship did not reach full speed");
+            float z = state.ship.transform.position.z;
+            Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > z + 6, 5), "the ship did not sail on");
             Assert.All(state.Cargo, c => Assert.True(c.cleat.value >= 0 && state.ship.Contains(c.transform.position), c.cargoId.value + " was left behind"));
+            Assert.Equal(whole, state.Cargo.Select(c => c.integrity.value));
         }
 
         [Fact]

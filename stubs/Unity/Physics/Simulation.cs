@@ -87,8 +87,10 @@ namespace UnityEngine
                     float top = b.max.y;
                     // A kinematic body's collider (a moving, tilting deck) also holds a slow body its motion sank a little
                     // into its bounds; a fast one (a shot) still meets its side.
+                    // Slow is judged against the deck's own motion, so a deck under way still holds what rests on it.
                     var platform = owners[i];
-                    float reach = platform && platform.isKinematic && v.sqrMagnitude < 9f ? .35f : 1e-4f;
+                    Vector3 deck = platform && moved.TryGetValue(platform, out var m) ? m / dt : Vector3.zero;
+                    float reach = platform && platform.isKinematic && (v - deck).sqrMagnitude < 9f ? .35f : 1e-4f;
                     if (top <= own.min.y + reach && top >= own.min.y + step.y - 1e-4f && top > floor)
                     {
                         floor = top;
