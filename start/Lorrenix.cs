@@ -249,7 +249,8 @@ namespace Start
             return s_Hud.GetComponent<LorrenixHud>();
         }
 
-        // The game's player with what the ship game adds to it: swimming, rescue and the crew's policies.
+        // The game's player with what the ship game adds to it: swimming, the hands' keys (X / B lets go, F / Y ties),
+        // rescue and the crew's policies.
         static GameObject Player(LorrenixData data)
         {
             if (s_Player) return s_Player;
@@ -258,6 +259,7 @@ namespace Start
                 var go = Object.Instantiate(Prefabs.Player());
                 go.name = "Lorrenix Player";
                 go.Add<LorrenixSwimmer>().config = data.config;
+                go.Add<LorrenixHandInput>();
                 return go;
             });
         }

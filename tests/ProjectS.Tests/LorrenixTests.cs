@@ -161,6 +161,29 @@ namespace ProjectS.Tests
         }
 
         [Fact]
+        public void TheHandsTieAndLetGoOfTheSailRope()
+        {
+            Solo("Lorrenix");
+            var player = NetworkPlayer.Local.GetComponent<InteractionController>();
+            var rope = Object.FindFirstObjectByType<LorrenixSailRope>();
+            void Grip()
+            {
+                Look(rope.transform.position);
+                Press("mouse left 1.5");
+                Assert.True(EngineHost.RunUntil(() => player.CurrentStation == rope, 3), "the rope was not gripped");
+                Assert.False(rope.tied.value);
+            }
+            Grip();
+            Press("key f 1.5");
+            Assert.True(EngineHost.RunUntil(() => rope.tied.value && player.CurrentStation == null, 3), "F did not tie the rope");
+            EngineHost.RunUntil(() => false, 1.5f); // the held keys come up
+            Grip();
+            Press("key x");
+            Assert.True(EngineHost.RunUntil(() => player.CurrentStation == null, 2), "X did not let go");
+            Assert.False(rope.tied.value);
+        }
+
+        [Fact]
         public void DepartingSailsIntoTheVoyage()
         {
             var state = Solo("Lorrenix");
