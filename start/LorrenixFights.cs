@@ -231,6 +231,8 @@ namespace Start
                 var body = go.Add<BoxCollider>();
                 body.center = new Vector3(0, .9f, 0);
                 body.size = new Vector3(.6f, 1.8f, .6f);
+                // A kinematic body of its own, so a blow that meets the pirate's collider names the pirate, not its ship.
+                go.Add<Rigidbody>().isKinematic = true;
                 go.Add<NavMeshAgent>();
                 go.Add<NetworkHealth>();
                 go.Add<LorrenixEnemyActor>();

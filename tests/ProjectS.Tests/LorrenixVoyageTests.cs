@@ -111,6 +111,24 @@ namespace ProjectS.Tests
             Assert.True(enemy.sunk.value);
         }
         [Fact]
+        public void ACutlassBlowWoundsAPirate()
+        {
+            var state = Solo();
+            Sail(state);
+            Host("enemy-near");
+            var enemy = Object.FindFirstObjectByType<LorrenixEnemyShip>();
+            var pirate = enemy.crew[0].GetComponent<NetworkHealth>();
+            var at = enemy.transform.InverseTransformPoint(pirate.transform.position);
+            float health = pirate.Health;
+            Host($"enemy-crew 0 {at.x} 1.1 {at.z + 1.6f}");
+            Host("give 0 cutlass");
+            EngineHost.RunUntil(() => false, .5f); // the server's aim history catches up with the move
+            Player($"look-enemy {at.x} {at.y + .9f} {at.z}");
+            Player("use Main");
+            Assert.True(EngineHost.RunUntil(() => pirate.Health < health, 3), "the cutlass did not wound the pirate");
+        }
+
+        [Fact]
         public void TheCrewBailsRepairsSwimsIsRevivedAndAWipeSettlesWithNoPay()
         {
             var state = Solo();
