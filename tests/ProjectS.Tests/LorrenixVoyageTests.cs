@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Creator;
 using Cysharp.Threading.Tasks;
+using Interaction;
 using Lorrenix;
 using Physical;
 using Player;
@@ -110,22 +111,48 @@ namespace ProjectS.Tests
             Host("enemy-sink");
             Assert.True(enemy.sunk.value);
         }
+
         [Fact]
-        public void ACutlassBlowWoundsAPirate()
+        public void ACutlassBlowAndAPistolShotWoundAPirate()
         {
             var state = Solo();
             Sail(state);
             Host("enemy-near");
             var enemy = Object.FindFirstObjectByType<LorrenixEnemyShip>();
-            var pirate = enemy.crew[0].GetComponent<NetworkHealth>();
-            var at = enemy.transform.InverseTransformPoint(pirate.transform.position);
-            float health = pirate.Health;
-            Host($"enemy-crew 0 {at.x} 1.1 {at.z + 1.6f}");
+            // The player stands before a pirate (on the server's record a moment later) and looks at it, at its chest
+            // unless told.
+            NetworkHealth Face(int crew, float away, float height = .9f)
+            {
+                var pirate = enemy.crew[crew].GetComponent<NetworkHealth>();
+                var at = enemy.transform.InverseTransformPoint(pirate.transform.position);
+                Host($"enemy-crew 0 {at.x} 1.1 {at.z + away}");
+                EngineHost.RunUntil(() => false, .5f);
+                Player($"look-enemy {at.x} {at.y + height} {at.z}");
+                return pirate;
+            }
+            Host("give 0 cartridge 0");
             Host("give 0 cutlass");
-            EngineHost.RunUntil(() => false, .5f); // the server's aim history catches up with the move
-            Player($"look-enemy {at.x} {at.y + .9f} {at.z}");
+            var cut = Face(0, 1.6f);
+            float health = cut.Health;
             Player("use Main");
-            Assert.True(EngineHost.RunUntil(() => pirate.Health < health, 3), "the cutlass did not wound the pirate");
+            Assert.True(EngineHost.RunUntil(() => cut.Health < health, 3), "the cutlass did not wound the pirate");
+
+            // The pistol, away from the dropped cutlass and before a pirate that holds still: charged, shot seated and
+            // rammed from the stowed cartridges (three holds), then fired at its waist, a shot that would meet the deck
+            // beyond it within its first step.
+            Player("drop");
+            Host("give 0 pistol");
+            enemy.crew[1].enabled = false;
+            var shot = Face(1, 2.5f, .5f);
+            var pistol = NetworkPlayer.Local.GetComponent<InteractionController>().HeldItem.GetComponent<LorrenixPistol>();
+            for (int stage = 1; stage <= 3; stage++)
+            {
+                Player("use Main");
+                Assert.True(EngineHost.RunUntil(() => pistol.reloadStage.value == stage, 5), "reload stage " + stage);
+            }
+            health = shot.Health;
+            Player("use Main");
+            Assert.True(EngineHost.RunUntil(() => shot.Health < health, 3), "the pistol ball did not wound the pirate");
         }
 
         [Fact]

@@ -72,18 +72,32 @@ namespace UnityEngine
                 if (!any) { own = c.bounds; any = true; }
                 else own.Encapsulate(c.bounds);
             }
+            // A body that moves farther in a step than its own size could pass through what stands in its way: it stops
+            // where its path first meets a collider it was not touching (a shot meets its target before the deck beyond).
+            bool stopped = false;
+            if (any && step.sqrMagnitude > own.size.sqrMagnitude)
+            {
+                float first = 1f;
+                for (int i = 0; i < colliders.Count; i++)
+                {
+                    var c = colliders[i];
+                    if (c.isTrigger || owners[i] == body || c.bounds.Intersects(own) || Ignored(c, body)) continue;
+                    first = Mathf.Min(first, Entry(own, step, c.bounds));
+                }
+                // A hair into it, so the two touch.
+                if (first < 1f) { step *= Mathf.Min(1f, first + 1e-3f); stopped = true; }
+            }
             if (any && step.y <= 0f)
             {
-                // The highest top under the body's footprint (moved sideways) that the fall reaches.
-                Vector3 min = own.min + new Vector3(step.x, 0f, step.z), max = own.max + new Vector3(step.x, 0f, step.z);
-                float floor = float.NegativeInfinity;
+                // The highest top that the fall reaches where the body's path meets it: its footprint, moved along the
+                // path to where its bottom comes down to that top, lies over the collider.
+                float floor = float.NegativeInfinity, at = 0f;
                 Vector3? carry = null;
                 for (int i = 0; i < colliders.Count; i++)
                 {
                     var c = colliders[i];
                     if (c.isTrigger || owners[i] == body) continue;
                     Bounds b = c.bounds;
-                    if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z || Ignored(c, body)) continue;
                     float top = b.max.y;
                     // A kinematic body's collider (a moving, tilting deck) also holds a slow body its motion sank a little
                     // into its bounds; a fast one (a shot) still meets its side.
@@ -91,27 +105,51 @@ namespace UnityEngine
                     var platform = owners[i];
                     Vector3 deck = platform && moved.TryGetValue(platform, out var m) ? m / dt : Vector3.zero;
                     float reach = platform && platform.isKinematic && (v - deck).sqrMagnitude < 9f ? .35f : 1e-4f;
-                    if (top <= own.min.y + reach && top >= own.min.y + step.y - 1e-4f && top > floor)
-                    {
-                        floor = top;
-                        carry = platform && moved.TryGetValue(platform, out var d) ? new Vector3(d.x, 0f, d.z) : null;
-                    }
+                    if (top > own.min.y + reach || top < own.min.y + step.y - 1e-4f || top <= floor) continue;
+                    float t = step.y < 0f ? Mathf.Clamp01((top - own.min.y) / step.y) : 0f;
+                    Vector3 min = own.min + new Vector3(step.x, 0f, step.z) * t, max = own.max + new Vector3(step.x, 0f, step.z) * t;
+                    if (b.max.x <= min.x || b.min.x >= max.x || b.max.z <= min.z || b.min.z >= max.z || Ignored(c, body)) continue;
+                    floor = top;
+                    at = t;
+                    carry = platform && moved.TryGetValue(platform, out var d) ? new Vector3(d.x, 0f, d.z) : null;
                 }
                 if (floor > float.NegativeInfinity)
                 {
                     step.y = floor - own.min.y;
                     v = Vector3.zero;
+                    stopped = false;
+                    // On a moving deck it stops where its path (relative to the deck) meets the top, then rides the deck.
                     if (carry is { } ride)
                     {
-                        step.x = ride.x;
-                        step.z = ride.z;
+                        step.x = ride.x + (step.x - ride.x) * at;
+                        step.z = ride.z + (step.z - ride.z) * at;
                         v = ride / dt;
                     }
                     body.angularVelocity = Vector3.zero;
                 }
             }
             body.transform.position += step;
-            body.linearVelocity = v;
+            body.linearVelocity = stopped ? Vector3.zero : v;
+        }
+
+        // The share of the step at which bounds moving by step first overlap b (1 when they do not within the step).
+        static float Entry(Bounds own, Vector3 step, Bounds b)
+        {
+            float enter = 0f, exit = 1f;
+            for (int k = 0; k < 3; k++)
+            {
+                float lo = b.min[k] - own.max[k], hi = b.max[k] - own.min[k];
+                if (Mathf.Abs(step[k]) < 1e-6f)
+                {
+                    if (lo >= 0f || hi <= 0f) return 1f;
+                    continue;
+                }
+                float t0 = lo / step[k], t1 = hi / step[k];
+                enter = Mathf.Max(enter, Mathf.Min(t0, t1));
+                exit = Mathf.Min(exit, Mathf.Max(t0, t1));
+                if (enter >= exit) return 1f;
+            }
+            return enter;
         }
 
         static bool Ignored(Collider other, Rigidbody body)
