@@ -219,7 +219,8 @@ namespace Start
                 {
                     var line = Place(Go(kind + " Line", go.transform), new Vector3(x, .2f, -.3f));
                     line.Add<BoxCollider>().size = new Vector3(.25f, .25f, .25f);
-                    var action = line.Add<LorrenixHarpoonLineAction>();
+                    // The line boxes lie under the gun, whose grip a hit on them also offers: aimed at, the line goes first.
+                    var action = line.Add<LorrenixHarpoonLineAction>().Set("priority", 1);
                     action.gun = gun;
                     action.action = kind;
                 }

@@ -156,6 +156,32 @@ namespace ProjectS.Tests
         }
 
         [Fact]
+        public void TheHarpoonsRecoveryLineIsTiedAndReleased()
+        {
+            var state = Solo();
+            Host("funds 100");
+            Host("stage harpoon");
+            Sail(state);
+            Host("install harpoon 4");
+            var gun = state.ship.GetComponent<LorrenixEquipmentRig>().sockets[4].socket.Occupant.GetComponent<LorrenixHarpoon>();
+            Assert.True(gun.loaded.value);
+            // Each line box, aimed at (in ship space), offers its own action over the gun's grip.
+            void Line(LorrenixHarpoonLineActionKind kind, System.Func<bool> done)
+            {
+                var box = gun.GetComponentsInChildren<LorrenixHarpoonLineAction>().Single(a => a.action == kind).transform.position;
+                var p = state.ship.transform.InverseTransformPoint(box);
+                Use($"{p.x} {p.y} {p.z}", done, kind + " did not act on the line");
+            }
+            Host("crew 0 .6 1.1 3.4");
+            EngineHost.RunUntil(() => false, .5f); // the server's record of the player's aim catches up with the move
+            int ropes = state.ropes.value;
+            Line(LorrenixHarpoonLineActionKind.Tie, () => gun.lineFitted.value);
+            Assert.Equal(ropes - 1, state.ropes.value);
+            Line(LorrenixHarpoonLineActionKind.Release, () => !gun.lineFitted.value);
+            Assert.Equal(ropes - 1, state.ropes.value);
+        }
+
+        [Fact]
         public void TheCrewBailsRepairsSwimsIsRevivedAndAWipeSettlesWithNoPay()
         {
             var state = Solo();
