@@ -83,8 +83,8 @@ namespace UnityEngine
     // without it there is none.
     public static class Microphone
     {
-        public static string[] devices => System.IO.File.Exists(Environment.GetEnvironmentVariable("PROJECTS_MICROPHONE"))
-            ? new[] { System.IO.Path.GetFileName(Environment.GetEnvironmentVariable("PROJECTS_MICROPHONE")) }
+        public static string[] devices => Environment.GetEnvironmentVariable("PROJECTS_MICROPHONE") is { } file && System.IO.File.Exists(file)
+            ? new[] { System.IO.Path.GetFileName(file) }
             : new string[0];
     }
 }
