@@ -63,6 +63,16 @@ namespace ProjectS.Tests
             }, 40), "the voyage did not begin: " + state.notice.value + string.Join(" ", state.Cargo.Select(b => state.ship.transform.InverseTransformPoint(b.transform.position))));
         }
 
+        // Buys and stages a piece of equipment, sails with it and installs it in that socket.
+        static T Outfit<T>(LorrenixSessionState state, string item, int socket) where T : Component
+        {
+            Host("funds 100");
+            Host("stage " + item);
+            Sail(state);
+            Host($"install {item} {socket}");
+            return state.ship.GetComponent<LorrenixEquipmentRig>().sockets[socket].socket.Occupant.GetComponent<T>();
+        }
+
         static string Text(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.text;
 
         // Hold Main on what is at that ship-local point until the condition holds.
@@ -77,11 +87,7 @@ namespace ProjectS.Tests
         public void ACannonLoadedAndFiredHolesAnEnemyHullAndItSinks()
         {
             var state = Solo();
-            Host("funds 100");
-            Host("stage cannon");
-            Sail(state);
-            Host("install cannon 2");
-            var cannon = state.ship.GetComponent<LorrenixEquipmentRig>().sockets[2].socket.Occupant.GetComponent<LorrenixCannon>();
+            var cannon = Outfit<LorrenixCannon>(state, "cannon", 2);
             Host("enemy-near");
             var enemy = Object.FindFirstObjectByType<LorrenixEnemyShip>();
             var hull = enemy.GetComponent<LorrenixHull>();
@@ -159,11 +165,7 @@ namespace ProjectS.Tests
         public void TheHarpoonsRecoveryLineIsTiedAndReleased()
         {
             var state = Solo();
-            Host("funds 100");
-            Host("stage harpoon");
-            Sail(state);
-            Host("install harpoon 4");
-            var gun = state.ship.GetComponent<LorrenixEquipmentRig>().sockets[4].socket.Occupant.GetComponent<LorrenixHarpoon>();
+            var gun = Outfit<LorrenixHarpoon>(state, "harpoon", 4);
             Assert.True(gun.loaded.value);
             // Each line box, aimed at (in ship space), offers its own action over the gun's grip.
             void Line(LorrenixHarpoonLineActionKind kind, System.Func<bool> done)
