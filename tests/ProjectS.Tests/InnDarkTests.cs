@@ -147,18 +147,21 @@ namespace ProjectS.Tests
         public void AGuestGoesToLookWhereAScreamCameFromOnTheFloor()
         {
             EnterInn();
-            var guest = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(0, 0, 4), 0);
-            guest.GetComponent<UnityEngine.AI.NavMeshAgent>().speed = 3.5f;
-            // The scream came from a mouth at eye height; the guest walks below it and no higher than the floor.
-            var scream = new Vector3(2.5f, 1.7f, 6.5f);
-            guest.GetComponent<GuestKnowledge>().ServerAlert(scream);
-            float highest = 0f;
-            Assert.True(EngineHost.RunUntil(() =>
+            // The scream came from a mouth at eye height, in the open and then above the purse packer, a prop narrower
+            // than a guest; a guest walks below it and no higher than the floor.
+            foreach (var scream in new[] { new Vector3(2.5f, 1.7f, 6.5f), new Vector3(-2.5f, 1.7f, 1.8f) })
             {
-                highest = Mathf.Max(highest, guest.transform.position.y);
-                return new Vector2(guest.transform.position.x - scream.x, guest.transform.position.z - scream.z).magnitude < 0.5f;
-            }, 10), "the guest did not go to look: " + guest.transform.position);
-            Assert.InRange(highest, 0f, 0.05f);
+                var guest = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(0, 0, 4), 0);
+                guest.GetComponent<UnityEngine.AI.NavMeshAgent>().speed = 3.5f;
+                guest.GetComponent<GuestKnowledge>().ServerAlert(scream);
+                float highest = 0f;
+                Assert.True(EngineHost.RunUntil(() =>
+                {
+                    highest = Mathf.Max(highest, guest.transform.position.y);
+                    return new Vector2(guest.transform.position.x - scream.x, guest.transform.position.z - scream.z).magnitude < 0.5f;
+                }, 10), "the guest did not go to look: " + guest.transform.position);
+                Assert.InRange(highest, 0f, 0.05f);
+            }
         }
 
         [Fact]

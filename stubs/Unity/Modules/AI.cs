@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.AI: the nav mesh is the tops of the static colliders (those a bake would see: no body, no
-// character, no agent); agents walk straight to their destination, paths are straight lines.
+// character, no agent) wider than an agent, as a bake erodes the walkable area by the agent's radius; agents walk
+// straight to their destination, paths are straight lines.
 using System;
 
 namespace UnityEngine.AI
@@ -31,6 +32,8 @@ namespace UnityEngine.AI
     public static class NavMesh
     {
         public const int AllAreas = -1;
+        // The bake's agent radius, the agent's own default.
+        const float AgentRadius = 0.5f;
 
         // The nearest point on the nav mesh: the walkable floor below the point (a few cm of slack above), within maxDistance.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
@@ -41,7 +44,8 @@ namespace UnityEngine.AI
                 Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
                 var c = floor.collider;
-                if (c.attachedRigidbody || c is CharacterController || c.GetComponentInParent<NavMeshAgent>()) continue;
+                if (c.attachedRigidbody || c is CharacterController || c.GetComponentInParent<NavMeshAgent>()
+                    || Mathf.Min(c.bounds.size.x, c.bounds.size.z) <= 2f * AgentRadius) continue;
                 hit = new NavMeshHit { position = floor.point, normal = Vector3.up, distance = Vector3.Distance(sourcePosition, floor.point),
                     mask = areaMask, hit = true };
                 return true;
