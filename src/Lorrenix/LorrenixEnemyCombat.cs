@@ -159,7 +159,7 @@ namespace Lorrenix
             // Melee starts within 1.8 units but is checked for sight out to 2.2, the same reach
             // used at resolve. Otherwise the pistol is used from up to 30 units, at most once
             // every 5 s.
-            if (distanceToTarget < 1.8f && LorrenixWater.Seconds >= nextAttack) { if (Visible(target, 2.2f)) { nextAttack = LorrenixWater.Seconds + 1.5; BeginWindup(1); } }
+            if (distanceToTarget < 1.8f) { if (LorrenixWater.Seconds >= nextAttack && Visible(target, 2.2f)) { nextAttack = LorrenixWater.Seconds + 1.5; BeginWindup(1); } }
             else if (distanceToTarget < 30 && LorrenixWater.Seconds >= nextShot && Visible(target, 32)) { nextShot = LorrenixWater.Seconds + 5; BeginWindup(2); }
         }
         private void BeginWindup(byte kind) { attackTarget = target; aimedPoint = target.transform.position + Vector3.up * .8f; attackStarted.value = LorrenixWater.Seconds; attack.value = kind; Debug.Log($"LORRENIX AI windup={kind} target={target.Username} seconds={attackStarted.value:0.000}"); }

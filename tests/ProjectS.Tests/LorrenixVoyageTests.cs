@@ -24,11 +24,11 @@ namespace ProjectS.Tests
     // the server's handler, player commands (look, use) through the validation client on the local player.
     public sealed class LorrenixVoyageTests : EngineTest
     {
-        static LorrenixSessionState Solo()
+        static LorrenixSessionState Solo(string username = "PirateTest0")
         {
             BootStart(() => Object.FindFirstObjectByType<Menu.MenuView>() && SceneManager.GetActiveScene().name == "Menu"
                 && Object.FindFirstObjectByType<SceneFlow>() is { IsLoading: false }, "the menu did not appear");
-            Press("type Username PirateTest0");
+            Press("type Username " + username);
             Press("click Lorrenix");
             Press("click Solo");
             Assert.True(EngineHost.RunUntil(() => LorrenixSessionState.Current is { } s && !s.IsTransitioning
@@ -159,6 +159,42 @@ namespace ProjectS.Tests
             health = shot.Health;
             Player("use Main");
             Assert.True(EngineHost.RunUntil(() => shot.Health < health, 3), "the pistol ball did not wound the pirate");
+        }
+
+        [Fact]
+        public void APirateAtMeleeRangeWarnsAndSwingsOnce()
+        {
+            // The driver's wind-up check fights PirateTest1, a few seconds after the encounter comes near.
+            var state = Solo("PirateTest1");
+            Sail(state);
+            Host("enemy-near");
+            EngineHost.RunUntil(() => false, 4);
+            Host("enemy-windup");
+        }
+
+        [Fact]
+        public void TheEnemysChestRidesItsShipAndAStolenChestRidesOurs()
+        {
+            var state = Solo();
+            Sail(state);
+            var enemy = Object.FindFirstObjectByType<LorrenixEnemyShip>();
+            var chest = enemy.merchandise.Single(i => i.GetComponent<LorrenixLoot>());
+            EngineHost.RunUntil(() => false, 6);
+            Assert.True(enemy.GetComponent<LorrenixShip>().Contains(chest.transform.position), "the enemy's chest was left behind");
+
+            // Stolen onto the crew's deck at full sail in a storm, however the deck heaves and pitches then, it rides it.
+            Host("weather storm");
+            Host("sail");
+            Host("enemy-near");
+            float full = state.ship.GetComponent<LorrenixEquipmentRig>().SailSpeed * state.ship.sail.value;
+            Assert.True(EngineHost.RunUntil(() => state.ship.snapshot.value.speed >= full, 20), "the ship did not reach full speed");
+            for (int steal = 0; steal < 12; steal++)
+            {
+                Host("enemy-steal");
+                float z = state.ship.transform.position.z;
+                Assert.True(EngineHost.RunUntil(() => state.ship.transform.position.z > z + 4, 5), "the ship did not sail on");
+                Assert.True(state.ship.Contains(chest.transform.position), $"stolen chest {steal} was left behind at {state.ship.transform.InverseTransformPoint(chest.transform.position)}");
+            }
         }
 
         [Fact]

@@ -99,12 +99,15 @@ namespace UnityEngine
                     if (c.isTrigger || owners[i] == body) continue;
                     Bounds b = c.bounds;
                     float top = b.max.y;
-                    // A kinematic body's collider (a moving, tilting deck) also holds a slow body its motion sank a little
-                    // into its bounds; a fast one (a shot) still meets its side.
-                    // Slow is judged against the deck's own motion, so a deck under way still holds what rests on it.
+                    // A kinematic body's collider (a moving, tilting deck) also holds a slow body its motion sank into its
+                    // bounds, a little or as far as their upper half (where a tilted deck's bounds rise above its surface, and
+                    // a heave pushes the deck into it); a fast one (a shot) still meets its side.
+                    // Slow is judged against the world and against the deck's own motion: a deck under way still holds what
+                    // rests on it, and what it meets at rest, as friction would.
                     var platform = owners[i];
                     Vector3 deck = platform && moved.TryGetValue(platform, out var m) ? m / dt : Vector3.zero;
-                    float reach = platform && platform.isKinematic && (v - deck).sqrMagnitude < 9f ? .35f : 1e-4f;
+                    float reach = platform && platform.isKinematic && Mathf.Min(v.sqrMagnitude, (v - deck).sqrMagnitude) < 9f
+                        ? Mathf.Max(.35f, top - b.center.y) : 1e-4f;
                     if (top > own.min.y + reach || top < own.min.y + step.y - 1e-4f || top <= floor) continue;
                     float t = step.y < 0f ? Mathf.Clamp01((top - own.min.y) / step.y) : 0f;
                     Vector3 min = own.min + new Vector3(step.x, 0f, step.z) * t, max = own.max + new Vector3(step.x, 0f, step.z) * t;
