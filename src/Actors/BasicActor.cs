@@ -529,15 +529,21 @@ namespace Actors
         private bool StartPoiNavigation(ActorTaskType task, PointOfInterest poi, float duration)
         {
             if (!Begin(task)) return false;
-            // The point is reserved before its pose is read. If either step fails, Finish releases
-            // nothing because reservedPoi is not set yet.
-            if (!poi || !poi.TryReserve(this, out _) || !poi.TryGetPose(this, out Pose pose))
+            // The point is reserved before its pose is read. If reserving fails, Finish releases
+            // nothing; if reading the pose fails, Finish releases the reservation.
+            if (!poi || !poi.TryReserve(this, out _))
             {
                 Finish(ActorTaskResult.Failed);
                 return false;
             }
 
             reservedPoi = poi;
+            if (!poi.TryGetPose(this, out Pose pose))
+            {
+                Finish(ActorTaskResult.Failed);
+                return false;
+            }
+
             taskDuration = Mathf.Max(0f, duration);
             if (!SetDestination(pose.position))
             {
