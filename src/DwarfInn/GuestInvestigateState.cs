@@ -29,6 +29,7 @@ namespace DwarfInn
         private float dwellEndsAt;
         private float approachEndsAt;
         private float firstDistractionAt;
+        private float dwellEndAtFirstDistraction;
         private bool reachedEvidence;
         private bool approachOnly;
 
@@ -167,14 +168,18 @@ namespace DwarfInn
 
             if (dwellEndsAt <= 0f) return false;
 
-            // The cap counts from the first distraction in this investigation, not from each new
-            // one.
-            if (firstDistractionAt < 0f) firstDistractionAt = Time.time;
+            // The cap counts from the dwell end as it stood at the first distraction in this
+            // investigation, not from each new one.
+            if (firstDistractionAt < 0f)
+            {
+                firstDistractionAt = Time.time;
+                dwellEndAtFirstDistraction = Mathf.Max(dwellEndsAt, Time.time);
+            }
 
             // Capped, so repeated distraction cannot postpone the answer forever.
             dwellEndsAt = Mathf.Min(
                 DelayedDwellEnd(dwellEndsAt, Time.time, extra),
-                firstDistractionAt + MaximumDistractionExtension);
+                dwellEndAtFirstDistraction + MaximumDistractionExtension);
 
             // Re-issues the look so the guest keeps facing the source for the whole lengthened
             // dwell.

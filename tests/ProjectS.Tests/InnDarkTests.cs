@@ -165,6 +165,25 @@ namespace ProjectS.Tests
         }
 
         [Fact]
+        public void AGuestDistractedOnItsWayToAScreamLooksLongerThanItsGiveUpTime()
+        {
+            EnterInn();
+            var guest = Guest(Object.FindFirstObjectByType<GuestDirector>(), new Vector3(0, 0, 4), 0);
+            var knowledge = guest.GetComponent<GuestKnowledge>();
+            var investigate = guest.GetComponent<GuestInvestigateState>();
+            knowledge.ServerAlert(new Vector3(2.5f, 1.7f, 6.5f));
+            Run(0.5f);
+            // A jump next to the guest while it still walks there: it gives up looking only after its give-up time and the
+            // distraction's extra seconds.
+            guest.GetComponent<GuestAttention>().ServerNotice(AttentionKind.Jump, guest.transform.position + Vector3.back);
+            float distracted = Time.time;
+            Assert.True(EngineHost.RunUntil(() => knowledge.State != KnowledgeState.Investigating, 20), "the guest never gave up");
+            var giveUp = (float)typeof(GuestInvestigateState).GetField("giveUpSeconds", System.Reflection.BindingFlags.NonPublic
+                | System.Reflection.BindingFlags.Instance).GetValue(investigate);
+            Assert.InRange(Time.time - distracted, giveUp + investigate.DistractionSeconds - 0.1f, giveUp + investigate.DistractionSeconds + 0.5f);
+        }
+
+        [Fact]
         public void AWitnessOfABodyFleesAndTheGuardsEndTheRun()
         {
             var cycle = EnterInn();
