@@ -74,8 +74,10 @@ namespace DwarfInn
             if (!NavMesh.SamplePosition(candidate, out var hit, sampleDistance, NavMesh.AllAreas))
                 return false;
 
-            // The sampled point can snap outside the area, so the hit is checked again.
-            if (allowedArea is { } area && !area.Contains(hit.position))
+            // The sampled point can snap outside the area, so the hit is checked again; a flat area
+            // has no height to hold it, so only its x and z are checked.
+            if (allowedArea is { } area && !area.Contains(area.size.y > 0f ? hit.position
+                    : new Vector3(hit.position.x, area.center.y, hit.position.z)))
                 return false;
 
             // Rebuilt on every attempt, because a claim made between attempts would otherwise be
@@ -574,6 +576,7 @@ namespace DwarfInn
 
         Physical.DismembermentRegion severed;
         GuestActor sleeper;
+        GuestVocalAudio vocals;
         Physical.DismembermentPart[] parts;
 
         /// <summary>How long a freshly severed stump keeps spraying blood.</summary>
@@ -593,6 +596,7 @@ namespace DwarfInn
                 ragdoll = GetComponent<Physical.NetworkRagdoll>();
 
             sleeper = GetComponent<GuestActor>();
+            vocals = GetComponent<GuestVocalAudio>();
             // Limbs already severed at start are taken as known, so they do not splash on the
             // first frame.
             severed = dismemberment ? dismemberment.SeveredRegions : Physical.DismembermentRegion.None;
@@ -619,7 +623,12 @@ namespace DwarfInn
             {
                 // Not under the blade: those guests are unconscious.
                 if (!sleeper || !sleeper.IsUnderBlade)
-                    InnSounds.PlayAt(InnSounds.Variant("Scream/Scream ", 3, 1), body + Vector3.up * 0.4f, 0.8f, 0.1f);
+                {
+                    if (vocals)
+                        vocals.Play(InnSounds.Variant("Scream/Scream ", 3, 1), body + Vector3.up * 0.4f, 0.8f, 0.1f);
+                    else
+                        InnSounds.PlayAt(InnSounds.Variant("Scream/Scream ", 3, 1), body + Vector3.up * 0.4f, 0.8f, 0.1f);
+                }
             }
         }
 
