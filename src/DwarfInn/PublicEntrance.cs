@@ -86,7 +86,7 @@ namespace DwarfInn
                 var agent = guest.GetComponent<NavMeshAgent>();
                 if (!agent || !agent.enabled) continue;
                 var touch = DoorContact.Touches(contact,
-                    agent.transform.position + Vector3.up * (agent.baseOffset + agent.height * .5f),
+                    agent.transform.position + Vector3.up * (agent.height * .5f - agent.baseOffset),
                     agent.radius, agent.height, 0f);
                 touching |= touch;
                 if (!contactBlocked && !door.IsOpen && touch)
