@@ -91,9 +91,9 @@ namespace DwarfInn
                             if (!agent || !agent.enabled) continue;
                             Vector3 guestLocal = transform.InverseTransformPoint(
                                 guest.transform.position + Vector3.up);
-                            // The agent's capsule centre sits at baseOffset + height / 2.
+                            // The transform sits baseOffset above the agent's feet; the capsule centre is height / 2 above the feet.
                             Vector3 footCenter = agent.transform.position +
-                                Vector3.up * (agent.baseOffset + agent.height * 0.5f);
+                                Vector3.up * (agent.height * 0.5f - agent.baseOffset);
                             bool touching = panelCollider
                                 ? DoorContact.Touches(panelCollider, footCenter, agent.radius, agent.height, 0f)
                                 : DoorContact.Touches(panelRenderer, footCenter, agent.radius, agent.height, 0f);
