@@ -77,9 +77,8 @@ namespace DwarfInn
         {
             if (!isServer) return;
             equipped.value = true;
-            // The stored multiplier is always 0, so footsteps go fully silent whatever value the
-            // shoes carry.
-            multiplier.value = 0f;
+            // The stored multiplier is the value the shoes carry.
+            multiplier.value = value;
             // Applied directly too, so the server sees the change without waiting on onChanged.
             Apply(multiplier.value);
             ApplyEquipped(true);
