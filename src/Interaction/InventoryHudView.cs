@@ -326,7 +326,7 @@ namespace Interaction
                             }
                         // With nothing anywhere on the bar, it fades to idleAlpha unless the slot
                         // highlight is still running.
-                        targetAlpha = anythingHeld || highlightRemaining > 0f ? 1f : idleAlpha;
+                        targetAlpha = anythingHeld ? 1f : idleAlpha;
                     }
 
                 private void RefreshItem(Cell cell, PhysicalItem item)
