@@ -45,6 +45,9 @@ namespace Interaction
                     arrow = copy.Find("EdgeArrow")?.GetComponent<TMP_Text>(),
                     tint = copy.Find("Icon")?.GetComponent<Image>()
                 });
+                var made = pool[pool.Count - 1];
+                made.baseSymbol = made.icon ? made.icon.text : null;
+                made.baseColor = made.tint ? made.tint.color : Color.white;
             }
             var marker = pool[used++];
             // WorldToViewportPoint gives 0..1 across the view with z negative behind the camera.
@@ -58,14 +61,14 @@ namespace Interaction
             {
                 marker.label.text = label;
             }
-            if (marker.icon && symbol != null)
+            if (marker.icon && marker.icon.text != (symbol ?? marker.baseSymbol))
             {
-                marker.icon.text = symbol;
+                marker.icon.text = symbol ?? marker.baseSymbol;
             }
-            // A null tint leaves the icon colour as it was.
-            if (tint is { } hue && marker.tint)
+            // A null tint restores the prototype's icon colour.
+            if (marker.tint)
             {
-                marker.tint.color = hue;
+                marker.tint.color = tint ?? marker.baseColor;
             }
             if (marker.arrow)
             {
@@ -125,6 +128,8 @@ namespace Interaction
             public TMP_Text icon;
             public TMP_Text arrow;
             public Image tint;
+            public string baseSymbol;
+            public Color baseColor;
             public Tween pop;
             public int meters = -1;
         }
