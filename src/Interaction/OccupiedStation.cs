@@ -33,7 +33,7 @@ namespace Interaction
         public Transform ExitAnchor => exitAnchor ? exitAnchor : transform;
 
         /// <summary>Camera pivot while seated. Falls back to the seat.</summary>
-        public virtual Transform CameraAnchor => cameraAnchor ? cameraAnchor : seatAnchor;
+        public virtual Transform CameraAnchor => cameraAnchor ? cameraAnchor : SeatAnchor;
 
         /// <summary>True for a hiding place rather than a seat: the occupant's body is hidden
         /// while inside.</summary>
