@@ -72,7 +72,7 @@ namespace Lorrenix
             flying.value=false;RestoreCollisions();var swimmer=collider.GetComponentInParent<LorrenixSwimmer>();var vessel=collider.GetComponentInParent<LorrenixShip>();NetworkIdentity target=swimmer&&swimmer.swimming.value&&!swimmer.GetComponent<Player.NetworkPlayer>().IsDead?swimmer:vessel;
             // Hits on the firing ship, or on a swimmer that is dead or out of the water, leave the
             // bolt loose instead of embedding.
-            if(vessel==firingShip||(swimmer&&!target))return;
+            if((vessel&&vessel==firingShip)||(swimmer&&!target))return;
             // Contact and facing are stored in the target's local space so every client can follow
             // the target as it moves; with no target they stay in world space.
             attachment.value=target;networkAttachment.value=target;contact.value=target?target.transform.InverseTransformPoint(point):point;facing.value=target?Quaternion.Inverse(target.transform.rotation)*body.rotation:body.rotation;embedded.value=true;
