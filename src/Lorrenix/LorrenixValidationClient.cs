@@ -538,7 +538,7 @@ namespace Lorrenix
                 if (i % 50 == 0 && !state)
                     Debug.Log("PROTOTYPE VALIDATION scene=" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + " players=" + NetworkPlayer.LivePlayers.Count);
                 if (i % 50 == 0 && state)
-                    Debug.Log("LORRENIX CLIENT state=" + state.phase.value + " players=" + NetworkPlayer.LivePlayers.Count + " ship=" + state.ship.transform.position + " local=" + (NetworkPlayer.Local ? NetworkPlayer.Local.transform.position.ToString() : "none") + " cargo=" + UnityEngine.Object.FindObjectsByType<LorrenixCargo>(FindObjectsSortMode.None).Length + " frameMs=" + Time.unscaledDeltaTime * 1000f + " rttMs=" + ((typeof(UDPTransport).GetField("_client", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(transport) as LiteNetLib.LiteNetManager)?.FirstPeer?.Ping * 2));
+                    Debug.Log("LORRENIX CLIENT state=" + state.phase.value + " players=" + NetworkPlayer.LivePlayers.Count + " ship=" + (state.ship ? state.ship.transform.position.ToString() : "none") + " local=" + (NetworkPlayer.Local ? NetworkPlayer.Local.transform.position.ToString() : "none") + " cargo=" + UnityEngine.Object.FindObjectsByType<LorrenixCargo>(FindObjectsSortMode.None).Length + " frameMs=" + Time.unscaledDeltaTime * 1000f + " rttMs=" + ((typeof(UDPTransport).GetField("_client", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(transport) as LiteNetLib.LiteNetManager)?.FirstPeer?.Ping * 2));
                 if (NetworkPlayer.Local && Time.unscaledTime < supportUntil) LogSupport(NetworkPlayer.Local);
                 if (controlPath != null && File.Exists(controlPath) && NetworkPlayer.Local)
                 {
