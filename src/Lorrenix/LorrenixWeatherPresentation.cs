@@ -103,10 +103,10 @@ namespace Lorrenix
             RenderSettings.fogColor = Color.Lerp(new Color(.45f, .65f, .73f), state.sky, shelter);
             // Kept above the 225 m fog ceiling so fully fogged geometry is never clipped.
             view.farClipPlane = 240;
-            // The sun is searched for only when the session environment changes, and its clear
-            // values are captured then, so later dimming is applied to those values rather than
-            // compounded.
-            if (lightingEnvironment != LorrenixSessionState.Current.environment.value)
+            // The sun is searched for when the session environment changes or while none is found,
+            // and its clear values are captured then, so later dimming is applied to those values
+            // rather than compounded.
+            if (lightingEnvironment != LorrenixSessionState.Current.environment.value || !sun)
             {
                 lightingEnvironment = LorrenixSessionState.Current.environment.value;
                 var candidates = Object.FindObjectsByType<Light>().Where(l => l.type == LightType.Directional);
@@ -122,7 +122,7 @@ namespace Lorrenix
             // its clear intensity.
             float gloom = Mathf.Clamp01(state.rain * .6f + state.snow * .35f + hurricaneWeight * .8f) * shelter;
             if (sun) { sun.intensity = clearIntensity * Mathf.Lerp(1, .4f, gloom); sun.color = Color.Lerp(clearColor, new Color(.65f, .72f, .8f), gloom); }
-            RenderSettings.ambientLight = Color.Lerp(clearAmbient, new Color(.28f, .36f, .42f), gloom);
+            if (sun) RenderSettings.ambientLight = Color.Lerp(clearAmbient, new Color(.28f, .36f, .42f), gloom);
             // Matches the camera clear colour to the fog so any gap in the sky shows fog colour.
             view.backgroundColor = RenderSettings.fogColor;
             if (runtimeSky)
