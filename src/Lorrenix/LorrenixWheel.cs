@@ -28,7 +28,7 @@ namespace Lorrenix
             // is not lost.
             if (!motor.GetAction("MainInteract").IsPressed())
             {
-                if (Mathf.Abs(pending) > .01f) TurnServerRpc(pending);
+                if (Mathf.Abs(pending) > .01f) { if (Time.unscaledTime < nextSend) return; TurnServerRpc(pending); }
                 pending = 0;
                 ExitServerRpc();
                 return;
