@@ -461,9 +461,8 @@ namespace Interaction
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
             // Escaping runs before any rich-text tags are added, so angle brackets in names or
-            // prompts show literally and cannot open TextMeshPro tags. The ampersand is replaced
-            // first so the entities added next are not escaped twice.
-            text = text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+            // prompts show literally and cannot open TextMeshPro tags.
+            text = text.Replace("<", "<noparse><</noparse>");
 
             // Put the name in bold on its own line above the instruction.
             int split = text.IndexOf("  -  ", StringComparison.Ordinal);

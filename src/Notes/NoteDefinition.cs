@@ -94,9 +94,7 @@ namespace Notes
 				// Rich-text characters in the authored text are escaped so they show literally
 				// instead of acting as tags.
 				output.Append( text.Substring( index, end - index )
-							   .Replace( "&", "&amp;" )
-							   .Replace( "<", "&lt;" )
-							   .Replace( ">", "&gt;" ) );
+							   .Replace( "<", "<noparse><</noparse>" ) );
 				if ( control )
 					output.Append( "</i>" );
 				if ( loud )
