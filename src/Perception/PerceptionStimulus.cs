@@ -170,7 +170,7 @@ namespace Perception
             // emission. With a cooldown of 0.15, only a gap of more than 0.6 s past that point
             // restores full strength.
             float quiet = now - nextAllowedAt;
-            if (cooldown > 0f && quiet > cooldown * 4f)
+            if (quiet > Mathf.Max(0f, cooldown) * 4f)
                 scale = 1f;
 
             appliedScale = Mathf.Clamp01(scale);
