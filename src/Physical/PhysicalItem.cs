@@ -667,7 +667,7 @@ namespace Physical
         }
 
         /// <summary>
-        /// Drag-only items need a live tether: the caller must still be the primary dragger, and
+        /// Drag-only items need a live tether: the caller must still be a dragger, and
         /// the grab point must stay within emergencyDragDistance.
         /// </summary>
         public override bool CanContinueInteraction(Interaction.InteractionController player,
@@ -677,13 +677,14 @@ namespace Physical
                 return base.CanContinueInteraction(player, out reason);
 
             if (!player || !player.CanStartInteraction || ReplicatedState != PhysicalItemState.Dragged ||
-                PrimaryOwner != player.OwnerId || !body)
+                (PrimaryOwner != player.OwnerId && SecondaryOwner != player.OwnerId) || !body)
             {
                 reason = "Drag is no longer valid.";
                 return false;
             }
 
-            var worldAnchor = body.transform.TransformPoint(dragLocalPoint.value);
+            var worldAnchor = body.transform.TransformPoint(PrimaryOwner == player.OwnerId
+                ? dragLocalPoint.value : dragLocalPointSecondary);
             if (Vector3.Distance(player.transform.position, worldAnchor) >
                 emergencyDragDistance)
             {
@@ -712,13 +713,13 @@ namespace Physical
         }
 
         /// <summary>
-        /// Cancelling ends the drag only for the primary dragger. A secondary dragger's cancel is
-        /// ignored here.
+        /// Cancelling releases the cancelling dragger's grip. A partner who still drags keeps
+        /// the item.
         /// </summary>
         protected override void OnInteractionCancelled(Interaction.InteractionController player)
         {
             if (ReplicatedState == PhysicalItemState.Dragged &&
-                PrimaryOwner == player.OwnerId)
+                (PrimaryOwner == player.OwnerId || SecondaryOwner == player.OwnerId))
                 ServerDrop(player);
         }
 
