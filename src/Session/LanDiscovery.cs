@@ -192,6 +192,10 @@ namespace Session
                 {
                     return;
                 }
+                catch (SocketException)
+                {
+                    // A reset reported for an earlier reply does not end the loop; keep receiving.
+                }
             }
         }
 
