@@ -59,7 +59,8 @@ namespace Voice
             participant = GetComponentInParent<NetworkPlayer>();
             playbackSources = GetComponentsInChildren<AudioSource>(true);
             foreach (var source in playbackSources) ConfigurePlaybackRange(source);
-            authoredVolumes = Array.ConvertAll(playbackSources, source => source.volume);
+            if (authoredVolumes == null || authoredVolumes.Length != playbackSources.Length)
+                authoredVolumes = Array.ConvertAll(playbackSources, source => source.volume);
             playbackGains = Array.ConvertAll(playbackSources, source =>
             {
                 var gain = source.GetComponent<VoicePlaybackGain>();
@@ -174,7 +175,7 @@ namespace Voice
                 + Mathf.Clamp(Time.deltaTime, 0f, 0.25f);
             ReceiveFrameObserversRpc(index, timestamp, latency, data, speaking && data.Length > 0);
         }
-        [ObserversRpc(Channel.Unreliable, excludeServer: true, excludeOwner: true)]
+        [ObserversRpc(Channel.Unreliable, excludeServer: false, excludeOwner: true)]
         void ReceiveFrameObserversRpc(int index, double timestamp, float latency, byte[] data, bool speaking)
         {
             if (!started || !MetaVc) return;
