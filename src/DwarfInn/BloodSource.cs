@@ -102,7 +102,7 @@ namespace DwarfInn
         /// <summary>
         /// Without a config these defaults apply.
         /// </summary>
-        public int BurstSprayStains => config ? config.BurstSprayStains : 60;
+        public int BurstSprayStains => config ? config.BurstSprayStains : GuestActor.DefaultBurstSprayStains;
         public int BurstRoomStains => config ? config.BurstRoomStains : 1000;
 
         const float SpillReach = 3f;
@@ -119,7 +119,7 @@ namespace DwarfInn
         float CarriedDripSpeed => config ? config.CarriedDripSpeed : Mathf.Max(0.1f, runningSpeed);
         float DetachedPartBleedHours => config ? config.DetachedPartBleedHours : 6f;
         float StationaryDripGameMinutes => config ? config.StationaryDripGameMinutes : 30f;
-        float NearbyBloodRadius => config ? config.NearbyBloodRadius : SpeedSampleSeconds;
+        float NearbyBloodRadius => config ? config.NearbyBloodRadius : 0.25f;
 
         void Awake()
         {
@@ -308,10 +308,10 @@ namespace DwarfInn
             var center = body + new Vector3(offset.x, 0f, offset.y);
 
             // If something lies between the body and the drifted pool centre, the pool starts there instead.
-            var down = center - body;
+            var toCenter = center - body;
             // Casting from the body toward the drifted centre keeps the pool from being placed on
             // the far side of a wall or table.
-            if (StainSurface.TryFind(body, down, down.magnitude, transform, out var between))
+            if (StainSurface.TryFind(body, toCenter, toCenter.magnitude, transform, out var between))
                 center = between.point + between.normal * 0.01f;
 
             bool pooled = Place(heavyStainPrefab, center, Vector3.down, SpillReach);

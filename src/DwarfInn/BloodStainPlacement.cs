@@ -57,10 +57,10 @@ namespace DwarfInn
                 WorldRotation = transform.rotation
             };
 
-            var carried = hit.collider.GetComponentInParent<Gameplay.Door>();
+            var door = hit.collider.GetComponentInParent<Gameplay.Door>();
             var saloon = hit.collider.GetComponentInParent<SaloonDoor>();
             // A regular door takes priority over a saloon door when both are parents.
-            NetworkIdentity receiver = carried ? (NetworkIdentity)carried : saloon;
+            NetworkIdentity receiver = door ? (NetworkIdentity)door : saloon;
             if (receiver)
             {
                 state.Receiver = receiver;

@@ -66,13 +66,13 @@ namespace DwarfInn
             float messBefore = sectionResolved ? RoomCleanlinessZone.MessIn(section) : 0f;
             // Read before scrubbing, so tool condition is spent only on the tick that turns a
             // dirty patch clean, not on every tick.
-            bool removedSelectedMess = stain.IsDirty;
+            bool wasDirty = stain.IsDirty;
             float amount = CleanAmount(deltaTime, stain.Kind,
                 EffectivePower * ConditionEffectiveness, DirtSeconds, BloodSeconds);
             if (amount > 0) CleanSelectedAndNearbyBlood(stain, amount);
             // The stain may have despawned during the clean, so it is checked for destruction
             // before IsDirty is read.
-            if (removedSelectedMess && !(stain && stain.IsDirty)) ConsumeCondition(player, 1f);
+            if (wasDirty && !(stain && stain.IsDirty)) ConsumeCondition(player, 1f);
             if (sectionResolved && RoomCleanlinessZone.ReachedPerfectClean(
                     messBefore, RoomCleanlinessZone.MessIn(section)))
                 SectionCleanedObserversRpc(section.center);

@@ -26,7 +26,7 @@ namespace DwarfInn
         const int DayCopies = 3;
 
         /// <summary>One tick per clock hour.</summary>
-        const int MinutesPerTick = 60;
+        const int MinutesPerTick = DwarfInnDayPlan.MinutesPerHour;
 
         /// <summary>The event title's centre, above the needle.</summary>
         const float TitleRowY = 26f;

@@ -156,16 +156,16 @@ namespace DwarfInn
 
             // Cast from 7 units above the zone to find ground within 30 units; the point is lifted
             // 1.25 units clear of it. With no ground, it uses the zone's own height.
-            Vector3 hit = new Vector3(bounds.max.x + 1f, transform.position.y + 7f, bounds.center.z);
-            if (Physics.Raycast(hit, Vector3.down, out RaycastHit ground, 30f, ~0, QueryTriggerInteraction.Ignore))
+            Vector3 point = new Vector3(bounds.max.x + 1f, transform.position.y + 7f, bounds.center.z);
+            if (Physics.Raycast(point, Vector3.down, out RaycastHit ground, 30f, ~0, QueryTriggerInteraction.Ignore))
             {
-                hit.y = ground.point.y + 1.25f;
+                point.y = ground.point.y + 1.25f;
             }
             else
             {
-                hit.y = transform.position.y + 1.25f;
+                point.y = transform.position.y + 1.25f;
             }
-            return hit;
+            return point;
         }
 
         /// <summary>

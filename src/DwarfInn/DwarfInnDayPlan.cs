@@ -25,7 +25,7 @@ namespace DwarfInn
         /// Clamped again because serialized data can hold values the Inspector range never allowed.
         /// </summary>
         public int ClockMinute =>
-            Mathf.Clamp(hour, 0, 23) * 60 + Mathf.Clamp(minute, 0, 59);
+            Mathf.Clamp(hour, 0, 23) * DwarfInnDayPlan.MinutesPerHour + Mathf.Clamp(minute, 0, 59);
 
         public override string ToString() =>
             $"{Mathf.Clamp(hour, 0, 23):00}:{Mathf.Clamp(minute, 0, 59):00}";

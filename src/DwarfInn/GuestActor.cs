@@ -498,10 +498,9 @@ namespace DwarfInn
         {
             // Only roomless guests before the Staying stage leave at midnight. A negative midnight
             // minute disables this.
-            bool underway = !hasRoom
+            return !hasRoom
                 && midnightMinute >= 0f && minutesFromDayStart >= midnightMinute
                 && stage < GuestStage.Staying;
-            return underway;
         }
 
         /// <summary>Server: make the guest generous, doubling what they pay. No-op once paid or already

@@ -30,7 +30,7 @@ namespace DwarfInn
         private float approachEndsAt;
         private float firstDistractionAt;
         private float dwellEndAtFirstDistraction;
-        private bool reachedEvidence;
+        private bool settled;
         private bool approachOnly;
 
         void Awake()
@@ -47,7 +47,7 @@ namespace DwarfInn
 
         public override void OnEnter(Actors.ActorBrain brain)
         {
-            reachedEvidence = false;
+            settled = false;
             approachOnly = false;
             dwellEndsAt = 0f;
             // A hard ten second cap on the walk, so a guest stuck on a long or blocked route still
@@ -89,7 +89,7 @@ namespace DwarfInn
         {
             // Only the first finished walk matters; once settled, later task results must not
             // restart the dwell.
-            if (task != Actors.ActorTaskType.GoTo || reachedEvidence) return;
+            if (task != Actors.ActorTaskType.GoTo || settled) return;
 
             // A walk that completed on a partial path counts as not reaching it, which picks the
             // longer give-up time.
@@ -98,7 +98,7 @@ namespace DwarfInn
 
         public override void OnTick(Actors.ActorBrain brain, float deltaTime)
         {
-            if (!reachedEvidence && brain.Actor)
+            if (!settled && brain.Actor)
             {
                 // Also settles when something else has replaced the GoTo task, so a guest is never
                 // left waiting on a walk that will not finish.
@@ -108,7 +108,7 @@ namespace DwarfInn
                 if (finished) Settle(brain, reachedIt: false);
             }
 
-            if (!reachedEvidence) return;
+            if (!settled) return;
             // Zero marks no dwell running, which happens once calm-down has fired or when the
             // dwell came out as zero.
             if (dwellEndsAt <= 0f || Time.time < dwellEndsAt) return;
@@ -121,7 +121,7 @@ namespace DwarfInn
 
         public override void OnExit(Actors.ActorBrain brain)
         {
-            reachedEvidence = false;
+            settled = false;
             dwellEndsAt = 0f;
             firstDistractionAt = -1f;
             // Frees the gathering spot so other guests can use it.
@@ -136,7 +136,7 @@ namespace DwarfInn
         {
             // Set before anything else so the tick and the walk callback stop trying to settle
             // again.
-            reachedEvidence = true;
+            settled = true;
 
             GuestBehaviorConfig config = guest ? guest.BehaviorConfig : null;
             // Behaviour config wins over the serialized fields when present; reaching the source
@@ -164,7 +164,7 @@ namespace DwarfInn
 
             // A distraction during the walk ends the approach and starts looking from where the
             // guest is.
-            if (!reachedEvidence) Settle(brain, reachedIt: false);
+            if (!settled) Settle(brain, reachedIt: false);
 
             if (dwellEndsAt <= 0f) return false;
 

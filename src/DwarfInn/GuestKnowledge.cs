@@ -325,11 +325,11 @@ namespace DwarfInn
             severity = EvidenceSeverity.Minor;
             if (observation.Sense != Perception.PerceptionSense.Hearing || !catalog) return false;
 
-            GuestActor livingGuest = observation.Source
+            GuestActor noisyGuest = observation.Source
                 ? observation.Source.GetComponentInParent<GuestActor>()
                 : null;
             // A living guest's noise is never suspicious; a dead guest's is.
-            if (livingGuest && !livingGuest.IsDead) return false;
+            if (noisyGuest && !noisyGuest.IsDead) return false;
 
             float corridorRange = guest && guest.BehaviorConfig
                 ? guest.BehaviorConfig.CorridorHearingDistance

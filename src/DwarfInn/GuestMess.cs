@@ -112,7 +112,7 @@ namespace DwarfInn
         {
             float delta = to - from;
             // Handles the day wrapping at 1440 minutes. Example: 1430 to 10 gives 20.
-            return delta < 0f ? delta + 1440f : delta;
+            return delta < 0f ? delta + DwarfInnDayPlan.MinutesPerDay : delta;
         }
     }
 }

@@ -180,7 +180,7 @@ namespace DwarfInn
             // Example: a window from 22:00 to 02:00 gives start 1320 and end 120, which becomes
             // 1560, so the window lasts 240 minutes. A window whose start equals its end is
             // treated as a full day.
-            if (end <= start) end += 1440f;
+            if (end <= start) end += DwarfInnDayPlan.MinutesPerDay;
         }
 
         /// <summary>Lays a day's windows out minute by minute: whole hours first (guestsPerHour
@@ -193,7 +193,7 @@ namespace DwarfInn
         ///   given seed, so the host and every client always agree. Assumes the day's windows are
         ///   valid: validate each day's windows, or rely on Validate().</summary>
         public static List<PlannedArrival> PlanDay(DayArrivals day, IReadOnlyList<GuestDefinition> ordinary,
-            int seed, int dayIndex, Func<GameClockTime, float> minutesFromDayStart, float minimumGapMinutes = 10f)
+            int seed, int dayIndex, Func<GameClockTime, float> minutesFromDayStart, float minimumGapMinutes = RequiredArrivalGapMinutes)
         {
             var plan = new List<PlannedArrival>();
             if (day.windows == null || minutesFromDayStart == null) return plan;
@@ -219,10 +219,10 @@ namespace DwarfInn
                     // The last step may be shorter than an hour. Example: a 90-minute window with
                     // 4 to 6 per hour draws a full hour, then a 30-minute part at half its drawn
                     // count, rounded.
-                    for (float hour = start; hour < end; hour += 60f)
+                    for (float hour = start; hour < end; hour += DwarfInnDayPlan.MinutesPerHour)
                     {
-                        float next = Mathf.Min(end, hour + 60f);
-                        float fraction = (next - hour) / 60f;
+                        float next = Mathf.Min(end, hour + DwarfInnDayPlan.MinutesPerHour);
+                        float fraction = (next - hour) / DwarfInnDayPlan.MinutesPerHour;
                         AddSpacedTimes(minutes, random, hour, next, Mathf.RoundToInt(Draw(random, window.guestsPerHour) * fraction), minimumGapMinutes);
                     }
                 }
@@ -357,10 +357,10 @@ namespace DwarfInn
             minimum = maximum = 0;
             int low = Mathf.Max(0, Mathf.Min(window.guestsPerHour.x, window.guestsPerHour.y));
             int high = Mathf.Max(low, Mathf.Max(window.guestsPerHour.x, window.guestsPerHour.y));
-            for (float hour = start; hour < end; hour += 60f)
+            for (float hour = start; hour < end; hour += DwarfInnDayPlan.MinutesPerHour)
             {
-                float fraction = (Mathf.Min(end, hour + 60f) - hour)
-                    / 60f;
+                float fraction = (Mathf.Min(end, hour + DwarfInnDayPlan.MinutesPerHour) - hour)
+                    / DwarfInnDayPlan.MinutesPerHour;
                 // Rounding each part-hour separately matches how PlanDay counts, so these totals
                 // bound what PlanDay can produce.
                 minimum += Mathf.RoundToInt(low * fraction);
@@ -404,11 +404,11 @@ namespace DwarfInn
             // Where reception ends and the lobby begins, in minutes from the inn day's start: a
             // guest still at the counter, or still walking up, by then never gets a room.
             float handOverDayStart = minutesFromDayStart(
-                new GameClockTime(latestEndClockMinute / 60, latestEndClockMinute % 60));
-            for (int e = 0; e < days.Count; e++)
+                new GameClockTime(latestEndClockMinute / DwarfInnDayPlan.MinutesPerHour, latestEndClockMinute % DwarfInnDayPlan.MinutesPerHour));
+            for (int dayIndex = 0; dayIndex < days.Count; dayIndex++)
             {
-                List<ArrivalWindow> windows = days[e].windows;
-                string day = string.IsNullOrEmpty(days[e].label) ? $"Day {e + 1}" : days[e].label;
+                List<ArrivalWindow> windows = days[dayIndex].windows;
+                string day = string.IsNullOrEmpty(days[dayIndex].label) ? $"Day {dayIndex + 1}" : days[dayIndex].label;
                 if (windows == null || windows.Count == 0)
                 {
                     problems.Add($"{day}: no windows, so nobody arrives.");
@@ -460,12 +460,12 @@ namespace DwarfInn
                     }
                     else
                     {
-                        for (float hour = start; hour < end; hour += 60f)
+                        for (float hour = start; hour < end; hour += DwarfInnDayPlan.MinutesPerHour)
                         {
-                            float duration = Mathf.Min(end, hour + 60f) - hour;
+                            float duration = Mathf.Min(end, hour + DwarfInnDayPlan.MinutesPerHour) - hour;
                             // Uses the raw per-hour maximum, matching the upper bound PlanDay can
                             // draw for that hour.
-                            int hourlyMaximum = Mathf.RoundToInt(Mathf.Max(window.guestsPerHour.x, window.guestsPerHour.y) * duration / 60f);
+                            int hourlyMaximum = Mathf.RoundToInt(Mathf.Max(window.guestsPerHour.x, window.guestsPerHour.y) * duration / DwarfInnDayPlan.MinutesPerHour);
                             if (hourlyMaximum * MinimumArrivalGapMinutes > duration + 0.0001f)
                             {
                                 problems.Add($"{name}: hourly count cannot fit a {MinimumArrivalGapMinutes}-minute minimum gap.");

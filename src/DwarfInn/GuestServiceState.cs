@@ -202,7 +202,7 @@ namespace DwarfInn
 
                 // The spot is picked whether or not the pick succeeds, and is not retried during
                 // this wait.
-                GuestSpots.TryPickNear(counterPosition, guest, counterSpread, out counterSpot, 1.4f);
+                GuestSpots.TryPickNear(counterPosition, guest, counterSpread, out counterSpot, GuestSpots.DefaultSpacing);
                 hasCounterSpot = true;
             }
 
@@ -798,7 +798,7 @@ namespace DwarfInn
             // A walk only counts once a spot is picked and the move is accepted. Otherwise the
             // guest pauses in place, which also covers an inn with no areas.
             if (areas.Count > 0
-                && GuestSpots.TryPickIn(areas[UnityEngine.Random.Range(0, areas.Count)].WorldBounds, guest, out Vector3 spot, 1.4f)
+                && GuestSpots.TryPickIn(areas[UnityEngine.Random.Range(0, areas.Count)].WorldBounds, guest, out Vector3 spot, GuestSpots.DefaultSpacing)
                 && brain.Actor.ServerGoTo(spot))
             {
                 millingWalk = true;

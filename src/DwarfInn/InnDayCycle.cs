@@ -470,7 +470,7 @@ namespace DwarfInn
                 if (InnPerformanceBenchmark.FixedClockMinute.HasValue && plan)
                 {
                     return Mathf.Repeat(
-                        InnPerformanceBenchmark.FixedClockMinute.Value - plan.DayStartClockMinute, 1440f);
+                        InnPerformanceBenchmark.FixedClockMinute.Value - plan.DayStartClockMinute, DwarfInnDayPlan.MinutesPerDay);
                 }
                 // Returns -1 when there is no clock; HasClock and the other members treat negative
                 // values as no time.
@@ -481,7 +481,7 @@ namespace DwarfInn
                 float minute = plan.ResolveMinute(w, phaseProgress);
                 if (phaseProgress < 1f) return minute;
                 // Past the authored window, overtime keeps extending the clock up to a full day.
-                return Mathf.Min(1440f, minute +
+                return Mathf.Min(DwarfInnDayPlan.MinutesPerDay, minute +
                     Mathf.Max(0f, run.PhaseElapsedSeconds - run.PhaseSpanSeconds) / plan.RealSecondsPerGameMinute);
             }
         }

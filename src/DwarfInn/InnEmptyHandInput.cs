@@ -66,9 +66,9 @@ namespace DwarfInn
             if(now<deadline)return EmptyHandAction.None;
             // A late press of the other hand becomes the next pending action with its own chord
             // window, so left then right after 0.08 s gives two punches.
-            var action2=Pending;Pending=action2==EmptyHandAction.Left&&rightPressed?EmptyHandAction.Right:action2==EmptyHandAction.Right&&leftPressed?EmptyHandAction.Left:EmptyHandAction.None;
+            var firing=Pending;Pending=firing==EmptyHandAction.Left&&rightPressed?EmptyHandAction.Right:firing==EmptyHandAction.Right&&leftPressed?EmptyHandAction.Left:EmptyHandAction.None;
             if(Pending!=EmptyHandAction.None)deadline=now+ChordSeconds;
-            return Dispatch(action2,now,ready(action2));
+            return Dispatch(firing,now,ready(firing));
         }
         EmptyHandAction Dispatch(EmptyHandAction action,float now,bool ready)
         {

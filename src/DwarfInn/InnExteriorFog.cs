@@ -30,7 +30,7 @@ namespace DwarfInn
         public static float VisibilityAt(float clockMinute,float dayDistance,float nightDistance)
         {
             // Wraps any clock value into one day, so 1500 minutes reads as 01:00.
-            var hour=Mathf.Repeat(clockMinute,1440f)/60f;
+            var hour=Mathf.Repeat(clockMinute,DwarfInnDayPlan.MinutesPerDay)/DwarfInnDayPlan.MinutesPerHour;
             if(hour>=6&&hour<=19)return dayDistance;
             // Early hours are shifted past midnight so dusk runs continuously from 19 to 27; 23:00
             // is halfway, giving 45 with the defaults of 80 and 10.

@@ -43,10 +43,10 @@ namespace DwarfInn
             }
             // The counter card moves down one card height plus 12 only while the room card is
             // showing.
-            bool ownsRoom=room&&room.Panel&&room.Panel.gameObject.activeSelf;
+            bool roomCardShown=room&&room.Panel&&room.Panel.gameObject.activeSelf;
             Position(room?room.Panel:null,-Margin);
             // With the room card showing, the counter sits at -24 - 98 = -122.
-            Position(counter?counter.Panel:null,-Margin-(ownsRoom?Height+12:0));
+            Position(counter?counter.Panel:null,-Margin-(roomCardShown?Height+12:0));
             if(timeline)
             {
                 var canvas=transform as RectTransform;

@@ -15,7 +15,7 @@ namespace DwarfInn
         /// <summary>
         /// Night runs from 19:00 to 06:59, wrapping past midnight.
         /// </summary>
-        public static bool IsNightMinute(int minute)=>minute>=19*60||minute<7*60;
+        public static bool IsNightMinute(int minute)=>minute>=19*DwarfInnDayPlan.MinutesPerHour||minute<7*DwarfInnDayPlan.MinutesPerHour;
         /// <summary>
         /// Linear over ten seconds; five seconds into a fade-in gives 0.5.
         /// </summary>

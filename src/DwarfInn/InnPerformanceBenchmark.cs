@@ -462,7 +462,7 @@ namespace DwarfInn
             var cycle = FindFirstObjectByType<InnDayCycle>();
             if (!controller || !capsule || !view || !director || !cycle || !cycle.Plan)
                 throw new InvalidOperationException("Incomplete benchmark fixture");
-            FixedClockMinute = config.lighting == "day" ? 17f * 60f : 22f * 60f;
+            FixedClockMinute = config.lighting == "day" ? 17f * DwarfInnDayPlan.MinutesPerHour : 22f * DwarfInnDayPlan.MinutesPerHour;
             if (cycle.Run) cycle.Run.enabled = false;
             director.enabled = false;
             var witness = FindFirstObjectByType<WitnessEscape>();

@@ -90,15 +90,15 @@ namespace DwarfInn
         [ObserversRpc(runLocally:true, bufferLast:false, channel:Channel.ReliableOrdered)]
         private void StrikePoseObserversRpc(byte action, Vector3 aim, double tick)
         {
-            // Hands start 'previousTick' seconds into the swing, so a late RPC stays in step with
+            // Hands start 'lagSeconds' seconds into the swing, so a late RPC stays in step with
             // the server. For example, a 3-tick gap at a tickDelta of 0.02 gives 0.06s. Negative
             // gaps clamp to 0.
             if (isOwner) return; // Predicted at click time; do not replay the owner late.
-            float previousTick = networkManager && networkManager.tickModule != null
+            float lagSeconds = networkManager && networkManager.tickModule != null
                 ? Mathf.Max(0f,(float)((networkManager.tickModule.syncedPreciseTick - tick)*networkManager.tickModule.tickDelta)) : 0f;
             // Wire encoding is 2 for a push, 1 for a right punch and 0 for a left punch.
             StartHands(action == 2 ? PlayerVisualAction.Push :
-                action == 1 ? PlayerVisualAction.PunchRight : PlayerVisualAction.PunchLeft, aim, previousTick);
+                action == 1 ? PlayerVisualAction.PunchRight : PlayerVisualAction.PunchLeft, aim, lagSeconds);
         }
         /// <summary>
         /// Clears queued impacts and poses so a re-enabled component does not resume a strike it
@@ -204,11 +204,11 @@ namespace DwarfInn
             if (!_player || _presentation == null || _presentation.IsRagdolled || _player.IsDead) { ResetCombatPose(); return; }
             if (pickupVisual)
             {
-                float rest = Time.time - pickupStartedAt;
+                float elapsed = Time.time - pickupStartedAt;
                 // The held item eases back between 0.105s, the contact time, and Cooldown. t
                 // blends from the starting pose toward wherever the item is this frame.
-                if (rest >= Cooldown) pickupVisual = null;
-                else { float t = Mathf.SmoothStep(0,1,Mathf.InverseLerp(0.105f,Cooldown,rest));
+                if (elapsed >= Cooldown) pickupVisual = null;
+                else { float t = Mathf.SmoothStep(0,1,Mathf.InverseLerp(InnCombatPose.ContactTime,Cooldown,elapsed));
                     pickupVisual.SetPositionAndRotation(Vector3.Lerp(pickupStart,pickupVisual.position,t), Quaternion.Slerp(pickupStartRotation,pickupVisual.rotation,t)); }
             }
             if (leftUpper==null) ResolveArms();
@@ -230,8 +230,8 @@ namespace DwarfInn
                 poseOwned = true;
                 Quaternion frame = Quaternion.LookRotation(_interactions.AimRay.direction, _player.transform.up);
                 Vector3? look = NetworkPlayer.LocalViewCamera ? NetworkPlayer.LocalViewCamera.transform.position : null;
-                if (anticipation == EmptyHandAction.Left) { leftArm?.Pose(frame,-0.06f,PunchCooldown,false,false,look,0f); leftPoseOwned=true; RestoreHandPose(1); }
-                else { rightArm?.Pose(frame,-0.06f,PunchCooldown,false,false,look,0f); rightPoseOwned=true; RestoreHandPose(0); }
+                if (anticipation == EmptyHandAction.Left) { leftArm?.Pose(frame,-0.06f,0.25f,false,false,look,0f); leftPoseOwned=true; RestoreHandPose(1); }
+                else { rightArm?.Pose(frame,-0.06f,0.25f,false,false,look,0f); rightPoseOwned=true; RestoreHandPose(0); }
                 return;
             }
             bool acting = false;
@@ -245,7 +245,7 @@ namespace DwarfInn
                 if (age < 0f || age > Cooldown) { RestoreHandPose(h); continue; }
                 acting = true;
                 // After contact, the right hand leaves the pickup-return item alone.
-                if (h==1 && pickupVisual && age>=0.105f) continue;
+                if (h==1 && pickupVisual && age>=InnCombatPose.ContactTime) continue;
                 Quaternion frame = Quaternion.LookRotation(handAim[h].sqrMagnitude > 0.001f ? handAim[h] : _player.transform.forward, _player.transform.up);
                 PhysicalItem held = _interactions ? _interactions.HeldItem : null;
                 bool gripsGlove = held && held.GetComponent<BoxingGloveInteraction>();
@@ -411,7 +411,7 @@ namespace DwarfInn
             pendingGlove = null;
             // Contact resolves 0.105s after the request. This matches the pose time after which
             // the right hand stops driving the pickup visual.
-            pendingPush = action == 2; pendingOrigin = origin; pendingDirection = direction; pendingRoot = transform.position; impactAt=Time.time+.105f;
+            pendingPush = action == 2; pendingOrigin = origin; pendingDirection = direction; pendingRoot = transform.position; impactAt=Time.time+InnCombatPose.ContactTime;
             impacts.Add(new Impact { At = impactAt, Push = pendingPush, Glove = pendingGlove, Origin = origin, Direction = direction, Root = transform.position });
         }
 
@@ -429,7 +429,7 @@ namespace DwarfInn
             _player?.ServerPlayVisualAction(PlayerVisualAction.PunchRight,direction);
             pendingImpact=true; pendingPush=false; pendingGlove=glove;
             pendingOrigin=origin; pendingDirection=direction; pendingRoot=transform.position;
-            impactAt=Time.time+.105f;
+            impactAt=Time.time+InnCombatPose.ContactTime;
             impacts.Add(new Impact { At = impactAt, Push = pendingPush, Glove = pendingGlove, Origin = origin, Direction = direction, Root = transform.position });
             return true;
         }

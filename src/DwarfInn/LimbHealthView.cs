@@ -114,14 +114,14 @@ namespace DwarfInn
 
             for (var i = 0; i < count; i++)
             {
-                var collider = hits[i].transform;
+                var hitTransform = hits[i].transform;
 
-                if (!collider || collider.IsChildOf(player.transform))
+                if (!hitTransform || hitTransform.IsChildOf(player.transform))
                 {
                     continue;
                 }
 
-                if (player.HeldItem && collider.IsChildOf(player.HeldItem.transform))
+                if (player.HeldItem && hitTransform.IsChildOf(player.HeldItem.transform))
                 {
                     continue;
                 }

@@ -213,10 +213,10 @@ namespace DwarfInn
                     continue;
                 }
 
-                var prefabCleanable = global::PurrNet.UnityProxy.Instantiate(
+                var dirt = global::PurrNet.UnityProxy.Instantiate(
                     prefab, position, rotation);
-                prefabCleanable.ServerSetSource(source);
-                global::PurrNet.NetworkManager.main.Spawn(prefabCleanable.gameObject);
+                dirt.ServerSetSource(source);
+                global::PurrNet.NetworkManager.main.Spawn(dirt.gameObject);
 
                 return true;
             }

@@ -102,13 +102,13 @@ namespace DwarfInn
 
         private readonly struct GuestParts
         {
-            private readonly Transform pieceHead;
+            private readonly Transform presentationHead;
             private readonly GoblinBodyVisual body;
             public readonly GuestOfferView Sign;
 
-            public GuestParts(Transform pieceHead, GuestOfferView sign, GoblinBodyVisual body)
+            public GuestParts(Transform presentationHead, GuestOfferView sign, GoblinBodyVisual body)
             {
-                this.pieceHead = pieceHead;
+                this.presentationHead = presentationHead;
                 Sign = sign;
                 this.body = body;
             }
@@ -117,7 +117,7 @@ namespace DwarfInn
             /// The body's head is preferred when present; otherwise the head found under the
             /// presentation is used.
             /// </summary>
-            public Transform Head => body && body.Head ? body.Head : pieceHead;
+            public Transform Head => body && body.Head ? body.Head : presentationHead;
         }
 
         private readonly List<Alert> alerts = new List<Alert>();

@@ -108,7 +108,7 @@ namespace DwarfInn
             slosh.Tick(
                 ShouldSloshOnStep(carryingPotion, speed, crouching, runSpeed),
                 Water,
-                3,
+                WaterTakes,
                 transform.position + Vector3.up,
                 0.9f);
         }
@@ -118,7 +118,7 @@ namespace DwarfInn
             if (!controller || !controller.HeldItem || !controller.HeldItem.GetComponent<ThrownPotion>())
                 return;
             InnSounds.PlayAt(
-                InnSounds.Variant(Water, 3),
+                InnSounds.Variant(Water, WaterTakes),
                 transform.position + Vector3.up,
                 0.9f,
                 0.04f);

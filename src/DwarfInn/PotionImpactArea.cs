@@ -115,12 +115,12 @@ namespace DwarfInn
             {
                 // Even indices are on the outer edge and odd indices on the inner edge. The last
                 // segment wraps to segment 0.
-                var inner = segment * 2; var outer = ((segment + 1) % Segments) * 2; var offset = segment * 6;
-                triangles[offset] = inner; triangles[offset + 1] = outer; triangles[offset + 2] = inner + 1;
-                triangles[offset + 3] = inner + 1; triangles[offset + 4] = outer; triangles[offset + 5] = outer + 1;
+                var current = segment * 2; var next = ((segment + 1) % Segments) * 2; var offset = segment * 6;
+                triangles[offset] = current; triangles[offset + 1] = next; triangles[offset + 2] = current + 1;
+                triangles[offset + 3] = current + 1; triangles[offset + 4] = next; triangles[offset + 5] = next + 1;
                 // Every UV is the centre of the texture, so the ring samples a single texel and
                 // does not tile the texture.
-                uv[inner] = uv[inner + 1] = new Vector2(.5f, .5f);
+                uv[current] = uv[current + 1] = new Vector2(.5f, .5f);
             }
         }
 

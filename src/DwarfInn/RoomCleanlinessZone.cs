@@ -108,9 +108,8 @@ namespace DwarfInn
             {
                 // Absolute scale keeps the size positive under a mirrored transform; rotation is
                 // ignored, so the bounds stay axis-aligned.
-                Bounds bounds = new(transform.TransformPoint(center),
+                return new Bounds(transform.TransformPoint(center),
                     Vector3.Scale(size, Abs(transform.lossyScale)));
-                return bounds;
             }
         }
 

@@ -92,11 +92,11 @@ namespace DwarfInn
                             Vector3 guestLocal = transform.InverseTransformPoint(
                                 guest.transform.position + Vector3.up);
                             // The transform sits baseOffset above the agent's feet; the capsule centre is height / 2 above the feet.
-                            Vector3 footCenter = agent.transform.position +
+                            Vector3 capsuleCenter = agent.transform.position +
                                 Vector3.up * (agent.height * 0.5f - agent.baseOffset);
                             bool touching = panelCollider
-                                ? DoorContact.Touches(panelCollider, footCenter, agent.radius, agent.height, 0f)
-                                : DoorContact.Touches(panelRenderer, footCenter, agent.radius, agent.height, 0f);
+                                ? DoorContact.Touches(panelCollider, capsuleCenter, agent.radius, agent.height, 0f)
+                                : DoorContact.Touches(panelRenderer, capsuleCenter, agent.radius, agent.height, 0f);
                             if (touching || Mathf.Abs(target.value) >= 1f &&
                                 ShopDepartureArea.Contains(guestLocal, detectionSize))
                             {

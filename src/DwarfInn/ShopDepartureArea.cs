@@ -112,14 +112,14 @@ namespace DwarfInn
             if (!totalLabel)
                 return;
 
-            int co = LooseCoins;
-            int bo = LooseBodyParts;
+            int coinCount = LooseCoins;
+            int bodyPartCount = LooseBodyParts;
             // Skips rewriting identical text, which would make TextMeshPro rebuild its mesh.
-            if (co == shownCoins && bo == shownBodyParts)
+            if (coinCount == shownCoins && bodyPartCount == shownBodyParts)
                 return;
-            shownCoins = co;
-            shownBodyParts = bo;
-            totalLabel.text = DepositText(co, bo);
+            shownCoins = coinCount;
+            shownBodyParts = bodyPartCount;
+            totalLabel.text = DepositText(coinCount, bodyPartCount);
         }
 
         // Keeps deposited valuables from being pushed or snagged by players

@@ -52,8 +52,8 @@ namespace DwarfInn
                 return;
             }
 
-            var spent = Instantiate(product, ShopDeliverySection.SelectedItemPosition, ShopDeliverySection.SelectedItemRotation);
-            NetworkManager.main.Spawn(spent.gameObject);
+            var bought = Instantiate(product, ShopDeliverySection.SelectedItemPosition, ShopDeliverySection.SelectedItemRotation);
+            NetworkManager.main.Spawn(bought.gameObject);
         }
 
         /// <summary>

@@ -283,15 +283,15 @@ namespace DwarfInn
         /// <summary>What falls short, spelled out; empty when the order is covered.</summary>
         public static string ShortageHint(int coinCost, int bodyPartCost, int haveCoins, int haveBodyParts)
         {
-            bool short1 = coinCost > haveCoins;
-            bool short2 = bodyPartCost > haveBodyParts;
-            if (short1 && short2)
+            bool shortOfCoins = coinCost > haveCoins;
+            bool shortOfBones = bodyPartCost > haveBodyParts;
+            if (shortOfCoins && shortOfBones)
             {
                 return $"Not enough: need {coinCost} coins and {bodyPartCost} bones "
                     + $"(have {haveCoins} and {haveBodyParts}).";
             }
-            if (short1) return $"Not enough coins: need {coinCost}, have {haveCoins}.";
-            if (short2) return $"Not enough bones: need {bodyPartCost}, have {haveBodyParts}.";
+            if (shortOfCoins) return $"Not enough coins: need {coinCost}, have {haveCoins}.";
+            if (shortOfBones) return $"Not enough bones: need {bodyPartCost}, have {haveBodyParts}.";
             return string.Empty;
         }
 

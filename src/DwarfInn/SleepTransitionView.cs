@@ -102,11 +102,11 @@ namespace DwarfInn
         {
             // Rises from 0 at collapseLead to 1 one fade later; e.g. lead 1.5 s, fade 2 s gives
             // 0.5 at 2.5 s asleep. The 0.01 floor keeps a zero fade from dividing by zero.
-            float together = Mathf.Clamp01((sinceAsleep - collapseLead) / Mathf.Max(0.01f, fade));
+            float rise = Mathf.Clamp01((sinceAsleep - collapseLead) / Mathf.Max(0.01f, fade));
             // Taking the lower of rise and fall means waking mid-fade starts dimming from the
             // current level instead of jumping to full black first.
             float release = waking ? 1f - Mathf.Clamp01(sinceWaking / Mathf.Max(0.01f, fade)) : 1f;
-            return Mathf.SmoothStep(0f, 1f, Mathf.Min(together, release));
+            return Mathf.SmoothStep(0f, 1f, Mathf.Min(rise, release));
         }
 
         private static bool IsLocalPlayerSleeping(out bool waking)

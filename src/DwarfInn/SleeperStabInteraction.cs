@@ -273,7 +273,7 @@ namespace DwarfInn {
                     }
                 }
 
-                return transform.position + Vector3.up * HoldDurationMultiplier;
+                return transform.position + Vector3.up * 0.6f;
             }
         }
 
@@ -654,7 +654,7 @@ namespace DwarfInn {
                 var bodyForward = mountedBodyForward.value.sqrMagnitude > 0.01f
                     ? mountedBodyForward.value.normalized : SleepingBodyForward();
                 dismemberment.ServerSeverRegion(DismembermentRegion.Head,
-                    ((bodyForward + Vector3.up * HoldDurationMultiplier).normalized) * axeHeadSeparationImpulse);
+                    ((bodyForward + Vector3.up * 0.6f).normalized) * axeHeadSeparationImpulse);
             }
             if (finishAfterMountedDamage) ServerFinish();
         }
@@ -671,7 +671,7 @@ namespace DwarfInn {
         [ObserversRpc(runLocally: true)]
         private void AxeImpactObserversRpc(Vector3 neck, float strength) {
             InnSounds.PlayAt("FleshImpact", neck, Mathf.Lerp(.75f, 1f, strength), .05f, 1f);
-            InnSounds.PlayAt(InnSounds.Variant("PainGrunt", 3), neck, .55f, .12f, 1f);
+            InnSounds.PlayAt(InnSounds.Variant("PainGrunt", GuestPainVoice.GruntTakes), neck, .55f, .12f, 1f);
             InnEffects.Play("BloodSplash", neck);
             var local = LocalPlayer();
             // Camera shake and the feedback pulse are only for the local attacker.
@@ -687,7 +687,7 @@ namespace DwarfInn {
             if (stabbingBlade && (!localPlayer || localPlayer.ActiveInteraction != this)) {
                 stabbingBlade.PlayThrustEcho(strength);
             }
-            InnSounds.PlayAt(InnSounds.Variant("PainGrunt", 3), chest + Vector3.up * 0.3f, 0.4f, 0.12f, 1f);
+            InnSounds.PlayAt(InnSounds.Variant("PainGrunt", GuestPainVoice.GruntTakes), chest + Vector3.up * 0.3f, 0.4f, 0.12f, 1f);
             InnEffects.Play("BloodSplash", chest);
         }
 
@@ -792,9 +792,9 @@ namespace DwarfInn {
         }
         public static Pose MountedEyePose(Vector3 chest, Vector3 head, Vector3 fallback) {
             var forward = DirectionToHead(chest, head, fallback);
-            var butt = chest - forward * 0.45f + Vector3.up * 0.85f;
+            var eye = chest - forward * 0.45f + Vector3.up * 0.85f;
             var aim = Vector3.Lerp(chest, head, 0.25f);
-            return new Pose(butt, Quaternion.LookRotation(aim - butt, Vector3.up));
+            return new Pose(eye, Quaternion.LookRotation(aim - eye, Vector3.up));
         }
         /// <summary>Side of the sleeper's left hand that the player is on. -1 is the right.</summary>
         public static float ClosestSide(Vector3 player, Vector3 chest, Vector3 head, Vector3 fallback) {
@@ -922,7 +922,7 @@ namespace DwarfInn {
                 if (!hit.collider || hit.transform.IsChildOf(player.transform)
                     || (guest && hit.transform.IsChildOf(guest.transform))
                     || (player.HeldItem && hit.transform.IsChildOf(player.HeldItem.transform))
-                    || Vector3.Dot(hit.normal, Vector3.up) < HoldDurationMultiplier || hit.distance >= nearest) continue;
+                    || Vector3.Dot(hit.normal, Vector3.up) < 0.6f || hit.distance >= nearest) continue;
                 nearest = hit.distance;
                 stance.position = new Vector3(stance.position.x, hit.point.y + 0.04f, stance.position.z);
             }

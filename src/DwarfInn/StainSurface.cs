@@ -132,7 +132,7 @@ namespace DwarfInn
 
             // Bodies, players and cleanables never block.
             Component owner = collider.GetComponentInParent<Physical.NetworkHealth>();
-            if (!owner) owner = collider.GetComponentInParent<Physical.DetachedBodyPart>() as Component;
+            if (!owner) owner = collider.GetComponentInParent<Physical.DetachedBodyPart>();
             if (!owner) owner = collider.GetComponentInParent<Player.NetworkPlayer>();
             if (!owner) owner = collider.GetComponentInParent<Cleanable>();
 
@@ -141,7 +141,7 @@ namespace DwarfInn
             bool barrier = !owner;
             if (!owner)
             {
-                owner = collider.GetComponentInParent<Physical.PhysicalItem>() as Component;
+                owner = collider.GetComponentInParent<Physical.PhysicalItem>();
                 // An item that sits under a Door still blocks.
                 barrier = !owner
                     || collider.GetComponentInParent<Gameplay.Door>();

@@ -122,7 +122,7 @@ namespace DwarfInn
             // Set before the siege or the failure so repeat calls and further Update passes stop.
             // With a siege present, the siege replaces the immediate run failure and message.
             escaped.value = true;
-            string culprit = witness && witness.Definition ? witness.Definition.DisplayName : "A guest";
+            string witnessName = witness && witness.Definition ? witness.Definition.DisplayName : "A guest";
 
             if (siege)
             {
@@ -130,9 +130,9 @@ namespace DwarfInn
                 return;
             }
 
-            HudMessageLog.Post($"{culprit} got out. The inn is finished.");
+            HudMessageLog.Post($"{witnessName} got out. The inn is finished.");
             if (run)
-                run.ServerFail(culprit + " escaped after witnessing a crime.",
+                run.ServerFail(witnessName + " escaped after witnessing a crime.",
                     RunFailureCategory.GuestEscape);
         }
     }
