@@ -83,7 +83,7 @@ namespace Lorrenix
         public Vector3 Fairlead => (side.value < 0 ? port : starboard).position;
         public override string LeaveNoun => "anchor rope";
         protected override bool Available => load.value && !Stowed;
-        protected override void Haul() => length.value = Mathf.Max(1.5f, length.value - 0.75f);
+        protected override void Haul() => length.value = Mathf.Max(1.5f, length.value - LorrenixMechanismRules.AnchorStroke);
 
         public void Bind(LorrenixAnchorLoad anchor)
         {

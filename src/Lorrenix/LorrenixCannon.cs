@@ -159,7 +159,7 @@ namespace Lorrenix
             base.Update();
             // The ramrod slides back from 1.65 along local Z as depth grows; every client drives
             // it from the synced depth.
-            if (ramrod) ramrod.localPosition = new Vector3(0, 0, 1.65f - ramDepth.value * HoldDurationMultiplier);
+            if (ramrod) ramrod.localPosition = new Vector3(0, 0, 1.65f - ramDepth.value * .6f);
             cordPull = Mathf.MoveTowards(cordPull, 0f, Time.deltaTime * 4);
             if (cord) cord.localPosition = new Vector3(.25f, .1f - .12f * cordPull, -.25f);
         }

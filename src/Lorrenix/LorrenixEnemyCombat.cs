@@ -33,12 +33,12 @@ namespace Lorrenix
         /// <summary>
         /// Left arm rises to -75° on X during a pistol windup and lowers over the pistol recovery.
         /// </summary>
-        public Vector3 LeftArmEuler => !CanPresentAttack ? Vector3.zero : attack.value == 2 ? Vector3.left * 75 * AttackBlend : attack.value == 4 ? Vector3.left * 75 * (1 - RecoveryBlend) : Vector3.zero;
+        public Vector3 LeftArmEuler => !CanPresentAttack ? Vector3.zero : attack.value == (byte)AttackKind.Shot ? Vector3.left * 75 * AttackBlend : attack.value == (byte)AttackKind.ShotRecovery ? Vector3.left * 75 * (1 - RecoveryBlend) : Vector3.zero;
         public Vector3 RightArmEuler {
             get {
                 if (!CanPresentAttack) return Vector3.zero;
-                if (attack.value == 1) return new Vector3(-70, 0, 20) * AttackBlend;
-                if (attack.value != 3) return Vector3.zero;
+                if (attack.value == (byte)AttackKind.Melee) return new Vector3(-70, 0, 20) * AttackBlend;
+                if (attack.value != (byte)AttackKind.MeleeRecovery) return Vector3.zero;
                 float progress = RecoveryBlend;
                 // The first half of recovery swings from the raised pose to the follow-through
                 // pose (40, 0, -15). The second half returns to rest. At progress 0.75 the arm is
@@ -58,7 +58,7 @@ namespace Lorrenix
         protected override void OnSpawned()
         {
             if (!isServer) return;
-            attack.value = 0; attackTarget = null; gait.value = 0; ResolvedAttackCount = 0;
+            attack.value = (byte)AttackKind.None; attackTarget = null; gait.value = 0; ResolvedAttackCount = 0;
             // Half a second of grace after spawn before either attack can start.
             nextAttack = nextShot = LorrenixWater.Seconds + .5;
             vessel.value = SpawnVessel; home = transform.position;
@@ -88,7 +88,7 @@ namespace Lorrenix
         /// least half a second. The ship is provoked on every peer that raises Damaged, not only on
         /// the server.
         /// </summary>
-        private void Attacked(float amount, DamageHit hit) { if (isServer) { attack.value = 0; attackTarget = null; nextAttack = System.Math.Max(nextAttack, LorrenixWater.Seconds + .5); } if ((bool)vessel.value && (vessel.value).TryGetComponent(out LorrenixEnemyShip ship)) ship.Provoke(); }
+        private void Attacked(float amount, DamageHit hit) { if (isServer) { attack.value = (byte)AttackKind.None; attackTarget = null; nextAttack = System.Math.Max(nextAttack, LorrenixWater.Seconds + .5); } if (vessel.value && vessel.value.TryGetComponent(out LorrenixEnemyShip ship)) ship.Provoke(); }
         private void Update()
         {
             LorrenixSessionState state = LorrenixSessionState.Current;
@@ -96,14 +96,14 @@ namespace Lorrenix
             bool inactive = health.IsDead || (ragdoll && (ragdoll.IsRagdolled || ragdoll.IsRecovering)) || state.IsTransitioning;
             inactive |= state.phase.value != LorrenixPhase.Sailing && state.phase.value != LorrenixPhase.Delivering;
             LorrenixShip ship = vessel.value && vessel.value.TryGetComponent(out LorrenixShip parent) ? parent : null;
-            if (inactive) { attack.value = 0; attackTarget = null; gait.value = 0; if (agent.enabled) agent.enabled = false; return; }
-            if (attack.value != 0)
+            if (inactive) { attack.value = (byte)AttackKind.None; attackTarget = null; gait.value = 0; if (agent.enabled) agent.enabled = false; return; }
+            if (attack.value != (byte)AttackKind.None)
             {
                 gait.value = 0;
                 if (agent.enabled && agent.isOnNavMesh) agent.isStopped = true;
                 // Recovery states (3 and 4) end once RecoveryBlend reaches 1, which is 0.25 s
                 // after resolve.
-                if (attack.value >= 3) { if (RecoveryBlend >= 1) attack.value = 0; return; }
+                if (attack.value >= (byte)AttackKind.MeleeRecovery) { if (RecoveryBlend >= 1) attack.value = (byte)AttackKind.None; return; }
                 ResolveWindup(); return;
             }
             // The inactive branch disables the agent. Shore guards re-enable it here once back
@@ -159,23 +159,23 @@ namespace Lorrenix
             // Melee starts within 1.8 units but is checked for sight out to 2.2, the same reach
             // used at resolve. Otherwise the pistol is used from up to 30 units, at most once
             // every 5 s.
-            if (distanceToTarget < 1.8f) { if (LorrenixWater.Seconds >= nextAttack && Visible(target, 2.2f)) { nextAttack = LorrenixWater.Seconds + 1.5; BeginWindup(1); } }
-            else if (distanceToTarget < 30 && LorrenixWater.Seconds >= nextShot && Visible(target, 32)) { nextShot = LorrenixWater.Seconds + 5; BeginWindup(2); }
+            if (distanceToTarget < 1.8f) { if (LorrenixWater.Seconds >= nextAttack && Visible(target, 2.2f)) { nextAttack = LorrenixWater.Seconds + 1.5; BeginWindup((byte)AttackKind.Melee); } }
+            else if (distanceToTarget < 30 && LorrenixWater.Seconds >= nextShot && Visible(target, 32)) { nextShot = LorrenixWater.Seconds + 5; BeginWindup((byte)AttackKind.Shot); }
         }
         private void BeginWindup(byte kind) { attackTarget = target; aimedPoint = target.transform.position + Vector3.up * .8f; attackStarted.value = LorrenixWater.Seconds; attack.value = kind; Debug.Log($"LORRENIX AI windup={kind} target={target.Username} seconds={attackStarted.value:0.000}"); }
         private void ResolveWindup()
         {
             NetworkPlayer target = attackTarget;
-            if (!target || target.IsDead || (target.GetComponent<LorrenixSwimmer>() is {Incapacitated: true})) { attack.value = 0; attackTarget = null; return; }
+            if (!target || target.IsDead || (target.GetComponent<LorrenixSwimmer>() is {Incapacitated: true})) { attack.value = (byte)AttackKind.None; attackTarget = null; return; }
             byte kind = attack.value;
             // Windup lasts 0.65 s for the cutlass and 1.1 s for the pistol before the hit
             // resolves.
-            if (LorrenixWater.Seconds - attackStarted.value < (kind == 1 ? .65 : 1.1)) return;
+            if (LorrenixWater.Seconds - attackStarted.value < (kind == (byte)AttackKind.Melee ? .65 : 1.1)) return;
             Debug.Log($"LORRENIX AI resolve={kind} elapsed={LorrenixWater.Seconds - attackStarted.value:0.000} target={target.Username}");
             // Attack codes: 1 is cutlass windup, 2 is pistol windup, 3 and 4 are their recoveries
             // (kind + 2). The timer restarts so RecoveryBlend runs from zero.
             attack.value = (byte)(kind + 2); attackStarted.value = LorrenixWater.Seconds; attackTarget = null;
-            float range = kind == 1 ? 2.2f : 32f;
+            float range = kind == (byte)AttackKind.Melee ? 2.2f : 32f;
             // Range and line of sight are checked again at resolve time, so a target who leaves
             // range or hides still triggers the recovery but takes no hit.
             if (Vector3.Distance(transform.position, target.transform.position) > range || !Visible(target, range)) return;
@@ -183,9 +183,9 @@ namespace Lorrenix
             // The shot is judged against the point aimed at when the windup began. If the target's
             // chest has since moved more than 1.1 units from it, the tracer and sound still play
             // but no damage is dealt, so moving during the windup dodges the shot.
-            if (kind == 2) { LorrenixOstrich.FrightenNearby(transform.position + Vector3.up * 1.2f, 25, .35f); ShotObserversRpc(transform.position + Vector3.up * 1.2f, aimedPoint); if (Vector3.Distance(aimed, aimedPoint) > 1.1f) return; }
+            if (kind == (byte)AttackKind.Shot) { LorrenixOstrich.FrightenNearby(transform.position + Vector3.up * 1.2f, 25, .35f); ShotObserversRpc(transform.position + Vector3.up * 1.2f, aimedPoint); if (Vector3.Distance(aimed, aimedPoint) > 1.1f) return; }
             NetworkHealth targetHealth = target.GetComponent<NetworkHealth>(); if (!targetHealth) return;
-            targetHealth.ServerApplyDamage(new DamageHit(kind == 1 ? 8 : 12, target.transform.position, (target.transform.position - transform.position).normalized, DismembermentRegion.None));
+            targetHealth.ServerApplyDamage(new DamageHit(kind == (byte)AttackKind.Melee ? 8 : 12, target.transform.position, (target.transform.position - transform.position).normalized, DismembermentRegion.None));
             ResolvedAttackCount++;
         }
         /// <summary>
@@ -245,15 +245,15 @@ namespace Lorrenix
             bool sensible = !health.IsDead && (!ragdoll || (!ragdoll.IsRagdolled && !ragdoll.IsRecovering));
             // Pistol is visible during its windup and recovery (2 and 4). The cutlass shows at all
             // other times, including idle.
-            if (pistol) pistol.SetActive(sensible && (actor.attack.value == 2 || actor.attack.value == 4));
-            if (cutlass) cutlass.SetActive(sensible && actor.attack.value != 2 && actor.attack.value != 4);
+            if (pistol) pistol.SetActive(sensible && (actor.attack.value == (byte)LorrenixEnemyActor.AttackKind.Shot || actor.attack.value == (byte)LorrenixEnemyActor.AttackKind.ShotRecovery));
+            if (cutlass) cutlass.SetActive(sensible && actor.attack.value != (byte)LorrenixEnemyActor.AttackKind.Shot && actor.attack.value != (byte)LorrenixEnemyActor.AttackKind.ShotRecovery);
             if (!warning) return;
             Camera camera = NetworkPlayer.LocalViewCamera;
             // Warning shows only during windups and only to a local camera within 35 units. It
             // billboards by copying the camera's rotation.
-            bool show = sensible && (actor.attack.value == 1 || actor.attack.value == 2) && camera && Vector3.Distance(camera.transform.position, warning.transform.position) < 35;
+            bool show = sensible && (actor.attack.value == (byte)LorrenixEnemyActor.AttackKind.Melee || actor.attack.value == (byte)LorrenixEnemyActor.AttackKind.Shot) && camera && Vector3.Distance(camera.transform.position, warning.transform.position) < 35;
             warning.enabled = show; if (!show) return;
-            warning.transform.rotation = camera.transform.rotation; warning.color = actor.attack.value == 1 ? new Color(1,.65f,.2f) : new Color(.5f,.85f,1);
+            warning.transform.rotation = camera.transform.rotation; warning.color = actor.attack.value == (byte)LorrenixEnemyActor.AttackKind.Melee ? new Color(1,.65f,.2f) : new Color(.5f,.85f,1);
         }
     }
 }

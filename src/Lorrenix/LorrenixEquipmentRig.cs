@@ -58,15 +58,15 @@ namespace Lorrenix { [Serializable] public sealed class LorrenixEquipmentSocket 
         foreach (var item in LorrenixItem.Live.ToArray())
         {
             if (!item || !item.definition || !item.Physical || !item.purchased.value || item.gameObject.scene != gameObject.scene) continue;
-            var rope = item.GetComponent<LorrenixAnchorLoad>();
+            var anchorLoad = item.GetComponent<LorrenixAnchorLoad>();
             // Items tied to a rope are handled only by the rig whose ship owns that rope; socket
             // logic skips them.
-            if (rope != null && rope.Bound) { if (rope.Rope.ship == GetComponent<LorrenixShip>()) { item.installed.value = true; item.installedRig.value = this; } continue; }
-            var live = item.Physical.Socket ? item.Physical.Socket.GetComponentInParent<LorrenixEquipmentRig>() : null;
+            if (anchorLoad != null && anchorLoad.Bound) { if (anchorLoad.Rope.ship == GetComponent<LorrenixShip>()) { item.installed.value = true; item.installedRig.value = this; } continue; }
+            var socketRig = item.Physical.Socket ? item.Physical.Socket.GetComponentInParent<LorrenixEquipmentRig>() : null;
             // Items in another rig's socket, or still installed on another rig, belong to that
             // rig.
-            if (live && live != this) continue;
-            if (!live && item.installedRig.value && item.installedRig.value != this) continue;
+            if (socketRig && socketRig != this) continue;
+            if (!socketRig && item.installedRig.value && item.installedRig.value != this) continue;
             int index = Array.FindIndex(sockets, s => s.socket && s.socket == item.Physical.Socket && s.kind == item.definition.kind);
             if (index >= 0 && item.Physical.State == PhysicalItemState.Socketed) { item.installed.value = true; item.socket.value = index; item.installedRig.value = this; continue; }
             if (item.installed.value)

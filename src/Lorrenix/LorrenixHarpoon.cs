@@ -188,7 +188,7 @@ namespace Lorrenix
         }
         [ObserversRpc(runLocally: true)] public void ShotObserversRpc(Vector3 point, Vector3 direction)
         {
-            LorrenixProjectileEffects.Burst(point, direction, HoldDurationMultiplier, new Color(.8f, .75f, .65f, .5f));
+            LorrenixProjectileEffects.Burst(point, direction, .6f, new Color(.8f, .75f, .65f, .5f));
             LorrenixMechanismAudio.Emit(point, "Anchor");
         }
         public bool TieLine()

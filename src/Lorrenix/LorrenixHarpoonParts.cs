@@ -50,9 +50,8 @@ namespace Lorrenix
             if(flying.value)
             {var p=body.position;travel+=Vector3.Distance(previous,p);if(LorrenixBallistics.Sweep(previous,p,.04f,hits,transform,firingShip?firingShip.transform:null,out var hit)){Hit(hit.collider,hit.point);return;}previous=p;lastVelocity=body.linearVelocity;if(travel>=80f){flying.value=false;RestoreCollisions();}
             var water=LorrenixWater.Current;if(water&&p.y<water.Height(p)){flying.value=false;RestoreCollisions();SplashObserversRpc(p);}}
-            // Buoyancy applies only to a loose, unheld bolt; the byte cast compares the item state
-            // against its first value.
-            if(!flying.value&&!IsAttached&&(byte)GetComponent<PhysicalItem>().State==0&&!body.isKinematic)
+            // Buoyancy applies only to a loose, unheld bolt.
+            if(!flying.value&&!IsAttached&&GetComponent<PhysicalItem>().State==PhysicalItemState.Free&&!body.isKinematic)
             {
                 var water=LorrenixWater.Current;
                 // Spring term scaled by depth, damped by vertical speed and clamped to 0..20: a
@@ -109,7 +108,7 @@ namespace Lorrenix
             if(!applied)return;applied=false;if(networkBody)networkBody.enabled=restoreBody;if(networkTransform)networkTransform.enabled=restoreTransform;
             // Only a loose item becomes dynamic again on the server; a held or socketed bolt stays
             // kinematic.
-            if(networkBody&&isServer)networkBody.isKinematic=(byte)GetComponent<PhysicalItem>().State!=0;
+            if(networkBody&&isServer)networkBody.isKinematic=GetComponent<PhysicalItem>().State!=PhysicalItemState.Free;
         }
         [ObserversRpc]
         void SplashObserversRpc(Vector3 point)=>LorrenixProjectileEffects.Impact(point,Vector3.up,true,.8f);

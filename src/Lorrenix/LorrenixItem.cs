@@ -28,7 +28,7 @@ namespace Lorrenix
             get
             {
                 var anchorLoad = GetComponent<LorrenixAnchorLoad>(); if (anchorLoad is not null && anchorLoad.Bound) return true;
-                var abroadBolt = GetComponent<LorrenixHarpoonBolt>(); if (abroadBolt is not null && abroadBolt.ProtectedLoaded) return true;
+                var bolt = GetComponent<LorrenixHarpoonBolt>(); if (bolt is not null && bolt.ProtectedLoaded) return true;
                 if (Unpaid || !definition || !Physical || Physical.State != global::Physical.PhysicalItemState.Socketed || !Physical.Socket) return false;
                 var rig = Physical.Socket.GetComponentInParent<LorrenixEquipmentRig>();
                 // Installed only when the socket belongs to a rig slot of the same kind as this
@@ -41,10 +41,10 @@ namespace Lorrenix
         public bool CanPickup(out string reason)
         {
             reason = "";
-            var installedBolt = GetComponent<LorrenixHarpoonBolt>();
+            var bolt = GetComponent<LorrenixHarpoonBolt>();
             // A bolt in flight, loaded in a gun, or on a gun with a fitted line cannot be picked
             // up.
-            if (installedBolt is not null && (installedBolt.flying.value || (installedBolt.gun.value && (installedBolt.gun.value.loaded.value == installedBolt || installedBolt.gun.value.lineFitted.value)))) { reason = "Recover or release the harpoon line first."; return false; }
+            if (bolt is not null && (bolt.flying.value || (bolt.gun.value && (bolt.gun.value.loaded.value == bolt || bolt.gun.value.lineFitted.value)))) { reason = "Recover or release the harpoon line first."; return false; }
             if (IsInstalled && GetComponent<Interaction.OccupiedStation>() is { IsOccupied: true }) reason = "Leave the station before removing equipment.";
             if (GetComponent<LorrenixHarpoon>() is { } gun && (gun.activeBolt.value || gun.lineFitted.value || GetComponentInChildren<LorrenixHarpoonReel>() is { IsOccupied: true }))
                 reason = "Recover/release the line and leave the reel before removing the gun.";

@@ -19,7 +19,7 @@ public sealed class LorrenixLookoutLadder:LorrenixHandControl{
  /// it when more than 0.5 apart. Detach fires only at an end, pushing outward, and within 0.15 of
  /// the server.
  /// </summary>
- protected override void Operate(PlayerMotor motor){if(Mathf.Abs(localHeight-climbed.value)>.5f)localHeight=climbed.value;float axis=motor.GetAction("Move").ReadValue<Vector2>().y;if(motor.GetAction("Jump").WasPressedThisFrame()){DetachServerRpc();return;}if(Time.unscaledTime>=nextSend){ClimbServerRpc(axis);nextSend=Time.unscaledTime+.05f;}localHeight=Mathf.MoveTowards(localHeight,climbed.value,Time.deltaTime*HoldDurationMultiplier);localHeight=Mathf.Clamp(localHeight+axis*2f*Time.deltaTime,0f,height);if((localHeight>=height-.02f&&axis>0f||localHeight<=.02f&&axis<0f)&&Mathf.Abs(localHeight-climbed.value)<.15f)DetachServerRpc();}
+ protected override void Operate(PlayerMotor motor){if(Mathf.Abs(localHeight-climbed.value)>.5f)localHeight=climbed.value;float axis=motor.GetAction("Move").ReadValue<Vector2>().y;if(motor.GetAction("Jump").WasPressedThisFrame()){DetachServerRpc();return;}if(Time.unscaledTime>=nextSend){ClimbServerRpc(axis);nextSend=Time.unscaledTime+.05f;}localHeight=Mathf.MoveTowards(localHeight,climbed.value,Time.deltaTime*.6f);localHeight=Mathf.Clamp(localHeight+axis*2f*Time.deltaTime,0f,height);if((localHeight>=height-.02f&&axis>0f||localHeight<=.02f&&axis<0f)&&Mathf.Abs(localHeight-climbed.value)<.15f)DetachServerRpc();}
  /// <summary>
  /// A non-finite axis is dropped; the direction is clamped to -1..1.
  /// </summary>

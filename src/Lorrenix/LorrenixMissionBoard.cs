@@ -72,8 +72,8 @@ namespace Lorrenix
                 var cargo = new List<LorrenixContractLoad>(definitions[offer].loads);
                 // Only offer 0 can swap its loads for the two heavy loads, after period 0 with at
                 // least two playable players, on a coin flip.
-                var backslide = offer == 0 && period >= 1 && Player.NetworkPlayer.LivePlayers.Count(p => p && p.IsPlayableRole) >= 2 && random.Next(2) == 0;
-                if (backslide)
+                var heavyLoads = offer == 0 && period >= 1 && Player.NetworkPlayer.LivePlayers.Count(p => p && p.IsPlayableRole) >= 2 && random.Next(2) == 0;
+                if (heavyLoads)
                 {
                     if (!heavyWine || !heavySugar) throw new InvalidOperationException("Heavy cargo prefabs are missing.");
                     cargo.Clear();
@@ -94,7 +94,7 @@ namespace Lorrenix
                     if (!load.prefab) throw new InvalidOperationException($"Contract cargo prefab missing: {definitions[offer].name}");
                     // Offer 1 may gain one extra item per load once period is above 0; the total
                     // stays in 1 to 8, so a count of 0 still spawns one item.
-                    for (int i = 0, count = Mathf.Clamp(load.count + (period > 0 && !backslide && offer == 1 ? random.Next(2) : 0), 1, 8);
+                    for (int i = 0, count = Mathf.Clamp(load.count + (period > 0 && !heavyLoads && offer == 1 ? random.Next(2) : 0), 1, 8);
                         i < count; i++)
                     {
                         // Offers sit in rows 8 apart on x, starting at 7, and items step 1.2 along

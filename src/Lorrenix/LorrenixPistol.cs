@@ -82,7 +82,7 @@ namespace Lorrenix
             LorrenixShip ship = LorrenixShip.SurfaceAt(player.transform.position);
             // Adds the ship's point velocity at the muzzle, so a shot fired from a moving deck
             // keeps the deck's motion; e.g. 160 forward plus 5 from the ship gives 165.
-            projectile.launchVelocity = direction * 160f + (ship ? ship.PointVelocity(origin) : Vector3.zero);
+            projectile.launchVelocity = direction * LorrenixPistolBullet.Speed + (ship ? ship.PointVelocity(origin) : Vector3.zero);
             networkManager.Spawn(bullet);
             ShotObserversRpc(origin, direction);
         }
@@ -93,7 +93,7 @@ namespace Lorrenix
         [ObserversRpc(runLocally: true)]
         void ShotObserversRpc(Vector3 origin, Vector3 direction)
         {
-            LorrenixProjectileEffects.Burst(origin, direction, .4f, new Color(.85f, .8f, .65f, HoldDurationMultiplier));
+            LorrenixProjectileEffects.Burst(origin, direction, .4f, new Color(.85f, .8f, .65f, .6f));
             if (shotClips != null && shotClips.Length > 0 &&
                 Mosaic.Audios.Runtime.AudioSystem.Service != null)
                 Mosaic.Audios.Runtime.AudioSystem.Service.Play(new Mosaic.Audios.Runtime.Core.Requests.Abstractions.AudioRequest

@@ -205,8 +205,8 @@ namespace Lorrenix
                     guidance.text += "\nReef sails and approach slowly. Anchor beside the dock; use the shore steps if you fall in.";
             }
 
-            var held = local ? local.GetComponent<InteractionController>().CurrentStation : null;
-            if (held is LorrenixHandControl hand)
+            var currentStation = local ? local.GetComponent<InteractionController>().CurrentStation : null;
+            if (currentStation is LorrenixHandControl hand)
             {
                 guidance.text += "\n" + hand.ControlHint;
                 if (hand is LorrenixRopeControl tie) guidance.text += $"\nTie-off · {tie.tieProgress.value * 100:0}% · {(tie.tied.value ? "secured" : "unsecured")}";
@@ -215,7 +215,7 @@ namespace Lorrenix
                 if (hand is LorrenixHarpoon harpoon) guidance.text += "\n" + (harpoon.lineFitted.value ? "Recovery line tied" : "UNTETHERED · bolt must be found manually");
                 if (hand is LorrenixHarpoonReel reel && reel.gun) guidance.text += $"\nLine {reel.gun.ropeLength.value:0.0} m · tension {reel.gun.Tension * 100:0}% · {(reel.gun.blocked.value ? "OBSTRUCTED" : "recovering")}";
             }
-            else if (held is LorrenixStation station)
+            else if (currentStation is LorrenixStation station)
                 guidance.text += "\n" + (station.control == ShipControl.Helm ? "Helm · A/D or left stick to steer"
                     : station.control == ShipControl.Sail ? "Sails · W to deploy / S to reef · left stick up/down"
                     : "Anchor · Main interaction toggles · W to raise / S to lower") + "\nSecondary interaction to leave the station.";
@@ -237,31 +237,31 @@ namespace Lorrenix
             hud.staminaFill.fillAmount = swim ? swim.stamina.value : 0;
             hud.breathFill.fillAmount = swim ? swim.breath.value : 0;
 
-            LorrenixCargo held2 = null;
+            LorrenixCargo shownCargo = null;
             if (local)
             {
                 var controller = local.GetComponent<InteractionController>();
-                if (controller.HeldItem) held2 = controller.HeldItem.GetComponent<LorrenixCargo>();
+                if (controller.HeldItem) shownCargo = controller.HeldItem.GetComponent<LorrenixCargo>();
                 // With nothing in hand, the first cargo among the current interaction options is
                 // shown, so the panel previews what the player is looking at.
-                if (!held2)
+                if (!shownCargo)
                     foreach (var option in controller.CurrentOptions)
-                        if (option.Target && option.Target.TryGetComponent(out LorrenixCargo target)) { held2 = target; break; }
+                        if (option.Target && option.Target.TryGetComponent(out LorrenixCargo target)) { shownCargo = target; break; }
             }
             // A cleat value of 0 or more means the cargo is tied; a negative value means loose.
-            cargoStatus.text = held2 ? $"{held2.kind} · {held2.integrity.value:0}% integrity\n{(held2.cleat.value >= 0 ? $"Tied · rope {held2.ropeCondition.value * 100f:0}% · interact to untie" : "Loose · F / left trigger + interact to secure")}" : "";
-            if (!held2 && local)
+            cargoStatus.text = shownCargo ? $"{shownCargo.kind} · {shownCargo.integrity.value:0}% integrity\n{(shownCargo.cleat.value >= 0 ? $"Tied · rope {shownCargo.ropeCondition.value * 100f:0}% · interact to untie" : "Loose · F / left trigger + interact to secure")}" : "";
+            if (!shownCargo && local)
             {
                 var heldItem = local.GetComponent<InteractionController>().HeldItem;
                 var loot = heldItem ? heldItem.GetComponent<LorrenixLoot>() : null;
                 if (loot)
                     cargoStatus.text = $"Treasure · {loot.integrity.value:0}% integrity · {loot.value.value} coins\nUnload at Nassau treasury after returning.";
             }
-            cargoStatus.color = held2 && held2.integrity.value < 30 ? new Color(1, .45f, .35f) : new Color(.95f, .89f, .8f);
+            cargoStatus.color = shownCargo && shownCargo.integrity.value < 30 ? new Color(1, .45f, .35f) : new Color(.95f, .89f, .8f);
             hud.cargoPanel.SetActive(!string.IsNullOrEmpty(cargoStatus.text));
 
-            var held3 = local ? local.GetComponent<InteractionController>().HeldItem : null;
-            var nav = held3 ? held3.GetComponent<LorrenixNavigationTool>() : null;
+            var heldTool = local ? local.GetComponent<InteractionController>().HeldItem : null;
+            var nav = heldTool ? heldTool.GetComponent<LorrenixNavigationTool>() : null;
             // Setting 1 on a map tool hides the objective panel so it does not cover the open map.
             bool mapOpen = nav && nav.setting.value == 1 && nav.GetComponent<LorrenixItem>().definition.kind == LorrenixItemKind.Map;
             hud.objectivePanel.SetActive(!mapOpen && !s.IsTransitioning && !string.IsNullOrEmpty(s.notice.value));

@@ -60,7 +60,7 @@ namespace Lorrenix
                 // Tie progress needs pulses no more than 0.2 s apart; the client resends at least
                 // every 0.05 s while occupied, so a gap means the tie was let go.
                 if(now-lastTiePulse>.2){tieStarted=0;tieProgress.value=0;}
-                else {tieProgress.value=Mathf.Clamp01((float)(now-tieStarted)/.75f);
+                else {tieProgress.value=Mathf.Clamp01((float)(now-tieStarted)/LorrenixMechanismRules.TieSeconds);
                     if(tieProgress.value>=1){tied.value=true;KnotObserversRpc();ServerExit(Controller);}}
             }
             float a=(float)(LorrenixWater.Seconds-pullAt.value);

@@ -108,7 +108,7 @@ public sealed class LorrenixWeather : NetworkBehaviour
     /// The current blended state becomes the new start, so a change in mid-transition continues
     /// smoothly instead of jumping.
     /// </summary>
-    public bool Change(LorrenixWeatherKind target) { if (!isServer || profiles == null) return false; var target2 = Array.Find(profiles, p => p && p.kind == target); if (!target2) return false; from.value = State; to.value = target2.state; started.value = LorrenixWater.Seconds; kind.value = target; return true; }
+    public bool Change(LorrenixWeatherKind target) { if (!isServer || profiles == null) return false; var profile = Array.Find(profiles, p => p && p.kind == target); if (!profile) return false; from.value = State; to.value = profile.state; started.value = LorrenixWater.Seconds; kind.value = target; return true; }
     void Update()
     {
         var state = LorrenixSessionState.Current; if (!isSpawned || !isServer || !state || state.IsTransitioning) return;
@@ -207,10 +207,10 @@ public sealed class LorrenixVoyageWorld : NetworkBehaviour
             }
             // Faction profile values are used when present. Otherwise ammunition defaults to 3 and
             // the merchandise value to 35.
-            var performance = enemy.profiles?.FirstOrDefault(p => p && p.faction == enemy.faction.value); int cost = performance ? performance.ammunition : 3;
-            enemy.merchandise.Add(SpawnSupply(powderSupply, vessel, new Vector3(-.7f, 1.3f, 0), cost));
-            enemy.merchandise.Add(SpawnSupply(ballSupply, vessel, new Vector3(.7f, 1.3f, 0), cost));
-            if (treasurePrefab) { var loot = Instantiate(treasurePrefab, vessel.transform.TransformPoint(new Vector3(0, 1.4f, 2)), vessel.transform.rotation); SceneManager.MoveGameObjectToScene(loot, gameObject.scene); loot.GetComponent<LorrenixLoot>().enemyMerchandise.value = true; loot.GetComponent<LorrenixLoot>().value.value = performance ? performance.merchandiseValue : 35; networkManager.Spawn(loot); loot.GetComponent<LorrenixItem>().purchased.value = true; enemy.merchandise.Add(loot.GetComponent<LorrenixItem>()); }
+            var profile = enemy.profiles?.FirstOrDefault(p => p && p.faction == enemy.faction.value); int ammunition = profile ? profile.ammunition : 3;
+            enemy.merchandise.Add(SpawnSupply(powderSupply, vessel, new Vector3(-.7f, 1.3f, 0), ammunition));
+            enemy.merchandise.Add(SpawnSupply(ballSupply, vessel, new Vector3(.7f, 1.3f, 0), ammunition));
+            if (treasurePrefab) { var loot = Instantiate(treasurePrefab, vessel.transform.TransformPoint(new Vector3(0, 1.4f, 2)), vessel.transform.rotation); SceneManager.MoveGameObjectToScene(loot, gameObject.scene); loot.GetComponent<LorrenixLoot>().enemyMerchandise.value = true; loot.GetComponent<LorrenixLoot>().value.value = profile ? profile.merchandiseValue : 35; networkManager.Spawn(loot); loot.GetComponent<LorrenixItem>().purchased.value = true; enemy.merchandise.Add(loot.GetComponent<LorrenixItem>()); }
         }
         // Each detour gets two shore guards, 4 units to either side of it.
         foreach (var d in LorrenixNavigationRules.Detours) for (int side = 0; side < 2; side++) guards.Add(Actor(new(d.x + (side == 0 ? -4 : 4), 2, d.y), null));

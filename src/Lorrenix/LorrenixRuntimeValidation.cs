@@ -93,7 +93,7 @@ namespace Lorrenix
                 {
                     // Record each cargo's integrity and tie, keyed by ID, to compare after the
                     // transition.
-                    var expected = state.Cargo.Where(b => (bool)b).ToDictionary(b => b.cargoId.value,
+                    var expected = state.Cargo.Where(b => b).ToDictionary(b => b.cargoId.value,
                         b => (b.integrity.value, b.cleat.value));
                     state.Depart();
                     var transition = state.transitionId.value;
@@ -312,10 +312,10 @@ namespace Lorrenix
                     // Re-enable the AI, which enemy-near may have disabled, so its sinking logic
                     // runs.
                     enemy.enabled = true;
-                    var section = enemy.GetComponent<LorrenixHull>();
+                    var hullState = enemy.GetComponent<LorrenixHull>();
                     // Zero every section and push flooding just below 100 to trigger sinking.
-                    for (var i = 0; i < section.sections.Length; i++) section.sections[i] = 0f;
-                    section.flooding.value = 99.99f;
+                    for (var i = 0; i < hullState.sections.Length; i++) hullState.sections[i] = 0f;
+                    hullState.flooding.value = 99.99f;
                     // Waits up to 5 s for sinking or destruction. The timeout throws a
                     // TimeoutException.
                     await UniTask.WaitUntil(() => !enemy || enemy.sunk.value)
@@ -385,10 +385,10 @@ namespace Lorrenix
                     // with the session.
                     SceneManager.MoveGameObjectToScene(item, state.gameObject.scene);
                     // Mark the item purchased before Spawn, so clients receive it already owned.
-                    var purchased = item.GetComponent<LorrenixItem>(); purchased.purchased.value = true;
+                    var given = item.GetComponent<LorrenixItem>(); given.purchased.value = true;
                     state.networkManager.Spawn(item);
-                    purchased.Physical.ServerMarkShopPurchased();
-                    if (!purchased.Physical.ServerPickup(actor)) throw new InvalidOperationException("Fixture pickup failed");
+                    given.Physical.ServerMarkShopPurchased();
+                    if (!given.Physical.ServerPickup(actor)) throw new InvalidOperationException("Fixture pickup failed");
                     // A fifth argument stows the held item into that slot through the private
                     // slot-press handler. The -1 and -2 are passed unchanged.
                     if (command.Length > 4)
@@ -576,7 +576,7 @@ namespace Lorrenix
                     state.ship.Frozen = false;
                     // Store cargo poses relative to the ship, so they can follow the ship after
                     // Place.
-                    var items = state.Cargo.Where(b => (bool)b).Select(b => (
+                    var items = state.Cargo.Where(b => b).Select(b => (
                         b, state.ship.transform.InverseTransformPoint(b.transform.position),
                         Quaternion.Inverse(state.ship.transform.rotation) * b.transform.rotation)).ToArray();
                     // sea-test goes to mid-route by default and berth goes 10 units short of the
@@ -597,11 +597,11 @@ namespace Lorrenix
                     foreach (var item in items)
                     {
                         var body = item.b.GetComponent<Rigidbody>();
-                        var local = state.ship.transform.TransformPoint(item.Item2);
-                        var relative = state.ship.transform.rotation * item.Item3;
-                        body.position = local;
-                        body.rotation = relative;
-                        item.b.transform.SetPositionAndRotation(local, relative);
+                        var worldPosition = state.ship.transform.TransformPoint(item.Item2);
+                        var worldRotation = state.ship.transform.rotation * item.Item3;
+                        body.position = worldPosition;
+                        body.rotation = worldRotation;
+                        item.b.transform.SetPositionAndRotation(worldPosition, worldRotation);
                         // Velocity writes are skipped on kinematic bodies.
                         if (!body.isKinematic) body.angularVelocity = body.linearVelocity = Vector3.zero;
                         item.b.SuppressImpacts(1f);
@@ -637,12 +637,12 @@ namespace Lorrenix
                 {
                     // Up to this many live cargo items are delivered, 6 by default. The rest are
                     // skipped but kept in place.
-                    var all = command.Length > 2 ? int.Parse(command[2]) : 6;
+                    var remaining = command.Length > 2 ? int.Parse(command[2]) : 6;
                     var index = 0;
                     foreach (var cargo in state.Cargo.ToArray())
                     {
                         if (!cargo) continue;
-                        if (all-- <= 0) continue;
+                        if (remaining-- <= 0) continue;
                         // Drop any holder's items and untie first, so the cargo is free to move.
                         cargo.GetComponent<Physical.PhysicalItem>().PrimaryHolder?.ServerDropAllSlots();
                         if (cargo.cleat.value >= 0)
@@ -680,7 +680,7 @@ namespace Lorrenix
                 case "approachcargo":
                 {
                     var player = NetworkPlayer.LivePlayers.First(p => p.Username == "PirateTest" + command[2]);
-                    var cargo = state.Cargo.Where(b => (bool)b && b.accepted.value && !b.Delivered)
+                    var cargo = state.Cargo.Where(b => b && b.accepted.value && !b.Delivered)
                         .OrderBy(b => b.cargoId.value).ElementAt(int.Parse(command[3]));
                     var local = state.ship.transform.InverseTransformPoint(cargo.transform.position);
                     // Stand 1.15 units inboard of the cargo, clamped to the deck width of ±1.3.

@@ -362,7 +362,7 @@ namespace Lorrenix {
             if (voyageTarget && Shop) Shop.Commit(this);
             if (old.Length > 0 && old != target) {
                 loadedScene = SceneManager.GetSceneByName(old);
-                if (loadedScene.isLoaded) { AsyncOperation up = networkManager.sceneModule.UnloadSceneAsync(old); if (up is not null) await up.ToUniTask(cancellationToken: destroyCancellationToken); }
+                if (loadedScene.isLoaded) { AsyncOperation unload = networkManager.sceneModule.UnloadSceneAsync(old); if (unload is not null) await unload.ToUniTask(cancellationToken: destroyCancellationToken); }
             }
             // The ship is moved to the origin before anything is placed, so the relative poses
             // saved earlier map onto the new deck. For example, a box 2 m off the hull centre
@@ -431,7 +431,7 @@ namespace Lorrenix {
                     // The rollback runs only if the old scene is still loaded. It unloads the
                     // half-loaded target and points environment back at the old scene, so clients
                     // stop reporting readiness for the target.
-                    if (loadedScene.isLoaded) { AsyncOperation down = networkManager.sceneModule.UnloadSceneAsync(target); if (down is not null) await down.ToUniTask(); }
+                    if (loadedScene.isLoaded) { AsyncOperation unload = networkManager.sceneModule.UnloadSceneAsync(target); if (unload is not null) await unload.ToUniTask(); }
                     environment.value = old;
                 }
             }

@@ -51,9 +51,9 @@ namespace Lorrenix
                 if (!definition || !definition.prefab) throw new InvalidOperationException("Shop item definition/prefab is missing.");
                 if (state.Run && state.Run.period.value < definition.unlockPeriod) continue;
                 // Cannons get four copies and everything else one.
-                int stock = definition.kind == LorrenixItemKind.Cannon ? 4
+                int copies = definition.kind == LorrenixItemKind.Cannon ? 4
                     : 1;
-                for (int i = 0; i < stock; i++)
+                for (int i = 0; i < copies; i++)
                 {
                     // Lays out displays in rows of five, 1.2 apart. For example, slot 7 lands at x
                     // 14.4, z 8.2.
@@ -115,9 +115,9 @@ namespace Lorrenix
                 var box = item.GetComponent<BoxCollider>(); if (!box) return false;
                 var size = Vector3.Scale(box.size, item.transform.lossyScale) * .5f;
                 bool placed = false;
-                for (int layer = 0; layer < 2 && !placed; layer++) for (int through = 0; through < 8 && !placed; through++) for (int x = 0; x < 4 && !placed; x++)
+                for (int layer = 0; layer < 2 && !placed; layer++) for (int row = 0; row < 8 && !placed; row++) for (int x = 0; x < 4 && !placed; x++)
                     {
-                        var local = new Vector3(-1.5f + x, .88f + size.y + layer * .7f, -3.5f + through);
+                        var local = new Vector3(-1.5f + x, .88f + size.y + layer * .7f, -3.5f + row);
                         // Boxes are padded by 0.06 so neighbouring goods do not touch.
                         var bounds = new Bounds(local, size * 2f + Vector3.one * .06f);
                         // Both corners must lie inside the loading bounds, so the whole box fits

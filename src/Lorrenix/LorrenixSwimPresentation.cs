@@ -95,13 +95,13 @@ namespace Lorrenix
       var phase = (float)LorrenixWater.Seconds * 4f;
       // The hips pitch 65 degrees one way while swimming and 65 the other when fully exhausted; at
       // an exhaustedBlend of 0.5 they sit level.
-      var breastroke = Mathf.Lerp(65f, -65f, exhaustedBlend);
+      var hipPitch = Mathf.Lerp(65f, -65f, exhaustedBlend);
       if (hips)
       {
         // The swimmer's right axis is converted into the parent's space because AngleAxis
         // pre-multiplies a local rotation.
         var parentRight = hips.parent ? hips.parent.InverseTransformDirection(transform.right) : transform.right;
-        hips.localRotation = Quaternion.Slerp(hipRest, Quaternion.AngleAxis(breastroke, parentRight) * hipRest, blend);
+        hips.localRotation = Quaternion.Slerp(hipRest, Quaternion.AngleAxis(hipPitch, parentRight) * hipRest, blend);
         // Exhaustion lowers the body and shifts it forward.
         var exhaustedDrop = Vector3.up * Mathf.Lerp(0.25f, 0f, exhaustedBlend)
           + transform.forward * Mathf.Lerp(-0.55f, 0.3f, exhaustedBlend);
@@ -114,13 +114,13 @@ namespace Lorrenix
         var parentRight = neck.parent ? neck.parent.InverseTransformDirection(transform.right) : transform.right;
         // The neck counter-pitches to just over half the hip angle, so the head stays nearer level
         // than the torso.
-        neck.localRotation = Quaternion.Slerp(neckRest, Quaternion.AngleAxis(-breastroke * 0.55f, parentRight) * neckRest, blend);
+        neck.localRotation = Quaternion.Slerp(neckRest, Quaternion.AngleAxis(-hipPitch * 0.55f, parentRight) * neckRest, blend);
       }
       // The phase runs at 4 radians per second, so one full stroke takes about 1.57 seconds.
       var strokeAngle = Mathf.Sin(phase) * 25f;
-      var keepAnglingAngle = Mathf.Sin((float)LorrenixWater.Seconds * 1.2f) * 3f;
-      var strokingArm = Quaternion.Slerp(Quaternion.Euler(-50f + strokeAngle, 0f, -20f), Quaternion.Euler(-15f + keepAnglingAngle, 0f, -55f), exhaustedBlend);
-      var recoveringArm = Quaternion.Slerp(Quaternion.Euler(-50f - strokeAngle, 0f, 20f), Quaternion.Euler(-15f - keepAnglingAngle, 0f, 55f), exhaustedBlend);
+      var treadAngle = Mathf.Sin((float)LorrenixWater.Seconds * 1.2f) * 3f;
+      var strokingArm = Quaternion.Slerp(Quaternion.Euler(-50f + strokeAngle, 0f, -20f), Quaternion.Euler(-15f + treadAngle, 0f, -55f), exhaustedBlend);
+      var recoveringArm = Quaternion.Slerp(Quaternion.Euler(-50f - strokeAngle, 0f, 20f), Quaternion.Euler(-15f - treadAngle, 0f, 55f), exhaustedBlend);
       leftArm.localRotation = Quaternion.Slerp(armL, armL * strokingArm, blend);
       rightArm.localRotation = Quaternion.Slerp(armR, armR * recoveringArm, blend);
 
@@ -131,7 +131,7 @@ namespace Lorrenix
       if (rightForearm) rightForearm.localRotation = Quaternion.Slerp(forearmR, forearmR * Quaternion.Euler(bend, 0f, 0f), blend);
 
       // The legs kick with the stroke; exhaustion slows them to a small tread.
-      var legKick = Mathf.Lerp(strokeAngle * 0.6f, keepAnglingAngle, exhaustedBlend);
+      var legKick = Mathf.Lerp(strokeAngle * 0.6f, treadAngle, exhaustedBlend);
       leftLeg.localRotation = Quaternion.Slerp(legL, legL * Quaternion.Euler(legKick, 0f, 0f), blend);
       // The legs kick in opposite directions so one rises while the other falls.
       rightLeg.localRotation = Quaternion.Slerp(legR, legR * Quaternion.Euler(-legKick, 0f, 0f), blend);

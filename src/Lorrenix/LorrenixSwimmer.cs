@@ -36,8 +36,8 @@ namespace Lorrenix
             var water = LorrenixWater.Current;
             // A player within 0.2 above the surface starts the rescue as a swimmer. Otherwise they
             // are ragdolled on land.
-            bool wet2=water && transform.position.y<water.Height(transform.position)+.2f;
-            BeginRescue(wet2);
+            bool wet=water && transform.position.y<water.Height(transform.position)+.2f;
+            BeginRescue(wet);
             return true;
         }
         void BeginRescue(bool wet)
@@ -81,7 +81,7 @@ namespace Lorrenix
             if(target is ItemSocket socket)
             {
                 // A socket holding a bound anchor load is never offered.
-                if(socket.Occupant){var rope=socket.Occupant.GetComponent<LorrenixAnchorLoad>();if(rope is not null && rope.Bound)return false;}
+                if(socket.Occupant){var anchorLoad=socket.Occupant.GetComponent<LorrenixAnchorLoad>();if(anchorLoad is not null && anchorLoad.Bound)return false;}
                 if(!socket.Occupant){
                     var item=interactions && interactions.HeldItem ? interactions.HeldItem.GetComponent<LorrenixItem>() : null;
                     var rig=socket.GetComponentInParent<LorrenixEquipmentRig>();
@@ -270,9 +270,9 @@ namespace Lorrenix
             if(!isOwner || !LorrenixValidationClient.TracingSupport || !hit.collider)return;
             var item=hit.collider.GetComponentInParent<PhysicalItem>();if(!item)return;
             var soft=item.GetComponent<NetworkRigidbody>()?.softParent;
-            Debug.Log($"LORRENIX CONTACT time={Time.time:0.000} item={item.name} state={item.State} heldBySelf={interactions.CarriesItem(item)} frame={(soft?soft.name:"")} normal={hit.normal:F3} move={hit.moveDirection:F3} itemLocal={statePosition(item.transform.position):F3}");
+            Debug.Log($"LORRENIX CONTACT time={Time.time:0.000} item={item.name} state={item.State} heldBySelf={interactions.CarriesItem(item)} frame={(soft?soft.name:"")} normal={hit.normal:F3} move={hit.moveDirection:F3} itemLocal={ShipLocalPosition(item.transform.position):F3}");
         }
-        Vector3 statePosition(Vector3 world){var s=LorrenixSessionState.Current;return s&&s.ship?s.ship.transform.InverseTransformPoint(world):world;}
+        Vector3 ShipLocalPosition(Vector3 world){var s=LorrenixSessionState.Current;return s&&s.ship?s.ship.transform.InverseTransformPoint(world):world;}
         void LateUpdate()
         {
             if(!isSpawned || !isOwner || !player || !motor || !interactions) return;

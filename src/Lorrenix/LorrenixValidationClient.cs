@@ -189,7 +189,7 @@ namespace Lorrenix
                 // is not counted as a jump rise.
                 Vector3 start = ship ? ship.transform.InverseTransformPoint(player.transform.position) : player.transform.position;
                 float peak = 0;
-                bool reached = false;
+                bool jumped = false;
                 float end = Time.unscaledTime + float.Parse(parts[4], CultureInfo.InvariantCulture);
                 while (Time.unscaledTime < end)
                 {
@@ -199,12 +199,12 @@ namespace Lorrenix
                     peak = Mathf.Max(peak, value.y - start.y);
                     // Records whether a jump happened on any frame during the hold, not only on
                     // the last frame.
-                    reached |= motor.JumpedThisFrame;
+                    jumped |= motor.JumpedThisFrame;
                 }
                 // The pad is reset to neutral so the stick and buttons do not stay held.
                 InputSystem.QueueStateEvent(validationPad, default(GamepadState));
                 Vector3 finish = ship ? ship.transform.InverseTransformPoint(player.transform.position) : player.transform.position;
-                Debug.Log($"LORRENIX PAD start={start} end={finish} rise={peak:0.00} jumped={reached}");
+                Debug.Log($"LORRENIX PAD start={start} end={finish} rise={peak:0.00} jumped={jumped}");
             }
             else if ((parts[1] == "look" || parts[1] == "look-local" || parts[1] == "look-enemy") && parts.Length >= 5 ||
                 parts[1] == "lookbox" && parts.Length >= 3)
@@ -360,7 +360,7 @@ namespace Lorrenix
             {
                 InteractionController interaction = player.GetComponent<InteractionController>();
                 Ray aim = interaction.AimRay;
-                int fragments = 0;
+                int crewShots = 0;
                 int barrels = 0;
                 foreach (LorrenixCannonFeedback feedback in UnityEngine.Object.FindObjectsByType<LorrenixCannonFeedback>(FindObjectsSortMode.None))
                 {
@@ -369,11 +369,11 @@ namespace Lorrenix
                     // Only cannons fitted to a socket on the session's own ship are counted.
                     if (session && item && item.Physical.Socket && item.Physical.Socket.GetComponentInParent<LorrenixShip>() == session.ship)
                     {
-                        fragments += feedback.ShotCount;
+                        crewShots += feedback.ShotCount;
                         if (feedback.barrel) barrels++;
                     }
                 }
-                Debug.Log($"LORRENIX CANNON FEEDBACK crewShots={fragments} barrels={barrels}");
+                Debug.Log($"LORRENIX CANNON FEEDBACK crewShots={crewShots} barrels={barrels}");
                 Debug.Log($"LORRENIX AIM origin={aim.origin} direction={aim.direction} canStart={interaction.CanStartInteraction} blocked={interaction.InputBlocked}:{interaction.BlockedReason} options={interaction.CurrentOptions.Count}");
                 Debug.Log($"LORRENIX INTERACT active={interaction.ActiveInteraction} held={interaction.HeldItem} dragged={interaction.DraggedItem} station={interaction.CurrentStation}");
                 LorrenixNavigationTool navigation = interaction.HeldItem ? interaction.HeldItem.GetComponent<LorrenixNavigationTool>() : null;

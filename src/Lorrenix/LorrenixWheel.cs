@@ -57,7 +57,7 @@ namespace Lorrenix
             angle.value = LorrenixMechanismRules.Wheel(angle.value, Mathf.Clamp(delta, -13.5f, 13.5f));
             // Steering is the wheel angle divided by 270, so 270 degrees gives full steering of 1;
             // small corrections don't creak.
-            ship.Steering = angle.value / 270; if (Mathf.Abs(delta) > .5f) CreakObserversRpc();
+            ship.Steering = angle.value / LorrenixMechanismRules.WheelLimit; if (Mathf.Abs(delta) > .5f) CreakObserversRpc();
         }
         [ObserversRpc(runLocally: true, requireServer: true)]
         void CreakObserversRpc() => LorrenixMechanismAudio.Emit(transform.position, "Wheel");
@@ -75,7 +75,7 @@ namespace Lorrenix
             if (wheel) wheel.localRotation = Quaternion.Euler(0, 0, -presented);
             // Rudder shows the authoritative angle: 270 degrees of wheel gives 30 degrees of
             // rudder.
-            if (rudder) rudder.localRotation = Quaternion.Euler(0, angle.value / 270 * 30, 0);
+            if (rudder) rudder.localRotation = Quaternion.Euler(0, angle.value / LorrenixMechanismRules.WheelLimit * 30, 0);
         }
         // Hub return is a deliberate round reset.
         public void ResetForHub() { if (isServer) { angle.value = 0; ship.Steering = 0; } }
