@@ -395,8 +395,7 @@ namespace Menu
                     .FirstOrDefault() ??
                 Dns.GetHostAddresses(Dns.GetHostName())
                     .FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip));
-            // The cast pins the port text to a ushort literal.
-            return $"{hostAddress?.ToString() ?? "127.0.0.1"}:{(ushort)5000}";
+            return $"{hostAddress?.ToString() ?? "127.0.0.1"}:{SessionRules.DefaultGamePort}";
         }
 
         private async void Join()
@@ -581,7 +580,7 @@ namespace Menu
             if (dismissButton) dismissButton.gameObject.SetActive(!string.IsNullOrEmpty(errorMessage));
             if (browserContent) browserContent.SetActive(browsing && session.State == SessionState.Offline);
             // Player and spectator caps are shown as 4 each. Only the host sees its own endpoint.
-            if (lobbyDetails) lobbyDetails.text = $"{(session.IsHost ? DescribeGame(session.SelectedScene) : DescribeGame(connectedGame ?? "Game unknown"))} · Players {session.ActivePlayers.Count}/{4} · Spectators {session.SpectatorCount}/{4}\n{(session.IsHost ? HostEndpoints() : "Waiting for the host to start")} ";
+            if (lobbyDetails) lobbyDetails.text = $"{(session.IsHost ? DescribeGame(session.SelectedScene) : DescribeGame(connectedGame ?? "Game unknown"))} · Players {session.ActivePlayers.Count}/{GameSession.MaxPlayers} · Spectators {session.SpectatorCount}/{GameSession.MaxSpectators}\n{(session.IsHost ? HostEndpoints() : "Waiting for the host to start")} ";
             leaveButton.interactable = !leaving;
             if (offlineContent)
                 offlineContent.SetActive(session.State == SessionState.Offline && !browsing);
@@ -675,7 +674,7 @@ namespace Menu
                 canSelect = false;
             // Only the first 6 buttons are driven here; any extra authored buttons keep whatever
             // state they had.
-            for (int i = 0; i < colorButtons.Length && i < 6; i++)
+            for (int i = 0; i < colorButtons.Length && i < PlayerColorPalette.Count; i++)
             {
                 var button = colorButtons[i];
                 if (!button) continue;

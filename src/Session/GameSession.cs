@@ -276,9 +276,7 @@ namespace Session
         {
             // Offline, the choice is just a stored preference. Once connected, only the host in
             // the Lobby may change it, because it decides what StartGameAsync loads.
-            bool can_edit_lobby = State == SessionState.Offline || (IsHost && State == SessionState.Lobby);
-            bool not_host_editing = !can_edit_lobby;
-            if (not_host_editing)
+            if (!(State == SessionState.Offline || (IsHost && State == SessionState.Lobby)))
             {
                 error = "Only the host can choose the game before starting.";
                 return false;
@@ -361,7 +359,7 @@ namespace Session
             // The host binds a fixed port, 5000, which is the same port advertised in
             // CreateAdvertisement. MaxConnections counts spectators as well as players, 4 + 4 = 8.
             udpTransport.address = "127.0.0.1";
-            udpTransport.serverPort = 5000;
+            udpTransport.serverPort = SessionRules.DefaultGamePort;
             udpTransport.maxConnections = MaxConnections;
             discovery.Stop();
             await StartAsync(udpTransport, true, operation.generation, operation.token);
@@ -387,7 +385,7 @@ namespace Session
             return JoinLanAsync(session.Address, session.Port);
         }
 
-        public async UniTask JoinLanAsync(string address, ushort port = 5000)
+        public async UniTask JoinLanAsync(string address, ushort port = SessionRules.DefaultGamePort)
         {
             if (!CanConnect()) return;
             bool invalid = string.IsNullOrWhiteSpace(address) || port == 0;
@@ -406,16 +404,13 @@ namespace Session
 
         public UniTask RefreshLanSessionsAsync()
         {
-            bool can_scan = State == SessionState.Offline;
-            if (can_scan) discovery.Refresh();
+            if (State == SessionState.Offline) discovery.Refresh();
             return UniTask.CompletedTask;
         }
 
         public async UniTask StartGameAsync()
         {
-            bool can_start = IsHost && State == SessionState.Lobby;
-            bool missing = !can_start;
-            if (missing) return;
+            if (!(IsHost && State == SessionState.Lobby)) return;
             var operation = BeginOperation();
             discovery.Stop();
             SetState(SessionState.Loading);
@@ -498,8 +493,7 @@ namespace Session
             {
                 token.ThrowIfCancellationRequested();
                 var activeScene = SceneManager.GetActiveScene();
-                bool not_in_menu = activeScene.name != MenuScene;
-                if (not_in_menu) throw new InvalidOperationException("A session can only start from the Menu scene.");
+                if (activeScene.name != MenuScene) throw new InvalidOperationException("A session can only start from the Menu scene.");
                 // The Menu scene is handed over as the original scene before the transport starts.
                 // This is why a session can only start from the Menu.
                 networkManager.ResetOriginalScene(activeScene);
@@ -576,8 +570,7 @@ namespace Session
                 bool connecting = state == ConnectionState.Connecting;
                 if (connecting) started = true;
                 bool disconnected = state == ConnectionState.Disconnected;
-                bool startup_failed = started && disconnected;
-                if (startup_failed) break;
+                if (started && disconnected) break;
                 await UniTask.Yield(PlayerLoopTiming.Update, token);
             }
             throw new InvalidOperationException(FormatConnectionFailure(attemptedEndpoint, lastDisconnectReason, false));
@@ -591,8 +584,7 @@ namespace Session
             while (!NetworkPlayer.LivePlayers.Any(player => player.SessionPlayer.IsLocal))
             {
                 bool expired = Time.realtimeSinceStartup >= deadline;
-                bool player_missing = expired;
-                if (player_missing) throw new TimeoutException(FormatConnectionFailure(attemptedEndpoint, lastDisconnectReason, true));
+                if (expired) throw new TimeoutException(FormatConnectionFailure(attemptedEndpoint, lastDisconnectReason, true));
                 await UniTask.Yield(PlayerLoopTiming.Update, token);
             }
         }
@@ -616,17 +608,12 @@ namespace Session
             // Only client-side disconnects record a reason, and not while leaving or recovering.
             // The reason is later turned into the failure text, so a drop this side caused would
             // otherwise be reported as a rejection or timeout.
-            bool from_host = asServer;
-            bool reset = leaving;
-            bool unloading = recovering;
-            if (!from_host && !reset && !unloading) lastDisconnectReason = reason;
+            if (!asServer && !leaving && !recovering) lastDisconnectReason = reason;
         }
 
         private void OnPlayerJoined(PlayerID player, bool isReconnect, bool asServer)
         {
-            bool client_callback = !asServer;
-            bool reconnect = isReconnect;
-            if (client_callback || reconnect) return;
+            if (!asServer || isReconnect) return;
             bool has_connection = networkManager.playerModule.TryGetConnection(player, out var connection);
             // A joiner with no connection or no authenticated request is still counted, as a
             // default Player. A missing handshake therefore can never slip past the player cap.
@@ -693,20 +680,20 @@ namespace Session
         private void OnNetworkSceneLoading(global::PurrNet.SceneID scene, bool asServer)
         {
             bool host = asServer;
-            bool spectator = Mode != SessionMode.LanClient;
+            bool hostOrSolo = Mode != SessionMode.LanClient;
             bool reset = leaving;
             // Only a LAN client follows the host's gameplay loads. The host and solo sessions
             // drive loads themselves, and leaving must not be interrupted. Non-gameplay scenes are
             // ignored.
-            if (host || spectator || reset || scenes == null || !scenes.TryGetSceneState(scene, out var state) || !IsGameplayScene(state.scene.name)) return;
+            if (host || hostOrSolo || reset || scenes == null || !scenes.TryGetSceneState(scene, out var state) || !IsGameplayScene(state.scene.name)) return;
             // The scene is remembered even when it cannot be followed yet. A client still
             // connecting picks it up in StartAsync once its local player exists.
             pendingNetworkGameplay = true;
             pendingNetworkGameplayScene = state.scene.name;
             bool lobby = State == SessionState.Lobby;
             bool gameplay = State == SessionState.InGame;
-            bool transitioning = lobby || gameplay;
-            bool pending = !transitioning;
+            bool settled = lobby || gameplay;
+            bool pending = !settled;
             bool active = followingNetworkGameplay;
             // While Connecting or Loading, or while a follow is already running, the load stays
             // pending and is not started twice.
@@ -874,8 +861,7 @@ namespace Session
                 // that load, the original exception is rethrown.
                 token.ThrowIfCancellationRequested();
                 AsyncOperation operation = SceneManager.LoadSceneAsync(MenuScene);
-                bool load_rejected = operation == null;
-                if (load_rejected) throw;
+                if (operation == null) throw;
                 await operation.ToUniTask(progress: null, PlayerLoopTiming.Update, token);
             }
             finally
@@ -888,16 +874,14 @@ namespace Session
         private static string FormatConnectionFailure(string endpoint, DisconnectReason? reason, bool connectedWithoutPlayer)
         {
             endpoint = string.IsNullOrWhiteSpace(endpoint) ? "host" : endpoint;
-            bool lobby_missing = connectedWithoutPlayer;
-            if (lobby_missing) return $"Connected to {endpoint}, but the lobby player did not spawn.";
-            string detail = reason switch
+            if (connectedWithoutPlayer) return $"Connected to {endpoint}, but the lobby player did not spawn.";
+            return reason switch
             {
                 DisconnectReason.ServerRequest => $"The host at {endpoint} rejected the connection.",
                 DisconnectReason.Timeout => $"The connection to {endpoint} timed out.",
                 DisconnectReason.ClientRequest => $"The connection to {endpoint} was cancelled.",
                 _ => $"Could not connect to {endpoint}.",
             };
-            return detail;
         }
 
         private LanSessionInfo CreateAdvertisement()
@@ -905,7 +889,7 @@ namespace Session
             // The address is left empty. Discovery is expected to fill in the real endpoint. The
             // session is joinable only in the Lobby with a free player or spectator slot; for
             // example, 4 players and 1 spectator is still joinable.
-            return new LanSessionInfo(string.Empty, 5000, Username, ActivePlayers.Count, MaxPlayers,
+            return new LanSessionInfo(string.Empty, SessionRules.DefaultGamePort, Username, ActivePlayers.Count, MaxPlayers,
                 Spectators.Count, MaxSpectators,
                 State == SessionState.Lobby && (ActivePlayers.Count < MaxPlayers || Spectators.Count < MaxSpectators),
                 SelectedScene);

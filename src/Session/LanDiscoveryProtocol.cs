@@ -90,8 +90,8 @@ namespace Session
                 byte nameLengthRaw = reader.ReadByte();
                 // Capacity is accepted only from 1 to 4 players and 1 to 4 spectators; any
                 // response outside this range is dropped.
-                if (port == 0 || maxPlayers < 1 || maxPlayers > 4 ||
-                    players > maxPlayers || maxSpectators < 1 || maxSpectators > 4 ||
+                if (port == 0 || maxPlayers < 1 || maxPlayers > GameSession.MaxPlayers ||
+                    players > maxPlayers || maxSpectators < 1 || maxSpectators > GameSession.MaxSpectators ||
                     spectators > maxSpectators ||
                     nameLengthRaw > 80 || reader.BaseStream.Length - reader.BaseStream.Position < nameLengthRaw)
                     return false;

@@ -98,8 +98,8 @@ namespace Session
         /// </summary>
         public static bool CanAdmit(SessionRole role, int activePlayers, int spectators) => role switch
         {
-            SessionRole.Player => activePlayers < 4,
-            SessionRole.Spectator => spectators < 4,
+            SessionRole.Player => activePlayers < GameSession.MaxPlayers,
+            SessionRole.Spectator => spectators < GameSession.MaxSpectators,
             _ => false
         };
 
