@@ -144,8 +144,7 @@ namespace Interaction
         [ServerRpc(requireOwnership: true)]
         private void BeginCarriedReleaseServerRpc(RagdollHandle handle, global::PurrNet.RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
-            if (sender != owner || !CanStartInteraction || !handle || !handle.IsPlayerCarry ||
+            if (info.sender != owner || !CanStartInteraction || !handle || !handle.IsPlayerCarry ||
                 activeTarget != handle) return;
             serverCarriedRelease = handle;
             serverCarriedReleaseAt = Time.time;
@@ -154,8 +153,7 @@ namespace Interaction
         [ServerRpc(requireOwnership: true)]
         private void ReleaseCarriedPlayerServerRpc(RagdollHandle handle, float seconds, Vector3 origin, Vector3 direction, global::PurrNet.RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
-            if (sender != owner || !CanStartInteraction || !handle || !handle.IsPlayerCarry ||
+            if (info.sender != owner || !CanStartInteraction || !handle || !handle.IsPlayerCarry ||
                 activeTarget != handle || serverCarriedRelease != handle ||
                 !float.IsFinite(seconds) || !TryValidateActionAim(origin, direction, out _, out Vector3 aim)) return;
             float held = Mathf.Max(0f, Time.time - serverCarriedReleaseAt);
@@ -499,10 +497,9 @@ namespace Interaction
         private void UpdateContinuousAimServerRpc(uint actionId, Vector3 requestedOrigin, Vector3 requestedDirection,
             double inputTick, global::PurrNet.RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
             // A sample for an action other than the one currently active on the server is ignored,
             // so late packets from a finished action cannot steer a new one.
-            if ((sender != this.owner || !activeTarget || activeTarget.Mode != InteractionMode.Continuous
+            if ((info.sender != this.owner || !activeTarget || activeTarget.Mode != InteractionMode.Continuous
                 || actionId != serverActiveActionId || !double.IsFinite(inputTick) || Time.unscaledTime < nextContinuousAimAcceptAt)) return;
             // Accepted samples are spaced at least 0.045 s apart, a little below the 0.05 s send
             // interval so normal traffic is not thinned.
@@ -524,8 +521,7 @@ namespace Interaction
         private void UpdateMeleeAimServerRpc(Physical.MeleeInteraction weapon, uint actionId,
             Vector3 requestedOrigin, Vector3 requestedDirection, double inputTick, global::PurrNet.RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
-            if ((sender != this.owner || !weapon || !HeldItem || HeldItem.HeldInteraction != weapon
+            if ((info.sender != this.owner || !weapon || !HeldItem || HeldItem.HeldInteraction != weapon
                 || !CanStartInteraction || !double.IsFinite(inputTick) || Time.time < nextMeleeAimAcceptAt)) return;
             nextMeleeAimAcceptAt = Time.time + .045f;
             var tickModule = networkManager?.tickModule; if (tickModule == null) return;
@@ -548,9 +544,8 @@ namespace Interaction
         [ServerRpc(requireOwnership: true)]
         private void RequestClockSampleServerRpc(double inputTick, global::PurrNet.RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
             var tickModule = networkManager?.tickModule;
-            if (sender != this.owner || !double.IsFinite(inputTick) || tickModule == null) return;
+            if (info.sender != this.owner || !double.IsFinite(inputTick) || tickModule == null) return;
             // The offset is in ticks from the client's clock to the server's; samples more than
             // 300 ticks apart are ignored as unusable.
             double offset = CurrentInputTick - inputTick;

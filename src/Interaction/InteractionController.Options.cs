@@ -520,7 +520,7 @@ namespace Interaction
             double maxInputAge = maximumRewindSeconds
                 / Mathf.Max(0.0001f, tickModule?.tickDelta ?? 0.0333f);
             double earliest = now - maxInputAge;
-            double inputLatencyTicks = ServerInputTick(inputTick);
+            double serverInputTick = ServerInputTick(inputTick);
             // The accepted lead past the current tick uses the same window as the accepted age, so
             // an input tick is usable only within maximumRewindSeconds either side of now. For
             // example, 0.25 seconds at a 0.0333 tick delta gives about 7.5 ticks each way.
@@ -528,12 +528,12 @@ namespace Interaction
                 / Mathf.Max(0.0001f, tickModule?.tickDelta ?? 0.0333f);
             // double.IsFinite rejects a NaN or infinite tick from ServerInputTick before the range
             // checks, whose comparisons would otherwise give false results with no error.
-            bool inputTickIsUsable = double.IsFinite(inputLatencyTicks) &&
-                inputLatencyTicks >= earliest &&
-                inputLatencyTicks <= now + maxInputLead;
+            bool inputTickIsUsable = double.IsFinite(serverInputTick) &&
+                serverInputTick >= earliest &&
+                serverInputTick <= now + maxInputLead;
             InteractionLatencyTelemetry.Record(actionId, "begin.server", identity,
-                double.IsFinite(inputLatencyTicks)
-                    ? (float)((now - inputLatencyTicks) * (tickModule?.tickDelta ?? 0f))
+                double.IsFinite(serverInputTick)
+                    ? (float)((now - serverInputTick) * (tickModule?.tickDelta ?? 0f))
                     : -999f);
             InteractionLatencyTelemetry.Record(actionId, "begin.clock.offset", identity,
                 (float)(clientTickOffset * (tickModule?.tickDelta ?? 0f)));
@@ -546,7 +546,7 @@ namespace Interaction
             // block, so it has to send its own denial.
             if (!inputTickIsUsable || !CanStartInteraction ||
                 !TryValidateActionAim(requestedOrigin, requestedDirection,
-                    out serverActionOrigin, out serverActionDirection, inputLatencyTicks))
+                    out serverActionOrigin, out serverActionDirection, serverInputTick))
             {
                 BeginResultTargetRpc(owner.Value, actionId, false, false, Vector3.zero);
                 return;
@@ -556,14 +556,14 @@ namespace Interaction
             serverActionAimValid = true;
             // A tick that claims to be ahead of the server is capped at now, so later rewinds
             // never look into the future.
-            serverActionInputTick = Math.Min(inputLatencyTicks, now);
+            serverActionInputTick = Math.Min(serverInputTick, now);
             try
             {
                 if (identity is MeleeInteraction)
                 {
                     // Melee rewinds to what the client saw: the input tick minus the interpolation
                     // delay, clamped into the accepted window.
-                    serverActionViewTick = ClampViewTick(inputLatencyTicks - viewInterpolationTicks,
+                    serverActionViewTick = ClampViewTick(serverInputTick - viewInterpolationTicks,
                         earliest, now);
                     serverActionViewAt = Time.time;
                 }
@@ -720,7 +720,7 @@ namespace Interaction
             // before it is normalized.
             if (!IsFinite(requestedOrigin) || !IsFinite(requestedDirection) ||
                 requestedDirection.sqrMagnitude < 0.0001f ||
-                (requestedOrigin - authoritativeOrigin).sqrMagnitude > 2.25f)
+                (requestedOrigin - authoritativeOrigin).sqrMagnitude > MaximumActionOriginError * MaximumActionOriginError)
                 return false;
 
             origin = requestedOrigin;

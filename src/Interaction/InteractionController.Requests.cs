@@ -158,7 +158,7 @@ namespace Interaction
                 : Vector3.zero;
             // Only horizontal relative velocity drives the push.
             Vector3 planar = PlanarVelocity - Vector3.ProjectOnPlane(sourceVelocity, Vector3.up);
-            if (planar.sqrMagnitude < ScrollDeadzone) return;
+            if (planar.sqrMagnitude < 0.01f) return;
             if (identity is PhysicalItem pushTool)
                 motor.ServerPushBody(hitBody, worldPoint, planar.normalized, planar.magnitude, pushTool.PlayerPushForceMultiplier, pushTool.PlayerPushSpeedMultiplier, sourceVelocity);
             else motor.ServerPushBody(hitBody, worldPoint, planar.normalized, planar.magnitude, 1f, 1f, sourceVelocity);
@@ -193,7 +193,7 @@ namespace Interaction
             float requestLag = (float)((receivedTick - clientTick) * (networkManager?.tickModule?.tickDelta ?? 0f));
             InteractionLatencyTelemetry.Record(actionId, "cancel.server", activeTarget, requestLag);
             // A denial still sends a result, so the client can end its prediction.
-            if (!activeTarget || (NetworkBehaviour)activeTarget != identity || actionId != serverActiveActionId ||
+            if (!activeTarget || activeTarget != identity || actionId != serverActiveActionId ||
                 !double.IsFinite(inputTick))
             {
                 CancelResultTargetRpc(owner.Value, identity, actionId, false);
@@ -303,18 +303,18 @@ namespace Interaction
             serverReleaseItem = null;
             serverReleaseActionId = 0;
             bool thrown = false;
-            bool blockedCommercially = DwarfInn.ShopPolicy.InventoryLocked
+            bool throwBlocked = DwarfInn.ShopPolicy.InventoryLocked
                 || item.IsUnpaidShopStock
                 || !item.Definition || !item.Definition.CanThrow;
-            if (!legacyTapDrop && blockedCommercially)
+            if (!legacyTapDrop && throwBlocked)
             {
                 ReleaseResultTargetRpc(owner.Value, identity, actionId, false, false);
                 return;
             }
             // A tap drop falls back to a plain drop when throwing is blocked or the press was
             // short. Definition is non-null here, because a null definition makes
-            // blockedCommercially true.
-            if (legacyTapDrop && (blockedCommercially
+            // throwBlocked true.
+            if (legacyTapDrop && (throwBlocked
                     || boundedHeldSeconds <= item.Definition.DropTapDuration))
             {
                 item.ServerDrop(this);

@@ -614,7 +614,7 @@ namespace Interaction
                 return !InputBlocked && motor && !motor.ExternalInputLocked
                     && localTarget is DwarfInn.CleaningToolInteraction
                     && HeldItem
-                    && ((Component)localTarget).GetComponent<Physical.PhysicalItem>() == HeldItem;
+                    && localTarget.GetComponent<Physical.PhysicalItem>() == HeldItem;
             }
         }
 
@@ -791,7 +791,7 @@ namespace Interaction
             {
                 bool cleaning = activeTarget is DwarfInn.CleaningToolInteraction
                                 && HeldItem
-                                && ((Component)activeTarget).GetComponent<Physical.PhysicalItem>() == HeldItem;
+                                && activeTarget.GetComponent<Physical.PhysicalItem>() == HeldItem;
                 // The synced value is written only when it changes, so an unchanged state is not
                 // sent again every frame.
                 if (cleaningPresentation.value != cleaning)

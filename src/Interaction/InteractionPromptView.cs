@@ -606,12 +606,11 @@ namespace Interaction
             if (string.IsNullOrWhiteSpace(path)) return ToAsciiDigits(fallback);
             int slash = path.LastIndexOf('/');
             string control = slash >= 0 ? path.Substring(slash + 1) : path;
-            string glyph;
             if (path.StartsWith("<Keyboard>", StringComparison.OrdinalIgnoreCase))
             {
                 // Single-character keys are shown upper-cased as plain ASCII.
                 if (control.Length == 1) return ToAsciiDigits(control.ToUpperInvariant());
-                glyph = control switch
+                return control switch
                 {
                     "space" => "Space",
                     "leftShift" => "L Shift",
@@ -628,12 +627,11 @@ namespace Interaction
                     // Any other named key: ToAsciiDigits still normalises alternate-script numbers.
                     _ => ToAsciiDigits(control)
                 };
-                return glyph;
             }
 
             if (path.StartsWith("<Mouse>", StringComparison.OrdinalIgnoreCase))
             {
-                glyph = control switch
+                return control switch
                 {
                     "leftButton" => "Left Click",
                     "rightButton" => "Right Click",
@@ -641,7 +639,6 @@ namespace Interaction
                     "scroll" or "y" => "Wheel",
                     _ => control
                 };
-                return glyph;
             }
 
             return ToAsciiDigits(fallback);

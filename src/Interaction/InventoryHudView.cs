@@ -352,7 +352,7 @@ namespace Interaction
                             }
                         // Boxing gloves always show 4 pips. A condition shows its maximum uses
                         // only when ShowsDurability is set; any other item shows none.
-                        int durabilityMax = gloveInteraction ? 4 : condition && condition.ShowsDurability ? condition.MaximumUses : 0;
+                        int durabilityMax = gloveInteraction ? BoxingGloveInteraction.MaximumCharges : condition && condition.ShowsDurability ? condition.MaximumUses : 0;
                         // Pips are rebuilt only when the count changes; otherwise the existing
                         // images are only recoloured.
                         if (cell.Durability.Length != durabilityMax)

@@ -208,17 +208,17 @@ namespace Interaction
             for (var i = 0; i < hitCount; i++)
             {
                 var hit = visibilityHits[i];
-                var collider = hit.transform;
+                var hitTransform = hit.transform;
                 // The player's own colliders and the held item never block the view.
-                if (!collider || collider == player.transform ||
-                    collider.IsChildOf(player.transform)) continue;
+                if (!hitTransform || hitTransform == player.transform ||
+                    hitTransform.IsChildOf(player.transform)) continue;
                 var held = player.HeldItem;
-                if (held && (collider == held.transform || collider.IsChildOf(held.transform)))
+                if (held && (hitTransform == held.transform || hitTransform.IsChildOf(held.transform)))
                     continue;
-                if (IgnoreInteractionOccluder(collider)) continue;
+                if (IgnoreInteractionOccluder(hitTransform)) continue;
                 if (hit.distance >= blockedDistance) continue;
                 blockedDistance = hit.distance;
-                blocker = collider;
+                blocker = hitTransform;
             }
 
             // The nearest blocker counts only when it is not part of this object or a parent of

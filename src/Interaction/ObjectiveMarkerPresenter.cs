@@ -51,7 +51,7 @@ namespace Interaction
             }
             var marker = pool[used++];
             // WorldToViewportPoint gives 0..1 across the view with z negative behind the camera.
-            var onScreen = EdgePlacement(camera.WorldToViewportPoint(world), margin, out var placed);
+            var pinnedToEdge = EdgePlacement(camera.WorldToViewportPoint(world), margin, out var placed);
             // Anchoring min and max to the same viewport point with zero offset pins the marker
             // there at any canvas size.
             marker.root.anchorMin = marker.root.anchorMax = placed;
@@ -74,7 +74,7 @@ namespace Interaction
             {
                 // The arrow shows only while the marker is pinned to the edge; the rotation points
                 // it from screen centre toward the placement, e.g. (0.94, 0.5) gives 0 degrees.
-                marker.arrow.gameObject.SetActive(onScreen);
+                marker.arrow.gameObject.SetActive(pinnedToEdge);
                 marker.arrow.rectTransform.localRotation =
                     Quaternion.Euler(0f, 0f, Mathf.Atan2(placed.y - 0.5f, placed.x - 0.5f) * Mathf.Rad2Deg);
             }
