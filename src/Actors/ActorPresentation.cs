@@ -26,8 +26,8 @@ namespace Actors
         private Transform[] swellParts;
         private DwarfInn.GuestActor guest;
         private bool swollen;
-        private Physical.NetworkDismemberment seams;
-        private Physical.NetworkHealth vitals;
+        private Physical.NetworkDismemberment dismemberment;
+        private Physical.NetworkHealth health;
         private Physical.NetworkRagdoll ragdoll;
         private Transform body;
         private Vector3 bodyRestPosition;
@@ -54,8 +54,8 @@ namespace Actors
             // when scaling.
             for (int i = 0; i < swellParts.Length; i++) restScales[i] = swellParts[i] ? swellParts[i].localScale : Vector3.one;
             guest = GetComponentInParent<DwarfInn.GuestActor>();
-            seams = GetComponentInParent<Physical.NetworkDismemberment>();
-            vitals = GetComponentInParent<Physical.NetworkHealth>();
+            dismemberment = GetComponentInParent<Physical.NetworkDismemberment>();
+            health = GetComponentInParent<Physical.NetworkHealth>();
             ragdoll = GetComponentInParent<Physical.NetworkRagdoll>();
             // The body is taken to be the head's parent, so crawl sinks and pitches everything
             // under that transform.
@@ -66,8 +66,8 @@ namespace Actors
         // At rest this pitch and sink are zero, so an unsevered body never touches its pelvis.
         private void ApplyCrawl()
         {
-            if (!body || (vitals && vitals.IsDead)) return;
-            float target = seams && seams.AvailableLegs == 0 ? 1f : 0f;
+            if (!body || (health && health.IsDead)) return;
+            float target = dismemberment && dismemberment.AvailableLegs == 0 ? 1f : 0f;
             // Once the body has fully recovered, it stops writing the body transform so that other
             // code may drive it.
             if (Mathf.Approximately(crawl, target) && target == 0f) return;
@@ -103,7 +103,7 @@ namespace Actors
         {
             // Skipping here also leaves the swell and crawl untouched, so a dead or ragdolled body
             // keeps its last pose.
-            if ((vitals && vitals.IsDead) || (ragdoll && ragdoll.IsRagdolled)) return; // The doll owns the body now.
+            if ((health && health.IsDead) || (ragdoll && ragdoll.IsRagdolled)) return; // The doll owns the body now.
             ApplySwell();
             ApplyCrawl();
             if (!actor && motionSource == null || rest == null) return;

@@ -111,7 +111,7 @@ namespace Actors
         // The sit animation plays at 1.5x, so the seat transition lasts
         // 2.233/1.5 = 1.4887s.
         public const float SeatClipSpeed = 1.5f;
-        public const float SeatTransitionSeconds = 2.233f / SeatClipSpeed;
+        public const float SeatTransitionSeconds = SeatAnimationSeconds / SeatClipSpeed;
         const float SeatSettleSeconds = 0.35f;
 
         private void Awake()
@@ -186,11 +186,8 @@ namespace Actors
             // body collides with them again.
             bool standing = (!health || !health.IsDead)
                 && (!ragdoll || !ragdoll.IsRagdolled);
-            NetworkPlayer player;
-            var players = NetworkPlayer.LivePlayers;
-            foreach (var item in players)
+            foreach (NetworkPlayer player in NetworkPlayer.LivePlayers)
             {
-                player = item;
                 if (!player) continue;
 
                 var actorColliders = GetComponentsInChildren<Collider>(true);
@@ -673,8 +670,8 @@ namespace Actors
             // SlerpUnclamped lets the settle phase's small knock, where the tip dips to about 86
             // degrees, swing the rotation. The position uses a clamped fraction, so the body never
             // slides past its target.
-            Quaternion rotation = Quaternion.SlerpUnclamped(wakeRotation, collapseTargetRotation, tip / 90f);
-            Vector3 position = Vector3.Lerp(wakePosition, collapseTargetPosition, Mathf.Clamp01(tip / 90f));
+            Quaternion rotation = Quaternion.SlerpUnclamped(wakeRotation, collapseTargetRotation, tip / CollapseTipRest);
+            Vector3 position = Vector3.Lerp(wakePosition, collapseTargetPosition, Mathf.Clamp01(tip / CollapseTipRest));
             transform.SetPositionAndRotation(position, rotation);
 
             // Thud at the foot of the curve, not when they start leaning.

@@ -105,12 +105,12 @@ namespace Physical
             Vector3 scale = transform.lossyScale;
             localPoint = new Vector3(localPoint.x / scale.x, localPoint.y / scale.y,
                 localPoint.z / scale.z);
-            var pickup = GetComponent<MeleeInteraction>();
+            var melee = GetComponent<MeleeInteraction>();
             // Rejects on clients and on an already attached weapon, so only one server-side
             // attachment is ever written per stick.
             if (!isServer || IsAttached || !IsBladeFirst(localPoint, bladeRegionCenter,
                 bladeRegionSize, impactRotation * bladeInwardAxis, inward, velocity,
-                pickup ? pickup.MinimumThrownImpactSpeed : 1f)) return false;
+                melee ? melee.MinimumThrownImpactSpeed : 1f)) return false;
             WeaponEmbeddingSurface surface = WeaponEmbeddingSurface.For(hit);
             if (!surface || !surface.TryContact(point, inward, out Vector3 target)) return false;
             NetworkIdentity prop = surface.GetComponentInParent<NetworkIdentity>();

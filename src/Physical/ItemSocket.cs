@@ -55,10 +55,10 @@ namespace Physical
                     Vector3 point = local.center + Vector3.Scale(local.extents, new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f));
                     // Each corner is brought into the item's own local space so the item's current
                     // rotation drops out.
-                    Vector3 shelf = item.transform.InverseTransformPoint(filter.transform.TransformPoint(point));
+                    Vector3 itemLocalCorner = item.transform.InverseTransformPoint(filter.transform.TransformPoint(point));
                     // Scale is put back before rotating into the anchor's frame, so the lowest y
                     // is in world units below the item's pivot.
-                    lowest = Mathf.Min(lowest, (rotation * Vector3.Scale(shelf, item.transform.lossyScale)).y);
+                    lowest = Mathf.Min(lowest, (rotation * Vector3.Scale(itemLocalCorner, item.transform.lossyScale)).y);
                 }
             }
             // The item is lifted by the depth of its lowest corner; with the lowest corner at -0.2

@@ -394,13 +394,13 @@ namespace Physical
 
         private bool Counts(InteractionController player, RaycastHit candidate)
         {
-            Transform c = candidate.transform;
-            if (!c) return false;
+            Transform hitTransform = candidate.transform;
+            if (!hitTransform) return false;
 
             // Never the wielder, or anything the wielder is carrying.
-            if (c == player.transform || c.IsChildOf(player.transform) || c.IsChildOf(transform)) return false;
+            if (hitTransform == player.transform || hitTransform.IsChildOf(player.transform) || hitTransform.IsChildOf(transform)) return false;
             // Player targets are skipped entirely, so melee never hits players.
-            if (NetworkHealth.IsPlayerTarget(c)) return false;
+            if (NetworkHealth.IsPlayerTarget(hitTransform)) return false;
 
             // Colliders on the Carried layer never count; if that layer does not exist, this
             // filter does nothing.

@@ -236,10 +236,10 @@ namespace Physical
             // the same moment the loose copy appears.
             severedMask.value = severedMask.value | (byte)part.Region;
             var detached = Instantiate(part.DetachedPrefab, source.transform.position, source.transform.rotation);
-            var holder = GetComponent<DwarfInn.GoblinBodyVisual>();
+            var goblinVisual = GetComponent<DwarfInn.GoblinBodyVisual>();
             // Color source, in order: the goblin clothing, then the player color, then teal as the
             // last fallback.
-            Color clothing = holder ? holder.ClothingColor
+            Color clothing = goblinVisual ? goblinVisual.ClothingColor
                 : networkPlayer ? networkPlayer.PlayerColor : Player.PlayerColorPalette.GetColor(Session.PlayerColorId.Teal);
             // The loose limb gets the mask as it was before this cut, not the one that includes
             // itself.

@@ -308,10 +308,10 @@ namespace Physical
         public static DismembermentRegion ResolveRegion(Transform hitTransform, Rigidbody hitBody, NetworkHealth health)
         {
             if (!health) return DismembermentRegion.None;
-            var carrier = health.GetComponent<NetworkDismemberment>();
-            if (carrier && hitBody)
+            var dismemberment = health.GetComponent<NetworkDismemberment>();
+            if (dismemberment && hitBody)
             {
-                DismembermentPart part = carrier.GetPartForRegion(hitBody);
+                DismembermentPart part = dismemberment.GetPartForRegion(hitBody);
                 if (part) return part.Region;
             }
 
@@ -418,12 +418,12 @@ namespace Physical
             }
 
             // Only the head and limbs have a health of their own; the torso is the core.
-            int region = HasOwnHealth(hit.Region) ? RegionIndex(hit.Region) : -1;
-            if (dismemberment && region >= 0 && region < parts.Length && !dismemberment.IsSevered(hit.Region))
+            int regionIndex = HasOwnHealth(hit.Region) ? RegionIndex(hit.Region) : -1;
+            if (dismemberment && regionIndex >= 0 && regionIndex < parts.Length && !dismemberment.IsSevered(hit.Region))
             {
                 // The full multiplied hit lands on the part, not just the core share.
                 float left = PartAfter(PartHealth(hit.Region), applied);
-                parts[region] = TakenFor(MaximumLimbHealth, left);
+                parts[regionIndex] = TakenFor(MaximumLimbHealth, left);
                 if (left <= 0f)
                 {
                     // The part comes off in the same moment, along the line it was hit from.

@@ -180,7 +180,7 @@ namespace Physical
         private float ragdollStartedAt;
         private Collider[] ragdollCollisionShapes;
         private Transform seatedSurfaceRoot;
-        private Player.NetworkPlayer sleeper;
+        private Player.NetworkPlayer player;
         private Vector3[] restPositions;
         private Quaternion[] restRotations;
         private float recoverAt;
@@ -248,7 +248,7 @@ namespace Physical
 
         protected override void OnSpawned()
         {
-            if (sleeper == null) sleeper = GetComponent<NetworkPlayer>();
+            if (player == null) player = GetComponent<NetworkPlayer>();
             ragdolled.onChanged += ApplyState;
             recovery.onChanged += ApplyRecovery;
             // PurrNet's SyncVar onChanged does not fire for the state already
@@ -297,13 +297,13 @@ namespace Physical
 
             // A sleeping player must not be poured out of its bed. Wait until
             // the waking request clears the flag, then finish recovery.
-            if (sleeper && sleeper.IsSleeping) return;
+            if (player && player.IsSleeping) return;
             // Unconscious guests stay down without a deadline until that flag clears.
             if (GetComponent<DwarfInn.GuestActor>() is { IsUnconscious: true }) return;
 
             // Graceful NPCs and player characters take the timed get-up path, which needs a free
             // recovery spot.
-            if (gracefulKnockdown || sleeper)
+            if (gracefulKnockdown || player)
             {
                 BeginGuestRecovery();
                 return;
@@ -443,14 +443,14 @@ namespace Physical
 
         private void ApplyRecovery(RecoveryState value)
         {
-            if (!sleeper) sleeper = GetComponent<NetworkPlayer>();
+            if (!player) player = GetComponent<NetworkPlayer>();
             // Interactions stay in ragdoll mode through the whole get-up, not just while
             // ragdolled.
             interactions?.SetRagdolled(value.Active || IsRagdolled);
             // The live collider stays off while recovering and for
             // characters that are not in a playable role.
             if (character && !IsRagdolled) character.enabled = !value.Active &&
-                (!sleeper || sleeper.IsPlayableRole);
+                (!player || player.IsPlayableRole);
         }
 
         private void ApplyState(bool value)
@@ -460,7 +460,7 @@ namespace Physical
             seatedSurfaceRoot = seated && actor.SeatedPoint ?
                 actor.SeatedPoint.transform : null;
             if (!value) ClearSeatedContactSettling();
-            if (!sleeper) sleeper = GetComponent<NetworkPlayer>();
+            if (!player) player = GetComponent<NetworkPlayer>();
             if (isServer)
             {
                 // Re-arm the one-shot landing sound for every fall.
@@ -483,7 +483,7 @@ namespace Physical
             if (networkBones) networkBones.enabled = value && !ownerPredictingDrag;
 
             if (character) character.enabled = !value && !IsRecovering &&
-                (!sleeper || sleeper.IsPlayableRole);
+                (!player || player.IsPlayableRole);
             var ownsColliders = OwnsColliders(physicsRoot, bodyColliders);
             for (int i = 0; i < bodies.Length; i++)
             {
@@ -507,7 +507,7 @@ namespace Physical
                 }
                 // Collision detection stays on while standing if the rig has no separate physics
                 // colliders, so the bodies still act as hitboxes.
-                body.detectCollisions = (!sleeper || sleeper.IsPlayableRole) &&
+                body.detectCollisions = (!player || player.IsPlayableRole) &&
                     ShouldDetectCollisions(value, ownsColliders);
                 // Interpolation is used only where the bodies are actually simulated.
                 body.interpolation = value && (isServer || ownerPredictingDrag) ?
@@ -528,9 +528,9 @@ namespace Physical
             }
 
             foreach (var shape in bodyColliders)
-                if (shape) shape.enabled = value && (!sleeper || sleeper.IsPlayableRole);
+                if (shape) shape.enabled = value && (!player || player.IsPlayableRole);
             if (physicsRoot) physicsRoot.SetActive(value &&
-                (!sleeper || sleeper.IsPlayableRole));
+                (!player || player.IsPlayableRole));
             if (value)
             {
                 IgnoreAuxiliaryCollisions();

@@ -155,7 +155,7 @@ namespace Physical
         private Vector3 stabTarget;
         private bool hasGripAxes;
         private float thrustTime = -1f;
-        private float mountedChopSeconds = 0.45f;
+        private float mountedChopSeconds = MountedChopSeconds;
         private Vector3 gripTip = Vector3.forward;
         private Vector3 gripSide = Vector3.right;
 
@@ -357,11 +357,11 @@ namespace Physical
             // never sweeps a zero-size or room-size sphere.
             var radius = weapon ? Mathf.Clamp(transform.TransformVector(weapon.BladeRegionCenter).magnitude, 0.035f, 0.5f) : 0.035f;
             if (ThrowFlightMath.PredictContact(body.position, direction.normalized * definition.GetThrowImpulse(heldSeconds),
-                transform, holder, out var flightTime, out var point, radius))
+                transform, holder, out var flightTime, out var surfaceInward, radius))
             {
-                var inward = weapon ? weapon.BladeInwardAxis : throwLeadingAxis;
-                rotation = ThrowFlightMath.AxeImpactRotation(rotation, (inward.sqrMagnitude > 0.001f ? inward : throwLeadingAxis).normalized,
-                    point, side);
+                var bladeAxis = weapon ? weapon.BladeInwardAxis : throwLeadingAxis;
+                rotation = ThrowFlightMath.AxeImpactRotation(rotation, (bladeAxis.sqrMagnitude > 0.001f ? bladeAxis : throwLeadingAxis).normalized,
+                    surfaceInward, side);
                 return ThrowFlightMath.ReleaseRotation(rotation, omega, flightTime);
             }
             return rotation;
@@ -593,7 +593,7 @@ namespace Physical
                 reason = "Locked in place.";
                 return false;
             }
-            if (player.HeldItem == (Interaction.NetworkInteraction)this)
+            if (player.HeldItem == this)
             {
                 reason = "Already held.";
                 return false;
@@ -925,7 +925,7 @@ namespace Physical
             DriveCarried(true);
             var visibleTarget = ThrowAim.Target(aim, transform, holder ? holder.transform : null);
             SettleVisualIntoBody();
-            var impulseVelocity = ThrowAim.Direction(body.position, visibleTarget, aim.direction);
+            var throwDirection = ThrowAim.Direction(body.position, visibleTarget, aim.direction);
             ownerThrowPrediction = true;
             ownerThrowActionId = actionId;
             // This lifetime matches the server's throw snapshot window of 0.65 s.
@@ -934,8 +934,8 @@ namespace Physical
             networkBody.enabled = false;
             body.isKinematic = false;
             body.angularVelocity = Vector3.zero;
-            ApplyThrowFlight(impulseVelocity, heldSeconds, holder ? holder.transform : null);
-            body.linearVelocity = impulseVelocity.normalized * definition.GetThrowImpulse(heldSeconds);
+            ApplyThrowFlight(throwDirection, heldSeconds, holder ? holder.transform : null);
+            body.linearVelocity = throwDirection.normalized * definition.GetThrowImpulse(heldSeconds);
             flightLinearVelocity = body.linearVelocity;
             flightAngularVelocity = body.angularVelocity;
             flightCenter = body.worldCenterOfMass;
@@ -1228,12 +1228,12 @@ namespace Physical
             droppedSoundArmed = false;
             HandlingObserversRpc((byte)DwarfInn.ItemHandling.Throw);
             ReleaseAll();
-            var impulseVelocity = ThrowAim.Direction(body.position, throwTarget, aim.direction);
+            var throwDirection = ThrowAim.Direction(body.position, throwTarget, aim.direction);
             deliberateThrower = player.OwnerId;
             thrownImpactArmed = true;
             body.angularVelocity = Vector3.zero;
-            ApplyThrowFlight(impulseVelocity, heldSeconds, player.transform);
-            body.linearVelocity = impulseVelocity.normalized * definition.GetThrowImpulse(heldSeconds);
+            ApplyThrowFlight(throwDirection, heldSeconds, player.transform);
+            body.linearVelocity = throwDirection.normalized * definition.GetThrowImpulse(heldSeconds);
             throwSnapshotOwner = player.OwnerId;
             throwSnapshotActionId = actionId;
             // The thrower gets 30 Hz snapshots for 0.65 s so its predicted flight converges.
@@ -1754,7 +1754,7 @@ namespace Physical
             }
 
             var holderPosition = CarryPosition(holder);
-            if (holder.IsChargingThrow && holder.HeldItem == (Interaction.NetworkInteraction)this)
+            if (holder.IsChargingThrow && holder.HeldItem == this)
                 holderPosition -= holder.LookDirection *
                     ((throwLeadingAxis.sqrMagnitude > 0.001f ? 0.16f : 0.06f) * holder.ThrowCharge);
             var helperPosition = CarryPosition(helper);
@@ -1772,7 +1772,7 @@ namespace Physical
                 Quaternion.LookRotation(forward.sqrMagnitude > .01f ? forward :
                     transform.forward, Vector3.up) :
                 RootCarryRotation(holder.CarryRotation);
-            if (holder.IsChargingThrow && holder.HeldItem == (Interaction.NetworkInteraction)this)
+            if (holder.IsChargingThrow && holder.HeldItem == this)
                 rotation *= Quaternion.Euler(-(throwLeadingAxis.sqrMagnitude > .001f ?
                     (throwSpin > 0f ? 35f : 18f) : 6f) * holder.ThrowCharge, 0f, 0f);
             // A remote owner's physics belongs to the network transform.

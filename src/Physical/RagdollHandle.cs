@@ -277,8 +277,8 @@ namespace Physical
             // through OnInteractionCancelled.
             for (int i = grips.Count - 1; i >= 0; i--) {
                 var grip = grips[i];
-                var asleep = grip.Player ? grip.Player.GetComponent<NetworkPlayer>() : null;
-                if (asleep && asleep.IsSleeping) { OnInteractionCancelled(grip.Player); continue; }
+                var draggerPlayer = grip.Player ? grip.Player.GetComponent<NetworkPlayer>() : null;
+                if (draggerPlayer && draggerPlayer.IsSleeping) { OnInteractionCancelled(grip.Player); continue; }
                 if (!grip.Player || !grip.Body) {
                     SendDragTension(grip.Player, 0f);
                     ServerEndDragPenalty(grip.Player);
@@ -399,13 +399,13 @@ namespace Physical
             // 0.15 s.
             float packetAge = tickModule != null ? Mathf.Clamp((float)((tickModule.syncedPreciseTick - tick) * tickModule.tickDelta), 0f, 0.15f) : 0f;
             InteractionLatencyTelemetry.Record(actionId, "body.drag.packet.age", this, packetAge); float worstBlend = 0f, gripBlend = 0f;
-            bool correctedUnity = false;
+            bool snapAll = false;
             // On the first snapshot, if any body is more than 1 m off, every body is snapped at
             // once rather than blended. This keeps the ragdoll's bodies consistent with each
             // other.
             if (firstSnapshot)
                 for (int i = 0; i < draggableBodies.Length; i++)
-                    if (draggableBodies[i] && Vector3.Distance(draggableBodies[i].position, positions[i] + velocities[i] * packetAge) > 1f) { correctedUnity = true; break; }
+                    if (draggableBodies[i] && Vector3.Distance(draggableBodies[i].position, positions[i] + velocities[i] * packetAge) > 1f) { snapAll = true; break; }
             for (int index = 0; index < draggableBodies.Length; index++) {
                 var rigidbody = draggableBodies[index]; if (!rigidbody) continue;
                 // Carry the body where the authority has it by now, then blend through the gap instead of teleporting.
@@ -415,7 +415,7 @@ namespace Physical
                 // A gap of more than 3 m is snapped. Smaller gaps move at most 0.04 m and 3
                 // degrees per snapshot, and velocity moves 15% of the way. At 15 snapshots per
                 // second, that is about 0.6 m/s of position correction.
-                if (blend > 3f || correctedUnity) { rigidbody.position = target; rigidbody.rotation = rotations[index]; rigidbody.linearVelocity = velocities[index]; }
+                if (blend > 3f || snapAll) { rigidbody.position = target; rigidbody.rotation = rotations[index]; rigidbody.linearVelocity = velocities[index]; }
                 else { rigidbody.position = Vector3.MoveTowards(rigidbody.position, target, 0.04f); rigidbody.rotation = Quaternion.RotateTowards(rigidbody.rotation, rotations[index], 3f); rigidbody.linearVelocity = Vector3.Lerp(rigidbody.linearVelocity, velocities[index], 0.15f); }
             }
             InteractionLatencyTelemetry.Record(actionId, "body.drag.correction", this, worstBlend);
@@ -565,9 +565,9 @@ namespace Physical
                 if (index < 0 || index >= detached.Bodies.Length || !detached.Bodies[index]) continue;
                 // The grab point is taken to world space before the body swap, then re-expressed
                 // in the new body's space. This keeps the held point where it was.
-                var localPoint = grip.Body.transform.TransformPoint(grip.LocalPoint);
+                var worldPoint = grip.Body.transform.TransformPoint(grip.LocalPoint);
                 grip.Body = detached.Bodies[index];
-                grip.LocalPoint = grip.Body.transform.InverseTransformPoint(localPoint);
+                grip.LocalPoint = grip.Body.transform.InverseTransformPoint(worldPoint);
                 grips[i] = grip;
                 anyAffected = true;
             }

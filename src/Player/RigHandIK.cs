@@ -263,9 +263,9 @@ namespace Player
                 ApplyStretch(stretch);
             }
             // The elbow falls down and out of the body, whatever way the camera points.
-            Transform bodier = player ? player.transform : interactions.transform;
+            Transform body = player ? player.transform : interactions.transform;
             // Only the body's yaw is used, so pitching the view never swings the elbow.
-            Quaternion elbowFrame = Quaternion.Euler(0f, bodier.eulerAngles.y, 0f);
+            Quaternion elbowFrame = Quaternion.Euler(0f, body.eulerAngles.y, 0f);
             RigHandIKMath.Solve(upperArm, lowerArm, hand, wristTarget - palmLocalOffset,
                 upperArm.position + elbowFrame * elbowHint, weight);
 

@@ -117,9 +117,9 @@ namespace Player
                 bone.rotation = Quaternion.Slerp(lastLimpRotations[i], recoveryTargets[i], Mathf.SmoothStep(0f, 1f, done));
                 if (i == 0)
                 {
-                    Vector3 terrainRoot = bone.position;
+                    Vector3 animatedRoot = bone.position;
                     // Eases the root from its limp position to where the clip now places it.
-                    bone.position = Vector3.Lerp(lastLimpPositions[i], terrainRoot, Mathf.SmoothStep(0f, 1f, t));
+                    bone.position = Vector3.Lerp(lastLimpPositions[i], animatedRoot, Mathf.SmoothStep(0f, 1f, t));
                 }
                 // The simulated bodies are put back on their proxies once the body has stood up.
                 if (links[i].body && links[i].proxy)

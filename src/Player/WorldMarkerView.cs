@@ -31,9 +31,9 @@ namespace Player
         /// </summary>
         public static WorldMarkerView Create(Vector3 position, Vector3 normal, Color color, string label)
         {
-            GameObject o = new("World Marker");
-            o.transform.position = position;
-            WorldMarkerView marker = o.AddComponent<WorldMarkerView>();
+            GameObject markerObject = new("World Marker");
+            markerObject.transform.position = position;
+            WorldMarkerView marker = markerObject.AddComponent<WorldMarkerView>();
             // Unscaled time keeps the marker animating and expiring even when Time.timeScale is
             // zero.
             marker.createdAt = Time.unscaledTime;
@@ -50,7 +50,7 @@ namespace Player
             marker.bitangent = Vector3.Cross(marker.tangent, marker.normal).normalized;
             marker.color = color;
             Material source = Resources.Load<Material>("DwarfInn/PingChalk");
-            if (!source) { Debug.LogError("Missing Resources/DwarfInn/PingChalk material"); UnityProxy.Destroy(o); return null; }
+            if (!source) { Debug.LogError("Missing Resources/DwarfInn/PingChalk material"); UnityProxy.Destroy(markerObject); return null; }
             marker.chalk = new Material(source);
             marker.chalk.SetColor("_Tint", color); marker.chalk.SetFloat("_Glow", 2.0f);
             marker.wisp = new Material(source); marker.wisp.SetColor("_Tint", color);
@@ -64,7 +64,7 @@ namespace Player
             marker.BuildWisp();
             GameObject fluorescence = new("Chalk Fluorescence");
             marker.glow = fluorescence.AddComponent<Light>();
-            fluorescence.transform.SetParent(o.transform, false);
+            fluorescence.transform.SetParent(markerObject.transform, false);
             fluorescence.transform.position = position + marker.normal * .12f;
             marker.glow.type = LightType.Point; marker.glow.color = color;
             marker.glow.range = .85f; marker.glow.intensity = .28f; marker.glow.shadows = LightShadows.None;
@@ -165,19 +165,19 @@ namespace Player
             if (!prefab) { Debug.LogError("Missing Resources/DwarfInn/PingVisual"); return; }
             hand = UnityProxy.Instantiate(prefab, transform).transform; hand.name = "Ping Hand";
             handScale = hand.localScale;
-            Transform base1 = null, base2 = null;
+            Transform fingerBase = null, fingerJoint = null;
             foreach (Transform bone in hand.GetComponentsInChildren<Transform>(true))
             {
-                if (bone.name == "Bone.010") base1 = bone;
-                if (bone.name == "Bone.011") base2 = bone;
+                if (bone.name == "Bone.010") fingerBase = bone;
+                if (bone.name == "Bone.011") fingerJoint = bone;
             }
-            if (!base1 || !base2) { Debug.LogError("Ping index finger bones missing"); return; }
+            if (!fingerBase || !fingerJoint) { Debug.LogError("Ping index finger bones missing"); return; }
             // fingerAxis and fingerTip are stored in hand-local space so they stay valid after the
             // hand is scaled and rotated in LateUpdate.
-            fingerAxis = hand.InverseTransformDirection((base2.position - base1.position).normalized);
+            fingerAxis = hand.InverseTransformDirection((fingerJoint.position - fingerBase.position).normalized);
             palmAxis = Vector3.up;
-            fingerTip = hand.InverseTransformPoint(base2.position);
-            Vector3 outward = (fingerTip - hand.InverseTransformPoint(base1.position)).normalized;
+            fingerTip = hand.InverseTransformPoint(fingerJoint.position);
+            Vector3 outward = (fingerTip - hand.InverseTransformPoint(fingerBase.position)).normalized;
             float outwardExtent = Vector3.Dot(fingerTip, outward);
             foreach (SkinnedMeshRenderer renderer in hand.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
@@ -210,16 +210,16 @@ namespace Player
             if (!source) { Debug.LogError("Missing Resources/DwarfInn/PingHandGlow material"); return; }
             handGlow = new(source);
             handGlow.SetColor("_Tint", color);
-            foreach (SkinnedMeshRenderer onto in hand.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            foreach (SkinnedMeshRenderer handRenderer in hand.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 SkinnedMeshRenderer outline = new GameObject("Player Colour Glow Outline")
                     .AddComponent<SkinnedMeshRenderer>();
-                outline.transform.SetParent(onto.transform, false);
-                outline.sharedMesh = onto.sharedMesh; outline.bones = onto.bones; outline.rootBone = onto.rootBone;
+                outline.transform.SetParent(handRenderer.transform, false);
+                outline.sharedMesh = handRenderer.sharedMesh; outline.bones = handRenderer.bones; outline.rootBone = handRenderer.rootBone;
                 // The outline copies the bone setup, so it deforms with the hand. Updating when
                 // offscreen keeps it from being culled on its own bounds.
-                outline.localBounds = onto.localBounds; outline.updateWhenOffscreen = true;
-                Material[] materials = new Material[onto.sharedMesh.subMeshCount];
+                outline.localBounds = handRenderer.localBounds; outline.updateWhenOffscreen = true;
+                Material[] materials = new Material[handRenderer.sharedMesh.subMeshCount];
                 for (int layer = 0; layer < materials.Length; layer++) materials[layer] = handGlow;
                 outline.sharedMaterials = materials;
                 outline.shadowCastingMode = ShadowCastingMode.Off; outline.receiveShadows = false;
