@@ -139,7 +139,7 @@ namespace Start
             diagnostics.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             var counterButton = Button(diagnostics.transform, "Rent button", "+25 rent");
             counterButton.onClick.AddListener(diagnostics.Add<ObjectiveCounterContribution>().Set("counter", rent).Add);
-            diagnostics.Add<Stage1Diagnostics>().Set("label", Text(diagnostics.transform, "Diagnostics"))
+            diagnostics.Add<SessionDiagnostics>().Set("label", Text(diagnostics.transform, "Diagnostics"))
                 .Set("returnButton", Button(diagnostics.transform, "Diagnostics return", "Return"));
         }
 

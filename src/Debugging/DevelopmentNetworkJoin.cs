@@ -59,7 +59,7 @@ namespace Debugging
                     // The probes start only after this await returns. Each probe is started
                     // without awaiting, so any probes given on the command line run at the same
                     // time.
-                    await session.JoinLanAsync("127.0.0.1", 5000);
+                    await session.JoinLanAsync("127.0.0.1", SessionRules.DefaultGamePort);
                     Debug.Log("Network validation client state: " + session.State);
                     if (Array.IndexOf(Environment.GetCommandLineArgs(), ProbeArgument) >= 0)
                     {
@@ -294,18 +294,18 @@ namespace Debugging
                         {
                             if (!candidate || candidate.name != "Rope" || candidate.IsShopLocked ||
                                 !candidate.Definition || candidate.State != PhysicalItemState.Free) { continue; }
-                            Collider future = candidate.GetComponentInChildren<Collider>();
-                            if (!future) { continue; }
-                            Vector3 futurePoint = future.ClosestPoint(controller.InteractionOrigin);
-                            Vector3 futureDelta = futurePoint - controller.InteractionOrigin;
+                            Collider collider = candidate.GetComponentInChildren<Collider>();
+                            if (!collider) { continue; }
+                            Vector3 point = collider.ClosestPoint(controller.InteractionOrigin);
+                            Vector3 delta = point - controller.InteractionOrigin;
                             // Reach check on squared distance: greater than 4 means farther than 2
                             // units. Less than 0.01 means closer than 0.1 units, where the look
                             // direction would not be stable.
-                            if (futureDelta.sqrMagnitude > 4f || futureDelta.sqrMagnitude < .01f) { continue; }
-                            controller.transform.rotation = Quaternion.LookRotation(futureDelta.normalized);
+                            if (delta.sqrMagnitude > 4f || delta.sqrMagnitude < .01f) { continue; }
+                            controller.transform.rotation = Quaternion.LookRotation(delta.normalized);
                             Debug.Log("Network pickup probe target: " + candidate.name);
                             beginMethod.Invoke(controller, new object[] {
-                                new InteractionOption(candidate, futureDelta.magnitude, futurePoint, 0),
+                                new InteractionOption(candidate, delta.magnitude, point, 0),
                                 null
                             });
                             await UniTask.Delay(TimeSpan.FromMilliseconds(800));
@@ -398,10 +398,10 @@ namespace Debugging
                     foreach (RagdollHandle handle in UnityEngine.Object.FindObjectsByType<RagdollHandle>(
                         FindObjectsSortMode.None))
                     {
-                        NetworkPlayer npc = handle ? handle.GetComponent<NetworkPlayer>() : null;
+                        NetworkPlayer otherPlayer = handle ? handle.GetComponent<NetworkPlayer>() : null;
                         // Only another player's ragdoll is a drag target. The local player's own
                         // handle is skipped.
-                        if (!npc || npc.IsLocalPlayer) { continue; }
+                        if (!otherPlayer || otherPlayer.IsLocalPlayer) { continue; }
                         NetworkRagdoll ragdoll = handle.GetComponent<NetworkRagdoll>();
                         // Draggable body index 1 is used, and the same index is passed as the
                         // option's part value below. These two must stay in step.

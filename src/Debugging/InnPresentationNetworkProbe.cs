@@ -126,8 +126,7 @@ namespace Debugging
                 primary.Invoke(interactions, null);
                 await UniTask.Delay(20);
                 mouse = Mouse.current;
-                state = new MouseState();
-                state = state.WithButton(MouseButton.Left, true);
+                state = new MouseState().WithButton(MouseButton.Left, true);
                 // Left stays held while right is added, giving the two-button chord.
                 InputSystem.QueueStateEvent(mouse, state.WithButton(MouseButton.Right, true));
                 InputSystem.Update();

@@ -110,7 +110,7 @@ namespace Debugging
             {
                 // The player total is shown against a fixed 4.
                 builder.Append("\nplayers ").Append(session.ActivePlayers.Count).Append('/')
-                    .Append(4).Append("   spectators ")
+                    .Append(GameSession.MaxPlayers).Append("   spectators ")
                     .Append(session.Spectators.Count).Append("   ").Append(session.State);
             }
             return builder.ToString();

@@ -273,7 +273,7 @@ namespace Debugging
         }
 
         /// <summary>Pure level seam: normalized -60..0 dB, real silence floored at 0.</summary>
-        public static float NormalizeInputLevel(float decibels) => Mathf.InverseLerp(-60f, 0f, decibels);
+        public static float NormalizeInputLevel(float decibels) => Mathf.InverseLerp(Voice.VoiceActivityInputFilter.MinimumLevelDb, Voice.VoiceActivityInputFilter.MaximumLevelDb, decibels);
 
         /// <summary>Pure smoothing seam: rises quickly to live peaks, then decays instead of vanishing between records.</summary>
         public static float MoveMeterLevel(float current, float target, float deltaTime)

@@ -105,8 +105,8 @@ namespace Debugging
         {
             if (!base.CanInteractWith(player, out reason))
                 return false;
-            Player.NetworkPlayer x = player.GetComponent<Player.NetworkPlayer>();
-            if (x && x.SessionPlayer.IsHost)
+            Player.NetworkPlayer networkPlayer = player.GetComponent<Player.NetworkPlayer>();
+            if (networkPlayer && networkPlayer.SessionPlayer.IsHost)
             {
                 return true;
             }
@@ -120,7 +120,7 @@ namespace Debugging
             // Host status is checked again when the interaction completes, not just in
             // CanInteractWith, so a client that is not the host can never start, reset or advance
             // the run.
-            if (!run || player.GetComponent<Player.NetworkPlayer>() is not { SessionPlayer.IsHost: true } p) return;
+            if (!run || player.GetComponent<Player.NetworkPlayer>() is not { SessionPlayer.IsHost: true }) return;
             switch (action)
             {
                 // A run started from here always begins with the argument 0.
@@ -448,7 +448,7 @@ namespace Debugging
         };
     }
 
-    public sealed class Stage1Diagnostics : MonoBehaviour
+    public sealed class SessionDiagnostics : MonoBehaviour
     {
         [SerializeField] private TMP_Text label;
         [SerializeField] private Button returnButton;

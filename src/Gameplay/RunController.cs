@@ -181,7 +181,7 @@ namespace Gameplay
             ServerResetRun();
             // The party size is clamped to 1–4 before the profile lookup, so an empty or oversized
             // lobby still resolves.
-            int players = Mathf.Clamp(NetworkPlayer.LivePlayers.Count(x => x.Role == SessionRole.Player), 1, 4);
+            int players = Mathf.Clamp(NetworkPlayer.LivePlayers.Count(x => x.Role == SessionRole.Player), 1, GameSession.MaxPlayers);
             initialPlayerCount.value = (byte)players;
             PlayerCountScalingValues values = scaling ? scaling.Resolve(players) : PlayerCountScalingValues.Default;
             incidentFrequency.value = values.incidentFrequencyMultiplier;
@@ -257,11 +257,11 @@ namespace Gameplay
             float skip = Mathf.Min(seconds, RemainingSeconds);
             // The skip is capped by the ticks actually left, so the end tick cannot pass the
             // current tick. Ceil rounds a partial tick up to a whole one.
-            uint tickDelta = (uint)Mathf.Min((float)(phaseEndTick.value - networkManager.tickModule.localTick), Mathf.CeilToInt(skip / networkManager.tickModule.tickDelta));
+            uint skippedTicks = (uint)Mathf.Min((float)(phaseEndTick.value - networkManager.tickModule.localTick), Mathf.CeilToInt(skip / networkManager.tickModule.tickDelta));
             // Skipped time is recorded in whole ticks, so elapsed and span stay consistent with
             // the tick arithmetic.
-            phaseSkippedSeconds.value += tickDelta * networkManager.tickModule.tickDelta;
-            phaseEndTick.value -= tickDelta;
+            phaseSkippedSeconds.value += skippedTicks * networkManager.tickModule.tickDelta;
+            phaseEndTick.value -= skippedTicks;
         }
 
         public void ServerSucceed() { if (isServer) Finish(RunState.Succeeded); }

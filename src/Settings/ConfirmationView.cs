@@ -58,11 +58,11 @@ namespace Settings
             // panel.
             InputConsumedFrame = Time.frameCount;
             gameObject.SetActive(false);
-            var a = yes ? accepted : rejected;
+            var callback = yes ? accepted : rejected;
             // Cleared before invoking, so a callback that reopens the dialog keeps its new
             // handlers and a second Resolve invokes nothing.
             accepted = rejected = null;
-            a?.Invoke();
+            callback?.Invoke();
         }
         public void Dismiss()
         {

@@ -377,9 +377,9 @@ namespace Settings
             // The meter runs only on the Voice tab; with no VoiceService it reads as -80 dB.
             if (selectedTab == 1)
             {
-                var v = FindFirstObjectByType<VoiceService>();
-                if (meterFill) { meterFill.rectTransform.anchorMax = new Vector2(Debugging.PauseMenuView.NormalizeInputLevel(v ? v.InputLevelDb : -80f), 1); meterFill.color = v && v.IsLocalSpeaking ? new Color32(89, 211, 173, 255) : new Color32(88, 124, 255, 255); }
-                meter.text = v ? $"Microphone level: {v.InputLevelDb:0} dB  ·  {(v.IsLocalSpeaking ? "Speaking" : "Quiet")}" : "Microphone meter is available during a session.";
+                var voice = FindFirstObjectByType<VoiceService>();
+                if (meterFill) { meterFill.rectTransform.anchorMax = new Vector2(Debugging.PauseMenuView.NormalizeInputLevel(voice ? voice.InputLevelDb : VoiceActivityInputFilter.SilentLevelDb), 1); meterFill.color = voice && voice.IsLocalSpeaking ? new Color32(89, 211, 173, 255) : new Color32(88, 124, 255, 255); }
+                meter.text = voice ? $"Microphone level: {voice.InputLevelDb:0} dB  ·  {(voice.IsLocalSpeaking ? "Speaking" : "Quiet")}" : "Microphone meter is available during a session.";
             }
         }
         void ReportError(string action, Exception error)

@@ -98,7 +98,7 @@ namespace Settings
 
             transmission = Mathf.Clamp(transmission, 0, 1);
 
-            sensitivity = Safe(sensitivity, -60f, 0f, -45f);
+            sensitivity = Safe(sensitivity, Voice.VoiceActivityInputFilter.MinimumLevelDb, Voice.VoiceActivityInputFilter.MaximumLevelDb, -45f);
 
             renderScale = Safe(renderScale, 0.5f, 1.5f, 1f);
             shadowDistance = Safe(shadowDistance, 0f, 150f, 50f);

@@ -188,16 +188,16 @@ namespace Lorrenix
                             foreach (var candidate in Player.NetworkPlayer.LivePlayers)
                             {
                                 if (!candidate) continue;
-                                var swimmer2 = candidate.GetComponent<LorrenixSwimmer>();
+                                var candidateSwimmer = candidate.GetComponent<LorrenixSwimmer>();
                                 // A player without a LorrenixSwimmer is skipped; note that "is
                                 // null" bypasses Unity's destroyed-object check.
-                                if (swimmer2 is null || !swimmer2.CanBoard(ship)) continue;
+                                if (candidateSwimmer is null || !candidateSwimmer.CanBoard(ship)) continue;
                                 var held = candidate.GetComponent<InteractionController>().HeldItem;
-                                if (!swimmer2.Incapacitated && !(held && held.GetComponent<LorrenixCargo>()))
+                                if (!candidateSwimmer.Incapacitated && !(held && held.GetComponent<LorrenixCargo>()))
                                     continue;
-                                var d = Vector3.Distance(swimmer2.transform.position,
+                                var d = Vector3.Distance(candidateSwimmer.transform.position,
                                     ship.boardingPoint.position);
-                                if (d < range) { nearest = swimmer2; range = d; }
+                                if (d < range) { nearest = candidateSwimmer; range = d; }
                             }
                             if (nearest) nearest.ServerBoard(ship);
                         }

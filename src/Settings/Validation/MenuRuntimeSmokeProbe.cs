@@ -78,7 +78,7 @@ namespace Settings.Validation
                     $"{string.Join(",", session.LanSessions.Select(s => s.GameScene))}");
 
                 // Joins the local host on the fixed port, whatever discovery found.
-                await session.JoinLanAsync("127.0.0.1", 5000);
+                await session.JoinLanAsync("127.0.0.1", Session.SessionRules.DefaultGamePort);
                 Write($"Joined={session.State}; Roster={session.Roster.Count}");
 
                 // One status line per second for 60 seconds.
