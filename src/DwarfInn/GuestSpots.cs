@@ -624,10 +624,9 @@ namespace DwarfInn
                 // Not under the blade: those guests are unconscious.
                 if (!sleeper || !sleeper.IsUnderBlade)
                 {
-                    if (vocals)
-                        vocals.Play(InnSounds.Variant("Scream/Scream ", 3, 1), body + Vector3.up * 0.4f, 0.8f, 0.1f);
-                    else
-                        InnSounds.PlayAt(InnSounds.Variant("Scream/Scream ", 3, 1), body + Vector3.up * 0.4f, 0.8f, 0.1f);
+                    string cry = InnSounds.Variant("Scream/Scream ", 3, 1);
+                    if (vocals) vocals.Play(cry, body + Vector3.up * 0.4f, 0.8f, 0.1f);
+                    else InnSounds.PlayAt(cry, body + Vector3.up * 0.4f, 0.8f, 0.1f);
                 }
             }
         }

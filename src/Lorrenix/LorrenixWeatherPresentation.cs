@@ -121,8 +121,7 @@ namespace Lorrenix
             // Example: rain 1, no hurricane, shelter 1 gives gloom 0.6, so the sun drops to 64% of
             // its clear intensity.
             float gloom = Mathf.Clamp01(state.rain * .6f + state.snow * .35f + hurricaneWeight * .8f) * shelter;
-            if (sun) { sun.intensity = clearIntensity * Mathf.Lerp(1, .4f, gloom); sun.color = Color.Lerp(clearColor, new Color(.65f, .72f, .8f), gloom); }
-            if (sun) RenderSettings.ambientLight = Color.Lerp(clearAmbient, new Color(.28f, .36f, .42f), gloom);
+            if (sun) { sun.intensity = clearIntensity * Mathf.Lerp(1, .4f, gloom); sun.color = Color.Lerp(clearColor, new Color(.65f, .72f, .8f), gloom); RenderSettings.ambientLight = Color.Lerp(clearAmbient, new Color(.28f, .36f, .42f), gloom); }
             // Matches the camera clear colour to the fog so any gap in the sky shows fog colour.
             view.backgroundColor = RenderSettings.fogColor;
             if (runtimeSky)
