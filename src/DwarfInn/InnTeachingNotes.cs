@@ -63,7 +63,7 @@ namespace DwarfInn
                         {
                             start = m.Index,
                             length = m.Length,
-                            style = NoteDefinition.InkStyle.Control
+                            style = NoteDefinition.InkStyle.Reference
                                 | (m.Index < flavor.Length
                                     && (id == "Hospitality" || id == "Rent")
                                         ? NoteDefinition.InkStyle.PreserveReferenceColor

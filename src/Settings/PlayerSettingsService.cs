@@ -83,8 +83,10 @@ public void Apply(PlayerPreferences value){
 // to what was really showing.
 var before=Current.Copy();before.width=Screen.width;before.height=Screen.height;before.windowMode=(int)Screen.fullScreenMode;before.refresh=(int)Math.Round(Screen.currentResolution.refreshRateRatio.value);
 Preview(value);
+// Read before ApplyGraphics, which writes the engine's vsync and frame rate itself.
+bool frameChanged=Current.vsync!=QualitySettings.vSyncCount||Current.frameLimit!=Application.targetFrameRate;
 if(RenderingChanged(appliedGraphics,Current)){graphicsConfigured=Current.graphicsConfigured=true;ApplyGraphics();}
-if(Current.vsync!=QualitySettings.vSyncCount||Current.frameLimit!=Application.targetFrameRate){appliedVSync=Current.vsync;appliedFrameLimit=Current.frameLimit;displayConfigured=Current.displayConfigured=true;QualitySettings.vSyncCount=Current.vsync;Application.targetFrameRate=Current.vsync>0?-1:Current.frameLimit;}
+if(frameChanged){appliedVSync=Current.vsync;appliedFrameLimit=Current.frameLimit;displayConfigured=Current.displayConfigured=true;QualitySettings.vSyncCount=Current.vsync;Application.targetFrameRate=Current.vsync>0?-1:Current.frameLimit;}
 // A changed resolution or window mode is only saved once it is confirmed; if it is not confirmed
 // within 15 real seconds, Update reverts it. An unchanged display is saved right away.
 if(DisplayChanged(before,Current)){displayConfigured=Current.displayConfigured=true;beforeDisplay=before;DisplayPending=true;deadline=Time.realtimeSinceStartup+15;ApplyDisplay(Current);}else Save();

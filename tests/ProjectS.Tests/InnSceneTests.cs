@@ -110,6 +110,8 @@ namespace ProjectS.Tests
                 Assert.True(EngineHost.RunUntil(() => !Hands.HeldItem, 6), "no drop of " + note.name);
             }
             Assert.Equal(InnNoteTutorial.CompleteMask, tutorial.CompletedMask);
+            // A world word is inked as a reference: blue, not the bold italic of a control.
+            Assert.Contains("<color=#409BC5>cauldron</color>", notes.Single(n => n.Definition.Title == "The Cauldron!").Definition.FormattedBody);
             Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("ProjectS.DwarfInn.TutorialCompleted.v1", 0) == 1, 6));
             Assert.False(Settings.PlayerSettingsService.Instance.Current.markTutorialNotes);
         }

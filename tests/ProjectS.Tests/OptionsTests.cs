@@ -34,10 +34,15 @@ namespace ProjectS.Tests
             var service = BootMenu();
             Press("click Options");
             Press("select Master volume 0.4");
+            Press("click Display");
+            Press("select VSync On");
+            Press("click Apply");
+            Press("select VSync Off");
             Press("click Graphics");
             Press("select Quality preset Low");
             Press("click Apply");
             var applied = service.Current.Copy();
+            Assert.Equal(applied.vsync, QualitySettings.vSyncCount);
 
             EngineHost.Shutdown();
             service = BootMenu();
